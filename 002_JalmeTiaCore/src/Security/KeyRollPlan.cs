@@ -1,0 +1,11 @@
+namespace JalmeTia.Core.Security;
+
+/// <summary>
+/// <c>pin_wrap_key</c> のローテーション計画（ADR-068「鍵更新の流れ」）。
+/// Core には契約型だけ置く。
+/// </summary>
+public sealed record KeyRollPlan(
+    string NewKeyId,
+    string RetiredKeyId,
+    string WrappedCurrent,
+    string WrappedRetired);

@@ -1,0 +1,9 @@
+namespace JalmeTia.ViewModels.Settings;
+
+/// <summary>
+/// Tax category master display row (SCR-021)
+/// </summary>
+public sealed record TaxCategoryRow(
+    string Name,
+    string Treatment,
+    bool NeedsCheck);

@@ -1,0 +1,14 @@
+using JalmeTia.Core.Site;
+
+namespace JalmeTia.Data.Site;
+
+/// Badge 0013 (F69 judgement 4).
+public interface ISiteRegisterAdding
+{
+    /// <summary>
+    /// Adds a register from a code, naming the key it replaces and the admin.
+    /// </summary>
+    Task<SiteAddedRegister> AddRegisterAsync(
+        string code, string replacesPublicKey, string adminName,
+        CancellationToken cancellationToken = default);
+}

@@ -1,0 +1,29 @@
+using JalmeTia.Core.StoredValue;
+
+namespace JalmeTia.Data;
+
+public sealed class GiftCardActiveException(StoredValueRef card) : InvalidOperationException
+{
+    public StoredValueRef Card { get; } = card;
+}
+
+public sealed class GiftCardRefusedException(StoredValueRef card, string message) : InvalidOperationException(message)
+{
+    /// <summary>
+    /// The card is required here, and a null card throws while the exception is still being built.
+    /// </summary>
+    public StoredValueRef Card { get; } = card ?? throw new ArgumentNullException(nameof(card));
+}
+
+/// <summary>
+/// The current balance and the Seen count travel with the exception, so the caller can show or
+/// retry with the card's present state.
+/// </summary>
+public sealed class GiftCardChangedException(StoredValueRef card, decimal balance, int seen) : InvalidOperationException
+{
+    public StoredValueRef Card { get; } = card ?? throw new ArgumentNullException(nameof(card));
+
+    public decimal Balance { get; } = balance;
+
+    public int Seen { get; } = seen;
+}

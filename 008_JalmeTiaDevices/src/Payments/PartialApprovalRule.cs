@@ -1,0 +1,12 @@
+namespace JalmeTia.Devices.Payments;
+
+/// <summary>What is done with a partial approval (DES-040 §13).</summary>
+public enum PartialApprovalRule
+{
+    /// <summary>A partial approval is not taken.</summary>
+    Never,
+    /// <summary>The approved part is voided.</summary>
+    Voided,
+    /// <summary>The approved part is kept.</summary>
+    Kept,
+}
