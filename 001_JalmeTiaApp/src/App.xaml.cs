@@ -107,7 +107,7 @@ public partial class App : Application
         {
             var status = new WindowsClockSyncCheck(() => DateTimeOffset.Now).Check();
             File.WriteAllText(args[1], $"{status.State}\n{status.Detail}\n{status.LastSync:O}\n{status.Warning}\n");
-            Shutdown(status.State == ClockSyncState.OutOfSync ? 1 : 0);
+            Shutdown(status.State == ClockSyncState.Stale ? 1 : 0);
             return;
         }
         // The forgotten admin PIN is set again only on the site's word, so this

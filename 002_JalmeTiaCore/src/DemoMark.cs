@@ -64,14 +64,14 @@ public static class DemoMark
         {
             Title = Prefix + report.Title,
             Lines = [ReportLine, .. report.Lines],
+
+            // The stamp's line pushes the table's column-title row one down. A report with no
+            // header row maps null to null.
+            TableHeaderLine = report.TableHeaderLine is { } row ? row + 1 : null,
+
+            // The bold lines shift by the one line the stamp put before them.
+            BoldLines = report.BoldAfterInsert(0, 1),
         };
-
-        // The stamp's line pushes the table's column-title row one down. A report with no
-        // header row maps null to null.
-        document.TableHeaderLine = report.TableHeaderLine is { } row ? row + 1 : null;
-
-        // The bold lines shift by the one line the stamp put before them.
-        document.BoldLines = report.BoldAfterInsert(0, 1);
         return document;
     }
 

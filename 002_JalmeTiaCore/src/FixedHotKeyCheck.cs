@@ -27,4 +27,21 @@ public sealed class FixedHotKeyCheck : IHotKeyCheck
 
     /// <summary>The gestures asked about in the last call, in order.</summary>
     public System.Collections.Generic.IReadOnlyList<HotKey> LastAsked { get; private set; }
+
+    /// <summary>
+    /// The asked keys whose gesture is in <see cref="Taken"/>, or the <see cref="NotChecked"/>
+    /// detail when one is set.
+    /// </summary>
+    public TakenKeysResult Check(System.Collections.Generic.IReadOnlyList<HotKey> keys)
+    {
+        Checks++;
+        LastAsked = [.. keys];
+        if (NotChecked is not null)
+        {
+            return TakenKeysResult.NotChecked(NotChecked);
+        }
+
+        var taken = keys.Select(k => k.Gesture).Where(Taken.Contains).ToList();
+        return taken.Count == 0 ? TakenKeysResult.NoneTaken : new TakenKeysResult(true, taken);
+    }
 }

@@ -29,7 +29,7 @@ public sealed class GtBackupSource : IBackupSource {
 
     public GtBackupSource(IBackupDestination? gt) => _destination = gt;
 
-    public BackupDestinationKind Kind => BackupDestinationKind.Server;
+    public BackupDestinationKind Kind => BackupDestinationKind.GtServer;
     public string Name => "GT's backup server";
     public string Means => "The shop's nightly backups on GT's server. The owner's password for jalnovio.com and authenticator code open them (or the printed recovery key).";
     public string? NotReady =>
@@ -87,7 +87,7 @@ public sealed class GtBackupSource : IBackupSource {
             localPath,
             cachePath,
             new[] { _destination },
-            serverBackupsLimited: false,
+            includeFolder: false,
             ownerLocks: _destination as ICompanyKeyLocks));
     }
 }
@@ -114,10 +114,10 @@ public sealed class FolderBackupSource : IBackupSource {
     public Task<FirstRunBackups?> OpenAsync(string databasePath, CancellationToken cancellationToken = default) {
         string localPath = FirstRunBackups.BesideDatabase(databasePath);
         string cachePath = Path.Combine(localPath, "cache");
-        // There is no destination to list from, so this passes serverBackupsLimited: true, unlike
+        // There is no destination to list from, so this passes includeFolder: true, unlike
         // the server and cloud sources.
         return Task.FromResult<FirstRunBackups?>(new FirstRunBackups(localPath, cachePath, Array.Empty<IBackupDestination>(),
-            serverBackupsLimited: true, ownerLocks: _ownerLocks));
+            includeFolder: true, ownerLocks: _ownerLocks));
     }
 }
 
@@ -141,8 +141,8 @@ public sealed class CloudBackupSource : IBackupSource {
     /// <summary>
     /// Any provider other than OneDrive is treated as Google Drive here and in Name.
     /// </summary>
-    public BackupDestinationKind Kind => _provider == CloudProvider.OneDrive ? BackupDestinationKind.OneDrive : BackupDestinationKind.GoogleDrive;
-    public string Name => _provider == CloudProvider.OneDrive ? "OneDrive" : "Google Drive";
+    public BackupDestinationKind Kind => _provider == CloudProvider.Microsoft ? BackupDestinationKind.OneDrive : BackupDestinationKind.GoogleDrive;
+    public string Name => _provider == CloudProvider.Microsoft ? "OneDrive" : "Google Drive";
     public string Means =>
         $"Backups the shop sent to its own {Name}: sign in with the shop's own account, then the owner's GT password or the printed recovery key opens them.";
     /// <summary>
@@ -151,7 +151,7 @@ public sealed class CloudBackupSource : IBackupSource {
     /// </summary>
     public string? NotReady =>
         _app is null
-            ? $"Not set up yet: GT has not set up its {(_provider == CloudProvider.OneDrive ? "Microsoft" : "Google")} sign-in for this program, so {Name} cannot be "
+            ? $"Not set up yet: GT has not set up its {(_provider == CloudProvider.Microsoft ? "Microsoft" : "Google")} sign-in for this program, so {Name} cannot be "
               + "reached from here."
             : _connect is not null ? null
             : $"Not set up yet: restoring from {Name} comes in a later version (backing up to it works). Use GT's backup server or a folder for now.";
@@ -174,7 +174,7 @@ public sealed class CloudBackupSource : IBackupSource {
         }
         string localPath = FirstRunBackups.BesideDatabase(databasePath);
         string cachePath = Path.Combine(localPath, "cache");
-        return new FirstRunBackups(localPath, cachePath, new[] { destination }, serverBackupsLimited: false, ownerLocks: _ownerLocks);
+        return new FirstRunBackups(localPath, cachePath, new[] { destination }, includeFolder: false, ownerLocks: _ownerLocks);
     }
 }
 
@@ -197,8 +197,8 @@ public static class BackupSources {
         var list = new IBackupSource[] {
             new GtBackupSource(gt),
             new FolderBackupSource(ownerLocks),
-            new CloudBackupSource(CloudProvider.GoogleDrive, apps(CloudProvider.GoogleDrive), cloud?.Invoke(CloudProvider.GoogleDrive), ownerLocks),
-            new CloudBackupSource(CloudProvider.OneDrive, apps(CloudProvider.OneDrive), cloud?.Invoke(CloudProvider.OneDrive), ownerLocks),
+            new CloudBackupSource(CloudProvider.Google, apps(CloudProvider.Google), cloud?.Invoke(CloudProvider.Google), ownerLocks),
+            new CloudBackupSource(CloudProvider.Microsoft, apps(CloudProvider.Microsoft), cloud?.Invoke(CloudProvider.Microsoft), ownerLocks),
         };
         return list;
     }

@@ -58,9 +58,9 @@ internal sealed record CheckEntryPayload(
     public static string KindOf(CheckAction action) =>
         action switch
         {
-            CheckAction.Issue => "check.issued",
-            CheckAction.Reprint => "check.reprinted",
-            CheckAction.Void => "check.voided",
+            CheckAction.Issued => "check.issued",
+            CheckAction.Reprinted => "check.reprinted",
+            CheckAction.Voided => "check.voided",
             _ => throw new ArgumentOutOfRangeException(nameof(action), action, "Unknown check action."),
         };
 
@@ -87,7 +87,7 @@ internal sealed record CheckEntryPayload(
             e.Run)
         {
             Book = e.Book is { } b && b != Guid.Empty ? b : null,
-            SeenPrints = e.Action == CheckAction.Void ? e.SeenPrints?.Ids : null,
+            SeenPrints = e.Action == CheckAction.Voided ? e.SeenPrints?.Ids : null,
         };
 
     /// <summary>Rebuilds the entry, wearing the <c>Order</c> the seal gave it.</summary>
@@ -98,9 +98,9 @@ internal sealed record CheckEntryPayload(
         // an action.
         var action = kind switch
         {
-            "check.issued" => CheckAction.Issue,
-            "check.reprinted" => CheckAction.Reprint,
-            "check.voided" => CheckAction.Void,
+            "check.issued" => CheckAction.Issued,
+            "check.reprinted" => CheckAction.Reprinted,
+            "check.voided" => CheckAction.Voided,
             _ => throw new InvalidDataException($"{kind} is not a check register entry."),
         };
 

@@ -40,7 +40,7 @@ internal sealed record ConflictDecisionPayload(
     /// </summary>
     public static readonly IReadOnlySet<ConflictKind> NewInSchema3 = new HashSet<ConflictKind>
     {
-        ConflictKind.DealerArithmetic, ConflictKind.DealerAdvance, ConflictKind.DuplicatePosting,
+        ConflictKind.DealerArithmetic, ConflictKind.DealerAdvance, ConflictKind.PostedTwice,
         ConflictKind.BalanceSet,
     };
 

@@ -24,7 +24,7 @@ public sealed class DatabasePeer(PosDatabase db, string? admitAs = null, InProce
         // Given a name, the request is admitted straight away on this register's own list, with no
         // operator step.
         if (admitAs is not null)
-            return new SqliteRegisterListRepository(db).Admit(request, request.PairingCode, admitAs, db.Clock(), keyAlreadyMade: null);
+            return new SqliteRegisterListRepository(db).Admit(request, request.PairingCode, admitAs, db.Clock());
 
         // A reply already given for this key is handed back; otherwise the request is left
         // waiting for the operator on this register.

@@ -67,9 +67,9 @@ internal sealed record DealerPayload(
         Phone = dealer.Phone,
         Email = dealer.Email,
         Notes = dealer.Notes,
-        Business = dealer.Business is { Empty: false } y
+        Business = dealer.Business is { IsEmpty: false } y
             ? DealerBusinessPayload.From(y) : null,
-        Tax = dealer.Tax is { Empty: false } t
+        Tax = dealer.Tax is { IsEmpty: false } t
             ? DealerTaxPayload.From(t) : null,
         Options = dealer.Options?.Normalised(),
         Aliases = dealer.Aliases?.Names,

@@ -25,9 +25,9 @@ public static partial class EntryWords
 	private static readonly Dictionary<string, ActivityKind> Kinds = new(StringComparer.Ordinal)
 	{
 		["sale.completed"] = ActivityKind.Sales,
-		["sale.corrected"] = ActivityKind.Voids,
-		["sale.voided"] = ActivityKind.Voids,
-		["card-attempt.recorded"] = ActivityKind.Voids,
+		["sale.corrected"] = ActivityKind.ReturnsAndVoids,
+		["sale.voided"] = ActivityKind.ReturnsAndVoids,
+		["card-attempt.recorded"] = ActivityKind.ReturnsAndVoids,
 		["customer.saved"] = ActivityKind.Sales,
 		["stored-value.adjusted"] = ActivityKind.Sales,
 		["layaway.opened"] = ActivityKind.Sales,
@@ -37,34 +37,34 @@ public static partial class EntryWords
 		["drawer.counted"] = ActivityKind.Sales,
 		["end-of-day.taken"] = ActivityKind.Sales,
 		["end-of-day.reopened"] = ActivityKind.Sales,
-		["dealer.saved"] = ActivityKind.Accounts,
-		["booth.saved"] = ActivityKind.Accounts,
-		["dealer-sale.saved"] = ActivityKind.Accounts,
-		["dealer-account.posted"] = ActivityKind.Accounts,
-		["check.issued"] = ActivityKind.Accounts,
-		["check.reprinted"] = ActivityKind.Accounts,
-		["check.voided"] = ActivityKind.Accounts,
-		["commission.changed"] = ActivityKind.Accounts,
-		["vendor-portal.saved"] = ActivityKind.Accounts,
-		["vendor-change.decided"] = ActivityKind.Accounts,
-		["vendor-w9.decided"] = ActivityKind.Accounts,
-		["form1099.issued"] = ActivityKind.Accounts,
-		["user.saved"] = ActivityKind.People,
-		["user.dispute-settled"] = ActivityKind.People,
-		["time-clock-person.saved"] = ActivityKind.People,
-		["time-clock.punched"] = ActivityKind.People,
-		["company-key.rolled"] = ActivityKind.People,
-		["company-key.taken"] = ActivityKind.People,
-		["user-display.saved"] = ActivityKind.System,
-		["item-type.saved"] = ActivityKind.System,
-		["settings-section.saved"] = ActivityKind.System,
-		["register.saved"] = ActivityKind.System,
-		["job.claimed"] = ActivityKind.System,
-		["shop.restored"] = ActivityKind.System,
-		["shop.restore-followed"] = ActivityKind.System,
-		["conflict.decided"] = ActivityKind.System,
-		["email.queued"] = ActivityKind.System,
-		["email.attempted"] = ActivityKind.System,
+		["dealer.saved"] = ActivityKind.VendorsAndBooths,
+		["booth.saved"] = ActivityKind.VendorsAndBooths,
+		["dealer-sale.saved"] = ActivityKind.VendorsAndBooths,
+		["dealer-account.posted"] = ActivityKind.VendorsAndBooths,
+		["check.issued"] = ActivityKind.VendorsAndBooths,
+		["check.reprinted"] = ActivityKind.VendorsAndBooths,
+		["check.voided"] = ActivityKind.VendorsAndBooths,
+		["commission.changed"] = ActivityKind.VendorsAndBooths,
+		["vendor-portal.saved"] = ActivityKind.VendorsAndBooths,
+		["vendor-change.decided"] = ActivityKind.VendorsAndBooths,
+		["vendor-w9.decided"] = ActivityKind.VendorsAndBooths,
+		["form1099.issued"] = ActivityKind.VendorsAndBooths,
+		["user.saved"] = ActivityKind.UsersAndSecurity,
+		["user.dispute-settled"] = ActivityKind.UsersAndSecurity,
+		["time-clock-person.saved"] = ActivityKind.UsersAndSecurity,
+		["time-clock.punched"] = ActivityKind.UsersAndSecurity,
+		["company-key.rolled"] = ActivityKind.UsersAndSecurity,
+		["company-key.taken"] = ActivityKind.UsersAndSecurity,
+		["user-display.saved"] = ActivityKind.SettingsAndSync,
+		["item-type.saved"] = ActivityKind.SettingsAndSync,
+		["settings-section.saved"] = ActivityKind.SettingsAndSync,
+		["register.saved"] = ActivityKind.SettingsAndSync,
+		["job.claimed"] = ActivityKind.SettingsAndSync,
+		["shop.restored"] = ActivityKind.SettingsAndSync,
+		["shop.restore-followed"] = ActivityKind.SettingsAndSync,
+		["conflict.decided"] = ActivityKind.SettingsAndSync,
+		["email.queued"] = ActivityKind.SettingsAndSync,
+		["email.attempted"] = ActivityKind.SettingsAndSync,
 	};
 
 	/// <summary>
@@ -77,7 +77,7 @@ public static partial class EntryWords
 		words.AddRange(Kinds.Where(k => k.Value == kind).Select(k => k.Key));
 		// Voids also pulls completed sales into the SQL, so the page's rows still include sales;
 		// Matches then decides which of them show under Voids.
-		words.AddRange(kind == ActivityKind.Voids ? new[] { "sale.completed" } : []);
+		words.AddRange(kind == ActivityKind.ReturnsAndVoids ? new[] { "sale.completed" } : []);
 		return [.. words];
 	}
 
@@ -117,7 +117,7 @@ public static partial class EntryWords
 		ArgumentNullException.ThrowIfNull(payload);
 		// A kind missing from the map still gets a panel, System, so it stays listable and
 		// filterable.
-		var group = Kinds.GetValueOrDefault(kind, ActivityKind.System);
+		var group = Kinds.GetValueOrDefault(kind, ActivityKind.SettingsAndSync);
 		try
 		{
 			// A null from Words means no sentence for this kind, which differs from a failed
@@ -203,14 +203,14 @@ public static partial class EntryWords
 
 	private static string AccountWords(AccountLineKind kind) => kind switch
 	{
-		AccountLineKind.Rent => "rent",
-		AccountLineKind.Fee => "late fee",
-		AccountLineKind.CardFee => "card fee",
+		AccountLineKind.RentCharge => "rent",
+		AccountLineKind.LateFee => "late fee",
+		AccountLineKind.CardFeeCharge => "card fee",
 		AccountLineKind.Charge => "charge",
 		AccountLineKind.Credit => "credit",
-		AccountLineKind.Deposit => "deposit held",
-		AccountLineKind.DepositReleasedToCash => "deposit returned",
-		AccountLineKind.DepositAppliedToRent => "deposit applied",
+		AccountLineKind.DepositHeld => "deposit held",
+		AccountLineKind.DepositReturned => "deposit returned",
+		AccountLineKind.DepositApplied => "deposit applied",
 		AccountLineKind.Payment => "payment",
 		_ => kind.ToString().ToLowerInvariant(),
 	};

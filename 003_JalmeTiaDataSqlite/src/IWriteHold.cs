@@ -14,5 +14,5 @@ public interface IWriteHold : IDisposable
     int? BehindOn => null;
 
     /// <summary>Why the claim's names read behind <see cref="BehindOn"/>.</summary>
-    BehindWhy Why => BehindWhy.Line;
+    BehindWhy Why => BehindWhy.NotReceived;
 }

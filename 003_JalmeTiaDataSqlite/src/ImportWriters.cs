@@ -1,12 +1,7 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using JalmeTia.Core.Deposit;
-using JalmeTia.Core.Identity;
-using JalmeTia.Core.Money;
 using JalmeTia.Core.Payments;
-using JalmeTia.Core.Pricing;
 using JalmeTia.Core.Sales;
-using JalmeTia.Core.Taxes;
 using Microsoft.Data.Sqlite;
 
 namespace JalmeTia.Data.Sqlite;
@@ -123,7 +118,7 @@ internal sealed record CardPayload(decimal Amount, string Brand, string Last4, s
         var plain = new CardPayment(Amount, Brand, Last4, ProcessorReference);
         // A row written with no fee, no terminal fee and no card type left all three out, so it
         // comes back as the plain payment with nothing to rebuild.
-        if (Fee == 0m && TerminalFee == 0m && CardType == Core.Payments.CardType.Unspecified)
+        if (Fee == 0m && TerminalFee == 0m && CardType == Core.Payments.CardType.Unknown)
         {
             return plain;
         }
@@ -148,7 +143,7 @@ internal sealed record CardPayload(decimal Amount, string Brand, string Last4, s
 
             // When the terminal fee is the whole fee and nothing else was set, WithFee is skipped
             // and only the terminal fee is applied.
-            return Fee > TerminalFee || CardType != Core.Payments.CardType.Unspecified || FeeName is not null
+            return Fee > TerminalFee || CardType != Core.Payments.CardType.Unknown || FeeName is not null
                 ? invoiceAmount.WithFee(Fee, CardType, FeePercent, FeeName)
                 : invoiceAmount;
         }

@@ -184,7 +184,7 @@ public sealed class KeyRollDesk
 
         if (_db.Removal() is { } removal)
         {
-            return removal.Source == RemovalSource.BackedUpData
+            return removal.Source == RemovalSource.OwnKey
                 ? "This computer has a new key that the shop's register list does not name: it is a viewer and can't change the lock on the shop's private data."
                 : "This register was taken out of use on " + removal.Where + ": it is a viewer and can't change the lock on the shop's private data.";
         }
@@ -196,9 +196,9 @@ public sealed class KeyRollDesk
 
         return _keys.State switch
         {
-            CompanyKeyState.Missing => "This register has no key for the shop's private data yet, so there is no lock to change.",
-            CompanyKeyState.Foreign => "The key to the shop's private data on this register can't be opened here (the data came from another computer), so the lock can't be changed from this register.",
-            CompanyKeyState.Unextractable => "The key to the shop's private data could not be opened on this computer just now, so the lock can't be changed from this register until it opens. Nothing was changed.",
+            CompanyKeyState.None => "This register has no key for the shop's private data yet, so there is no lock to change.",
+            CompanyKeyState.Unreadable => "The key to the shop's private data on this register can't be opened here (the data came from another computer), so the lock can't be changed from this register.",
+            CompanyKeyState.CouldNotOpen => "The key to the shop's private data could not be opened on this computer just now, so the lock can't be changed from this register until it opens. Nothing was changed.",
             _ => null,
         };
     }
@@ -355,7 +355,7 @@ public sealed class KeyRollDesk
                 // stored beside it so the re-seal can finish later.
                 SqliteJobClaimRepository.WriteClaimIn(ctx, JobKeys.KeyRoll(plan.RetiredKeyId), name, now);
                 ctx.Append(RollLogKind, PayloadJson.Write(signed));
-                ctx.Append(KeyTakenLogKind, PayloadJson.Write(new KeyTaken(_db.Station, plan.NewKeyId, now)));
+                ctx.Append(KeyTakenLogKind, PayloadJson.Write(new KeyTaken(_db.Station, plan.NewKeyId, now, null)));
                 SqliteCompanyDataKeyStore.Put(ctx, "company-data-key", plan.WrappedCurrent);
                 SqliteCompanyDataKeyStore.Put(ctx, "company-data-key-retired", plan.WrappedRetired);
 
@@ -421,7 +421,7 @@ public sealed class KeyRollDesk
         ArgumentException.ThrowIfNullOrWhiteSpace(why);
         using var turn = _gate.EnterScope();
 
-        if (_keys.State == CompanyKeyState.Missing || RetiredAt(station) is null)
+        if (_keys.State == CompanyKeyState.None || RetiredAt(station) is null)
         {
             return;
         }
@@ -450,7 +450,7 @@ public sealed class KeyRollDesk
         ArgumentException.ThrowIfNullOrWhiteSpace(why);
         using var turn = _gate.EnterScope();
 
-        if (_keys.State == CompanyKeyState.Missing)
+        if (_keys.State == CompanyKeyState.None)
         {
             return;
         }
@@ -619,7 +619,7 @@ public sealed class KeyRollDesk
         using var turn = _gate.EnterScope();
 
         // no key yet: nothing to roll
-        if (_keys.State == CompanyKeyState.Missing)
+        if (_keys.State == CompanyKeyState.None)
         {
             SaveOwed(null);
             return null;
@@ -1245,7 +1245,7 @@ public sealed class KeyRollDesk
     private bool FinishHeld(string how)
     {
         // Nothing to finish unless the keyring is open and a retired key is still held.
-        if (_keys.State != CompanyKeyState.Unlocked || _keys.RetiredKeyIds.Count == 0)
+        if (_keys.State != CompanyKeyState.Ready || _keys.RetiredKeyIds.Count == 0)
         {
             return false;
         }
@@ -1272,7 +1272,7 @@ public sealed class KeyRollDesk
         // crash does not append it twice.
         if (!_rolls.Taken().Any(t => t.Register == _db.Station && t.KeyId == current))
         {
-            _db.Write(ctx => ctx.Append(KeyTakenLogKind, PayloadJson.Write(new KeyTaken(_db.Station, current, _now()))));
+            _db.Write(ctx => ctx.Append(KeyTakenLogKind, PayloadJson.Write(new KeyTaken(_db.Station, current, _now(), null))));
         }
 
         bool stopped = false;

@@ -78,12 +78,8 @@ internal sealed record ParkedInvoicePayload(
     {
         // The tax setup is resolved again from the stored settings; nothing derived, such as
         // totals, is read back from the document.
-        Invoice invoice = new(TaxSetup.Resolve(Tax, null), StoreDiscountsAllowed);
-        // Only a saved id overrides the one the new invoice was constructed with.
-        if (Id is { } id)
-        {
-            invoice.Id = id;
-        }
+        // Only a saved id overrides the one a new invoice is given.
+        Invoice invoice = new(TaxSetup.Resolve(Tax, null), StoreDiscountsAllowed) { Id = Id ?? Guid.NewGuid() };
 
         // A snapshot without a start time stamps every rebuilt line with DateTimeOffset.MinValue
         // rather than the current time, so all lines share one creation time.

@@ -43,7 +43,7 @@ public sealed class PinResetNotices(SqliteUserRepository users, PosDatabase db, 
                 }
                 // A reset is skipped only when this station recorded it and it is held; one from
                 // another station, or one of this station's own that was not held, is still said.
-                if (reset.Station != db.Station || reset.Verdict != ChangeVerdict.Held)
+                if (reset.Station != db.Station || reset.Verdict != ChangeVerdict.Approved)
                 {
                     // a reset this station applied itself was already said by the dialog at the time
                     record(reset.Describe());

@@ -34,7 +34,7 @@ public sealed record PinResetRecord(
         var kind = Role == UserRole.Admin ? "admin PIN" : "cashier PIN";
         // The reset sentence needs both an allowed verdict and a grant; an allowed change with no
         // grant falls to the refused sentence.
-        return Verdict == ChangeVerdict.Allowed && Grant is { } g
+        return Verdict == ChangeVerdict.Approved && Grant is { } g
             ? $"{kind} reset by {g.Who} on {RegisterRecord.DefaultName(Station)}: {who}"
             : $"{(Role == UserRole.Admin ? "an" : "a")} {kind} change on {RegisterRecord.DefaultName(Station)} for {who} claims Lakeview's site's word and does not count here: {Why}";
     }

@@ -515,7 +515,7 @@ public sealed partial class PosDatabase : IDisposable, IRemovalStore, ILicenceSt
                     {
                         tx.Rollback();
                         Station = station;
-                        throw new RegisterBehindException(station, BehindWhy.HoldWentStale);
+                        throw new RegisterBehindException(station, BehindWhy.TookTooLong);
                     }
                     tx.Commit();
                     // The count feeds `Stamp`, which tells watchers a local write happened even

@@ -793,7 +793,7 @@ internal static class Projector
                 case TenderKind.Card:
                     card += tender.Amount;
                     break;
-                case TenderKind.StoredValue:
+                case TenderKind.GiftCard:
                 case TenderKind.StoreCredit:
                 case TenderKind.Layaway:
                     break;

@@ -91,7 +91,7 @@ public sealed class RegisterChangeNotices(PosDatabase db,
         return string.Create(CultureInfo.InvariantCulture,
             $"A retirement of Register {change.Station} on GALBERIX's site's {of} (written on "
             + $"Register {writer}, #{seq}) was not taken as the current record: {cause}.{still}"
-            + " A record like this from a register other than the main register, or written below what it supersedes, means that register's program is broken or was tampered with - call GALBERIX.");
+            + $" A record like this from a register other than the main register, or written below what it supersedes, means that register's program is broken or was tampered with - call GALBERIX.");
     }
 
     /// <param name="olderProgram">True when the change was approved on an older program

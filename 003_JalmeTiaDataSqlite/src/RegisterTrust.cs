@@ -29,13 +29,13 @@ public static class RegisterTrust
 		ArgumentNullException.ThrowIfNull(entry);
 		if (string.IsNullOrEmpty(entry.Signature))
 		{
-			return TrustVerdict.Unsigned;
+			return TrustVerdict.BadSignature;
 		}
 		if (list.IsEmpty)
 		{
 			// With no list yet there is nothing to verify against, so only a founding record can
 			// start one; every other signed entry is refused.
-			return IsFounding(entry) ? TrustVerdict.Accepted : TrustVerdict.Refused;
+			return IsFounding(entry) ? TrustVerdict.Accepted : TrustVerdict.UnknownRegister;
 		}
 		RegisterRecord? record = list.Find(entry.Station);
 		if (record is null)
@@ -43,7 +43,7 @@ public static class RegisterTrust
 			// A station the list does not name can enter only through the root's pin, and only
 			// when no root, a root for another station, or an empty root key is given does this
 			// always refuse.
-			return IsRootsOwn(entry, root) ? TrustVerdict.Accepted : TrustVerdict.Refused;
+			return IsRootsOwn(entry, root) ? TrustVerdict.Accepted : TrustVerdict.UnknownRegister;
 		}
 		// Unrevoked keys are tried first, so an entry that matches both a live key and a revoked
 		// copy of it is judged by the live one; the list still judges a match on a revoked key.
@@ -57,7 +57,7 @@ public static class RegisterTrust
 		}
 		// Reaching here means no listed key verified the signature: a record with no keys at all
 		// gives Unknown, otherwise the entry counts as unsigned rather than refused.
-		return record.Keys.Count is 0 ? TrustVerdict.Unknown : TrustVerdict.Unsigned;
+		return record.Keys.Count is 0 ? TrustVerdict.KeyNotAdmitted : TrustVerdict.BadSignature;
 	}
 
 	/// <summary>

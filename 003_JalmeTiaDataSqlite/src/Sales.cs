@@ -1,9 +1,6 @@
 using System.Data.Common;
 using System.Text.Json.Serialization;
 using Microsoft.Data.Sqlite;
-using JalmeTia.Core.Audit;
-using JalmeTia.Core.Business;
-using JalmeTia.Core.Money;
 using JalmeTia.Core.Sales;
 using JalmeTia.Core.Security;
 

@@ -100,7 +100,7 @@ public static class ShopSetup
         // Register numbers start at 1.
         ArgumentOutOfRangeException.ThrowIfLessThan(number, 1);
         using var stores = SqliteStores.Open(
-            staging, number, backupRetention: 0, SampleData.Store, devices, now);
+            staging, number, lastIssuedFloor: 0, SampleData.Store, devices, now);
         // The supplied key is saved before the keyring opens, so the keyring below loads it rather
         // than making a fresh one.
         Keep(stores.RegisterKey, key);
@@ -135,7 +135,7 @@ public static class ShopSetup
                 "The register key activation was done with cannot be opened on " +
                 "this computer.");
         }
-        var register = new RegisterRecord(number, [], shop.StationName.Trim())
+        var register = new RegisterRecord(number, [], shop.StationName.Trim(), null)
             .Admit(keyring.Identity.PublicKey, ShopSetup.ActivationKey, now());
         stores.Registers.Save(register);
 

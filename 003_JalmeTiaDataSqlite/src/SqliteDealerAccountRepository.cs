@@ -63,7 +63,7 @@ public sealed class SqliteDealerAccountRepository : IDealerAccountRepository
 
             // Only payouts and refunds are checked against the dealer's balance. Other line kinds
             // are appended without that check.
-            if (p.Lines.Any(l => l.Kind is AccountLineKind.Payout or AccountLineKind.Refund))
+            if (p.Lines.Any(l => l.Kind is AccountLineKind.SettlementPayout or AccountLineKind.DepositReturned or AccountLineKind.DepositApplied))
             {
                 // The settlement check runs inside this write's transaction, against the dealer's
                 // postings already in the log plus those added in this batch, so the read and the

@@ -3,6 +3,7 @@ using System.Globalization;
 using System.Text;
 using System.Text.Json;
 using JalmeTia.Core;
+using JalmeTia.Core.DealerAccounts;
 using JalmeTia.Core.Security;
 using JalmeTia.Core.Site;
 using Microsoft.Data.Sqlite;
@@ -38,7 +39,7 @@ public sealed class SqliteUserRepository : IUserRepository
     /// </summary>
     public IReadOnlyList<RegisterUser> All() => [.. _all.Value];
 
-    public RegisterUser? At(string userId, DealerAccounts.EntryOrder order)
+    public RegisterUser? At(string userId, EntryOrder order)
     {
         // An empty or blank id throws before any read.
         ArgumentException.ThrowIfNullOrWhiteSpace(userId);
@@ -46,11 +47,11 @@ public sealed class SqliteUserRepository : IUserRepository
     }
 
     internal static RegisterUser? At(SqliteConnection conn, SqliteTransaction? tx, string userId,
-                                     DealerAccounts.EntryOrder order) => At(conn, tx, userId, order, false);
+                                     EntryOrder order) => At(conn, tx, userId, order, false);
 
     /// <summary>Same, with <paramref name="strictly"/> leaving out the entry at the cut itself.</summary>
     internal static RegisterUser? At(SqliteConnection conn, SqliteTransaction? tx, string userId,
-                                     DealerAccounts.EntryOrder order, bool strictly)
+                                     EntryOrder order, bool strictly)
     {
         using SqliteCommand cmd = conn.CreateCommand();
         cmd.Transaction = tx;
@@ -70,7 +71,7 @@ public sealed class SqliteUserRepository : IUserRepository
 
     /// <summary>Every member as last saved strictly before the cut, leaving out refused and
     /// unprojected savings.</summary>
-    internal static List<RegisterUser> AllBefore(SqliteConnection conn, SqliteTransaction? tx, DealerAccounts.EntryOrder order)
+    internal static List<RegisterUser> AllBefore(SqliteConnection conn, SqliteTransaction? tx, EntryOrder order)
     {
         using SqliteCommand cmd = conn.CreateCommand();
         cmd.Transaction = tx;
@@ -173,7 +174,7 @@ public sealed class SqliteUserRepository : IUserRepository
                 records.Add(new PinResetRecord(
                     e.Id, e.Station, e.RecordedAt, record.Id, record.Name, record.Role, record.IsShared,
                     PinResetGrant.Parse(record.Proof?.Site?.Text),
-                    why is null ? ChangeVerdict.Applied : ChangeVerdict.RefusedByCustody,
+                    why is null ? ChangeVerdict.Approved : ChangeVerdict.Refused,
                     why ?? "on RM's site's word"));
             }
             return records;
@@ -259,7 +260,7 @@ public sealed class SqliteUserRepository : IUserRepository
         using SqliteDataReader r = cmd.ExecuteReader();
         while (r.Read())
         {
-            var order = new DealerAccounts.EntryOrder(r.GetInt64(1), r.GetInt32(2), r.GetInt64(3));
+            var order = new EntryOrder(r.GetInt64(1), r.GetInt32(2), r.GetInt64(3));
             RegisterUser? bare = PayloadCheck.ReadOrSkip<RegisterUser>(r.GetString(5), "user.saved", order);
             if (bare is null) continue;   // corrupt at rest: left out of the resolution
             saves.Add(new UserSave(r.GetString(0), order,
@@ -326,7 +327,7 @@ public sealed class SqliteUserRepository : IUserRepository
     }
 
     /// <summary>An entry's standing on this store: refused, absent, held back or counted (with its label).</summary>
-    internal static (string State, string? Label, DealerAccounts.EntryOrder Order, int NewSeq) EntryStanding(
+    internal static (string State, string? Label, EntryOrder Order, int NewSeq) EntryStanding(
         SqliteConnection conn, SqliteTransaction? tx, string id)
     {
         if (PosDatabase.Scalar(conn, tx, "SELECT station FROM entry_refused WHERE id = $id;", ("$id", id)) is long seq)
@@ -339,7 +340,7 @@ public sealed class SqliteUserRepository : IUserRepository
         using SqliteDataReader r = cmd.ExecuteReader();
         // An id that is not in the log is reported as absent, with a default order.
         if (!r.Read()) return ("absent", null, default, 0);
-        var order = new DealerAccounts.EntryOrder(r.GetInt64(1), r.GetInt32(2), r.GetInt64(3));
+        var order = new EntryOrder(r.GetInt64(1), r.GetInt32(2), r.GetInt64(3));
         // An entry of any other kind is reported as refused. For held and counted entries, the
         // label is the payload's member id, or null when it has none.
         return r.GetString(4) != "user.saved" ? ("refused", null, order, order.Register)
@@ -351,7 +352,7 @@ public sealed class SqliteUserRepository : IUserRepository
     /// between the two cuts.</summary>
     internal static bool SameWriterBetween(SqliteConnection conn, SqliteTransaction? tx,
                                            string userId, int station,
-                                           DealerAccounts.EntryOrder after, DealerAccounts.EntryOrder before)
+                                           EntryOrder after, EntryOrder before)
     {
         using SqliteCommand cmd = conn.CreateCommand();
         cmd.Transaction = tx;

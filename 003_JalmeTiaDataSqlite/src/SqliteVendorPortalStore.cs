@@ -187,7 +187,7 @@ public sealed class SqliteVendorPortalStore(PosDatabase db) : IVendorPortalStore
         });
 
     private EntryOrder? Head(string key) =>
-        db.Read(conn =>
+        db.Read<EntryOrder?>(conn =>
         {
             using var cmd = conn.CreateCommand();
             cmd.CommandText = "SELECT lamport, station, seq FROM master_head WHERE key = $key;";

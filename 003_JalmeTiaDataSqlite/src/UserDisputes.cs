@@ -384,7 +384,7 @@ internal static class UserDisputes
                 ("$kind", "user.saved"),
                 ("$d", DisputedWhy + "%")))
             {
-                if (ctx.CheckUserDisputed(value, register, site).Code is UserDisputeCode.Clear)
+                if (ctx.CheckUserDisputed(value, register, site).Verdict is ChangeVerdict.Approved)
                 {
                     progressed |= Take(ctx, value.Id.ToString("D"));
                     Projector.UserRows(ctx);

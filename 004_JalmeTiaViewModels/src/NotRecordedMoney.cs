@@ -69,7 +69,7 @@ public static class NotRecordedMoney
     {
         ArgumentNullException.ThrowIfNull(services);
         // All three tracks get the same line; the error log is skipped when the host has none.
-        services.Log.Write(source, line, success: false);
+        services.Log.Write(source, line, succeeded: false);
         services.RecordSecurity(line);
         services.Errors?.Write(where, said, refused);
     }

@@ -100,7 +100,7 @@ public static class Program
         var updaterPath = Path.Combine(AppContext.BaseDirectory, "JalmeTia.Updater.exe");
         // The task is registered to run this same executable, found beside the running helper.
         UpdateTaskRegistration.Register(updaterPath);
-        Console.WriteLine($"registered the scheduled task \"{UpdateTask.TaskName}\" to run {updaterPath} {UpdateTask.ApplyArgument} as SYSTEM");
+        Console.WriteLine($"registered the scheduled task \"{UpdateTask.Name}\" to run {updaterPath} {UpdateTask.ApplySwitch} as SYSTEM");
         return 0;
     }
 }

@@ -1,4 +1,5 @@
 using System.Runtime.Versioning;
+using JalmeTia.Core.Update;
 
 namespace JalmeTia.Updater;
 
@@ -54,7 +55,7 @@ internal static class UpdateTaskRegistration
         // register can start it on demand.
         var folder = service.GetFolder("\\");
         folder.RegisterTaskDefinition(
-            "Fabrikam-Mall-Manager Update",
+            UpdateTask.Name,
             definition,
             TaskCreateOrUpdate,
             LocalSystem,

@@ -45,7 +45,7 @@ public sealed class AutomaticJobs
         // Only the main register runs jobs; with no main register yet, nothing runs anywhere.
         if (!role.IsMain)
         {
-            return new JobRun(key, JobOutcome.NotAllowed,
+            return new JobRun(key, JobOutcome.Standby,
                 key + (role.Main is { } main
                     ? $": left to Register {main}, the main register."
                     : ": not run - no register is the main register yet; the one that takes the lead runs it."));

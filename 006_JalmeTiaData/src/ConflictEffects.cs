@@ -1,5 +1,4 @@
 using JalmeTia.Core.DealerAccounts;
-using JalmeTia.Core.Records;
 using JalmeTia.Core.Sales;
 using JalmeTia.Core.Security;
 using JalmeTia.Core.StoredValue;

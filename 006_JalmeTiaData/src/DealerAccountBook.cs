@@ -248,9 +248,9 @@ public sealed class DealerAccountBook(IDealerAccountRepository accounts, IBoothR
         {
             // On the cheque itself, read off the catalogue fresh at printing.
             AddressOf = code => dealers.Find(code)?.MailingLines ?? [],
+            // Guid.Empty stands for "no book chosen" on the context.
+            Book = book ?? Guid.Empty,
         };
-        // Guid.Empty stands for "no book chosen" on the context.
-        context.Book = book ?? Guid.Empty;
         return context;
     }
 
@@ -295,7 +295,7 @@ public sealed class DealerAccountBook(IDealerAccountRepository accounts, IBoothR
         var code = KnownDealer(dealerCode);
         Positive(amount, credit ? "The credit" : "The charge");
         var words = Required(note);
-        var line = new AccountLine(credit ? AccountLineKind.Adjustment : AccountLineKind.Charge, amount,
+        var line = new AccountLine(credit ? AccountLineKind.Credit : AccountLineKind.Charge, amount,
             (credit ? "Credit: " : "Charge: ") + words);
         var posted = accounts.Post([new AccountPosting(NewId(by), code, by.Day, by, words, [line]) { Key = key }]);
         // If the post returns nothing, this key was already on file. The entry already there is
@@ -314,7 +314,7 @@ public sealed class DealerAccountBook(IDealerAccountRepository accounts, IBoothR
         string? checkNumber = null)
     {
         if (!Settings.Deposits) throw new InvalidOperationException("Security deposits are off for this company (Settings > Vendor accounts).");
-        if (kind is not (AccountLineKind.Deposit or AccountLineKind.DepositReturn or AccountLineKind.DepositApplied))
+        if (kind is not (AccountLineKind.DepositHeld or AccountLineKind.DepositReturned or AccountLineKind.DepositApplied))
             throw new ArgumentException("Not a deposit.", nameof(kind));
         var code = KnownDealer(dealerCode);
         Positive(amount, "The deposit");
@@ -323,7 +323,7 @@ public sealed class DealerAccountBook(IDealerAccountRepository accounts, IBoothR
         var held = ledger.DepositHeld;
         // Only a new deposit may exceed what is held. A return or an application is capped at the
         // held amount, so the deposit never goes below zero.
-        if (kind != AccountLineKind.Deposit && amount > held)
+        if (kind != AccountLineKind.DepositHeld && amount > held)
             throw new InvalidOperationException($"Only {Money.Format(held)} is held for {code}.");
         // Applying a deposit is also capped at the balance owed. For example, with 300.00 held and
         // 120.00 owed, only 120.00 may be applied, and the other 180.00 goes back by a separate
@@ -334,13 +334,13 @@ public sealed class DealerAccountBook(IDealerAccountRepository accounts, IBoothR
                 : $"{code} owes only {Money.Format(ledger.Balance)}: apply that much, and return the rest of the deposit by check.");
         var title = kind switch
         {
-            AccountLineKind.Deposit => "Security deposit",
-            AccountLineKind.DepositReturn => "Security deposit returned",
+            AccountLineKind.DepositHeld => "Security deposit",
+            AccountLineKind.DepositReturned => "Security deposit returned",
             _ => "Security deposit applied to the balance",
         };
         var line = new AccountLine(kind, amount, title)
         {
-            CheckNumber = kind == AccountLineKind.DepositReturn && !string.IsNullOrWhiteSpace(checkNumber)
+            CheckNumber = kind == AccountLineKind.DepositReturned && !string.IsNullOrWhiteSpace(checkNumber)
                 ? checkNumber.Trim() : null,
         };
         return accounts.Post([new AccountPosting(NewId(by), code, by.Day, by, words, [line])]).Single();

@@ -18,8 +18,14 @@ public sealed record RateHistory(Guid Id, BillingMonth Starts, PostedBy By)
 /// <summary>A dealer was changed on another register since it was loaded.</summary>
 public sealed class DealerChangedMeanwhileException : InvalidOperationException
 {
+    public DealerChangedMeanwhileException(string code)
+        : base($"Vendor {code} was changed on another register since it was opened here. Reload, reapply, save again.")
+    {
+        Code = code;
+    }
+
     /// <summary>
-    /// The dealer number whose save was refused. This type declares no constructor that sets it.
+    /// The dealer number whose save was refused.
     /// </summary>
     public string Code { get; }
 }
@@ -49,6 +55,12 @@ public sealed class ChangedMeanwhileException(string what) : SaveRefusedExceptio
 /// </summary>
 public sealed class DealerCodeTakenException(string message, Dealer existing) : ArgumentException(message)
 {
+    /// <summary>The number is taken by <paramref name="existing"/>, named in the message.</summary>
+    public DealerCodeTakenException(Dealer existing)
+        : this($"Vendor number {existing.Code} is already {existing.Name}'s.", existing)
+    {
+    }
+
     /// <summary>
     /// The dealer already stored under the number, so the screen can show both sides of the clash.
     /// </summary>

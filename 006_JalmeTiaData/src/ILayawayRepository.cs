@@ -15,9 +15,9 @@ public interface ILayawayRepository
 
     void Pay(LayawayPayment payment);
 
-    (LayawayCancelled, LayawayPayment, StoredValueAdjustment) Cancel(
+    (LayawayCancelled Cancelled, LayawayPayment? Refund, StoredValueAdjustment? Credit) Cancel(
         Guid layawayId,
-        Func<Layaway, (LayawayCancelled, LayawayPayment, StoredValueAdjustment)> plan);
+        Func<Layaway, (LayawayCancelled Cancelled, LayawayPayment? Refund, StoredValueAdjustment? Credit)> plan);
 
     /// <summary>
     /// Records a cancellation whose refund is already worked out.

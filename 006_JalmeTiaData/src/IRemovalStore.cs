@@ -7,7 +7,7 @@ namespace JalmeTia.Data;
 /// database around would move the removal with it).
 public interface IRemovalStore
 {
-    RegisterRemoval Read();
+    RegisterRemoval? Read();
 
     /// <summary>
     /// Read and Write touch the plain file, never the database.

@@ -6,7 +6,7 @@ public interface ITimeClockStore
 {
     IReadOnlyList<ClockPerson> People();
 
-    (IReadOnlyList<ClockPerson>, IReadOnlyDictionary<Guid, Guid>) Loaded();
+    (IReadOnlyList<ClockPerson> People, IReadOnlyDictionary<Guid, Guid> Versions) Loaded();
 
     void Save(ClockPerson person);
 

@@ -143,7 +143,7 @@ public sealed class LayawayBook(ILayawayRepository layaways, ISaleRepository sal
         // The substitution is made on a copy for this one cancel only; the stored settings are
         // left as they are.
         if (settings.Cancel == LayawayCancelPolicy.StoreCredit && !store.Invoke().AllowStoreCredit)
-            settings = settings with { Cancel = LayawayCancelPolicy.RefundToRegister };
+            settings = settings with { Cancel = LayawayCancelPolicy.Refund };
         // The plan is worked out inside the repository's callback on the layaway it hands in, so
         // the amounts come from the state the cancel is recorded against, not from the earlier
         // check.

@@ -36,7 +36,7 @@ public sealed record LicenceTerms
 
     /// <summary>The patch/update publisher's key, independent of <see cref="Keys"/>. It defaults to the
     /// built-in patch key.</summary>
-    public string ReleasePublicKey { get; init; } = ReleasePublicKeyHolder.Current;
+    public string ReleasePublicKey { get; init; } = GtKeys.ReleasePublicKey;
 
     /// <summary>When the window to sign over ends.</summary>
     public DateTimeOffset GraceEnds { get; init; } = LicenceMigration.GraceEnds;

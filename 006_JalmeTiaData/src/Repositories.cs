@@ -1,4 +1,3 @@
-using JalmeTia.Core.Audit;
 using JalmeTia.Core.Checks;
 using JalmeTia.Core.Corrections;
 using JalmeTia.Core.DealerAccounts;
@@ -82,7 +81,7 @@ public interface ISaleRepository
     /// The part-paid orders already settled, from the completed sales.
     /// </summary>
     IReadOnlyList<CompletedSale> LayawayCompletions() =>
-        Completed.Where(s => s.IsPartPayment).ToList();
+        Completed.Where(s => s.LayawayOf is not null).ToList();
 
     /// <summary>The completed sales whose day falls in <paramref name="period" />.</summary>
     IReadOnlyList<CompletedSale> CompletedIn(ReportPeriod period)

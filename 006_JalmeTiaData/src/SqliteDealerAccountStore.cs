@@ -83,7 +83,7 @@ public static class DealerAccountWriteCheck
         // overdraw anything.
         var debits = posting.Lines
             .Where(l => l.Amount > 0m
-                && l.Kind is AccountLineKind.VendorPayment or AccountLineKind.DepositApplied)
+                && l.Kind is AccountLineKind.DepositReturned or AccountLineKind.DepositApplied)
             .ToList();
         if (debits.Count == 0) { return; }
         // Computed only after the early return, so postings with no debits never build the ledger.
@@ -92,7 +92,7 @@ public static class DealerAccountWriteCheck
         // When the posting mixes both kinds, it is reported as a deposit return.
         var kind = debits.Any(l => l.Kind == AccountLineKind.DepositApplied)
             ? AccountLineKind.DepositApplied
-            : AccountLineKind.VendorPayment;
+            : AccountLineKind.DepositReturned;
         // Every debit line draws on the deposit, so their total is checked against it; for example
         // 60 + 50 asked against 100 held is refused.
         if (asked > before.DepositHeld)

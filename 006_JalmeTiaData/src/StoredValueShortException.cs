@@ -7,6 +7,15 @@ namespace JalmeTia.Data;
 /// </summary>
 public sealed class StoredValueShortException : InvalidOperationException
 {
+    public StoredValueShortException(StoredValueRef account, decimal asked, decimal balance)
+        : base(string.Create(System.Globalization.CultureInfo.InvariantCulture,
+            $"{account.Label} holds {balance:0.00}, less than the {asked:0.00} asked of it. Nothing was recorded."))
+    {
+        Account = account;
+        Asked = asked;
+        Balance = balance;
+    }
+
     public StoredValueRef Account { get; }
     public decimal Asked { get; }
     /// <summary>

@@ -11,9 +11,10 @@ using JalmeTia.Core.TimeClock;
 
 namespace JalmeTia.Data;
 
-public sealed class ClockPersonChangedMeanwhileException : InvalidOperationException
+public sealed class ClockPersonChangedMeanwhileException(string name)
+    : InvalidOperationException($"{name} was changed on another register since it was opened here. Reload, reapply, save again.")
 {
-    public string Name { get; } = string.Empty;
+    public string Name { get; } = name;
 }
 
 /// <summary>
@@ -144,7 +145,7 @@ public sealed class TimeClockDesk(
         {
             // A refusal from the store records nothing. The log entry is written with keep set to
             // false, and the person is asked to type again.
-            log?.Write("Time clock", person.Name + ": not clocked - " + closed.Message, keep: false);
+            log?.Write("Time clock", person.Name + ": not clocked - " + closed.Message, succeeded: false);
 
             return new(false, [closed.Message + " Type the clock code again."]);
         }
@@ -194,7 +195,7 @@ public sealed class TimeClockDesk(
         return this.Put(
             existing?.Id,
             user.Name,
-            ClockPersonKind.Operator,
+            ClockPersonKind.User,
             code,
             by,
 
@@ -370,7 +371,7 @@ public sealed class TimeClockDesk(
             person,
             direction,
             at,
-            PunchSource.Corrected,
+            PunchSource.Changed,
             line,
             reason,
             by);
@@ -405,7 +406,7 @@ public sealed class TimeClockDesk(
             person,
             effective.Direction,
             effective.At,
-            PunchSource.Struck,
+            PunchSource.Removed,
             line,
             reason,
             by);
@@ -484,7 +485,7 @@ public sealed class TimeClockDesk(
 
         // An existing person keeps their id, and a new person gets a time-ordered id. Put always
         // saves the person as active, which is how NewCode puts a removed person back on.
-        var candidate = this.Stamped(link(new(id ?? Guid.CreateVersion7(now()), name, kind, process, true)), by)
+        var candidate = this.Stamped(link(new(id ?? Guid.CreateVersion7(now()), name, kind, process, true, by.Operator, 0, now())), by)
             with { SealedCode = Sealed(code) };
 
         // A version passed in from the caller's screen wins over the one read just now. A change

@@ -48,7 +48,7 @@ public sealed partial class NetworkSyncLink : ISyncLink, IPairingLink, IAsyncDis
 					_asking[peer.PublicKey] = (req, _now());
 					// Keeps at most 32 asking keys: with 33, the one that asked longest ago is
 					// dropped. The same cap applies to the words said for refusals by site below.
-					foreach (var key in _asking.OrderBy(kv => kv.Value.at)
+					foreach (var key in _asking.OrderBy(kv => kv.Value.When)
 						.Take(Math.Max(0, _asking.Count - 32)).Select(kv => kv.Key).ToList()) _asking.Remove(key);
 				}
 			}
@@ -206,7 +206,7 @@ public sealed partial class NetworkSyncLink : ISyncLink, IPairingLink, IAsyncDis
 				// What the owner typed first, then what the beacons found; never an address of this register's own.
 				var wanted = _options.ManualAddresses.Concat(_manual)
 					.Select<string, (string Key, string Text)>(m => ("manual:" + m.ToUpperInvariant(), m))
-					.Concat(_discovered.Values.Select(d => ("found:" + d.Where, d.Where.ToString())))
+					.Concat(_discovered.Values.Select(d => (Key: "found:" + d.Where, Text: d.Where.ToString())))
 					.Where(w => !_ownAddresses.Contains(w.Key))
 					.GroupBy(w => w.Key).Select(g => g.First()).ToList();
 				// An address already dialled keeps its dialer; only new keys start one.

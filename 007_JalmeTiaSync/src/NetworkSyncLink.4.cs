@@ -109,7 +109,7 @@ public sealed partial class NetworkSyncLink : ISyncLink, IPairingLink, IAsyncDis
             {
                 // A second session to the same key is turned away here, before this one is
                 // tracked.
-                if (_sessions.Values.Any(held => held.Peer.PublicKey == peer.PublicKey))
+                if (_sessions.Values.Any(held => held.Peer?.PublicKey == peer.PublicKey))
                     return (false, "already connected");
                 if (peer.Station > 0)
                     _lastErrors.Remove(peer.Station);
@@ -361,7 +361,7 @@ public sealed class RemotePeer : ISyncPeer, ICompanyKeySource
         catch (PeerRefusalException refusal)
         {
             // A refusal for want of a licence carries the other end's licence.
-            if (refusal.Reason == Core.Sync.PeerRefusalReason.NotCovered)
+            if (refusal.Reason == Core.Sync.PeerRefusalReason.NoLicence)
                 _heardLicence(this, refusal.Licence);
             // Refusals surface as InvalidOperationException with the original refusal as the inner
             // exception. ConnectAsync matches on this type and on the message prefix.

@@ -35,7 +35,7 @@ public sealed partial class NetworkSyncLink : ISyncLink, IPairingLink, IAsyncDis
     private readonly Lock _gate = new();
     private readonly Dictionary<string, Session> _sessions = new(StringComparer.Ordinal);
     private readonly Dictionary<string, Dialer> _dialers = new(StringComparer.Ordinal);
-    private readonly Dictionary<string, (IPEndPoint At, Beacon Heard, DateTimeOffset When)> _discovered = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, (IPEndPoint Where, Beacon Beacon, DateTimeOffset At)> _discovered = new(StringComparer.Ordinal);
     private readonly Dictionary<int, DateTimeOffset> _lastConnected = [];
     private readonly Dictionary<int, string> _lastErrors = [];
     private readonly Dictionary<int, string> _lastAddress = [];
@@ -81,7 +81,7 @@ public sealed partial class NetworkSyncLink : ISyncLink, IPairingLink, IAsyncDis
 
     private readonly Dictionary<string, OtherShopSighting> _otherShops = new(StringComparer.Ordinal);
 
-    private readonly Dictionary<string, (string Reason, DateTimeOffset When)> _notLetInBySiteSaid = [];
+    private readonly Dictionary<string, (string reason, DateTimeOffset at)> _notLetInBySiteSaid = [];
     private (string Reason, DateTimeOffset When)? _letIn;
 
     public const string NotLetInYet = "A computer not yet let in may only ask to be let in";

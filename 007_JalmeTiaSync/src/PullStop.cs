@@ -29,5 +29,11 @@ internal enum PullStop
     Release,
 
     /// <summary>Surrendered mid-pull: the source moved to a later clone generation.</summary>
-    Generation
+    Generation,
+
+    /// <summary>The source's entries came from an author this register does not trust.</summary>
+    NoTrust,
+
+    /// <summary>The source names itself a register number, but its key is not on this register's list.</summary>
+    NamedStranger
 }

@@ -16,7 +16,7 @@ public static class CheckPrinterOptions
         Type: PluginOptionType.Choice,
         DefaultValue: "Top",
         Choices: ["Top", "Middle", "Bottom"],
-        Description: "Where the check is on the Letter sheet of check stock; the stubs take the " +
+        Help: "Where the check is on the Letter sheet of check stock; the stubs take the " +
             "rest. Top is the common business voucher check.");
 
     /// <summary>How many stubs the stock has.</summary>
@@ -26,7 +26,7 @@ public static class CheckPrinterOptions
         Type: PluginOptionType.Choice,
         DefaultValue: "Two",
         Choices: ["Two", "One"],
-        Description: "How many stubs the stock has. Each prints the check's number and a short statement.");
+        Help: "How many stubs the stock has. Each prints the check's number and a short statement.");
 
     /// <summary>The unit the moves are in.</summary>
     public static readonly PluginOptionDescriptor UnitsOption = new(
@@ -35,7 +35,7 @@ public static class CheckPrinterOptions
         Type: PluginOptionType.Choice,
         DefaultValue: "Inches",
         Choices: ["Inches", "Millimetres"],
-        Description: "The unit of the moves below.");
+        Help: "The unit of the moves below.");
 
     /// <summary>The move of everything on the check, right.</summary>
     public static readonly PluginOptionDescriptor RightOption = new(
@@ -43,7 +43,7 @@ public static class CheckPrinterOptions
         Label: "Move right by",
         Type: PluginOptionType.Number,
         DefaultValue: "0",
-        Description: "Moves everything printed to the right; below zero moves it left. Up to " +
+        Help: "Moves everything printed to the right; below zero moves it left. Up to " +
             "1 inch (25.4 mm). Print the alignment page to see.");
 
     /// <summary>The move of everything on the check, down.</summary>
@@ -52,7 +52,7 @@ public static class CheckPrinterOptions
         Label: "Move down by",
         Type: PluginOptionType.Number,
         DefaultValue: "0",
-        Description: "Moves everything printed down; below zero moves it up. Up to 1 inch " +
+        Help: "Moves everything printed down; below zero moves it up. Up to 1 inch " +
             "(25.4 mm).");
 
     /// <summary>The moves of each printed field (each is added to <see cref="RightOption"/>/<see cref="DownOption"/>).</summary>
@@ -84,7 +84,7 @@ public static class CheckPrinterOptions
             Label: $"{field}: move {way} by",
             Type: PluginOptionType.Number,
             DefaultValue: "0",
-            Description: $"Moves only the {field.ToLowerInvariant()} {way}" +
+            Help: $"Moves only the {field.ToLowerInvariant()} {way}" +
                 (way == "right" ? " (below zero: left)" : " (below zero: up)") + ", on top of the " +
                 "move above. Up to 1 inch (25.4 mm). For stock whose boxes sit differently from " +
                 "the usual layout; print the alignment page to see.");

@@ -24,7 +24,7 @@ public static class EscPos
         ArgumentNullException.ThrowIfNull(receipt);
         List<byte> bytes = [Esc, (byte)'@']; // initialise, put the font back
 
-        if (receipt.Font?.Size == ReceiptTextSize.Small)
+        if (receipt.Font?.Size == ReceiptTextSize.Smaller)
         {
             // Font B, the smaller one.
             bytes.AddRange([Esc, (byte)'M', 1]);
@@ -59,7 +59,7 @@ public static class EscPos
                     bytes.AddRange(Ascii(line.Text));
                     bytes.AddRange([Lf, Esc, (byte)'a', 0]);
                     break;
-                case ReceiptLineStyle.Divider:
+                case ReceiptLineStyle.Rule:
                     // A divider is as many dashes as the receipt is characters wide, so it spans
                     // the paper whatever the text says.
                     bytes.AddRange(Ascii(new string('-', receipt.Width)));

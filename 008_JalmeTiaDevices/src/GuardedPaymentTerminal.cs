@@ -118,7 +118,7 @@ public sealed class GuardedPaymentTerminal : IPaymentTerminal, IPaymentTerminalR
     public bool HasSummary =>
         Device is IPaymentTerminalBatch b && b.HasSummary;
 
-    public Task<(CardTerminalSummary? Summary, string? Problem)> TerminalSummaryAsync(
+    public Task<(CardTerminalSummary? Summary, string? Reason)> TerminalSummaryAsync(
         CancellationToken cancellationToken = default) =>
         Device is not IPaymentTerminalBatch batch
             ? Task.FromResult(((CardTerminalSummary?)null, (string?)"this card terminal gives no summary"))
@@ -161,7 +161,7 @@ public sealed class GuardedPaymentTerminal : IPaymentTerminal, IPaymentTerminalR
         }
     }
 
-    public Task<(CardBatchTotals? Totals, string? Problem)> BatchTotalsAsync(
+    public Task<(CardBatchTotals? Totals, string? Reason)> BatchTotalsAsync(
         DateOnly day,
         bool askAgain = true,
         CancellationToken cancellationToken = default) =>

@@ -20,7 +20,7 @@ public static class OfficeReceipt
         // the 80 mm roll, so an unmatched width still prints.
         ArgumentNullException.ThrowIfNull(receipt);
         // The plan's own size, or the reference size when it has none.
-        var size = receipt.Font?.Size ?? ReceiptTextSize.Size1;
+        var size = receipt.Font?.Size ?? ReceiptTextSize.Normal;
         // The first paper in ReceiptPaper.All that matches wins, so that list's order decides
         // between papers of equal width.
         return ReceiptPaper.All
@@ -35,7 +35,7 @@ public static class OfficeReceipt
     public static readonly PluginOptionDescriptor OfferOption = new(
         "offer-office-printer",
         "If the receipt printer fails, offer the office printer",
-        PluginOptionType.Flag,
+        PluginOptionType.Toggle,
         "true",
         null,
         "When a receipt does not print, the cashier can press Alt-O to print it on the office printer instead, on a Letter page to cut out. Never automatic.");

@@ -42,11 +42,11 @@ public sealed class SeparateCardMachine : IPaymentTerminal
     /// it.
     /// </summary>
     public static PaymentCapabilities MachineCapabilities { get; } = new(
-        CanAskWhenAmountEntered: false,
-        CarriesAmount: false,
-        PartialApproval: PartialApprovalRule.Never,
-        Fee: FeeRule.Never,
-        TakesContactless: false);
+        RefundsFromRegister: false,
+        RechecksLostAnswers: false,
+        PartialApprovals: PartialApprovalRule.Never,
+        Fees: FeeRule.Never,
+        HasTest: false);
 
     /// <summary>
     /// Declined, not TerminalOffline, because no retry would help: the machine is working, it just

@@ -1,6 +1,5 @@
 using System.Security.Cryptography;
 using System.Text;
-using JalmeTia.Core.Protocol;
 
 namespace JalmeTia.Core.Backup;
 

@@ -144,4 +144,12 @@ public static class BackupDays
         days = chosen.Count == 7 ? null : [.. WeekFromMonday.Where(chosen.Contains)];
         return true;
     }
+
+    /// <summary>
+    /// The days as the textbox shows them: Monday first, three letters each ("Mon, Wed, Fri"),
+    /// which <see cref="TryParse"/> reads back as the same days. No list - every day - is a blank line.
+    /// </summary>
+    public static string Format(IReadOnlyList<DayOfWeek>? days) =>
+        days is null ? string.Empty
+            : string.Join(", ", WeekFromMonday.Where(days.Contains).Select(d => d.ToString()[..3]));
 }

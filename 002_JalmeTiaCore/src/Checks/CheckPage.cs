@@ -15,7 +15,7 @@ public sealed record PlacedLine(
     bool Dashed = false);
 
 /// <summary>
-/// One page of a report as the printer will see it: every piece of text <see cref="Checkwriter"/> put at an
+/// One page of a report as the printer will see it: every piece of text <see cref="CheckLayout"/> put at an
 /// exact spot, in the order it put them.
 /// </summary>
 public sealed record CheckPage(
@@ -23,11 +23,11 @@ public sealed record CheckPage(
     IReadOnlyList<PlacedText> Texts,
     IReadOnlyList<PlacedLine> Lines)
 {
-    /// <summary>The sheet's size: 8.5″ × 11″ at 96 dpi (as <see cref="Checkwriter"/> thinks of it).</summary>
+    /// <summary>The sheet's size: 8.5″ × 11″ at 96 dpi (as <see cref="CheckLayout"/> thinks of it).</summary>
     public const double Width = 816;
     /// <summary>
     /// 11″ × 96 dpi = 1056, as 8.5″ × 96 = 816 gives Width. Both are fixed numbers rather than
-    /// worked out from Checkwriter.Dpi, so a change to that value leaves them alone, while
+    /// worked out from CheckLayout.Inch, so a change to that value leaves them alone, while
     /// PrintableMargin follows it. Height is the bottom limit in Problems: a text is flagged once Y
     /// plus 1.2 times its Size passes Height less the margin. At 96 dpi that limit is 1056 − 14.4 =
     /// 1041.6, so 12-point text (14.4 tall) may start no lower than 1027.2.
@@ -35,7 +35,7 @@ public sealed record CheckPage(
     public const double Height = 1056;
 
     /// <summary>The strip round the edge no printer can put ink inside, at 96 dpi (0.15″).</summary>
-    public const double PrintableMargin = 0.15 * Checkwriter.Dpi;
+    public const double PrintableMargin = 0.15 * CheckLayout.Inch;
 
     /// <summary>Everything that would be wrong with this page, said out loud — the thing a test fails with: a word too
     /// wide for its space, or a piece of it falling off the page.</summary>

@@ -196,9 +196,9 @@ public sealed class CheckRegister
     /// <summary>
     /// The runs of numbers between the lowest and highest shown that this book has never shown, as inclusive ranges.
     /// </summary>
-    public IReadOnlyList<(long First, long Last)> Gaps()
+    public IReadOnlyList<(long From, long To)> Gaps()
     {
-        List<(long First, long Last)> gaps = [];
+        List<(long From, long To)> gaps = [];
         IReadOnlyList<long> seen = Numbers;
         for (int i = 1; i < seen.Count; i++)
         {
@@ -251,7 +251,7 @@ public sealed class CheckRegister
             {
                 CheckEntry lastPrint = printed[^1];
                 found.Add(new(
-                    CheckCollisionKind.PrintedAfterVoid,
+                    CheckCollisionKind.PrintedAcrossVoid,
                     number,
                     [stolen, .. printed],
                     $"Check {number} was voided on {stolen.By.StationName} ({Day(stolen.By.Day)}) and "

@@ -198,7 +198,7 @@ public static class CheckRuns
     var why = string.IsNullOrWhiteSpace(note) ? "Spoiled in the printer" : note.Trim();
     var run = context.NewId();
 
-    if (mode == ReprintNumbers.Keep)
+    if (mode == ReprintNumbers.Same)
     {
       // One entry each: the check is printed again under its own number and
       // with its original date.
@@ -206,7 +206,7 @@ public static class CheckRuns
       var reprinted = new List<PrintedCheck>();
       foreach (var d in printed)
       {
-        // Keep mode reprints under the first date, so the reprint matches the check it stands in
+        // Same mode reprints under the first date, so the reprint matches the check it stands in
         // for; today's date is used only when the issue carries none.
         var then = register.IssueOf(d.Number!.Value)!;
         var check = Make(d.Row, d.Number!.Value, then.CheckDate ?? context.CheckDate, context);

@@ -45,6 +45,9 @@ public sealed record CheckDue(
 
     /// <summary>What printing this row is worth: the figure of its Check column.</summary>
     public decimal Amount => Row.Check;
+
+    /// <summary>Whether the row's check is already printed: it has a <see cref="Number"/>.</summary>
+    public bool Printed => Number is not null;
 }
 
 /// <summary>

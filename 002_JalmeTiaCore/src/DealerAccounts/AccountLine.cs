@@ -53,8 +53,8 @@ public sealed record AccountLine(AccountLineKind Kind, decimal Amount, string De
     public decimal DepositEffect => Kind switch
     {
         AccountLineKind.DepositHeld => Amount,
-        AccountLineKind.DepositRefunded
-            or AccountLineKind.DepositAppliedToRent => -Amount,
+        AccountLineKind.DepositReturned
+            or AccountLineKind.DepositApplied => -Amount,
         _ => 0m,
     };
 

@@ -24,7 +24,9 @@ public enum AccountLineKind
     /// </summary>
     SettlementDeduction,
     SettlementPayout,
-    Advance
+    Advance,
+    /// <summary>A line that negates another it was matched against.</summary>
+    MatchNegation
 }
 
 /// <summary>How rent for part of a month is charged.</summary>

@@ -332,17 +332,3 @@ public sealed record BoothList(IReadOnlyList<Booth> Booths, IReadOnlyList<BoothT
         return fault is null ? (next, null) : (null, fault);
     }
 }
-/// <summary>A booth and the rentals that have been on it.</summary>
-public sealed record BoothRecord(Booth Booth, IReadOnlyList<BoothTenancy> Tenancies)
-{
-    /// <summary>
-    /// The comparison depends on order. Both sides are expected in normalised order, otherwise an
-    /// unchanged booth counts as changed.
-    /// </summary>
-    internal bool SameAs(BoothRecord? other)
-        => other is not null && other.Booth == Booth
-            && other.Tenancies.Count == Tenancies.Count
-            && other.Tenancies.Zip(Tenancies).All(z => z.First == z.Second);
-}
-/// <summary>A booth code that more than one booth holds, and those booths.</summary>
-public sealed record BoothDuplicate(string Code, IReadOnlyList<Booth> Holders);

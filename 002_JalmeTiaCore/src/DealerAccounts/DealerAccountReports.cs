@@ -78,7 +78,7 @@ public static class DealerAccountReports
             lines.Add("Items sold, " + itemsPeriod.Dates + (s.Items.Count == 0 ? ": none." : string.Empty));
             if (s.Items.Count > 0)
             {
-                lines.AddRange(VendorItems.Rows(s.Items).Select(r => Fit("  " + r)));
+                lines.AddRange(VendorItems.Rows(s.Items, Width - 2).Select(r => Fit("  " + r)));
                 lines.Add(Fit(
                     $"  {counted.Count.ToString(CultureInfo.InvariantCulture)} lines, {sold.ToString(CultureInfo.InvariantCulture)} pieces, {Money.Format(total)} " +
                     "after discounts - as the registers hold them now."));

@@ -1,7 +1,6 @@
 namespace JalmeTia.Core.DealerAccounts;
 using JalmeTia.Core.Payments;
 using JalmeTia.Core.Sales;
-using JalmeTia.Core.Vendors;
 
 /// <summary>
 /// The effective statement behind the "dealer ledger" screen and its receipts: a

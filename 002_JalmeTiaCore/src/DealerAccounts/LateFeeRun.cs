@@ -48,7 +48,7 @@ public static class LateFeeRun
             // still stands can draw a fee.
             foreach (var unit in ledger.Postings
                 .Where(p => p.Reverses is null && !ledger.IsReversed(p.Id))
-                .SelectMany(p => p.Lines.Where(l => l.Kind == AccountLineKind.Rent && l.Amount > 0m && l.BoothId is not null && l.Month is not null)
+                .SelectMany(p => p.Lines.Where(l => l.Kind == AccountLineKind.RentCharge && l.Amount > 0m && l.BoothId is not null && l.Month is not null)
                     .Select(l => (Posting: p, Line: l)))
                 .GroupBy(x => (Booth: x.Line.BoothId!.Value, Month: x.Line.Month!))
                 .OrderBy(g => g.Key.Month, StringComparer.Ordinal)
@@ -72,7 +72,7 @@ public static class LateFeeRun
                 var lines = unit.Select(x => x.Line).ToHashSet(ReferenceEqualityComparer.Instance);
                 // The balance is measured at the due date, not the run day, so a payment made
                 // after grace does not cancel a fee that was already earned.
-                var owed = ledger.Charges(today: due, terms)
+                var owed = ledger.Charges(creditsUpTo: due, terms)
                     .Where(c => lines.Contains(c.Line))
                     .Sum(c => c.Open);
                 if (owed <= 0m) continue;

@@ -41,7 +41,7 @@ public sealed record MonthEndSettlement(
         {
             List<AccountPosting> postings = new();
             postings.AddRange(this.Dealers.Where(d => d.Posting != null).Select(d => d.Posting!));
-            return new ApiCollection<AccountPosting>(postings);
+            return new EquatableList<AccountPosting>(postings);
         }
     }
 
@@ -97,7 +97,7 @@ public sealed record MonthEndSettlement(
         ArgumentNullException.ThrowIfNull(by);
         ArgumentNullException.ThrowIfNull(newId);
 
-        IReadOnlyCollection<AccountPosting> posted = postings as IReadOnlyCollection<AccountPosting> ?? new ApiCollection<AccountPosting>(postings.ToList());
+        IReadOnlyCollection<AccountPosting> posted = postings as IReadOnlyCollection<AccountPosting> ?? new EquatableList<AccountPosting>(postings.ToList());
 
         // Each of these dictionaries throws if two entries share a code under the dealer code
         // comparer.
@@ -168,7 +168,7 @@ public sealed record MonthEndSettlement(
                 GrossSales: gross - history.Sum(f => f.GrossSales),
                 Commission: deducted - history.Sum(f => f.Commission),
                 NetDue: gross - deducted - history.Sum(f => f.NetDue),
-                Paid: 0m,
+                CardSales: 0m,
                 ItemsSold: (audited?.ItemsSold ?? 0) - history.Sum(f => f.ItemsSold))
             { CommissionPercent = rate };
 
@@ -230,19 +230,19 @@ public sealed record MonthEndSettlement(
             }
 
             dealers_.Add(new DealerSettlement(
-                Code: code,
-                Name: name,
+                DealerCode: code,
+                DealerName: name,
                 Sales: sales,
-                Round: rounds + 1,
+                Part: rounds + 1,
 
                 // The settlement itself raises no card charges.
                 CardFee: 0m,
-                Arrears: open,
+                BalanceBefore: open,
                 Deduction: deduction,
                 Check: check,
-                Owed: open - deduction,
+                BalanceAfter: open - deduction,
                 Posting: posting,
-                Unsold: noSales));
+                AlreadySettled: settledAlready));
         }
 
         return new MonthEndSettlement(month, stamp, dealers_);
@@ -259,7 +259,7 @@ public sealed record MonthEndSettlement(
         ArgumentNullException.ThrowIfNull(postings);
         ArgumentNullException.ThrowIfNull(dealers);
 
-        IReadOnlyCollection<AccountPosting> all = postings as IReadOnlyCollection<AccountPosting> ?? new ApiCollection<AccountPosting>(postings.ToList());
+        IReadOnlyCollection<AccountPosting> all = postings as IReadOnlyCollection<AccountPosting> ?? new EquatableList<AccountPosting>(postings.ToList());
 
         var onFile = dealers.ToDictionary(d => d.Code, d => d.Name, JalmeTia.Core.Sales.Dealer.CodeComparer);
 
@@ -296,19 +296,19 @@ public sealed record MonthEndSettlement(
                                          System.Globalization.CultureInfo.InvariantCulture, out int n) ? n : 1;
 
                 rows.Add(new DealerSettlement(
-                    Code: code,
-                    Name: onFile.GetValueOrDefault(code) ?? "(not on file)",
+                    DealerCode: code,
+                    DealerName: onFile.GetValueOrDefault(code) ?? "(not on file)",
                     Sales: posting.Settlement!,
-                    Round: round,
+                    Part: round,
 
                     // Any card charges the posting carries.
                     CardFee: posting.Lines.Where(l => l.Kind == AccountLineKind.CardFeeCharge).Sum(l => l.Amount),
-                    Arrears: arrears,
+                    BalanceBefore: arrears,
                     Deduction: deduction,
                     Check: check,
-                    Owed: owed,
+                    BalanceAfter: owed,
                     Posting: posting,
-                    Unsold: false)
+                    AlreadySettled: false)
                 {
                     CheckNumber = payout?.CheckNumber
                 });
@@ -359,8 +359,7 @@ public sealed record MonthEndSettlement(
 
             // The posting has not been committed yet, so the number goes
             // on a copy of it before the write.
-            var posting = row.Posting with { };
-            posting.Lines = new ApiCollection<AccountLine>(new List<AccountLine>(row.Posting.Lines.Select(l => l.Kind == AccountLineKind.SettlementPayout ? l with { CheckNumber = number } : l)));
+            var posting = row.Posting with { Lines = new EquatableList<AccountLine>(new List<AccountLine>(row.Posting.Lines.Select(l => l.Kind == AccountLineKind.SettlementPayout ? l with { CheckNumber = number } : l))) };
             numbered.Add(row with { CheckNumber = number, Posting = posting });
         }
 

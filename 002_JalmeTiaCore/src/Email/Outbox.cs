@@ -82,7 +82,7 @@ public static class Outbox
         if (unknown is not null)
         {
             string why = EmailFailure.Words(unknown);
-            return new OutboxItem(message, OutboxState.MayBeSent,
+            return new OutboxItem(message, OutboxState.Unknown,
                 $"May or may not have been sent ({why}) - not sent again by itself; check with {message.To}, and send it again if it did not arrive")
                 { Why = why };
         }
@@ -112,7 +112,7 @@ public static class Outbox
 
             // A stale claim is reported but does not start another try, since the claimed try may
             // have gone out with its answer lost.
-            return new OutboxItem(message, OutboxState.MayBeSent,
+            return new OutboxItem(message, OutboxState.Unknown,
                 $"May or may not have been sent (try {inProgress} never said how it went) - not sent again by itself; check with {message.To}");
         }
 

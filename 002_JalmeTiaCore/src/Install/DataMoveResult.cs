@@ -5,8 +5,8 @@ public sealed record DataMoveResult(DataMoveOutcome Outcome, string Live, string
 {
     /// <summary>Done and verified, or already done on a previous attempt.</summary>
     public bool AtTarget => Outcome is DataMoveOutcome.Moved
-        or DataMoveOutcome.AlreadyMoved
+        or DataMoveOutcome.FinishedEarlierMove
         or DataMoveOutcome.AlreadyThere
-        or DataMoveOutcome.FreshInstall
-        or DataMoveOutcome.AlreadyAssigned;
+        or DataMoveOutcome.Fresh
+        or DataMoveOutcome.MovedOldLeft;
 }

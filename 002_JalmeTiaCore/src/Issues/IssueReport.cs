@@ -55,7 +55,7 @@ public sealed record IssueItem(
     int MeTooCount = 0)
 {
     /// An item still open or confirmed rather than dealt with
-    public bool IsOpen => Status is IssueStatus.Open or IssueStatus.Confirmed;
+    public bool IsOpen => Status is IssueStatus.Open or IssueStatus.Acknowledged;
 }
 
 /// First line is whatever someone wanted to say, rest is explanation. Blank lines

@@ -19,7 +19,7 @@ public sealed partial class IssueScrubber
     /// repeats keep backtracking limited on long log lines.
     /// </summary>
     [GeneratedRegex(@"(?<![\w.%+\-])[\w.%+\-]{1,64}@[\w\-]{1,63}(?:\.[\w\-]{1,63}){1,8}", RegexOptions.CultureInvariant)]
-    private static partial Regex EmailAddressPattern();
+    internal static partial Regex EmailAddressPattern();
 
     /// <summary>
     /// One log line: the same scrub as a report, then addresses out too.

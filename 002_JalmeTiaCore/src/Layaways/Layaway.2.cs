@@ -106,7 +106,7 @@ public sealed record Layaway(
                                  o.TaxExempt,
                                  o.Totals,
                                  [new Tender(TenderKind.Layaway, Total)],
-                                 Changes: 0,
+                                 ChangeDue: 0,
                                  Cashier: cashier?.AsCashier())
         {
             LayawayOf = o.Id,

@@ -63,11 +63,11 @@ public sealed record LayawayOpened(
         if (problem is not null)
             throw new InvalidOperationException(problem);
 
-        // The lines are copied into a ValueList, so later edits to the invoice do not reach the
+        // The lines are copied into an EquatableList, so later edits to the invoice do not reach the
         // recorded layaway.
         return new LayawayOpened(
             id, at, stationName, cashier?.AsCashier(), invoice.Customer,
-            new ValueList<InvoiceLine>(invoice.Lines.ToArray()), invoice.StoreDiscountPercent, invoice.TaxExempt, invoice.Totals, pickupBy)
+            new EquatableList<InvoiceLine>(invoice.Lines.ToArray()), invoice.StoreDiscountPercent, invoice.TaxExempt, invoice.Totals, pickupBy)
         {
             StoreDiscountAmount = invoice.StoreDiscountAmount,
             StoreDiscountApproval = invoice.StoreDiscountApproval

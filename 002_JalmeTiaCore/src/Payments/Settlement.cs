@@ -1,19 +1,4 @@
-using JalmeTia.Core.Guard;
 using JalmeTia.Core;
-using JalmeTia.Core.Authentication;
-using JalmeTia.Core.Back;
-using JalmeTia.Core.Catalog;
-using JalmeTia.Core.Commerce;
-using JalmeTia.Core.Data;
-using JalmeTia.Core.Intake;
-using JalmeTia.Core.Labeling;
-using JalmeTia.Core.Layaway;
-using JalmeTia.Core.Network;
-using JalmeTia.Core.People;
-using JalmeTia.Core.Printing;
-using JalmeTia.Printing;
-using JalmeTia.Core.Till;
-using JalmeTia.Core.Till.Media;
 
 namespace JalmeTia.Core.Payments;
 

@@ -1,20 +1,5 @@
-using JalmeTia.Core.Guard;
 using System.Globalization;
 using JalmeTia.Core;
-using JalmeTia.Core.Authentication;
-using JalmeTia.Core.Back;
-using JalmeTia.Core.Catalog;
-using JalmeTia.Core.Commerce;
-using JalmeTia.Core.Data;
-using JalmeTia.Core.Intake;
-using JalmeTia.Core.Labeling;
-using JalmeTia.Core.Layaway;
-using JalmeTia.Core.Network;
-using JalmeTia.Core.People;
-using JalmeTia.Core.Printing;
-using JalmeTia.Printing;
-using JalmeTia.Core.Till;
-using JalmeTia.Core.Till.Media;
 
 namespace JalmeTia.Core.Payments;
 
@@ -33,7 +18,7 @@ namespace JalmeTia.Core.Payments;
 public sealed record ShopCardFees(
     decimal CreditPercent = 0m,
     decimal DebitPercent = 0m,
-    string Name = DefaultName)
+    string Name = ShopCardFees.DefaultName)
 {
     /// <summary>What the fee is called when no name was set.</summary>
     public const string DefaultName = "Card fee";

@@ -21,17 +21,3 @@ public enum CardType
     Credit,
     Debit
 }
-
-/// <summary>The ways a sale can be paid.</summary>
-public enum TenderKind
-{
-    /// <summary>
-    /// Layaway counts as a tender, a way the sale is paid.
-    /// </summary>
-    Cash,
-    Check,
-    Card,
-    GiftCard,
-    StoreCredit,
-    Layaway
-}

@@ -117,7 +117,7 @@ public sealed record ArrivedLate(
         {
             yield return "Drawer counts of this day that arrived after it was closed - on their register's own paper, not in these drawers:";
             foreach (var c in CountsOut)
-                yield return string.Create(CultureInfo.InvariantCulture, $"  {c.StationName}: {(c.Kind == DrawerCountKind.Opening ? "opening float" : "count at the close")} {Money.Format(c.Amount)}, {c.Describe()}");
+                yield return string.Create(CultureInfo.InvariantCulture, $"  {c.StationName}: {(c.Kind == DrawerCountKind.OpeningFloat ? "opening float" : "count at the close")} {Money.Format(c.Amount)}, {c.Describe()}");
         }
         // Lines coming in show the full date with the time, since they were rung on another day;
         // lines going out show only the time plus the day they count on.

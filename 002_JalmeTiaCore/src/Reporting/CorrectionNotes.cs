@@ -14,10 +14,10 @@ public static class CorrectionNotes
     {
         ArgumentNullException.ThrowIfNull(correction);
  
-        // Every kind other than DealerMove is worded as a detail with its earlier value.
+        // Every kind other than ReassignDealer is worded as a detail with its earlier value.
         var what = correction.Kind switch
         {
-            CorrectionKind.DealerMove => $"moved from {correction.FromDealer} to {correction.ToDealer}"
+            CorrectionKind.ReassignDealer => $"moved from {correction.FromDealer} to {correction.ToDealer}"
                 + (correction.IsBackdated ? ", counted on the sale's day" : string.Empty),
             _ => $"{SaleCorrection.Name(correction.Detail)} was "
                 + (string.IsNullOrWhiteSpace(correction.FromText) ? "blank" : $"\"{correction.FromText}\"")

@@ -163,7 +163,7 @@ public sealed class DayLocks
     public SaleCorrection Placed(SaleCorrection correction, EntryOrder? origin, IEnumerable<DateOnly>? pieceDays = null)
     {
         ArgumentNullException.ThrowIfNull(correction);
-        if (correction.Kind != CorrectionKind.Adjustment) return correction;
+        if (correction.Kind != CorrectionKind.ReassignDealer) return correction;
         var landsOn = correction.LandsOn;
         // A piece day before the correction's own counts as the correction's own day.
         var days = new List<DateOnly> { landsOn }

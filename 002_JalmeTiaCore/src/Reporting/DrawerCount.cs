@@ -65,7 +65,7 @@ public sealed record DrawerCount(
     /// </example>
     public string Describe()
     {
-        var how = Kind == DrawerCountKind.Opening ? "typed" : "counted";
+        var how = Kind == DrawerCountKind.OpeningFloat ? "typed" : "counted";
         // Invariant culture keeps the AM/PM marker in English; the time is shown in the machine's
         // local zone, not the offset it was stored with.
         return string.Create(CultureInfo.InvariantCulture, $"{how} by {Name}, {At.ToLocalTime():h:mm tt}");

@@ -36,11 +36,3 @@ public enum Form1099Copy
     Payer
 }
 
-/// <summary>
-/// Nec is form 1099-NEC and Misc is form 1099-MISC.
-/// </summary>
-public enum Form1099Kind
-{
-    Nec,
-    Misc
-}

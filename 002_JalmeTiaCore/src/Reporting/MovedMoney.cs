@@ -1,9 +1,7 @@
 namespace JalmeTia.Core.Reporting;
 
-using JalmeTia.Core.Dealers;
 using JalmeTia.Core.Layaways;
 using JalmeTia.Core.StoredValue;
-using JalmeTia.Core.Voiding;
 
 using System;
 using System.Collections.Generic;

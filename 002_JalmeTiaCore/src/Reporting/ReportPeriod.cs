@@ -1,5 +1,4 @@
 using System.Globalization;
-using JalmeTia.Core.Main;
 
 namespace JalmeTia.Core.Reporting;
 

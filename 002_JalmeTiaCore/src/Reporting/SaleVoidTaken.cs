@@ -44,6 +44,6 @@ public sealed record SaleVoidTaken(
                 // The approval recorded on the sale's void.
                 s.Void)));
         // The result is wrapped rather than returned as the bare List.
-        return new StampedList<SaleVoidTaken>(taken);
+        return new EquatableList<SaleVoidTaken>(taken);
     }
 }

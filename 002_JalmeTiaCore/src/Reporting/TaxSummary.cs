@@ -1,6 +1,5 @@
 using System.Text;
 using JalmeTia.Core.Layaways;
-using JalmeTia.Core.Main;
 using JalmeTia.Core.Sales;
 using JalmeTia.Core.Tax;
 

@@ -1,6 +1,5 @@
 namespace JalmeTia.Core.Reporting;
 
-using JalmeTia.Core.Dealers;
 using JalmeTia.Core.Sales;
 
 using System;

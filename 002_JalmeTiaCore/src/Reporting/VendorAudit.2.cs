@@ -417,7 +417,7 @@ public sealed record VendorAudit
     {
         // Only a dealer change on a line moves money between dealers. Every other correction kind
         // yields nothing.
-        if (correction.Kind is not CorrectionKind.LineDealerChanged)
+        if (correction.Kind is not CorrectionKind.ReassignDealer)
             yield break;
 
         foreach (var sale in sales)

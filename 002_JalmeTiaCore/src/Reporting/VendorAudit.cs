@@ -1,6 +1,5 @@
 using JalmeTia.Core.Corrections;
 using JalmeTia.Core.DealerAccounts;
-using JalmeTia.Core.Products;
 using JalmeTia.Core.Sales;
 
 namespace JalmeTia.Core.Reporting;
@@ -68,7 +67,7 @@ public sealed record MonthCommission(BillingMonth Month, decimal Gross, decimal 
 /// to the vendor, negative takes it away. <see cref="Correction"/> marks a post-sale correction
 /// that put the line in the ledger.</summary>
 public sealed record VendorAuditEntry(DateOnly Day, CompletedSale Sale, InvoiceLine Line,
-    string DealerCode, int Sign)
+    string DealerCode, int Sign = 1)
 {
     public SaleCorrection? Correction { get; init; }
 

@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Text;
 using JalmeTia.Core.Sales;
-using static JalmeTia.Core.Reporting.PosFormat;
 
 namespace JalmeTia.Core.Reporting;
 

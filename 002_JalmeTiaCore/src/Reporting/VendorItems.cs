@@ -44,7 +44,7 @@ public static class VendorItems
                 if (dealerCode is not null && !Dealer.CodeComparer.Equals(read.Vendor, dealerCode))
                 {
                     // A line a dealer correction moved away from this dealer still shows, marked with where it went
-                    if (!read.Corrections.Any(c => c.Kind == CorrectionKind.Dealer
+                    if (!read.Corrections.Any(c => c.Kind == CorrectionKind.ReassignDealer
                                                    && Dealer.CodeComparer.Equals(c.FromDealer, dealerCode)))
                     {
                         continue;

@@ -1,6 +1,5 @@
 namespace JalmeTia.Core.Reporting;
 
-using JalmeTia.Core.Stations;
 
 /// <summary>
 /// A register that was left without a Z report, with the cashier it stands under, if any.

@@ -2,7 +2,6 @@ namespace JalmeTia.Core.Reporting;
 
 using System;
 using System.Collections.Generic;
-using JalmeTia.Core.Stations;
 
 /// <summary>
 /// A register and the Z reports taken on it.

@@ -69,7 +69,7 @@ public sealed record ReturnPlan(
             }
 
             refunds.Add(new Tender(
-                amount.Account.Kind == StoredValueKind.Deposit ? TenderKind.StoreCredit : TenderKind.GiftCard,
+                amount.Account.Kind == StoredValueKind.StoreCredit ? TenderKind.StoreCredit : TenderKind.GiftCard,
                 -refund)
             {
                 StoredValue = amount.Account,
@@ -183,7 +183,7 @@ public sealed record ReturnPlan(
 
         return new CompletedSale(number, at, stationName, Lines,
             this.Original.Customer, this.Original.StoreDiscountPercent, this.Original.TaxExempt,
-            this.Totals, new AppendOnlyCollection<Tender>(
+            this.Totals, new EquatableList<Tender>(
                 refunds.Where(t => t.Amount != 0m).ToList()), 0m, cashier?.AsCashier())
         {
             ReturnOf = this.Original.Number,
@@ -351,11 +351,11 @@ public sealed record ReturnPlan(
             var original = sold.Line(l.ReturnsLineId!.Value);
             if (original is null)
             {
-                // A line missing from the tax detail is marked CaseNotTaxed if it counted as taxed
-                // and TaxExempt if not, so each returned line still gets a result line.
+                // A line missing from the tax detail is marked Taxable if it counted as taxed
+                // and MarkedNotTaxable if not, so each returned line still gets a result line.
                 return new TaxLineResult(l.Id, string.Empty, string.Empty,
-                    taxedLines.Contains(l.ReturnsLineId!.Value) ? TaxReason.CaseNotTaxed : TaxReason.TaxExempt,
-                    string.Empty, l.Amount, Array.Empty<AppliedRate>());
+                    taxedLines.Contains(l.ReturnsLineId!.Value) ? TaxReason.Taxable : TaxReason.MarkedNotTaxable,
+                    string.Empty, l.Amount, Array.Empty<AppliedRate>(), null);
             }
 
             // The original line's tax result is kept with this return's line id and amount;

@@ -144,12 +144,12 @@ public static class SaleVoid
         if (problem is not null)
             throw new ArgumentException(problem, nameof(approval));
 
-        // The written sale has no lines and zero points and store discount; its total is the sum
+        // The written sale has no lines and zero change and store discount; its total is the sum
         // of the negative card refunds, so it is negative too.
         var sale = new CompletedSale(number, at, stationName, [], original.Customer,
-                                     StoreDiscount: 0, original.TaxExempt,
+                                     StoreDiscountPercent: 0, original.TaxExempt,
                                      InvoiceTotals.Empty with { Total = cardsBack.Sum(t => t.Amount) },
-                                     [.. cardsBack], Points: 0, Cashier: cashier?.AsCashier())
+                                     [.. cardsBack], ChangeDue: 0, Cashier: cashier?.AsCashier())
         {
             ReturnOf = original.Number,
             CardsBack = approval with { Reason = approval.Reason.Trim() },

@@ -83,11 +83,11 @@ public sealed record DealerBusiness(
             // and the "x" fallback name are placeholders that exist to fill the first mailing
             // line, which is then dropped.
             var lines = new Dealer(
-                CustomerNumber: "X",
-                LocationName: Name ?? "x",
-                NameFlag: null,
-                Vendor: true,
-                CommissionRate: null,
+                Code: "X",
+                Name: Name ?? "x",
+                Booth: null,
+                Active: true,
+                CommissionPercent: null,
                 AddressLine1: AddressLine1,
                 AddressLine2: AddressLine2,
                 City: City,

@@ -4,6 +4,7 @@ namespace JalmeTia.Core.Security;
 public enum AccessKind
 {
     Allow,
+    /// <summary>Allows the action once an admin's PIN is entered.</summary>
     AdminPin,
 
     /// <summary>Stop: nobody could do this, not with the admin PIN.</summary>

@@ -27,33 +27,12 @@ public interface ICashierSignIn
 }
 
 /// <summary>
-/// Station is the register itself acting with no person signed in.
-/// </summary>
-public enum OperatorKind
-{
-    Station,
-    Cashier,
-    Admin
-}
-
-/// <summary>
 /// The role a user is given.
 /// </summary>
 public enum UserRole
 {
     Cashier,
     Admin
-}
-
-/// <summary>What an operator may do, or must ask an admin's PIN for.</summary>
-public enum AccessKind
-{
-    /// <summary>
-    /// AdminPin allows the action once an admin's PIN is entered.
-    /// </summary>
-    Allow,
-    AdminPin,
-    Deny
 }
 
 /// <summary>The guarded things a user can be allowed to do.</summary>
@@ -86,7 +65,9 @@ public enum Permission
     SyncConflicts,
     Customers,
     ReopenDay,
-    VoidSale
+    VoidSale,
+    /// <summary>Ringing a sale at the counter.</summary>
+    Checkout
 }
 
 /// <summary>How checking a PIN ended.</summary>

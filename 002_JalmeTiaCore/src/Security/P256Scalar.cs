@@ -51,7 +51,7 @@ public static class P256Scalar
 
     private static readonly BigInteger P  = Hex("FFFFFFFF00000001000000000000000000000000FFFFFFFFFFFFFFFFFFFFFFFF");
     private static readonly BigInteger A   = P - 3;
-    private static readonly BigInteger N = Hex("FFFFFFFF00000000FFFFFFFFFFFFFFFFBCE6FAADA7179E84F3B9CAC2FC632551");
+    internal static readonly BigInteger N = Hex("FFFFFFFF00000000FFFFFFFFFFFFFFFFBCE6FAADA7179E84F3B9CAC2FC632551");
     private static readonly BigInteger Gx = Hex("6B17D1F2E12C4247F8BCE6E563A440F277037D812DEB33A0F4A13945D898C296");
     private static readonly BigInteger Gy = Hex("4FE342E2FE1A7F9B8EE7EB4A7C0F9E162BCE33576B315ECECBB6406837BF51F5");
 
@@ -104,7 +104,7 @@ public static class P256Scalar
         return r.Sign < 0 ? r + P : r;
     }
 
-    private static byte[] Bytes(BigInteger v)
+    internal static byte[] Bytes(BigInteger v)
     {
         var b = v.ToByteArray(isUnsigned: true, isBigEndian: true);
         if (b.Length == 32) { return b; }

@@ -76,7 +76,7 @@ public sealed class PairingWindow
         var reason = left <= 0
             ? "No new register shows that code. " + ClosedWhy(now)
             : $"No new register shows that code. Check it against the new register's screen. {left} {(left == 1 ? "try" : "tries")} left.";
-        return new PairingAttempt(PairingOutcome.NotFound, reason, null);
+        return new PairingAttempt(PairingOutcome.Wrong, reason, null);
     }
 
     /// <summary>

@@ -674,9 +674,9 @@ public sealed class PinVault
             var state = TryLoad();
             if (state?.Lock is null)
                 return;
-            store.Save(state.Value with
+            store.Save(state with
             {
-                Attempts = Without(state.Value.Attempts, new[] { AdminId, CashiersId }), Lock = null,
+                Attempts = Without(state.Attempts, new[] { AdminId, CashiersId }), Lock = null,
                 SignInFailures = null
             });
             Record("unlocked - a first admin was set (there was none)");
@@ -905,7 +905,7 @@ public sealed class PinVault
         store.Save(counted);
         Record($"sign-in PIN refused at {prompt} ({attempts.Failures} in a row on this register{(lockAfter == 0 ? "; wrong PINs never lock it" : string.Empty)})");
         // A register whose owner turned the lock off says it without the locking sentence.
-        return new PinCheck(sharedPin ? PinCheckOutcome.SharedWithAnotherUser : PinCheckOutcome.Wrong,
+        return new PinCheck(sharedPin ? PinCheckOutcome.SharedPin : PinCheckOutcome.Wrong,
             lockAfter == 0
                 ? first
                 : $"{first} {willLock} more wrong {(willLock == 1 ? "PIN locks" : "PINs lock")} this register until the admin PIN unlocks it.");

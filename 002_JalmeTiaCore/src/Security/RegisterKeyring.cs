@@ -116,7 +116,7 @@ public sealed class RegisterKeyring : IActivationKey, IRegisterSigner, IDisposab
             return why;
         // Nothing remembered: ask the platform for a spare and say what that
         // shows.
-        var spare = _platform.TakeSpare(leaving: null, out var offersWhy);
+        var spare = _platform.TakeSpare(notThis: null, out var offersWhy);
         try
         {
             return spare == null
@@ -600,7 +600,7 @@ public sealed class EphemeralRegisterSigner : IRegisterSigner, IDisposable
     public X509Certificate2 Certificate(DateTimeOffset now)
     {
         using var _ = _gate.EnterScope();
-        return RegisterCertificate.For(_key, _station(), now, platform: false);
+        return RegisterCertificate.For(_key, _station(), now, keyStaysInItsStore: false);
     }
 
     /// <inheritdoc/>

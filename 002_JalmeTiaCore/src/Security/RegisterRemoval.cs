@@ -24,7 +24,7 @@ public sealed partial record RegisterRemoval(RemovalSource Source, DateTimeOffse
         ArgumentNullException.ThrowIfNull(revocation);
         // When the site gives no revocation time, the moment this machine learned it stands in as
         // the removal date.
-        return new(RemovalSource.KeyWithdrawn, revocation.LearnedAt, SiteName,
+        return new(RemovalSource.Site, revocation.LearnedAt, SiteName,
             revocation.RevokedAt ?? revocation.LearnedAt, Why: revocation.RevokedWhy);
     }
     /// <summary>

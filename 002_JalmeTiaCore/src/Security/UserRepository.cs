@@ -65,6 +65,9 @@ public sealed record UserInfo(string Id, string Name, UserRole Role, bool Active
 /// </summary>
 public sealed class UserChangedMeanwhileException : InvalidOperationException
 {
+    public UserChangedMeanwhileException(string name)
+        : base($"{name} was changed on another register after this screen showed them. Nothing was saved: look at {name} again, then make the change again.")
+        => Name = name;
     public string Name { get; }
 }
 public interface IUserRepository

@@ -45,8 +45,8 @@ public sealed record LicenceCheckInAnswer(
    public SiteFailure? Failure { get; init; }
 
    /// <summary>
-   /// True only for the FirmDown and BadPaper kinds; every other kind, including failures, gives
-   /// false.
+   /// True only when the site was reached and could not answer, or answered in a way this program
+   /// does not read; every other kind, including not reaching it, gives false.
    /// </summary>
-   public bool GtDown => Kind is LicenceCheckInKind.FirmDown or LicenceCheckInKind.BadPaper;
+   public bool GtDown => Kind is LicenceCheckInKind.Unavailable or LicenceCheckInKind.Refused;
 }

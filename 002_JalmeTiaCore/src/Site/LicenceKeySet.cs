@@ -190,7 +190,7 @@ public sealed class LicenceKeySet
                   && _retired.SetEquals(statement.Retired);
             // Two different statements with the same sequence are a fork; the current set is kept
             // either way.
-            return new(same ? LicenceKeyRollOutcome.Unchanged : LicenceKeyRollOutcome.Forked, this);
+            return new(same ? LicenceKeyRollOutcome.Unchanged : LicenceKeyRollOutcome.Conflict, this);
         }
         // A newer statement must keep every id this set already retired; dropping one would let a
         // retired key be trusted again, so such a statement is refused outright.

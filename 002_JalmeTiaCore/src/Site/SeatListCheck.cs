@@ -9,5 +9,5 @@ public sealed record SeatListCheck(LicenceProblem Problem, SeatList? List)
     /// <summary>
     /// No problem was reported and a list came back.
     /// </summary>
-    public bool Good => Problem == LicenceProblem.Ok && List is not null;
+    public bool Good => Problem == LicenceProblem.None && List is not null;
 }

@@ -124,28 +124,9 @@ public enum LicenceKeyRollOutcome
     Malformed,
     BadSignature,
     Conflict,
-    Unretires
-}
-
-/// <summary>Why a licence was not accepted.</summary>
-public enum LicenceProblem
-{
-    /// <summary>
-    /// None means the licence was accepted.
-    /// </summary>
-    None,
-    Missing,
-    Malformed,
-    UnknownKey,
-    RetiredKey,
-    BadSignature,
-    OtherCustomer,
-    OtherRegister,
-    /// <summary>
-    /// WrongLength and WrongNonce come from checking the licence against the request it answered.
-    /// </summary>
-    WrongLength,
-    WrongNonce
+    Unretires,
+    /// <summary>The statement is the one already held: nothing changes.</summary>
+    Unchanged
 }
 
 /// <summary>Whether the register may sell under its licence.</summary>
@@ -213,17 +194,6 @@ public enum PairingRelease
 
     /// <summary>The page is not one this build knows.</summary>
     OutOfUse
-}
-
-/// <summary>What happened to a register, as the site records it.</summary>
-public enum RegisterEventKind
-{
-    /// <summary>
-    /// Retire, rename or admit a register, as the site records it.
-    /// </summary>
-    Retire,
-    Rename,
-    Admit
 }
 
 /// <summary>Why the site could not be reached.</summary>

@@ -30,7 +30,7 @@ public sealed record ViewerCause
       ArgumentNullException.ThrowIfNull(lapse);
       // A current licence is refused here, so every lapse held by a cause has a standing that
       // stops selling.
-      return lapse.Standing is LicenceStanding.Current
+      return lapse.Standing is LicenceStanding.Selling
          ? throw new ArgumentException("A licence that sells is no reason to stop.", nameof(lapse))
          : new ViewerCause(null, lapse);
    }

@@ -72,13 +72,13 @@ public sealed record LineFieldSettings
     /// how a line's discount may be written — as a percent, in dollars, either of them, or not
     /// at all.
     /// </summary>
-    public LineDiscountMode Discount { get; init; } = LineDiscountMode.All;
+    public LineDiscountMode Discount { get; init; } = LineDiscountMode.Both;
 
     /// <summary>whether a line's discount may be written as a percent.</summary>
-    [JsonIgnore] public bool PercentDiscountAllowed => Discount is LineDiscountMode.All or LineDiscountMode.PercentOnly;
+    [JsonIgnore] public bool PercentDiscountAllowed => Discount is LineDiscountMode.Both or LineDiscountMode.PercentOnly;
 
     /// <summary>whether a line's discount may be a dollar amount — see <see cref="PercentDiscountAllowed"/>.</summary>
-    [JsonIgnore] public bool DollarDiscountAllowed => Discount is LineDiscountMode.All or LineDiscountMode.DollarsOnly;
+    [JsonIgnore] public bool DollarDiscountAllowed => Discount is LineDiscountMode.Both or LineDiscountMode.DollarsOnly;
 
     /// <summary>
     /// whether an operator may type a discount into a line at all — false only when the

@@ -9,6 +9,9 @@ namespace JalmeTia.Core.StoredValue;
 /// <summary>Which kind of stored-value account.</summary>
 public enum StoredValueKind
 {
+    /// <summary>A gift card.</summary>
+    GiftCard,
+
     /// <summary>A customer's store credit: <c>sc:{number}</c>, one account per card.</summary>
     StoreCredit
 }

@@ -1,6 +1,5 @@
 using System.Collections.ObjectModel;
 using JalmeTia.Core.DealerAccounts;
-using JalmeTia.Core.EventLog;
 using JalmeTia.Core.Sales;
 
 namespace JalmeTia.Core.StoredValue;
@@ -39,7 +38,7 @@ public static class StoredValueLedger
         // Only effective adjustments become lines, so of several sharing a key only one ever
         // reaches a balance.
         rows.AddRange(Effective(adjustments).Select(a => new StoredValueMove(a.Account,
-                a.Amount, a.By.At, a.By.StationName, a.Note) { BroughtIn = a.BroughtIn }));
+                a.Amount, a.By.At, a.By.StationName, a.Note, null) { BroughtIn = a.BroughtIn }));
         var book = new List<StoredValueMove>();
         // OrderBy is a stable sort: lines with the same time keep their order, sale lines first
         // and adjustments after.

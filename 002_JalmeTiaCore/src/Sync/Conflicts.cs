@@ -31,7 +31,15 @@ public enum ConflictKind
     EditedApart,
     ChangeAnswer,
     UserChangedApart,
-    UserChangeRefused
+    UserChangeRefused,
+    /// <summary>
+    /// Kinds of a decision about a dealer's account: an opening balance entered late, the
+    /// account's sums, an advance, and a balance set by hand.
+    /// </summary>
+    LateOpeningBalance,
+    DealerArithmetic,
+    DealerAdvance,
+    BalanceSet
 }
 
 /// <summary>What a hold is kept on.</summary>

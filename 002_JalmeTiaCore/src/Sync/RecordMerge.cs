@@ -55,3 +55,27 @@ public sealed record MergeEntry(System.Guid Id, EntryOrder Order, string Payload
 /// One refused disagreement, named by the group it fell under. `More`
 /// counts further disagreements under the same group folded into this one.
 public sealed record MergeClash(string Group, int Weight, System.Guid Kept, System.Guid Other, int More = 0);
+
+/// Reading records' payloads and naming the versions the merge makes of them.
+public static class RecordMerge
+{
+  /// The payload's root object.
+  /// <exception cref="JsonException">The payload is not a JSON object.</exception>
+  public static JsonObject Parse(string payload)
+  {
+    ArgumentNullException.ThrowIfNull(payload);
+    return JsonNode.Parse(payload) as JsonObject
+      ?? throw new JsonException("A record's payload is a JSON object.");
+  }
+
+  /// The version a record merged from `frontier` commits as: the one entry's own id when there is
+  /// one, otherwise an id made from the ids in order, the same on every register whatever order
+  /// they came in.
+  public static Guid VersionOf(IReadOnlyList<Guid> frontier)
+  {
+    ArgumentNullException.ThrowIfNull(frontier);
+    if (frontier.Count == 1) return frontier[0];
+    var ids = frontier.Distinct().Order().SelectMany(id => id.ToByteArray()).ToArray();
+    return new Guid(System.Security.Cryptography.SHA256.HashData(ids).AsSpan(0, 16));
+  }
+}

@@ -187,7 +187,7 @@ public static class SyncConflicts
     public static SyncConflict BelowZero(StoredValueRef account, decimal balance, int moves, string? when = null)
     {
         ArgumentNullException.ThrowIfNull(account);
-        return new SyncConflict(ConflictKind.StoredValueBelowZero, account.AccountId, moves,
+        return new SyncConflict(ConflictKind.BelowZero, account.AccountId, moves,
             $"{account.Label} spent below zero on both registers",
             $"It was spent {when ?? "on both registers, each without the other's records at the time (apart, or one did not answer in time)"}; " +
             $"each register had checked its own copy of the balance. It now reads {Money.Format(balance)}. Both sales stand - the customer has the goods.",
@@ -206,7 +206,7 @@ public static class SyncConflicts
     public static SyncConflict ActivatedTwice(StoredValueRef card, int times, decimal balance, string? when = null)
     {
         ArgumentNullException.ThrowIfNull(card);
-        return new SyncConflict(ConflictKind.StoredValueActivatedTwice, card.AccountId, times,
+        return new SyncConflict(ConflictKind.ActivatedTwice, card.AccountId, times,
             $"{card.Label} sold on both registers",
             $"It was activated {Count(times)} times, {when ?? "on both registers, each without the other's records at the time (apart, or one did not answer in time)"}, " +
             $"and holds both amounts: {Money.Format(balance)} now.",
@@ -225,7 +225,7 @@ public static class SyncConflicts
         var words = And(loads.Select(l => $"{Money.Format(l.Amount)} on {l.Invoice} ({Station(l)})").ToList());
         // The key carries the seen count, so a later count of loads gives a new key. An answer
         // given for an earlier count does not cover it.
-        return new SyncConflict(ConflictKind.StoredValueLoadedTwice, $"{card.AccountId}@{seen}", loads.Count,
+        return new SyncConflict(ConflictKind.LoadedTwice, $"{card.AccountId}@{seen}", loads.Count,
             $"{card.Label} loaded on both registers",
             $"It was loaded {Count(loads.Count)} times, {when ?? "on both registers, each without the other's records at the time (apart, or one did not answer in time)"}, " +
             $"each without the other's load: {words}. Every load was paid " +
@@ -295,7 +295,7 @@ public static class SyncConflicts
             return null;
         }
         var vendor = duplicate.Kept.DealerCode;
-        return new SyncConflict(ConflictKind.PostingTwice, duplicate.Key, all.Count,
+        return new SyncConflict(ConflictKind.PostedTwice, duplicate.Key, all.Count,
             $"{Dealer.NormaliseCode(vendor)}: {duplicate.Kept.Summary} posted on both registers, for different amounts",
             $"Posted {Count(all.Count)} times, {"on both registers, each without the other's records at the time (apart, or one did not answer in time)"}: " +
                 And(all.Select(p => $"{Money.Format(p.BalanceEffect)} on {p.By.StationName}").ToList()) +
@@ -507,7 +507,7 @@ public static class SyncConflicts
             default:
                 // When every other side has the same rank as the one that stands, the later one in
                 // the log holds. Otherwise the sentence says the more restrictive one holds.
-                var agreed = others.All(o => UsersApart.Rank(o.Save.Record) == UsersApart.Rank(stands));
+                var agreed = apart.Others.All(o => UsersApart.Rank(o.Save.Record) == UsersApart.Rank(stands));
                 var standing = stands.Active
                     ? SetsPin(apart.Holds) ? $", with the PIN set on Register {apart.Holds.Save.Register.ToString(CultureInfo.InvariantCulture)}" : ", with the PIN they had before either change"
                     : string.Empty;
@@ -591,11 +591,11 @@ public static class SyncConflicts
         choices = [];
         if (take is not null)
         {
-            choices.Add(new(GiveUp, take, new ConflictEffect.SettleUserDispute(change.Listed, change.Counterpart, Give: true)));
+            choices.Add(new(GiveUp, take, new ConflictEffect.SettleUserDispute(change.Listed, change.Counterpart, Take: true)));
         }
         if (post is not null)
         {
-            choices.Add(new(KeepHere, state, new ConflictEffect.SettleUserDispute(change.Listed, change.Counterpart, Give: false)));
+            choices.Add(new(KeepHere, state, new ConflictEffect.SettleUserDispute(change.Listed, change.Counterpart, Take: false)));
         }
         // The weight is fixed at 1. This kind is never settled by a recorded answer, so it shows
         // for as long as the change is found.
@@ -737,7 +737,7 @@ public static class SyncConflicts
     {
         ArgumentNullException.ThrowIfNull(setAside);
         // The register is taken from the text before the first hyphen of the invoice number.
-        return new SyncConflict(ConflictKind.DuplicateInvoice, invoice, 1 + setAside.Count,
+        return new SyncConflict(ConflictKind.InvoiceTwice, invoice, 1 + setAside.Count,
             $"Invoice {invoice} written twice",
             $"Register {invoice.Split('-')[0]} wrote more than one sale numbered {invoice}: the first is kept, on every register; " +
                 $"{And(setAside)} {(setAside.Count == 1 ? "is" : "are")} kept in the log but counted in no total or report. No register does " +
@@ -760,7 +760,7 @@ public static class SyncConflicts
             "Counts it as accepted on every register; the vendor's Tax section stays as the acceptance saved it. The vendor portal is told, unless it was told already.", ConflictEffect.None);
         var refuse = new ConflictChoice("Turn the W-9 down",
             "Counts it as turned down on every register. The Tax section the acceptance saved stays on the vendor: change it on their form (F11 L) if it is not right. The vendor portal is told, unless it was told already.", ConflictEffect.None);
-        return new SyncConflict(ConflictKind.VendorTaxAnswer, first.SubmissionId, answers.Count,
+        return new SyncConflict(ConflictKind.W9Answer, first.SubmissionId, answers.Count,
             vendor + ": a W-9 from the vendor portal accepted on one register and turned down on the other",
             vendor + "'s W-9 was " + And(answers.Select(a => (a.Accepted ? "accepted" : "turned down") + " on Register " + a.Register.ToString(CultureInfo.InvariantCulture) + " by " + a.By).ToList()) +
                 ", on both registers, each without the other's records at the time (apart, or one did not answer in time). Accepting it saved its Tax section on the vendor; " +
@@ -792,7 +792,7 @@ public static class SyncConflicts
                 "Their checks are printed again once it is answered. " +
                 "A change not yet told to the vendor portal is told this answer; one told already keeps the answer it heard first.",
             new ConflictEffect.PutBackVendorDetails(first.VendorId, acceptDecision.Before, acceptDecision.Applied));
-        return new SyncConflict(ConflictKind.VendorChangeAnswer, first.RequestId, answers.Count,
+        return new SyncConflict(ConflictKind.ChangeAnswer, first.RequestId, answers.Count,
             vendor + ": a change from the vendor portal accepted on one register and turned down on the other",
             vendor + "'s change was " + And(answers.Select(a => (a.Accepted ? "accepted" : "turned down") + " on Register " + a.Register.ToString(CultureInfo.InvariantCulture) + " by " + a.By).ToList()) +
                 ", on both registers, each without the other's records at the time (apart, or one did not answer in time). Accepting it saved " +

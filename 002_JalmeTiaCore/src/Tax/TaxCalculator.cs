@@ -133,7 +133,7 @@ public static class TaxCalculator
         var (reason, note, rates) = setup.Treat(category.Id, new TaxLineFacts(line.Quantity, line.UnitPrice, line.Amount));
 
         // A rate set for the invoice stands in for the profile's rates on a taxed line.
-        if (rateOverride is { } invoiceRate && reason is TaxReason.Taxed or TaxReason.TaxedAboveThreshold)
+        if (rateOverride is { } invoiceRate && reason is TaxReason.Taxable or TaxReason.OwnRate)
         {
             rates = [new AppliedRate("INVOICE-RATE", "Rate set for this invoice", invoiceRate)];
         }

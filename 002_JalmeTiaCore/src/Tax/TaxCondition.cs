@@ -45,7 +45,7 @@ public sealed record UnitPriceThreshold(
         ArgumentNullException.ThrowIfNull(line);
         // For one Amount the two sides are exact complements: a price equal to Amount never counts
         // as below, so every price lands on exactly one side.
-        return Side == ThresholdSide.BelowOrEqual
+        return Side == ThresholdSide.Below
             ? line.NetUnitPrice <  Amount
             : line.NetUnitPrice >= Amount;
     }
@@ -54,7 +54,7 @@ public sealed record UnitPriceThreshold(
     /// This wording must follow the comparisons in AppliesTo, so a price equal to Amount reads as
     /// "or more".
     /// </summary>
-    public override string Describe() => Side == ThresholdSide.BelowOrEqual
+    public override string Describe() => Side == ThresholdSide.Below
         ? $"under {Money.Format(Amount)} each"
         : $"{Money.Format(Amount)} or more each";
 }

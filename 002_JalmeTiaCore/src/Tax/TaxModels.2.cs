@@ -15,10 +15,10 @@ public sealed record TaxLineResult(
     decimal? Tax)
 {
     /// <summary>
-    /// Only Standard and Reduced count as taxed; every other reason is treated as untaxed, whatever
+    /// Only Taxable and OwnRate count as taxed; every other reason is treated as untaxed, whatever
     /// Tax holds.
     /// </summary>
-    public bool IsTaxed => Reason is TaxReason.Standard or TaxReason.Reduced;
+    public bool IsTaxed => Reason is TaxReason.Taxable or TaxReason.OwnRate;
 }
 
 /// <summary>A taxing authority's receipt block: its rates, taxable base, and tax.</summary>

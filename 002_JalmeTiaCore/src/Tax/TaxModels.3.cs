@@ -5,16 +5,6 @@ using System.Text.Json.Serialization;
 
 namespace JalmeTia.Core.Tax;
 
-/// <summary>How the tax is rounded.</summary>
-public enum TaxRounding
-{
-    /// <summary>Round each line, then total.</summary>
-    PerLine,
-
-    /// <summary>Total all lines, rate once, round once.</summary>
-    PerInvoice,
-}
-
 /// <summary>
 /// An item's tax category. Exactly one applies per line. Exempt, zero-rated, and
 /// out-of-scope are distinct.
@@ -32,40 +22,7 @@ public enum TaxCategoryKind
 }
 
 /// <summary>
-/// Rate is optional; null means the category carries no rate of its own.
-/// </summary>
-public sealed record TaxCategory(string Id, string Name, TaxCategoryKind Kind, decimal? Rate = null)
-{
-    /// <summary>
-    /// Used whenever settings give no category list. None of these ids is "general", the default
-    /// DefaultCategoryId.
-    /// </summary>
-    public static readonly IReadOnlyList<TaxCategory> Defaults =
-    [
-        new TaxCategory("GT", "Taxable", TaxCategoryKind.Taxable),
-        new TaxCategory("XT", "Clothing under $110", TaxCategoryKind.Exempt),
-        new TaxCategory("ZR", "Zero-rated", TaxCategoryKind.ZeroRated),
-        new TaxCategory("NT", "Non-taxable", TaxCategoryKind.OutOfScope),
-    ];
-}
-
-/// <summary>
-/// One line's computed tax.
-/// </summary>
-public sealed record TaxLineResult(
-    Guid LineId,
-    string CategoryId,
-    decimal Taxable,
-    decimal Tax,
-    decimal Total);
-
-/// <summary>
-/// One tax authority's share of a tax result.
-/// </summary>
-public sealed record AuthorityTax(string AuthorityId, string AuthorityName, decimal Rate, decimal Tax);
-
-/// <summary>
-/// Output of <see cref="TaxEngine.Compute"/>. Immutable and storable.
+/// Output of <see cref="TaxCalculator.Calculate"/>. Immutable and storable.
 /// </summary>
 public sealed record TaxResult(
     string ProfileId,

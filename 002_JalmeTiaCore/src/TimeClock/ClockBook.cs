@@ -44,7 +44,7 @@ public sealed class ClockBook
         // user or the same vendor. The later save speaks for the group.
         Dictionary<Guid, Guid> alias = [];
         foreach (var group in
-            alive.Values.Where(x => x.Person.Kind == ClockPersonKind.TeamMember && x.Person.UserId is not null)
+            alive.Values.Where(x => x.Person.Kind == ClockPersonKind.User && x.Person.UserId is not null)
             .GroupBy(x => "u:" + x.Person.UserId!)
                 .Concat(
                         alive.Values.Where(x => x.Person.Kind == ClockPersonKind.Vendor)
@@ -87,7 +87,7 @@ public sealed class ClockBook
     public ClockPerson? Person(Guid id) => People.FirstOrDefault(p => p.Id == id);
 
     public ClockPerson? ForUser(string userId)
-        => People.FirstOrDefault(p => p.Kind == ClockPersonKind.TeamMember && p.UserId == userId);
+        => People.FirstOrDefault(p => p.Kind == ClockPersonKind.User && p.UserId == userId);
 
     public ClockPerson? ForVendor(Guid vendorId)
         => People.FirstOrDefault(p => p.Kind == ClockPersonKind.Vendor && p.VendorId == vendorId);

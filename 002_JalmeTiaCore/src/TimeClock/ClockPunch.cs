@@ -66,15 +66,15 @@ public sealed record ClockPunch(
         // required here.
         get
         {
-            // Void is treated as a correction here: it must point at the punch it cancels, like
-            // Correction does.
-            if (Source is PunchSource.Correction or PunchSource.Void && Corrects is null)
+            // Removed is treated as a correction here: it must point at the punch it cancels, like
+            // Changed does.
+            if (Source is PunchSource.Changed or PunchSource.Removed && Corrects is null)
                 return "A correction must name the punch it corrects.";
-            // Clock and Office punches stand as originals, so naming another punch would make Line
+            // Clock and Added punches stand as originals, so naming another punch would make Line
             // point at some other edge.
-            if (Source is PunchSource.Clock or PunchSource.Office && Corrects is not null)
+            if (Source is PunchSource.Clock or PunchSource.Added && Corrects is not null)
                 return "Only a correction names another punch.";
-            // ByAdmin covers every source but Clock, so Office, Correction and Void punches all
+            // ByAdmin covers every source but Clock, so Added, Changed and Removed punches all
             // need a non-blank reason.
             if (ByAdmin && string.IsNullOrWhiteSpace(Reason))
                 return "Say why: every added or corrected punch keeps its reason.";

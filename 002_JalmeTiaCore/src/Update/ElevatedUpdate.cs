@@ -247,7 +247,7 @@ public sealed class ElevatedUpdate
     private SafeFileHandle? OpenPlain(string name, out string why)
     {
         var path = Path.Combine(_options.UpdatesFolder, name);
-        SafeFileHandle handle;
+        SafeFileHandle? handle;
         try
         {
             // The opener returns null with its own reason when the path is not a plain file; that

@@ -13,37 +13,6 @@ public enum HandOverEnd
     NotFinished
 }
 
-/// <summary>Where the hand-over to the installer stands.</summary>
-public enum HandOverStage
-{
-    /// <summary>
-    /// The stages run in order from Requested through Checking to Installing or Refused.
-    /// </summary>
-    None,
-    Requested,
-    Checking,
-    Refused,
-    Installing,
-    Stopped,
-    Installed
-}
-
-/// <summary>The steps of the hand-over.</summary>
-public enum HandOverStep
-{
-    /// <summary>
-    /// Each step moves the hand-over from one HandOverStage to the next.
-    /// </summary>
-    Ask,
-    Take,
-    Refuse,
-    Start,
-    Finish,
-    GiveUp,
-    Say,
-    Drop
-}
-
 /// <summary>What the updater is asked to do.</summary>
 public enum UpdaterVerb
 {
@@ -97,7 +66,7 @@ public interface IUpdateOutcomeStore
     /// <summary>
     /// Read the outcome of the last update.
     /// </summary>
-    UpdateOutcome Read();
+    UpdateOutcome? Read();
 
     /// <summary>
     /// Write the outcome of the last update.
@@ -106,4 +75,4 @@ public interface IUpdateOutcomeStore
 }
 
 /// <summary>Opens a file plainly, saying why not when it cannot.</summary>
-public delegate SafeFileHandle PlainOpener(string path, out string problem);
+public delegate SafeFileHandle? PlainOpener(string path, out string problem);

@@ -60,11 +60,9 @@ public static class PortalWire
     {
         // Takes the later of the two orders; when they compare equal, access is used.
         var lowerOrUnknown = dealer.CompareTo(access) > 0 ? dealer : access;
-        var shifted = lowerOrUnknown;
         // Moves the lamport past every save already counted, so with lamport 40 and 3 saves the
         // wire order carries 43.
-        shifted.Lamport = lowerOrUnknown.Lamport + saves;
-        return shifted;
+        return lowerOrUnknown with { Lamport = lowerOrUnknown.Lamport + saves };
     }
 
     /// <summary>The bundle identity as ordered text: the generation prefix above

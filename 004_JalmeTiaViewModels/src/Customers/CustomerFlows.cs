@@ -50,7 +50,7 @@ public static class CustomerFlows
         ArgumentNullException.ThrowIfNull(services);
         // Nothing opens until clearance is granted; the granted result goes on to the form so the
         // save is recorded under it.
-        var authorized = await services.Authorization.RequireAsync(Permission.ManageCustomers, "Adding a customer");
+        var authorized = await services.Authorization.RequireAsync(Permission.Customers, "Adding a customer");
         if (!authorized.Granted) return null;
 
         var form = new CustomerFormViewModel(services, authorized, suggestedName: suggestedName);
@@ -65,7 +65,7 @@ public static class CustomerFlows
         ArgumentNullException.ThrowIfNull(customer);
 
         // The reason names only the customer number, so the request carries no name or tax ID.
-        var authorized = await services.Authorization.RequireAsync(Permission.ManageCustomers,
+        var authorized = await services.Authorization.RequireAsync(Permission.Customers,
             $"Editing customer {customer.Id}");
         if (!authorized.Granted) return null;
 

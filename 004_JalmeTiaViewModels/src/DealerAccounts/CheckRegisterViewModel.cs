@@ -176,8 +176,8 @@ public sealed class CheckRegisterViewModel : PrintedReportViewModel
         var shown = Period ?? Periods(Today)[0];
         var first = new PromptViewModel(
             DatesTitle,
-            prompt: "First day (for example 9/1 or 2026-09-01)",
-            initialText: shown.From.ToString("M/d/yyyy", CultureInfo.InvariantCulture),
+            label: "First day (for example 9/1 or 2026-09-01)",
+            text: shown.From.ToString("M/d/yyyy", CultureInfo.InvariantCulture),
             validate: text => DailyCloseViewModel.CheckDay(text, Today));
         if (!await Services.Dialogs.ShowAsync(first)
             || DailyCloseViewModel.ParseDay(first.Text, Today) is not { } from)
@@ -187,8 +187,8 @@ public sealed class CheckRegisterViewModel : PrintedReportViewModel
 
         var last = new PromptViewModel(
             DatesTitle,
-            prompt: "Last day, " + from.ToString("d MMM yyyy", CultureInfo.InvariantCulture) + " or after",
-            initialText: shown.To.ToString("M/d/yyyy", CultureInfo.InvariantCulture),
+            label: "Last day, " + from.ToString("d MMM yyyy", CultureInfo.InvariantCulture) + " or after",
+            text: shown.To.ToString("M/d/yyyy", CultureInfo.InvariantCulture),
             validate: text =>
                 DailyCloseViewModel.CheckDay(text, Today) is { } e ? e
                 : DailyCloseViewModel.ParseDay(text, Today) is { } d && d < from ? "The last day comes before the first."

@@ -600,7 +600,7 @@ public sealed partial class CheckRunViewModel : DialogViewModel
         {
             // The PIN check comes before any record, so a refusal leaves the register untouched.
             // The sync override reason travels with the request.
-            AuthorizationResult approval = await _services.Authorization.RequireAsync(Permission.IssueSalesVoucher, SyncGuard.Reason(what, overridden));
+            AuthorizationResult approval = await _services.Authorization.RequireAsync(Permission.DealerChecks, SyncGuard.Reason(what, overridden));
             if (!approval.Granted) { ActionMessage = approval.Refusal ?? "Not allowed."; ActionFailed = true; return; }
 
             CheckPlan plan;

@@ -36,7 +36,7 @@ public static class DealerAccountFlows
         }
         catch (Exception ex) when (ex is InvalidOperationException or ArgumentException)
         {
-            services.Log.Write("Vendor accounts", $"the rent run did not complete: {ex.Message}", success: false);
+            services.Log.Write("Vendor accounts", $"the rent run did not complete: {ex.Message}", succeeded: false);
             return 0;
         }
     }

@@ -183,7 +183,7 @@ public sealed partial class DealerAccountViewModel : PrintedReportViewModel
         // The PIN is asked only after the amount, the book and the number are known, so the
         // approval text names all three. A refusal ends the advance before anything is booked or
         // printed.
-        AuthorizationResult stamp = await Services.Authorization.RequireAsync(Permission.Advances,
+        AuthorizationResult stamp = await Services.Authorization.RequireAsync(Permission.DealerAccounts,
             string.Create(CultureInfo.InvariantCulture, $"Advance check {check} to {Dealer.Code} for {Money.Format(advance)}"));
         if (!stamp.Granted)
         {
@@ -310,7 +310,7 @@ public sealed partial class DealerAccountViewModel : PrintedReportViewModel
     /// Emailing a statement asks for the same permission as charges and reversals.
     /// </summary>
     protected override Func<string, Task<AuthorizationResult>>? EmailApproval =>
-        to => Services.Authorization.RequireAsync(Permission.Chargebacks, $"Email {Dealer.Code}'s statement to {to}");
+        to => Services.Authorization.RequireAsync(Permission.DealerAccounts, $"Email {Dealer.Code}'s statement to {to}");
     /// <summary>
     /// The subject uses the label from the most recent refresh, so it always names the period on
     /// screen.
@@ -360,7 +360,7 @@ public sealed partial class DealerAccountViewModel : PrintedReportViewModel
             Refresh();
             return;
         }
-        AuthorizationResult stamp = await Services.Authorization.RequireAsync(Permission.Chargebacks,
+        AuthorizationResult stamp = await Services.Authorization.RequireAsync(Permission.DealerAccounts,
             $"Post {what} of {Money.Format(entry.Amount)} on {Dealer.Code}");
         if (!stamp.Granted)
         {
@@ -414,7 +414,7 @@ public sealed partial class DealerAccountViewModel : PrintedReportViewModel
         {
             return;
         }
-        AuthorizationResult stamp = await Services.Authorization.RequireAsync(Permission.Chargebacks,
+        AuthorizationResult stamp = await Services.Authorization.RequireAsync(Permission.DealerAccounts,
             $"Reverse \"{chosen.Summary}\" on {Dealer.Code}");
         if (!stamp.Granted)
         {

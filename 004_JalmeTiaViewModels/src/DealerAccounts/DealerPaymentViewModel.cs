@@ -276,7 +276,7 @@ public sealed partial class DealerPaymentViewModel : DialogViewModel
         }
 
         // A manager signs off a vendor payment.
-        AuthorizationResult auth = await _s.Authorization.RequireAsync(Permission.DealerWithdrawal,
+        AuthorizationResult auth = await _s.Authorization.RequireAsync(Permission.DealerPayment,
             "Vendor payment of " + Core.Money.Format(amount) + " from " + Dealer.Code);
         if (!auth.Granted)
         {

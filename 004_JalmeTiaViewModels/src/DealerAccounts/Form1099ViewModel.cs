@@ -391,7 +391,7 @@ public sealed class Form1099ViewModel : PrintedReportViewModel
             return;
         }
 
-        AuthorizationResult auth = await Services.Authorization.RequireAsync(Permission.AccessSecrets,
+        AuthorizationResult auth = await Services.Authorization.RequireAsync(Permission.DealerTaxId,
             $"Show vendor {vendor.DealerCode}'s full tax ID on the {Year} 1099 payer's copy");
         // The full ID belongs on the payer's file copy only, so the screen moves there whatever
         // the PIN outcome. The old ID is dropped before the check so a refusal never leaves one
@@ -436,7 +436,7 @@ public sealed class Form1099ViewModel : PrintedReportViewModel
         }
 
         AuthorizationResult auth = await Services.Authorization.RequireAsync(
-            Permission.ConfigureStore,
+            Permission.DealerAccounts,
             $"Print and record vendor {vendor.DealerCode}'s {Current.FormName} for {Year}");
         if (!auth.Granted)
         {
@@ -464,7 +464,7 @@ public sealed class Form1099ViewModel : PrintedReportViewModel
     private async Task IssueAllAsync()
     {
         AuthorizationResult auth = await Services.Authorization.RequireAsync(
-            Permission.ConfigureStore,
+            Permission.DealerAccounts,
             $"Print and record the {Current.FormName}s for {Year}");
         if (!auth.Granted)
         {
@@ -627,7 +627,7 @@ public sealed class Form1099ViewModel : PrintedReportViewModel
     private async Task ExportFullAsync()
     {
         AuthorizationResult auth = await Services.Authorization.RequireAsync(
-            Permission.AccessSecrets, $"Save the {Year} 1099 CSV with the vendors' full tax IDs");
+            Permission.DealerTaxId, $"Save the {Year} 1099 CSV with the vendors' full tax IDs");
         if (!auth.Granted || !auth.AdminPinEntered)
         {
             ExportStatus = auth.Granted

@@ -251,7 +251,7 @@ public sealed class SettlementViewModel : PrintedReportViewModel
             var code = StatementCode;
             // Sending a vendor's statement by email needs the report permission; the approval
             // names both the vendor and the address. The summary asks for no approval here.
-            return code is null ? null : to => Services.Authorization.RequireAsync(Permission.PrintReports, $"Email {code}'s statement to {to}");
+            return code is null ? null : to => Services.Authorization.RequireAsync(Permission.DealerAccounts, $"Email {code}'s statement to {to}");
         }
     }
 
@@ -325,7 +325,7 @@ public sealed class SettlementViewModel : PrintedReportViewModel
         var title = $"Post the {Month.Name} settlement";
         // One PIN covers both the post and any sync override. The auth result goes into PostedBy,
         // so the postings name whoever approved them.
-        var auth = await Services.Authorization.RequireAsync(Permission.PrintReports, SyncGuard.Reason(title, gap.Bypassed));
+        var auth = await Services.Authorization.RequireAsync(Permission.DealerAccounts, SyncGuard.Reason(title, gap.Bypassed));
         if (!auth.Granted)
         {
             ActionMessage = auth.Refusal ?? "Not allowed.";

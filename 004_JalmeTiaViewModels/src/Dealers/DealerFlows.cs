@@ -135,7 +135,7 @@ public static class DealerFlows
     {
         ArgumentNullException.ThrowIfNull(services);
         // Adding and editing both ask for the same DealersManage permission.
-        var grant = await services.Authorization.RequireAsync(Permission.DealersManage, "Adding a vendor");
+        var grant = await services.Authorization.RequireAsync(Permission.Dealers, "Adding a vendor");
         if (!grant.Granted)
             return null;
 
@@ -151,7 +151,7 @@ public static class DealerFlows
     {
         ArgumentNullException.ThrowIfNull(services);
         ArgumentNullException.ThrowIfNull(dealer);
-        var grant = await services.Authorization.RequireAsync(Permission.DealersManage, $"Editing vendor {dealer.Code}");
+        var grant = await services.Authorization.RequireAsync(Permission.Dealers, $"Editing vendor {dealer.Code}");
         if (!grant.Granted)
             return null;
 

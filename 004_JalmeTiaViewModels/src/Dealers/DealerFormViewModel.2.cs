@@ -464,7 +464,7 @@ public sealed partial class DealerFormViewModel : DialogViewModel
             return;
         }
         var code = _existing!.Code;
-        var auth = await _s.Authorization.RequireAsync(Permission.RevealVendorTaxId,
+        var auth = await _s.Authorization.RequireAsync(Permission.DealerTaxId,
             "Showing vendor " + code + "'s full tax ID");
         if (!auth.Granted)
             return;   // cancelled
@@ -622,7 +622,7 @@ public sealed partial class DealerFormViewModel : DialogViewModel
         // A PIN already entered when the form opened covers every booth change. Otherwise each
         // change asks again.
         var auth = _auth.AdminPinEntered ? _auth
-            : await _s.Authorization.RequireAsync(Permission.RegisterMaintenance, reason);
+            : await _s.Authorization.RequireAsync(Permission.Dealers, reason);
         if (!auth.Granted)
         {
             SayBooth("Nothing was changed: booth changes need the admin PIN.", true);
@@ -700,7 +700,7 @@ public sealed partial class DealerFormViewModel : DialogViewModel
         }
         // Same rule as the reveal: an existing admin-PIN grant is reused; a new grant without the
         // PIN is refused.
-        var auth = _auth.AdminPinEntered ? _auth : await _s.Authorization.RequireAsync(Permission.RegisterMaintenance, "The vendor portal for " + dealer.Code);
+        var auth = _auth.AdminPinEntered ? _auth : await _s.Authorization.RequireAsync(Permission.Dealers, "The vendor portal for " + dealer.Code);
         if (!auth.Granted)
             return;   // declined
         if (!auth.AdminPinEntered)

@@ -382,7 +382,7 @@ public static class VendorPortalFlows
             }
             // The authorization is asked for after the confirmation, so a manager sees the change
             // before entering a PIN.
-            var auth = await services.Authorization.RequireAsync(Permission.DealerMaintenance, (accept ? "Accepting" : "Turning down") + " " + (vendor?.Code ?? "a vendor") + "'s change from the vendor portal");
+            var auth = await services.Authorization.RequireAsync(Permission.Dealers, (accept ? "Accepting" : "Turning down") + " " + (vendor?.Code ?? "a vendor") + "'s change from the vendor portal");
             if (!auth.Granted)
             {
                 return;
@@ -450,7 +450,7 @@ public static class VendorPortalFlows
             return;
         }
         // Accepting needs the tax permission; turning down needs only vendor maintenance.
-        var auth = await services.Authorization.RequireAsync(accept ? Permission.DealerTaxInfo : Permission.DealerMaintenance, (accept ? "Accepting" : "Turning down") + " " + (vendor?.Code ?? w9.VendorCode) + "'s W-9 from the vendor portal");
+        var auth = await services.Authorization.RequireAsync(accept ? Permission.DealerTaxId : Permission.Dealers, (accept ? "Accepting" : "Turning down") + " " + (vendor?.Code ?? w9.VendorCode) + "'s W-9 from the vendor portal");
         if (!auth.Granted)
         {
             return;

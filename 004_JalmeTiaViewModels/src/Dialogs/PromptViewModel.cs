@@ -5,7 +5,7 @@ using JalmeTia.ViewModels.Infrastructure;
 
 namespace JalmeTia.ViewModels.Dialogs;
 
-public sealed class PromptViewModel(string title, string label, string text,
+public sealed partial class PromptViewModel(string title, string label, string text = "",
     Func<string, string?>? validate = null, string? acceptLabel = null,
     bool refuseCardNumbers = true, DialogBranding? branding = null, string? heading = null) : DialogViewModel
 {

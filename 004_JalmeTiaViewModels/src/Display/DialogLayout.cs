@@ -154,24 +154,24 @@ public static class DialogLayout
             DialogKind.Help => new(W(1200), H(820),
                 MinW(640), MinH(420), maxW, maxH, true, below),
             DialogKind.FormBesideMoney => new(W(980), double.NaN,
-                0, 0, maxW, maxH, honourWidth: false, below),
+                0, 0, maxW, maxH, Resizable: false, below),
             DialogKind.Tenders => new(W(System.Math.Max(designWidth, 760)), double.NaN,
-                0, 0, maxW, maxH, honourWidth: false, below),
+                0, 0, maxW, maxH, Resizable: false, below),
             DialogKind.Reports => new(W(System.Math.Max(designWidth, 1180)), double.NaN,
-                0, 0, maxW, System.Math.Min(H(ReportsMaxHeight), maxH), honourWidth: false, below),
+                0, 0, maxW, System.Math.Min(H(ReportsMaxHeight), maxH), Resizable: false, below),
             DialogKind.DealerForm => new(W(940), double.NaN,
-                0, 0, maxW, maxH, honourWidth: false, below),
+                0, 0, maxW, maxH, Resizable: false, below),
             DialogKind.ReportIssue => new(W(860), H(680),
-                0, 0, maxW, maxH, honourWidth: true, below),
+                0, 0, maxW, maxH, Resizable: true, below),
             DialogKind.Issues => new(W(1200), H(800),
                 MinW(640), MinH(420), maxW, maxH, true, below),
             DialogKind.Setup => new(W(780), double.NaN,
-                0, 0, maxW, maxH, honourWidth: false, below),
+                0, 0, maxW, maxH, Resizable: false, below),
             DialogKind.SetupThemed => new(W(940), double.NaN,
-                0, 0, maxW, maxH, honourWidth: false, below),
+                0, 0, maxW, maxH, Resizable: false, below),
             _ => new(double.NaN, double.NaN,
                 0, 0, System.Math.Min(760 * scale * grow, maxW), maxH,
-                honourWidth: false, below)
+                Resizable: false, below)
         };
     }
 

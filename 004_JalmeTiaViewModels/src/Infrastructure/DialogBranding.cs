@@ -4,11 +4,11 @@ using System.Linq;
 namespace JalmeTia.ViewModels.Infrastructure;
 
 /// <summary>
-/// What one dialog asks of its host's brand: the strapped head (<see cref="Eyebrow"/> ·
-/// <see cref="Heading"/> · <see cref="Intro"/>), the <see cref="Hint"/>, and the
+/// What one dialog asks of its host's brand: the strapped head (<see cref="Title"/> ·
+/// <see cref="Label"/> · <see cref="Intro"/>), the <see cref="Hint"/>, and the
 /// register <see cref="Steps"/>, numbered in <see cref="StepRows"/>.
 /// </summary>
-public sealed record DialogBranding(string Eyebrow, string Heading, string Intro, string Hint, IReadOnlyList<BrandStep>? Steps = null)
+public sealed record DialogBranding(string Title, string Label, string Intro, string Hint, IReadOnlyList<BrandStep>? Steps = null)
 {
     /// <summary>The steps, each with its place counted from one.</summary>
     public IReadOnlyList<BrandStepRow> StepRows { get; } =

@@ -186,7 +186,7 @@ public sealed class LayawayViewModel : PrintedReportViewModel
                 return;
             // The admin PIN is asked only after a reason is given, so a declined prompt never asks
             // for authorization.
-            var authorization = await Services.Authorization.RequireAsync(Permission.CancelLayaway, "Cancel layaway " + Layaway.Opened.Code);
+            var authorization = await Services.Authorization.RequireAsync(Permission.LayawayCancel, "Cancel layaway " + Layaway.Opened.Code);
             if (!authorization.Granted)
             {
                 ActionMessage = authorization.Refusal ?? "Not allowed.";

@@ -138,7 +138,7 @@ public sealed partial class EndOfDayViewModel : PrintedReportViewModel
         var reason = prompt.Text.Trim();
 
         var authorization = await Services.Authorization.RequireAsync(
-            Security.Permission.ReopenEndOfDay,
+            Security.Permission.ReopenDay,
             string.Create(CultureInfo.InvariantCulture, $"Reopen {Day:ddd d MMM yyyy}, closed by End of Day"));
         if (!authorization.Granted)
             return;

@@ -73,7 +73,7 @@ public sealed partial class OneVendorAuditViewModel : PrintedReportViewModel
 
     /// <summary>Authority asked for on the Email button: sending a vendor's own account statement straight off this form.</summary>
     protected override Func<string, Task<AuthorizationResult>> EmailApproval =>
-        to => Services.Authorization.RequireAsync(Permission.SendReportsByEmail, "Email " + Dealer.Code + "'s vendor audit to " + to);
+        to => Services.Authorization.RequireAsync(Permission.DealerAccounts, "Email " + Dealer.Code + "'s vendor audit to " + to);
 
     /// <inheritdoc />
     protected override string EmailSubject =>

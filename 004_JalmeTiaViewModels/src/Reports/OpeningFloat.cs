@@ -71,7 +71,7 @@ public static class OpeningFloat
             return DrawerCount.Failed(problem);
         }
 
-        AuthorizationResult sign = await services.Authorization.RequireAsync(Permission.ApproveOpeningFloat, "Sign the opening float");
+        AuthorizationResult sign = await services.Authorization.RequireAsync(Permission.OpeningFloat, "Sign the opening float");
         if (!sign.Allowed)
         {
             return DrawerCount.Failed("No one with the right to sign the opening float stood up.");

@@ -84,7 +84,7 @@ public sealed partial class VendorAuditViewModel : DialogViewModel
 
     /// <summary>Asks for the right to email the audit to the given address(es).</summary>
     public Func<string, Task<JalmeTia.Core.Security.AuthorizationResult>> EmailApproval =>
-        to => _s.Authorization.RequireAsync(JalmeTia.Core.Security.Permission.EmailReport, "Email the vendor audit to " + to);
+        to => _s.Authorization.RequireAsync(JalmeTia.Core.Security.Permission.DealerAccounts, "Email the vendor audit to " + to);
 
     /// <summary>One line over the list: the stretch, the sales, the returns, the vendors and what they are owed.</summary>
     public string Summary =>

@@ -259,7 +259,7 @@ public sealed partial class VoidSaleViewModel : DialogViewModel
         if (reason is not null) { Refused(reason); return; }
         if (_auth is null)
         {
-            var auth = await _s.Authorization.RequireAsync(Permission.TransactionsVoid,
+            var auth = await _s.Authorization.RequireAsync(Permission.VoidSale,
                 $"Void invoice {Sale.Number}: {Money.Format(Plan.RefundDue)} back, every tender the way it came");
             if (!auth.Granted) { Refused(auth.Refusal ?? "Not allowed."); return; }
             _auth = auth;
@@ -501,7 +501,7 @@ public sealed partial class VoidSaleViewModel : DialogViewModel
         }
         if (_auth is null)
         {
-            var auth = await _s.Authorization.RequireAsync(Permission.TransactionsVoid,
+            var auth = await _s.Authorization.RequireAsync(Permission.VoidSale,
                 $"Record the card money that came back on invoice {Sale.Number} - the void cannot go on: {stopped}");
             if (!auth.Granted) { Refused(auth.Refusal ?? "Not allowed."); return; }
             _auth = auth;
@@ -572,7 +572,7 @@ public sealed partial class VoidSaleViewModel : DialogViewModel
     {
         var card = Cards.FirstOrDefault(ShownBackOffered);
         if (card is null) return;
-        var auth = await _s.Authorization.RequireAsync(Permission.TransactionsVoid,
+        var auth = await _s.Authorization.RequireAsync(Permission.VoidSale,
             $"Record {card.Card.Label} as given back on invoice {Sale.Number}: the card terminal shows it voided or refunded");
         if (!auth.Granted) { Refused(auth.Refusal ?? "Not allowed."); return; }
         var charged = card.Card.Card;
@@ -670,7 +670,7 @@ public sealed partial class VoidSaleViewModel : DialogViewModel
     private async Task CheckInCashAsync()
     {
         // Handing the check back or giving cash instead: either change takes the admin PIN.
-        var auth = await _s.Authorization.RequireAsync(Permission.TransactionsVoid,
+        var auth = await _s.Authorization.RequireAsync(Permission.VoidSale,
             CheckInCash ? $"Hand the customer's check back on the void of invoice {Sale.Number}, not cash"
                         : $"Give the customer's check back in cash on the void of invoice {Sale.Number}");
         if (!auth.Granted) { Refused(auth.Refusal ?? "Not allowed."); return; }
@@ -687,7 +687,7 @@ public sealed partial class VoidSaleViewModel : DialogViewModel
     {
         if (Cards.FirstOrDefault(InCashOffered) is not { } card) return;
         var money = -VoidPlan.InCash(card.Card).Amount;
-        var auth = await _s.Authorization.RequireAsync(Permission.TransactionsVoid,
+        var auth = await _s.Authorization.RequireAsync(Permission.VoidSale,
             $"Give back {card.Card.Label}'s {Money.Format(money)} in cash on the void of invoice {Sale.Number}");
         if (!auth.Granted) { Refused(auth.Refusal ?? "Not allowed."); return; }
         card.GoesBackInCash();

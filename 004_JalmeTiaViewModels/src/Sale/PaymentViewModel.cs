@@ -1275,7 +1275,7 @@ public sealed partial class PaymentViewModel : ObservableObject
             {
                 return;
             }
-            var authorization = await _services.Authorization.RequireAsync(Permission.Override,
+            var authorization = await _services.Authorization.RequireAsync(Permission.Void,
                 $"Override the unresolved void of {card.Masked} {Money.Format(card.Amount)}: the card terminal shows it " +
                 (stillCharged ? "still charged" : "not charged"));
             if (!authorization.Granted)

@@ -277,7 +277,7 @@ public sealed partial class SaleViewModel : ObservableObject
         if (!await _s.Dialogs.ShowAsync(ask)) { FocusRequested?.Invoke(this, EntryField.Dealer); return; }
         // The confirmation comes first and the admin PIN second, so a cashier who backs out is
         // never asked for a PIN.
-        AuthorizationResult adminPin = await _s.Authorization.RequireAsync(Permission.ManageSettings,
+        AuthorizationResult adminPin = await _s.Authorization.RequireAsync(Permission.DeactivateTerminal,
             join ? "Start this computer over and join the shop again as a new register" : "Start this computer over");
         if (!adminPin.Granted) { FocusRequested?.Invoke(this, EntryField.Dealer); return; }
         string saidWhat;

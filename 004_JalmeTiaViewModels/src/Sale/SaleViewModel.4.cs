@@ -508,7 +508,7 @@ public sealed partial class SaleViewModel
     /// licence afterwards when idle, then follows up on float, roll-back and
     /// update offers.
     /// </summary>
-    private async Task WorkAsync(Func<Task> work, Action? then = null)
+    private async Task WorkAsync(Func<Task> work, Action? afterwards = null)
     {
         _workOpen++;
         try
@@ -525,7 +525,7 @@ public sealed partial class SaleViewModel
 
         // The follow-ups run only after a successful piece of work; an exception skips them and
         // reaches the caller.
-        then?.Invoke();
+        afterwards?.Invoke();
         FollowFloat();
         FollowRestoreIfIdle();
         // Offered last, once float and roll-back have had their turn, because IdleForUpdate

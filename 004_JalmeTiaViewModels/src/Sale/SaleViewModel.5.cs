@@ -362,7 +362,7 @@ public sealed partial class SaleViewModel : ObservableObject
         // moves to the discount for editing.
         if (line.HasDollarDiscount)
         {
-            var authorization = await _s.Authorization.RequireAsync(Permission.DiscountLine, $"{Money.Format(line.DiscountOff)} off {line.DealerCode} {line.Description}");
+            var authorization = await _s.Authorization.RequireAsync(Permission.DollarDiscount, $"{Money.Format(line.DiscountOff)} off {line.DealerCode} {line.Description}");
             if (!authorization.Granted)
             {
                 SetEntryMessage(DollarsRefused(authorization), true);

@@ -38,7 +38,7 @@ private async Task EditLineAsync()
             // is replaced without asking for the PIN again.
             if (line is not null && line.HasDollarDiscount && line.DiscountApproval is null)
             {
-                var granted = await _s.Authorization.RequireAsync(Permission.ChangeDiscounts,
+                var granted = await _s.Authorization.RequireAsync(Permission.DollarDiscount,
                     $"{Money.Format(line.DiscountOff)} off {line.DealerCode} {line.Description}");
                 if (!granted.Granted)
                 {
@@ -104,7 +104,7 @@ private async Task StoreDiscountAsync()
         if (dollars == 0m) _invoice.SetStoreDiscountAmount(0m);
         else
         {
-            var granted = await _s.Authorization.RequireAsync(Permission.ChangeDiscounts,
+            var granted = await _s.Authorization.RequireAsync(Permission.DollarDiscount,
                 Money.Format(dollars) + " off the whole sale");
             // A null result counts as a refusal, so the discount stays as it was and nothing is
             // logged.
@@ -117,7 +117,7 @@ private async Task StoreDiscountAsync()
         }
     }
     // Clearing the amount ($0) needs no PIN; setting a percentage is the permission's to say yes to.
-    else if ((await _s.Authorization.RequireAsync(Permission.ApplyStoreDiscount,
+    else if ((await _s.Authorization.RequireAsync(Permission.StoreDiscount,
         "Store discount of " + prompt.Text.Trim() + "%")).Granted)
         _invoice.SetStoreDiscount(pct);
     RefreshAll();
@@ -136,7 +136,7 @@ private async Task TaxRateAsync()
     // Typing the rate already on the invoice needs no permission and only sets it again.
     if (gave && pct != _invoice.TaxRatePercent)
     {
-        var granted = await _s.Authorization.RequireAsync(Permission.ChangeTaxRates,
+        var granted = await _s.Authorization.RequireAsync(Permission.TaxOverride,
             $"Tax rate {prompt.Text.Trim()}% for this invoice");
         gave = granted.Granted;
     }
@@ -204,7 +204,7 @@ private async Task VoidAsync()
     {
         var keepIt = new ConfirmViewModel("Clear transaction (F8)",
             $"Clear this transaction of {TotalText}? This register is no longer active: nothing is sold and nothing is recorded here. Ring it up on another register.",
-            "Clear transaction", DestructiveConfirm: true, CancelText: "No");
+            "Clear transaction", destructive: true, noLabel: "No");
         // On a register that is no longer active the cart is only dropped: no void is recorded,
         // and no PIN is asked for.
         if (await _s.Dialogs.ShowAsync(keepIt)) { StartNewSale(); SetEntryMessage("Transaction cleared; nothing was recorded on this register.", false); }
@@ -214,12 +214,12 @@ private async Task VoidAsync()
     }
     var confirm = new ConfirmViewModel("Clear cart (F8)",
         $"Clear the whole cart of {TotalText}? Nothing is sold; it is recorded as cancelled and cannot be recalled.",
-        "Clear cart", DestructiveConfirm: true, CancelText: "No");
+        "Clear cart", destructive: true, noLabel: "No");
     var goAhead = await _s.Dialogs.ShowAsync(confirm);
     AuthorizationResult? auth = null;
     if (goAhead)
     {
-        auth = await _s.Authorization.RequireAsync(Permission.VoidTransaction,
+        auth = await _s.Authorization.RequireAsync(Permission.Void,
             $"Cancel this transaction of {TotalText}");
         // A null result from the PIN prompt is treated as a refusal.
         goAhead = auth is not null && auth.Granted;
@@ -383,7 +383,7 @@ private async Task QuitAsync()
     // asking.
     if (!_invoice.IsEmpty && Payment?.IsComplete != true && IsReadOnly)
     {
-        var asked = new ConfirmViewModel("Quit (Ctrl-Q)", $"A sale of {TotalText} is on screen. This register is no longer active: nothing is sold and nothing is recorded here. Ring it up on another register. Quit?", "Quit", DestructiveConfirm: true, CancelText: "No");
+        var asked = new ConfirmViewModel("Quit (Ctrl-Q)", $"A sale of {TotalText} is on screen. This register is no longer active: nothing is sold and nothing is recorded here. Ring it up on another register. Quit?", "Quit", destructive: true, noLabel: "No");
         if (!await _s.Dialogs.ShowAsync(asked)) return;
 
         QuitRequested?.Invoke(this, EventArgs.Empty);
@@ -403,7 +403,7 @@ private async Task<bool> ForfeitCartAsync(string title, string verb)
     {
         var asked = new ConfirmViewModel(title, $"A sale of {TotalText} is on screen. This register is no longer active: nothing is sold and nothing is recorded here. " +
             $"Ring it up on another register. Clear it and {verb}?",
-            "Clear it and " + verb, DestructiveConfirm: true, CancelText: "Return to it");
+            "Clear it and " + verb, destructive: true, noLabel: "Return to it");
         if (!await _s.Dialogs.ShowAsync(asked)) return false;
 
         StartNewSale();
@@ -412,12 +412,12 @@ private async Task<bool> ForfeitCartAsync(string title, string verb)
     var confirm = new ConfirmViewModel(title,
         $"A sale of {TotalText} ({ItemCountText}) is in progress. Return to it, or forfeit the cart and {verb}? " +
         "Forfeiting records it as cancelled; Alt-F2 Save Cart keeps it instead.",
-        "Forfeit the cart and " + verb, DestructiveConfirm: true, CancelText: "Return to it");
+        "Forfeit the cart and " + verb, destructive: true, noLabel: "Return to it");
     var goAhead = await _s.Dialogs.ShowAsync(confirm);
     AuthorizationResult? auth = null;
     if (goAhead)
     {
-        auth = await _s.Authorization.RequireAsync(Permission.VoidTransaction,
+        auth = await _s.Authorization.RequireAsync(Permission.Void,
             $"{title}: forfeiting this transaction of {TotalText}");
         goAhead = auth is not null && auth.Granted;
     }

@@ -538,7 +538,7 @@ public sealed class UnresolvedCardAttempts
             return "No card attempt is unresolved on another register for this sale.";
         var open = elsewhere[0];
         var on = $"Register {open.Register.ToString(System.Globalization.CultureInfo.InvariantCulture)}";
-        AuthorizationResult permission = await services.Authorization.RequireAsync(Permission.ApplyDiscountOverMaximum,
+        AuthorizationResult permission = await services.Authorization.RequireAsync(Permission.Void,
             $"Override {on}'s unresolved card attempt {open.Said}: {on}'s card terminal shows it did not go through");
         if (!permission.Granted)
             return permission.Refusal ?? "Not allowed.";
@@ -676,7 +676,7 @@ public sealed class UnresolvedCardAttempts
             ? $"Clear the card charged on no sale ({open.Said}): it was voided on the card terminal"
             : $"Override the unresolved card attempt {open.Said}: the card terminal's last transaction shows it did not go through";
         permission = await services.Authorization.RequireAsync(
-            Permission.ApplyDiscountOverMaximum,
+            Permission.Void,
             reason);
 
         if (!permission.Granted)

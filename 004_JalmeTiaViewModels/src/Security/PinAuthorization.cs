@@ -121,8 +121,8 @@ public sealed class PinAuthorization : IAuthorization, ICashierSignIn
                     $"{(string.IsNullOrWhiteSpace(reason) ? SecuritySettings.Describe(permission) : reason)} - needs {(_vault.SharedAdminPinMode ? "the" : "an")} admin PIN.",
                     pin =>
                     {
-                        var check = _vault.CheckAdmin(pin, permission == Permission.OpenSettings,
-                            permission == Permission.OpenSettings ? "the admin PIN for Settings" : PinPrompt.AdminFor(permission));
+                        var check = _vault.CheckAdmin(pin, permission == Permission.Settings,
+                            permission == Permission.Settings ? "the admin PIN for Settings" : PinPrompt.AdminFor(permission));
                         // Keeps the last correct admin; a wrong try after a right one does not
                         // clear it.
                         admin = check.IsCorrect ? check.Who : admin;

@@ -283,7 +283,7 @@ public sealed partial class BackupSectionViewModel : SettingsSectionViewModel, I
         var removed = Removed();
         if (removed)
         {
-            var auth = await _authorization.RequireAsync(Permission.RemovedWork,
+            var auth = await _authorization.RequireAsync(Permission.BackupRestore,
                 "Backing up a register that can't sell");
             if (!auth.Granted)
             {
@@ -362,7 +362,7 @@ public sealed partial class BackupSectionViewModel : SettingsSectionViewModel, I
     /// a popup, which can also print it; the answer marks the key kept.</summary>
     private async Task ShowRecoveryKeyAsync()
     {
-        var auth = await _authorization.RequireAsync(Permission.RemovedWork, "Show the recovery key");
+        var auth = await _authorization.RequireAsync(Permission.BackupRestore, "Show the recovery key");
         if (!auth.Granted)
         {
             Message = "The recovery key was not shown: the admin PIN was not given.";
@@ -444,7 +444,7 @@ public sealed partial class BackupSectionViewModel : SettingsSectionViewModel, I
     /// Admin-PIN-gated and recorded in the security log; the site's answer is shown.</summary>
     private async Task LockForOwnerAsync()
     {
-        var auth = await _authorization.RequireAsync(Permission.RemovedWork, LockForOwnerTitle);
+        var auth = await _authorization.RequireAsync(Permission.BackupRestore, LockForOwnerTitle);
         if (!auth.Granted)
         {
             Message = "Not set up: the admin PIN was not given.";
@@ -499,7 +499,7 @@ public sealed partial class BackupSectionViewModel : SettingsSectionViewModel, I
                       "write it down.";
             return false;
         }
-        var auth = await _authorization.RequireAsync(Permission.RemovedWork, "Print the recovery key");
+        var auth = await _authorization.RequireAsync(Permission.BackupRestore, "Print the recovery key");
         if (!auth.Granted)
         {
             Message = "The recovery key was not printed: the admin PIN was not given.";
@@ -541,7 +541,7 @@ public sealed partial class BackupSectionViewModel : SettingsSectionViewModel, I
             Message = "This register has no records to export.";
             return;
         }
-        var auth = await _authorization.RequireAsync(Permission.RemovedWork, "Export the shop's records");
+        var auth = await _authorization.RequireAsync(Permission.BackupRestore, "Export the shop's records");
         if (!auth.Granted)
         {
             Message = "No records were exported: the admin PIN was not given.";

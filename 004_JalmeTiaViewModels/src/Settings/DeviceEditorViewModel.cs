@@ -210,7 +210,7 @@ public sealed partial class DeviceEditorViewModel : ObservableObject
 
     /// <summary>
     /// Asked for when the drawer test runs against a locked register: opening a
-    /// drawer is <see cref="Permission.OpenDrawer"/>. Without it, a locked register's
+    /// drawer is <see cref="Permission.DrawerTest"/>. Without it, a locked register's
     /// drawer is not opened.
     /// </summary>
     public Func<Permission, string, Task<AuthorizationResult>>? Authorize { get; set; }
@@ -383,7 +383,7 @@ public sealed partial class DeviceEditorViewModel : ObservableObject
                 return;
             }
 
-            var ok = await Authorize(Permission.OpenDrawer, "Opening the cash drawer to test it");
+            var ok = await Authorize(Permission.DrawerTest, "Opening the cash drawer to test it");
             if (!ok.Granted)
             {
                 TestResult = "Not opened: " + ok.Refusal;

@@ -515,7 +515,7 @@ public sealed partial class RegistersSectionViewModel : SettingsSectionViewModel
 
         var dialog = new RollKeyViewModel(rolls.Status());
         if (!await _s.Dialogs.ShowAsync(dialog)) return;
-        AuthorizationResult by = await _s.Authorization.RequireAsync(Permission.DaySettings, "Change the lock on the shop's private data");
+        AuthorizationResult by = await _s.Authorization.RequireAsync(Permission.Registers, "Change the lock on the shop's private data");
         if (!by.Granted) { Message = "The lock on the shop's private data was not changed: the admin PIN was not given."; return; }
         // The reason recorded names the admin who gave the PIN, followed by the trimmed text from
         // the dialog.
@@ -533,7 +533,7 @@ public sealed partial class RegistersSectionViewModel : SettingsSectionViewModel
             row.Name == "-" ? string.Empty : row.Name,
             name => NameProblem(name) ?? _s.Registers.Current().NameTaken(name, [row.Number]));
         if (!await _s.Dialogs.ShowAsync(prompt)) return;
-        AuthorizationResult authorised = await _s.Authorization.RequireAsync(Permission.DaySettings, "Rename " + label);
+        AuthorizationResult authorised = await _s.Authorization.RequireAsync(Permission.Registers, "Rename " + label);
         if (!authorised.Granted) { Message = "Nothing was renamed: the admin PIN was not given."; return; }
 
         try
@@ -591,7 +591,7 @@ public sealed partial class RegistersSectionViewModel : SettingsSectionViewModel
 
     Task<AuthorizationResult> RequireAdminAsync(string why)
     {
-        return _s.Authorization.RequireAsync(Permission.DaySettings, why);
+        return _s.Authorization.RequireAsync(Permission.Registers, why);
     }
 
     DateTimeOffset ClockNow()

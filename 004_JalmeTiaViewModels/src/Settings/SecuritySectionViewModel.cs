@@ -170,7 +170,7 @@ public sealed partial class SecuritySectionViewModel : SettingsSectionViewModel
     public IReadOnlyList<PermissionChoice> Choices { get; }
 
     /// <summary>Refunds get their own line, with what it does spelled out.</summary>
-    public PermissionChoice RefundChoice => Choices.Single(c => c.Permission is Permission.TakeMoneyBack);
+    public PermissionChoice RefundChoice => Choices.Single(c => c.Permission is Permission.Refund);
 
     [ObservableProperty, NotifyCanExecuteChangedFor(nameof(UserPinCommand)),
      NotifyCanExecuteChangedFor(nameof(RenameUserCommand)), NotifyCanExecuteChangedFor(nameof(ToggleUserCommand)),
@@ -295,7 +295,7 @@ public sealed partial class SecuritySectionViewModel : SettingsSectionViewModel
             : _vault.Users.Any(u => string.Equals(u.Name, t.Trim(), StringComparison.CurrentCultureIgnoreCase))
                 ? "There is already a user with that name." : null;
         var name = new PromptViewModel("Add " + what, "The user's name, as the register should show it:",
-            string.Empty, freeName, allowEmpty: true);
+            string.Empty, freeName);
         // The name is asked for before the admin PIN, so the approval sentence can name the new
         // user. Cancelling either dialog adds nothing.
         if (!await _dialogs.ShowAsync(name) || !await ApprovedAsync("Add " + name.Text.Trim() + " as " + what)) return;
@@ -349,7 +349,7 @@ public sealed partial class SecuritySectionViewModel : SettingsSectionViewModel
     {
         UserInfo? user = SelectedUser;
         var name = new PromptViewModel("Rename user", "Name:", user?.Name ?? string.Empty,
-            t => string.IsNullOrWhiteSpace(t) ? "Type a name." : null, allowEmpty: true);
+            t => string.IsNullOrWhiteSpace(t) ? "Type a name." : null);
         if (user is not null && await _dialogs.ShowAsync(name) && await ApprovedAsync("Rename " + user.Name + " to " + name.Text.Trim()))
         {
             // Store returns the vault's reason on failure, and that reason replaces the success

@@ -85,7 +85,7 @@ public static class SettingsFlow
                                "computer once; if it still says this, the key will not open on this computer " +
                                "however often it is restarted - the data may have come from another computer - " +
                                "and the shop's key has to be brought back from a backup or from the other " +
-                               "register: ask Jordan Blake.", IsProblem: true)]
+                               "register: ask Jordan Blake.", Warning: true)]
                         : Array.Empty<StatusLine>()),
                     ..LinkStatusLines.Lines(s.LinkStatus is null
                             ? null
@@ -254,10 +254,10 @@ public static class SettingsFlow
         /* A locked or read-only open gets the unlock prompt through the screen's own command; an open that is
          * already allowed gets none. */
         return readOnly is not null
-            ? new SettingsViewModel(tileOrder, () => s.Authorization.RequireAsync(Permission.SystemSettings, "Unlocking Settings"), s.Clock,
+            ? new SettingsViewModel(tileOrder, () => s.Authorization.RequireAsync(Permission.Settings, "Unlocking Settings"), s.Clock,
                 readOnly)
             : locked
-                ? new SettingsViewModel(tileOrder, () => s.Authorization.RequireAsync(Permission.SystemSettings, "Unlocking Settings"), s.Clock)
+                ? new SettingsViewModel(tileOrder, () => s.Authorization.RequireAsync(Permission.Settings, "Unlocking Settings"), s.Clock)
                 : new SettingsViewModel(tileOrder);
     }
 

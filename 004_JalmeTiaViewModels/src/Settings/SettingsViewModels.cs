@@ -90,7 +90,7 @@ public sealed partial class PermissionChoice : ObservableObject
     {
         Permission = permission;
         Label = SecuritySettings.Describe(permission)
-            + (permission == Permission.ApproveReturns ? " (returns)" : string.Empty)
+            + (permission == Permission.Refund ? " (returns)" : string.Empty)
             + (SecuritySettings.Default.AdminPinFor.Contains(permission)
                 ? " - on by default"
                 : " - off by default");

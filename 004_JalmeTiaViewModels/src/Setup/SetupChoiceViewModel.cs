@@ -153,10 +153,10 @@ public sealed partial class SetupChoiceViewModel : DialogViewModel
 
     // The rail title, heading, summary and footnote of this dialog.
     public override DialogBranding Branding { get; } = new(
-        RailTitle: "First run",
-        RailHeading: "Set up this register",
-        RailSummary: "This computer has no register data yet. Choose what it's for, and we'll walk you through the rest.",
-        RailFooter: "Press 1 to 4, or use Up and Down and Enter. Esc closes the program.");
+        Title: "First run",
+        Label: "Set up this register",
+        Intro: "This computer has no register data yet. Choose what it's for, and we'll walk you through the rest.",
+        Hint: "Press 1 to 4, or use Up and Down and Enter. Esc closes the program.");
 
     // Digits, arrows, Tab, Enter and Esc; the update key, when there is one, is kept off the rail.
     protected override IReadOnlyList<RailAction> BuildActions()

@@ -127,7 +127,7 @@ public sealed class StoredValueReportViewModel : PrintedReportViewModel
         var prompt = new PromptViewModel(
             title,
             "Scan or type the gift card's code:",
-            confirm: t =>
+            validate: t =>
             {
                 // The prompt stays open while the read returns a note; a null note lets the code
                 // through.
@@ -214,7 +214,7 @@ public sealed class StoredValueReportViewModel : PrintedReportViewModel
         // The prompt names the amount and the customer, so the manager sees exactly what the PIN
         // approves.
         var grant = await Services.Authorization.RequireAsync(
-            JalmeTia.Core.Security.Permission.ManageAccounts,
+            JalmeTia.Core.Security.Permission.StoredValue,
             "Issue " + JalmeTia.Core.Money.Format(entry.Amount) + " store credit to " + customer.Name);
         if (!grant.Granted)
         {
@@ -263,10 +263,9 @@ public sealed class StoredValueReportViewModel : PrintedReportViewModel
             "Change a gift card (F4)",
             card.Label + " holds " + JalmeTia.Core.Money.Format(Services.StoredValueBook.Balance(card.AccountId))
             + ". Add (20.00) or take off (-20.00):",
-            confirm: t => JalmeTia.ViewModels.Infrastructure.NumberText.TryDecimal(t, out var v, decimal.Zero)
+            validate: t => JalmeTia.ViewModels.Infrastructure.NumberText.TryDecimal(t, out var v, decimal.Zero)
                 && v != 0m && v == JalmeTia.Core.Money.Round(v)
-                ? null : "Type an amount, above or below zero.",
-            allowEmpty: true);
+                ? null : "Type an amount, above or below zero.");
         // The text is parsed again because the prompt keeps only the text; it has already passed
         // the prompt's check.
         if (!await Services.Dialogs.ShowAsync(amount)
@@ -278,8 +277,7 @@ public sealed class StoredValueReportViewModel : PrintedReportViewModel
         // needed.
         var why = new PromptViewModel(
             "Change a gift card (F4)", "Why? (kept with the change)",
-            confirm: t => string.IsNullOrWhiteSpace(t) ? "Say why - it is required." : null,
-            allowEmpty: true);
+            validate: t => string.IsNullOrWhiteSpace(t) ? "Say why - it is required." : null);
         if (!await Services.Dialogs.ShowAsync(why))
         {
             return;
@@ -287,7 +285,7 @@ public sealed class StoredValueReportViewModel : PrintedReportViewModel
         // The PIN comes last, after the card, the amount and the reason are all known, so the
         // request names the real change.
         var grant = await Services.Authorization.RequireAsync(
-            JalmeTia.Core.Security.Permission.ManageAccounts,
+            JalmeTia.Core.Security.Permission.StoredValue,
             "Change " + card.Label + " by " + JalmeTia.Core.Money.Format(change));
         if (!grant.Granted)
         {

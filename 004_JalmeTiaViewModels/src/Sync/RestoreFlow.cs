@@ -64,7 +64,7 @@ public static partial class RestoreFlow
             "Replace", true, "No"));
         if (!confirmed) return false;
         var what = "Replace this computer with " + backup.Name;
-        var auth = await s.Authorization.RequireAsync(Permission.ChangeRestoreOptions, what);
+        var auth = await s.Authorization.RequireAsync(Permission.BackupRestore, what);
         // Without permission nothing is restored and nothing is recorded.
         if (!auth.Granted) return false;
         try

@@ -583,11 +583,11 @@ public sealed partial class RestoreHoldViewModel : ObservableObject
         try
         {
             // A joining computer holds none of the shop's data, so no admin is asked; a restored
-            // one sets its data aside only under ChangeCredentials.
+            // one sets its data aside only under DeactivateTerminal.
             if (didHold.Joining) said = restore.AbandonJoin(way);
             else
             {
-                AuthorizationResult authorized = await _s.Authorization.RequireAsync(Permission.ChangeCredentials,
+                AuthorizationResult authorized = await _s.Authorization.RequireAsync(Permission.DeactivateTerminal,
                     join
                         ? "Set this computer's data aside and join the shop again as a new register"
                         : "Set this computer's data aside and start over");

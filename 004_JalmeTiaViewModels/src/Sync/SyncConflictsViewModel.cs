@@ -118,7 +118,7 @@ public sealed partial class SyncConflictsViewModel : DialogViewModel
         AuthorizationResult admin;
         try
         {
-            admin = await services.Authorization.RequireAsync(Permission.ManageRegisterConflicts,
+            admin = await services.Authorization.RequireAsync(Permission.SyncConflicts,
                 $"{Things(open.Count)} crossed between the registers - apart, or at the same moment - and " +
                 $"{(open.Count == 1 ? "needs" : "need")} deciding", onShow: close => closePrompt = close);
         }

@@ -60,13 +60,13 @@ public static class SyncStatus
         {
             // With Others emptied, Lines() yields only the shop-wide unread and update wording,
             // once.
-            lines.AddRange((coverage with { Others = [] }).Lines().Select(l => new StatusLine(l, caution: true, StatusKind.Other, null)));
+            lines.AddRange((coverage with { Others = [] }).Lines().Select(l => new StatusLine(l, Warning: true, StatusKind.Other, null)));
         }
 
         // Last of all: the update another register needs.
         if (coverage.OtherNeedsUpdate is { } word)
         {
-            lines.Add(new StatusLine(word, caution: true, StatusKind.Other, null));
+            lines.Add(new StatusLine(word, Warning: true, StatusKind.Other, null));
         }
 
         return lines;

@@ -43,11 +43,11 @@ public sealed partial class UpdateOfferViewModel : DialogViewModel
         $"Contoso-Mall-Manager {Offer.Version} is ready to install. This register runs {Offer.Current}.";
 
     public override DialogBranding Branding => new(
-        TitleLine: "Update ready",
-        SubjectLine: "Contoso-Mall-Manager " + Offer.Version,
-        WhyItMatters: "Ready to install. Updating closes the register, installs it and opens it again by "
+        Title: "Update ready",
+        Label: "Contoso-Mall-Manager " + Offer.Version,
+        Intro: "Ready to install. Updating closes the register, installs it and opens it again by "
             + "itself in a minute or two; sales, settings and everything else are kept.",
-        NextEffect: "Alt+U updates now. N or Esc puts it off until the program next opens.");
+        Hint: "Alt+U updates now. N or Esc puts it off until the program next opens.");
 
     public string RunsLine => $"This register runs {Offer.Current}.";
 

@@ -368,10 +368,10 @@ public sealed partial class ViewerViewModel : ObservableObject
                 + "data is set aside, not deleted. The program closes; start it again and set "
                 + "this computer up: a new shop, or joining the shop - each activated on Brightline's "
                 + "site, where the owner adds it. Set this data aside?",
-            "Set it aside", affirmativeKeepsFocus: true, negative: "No");
+            "Set it aside", destructive: false, noLabel: "No");
         // The admin PIN is asked only after the confirmation, so a No never prompts for it.
         if (!await _s.Dialogs.ShowAsync(confirm)) return;
-        AuthorizationResult approval = await _s.Authorization.RequireAsync(Permission.AdminPin,
+        AuthorizationResult approval = await _s.Authorization.RequireAsync(Permission.DeactivateTerminal,
             "Set this register's data aside");
         if (!approval.Granted) return;
         string done;

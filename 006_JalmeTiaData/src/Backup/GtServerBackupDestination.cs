@@ -357,7 +357,7 @@ var status = reply.Status switch
 "expired" => FreshStartStatus.Expired,
 "superseded" => FreshStartStatus.Superseded,
 "cancelled" => FreshStartStatus.Cancelled,
-"failed" => FreshStartStatus.FailedNothingDone,
+"failed" => FreshStartStatus.Failed,
 _ => FreshStartStatus.Unknown,
 };
 // For a known status the site's reason is the detail; for an unknown one the raw status word is
@@ -400,7 +400,7 @@ private static async Task<FreshStartState?> NoSuchRequest(HttpResponseMessage re
 {
 var unknown = response.StatusCode == HttpStatusCode.NotFound
 && (await TryText(response, cancellationToken).ConfigureAwait(false)).Contains("no-such-request", StringComparison.Ordinal);
-return unknown ? new FreshStartState(FreshStartStatus.NoSuchRequest, null, null) : null;
+return unknown ? new FreshStartState(FreshStartStatus.Gone, null, null) : null;
 }
 
 /// <summary>Approves a newly installed computer as one of this shop's registers, by the code it

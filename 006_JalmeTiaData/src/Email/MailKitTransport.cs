@@ -57,9 +57,9 @@ public sealed class MailKitTransport : IMailTransport
         MailSendResult result;
         try
         {
-            // Implicit means TLS from the first byte. Otherwise StartTls is demanded, and a server
+            // Tls means TLS from the first byte. Otherwise StartTls is demanded, and a server
             // without it raises NotSupportedException instead of falling back to plain text.
-            await client.ConnectAsync(account.ServerHost, account.Port, account.Security is MailSecurity.Implicit
+            await client.ConnectAsync(account.ServerHost, account.Port, account.Security is MailSecurity.Tls
                 ? MailKit.Security.SecureSocketOptions.SslOnConnect
                 : MailKit.Security.SecureSocketOptions.StartTls, cancellationToken).ConfigureAwait(false);
         }
@@ -67,15 +67,15 @@ public sealed class MailKitTransport : IMailTransport
         {
             // The connection won't be secured - the certificate is untrusted, or
             // the port doesn't offer encryption. The password never left.
-            return new MailSendResult(EmailAttemptOutcome.Failed, $"the connection to {account.ServerHost} could not be made secure (its certificate is not trusted, or it does not offer encryption on port {account.Port}): {ssl.Message}", "not-secure");
+            return new MailSendResult(EmailAttemptOutcome.NotSent, $"the connection to {account.ServerHost} could not be made secure (its certificate is not trusted, or it does not offer encryption on port {account.Port}): {ssl.Message}", "not-secure");
         }
         catch (NotSupportedException ns)
         {
-            return new MailSendResult(EmailAttemptOutcome.Failed, $"{account.ServerHost} does not offer an encrypted connection on port {account.Port}: {ns.Message}", "not-secure");
+            return new MailSendResult(EmailAttemptOutcome.NotSent, $"{account.ServerHost} does not offer an encrypted connection on port {account.Port}: {ns.Message}", "not-secure");
         }
         catch (Exception ex) when (ex is SocketException or IOException or SmtpProtocolException or SmtpCommandException or TimeoutException || ex is OperationCanceledException && !cancellationToken.IsCancellationRequested)
         {
-            result = new MailSendResult(EmailAttemptOutcome.Retry, $"{account.ServerHost} could not be reached ({ex.Message})", "unreachable");
+            result = new MailSendResult(EmailAttemptOutcome.NotSentTryAgain, $"{account.ServerHost} could not be reached ({ex.Message})", "unreachable");
             return result;
         }
 
@@ -85,34 +85,34 @@ public sealed class MailKitTransport : IMailTransport
         }
         catch (MailKit.Security.AuthenticationException rejected)
         {
-            // A refused password is Failed, since retrying the same one will not help. Gmail gets
-            // its own reason because it needs an app password.
+            // A refused password is SignInRefused, since retrying the same one will not help. Gmail
+            // gets its own reason because it needs an app password.
             MailSendResult r = account.Kind == MailServerKind.Gmail
-                ? new(EmailAttemptOutcome.Failed, $"Gmail refused the sign-in for {account.SignInName}: use an app password Google made for this program, not the account's own password ({rejected.Message})", "app-password-needed")
-                : new(EmailAttemptOutcome.Failed, $"{account.ServerHost} refused the sign-in for {account.SignInName}: check the user name and password ({rejected.Message})", "sign-in-refused");
+                ? new(EmailAttemptOutcome.SignInRefused, $"Gmail refused the sign-in for {account.SignInName}: use an app password Google made for this program, not the account's own password ({rejected.Message})", "app-password-needed")
+                : new(EmailAttemptOutcome.SignInRefused, $"{account.ServerHost} refused the sign-in for {account.SignInName}: check the user name and password ({rejected.Message})", "sign-in-refused");
             return r;
         }
         catch (SmtpCommandException refused)
         {
-            // 4xx is temporary and 5xx is final. For example, 454 becomes Retry and 535 becomes
-            // Failed.
+            // 4xx is temporary and 5xx is final. For example, 454 becomes NotSentTryAgain and 535
+            // becomes SignInRefused.
             bool said_no = (int)refused.StatusCode < 500;
             MailSendResult r = new(
-                said_no ? EmailAttemptOutcome.Retry : EmailAttemptOutcome.Failed,
+                said_no ? EmailAttemptOutcome.NotSentTryAgain : EmailAttemptOutcome.SignInRefused,
                 string.Create(CultureInfo.InvariantCulture, $"{account.ServerHost} turned the sign-in away ({(int)refused.StatusCode} {refused.Message})"),
                 said_no ? "sign-in-not-now" : account.Kind == MailServerKind.Gmail ? "app-password-needed" : "sign-in-refused");
             return r;
         }
         catch (Exception ex) when (ex is IOException or SmtpProtocolException or TimeoutException || ex is OperationCanceledException && !cancellationToken.IsCancellationRequested)
         {
-            MailSendResult r = new(EmailAttemptOutcome.Retry, $"the connection to {account.ServerHost} broke before the message was offered ({ex.Message})", "connection-broke");
+            MailSendResult r = new(EmailAttemptOutcome.NotSentTryAgain, $"the connection to {account.ServerHost} broke before the message was offered ({ex.Message})", "connection-broke");
             return r;
         }
 
         try
         {
             // Once the message is being handed over, any failure other than the three named
-            // refusals is Uncertain, even a caller's cancel, because the server may already hold
+            // refusals is Unknown, even a caller's cancel, because the server may already hold
             // the message.
             await client.SendAsync(mime, cancellationToken).ConfigureAwait(false);
             result = new(EmailAttemptOutcome.Sent, $"accepted by {account.ServerHost}");
@@ -130,13 +130,13 @@ public sealed class MailKitTransport : IMailTransport
 
             // The numeric status is formatted invariantly so the recorded detail reads the same on
             // every machine.
-            result = new(EmailAttemptOutcome.Failed, string.Create(CultureInfo.InvariantCulture, $"{account.ServerHost} refused {who} ({(int)refused.StatusCode} {refused.Message})"), why);
+            result = new(EmailAttemptOutcome.NotSent, string.Create(CultureInfo.InvariantCulture, $"{account.ServerHost} refused {who} ({(int)refused.StatusCode} {refused.Message})"), why);
         }
         catch (Exception ex) when (ex is IOException or SmtpProtocolException or SmtpCommandException or ServiceNotConnectedException or TimeoutException or OperationCanceledException)
         {
             // The connection broke while the message was being handed over, and the
             // sent message may have gone - so it can only be checked now, not resent.
-            result = new(EmailAttemptOutcome.Uncertain, $"the connection to {account.ServerHost} broke while the message was being handed over ({ex.Message})", "hand-over-broke");
+            result = new(EmailAttemptOutcome.Unknown, $"the connection to {account.ServerHost} broke while the message was being handed over ({ex.Message})", "hand-over-broke");
         }
 
         // Goodbye is a politeness; the message is already where it is going.

@@ -27,7 +27,7 @@ public sealed class FakeRegisterRestore(IEnumerable<BackupInfo> backups) : IRegi
     public List<StartOverWay> Ways { get; } = [];
     /// <summary>Which register was taken out of use, said the way the screen says it.</summary>
     public RegisterRemoval? OutOfUse { get; set; }
-    public string StartOverAsNewRegister(Operator admin, StartOverWay way = StartOverWay.WholeFile)
+    public string StartOverAsNewRegister(Operator admin, StartOverWay way = StartOverWay.Choices)
     {
         ArgumentNullException.ThrowIfNull(admin);
         // Starting over is allowed when Removed is set, or when an out-of-use register is named
@@ -170,7 +170,7 @@ public sealed class FakeRegisterRestore(IEnumerable<BackupInfo> backups) : IRegi
         // default 3, this reads "took Register 3 … the highest number … was 2".
         return $"This computer took Register {AloneNumber} itself, with no other register to ask - the highest number in its data was {AloneNumber - 1} - on {admin.Name}'s word, replacing Register {number2}: Register {number2} taken out of use.";
     }
-    public string AbandonJoin(StartOverWay way = StartOverWay.WholeFile)
+    public string AbandonJoin(StartOverWay way = StartOverWay.Choices)
     {
         if (Hold is not { Joining: true })
         {

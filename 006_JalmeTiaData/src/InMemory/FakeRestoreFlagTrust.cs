@@ -1,5 +1,6 @@
 using System.Security.Cryptography;
 using System.Text;
+using JalmeTia.Core.Security;
 using JalmeTia.Core.Sync;
 
 namespace JalmeTia.Data.InMemory;

@@ -1,4 +1,3 @@
-using JalmeTia.Core.Ledger;
 using JalmeTia.Core.Sync;
 
 namespace JalmeTia.Data.InMemory;
@@ -37,10 +36,10 @@ public sealed class FixedSyncProgress : ISyncProgress
     /// </summary>
     public FixedSyncProgress Holds(int register, DateTimeOffset? through, long highWater = 1)
     {
-        // A null through forces Applied to 0 whatever highWater says, so a neutral row never
+        // A null through forces HighWater to 0 whatever highWater says, so a neutral row never
         // counts as applied. Calling again for the same register replaces its earlier hold.
         _registers[register] = new RegisterProgress(
-            register, through is null ? 0 : highWater, through);
+            register, through is null ? 0 : highWater, through, CaughtUpAt: null, LastHeard: null);
         return this;
     }
 
@@ -60,12 +59,12 @@ public sealed class FixedSyncProgress : ISyncProgress
         foreach (var h in heard.Latest)
         {
             // A register already held by hand keeps its hold and only gets LastHeard updated; its
-            // StateHighAt is left as set. A register only heard gets a neutral row whose state
+            // CaughtUpAt is left as set. A register only heard gets a neutral row whose state
             // high-water is the heard time in simulation and null otherwise.
             rows[h.Register] = rows.TryGetValue(h.Register, out var r)
                 ? r with { LastHeard = h.HeardAt }
                 : new RegisterProgress(h.Register, 0, null,
-                    h.HeardAt, heard.Simulated ? h.HeardAt : null);
+                    CaughtUpAt: heard.Simulated ? h.HeardAt : null, LastHeard: h.HeardAt);
         }
         var ordered = new List<RegisterProgress>();
         // Ordering by register keeps the board stable, since dictionary enumeration order is not

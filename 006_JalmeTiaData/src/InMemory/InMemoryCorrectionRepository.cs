@@ -30,8 +30,8 @@ public sealed class InMemoryCorrectionRepository : ICorrectionRepository
         // for.
         if (locks is null) return taken;
         // The day's sales are asked for only when there is such a return among them
-        var sales = taken.Any(c => c.Kind == CorrectionKind.ApplyReturn) ? Sales?.Invoke() ?? [] : [];
-        return [.. taken.Select(c => locks.Placed(c, pieceDays: DayLocks.PieceDays(c, sales)))];
+        var sales = taken.Any(c => c.Kind == CorrectionKind.ReassignDealer) ? Sales?.Invoke() ?? [] : [];
+        return [.. taken.Select(c => locks.Placed(c, null, DayLocks.PieceDays(c, sales)))];
     }
 
     /// <inheritdoc/>

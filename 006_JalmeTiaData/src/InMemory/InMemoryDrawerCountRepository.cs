@@ -23,7 +23,7 @@ public sealed class InMemoryDrawerCountRepository(IZReportRepository? zReports =
         ArgumentNullException.ThrowIfNull(count);
         // Only floats are checked, and only when Z reports are available; any other count is
         // recorded without a check.
-        if (count.Kind == DrawerCountKind.Float && zReports is not null)
+        if (count.Kind == DrawerCountKind.OpeningFloat && zReports is not null)
         {
             // A float is checked against the Z reports already taken
             var bad = DrawerCount.FloatProblem(count.Register, count.Day, count.Day, zReports.All());

@@ -97,7 +97,7 @@ public sealed class InMemoryLayawayRepository : ILayawayRepository
 
             // Only an active layaway can be cancelled; any other status is refused before the plan
             // runs.
-            if (layaway.Status != LayawayStatus.Active)
+            if (layaway.Status != LayawayStatus.Open)
                 throw new LayawayOverpaidException(layaway.Opened.Code, 0m, 0m, layaway.Status.ToString().ToLowerInvariant());
 
             // The plan runs under the lock, so no payment can land between reading the layaway and

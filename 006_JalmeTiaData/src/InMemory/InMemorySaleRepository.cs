@@ -45,7 +45,7 @@ public sealed class InMemorySaleRepository(InvoiceNumberSequence sequence, IEnum
             // Only the returned copies carry CountsOn; the stored sales are never rewritten, so
             // reopening a day changes what later reads report.
             return locks is null ? withheld :
-                [.. withheld.Select(s => locks.Moved(s.CompletedAt) is { } counts ? s with { CountsOn = counts } : s)];
+                [.. withheld.Select(s => locks.Moved(s.CompletedAt, null) is { } counts ? s with { CountsOn = counts } : s)];
         }
     }
 
@@ -58,7 +58,7 @@ public sealed class InMemorySaleRepository(InvoiceNumberSequence sequence, IEnum
             lock (_gate) withheld = _voided.ToList();
             var locks = Locks?.Invoke();
             return locks is null ? withheld :
-                [.. withheld.Select(v => locks.Moved(v.VoidedAt) is { } counts ? v with { CountsOn = counts } : v)];
+                [.. withheld.Select(v => locks.Moved(v.VoidedAt, null) is { } counts ? v with { CountsOn = counts } : v)];
         }
     }
 

@@ -11,9 +11,9 @@ namespace JalmeTia.Data.InMemory;
 public sealed class InMemorySettingsStore : ISettingsStore
 {
     private readonly System.Threading.Lock _gate = new();
-    private readonly Dictionary<string, Guid> _versions = SettingsSection.All.ToDictionary(s => s, _ => Guid.NewGuid());
+    private readonly Dictionary<string, Guid> _versions = StoreSections.All.ToDictionary(s => s, _ => Guid.NewGuid());
     private readonly List<TaxSettingsSaved> _taxSaves = [];
-    private JalmeTia.Core.Store.StoreSettings _store = JalmeTia.Core.Store.StoreSettings.Default;
+    private JalmeTia.Core.Store.StoreSettings _store = SampleData.Store;
 
     /// <inheritdoc />
     public IReadOnlyList<TaxSettingsSaved> TaxSaves()
@@ -76,5 +76,5 @@ public sealed class InMemorySettingsStore : ISettingsStore
     public StationSettings Station { get; set; } = StationSettings.Default;
 
     /// <inheritdoc />
-    public JalmeTia.Devices.Settings.DeviceConfiguration? Devices { get; set; } = JalmeTia.Devices.Settings.DeviceConfiguration.Default;
+    public JalmeTia.Devices.Settings.DeviceConfiguration? Devices { get; set; } = JalmeTia.Devices.Settings.DeviceConfiguration.NotSetUp;
 }

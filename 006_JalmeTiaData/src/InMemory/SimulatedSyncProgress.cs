@@ -21,11 +21,11 @@ public sealed class SimulatedSyncProgress : ISyncProgress
     {
         ArgumentNullException.ThrowIfNull(heard);
         // Rows are sorted by register number so the view reads the same regardless of heartbeat
-        // arrival order. Applied stays 0 and AppliedThrough null, so no register ever shows a hold
+        // arrival order. HighWater stays 0 and LastEntryAt null, so no register ever shows a hold
         // here.
         IReadOnlyList<RegisterProgress> rows = [.. heard.Latest.OrderBy(h => h.Register)
-            .Select(h => new RegisterProgress(h.Register, Applied: 0, AppliedThrough: null,
-                LastHeard: h.HeardAt, StateHighAt: h.HeardAt))];
+            .Select(h => new RegisterProgress(h.Register, HighWater: 0, LastEntryAt: null,
+                CaughtUpAt: h.HeardAt, LastHeard: h.HeardAt))];
         // The ledger footer is always zero; the Simulated flag is taken from the heartbeat source
         // rather than forced on.
         return new ShopCoverage(rows, UnreadEntries: 0, now, heard.Simulated);

@@ -250,7 +250,7 @@ public sealed class IssueSender
 						// other message adds nothing.
 						var detail = delivery.Message.StartsWith("sent - ", StringComparison.Ordinal)
 							? delivery.Message["sent".Length..] : string.Empty;
-						_log?.Write("Issue report", $"sent \"{queued.Report.Title}\" ({queued.Report.Id:D}){detail}", ok: true);
+						_log?.Write("Issue report", $"sent \"{queued.Report.Title}\" ({queued.Report.Id:D}){detail}", succeeded: true);
 					}
 					else
 					{
@@ -263,7 +263,7 @@ public sealed class IssueSender
 							LastProblem = delivery.Message,
 						});
 						failed++;
-						_log?.Write("Issue report", $"not sent yet, try {attempts}: {delivery.Message} ({queued.Report.Id:D})", ok: false);
+						_log?.Write("Issue report", $"not sent yet, try {attempts}: {delivery.Message} ({queued.Report.Id:D})", succeeded: false);
 					}
 					// Once the queue took the attempt, any hold is dropped, so its try count
 					// starts over next time.
@@ -336,7 +336,7 @@ public sealed class IssueSender
 			isNew = _reported.Add($"{where}|{problem.GetType().FullName}|{problem.Message}");
 		if (isNew)
 		{
-			_log?.Write("Issue report", $"{plain}: {problem.Message}", ok: false);
+			_log?.Write("Issue report", $"{plain}: {problem.Message}", succeeded: false);
 			Errors?.Write(where, plain + ".", problem);
 		}
 	}

@@ -155,27 +155,27 @@ public sealed class SimulatedIssueChannel : ISimulatedIssueChannel
     [
         new("GT-7", IssueKind.Problem, "Receipt printer needs switching off and on after lunch",
             "It stops printing mid-afternoon; the light is green. Switching it off and on fixes it.",
-            IssueStatus.Fixed, now.AddDays(-3).AddHours(-2), "Register 1",
-            Response: "Thanks - we can see it in the reports. It is tracked and we are testing a fix.",
+            IssueStatus.Resolved, now.AddDays(-3).AddHours(-2), "Register 1",
+            Reply: "Thanks - we can see it in the reports. It is tracked and we are testing a fix.",
             MeTooCount: 2),
-        new("GT-9", IssueKind.Suggestion, "Remember the last vendor after a sale",
+        new("GT-9", IssueKind.Idea, "Remember the last vendor after a sale",
             "Most sales are one vendor. It would save typing the code again for the next customer.",
             IssueStatus.Open, now.AddDays(-1).AddHours(-5), "Register 1"),
         new("GT-5", IssueKind.Problem, "Card terminal shows offline first thing in the morning",
             "It comes back after a minute or two.",
             IssueStatus.Open, now.AddDays(-5), "Register 1", MeTooCount: 1),
-        new("GT-8", IssueKind.Suggestion, "How do I make the text bigger?",
+        new("GT-8", IssueKind.Idea, "How do I make the text bigger?",
             "Hard to read from across the counter.",
-            IssueStatus.Answered, now.AddDays(-6), "Register 1",
-            Response: "Ctrl-Plus makes everything bigger and Ctrl-0 goes back to Auto. "
+            IssueStatus.Resolved, now.AddDays(-6), "Register 1",
+            Reply: "Ctrl-Plus makes everything bigger and Ctrl-0 goes back to Auto. "
                 + "Settings (F12), Display has text size too.",
-            ResolutionNote: "Answered - nothing needed changing."),
-        new("GT-3", IssueKind.Suggestion, "Show the booth number in the vendor lookup", string.Empty,
-            IssueStatus.Answered, now.AddDays(-9), "Register 1",
-            ResolutionNote: "F3 now shows each vendor's booth beside the name.", ReleaseTag: "0.3"),
-        new("GT-4", IssueKind.Suggestion, "Show the date in big letters on the sale screen", string.Empty,
-            IssueStatus.Reopened, now.AddDays(-8), "Register 1",
-            ResolutionNote: "The date is in the status bar beside the next invoice number; bigger "
+            StatusNote: "Answered - nothing needed changing."),
+        new("GT-3", IssueKind.Idea, "Show the booth number in the vendor lookup", string.Empty,
+            IssueStatus.Resolved, now.AddDays(-9), "Register 1",
+            StatusNote: "F3 now shows each vendor's booth beside the name.", FixedIn: "0.3"),
+        new("GT-4", IssueKind.Idea, "Show the date in big letters on the sale screen", string.Empty,
+            IssueStatus.Open, now.AddDays(-8), "Register 1",
+            StatusNote: "The date is in the status bar beside the next invoice number; bigger "
                 + "would push the totals off small screens."),
     ];
 

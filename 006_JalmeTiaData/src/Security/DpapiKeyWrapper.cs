@@ -122,7 +122,7 @@ internal sealed class WindowsDpapi : IDpapi
   private static System.Security.Cryptography.DataProtectionScope Windows(
     DpapiScope scope) => scope switch
     {
-      DpapiScope.CurrentUser =>
+      DpapiScope.User =>
         System.Security.Cryptography.DataProtectionScope.CurrentUser,
       DpapiScope.Machine =>
         System.Security.Cryptography.DataProtectionScope.LocalMachine,

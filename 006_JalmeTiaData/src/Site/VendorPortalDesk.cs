@@ -94,7 +94,7 @@ public sealed class VendorPortalDesk
             Register: _register(),
             At: now);
         _store.SaveAccess(access);
-        _log?.Write("Vendor portal", $"{dealer.Code} {access.Describe()} - by {by}", admin: true);
+        _log?.Write("Vendor portal", $"{dealer.Code} {access.Describe()} - by {by}");
         _kick?.Invoke();
         return access;
     }
@@ -123,7 +123,7 @@ public sealed class VendorPortalDesk
             Register: _register(),
             At: now) { ResetSignIn = true };
         _store.SaveAccess(access);
-        _log?.Write("Vendor portal", $"{dealer.Code} {access.Describe()} - by {by}", admin: true);
+        _log?.Write("Vendor portal", $"{dealer.Code} {access.Describe()} - by {by}");
         _kick?.Invoke();
         return access;
     }
@@ -146,7 +146,7 @@ public sealed class VendorPortalDesk
             Register: _register(),
             At: now);
         _store.SaveAccess(access);
-        _log?.Write("Vendor portal", $"{dealer.Code} {access.Describe()} - by {by}", admin: true);
+        _log?.Write("Vendor portal", $"{dealer.Code} {access.Describe()} - by {by}");
         _kick?.Invoke();
         return access;
     }
@@ -297,7 +297,7 @@ public sealed class VendorPortalDesk
             return W9Answered;
         }
 
-        _log?.Write("Vendor portal", $"{dealer?.Code ?? w9.VendorCode}'s W-9 from the vendor portal {(accepted ? "accepted: Tax section saved, tax ID " + w9.MaskedTaxId : "turned down")} - by {by}", admin: true);
+        _log?.Write("Vendor portal", $"{dealer?.Code ?? w9.VendorCode}'s W-9 from the vendor portal {(accepted ? "accepted: Tax section saved, tax ID " + w9.MaskedTaxId : "turned down")} - by {by}");
         // The kick runs only after a decision is saved, never when it was already answered.
         _kick?.Invoke();
         return null;
@@ -331,7 +331,7 @@ public sealed class VendorPortalDesk
             return Answered;
         }
 
-        _log?.Write("Vendor portal", $"{dealer?.Code ?? "a vendor"}'s change ({request.Asked.Describe()}) {(accepted ? "accepted" : "turned down")} - by {by}", admin: true);
+        _log?.Write("Vendor portal", $"{dealer?.Code ?? "a vendor"}'s change ({request.Asked.Describe()}) {(accepted ? "accepted" : "turned down")} - by {by}");
         _kick?.Invoke();
         return null;
     }

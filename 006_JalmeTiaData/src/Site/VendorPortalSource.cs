@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using JalmeTia.Core.Corrections;
-using JalmeTia.Core.Pairing;
 using JalmeTia.Core.Sales;
 using JalmeTia.Core.Security;
 using JalmeTia.Core.Site;

@@ -13,5 +13,8 @@ public enum PeerStanding
     /// </summary>
     Refused,
     Known,
-    Candidate
+    Candidate,
+
+    /// <summary>A key the policy that judged it trusts, without any list of the company's saying so.</summary>
+    Trusted
 }

@@ -106,14 +106,14 @@ public sealed class WindowsClockSyncCheck : IClockSyncCheck
         ArgumentNullException.ThrowIfNull(facts);
 
         if (!facts.ServiceInstalled)
-            return new ClockSyncStatus(ClockSyncState.NotConfigured,
+            return new ClockSyncStatus(ClockSyncState.Off,
                 "Windows Time (W32Time) is not on this computer.");
         // A Start value of 4 is what is reported as disabled.
         if (facts.StartType == 4)
-            return new ClockSyncStatus(ClockSyncState.NotConfigured,
+            return new ClockSyncStatus(ClockSyncState.Off,
                 "The Windows Time service is disabled.");
         if (string.Equals(facts.SyncType?.Trim(), "NoSync", StringComparison.OrdinalIgnoreCase))
-            return new ClockSyncStatus(ClockSyncState.NotConfigured,
+            return new ClockSyncStatus(ClockSyncState.Off,
                 "Windows Time is set not to synchronise (Type NoSync).");
 
         var mode = string.IsNullOrWhiteSpace(facts.SyncType)
@@ -151,11 +151,11 @@ public sealed class WindowsClockSyncCheck : IClockSyncCheck
             // came from.
             var synced = $"The clock is set automatically{(source == null || onLocalClock ? string.Empty : " from " + source)}; last {at}.";
 
-            // Exactly eight days still counts as Synced; the status becomes NeedsAttention only
+            // Exactly eight days still counts as Synchronising; the status becomes Stale only
             // past StaleAfter.
             return since <= StaleAfter
-                ? new ClockSyncStatus(ClockSyncState.Synced, synced, last)
-                : new ClockSyncStatus(ClockSyncState.NeedsAttention,
+                ? new ClockSyncStatus(ClockSyncState.Synchronising, synced, last)
+                : new ClockSyncStatus(ClockSyncState.Stale,
                     string.Create(CultureInfo.InvariantCulture, $"Windows Time last set the clock {at}, {(int)since.TotalDays} days ago."),
                     last);
         }
@@ -163,12 +163,12 @@ public sealed class WindowsClockSyncCheck : IClockSyncCheck
         // A source it has never reached, and a local clock that says so.
         // "Free-running System Clock" reads as the clock running on its own.
         if (onLocalClock && (lastSynced == null || string.Equals(lastSynced, "unspecified", StringComparison.OrdinalIgnoreCase)))
-            return new ClockSyncStatus(ClockSyncState.NotConfigured,
+            return new ClockSyncStatus(ClockSyncState.Off,
                 "Windows Time is running but has never set the clock (source: " + source + ").");
 
         // Reached only when the log query succeeded and still gave no parsable sync time.
         if (couldNotSync && facts.LastSyncEvent != null)
-            return new ClockSyncStatus(ClockSyncState.NeedsAttention,
+            return new ClockSyncStatus(ClockSyncState.Stale,
                 "Windows Time is set " + mode + ", but the System log has no record of it setting the clock.");
 
         return new ClockSyncStatus(ClockSyncState.Unknown, string.IsNullOrWhiteSpace(facts.Status)

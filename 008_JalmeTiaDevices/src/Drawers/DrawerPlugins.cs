@@ -46,7 +46,7 @@ public static class DrawerPlugins
         "The bytes that open it, from the drawer's manual. Many open on any byte; 07 is the usual one.");
 
     public static readonly PluginOptionDescriptor PulseOption = new(
-        "pulse-ms", "Open pulse (milliseconds)", PluginOptionType.NaturalNumber, "200", null,
+        "pulse-ms", "Open pulse (milliseconds)", PluginOptionType.Number, "200", null,
         "How long the line is raised, or how long before the release report is sent. 100 to 250 for most drawers.");
 
     public static readonly PluginOptionDescriptor VendorIdOption = new(
@@ -103,7 +103,7 @@ public static class DrawerPlugins
     /// Byte 0 is the report id, so the default 1 is the first data byte.
     /// </summary>
     public static readonly PluginOptionDescriptor HidSensorByteOption = new(
-        "sensor-byte", "Sensor byte (0 is the report id)", PluginOptionType.NaturalNumber, "1", null,
+        "sensor-byte", "Sensor byte (0 is the report id)", PluginOptionType.Number, "1", null,
         "Where in the report the switch is: byte 1 is the first after the report id.");
 
     public static readonly PluginOptionDescriptor HidSensorMaskOption = new(
@@ -123,7 +123,7 @@ public static class DrawerPlugins
         ArgumentNullException.ThrowIfNull(ports);
         return new IDevicePlugin[]
         {
-            new DrawerPlugin(SerialId, "Its own serial or USB (COM) port", DrawerOpenMethod.SerialKick, true,
+            new DrawerPlugin(SerialId, "Its own serial or USB (COM) port", DrawerOpenMethod.DirectPort, true,
                     new[]
                     {
                         SerialOpenByOption, SerialBytesOption, BaudOption, FramingOption, PulseOption,
@@ -138,7 +138,7 @@ public static class DrawerPlugins
                         ? "Ports on this computer: " + string.Join(", ", names) + ". A USB drawer that shows up as a COM port is one of these."
                         : "No serial or USB COM ports found on this computer. A USB drawer that is not a COM port is a HID one.";
                 }),
-            new DrawerPlugin(HidId, "Its own USB port (HID)", DrawerOpenMethod.SerialKick, false,
+            new DrawerPlugin(HidId, "Its own USB port (HID)", DrawerOpenMethod.DirectPort, false,
                     new[]
                     {
                         VendorIdOption, ProductIdOption, HidReportOption, HidReleaseOption, PulseOption, HidSendOption,
@@ -152,7 +152,7 @@ public static class DrawerPlugins
                         ? "USB devices on this computer (vendor:product): " + string.Join("; ", devices.Take(12)) + (devices.Count > 12 ? "; ..." : string.Empty) + "."
                         : "No USB HID devices found on this computer.";
                 }),
-            new DrawerPlugin(NetworkId, "Over the network", DrawerOpenMethod.NetworkKick, false,
+            new DrawerPlugin(NetworkId, "Over the network", DrawerOpenMethod.Network, false,
                     new[]
                     {
                         AddressOption, NetworkBytesOption,

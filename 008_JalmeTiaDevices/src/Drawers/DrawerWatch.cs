@@ -51,9 +51,9 @@ public sealed class DrawerWatch : IDisposable
     public static readonly PluginOptionDescriptor WarnAfterOption = new(
         "open-warn-seconds",
         "Warn when it is left open (seconds)",
-        Seconds,
+        Number,
         "30",
-        Description:
+        Help:
             "For a drawer that reports whether it is open: after this long open, the status bar "
             + "says so until it is shut. 0: never.");
 
@@ -61,9 +61,9 @@ public sealed class DrawerWatch : IDisposable
     public static readonly PluginOptionDescriptor WaitForCloseOption = new(
         "wait-for-close",
         "Wait for the drawer to close before the next sale",
-        Checkbox,
+        Toggle,
         "false",
-        Description:
+        Help:
             "For a drawer that reports whether it is open: a finished sale stays on screen, and "
             + "the next payment does not start, until the drawer is shut. A sensor that does not "
             + "answer never holds a sale.");

@@ -13,28 +13,25 @@ namespace JalmeTia.Devices.Fakes;
 public sealed class FakePaymentTerminal : FakeDevice, IPaymentTerminal, IPaymentTerminalRecheck, IPaymentTerminalVoid
 {
     /// <summary>Which answer to give when a total is sent to it in a trial.</summary>
-    public static readonly PluginOptionDescriptor OutcomeOption = new("outcome", "Answer with", PluginOptionType.Choice)
+    public static readonly PluginOptionDescriptor OutcomeOption = new("outcome", "Answer with", PluginOptionType.Choice, nameof(FakeTerminalBehaviour.Approve))
     {
         Choices = Enum.GetNames<FakeTerminalBehaviour>(),
-        DefaultValue = nameof(FakeTerminalBehaviour.Approve),
         Help = "What the simulated terminal says when a total is sent to it.",
         DeveloperOnly = true,
     };
 
     /// <summary>The card brand reported back in an approval.</summary>
-    public static readonly PluginOptionDescriptor BrandOption = new("brand", "Card brand", PluginOptionType.Text) { DefaultValue = "Visa", DeveloperOnly = true };
+    public static readonly PluginOptionDescriptor BrandOption = new("brand", "Card brand", PluginOptionType.Text, "Visa") { DeveloperOnly = true };
 
     /// <summary>The code a real terminal shows when it is paired; kept as a secret.</summary>
-    public static readonly PluginOptionDescriptor PairingCodeOption = new("pairing-code", "Pairing code", PluginOptionType.Secret)
+    public static readonly PluginOptionDescriptor PairingCodeOption = new("pairing-code", "Pairing code", PluginOptionType.Secret, string.Empty)
     {
-        DefaultValue = string.Empty,
         Help = "What a real terminal shows when it is paired. The simulated terminal only checks it can read it; it never shows or writes it.",
     };
 
     /// <summary>How long the simulated customer takes to pay.</summary>
-    public static readonly PluginOptionDescriptor DelayOption = new("delay-ms", "Delay (ms)", PluginOptionType.Number)
+    public static readonly PluginOptionDescriptor DelayOption = new("delay-ms", "Delay (ms)", PluginOptionType.Number, "800")
     {
-        DefaultValue = "800",
         Help = "How long the simulated customer takes to pay.",
         DeveloperOnly = true,
     };
@@ -61,8 +58,8 @@ public sealed class FakePaymentTerminal : FakeDevice, IPaymentTerminal, IPayment
         _pairingCode = pairing.Value;
         // A missing code leaves the device in Error, and the payment answer then reports it
         // offline.
-        if (pairing.State == SecretState.Missing) SetStatus(DeviceState.Error, PairingCodeOption.EnterAgainMessage + " (Settings, F12)");
-        else if (pairing.State == SecretState.Stored && Status.IsReady) SetStatus(DeviceState.Ready, "ready (paired)");
+        if (pairing.State == SecretState.Unreadable) SetStatus(DeviceState.Error, PairingCodeOption.EnterAgainMessage + " (Settings, F12)");
+        else if (pairing.State == SecretState.Set && Status.IsReady) SetStatus(DeviceState.Ready, "ready (paired)");
     }
 
     /// <summary>Every payment request sent to it.</summary>

@@ -122,7 +122,7 @@ public sealed record RegisterCardFigures(int SaleCount, decimal Sales,
 
         // Keyed by card type; a refund counts against its type, signed like its tender.
         var byType = tenders
-            .Where(t => t.Card!.CardType != CardType.Unspecified)
+            .Where(t => t.Card!.CardType != CardType.Unknown)
             .GroupBy(t => t.Card!.CardType)
             .ToDictionary(g => g.Key,
                 g => g.Sum(t => SignedLikeTheTender(t, t.Card!.Amount)));
@@ -136,7 +136,7 @@ public sealed record RegisterCardFigures(int SaleCount, decimal Sales,
             refunds.Count,
             refunds.Sum(t => Math.Abs(t.Card!.Amount)),
             byType,
-            tenders.Count(t => t.Card!.CardType == CardType.Unspecified),
+            tenders.Count(t => t.Card!.CardType == CardType.Unknown),
             // The acquirer's own cut off a sale or a refund alike, signed like
             // the tender it came from, the same discipline as ByType above.
             tenders.Sum(t => SignedLikeTheTender(t, t.Card!.Fee)),

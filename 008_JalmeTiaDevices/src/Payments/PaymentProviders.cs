@@ -1,4 +1,3 @@
-using JalmeTia.Core.Ports;
 using JalmeTia.Core.Security;
 using JalmeTia.Devices.Payments.Spin;
 using JalmeTia.Devices.Printing;

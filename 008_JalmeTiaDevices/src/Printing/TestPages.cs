@@ -25,11 +25,11 @@ public static class TestPages
         // always fits a narrow paper.
         List<ReceiptLine> lines =
         [
-            new("Printer test page", ReceiptLineStyle.Bold),
+            new("Printer test page", ReceiptLineStyle.Heading),
             new(Fit(printerName, width)),
             new(Fit($"{paper.Name} paper, {width} characters", width)),
             new(now.ToString("ddd dd MMM yyyy HH:mm", CultureInfo.InvariantCulture)),
-            new(string.Empty, ReceiptLineStyle.Separator),
+            new(string.Empty, ReceiptLineStyle.Rule),
             new(edge),
             new(Fit("Every digit above should print,", width)),
             new(Fit("the last one at the right edge.", width)),
@@ -37,10 +37,10 @@ public static class TestPages
         // With the logo on, the page says it prints at the head of the copies.
         if (logo is not null) lines.Add(new(Fit(LogoLine, width)));
 
-        lines.Add(new(string.Empty, ReceiptLineStyle.Separator));
+        lines.Add(new(string.Empty, ReceiptLineStyle.Rule));
         // The footer is written as it stands and is not fitted, so it prints as it is on any
         // paper.
-        lines.Add(new("GT-Mall-Manager", ReceiptLineStyle.Bold));
+        lines.Add(new("GT-Mall-Manager", ReceiptLineStyle.Heading));
         // A test page belongs to no sale, so it carries the empty invoice number rather than one
         // from the sequence.
         return new Receipt(new InvoiceNumber(0, 0), lines, width) { Logo = logo };

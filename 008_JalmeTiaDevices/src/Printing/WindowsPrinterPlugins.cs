@@ -2,7 +2,7 @@ using JalmeTia.Core.Plugins;
 using JalmeTia.Devices.Drawers;
 using JalmeTia.Devices.Fakes;
 using JalmeTia.Devices.Settings;
-using JalmeTia.Devices.Settings.Pages;
+using JalmeTia.Devices.Payments;
 
 namespace JalmeTia.Devices.Printing;
 

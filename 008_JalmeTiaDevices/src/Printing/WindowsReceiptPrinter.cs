@@ -66,7 +66,7 @@ public sealed partial class WindowsReceiptPrinter : WindowsPrinterDevice, IRecei
 
     /// <summary>The shop's logo at the top of the receipt.</summary>
     public static readonly PluginOptionDescriptor LogoOption = new(
-        "print-logo", "Print the logo", PluginOptionType.Bool, "false", null,
+        "print-logo", "Print the logo", PluginOptionType.Toggle, "false", null,
         "Prints the shop's logo (Settings > Store) at the top of each receipt as a raster image. Turn it on, then press Alt-T: if the test page shows the logo cleanly, keep it on. A printer that cannot print raster images prints rows of symbols instead - turn it off again.");
 
     /// <summary>Builds one from the till's receipt-printer settings.</summary>
@@ -93,7 +93,7 @@ public sealed partial class WindowsReceiptPrinter : WindowsPrinterDevice, IRecei
         // failure when it is sent.
         _kickText = defaultOld is not null && DrawerKick.Hex(defaultOld) == "1B 70 00 19 FA" ? string.Empty : kickText;
         var options = settings.Options;
-        var kickCommand = options.Get(KickCommandOption) == CommandChoices[1] ? KickCommand.Realtime : KickCommand.EscP;
+        var kickCommand = options.Get(KickCommandOption) == CommandChoices[1] ? KickCommand.DleDc4 : KickCommand.EscP;
         // An unknown choice gives index -1 and falls to pin 2.
         var pin = Array.IndexOf(PinChoices, options.Get(KickPinOption)) switch
         {

@@ -3,7 +3,6 @@ using System.Net.Http.Headers;
 using System.Text.Json;
 using JalmeTia.Core.Backup;
 using JalmeTia.Core.Security;
-using JalmeTia.Core.Updates;
 using JalmeTia.Data.Site;
 
 namespace JalmeTia.Data.Backup.Cloud;

@@ -24,6 +24,6 @@ public interface ICloudSignIn
     Task<DeviceCode> StartAsync(CloudProvider provider, CancellationToken cancellationToken = default);
 
     /// One poll.
-    Task<(CloudConnected? Connected, bool ChoseOwnership)> PollAsync(
+    Task<(CloudConnected? Connected, bool SlowDown)> PollAsync(
         CloudProvider provider, DeviceCode code, CancellationToken cancellationToken = default);
 }

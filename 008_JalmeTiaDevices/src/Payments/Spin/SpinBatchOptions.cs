@@ -15,22 +15,22 @@ public static class SpinBatchOptions
     public static readonly PluginOptionDescriptor SharedOption = new(
         "shared-terminal",
         "This terminal is shared by more than one register",
-        PluginOptionType.Bool,
+        PluginOptionType.Toggle,
         "false",
-        Description: "On when the same card terminal (one TPN) takes cards for "
+        Help: "On when the same card terminal (one TPN) takes cards for "
             + "other registers too: its batch then holds their cards, and the Z "
             + "report sets this register's cards beside it as its share.");
 
     public static readonly PluginOptionDescriptor ApiKeyOption = new(
-        "ipospays-api-key", "iPOSpays API key", PluginOptionType.SecretSealed,
-        Description: "Optional: from the iPOSpays portal (Settings > Generate "
+        "ipospays-api-key", "iPOSpays API key", PluginOptionType.Secret, "",
+        Help: "Optional: from the iPOSpays portal (Settings > Generate "
             + "API & Secret Key), for the processor's batch report beside the "
             + "Z report and its status check for a card the terminal could not "
             + "answer for. Kept sealed on this register; never shown again.");
 
     public static readonly PluginOptionDescriptor SecretKeyOption = new(
-        "ipospays-secret-key", "iPOSpays secret key", PluginOptionType.SecretSealed,
-        Description: "The secret key generated with the API key. Kept sealed "
+        "ipospays-secret-key", "iPOSpays secret key", PluginOptionType.Secret, "",
+        Help: "The secret key generated with the API key. Kept sealed "
             + "on this register; never shown again.");
 
     /// <summary>
@@ -47,9 +47,9 @@ public static class SpinBatchOptions
         var secret = options.GetSecret(SecretKeyOption, secrets);
         // A key sealed on another machine cannot be opened here, so the shop is asked to enter it
         // again rather than running on an empty key. The API key is named first when both failed.
-        if (api.State == SecretState.HostMismatch || secret.State == SecretState.HostMismatch)
+        if (api.State == SecretState.Unreadable || secret.State == SecretState.Unreadable)
         {
-            return (null, $"the {(api.State == SecretState.HostMismatch
+            return (null, $"the {(api.State == SecretState.Unreadable
                 ? ApiKeyOption : SecretKeyOption).EnterAgainMessage} (Settings, F12)");
         }
         string apiKey = api.Value, secretKey = secret.Value;

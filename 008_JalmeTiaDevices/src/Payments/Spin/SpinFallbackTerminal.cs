@@ -166,7 +166,7 @@ public sealed class SpinFallbackTerminal : IPaymentTerminal, IPaymentTerminalChe
 
     public bool HasSummary => _cloud.HasSummary;
 
-    public async Task<(CardTerminalSummary? Summary, string Said)> TerminalSummaryAsync(
+    public async Task<(CardTerminalSummary? Summary, string Reason)> TerminalSummaryAsync(
         CancellationToken cancellationToken = default)
     {
         var (summary, said, cableless) = await _cloud.TerminalSummaryOnceAsync(cancellationToken).ConfigureAwait(false);
@@ -202,7 +202,7 @@ public sealed class SpinFallbackTerminal : IPaymentTerminal, IPaymentTerminalChe
     /// <summary>
     /// Totals come only from the cloud; there is no cable path for them.
     /// </summary>
-    public Task<(CardBatchTotals Totals, string Said)> BatchTotalsAsync(DateOnly day, bool askAgain = true,
+    public Task<(CardBatchTotals Totals, string Reason)> BatchTotalsAsync(DateOnly day, bool askAgain = true,
         CancellationToken cancellationToken = default)
     {
         return _cloud.BatchTotalsAsync(day, askAgain, cancellationToken);

@@ -41,39 +41,39 @@ public sealed class SpinPlugin : IPaymentTerminalPlugin, IDisposable
             + "sandbox TPN: nothing is charged.");
 
     public static readonly PluginOptionDescriptor TpnOption = new(
-        "tpn", "TPN",
-        Description: "The terminal's TPN (10 to 12 letters or digits), from the shop's "
+        "tpn", "TPN", PluginOptionType.Text, "",
+        Help: "The terminal's TPN (10 to 12 letters or digits), from the shop's "
             + "Dejavoo merchant portal, where SPIn is turned on in Cloud mode.");
 
     public static readonly PluginOptionDescriptor AuthKeyOption = new(
-        "auth-key", "Auth key", PluginOptionType.SecretSealed,
-        Description: "The 10-character Auth key the merchant portal shows beside the "
+        "auth-key", "Auth key", PluginOptionType.Secret, "",
+        Help: "The 10-character Auth key the merchant portal shows beside the "
             + "TPN. Kept sealed on this register; never shown again.");
 
     public static readonly PluginOptionDescriptor IsvIdOption = new(
-        "isv-id", "ISV ID",
-        Description: "The software maker's ID from Dejavoo (up to 16 characters), once "
+        "isv-id", "ISV ID", PluginOptionType.Text, "",
+        Help: "The software maker's ID from Dejavoo (up to 16 characters), once "
             + "one is issued. Leave it empty until then.");
 
     public static readonly PluginOptionDescriptor TimeoutOption = new(
         "timeout-seconds", "Customer time (seconds)", PluginOptionType.Number, "120",
-        Description: "How long the terminal waits for the customer's card, 30 to 600 "
+        Help: "How long the terminal waits for the customer's card, 30 to 600 "
             + "seconds. The register waits 30 seconds longer for the answer, then asks "
             + "Dejavoo what happened.");
 
     public static readonly PluginOptionDescriptor UsbFallbackOption = new(
-        "usb-fallback-port", "USB fallback COM port",
-        Description: "Empty: none. The COM port of the terminal's USB cable, for a "
+        "usb-fallback-port", "USB fallback COM port", PluginOptionType.Text, "",
+        Help: "Empty: none. The COM port of the terminal's USB cable, for a "
             + "terminal set to SPIn Mode Cloud with USB Fallback in the iPOSpays "
             + "portal: when Dejavoo's cloud cannot reach the terminal, the same "
             + "payment goes over the cable instead.");
 
     public static PaymentCapabilities TerminalCapabilities { get; } = new(
-        HasRefund: true,
-        Immediate: true,
-        HasVoid: true,
-        PartialApprovalRule: PartialApprovalRule.Kept,
-        FeeRule: FeeRule.Booked)
+        RefundsFromRegister: true,
+        RechecksLostAnswers: true,
+        PartialApprovals: PartialApprovalRule.Kept,
+        Fees: FeeRule.Booked,
+        HasTest: true)
     {
         VoidsFromRegister = true,
         ClosesBatch = true,
@@ -194,7 +194,7 @@ public sealed class SpinPlugin : IPaymentTerminalPlugin, IDisposable
             ? cloud
             : new SpinFallbackTerminal(cloud,
                 // The cable's window: the customer's time plus the margin.
-                new SpinUsbTerminal(Fallback, port, account.TpnType, account.Tpn,
+                new SpinUsbTerminal(Fallback, port, account.AuthKey, account.Tpn,
                     cloud.TimeoutSeconds + (int)Margin.TotalSeconds),
                 Nonce, Log);
     }

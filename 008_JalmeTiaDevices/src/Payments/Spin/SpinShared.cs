@@ -70,8 +70,8 @@ internal static class SpinShared
     /// <summary>The card type a station reports as its payment type, or <c>null</c> when it names neither credit nor debit.</summary>
     public static CardType? Reported(string? paymentType) => paymentType switch
     {
-        "Credit" => CardType.CreditCard,
-        "Debit" => CardType.DebitCard,
+        "Credit" => CardType.Credit,
+        "Debit" => CardType.Debit,
         _ => null,
     };
 

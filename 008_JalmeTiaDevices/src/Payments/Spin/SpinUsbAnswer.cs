@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Xml.Linq;
 using System.Xml;
-using JalmeTia.Core.Abstractions.Payments;
 
 namespace JalmeTia.Devices.Payments.Spin;
 

@@ -1,0 +1,5 @@
+namespace JalmeTia.ViewModels;
+
+public sealed record RegisterServices
+{
+}
