@@ -47,7 +47,7 @@ internal static class DayCloseLog
         return (closes, reopens);
     }
 
-    public static DayLocks Locks(SqliteConnection conn, SqliteTransaction tx, DateOnly? fromDay = null)
+    public static DayLocks Locks(SqliteConnection conn, SqliteTransaction? tx = null, DateOnly? fromDay = null)
     {
         var (closes, reopens) = Events(conn, tx, fromDay);
         // With no closes at all the shared empty locks are returned and reopens are ignored.

@@ -75,8 +75,10 @@ public sealed class RegisterFlagTrust : IRestoreFlagSigner, IRestoreFlagVerifier
         // through by default.
         if (registers.IsEmpty)
             return "this register has no register list yet, so it cannot tell whether the flag came from one of the shop's registers.";
-        if (registers.WhyNotAdmitted(stated.IssuedBy) is { } definitely)
-            return definitely;
+        if (registers.Find(stated.IssuedBy) is not { } listed)
+            return $"{who} is not on this register's list of the shop's registers.";
+        if (listed.IsRetired)
+            return $"{who} was taken out of use: nothing it signs counts.";
         // A missing or malformed key is refused before lookup, so the later key comparisons and
         // the non-null key passed to Verify rely on this check.
         if (string.IsNullOrEmpty(stated.IssuerKey) || new RegisterIdentity(stated.IssuedBy, stated.IssuerKey).Problem() is not null)

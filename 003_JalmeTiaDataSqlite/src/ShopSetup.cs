@@ -173,14 +173,14 @@ public static class ShopSetup
         Build(path, staging =>
         {
             using var stores = SqliteStores.Open(
-                staging, 1, backupRetention: 0, SampleData.Store, devices, now);
+                staging, 1, lastIssuedFloor: 0, SampleData.Store, devices, now);
             Keep(stores.RegisterKey, key);
             Record(stores.Database, activation);
             if (!string.IsNullOrWhiteSpace(name))
             {
                 stores.Settings.Station = new StationSettings(1, name.Trim());
             }
-            stores.Database.BeginHold(new RestoreHold(now())
+            stores.Database.BeginHold(new RestoreHold(now(), Backup: null!)
             {
                 PublicKey = key?.PublicKey ?? string.Empty
             });
@@ -345,7 +345,7 @@ public static class ShopSetup
         File.WriteAllText(
             databasePath + StartOverSuffix,
             at.ToString("o", CultureInfo.InvariantCulture) + Environment.NewLine +
-            (way == StartOverWay.JoinTheShop
+            (way == StartOverWay.Join
                 ? StartOverJoinLine + Environment.NewLine
                 : string.Empty));
     }
@@ -362,12 +362,12 @@ public static class ShopSetup
             return File.Exists(marker)
                 && File.ReadAllLines(marker).Skip(1).Any(l =>
                     string.Equals(l.Trim(), StartOverJoinLine, StringComparison.Ordinal))
-                    ? StartOverWay.JoinTheShop
-                    : StartOverWay.Search;
+                    ? StartOverWay.Join
+                    : StartOverWay.Choices;
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
-            return StartOverWay.Search;
+            return StartOverWay.Choices;
         }
     }
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Microsoft.Data.Sqlite;
 using JalmeTia.Core.DealerAccounts;
-using JalmeTia.Core.Git;
 using JalmeTia.Core.Payments;
 
 namespace JalmeTia.Data.Sqlite;

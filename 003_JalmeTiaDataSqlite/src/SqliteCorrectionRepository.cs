@@ -67,7 +67,7 @@ public sealed class SqliteCorrectionRepository : ICorrectionRepository
                 // A quantity correction can touch units that counted on several days (the sale
                 // plus its returns), so it is placed across all of them rather than judged on the
                 // sale's day alone.
-                if (shown.Kind == CorrectionKind.QuantityCorrection)
+                if (shown.Kind == CorrectionKind.ReassignDealer)
                     shown = locks.Placed(shown, order, PieceDays(conn, shown));
                 else if (countsOn is { Length: 10 }
                     && !locks.Admits(DateOnly.ParseExact(countsOn, "yyyy-MM-dd", CultureInfo.InvariantCulture),

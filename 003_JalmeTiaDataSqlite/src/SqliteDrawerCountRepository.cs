@@ -65,7 +65,7 @@ public sealed class SqliteDrawerCountRepository : IDrawerCountRepository
         {
             // A morning count for a register and day that already has a Z-report is refused with the
             // problem its float has against that report.
-            if (count.Kind is DrawerCountKind.Morning)
+            if (count.Kind is DrawerCountKind.OpeningFloat)
             {
                 var linked = ctx.Scalar(ZFor,
                     ("$kind", "z-report.taken"), ("$r", count.Register),

@@ -47,7 +47,7 @@ public sealed class SqliteEmailOutbox : IEmailOutbox
             PayloadJson.Write(stored),
             // A plain message is written as schema 1; a message with attachments leaves the
             // schema to the default.
-            schemaVersion: message.Attachments.Count == 0 ? 1 : null));
+            schemaOverride: message.Attachments.Count == 0 ? 1 : null));
     }
 
     /// <summary>

@@ -26,10 +26,10 @@ public sealed class SqliteEndOfDayRepository : IEndOfDayRepository
     }
 
     public IReadOnlyList<EndOfDayTaken> All() => _db.Read(conn =>
-        DayCloseLog.Events(conn, null, null).Takings);
+        DayCloseLog.Events(conn, null, null).Closes);
 
     public IReadOnlyList<EndOfDayReopened> Reopened() => _db.Read(conn =>
-        DayCloseLog.Events(conn, null, null).Reopenings);
+        DayCloseLog.Events(conn, null, null).Reopens);
 
     // One fold over the WHOLE log, cached against the clock stamp and rebuilt only when it moves.
     // The fold itself runs outside _gate.
@@ -71,7 +71,7 @@ public sealed class SqliteEndOfDayRepository : IEndOfDayRepository
             // caller is overwritten or set to null.
             var now = stored with { Covers = stored.Locks ? DayCloseLog.Covers(ctx.Connection, ctx.Transaction) : null };
             ctx.Append("end-of-day.taken", PayloadJson.Write(now),
-                schemaVersion: now.Replaces is null ? 1 : 2);
+                schemaOverride: now.Replaces is null ? 1 : 2);
             return 0;
         });
     }

@@ -73,7 +73,7 @@ public sealed class SqliteItemTypeRepository : IItemTypeRepository
         return this._db.Write(ctx =>
         {
             (List<ItemType> stored, Dictionary<Guid, Guid> newest) = Read(ctx.Heads("item-type:"));
-            List<ItemType> changes = ItemType.ChangesFrom(before, wanted.Select((t, i) => t.Id == Guid.Empty
+            IReadOnlyList<ItemType> changes = ItemType.ChangesFrom(before, wanted.Select((t, i) => t.Id == Guid.Empty
                 ? t with { Id = ItemType.Pick(stored, t.Code)?.Id ?? fresh[i] }
                 : t));
             string? refusal = ItemType.Problem(stored, changes);

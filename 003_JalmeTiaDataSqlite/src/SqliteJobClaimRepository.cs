@@ -40,7 +40,7 @@ public sealed class SqliteJobClaimRepository
 
     IReadOnlyList<JobClaim> All(SqliteConnection conn, DateTimeOffset now)
     {
-        RegisterList registers = SqliteRegisterListRepository.Read(conn);
+        RegisterList registers = SqliteRegisterListRepository.Read(conn, null);
         List<JobClaim> claims = [];
         foreach (LogEntry entry in PosDatabase.ReadEntries(conn, null,
             "WHERE kind = $kind ORDER BY lamport, station, seq",

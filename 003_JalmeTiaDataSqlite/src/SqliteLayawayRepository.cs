@@ -81,7 +81,7 @@ public sealed class SqliteLayawayRepository : ILayawayRepository
             return;
         }
 
-        if (layaway.Status != LayawayStatus.Opened)
+        if (layaway.Status != LayawayStatus.Open)
         {
             // A closed layaway is reported as owing nothing, with its status in lower case as the
             // reason.
@@ -111,9 +111,9 @@ public sealed class SqliteLayawayRepository : ILayawayRepository
 
     /// <summary>Cancels one layaway and writes its refund and store credit, together, holding one write
     /// transaction while the written log is asked.</summary>
-    public (LayawayCancelled Cancelled, LayawayPayment? Refund, JalmeTia.Core.StoredValue.StoredValueAdjustment? StoreCredit) Cancel(
+    public (LayawayCancelled Cancelled, LayawayPayment? Refund, JalmeTia.Core.StoredValue.StoredValueAdjustment? Credit) Cancel(
         Guid layawayId,
-        Func<Layaway, (LayawayCancelled Cancelled, LayawayPayment? Refund, JalmeTia.Core.StoredValue.StoredValueAdjustment? StoreCredit)> plan)
+        Func<Layaway, (LayawayCancelled Cancelled, LayawayPayment? Refund, JalmeTia.Core.StoredValue.StoredValueAdjustment? Credit)> plan)
     {
         ArgumentNullException.ThrowIfNull(plan);
 
@@ -125,7 +125,7 @@ public sealed class SqliteLayawayRepository : ILayawayRepository
 
             // A layaway can be cancelled only while it is open, so a second cancellation is
             // refused with the layaway's current status.
-            if (layaway.Status != LayawayStatus.Opened)
+            if (layaway.Status != LayawayStatus.Open)
             {
                 throw new LayawayOverpaidException(layaway.Opened.Code, 0m, 0m, layaway.Status.ToString().ToLowerInvariant());
             }

@@ -76,7 +76,7 @@ public sealed class SqliteRecordEdits(SqliteStores stores,
                         // A dealer taken from the other register is saved with a new rate history
                         // entry dated this register's billing month, so the commission history
                         // stays in step with the dealer.
-                        _stores.Dealers.SaveWithRate(dealer, initial: false, was, who,
+                        _stores.Dealers.SaveWithRate(dealer, adding: false, was, who,
                             new RateHistory(Guid.CreateVersion7(by.At),
                                 BillingMonth.Of(_today()), by),
                             _stores.CommissionHistory);

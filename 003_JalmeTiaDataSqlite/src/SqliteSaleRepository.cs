@@ -358,7 +358,7 @@ ORDER BY v.voided_utc_ms, e.station, e.seq;";
         var have = closed.Select(s => s.Number).ToHashSet();
         // Sales named by normal corrections are pulled in even when they fall outside the period,
         // together with their returns.
-        foreach (var number in persisted.Where(c => c.Kind == CorrectionKind.Normal).Select(c => c.Invoice).Distinct())
+        foreach (var number in persisted.Where(c => c.Kind == CorrectionKind.ReassignDealer).Select(c => c.Invoice).Distinct())
             closed.AddRange(ReadSales("WHERE (s.register = $r AND s.invoice_seq = $s)\n   OR (s.return_of_register = $r AND s.return_of_seq = $s)",
                 ("$r", number.Register), ("$s", number.Sequence)).Where(s => have.Add(s.Number)));
         return JalmeTia.Core.Reporting.VendorAudit.For(closed, dealers, commission, period, persisted);

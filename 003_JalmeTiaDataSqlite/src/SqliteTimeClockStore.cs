@@ -25,7 +25,7 @@ public sealed class SqliteTimeClockStore : ITimeClockStore
     /// <summary>Every person's current state.</summary>
     public IReadOnlyList<ClockPerson> People() => Loaded().People;
 
-    public (IReadOnlyList<ClockPerson> People, IReadOnlyDictionary<Guid, Guid> Loaded) Loaded() =>
+    public (IReadOnlyList<ClockPerson> People, IReadOnlyDictionary<Guid, Guid> Versions) Loaded() =>
         db.Read(conn =>
         {
             var people = new List<ClockPerson>();
@@ -132,7 +132,7 @@ public sealed class SqliteTimeClockStore : ITimeClockStore
                 // inside a container whose height is counted in lines.
                 Name = PayloadJson.Scrub(person.Name),
                 By = PayloadJson.Scrub(person.By),
-            }));
+            }), null);
         });
     }
 

@@ -25,7 +25,7 @@ public sealed class SqliteUserDisplayRepository : IUserDisplayRepository
         return list is { Count: >= 1 } ? PayloadJson.Read<UserDisplay>(list[0]) : null;
     }
 
-    public (UserDisplay? Display, Guid? Loaded) Loaded(string userId)
+    public (UserDisplay? Display, Guid? Version) Loaded(string userId)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(userId);
         var key = Projector.UserDisplayKey(userId);

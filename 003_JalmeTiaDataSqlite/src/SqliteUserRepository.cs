@@ -215,7 +215,7 @@ public sealed class SqliteUserRepository : IUserRepository
                 throw new InvalidOperationException($"Not settled: {problem}. Nothing was written.");
             ctx.Append("user.dispute-settled", PayloadJson.Write(stamped));
             // The settlement is enforced at once.
-            UserDisputes.Enforce(ctx);
+            UserDisputes.Enforce(ctx, _db.SiteTrust?.Invoke());
             return 0;
         });
     }

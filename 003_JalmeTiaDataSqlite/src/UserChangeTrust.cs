@@ -226,14 +226,14 @@ public static class UserChangeTrust
         if (signer is null) return (ChangeVerdict.Refused, "it is not signed by a key of its register on this register's list");
         var check = PinResetGrant.Verify(grant, c.Site.Keys, c.Site.CustomerKey, signer);
         // Only an unknown site key is treated as "not yet". Every other grant fault refuses.
-        if (check.Problem == PinResetProblem.SiteKeyUnknown) return (ChangeVerdict.Pending, "GALBERIX's word for it cannot be checked here yet: " + check.Words);
+        if (check.Problem == PinResetProblem.UnknownKey) return (ChangeVerdict.Pending, "GALBERIX's word for it cannot be checked here yet: " + check.Words);
         if (!check.Good) return (ChangeVerdict.Refused, "GALBERIX's word for it does not check out: " + check.Words);
         var confirmed = check.Grant!;
         // GALBERIX's word is met by ONE change: a second written one with the same grant is refused,
         // whether or not its payload differs — the bytes of a change are not promised equal,
         // so "its payload differs" would admit a replay run through the program again.
         if (entry.RecordedAt < confirmed.IssuedAt - WrittenAllowance || entry.RecordedAt > confirmed.ExpiresAt + WrittenAllowance) return (ChangeVerdict.Refused, "GALBERIX's word for it does not check out: " + PinResetGrant.Explain(PinResetProblem.Expired));
-        if (c.GrantUsedBefore(grant.Text)) return (ChangeVerdict.Refused, "GALBERIX's word for it does not check out: " + PinResetGrant.Explain(PinResetProblem.Replayed));
+        if (c.GrantUsedBefore(grant.Text)) return (ChangeVerdict.Refused, "GALBERIX's word for it does not check out: " + PinResetGrant.Explain(PinResetProblem.Used));
         // The grant allows the PIN and nothing else: the record must be an active user this
         // register knows, differing only in its PIN and approval key.
         var made = proof.MadeOn;

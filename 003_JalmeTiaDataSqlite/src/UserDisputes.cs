@@ -345,7 +345,7 @@ internal static class UserDisputes
     /// </summary>
     public static void Enforce(
         PosDatabase.WriteContext ctx,
-        JalmeTia.Core.Site.SiteTrust site)
+        JalmeTia.Core.Site.SiteTrust? site)
     {
         ArgumentNullException.ThrowIfNull(ctx);
         bool changed = false;

@@ -100,10 +100,10 @@ public sealed class LicenceDesk
         // The keys come first: every statement and every licence kept below is checked under them.
         string? keyJson = store.ReadLicenceRow(KeysRow);
         LicenceKeyRollOutcome rolled = default;
-        _keys = LicenceKeySet.Load(terms.Keys, Signed(keyJson), terms.ReleasePublicKey, ref rolled);
+        _keys = LicenceKeySet.Load(terms.Keys, Signed(keyJson), terms.ReleasePublicKey, out rolled);
         // A missing row is normal. A row that exists but neither rolled nor matched is recorded,
         // and the keys built into the program are used.
-        if (keyJson is not null && rolled is not (LicenceKeyRollOutcome.Rolled or LicenceKeyRollOutcome.Unchanged))
+        if (keyJson is not null && rolled is not (LicenceKeyRollOutcome.Adopted or LicenceKeyRollOutcome.Unchanged))
         {
             _record($"Licence: the key roll statement kept here was not taken ({rolled}); the licence keys are this program's own: {_keys}.");
         }
@@ -323,7 +323,7 @@ public sealed class LicenceDesk
                     return (licence.ValidUntilAt - now, licence.ValidUntilAt);
                 }
 
-                if (_own.Standing == LicenceStanding.Resident && MigrationEnds is { } days)
+                if (_own.Standing == LicenceStanding.NoLicence && MigrationEnds is { } days)
                 {
                     DateTimeOffset at = days;
                     return at - now <= LicenceRule.WarnWithin ? (at - now, at) : null;
@@ -349,7 +349,7 @@ public sealed class LicenceDesk
         {
             at = licence.ValidUntilAt;
         }
-        else if (_own.Standing == LicenceStanding.Resident && MigrationEnds is { } days && days - now <= LicenceRule.WarnWithin)
+        else if (_own.Standing == LicenceStanding.NoLicence && MigrationEnds is { } days && days - now <= LicenceRule.WarnWithin)
         {
             at = days;
         }
@@ -374,7 +374,7 @@ public sealed class LicenceDesk
                 // The licence and seats are shown as kept, without being re-checked. The receiving
                 // peer judges them under its own keys.
                 return (new LicenceShown(_licence, _seats, _keys.Statement),
-                    InGrace(_clock.Now) && _own.Standing == LicenceStanding.Resident);
+                    InGrace(_clock.Now) && _own.Standing == LicenceStanding.NoLicence);
             }
         }
     }
@@ -452,7 +452,7 @@ public sealed class LicenceDesk
         {
             // These are snapshots taken before the clock moves, so the change test compares like
             // with like, including the whole-day count of the warning.
-            var before = (_evaluated, _latched, Standing: _own.Standing, _own.Warned, Days: WarningDaysLocked());
+            var before = (Evaluated: _evaluated, Latched: _latched, Standing: _own.Standing, _own.Warned, Days: WarningDaysLocked());
             var savedState = (_licence, _seats, Sequence: _keys.Sequence);
             AdvanceLocked();
             change();
@@ -505,25 +505,25 @@ public sealed class LicenceDesk
 
         // A resident register is blocked inside its days only when a valid seat statement
         // explicitly omits it. Having no statement does not block it.
-        if (own.Standing == LicenceStanding.Resident && InGrace(now))
+        if (own.Standing == LicenceStanding.NoLicence && InGrace(now))
         {
             // Inside its days, a resident register is held only where its seat statement
             // leaves it out.
             return GraceLeftOut(own) is { } left
-                ? ViewerCause.Of(new LicenceLapse(LicenceStanding.LeftOut, LicenceProblem.OK,
-                    Until: null, ValidFrom: null, IssuedAt: left.IssuedAt, _seatsFrom, _terms.Activated))
+                ? ViewerCause.Of(new LicenceLapse(LicenceStanding.NoSeat, LicenceProblem.None,
+                    RanOutAt: null, LastCheckIn: null, SeatsIssued: left.IssuedAt, _seatsFrom, _terms.Activated))
                 : null;
         }
 
         return ViewerCause.Of(new LicenceLapse(own.Standing, own.Problem,
-            Until: own.Standing == LicenceStanding.Licence ? own.Licence?.ValidUntilAt : null,
-            ValidFrom: own.Licence?.IssuedAt,
-            IssuedAt: own.Standing == LicenceStanding.LeftOut ? own.Seats?.IssuedAt : null,
-            ForWhom: own.Standing == LicenceStanding.LeftOut ? _seatsFrom : null,
+            RanOutAt: own.Standing == LicenceStanding.RanOut ? own.Licence?.ValidUntilAt : null,
+            LastCheckIn: own.Licence?.IssuedAt,
+            SeatsIssued: own.Standing == LicenceStanding.NoSeat ? own.Seats?.IssuedAt : null,
+            SeatsFrom: own.Standing == LicenceStanding.NoSeat ? _seatsFrom : null,
             Activated: _terms.Activated)
         {
-            KeyOnSite = own.Standing == LicenceStanding.Resident && KeyOnSite(),
-            Trial = own.Standing == LicenceStanding.Licence && (own.Licence?.Trial ?? false),
+            KeyOnSite = own.Standing == LicenceStanding.NoLicence && KeyOnSite(),
+            Trial = own.Standing == LicenceStanding.RanOut && (own.Licence?.Trial ?? false),
         });
     }
 
@@ -534,7 +534,7 @@ public sealed class LicenceDesk
     {
         // A site answer that the key is not known overrides whatever the kept licence or the
         // migration row say.
-        if (_checkIn.LastKind == LicenceCheckInKind.NotOnSite)
+        if (_checkIn.LastKind == LicenceCheckInKind.UnknownKey)
         {
             return false;
         }
@@ -549,13 +549,13 @@ public sealed class LicenceDesk
 
     /// <summary>The seat statement that leaves this resident register out, if there is one.</summary>
     private SeatList? GraceLeftOut(OwnLicence own)
-        => own.Standing == LicenceStanding.Resident && own.Seats is { } seats && !seats.Lists(_fingerprint()) ? seats : null;
+        => own.Standing == LicenceStanding.NoLicence && own.Seats is { } seats && !seats.Lists(_fingerprint()) ? seats : null;
 
     /// <summary>Whether <paramref name="own"/> stands (as of <paramref name="now"/>) only
     /// because the register is inside its days. This requires that its seat statement does
     /// not leave it out.</summary>
     private bool OnGrace(OwnLicence own, DateTimeOffset now)
-        => own.Standing == LicenceStanding.Resident && InGrace(now) && GraceLeftOut(own) is null;
+        => own.Standing == LicenceStanding.NoLicence && InGrace(now) && GraceLeftOut(own) is null;
 
     /// <summary>Takes the outcome of a check-in. It adopts what the answer brought back
     /// (keys, seat statement, instructions and, when maintained, the licence). It ends the
@@ -574,7 +574,7 @@ public sealed class LicenceDesk
             DateTimeOffset when = _wall();
             // A rejected answer still brings keys, seats and instructions. Only a maintained
             // answer offers a licence to take.
-            if (answer.Kind is LicenceCheckInKind.LicenceMaintained or LicenceCheckInKind.LicenceRejected
+            if (answer.Kind is LicenceCheckInKind.Licensed or LicenceCheckInKind.OverSeats
                 && answer.Grant is { } grant)
             {
                 // Keys are adopted before seats and the licence, because both of those are checked
@@ -583,7 +583,7 @@ public sealed class LicenceDesk
                 AdoptSeats(grant.Seats, from: null);
                 KeepInstructionsLocked(answer.Instructions);
                 licenceTaken = true;
-                if (answer.Kind == LicenceCheckInKind.LicenceMaintained)
+                if (answer.Kind == LicenceCheckInKind.Licensed)
                 {
                     // A missing nonce becomes the empty string, not null, so the check still runs
                     // with a nonce and an answer without one does not match.
@@ -606,13 +606,13 @@ public sealed class LicenceDesk
 
             // The site's word ends the days only while they are still open. A register already
             // licensed keeps its row unchanged.
-            if (answer.Kind is LicenceCheckInKind.NotOnSite or LicenceCheckInKind.NotLicensedHere
+            if (answer.Kind is LicenceCheckInKind.UnknownKey or LicenceCheckInKind.Revoked
                 && _migration is { Licensed: false, Ended: null } migration)
             {
                 // GALBERIX's site's word ends this register's migration days.
                 MigrationRow row = migration with
                 {
-                    Ended = answer.Kind == LicenceCheckInKind.NotOnSite
+                    Ended = answer.Kind == LicenceCheckInKind.UnknownKey
                         ? "GALBERIX's site does not know this register's key"
                         : "it was taken out of use on GALBERIX's site",
                 };
@@ -629,11 +629,11 @@ public sealed class LicenceDesk
             string lastWords = said;
             // Only a site-inactive answer carries a clock offset. Without the site's time,
             // the offset kept from before stays.
-            TimeSpan? clockOff = lastKind == LicenceCheckInKind.SiteInactive && answer.SiteTime is { } site
+            TimeSpan? clockOff = lastKind == LicenceCheckInKind.ClockSkew && answer.SiteTime is { } site
                 ? when - site
-                : lastKind == LicenceCheckInKind.SiteInactive ? _checkIn.ClockOff : null;
+                : lastKind == LicenceCheckInKind.ClockSkew ? _checkIn.ClockOff : null;
             var state = new LicenceCheckInState(lastAttempt, lastSuccess, lastKind,
-                lastWords, ClockOff: clockOff, NextTry: nextTry, LicenceProblem: answer.Failure?.Kind);
+                lastWords, ClockOff: clockOff, NextTry: nextTry, Failure: answer.Failure?.Kind);
             Write(CheckInRow, state);
             _checkIn = state;
         });
@@ -904,7 +904,7 @@ public sealed class LicenceDesk
             // default.
             return Seen(peerFingerprint, out (LicenceShown Shown, bool Migrating, long Heard) seen)
                 ? Judge(peerFingerprint, seen.Shown.Licence, seen.Migrating && mayMigrate)
-                : new PeerLicenceVerdict(false, LicenceStanding.Resident, LicenceProblem.NoLicence, null, "it has shown no licence yet");
+                : new PeerLicenceVerdict(false, LicenceStanding.NoLicence, LicenceProblem.Missing, null, "it has shown no licence yet");
         }
     }
 
@@ -930,7 +930,7 @@ public sealed class LicenceDesk
             AdvanceLocked();
             return Seen(peerFingerprint, out (LicenceShown Shown, bool Migrating, long Heard) seen)
                 ? Judge(peerFingerprint, seen.Shown.Licence, seen.Migrating && mayMigrate)
-                : new PeerLicenceVerdict(false, LicenceStanding.Resident, LicenceProblem.NoLicence, null, "it has shown no licence yet");
+                : new PeerLicenceVerdict(false, LicenceStanding.NoLicence, LicenceProblem.Missing, null, "it has shown no licence yet");
         }
         finally
         {
@@ -965,7 +965,7 @@ public sealed class LicenceDesk
         {
             AdvanceLocked();
             return Seen(peerFingerprint, out (LicenceShown Shown, bool Migrating, long Heard) seen)
-                && Judge(peerFingerprint, seen.Shown.Licence, seen.Migrating).Standing == LicenceStanding.LeftOut
+                && Judge(peerFingerprint, seen.Shown.Licence, seen.Migrating).Standing == LicenceStanding.NoSeat
                 && SeatList.Check(_seats, _keys, _terms.CustomerKey ?? string.Empty) is { Good: true } check
                 ? check.List!.IssuedAt
                 : null;
@@ -983,39 +983,39 @@ public sealed class LicenceDesk
         {
             // A register that is not activated on GALBERIX's site cannot say which shop's registers
             // to trust, licence or none.
-            return new PeerLicenceVerdict(false, LicenceStanding.Resident, LicenceProblem.IsOfAnotherShop, null,
+            return new PeerLicenceVerdict(false, LicenceStanding.NoLicence, LicenceProblem.OtherCustomer, null,
                 "this register is not activated on GALBERIX's site, so it cannot tell which shop's registers to trust");
         }
 
         DateTimeOffset now = _clock.Now;
 
         var verdict = LicenceRule.Peer(_keys, _terms.ReleasePublicKey, customerKey, now, _seats, peerFingerprint, new LicenceShown(licence, null, null));
-        if (verdict.Accepted)
+        if (verdict.MaySell)
         {
             return new PeerLicenceVerdict(true, verdict.Standing, verdict.Problem, verdict.Licence, string.Empty);
         }
 
-        if (verdict.Standing == LicenceStanding.Resident && verdict.Problem == LicenceProblem.NoLicence
+        if (verdict.Standing == LicenceStanding.NoLicence && verdict.Problem == LicenceProblem.Missing
             && migrating && now < _terms.GraceEnds)
         {
             SeatListCheck? seats = SeatList.Check(_seats, _keys, customerKey);
             // A peer is refused only when a valid seat statement exists and omits it. With no
             // valid statement it is given the benefit of the doubt.
             return seats is null || !seats.Good || seats.List!.Lists(peerFingerprint)
-                ? new PeerLicenceVerdict(true, LicenceStanding.Resident, LicenceProblem.NoLicence, null, string.Empty)
-                : new PeerLicenceVerdict(false, LicenceStanding.LeftOut, LicenceProblem.OK, null,
+                ? new PeerLicenceVerdict(true, LicenceStanding.NoLicence, LicenceProblem.Missing, null, string.Empty)
+                : new PeerLicenceVerdict(false, LicenceStanding.NoSeat, LicenceProblem.None, null,
                     "it isn't paid for on GALBERIX's site any more (as of " + Day(seats.List.IssuedAt) + ")");
         }
 
-        string what = verdict.Standing == LicenceStanding.LeftOut
+        string what = verdict.Standing == LicenceStanding.NoSeat
             ? "it isn't paid for on GALBERIX's site any more (as of " + Day(SeatList.Check(_seats, _keys, customerKey)!.List!.IssuedAt) + ")"
-            : verdict.Standing == LicenceStanding.Licence
+            : verdict.Standing == LicenceStanding.RanOut
                 ? "its licence ran out on " + Day(verdict.Licence!.ValidUntilAt)
                 : verdict.Problem switch
                 {
-                    LicenceProblem.NoLicence => migrating ? "it shows no licence, and the time registers activated before licensing had to get one has passed" : "it shows no licence (it runs an older program - update it)",
-                    LicenceProblem.IsOfAnotherShop => "its licence is for another shop",
-                    LicenceProblem.ItsOwnKey => "its licence is for another register's key",
+                    LicenceProblem.Missing => migrating ? "it shows no licence, and the time registers activated before licensing had to get one has passed" : "it shows no licence (it runs an older program - update it)",
+                    LicenceProblem.OtherCustomer => "its licence is for another shop",
+                    LicenceProblem.OtherRegister => "its licence is for another register's key",
                     _ => "it shows " + LicenceCheck.Explain(verdict.Problem),
                 };
         return new PeerLicenceVerdict(false, verdict.Standing, verdict.Problem, verdict.Licence, what);
@@ -1069,7 +1069,7 @@ public sealed class LicenceDesk
         LicenceKeyAdoption adoption = _keys.Adopt(statement, _terms.ReleasePublicKey);
         switch (adoption.Outcome)
         {
-            case LicenceKeyRollOutcome.Rolled:
+            case LicenceKeyRollOutcome.Adopted:
                 SeatListCheck? seats = SeatList.Check(_seats, adoption.Keys, _terms.CustomerKey ?? string.Empty);
                 // Checked against the new keys before switching. A statement that only the old
                 // keys could verify would otherwise linger unverifiable.
@@ -1140,7 +1140,7 @@ public sealed class LicenceDesk
         OwnLicence own = LicenceRule.Own(_keys, _terms.CustomerKey ?? string.Empty, _fingerprint(), _licence, _seats, _clock.Now);
         // The day check applies too: a resident inside its days that is left out counts, so a
         // peer's new seat statement can prompt a check-in.
-        return own.Standing == LicenceStanding.LeftOut || (InGrace(_clock.Now) && GraceLeftOut(own) is not null);
+        return own.Standing == LicenceStanding.NoSeat || (InGrace(_clock.Now) && GraceLeftOut(own) is not null);
     }
 
     /// <summary>Advances the effective clock to the wall clock and writes it.</summary>

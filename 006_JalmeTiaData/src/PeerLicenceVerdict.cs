@@ -10,5 +10,5 @@ public sealed record PeerLicenceVerdict(bool Accepted, LicenceStanding Standing,
 {
     /// <summary>No peer at all, so there is no licence to hold it to: accepted.</summary>
     public static PeerLicenceVerdict NotJudged { get; } =
-        new(true, LicenceStanding.Certificate, LicenceProblem.None, null, string.Empty);
+        new(true, LicenceStanding.Selling, LicenceProblem.None, null, string.Empty);
 }

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.Net;
 using JalmeTia.Core.Security;
+using JalmeTia.Core.Sync;
 using JalmeTia.Data;
 using JalmeTia.Data.Sqlite;
 using JalmeTia.Sync.Protocol;
@@ -47,6 +48,47 @@ public sealed partial class NetworkSyncLink : ISyncLink, IPairingLink, IAsyncDis
         if (_db.Guard is ShopHold) _db.Guard = null;
         Licence = null;
         ClearJoinPin();
+    }
+
+    /// <summary>The link to each other register in use on the list, as this register sees it now:
+    /// connected or since when not, and whether it works one way only.</summary>
+    public IReadOnlyList<PeerLinkStatus> Statuses()
+    {
+        var list = _db.Registers();
+        var own = _db.Station;
+        var now = _now();
+        var statuses = new List<PeerLinkStatus>();
+        var oneWayNews = new List<string>();
+        using (_gate.EnterScope())
+        {
+            foreach (var record in list.InUse.Where(r => r.Station != own))
+            {
+                var station = record.Station;
+                var key = record.Current?.PublicKey ?? string.Empty;
+                var dialled = _dialled.FirstOrDefault(s => s.Peer is { Standing: PeerStanding.Known } p && p.Register == station);
+                var served = _servedKnown.Any(s => s.Connection.Peer.Station == station);
+                var lastConnected = _lastConnected.GetValueOrDefault(station, Heartbeats.ListeningSince);
+                var status = dialled is not null
+                    ? new PeerLinkStatus(station, record.Label, true, dialled.Since, dialled.Address, dialled.CatchingUp,
+                        dialled.Connection.Protocol, null, dialled.NotSyncing)
+                    : new PeerLinkStatus(station, record.Label, false, lastConnected, _lastAddress.GetValueOrDefault(station),
+                        LastError: _lastErrors.GetValueOrDefault(station));
+                // Reached one way for longer than the options allow: the way that fails is named.
+                var quiet = now - _servedUntil.GetValueOrDefault(key, dialled?.Since ?? now);
+                if (dialled is not null && !served && quiet > _options.OneWayAfter)
+                    status = status with { OneWay = OneWayLink.OtherCannotReachThis(record.Label, ListeningPort, quiet) };
+                else if (dialled is null && served && now - lastConnected > _options.OneWayAfter)
+                    status = status with { OneWay = OneWayLink.ThisCannotReachOther(record.Label, ListeningPort, now - lastConnected,
+                        status.LastError, status.Address) };
+                if (status.OneWay is { } oneWay && !_oneWaySaid.ContainsKey(station)) oneWayNews.Add(oneWay);
+                if (status.OneWay is null) _oneWaySaid.Remove(station);
+                else _oneWaySaid[station] = status.OneWay;
+                statuses.Add(status);
+            }
+        }
+
+        foreach (var news in oneWayNews) _log("sync: " + news);
+        return statuses;
     }
 
     /// <summary>A typed address as a host and a port; an address typed without a port takes the options' own.</summary>

@@ -54,3 +54,20 @@ public sealed class SaleTaxTests
         Assert.Equal(130m, totals.TaxableAmount);
     }
 }
+
+public sealed class BuiltinTaxProfileTests
+{
+    [Fact]
+    public void The_shipped_profile_loads_and_taxes_a_sample_shop_sale()
+    {
+        var setup = TaxSetup.Resolve(new TaxSettings("US-PA", "PA-LEBANON"));
+        Assert.Null(setup.Problem);
+
+        var invoice = new Invoice(setup);
+        var now = new DateTimeOffset(2026, 3, 3, 10, 0, 0, TimeSpan.FromHours(-5));
+        invoice.AddLine(InvoiceLine.Create("D1", null, "Lamp", 1, 40m), now);
+        invoice.AddLine(InvoiceLine.Create("D1", null, "Coat", 1, 60m, taxCategoryId: "clothing"), now);
+
+        Assert.Equal(2.40m, invoice.Totals.Tax);
+    }
+}

@@ -468,7 +468,7 @@ var reason = error?.Reason is { Length: > 0 } r ? r : null;
 return status switch
 {
 400 => new AddRegisterRefusedException(AddRegisterRefusal.Other, reason ?? "GT's site could not read what this register sent, so nothing was added. Check the code against the new computer's screen and try again."),
-401 or 403 when answer.Refusal is SiteRefusal.NotRegistered or SiteRefusal.UnknownKey or SiteRefusal.KeyRetired
+401 or 403 when answer.Refusal is SiteRefusal.UnknownKey or SiteRefusal.RevokedKey
 => new AddRegisterRefusedException(AddRegisterRefusal.NotThisRegister, SiteRefusals.Explain(answer.Refusal) + " Nothing was added."),
 403 when error?.Error?.StartsWith("no-seat", StringComparison.Ordinal) == true
 => new AddRegisterRefusedException(AddRegisterRefusal.NoSeat, "This register holds none of the shop's paid places just now, so it cannot add another. Add the new computer on GT's site, or from a register that is paid for."),
@@ -529,7 +529,7 @@ throw refusal;
 }
 
 /// <summary>The wording this client uses for every throttled (429) answer.</summary>
-public static string ThrottledWords => SiteRefusals.Explain(SiteRefusal.RateLimited) + " It can be asked again in a few minutes.";
+public static string ThrottledWords => SiteRefusals.Explain(SiteRefusal.Throttled) + " It can be asked again in a few minutes.";
 
 /// <summary>Sends through the signed site connection and turns transport failures into
 /// <see cref="BackupDestinationException"/> wording. A caller's own cancellation passes through
@@ -556,7 +556,7 @@ catch (HttpRequestException ex)
 // Whether this computer has any network at all decides between "offline" and "the site
 // could not be reached"; a request that never left is not worth retrying.
 var networkUp = (this.networkUp ?? NetworkUp).Invoke();
-var failure = SiteFailure.Of(new SiteResponse(SiteOutcome.NetworkFailure, null, string.Empty, ex.Message) { Error = ex, NetworkAvailable = networkUp });
+var failure = SiteFailure.Of(new SiteResponse(SiteOutcome.Offline, null, string.Empty, ex.Message) { Error = ex, NetworkAvailable = networkUp });
 throw new BackupDestinationException(failure.Summary + " (" + failure.Detail + ")", ex)
 {
 Unreachable = !networkUp || NeverReached(ex),
@@ -565,7 +565,7 @@ Retryable = networkUp && !NeverReached(ex),
 }
 catch (TaskCanceledException ex) when (!cancellationToken.IsCancellationRequested)
 {
-throw new BackupDestinationException(new SiteFailure(SiteFailureKind.Timeout, "no answer in time").Summary, ex) { Retryable = true };
+throw new BackupDestinationException(new SiteFailure(SiteFailureKind.TimedOut, "no answer in time").Summary, ex) { Retryable = true };
 }
 }
 
@@ -605,7 +605,7 @@ var raw = await TryText(response, cancellationToken).ConfigureAwait(false);
 // A firewall challenge page is worded as such; anything else is read as the site's answer.
 var challenge = SiteClient.IsChallenge(response, raw);
 var state = challenge
-? new SiteResponse(SiteOutcome.Refused, response.StatusCode, string.Empty, "The GT site's firewall stopped this register. Ask GT to check the site's Cloudflare rule.")
+? new SiteResponse(SiteOutcome.Challenged, response.StatusCode, string.Empty, "The GT site's firewall stopped this register. Ask GT to check the site's Cloudflare rule.")
 : new SiteResponse(SiteOutcome.Answered, response.StatusCode, raw, string.Empty);
 // An answer that the shared reading classes as a failure is worded by it, and only 5xx is
 // retryable there.
@@ -621,7 +621,7 @@ Answered = true,
 var reason = state.Read<ErrorReply>()?.Error ?? response.ReasonPhrase ?? response.StatusCode.ToString();
 var wording = response.StatusCode switch
 {
-HttpStatusCode.Forbidden when state.Refusal == SiteRefusal.KeyRetired => SiteRefusals.Explain(SiteRefusal.KeyRetired) + " Backups to the GT server stop here.",
+HttpStatusCode.Forbidden when state.Refusal == SiteRefusal.RevokedKey => SiteRefusals.Explain(SiteRefusal.RevokedKey) + " Backups to the GT server stop here.",
 HttpStatusCode.Forbidden or HttpStatusCode.Unauthorized => "GT server refused this register (" + reason + "). Is it still activated?",
 HttpStatusCode.RequestEntityTooLarge => "GT server refused the backup: " + reason,
 HttpStatusCode.InsufficientStorage => "GT server refused the backup: " + reason,

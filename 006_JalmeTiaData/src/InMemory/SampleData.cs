@@ -23,7 +23,7 @@ public static class SampleData
     internal const int RecentSalesFrom = LastIssuedSequence - 39;
 
     public static StoreSettings Store { get; } = new(
-        BusinessName: "Grey's Tack Emporium",
+        StoreName: "Grey's Tack Emporium",
         ReceiptFooter: "Thank you for shopping!",
         Tax: new TaxSettings("US-PA", "PA-LEBANON"));
 
@@ -34,39 +34,39 @@ public static class SampleData
 
     private static Dealer[] SampleDealers() =>
     [
-        new("ALJE0", "Algernon Jellybean", "A-01", TaxExempt: true, StoreCommissionRate: null,
-            Address1: "12 Jellybean Lane", Address2: null, City: "Anytown", State: "PA", Zip: "00000", Phone: "717-555-0101",
+        new("ALJE0", "Algernon Jellybean", "A-01", Active: true, CommissionPercent: null,
+            AddressLine1: "12 Jellybean Lane", AddressLine2: null, City: "Anytown", State: "PA", Zip: "00000", Phone: "717-555-0101",
             Email: "algernon@example.com", Notes: null),
-        new("BOTI0", "Bramble & Tinsel", "A-04", TaxExempt: true, StoreCommissionRate: null,
-            Address1: "4 Tinsel Court", Address2: "Unit B", City: "Sampleville", State: "PA", Zip: "00000", Phone: "717-555-0102"),
-        new("CARO1", "Caramel Rosewood", "B-02", TaxExempt: true, StoreCommissionRate: null,
-            Address1: "PO Box 101", Address2: null, City: "Anytown", State: "PA", Zip: "00000", Phone: "717-555-0103"),
-        new("DUPE0", "Dustmop Periwinkle", "B-07", TaxExempt: true, StoreCommissionRate: null,
-            Address1: "88 Periwinkle Road", Address2: null, City: "Sampleville", State: "PA", Zip: "00000-0001", Phone: "717-555-0104", Email: "dustmop@example.com"),
-        new("FISA0", "Fiddlesticks Sassafras", "C-03", TaxExempt: true, StoreCommissionRate: null,
-            Address1: "3 Sassafras Row", Address2: null, City: "Anytown", State: "PA", Zip: "00000", Phone: "717-555-0105"),
-        new("GUMO0", "Gumdrop Moonbeam", "C-11", TaxExempt: true, StoreCommissionRate: null,
-            Address1: "7 Moonbeam Terrace", Address2: null, City: "Sampleville", State: "PA", Zip: "00000", Phone: "717-555-0106",
+        new("BOTI0", "Bramble & Tinsel", "A-04", Active: true, CommissionPercent: null,
+            AddressLine1: "4 Tinsel Court", AddressLine2: "Unit B", City: "Sampleville", State: "PA", Zip: "00000", Phone: "717-555-0102"),
+        new("CARO1", "Caramel Rosewood", "B-02", Active: true, CommissionPercent: null,
+            AddressLine1: "PO Box 101", AddressLine2: null, City: "Anytown", State: "PA", Zip: "00000", Phone: "717-555-0103"),
+        new("DUPE0", "Dustmop Periwinkle", "B-07", Active: true, CommissionPercent: null,
+            AddressLine1: "88 Periwinkle Road", AddressLine2: null, City: "Sampleville", State: "PA", Zip: "00000-0001", Phone: "717-555-0104", Email: "dustmop@example.com"),
+        new("FISA0", "Fiddlesticks Sassafras", "C-03", Active: true, CommissionPercent: null,
+            AddressLine1: "3 Sassafras Row", AddressLine2: null, City: "Anytown", State: "PA", Zip: "00000", Phone: "717-555-0105"),
+        new("GUMO0", "Gumdrop Moonbeam", "C-11", Active: true, CommissionPercent: null,
+            AddressLine1: "7 Moonbeam Terrace", AddressLine2: null, City: "Sampleville", State: "PA", Zip: "00000", Phone: "717-555-0106",
             Notes: "Prefers statements by email."),
-        new("HOPI0", "Hollyhock Pickleworth", "D-02", TaxExempt: true, StoreCommissionRate: null,
-            Address1: "19 Pickle Hill", Address2: null, City: "Anytown", State: "PA", Zip: "00000", Phone: "717-555-0107"),
-        new("JOSA0", "Jolly Sawdust Workshop", "D-09", TaxExempt: true, StoreCommissionRate: null,
-            Address1: "250 Sawmill Way", Address2: "Rear shop", City: "Sampleville", State: "PA", Zip: "00000", Phone: "717-555-0108",
+        new("HOPI0", "Hollyhock Pickleworth", "D-02", Active: true, CommissionPercent: null,
+            AddressLine1: "19 Pickle Hill", AddressLine2: null, City: "Anytown", State: "PA", Zip: "00000", Phone: "717-555-0107"),
+        new("JOSA0", "Jolly Sawdust Workshop", "D-09", Active: true, CommissionPercent: null,
+            AddressLine1: "250 Sawmill Way", AddressLine2: "Rear shop", City: "Sampleville", State: "PA", Zip: "00000", Phone: "717-555-0108",
             Email: "shop@example.com"),
-        new("MUTE0", "Muffin Teacup", "E-01", TaxExempt: true, StoreCommissionRate: null,
-            Address1: "5 Teacup Close", Address2: null, City: "Anytown", State: "PA", Zip: "00000", Phone: "717-555-0109"),
-        new("QUBA0", "Quibble Barnaby", "E-05", TaxExempt: true, StoreCommissionRate: null, Phone: "717-555-0110"),
-        new("TWBU0", "Twiddle Buttonhook", "F-03", TaxExempt: true, StoreCommissionRate: null,
-            Address1: "61 Buttonhook Street", Address2: null, City: "Sampleville", State: "PA", Zip: "00000", Phone: "717-555-0111"),
-        new("WIWA0", "Wickerwick Wares", "F-08", TaxExempt: true, StoreCommissionRate: null,
-            Address1: "2 Wicker Green", Address2: null, City: "Anytown", State: "PA", Zip: "00000", Phone: "717-555-0112",
+        new("MUTE0", "Muffin Teacup", "E-01", Active: true, CommissionPercent: null,
+            AddressLine1: "5 Teacup Close", AddressLine2: null, City: "Anytown", State: "PA", Zip: "00000", Phone: "717-555-0109"),
+        new("QUBA0", "Quibble Barnaby", "E-05", Active: true, CommissionPercent: null, Phone: "717-555-0110"),
+        new("TWBU0", "Twiddle Buttonhook", "F-03", Active: true, CommissionPercent: null,
+            AddressLine1: "61 Buttonhook Street", AddressLine2: null, City: "Sampleville", State: "PA", Zip: "00000", Phone: "717-555-0111"),
+        new("WIWA0", "Wickerwick Wares", "F-08", Active: true, CommissionPercent: null,
+            AddressLine1: "2 Wicker Green", AddressLine2: null, City: "Anytown", State: "PA", Zip: "00000", Phone: "717-555-0112",
             Email: "wares@example.com"),
-        new("ZZOL0", "Old stock (closed booth)", null, TaxExempt: false, StoreCommissionRate: null, Phone: "717-555-0113"),
+        new("ZZOL0", "Old stock (closed booth)", null, Active: false, CommissionPercent: null, Phone: "717-555-0113"),
         // Sample-only dealers, for trying the site functions. None are real.
-        new("NEIG0", "Sir Neighs-a-Lot Saddlery", null, TaxExempt: true, StoreCommissionRate: null,
-            Address1: "1 Stirrup Way", Address2: null, City: "Sampleville", State: "PA", Zip: "00000", Phone: "717-555-0114"),
-        new("HOOF0", "Hoofington's Bridles & Bits", null, TaxExempt: true, StoreCommissionRate: null,
-            Address1: "9 Horseshoe Bend", Address2: null, City: "Anytown", State: "PA", Zip: "00000", Phone: "717-555-0115",
+        new("NEIG0", "Sir Neighs-a-Lot Saddlery", null, Active: true, CommissionPercent: null,
+            AddressLine1: "1 Stirrup Way", AddressLine2: null, City: "Sampleville", State: "PA", Zip: "00000", Phone: "717-555-0114"),
+        new("HOOF0", "Hoofington's Bridles & Bits", null, Active: true, CommissionPercent: null,
+            AddressLine1: "9 Horseshoe Bend", AddressLine2: null, City: "Anytown", State: "PA", Zip: "00000", Phone: "717-555-0115",
             Email: "hoofington@example.com"),
     ];
 
@@ -158,7 +158,7 @@ public static class SampleData
     public static IReadOnlyList<DealerSale> DealerSales(DateOnly today) =>
     [
         new(new Guid("5a1e0000-0000-4000-8000-000000000001"), "ALJE0", 15m, today.AddDays(-5), today.AddDays(8)),
-        new(new Guid("5a1e0000-0000-4000-8000-000000000002"), "WIWA0", 30m, today.AddDays(-2), Notes: "Moving-out sale"),
+        new(new Guid("5a1e0000-0000-4000-8000-000000000002"), "WIWA0", 30m, today.AddDays(-2), Note: "Moving-out sale"),
         new(new Guid("5a1e0000-0000-4000-8000-000000000003"), "BOTI0", 20m, today.AddDays(10), today.AddDays(20)),
         new(new Guid("5a1e0000-0000-4000-8000-000000000004"), "QUBA0", 10m, today.AddDays(-40), today.AddDays(-20)),
     ];
@@ -214,9 +214,7 @@ public static class SampleData
             // differ from the hour given to Post.
             DateTimeOffset at = new(when.Year, when.Month, when.Day, hour, 0, 0, TimeSpan.Zero);
 
-            // Prices are entered tax-included, so the line's unit price is what the customer pays
-            // and tax is taken out of it. Changing this flag changes every total and tender below.
-            Invoice invoice = new(tax, TaxIncluded: true);
+            Invoice invoice = new(tax);
             foreach (var line in lines)
                 invoice.AddLine(InvoiceLine.Create(line.Dealer, line.Type, line.Description, line.Quantity, line.UnitPrice, line.TaxRate,
                     line.Sticker, ItemTypes.First(t => t.Code == line.Type).TaxCategory), at);
@@ -228,7 +226,7 @@ public static class SampleData
             // The tenders are built from the final total, after discount, so every sample sale is
             // fully paid.
             sales.Add(new(new InvoiceNumber(register, ++sequence) { Demo = demo }, at, $"Register {register}",
-                [.. invoice.Lines], null, storeDiscount, false, totals, pay(totals.Total)));
+                [.. invoice.Lines], null, storeDiscount, false, totals, pay(totals.Total), ChangeDue: 0m));
         }
 
         Post(3, 10, 0m,
@@ -260,16 +258,16 @@ public static class SampleData
     }
 
     private static IReadOnlyList<Tender> Cash(decimal total) =>
-        [new(TenderKind.Cash, total, ReceivedCash: null, Card: null)];
+        [new(TenderKind.Cash, total, CheckNumber: null, Card: null)];
 
     private static IReadOnlyList<Tender> Card(decimal total) =>
-        [new(TenderKind.Card, total, ReceivedCash: null, new CardPayment(total, "Visa", "4321", AuthCode: "SAMPLE"))];
+        [new(TenderKind.Card, total, CheckNumber: null, new CardPayment(total, "Visa", "4321", processorReference: "SAMPLE"))];
 
     /// <summary>
-    /// For a check, the ReceivedCash slot carries the check number.
+    /// A check carries its number.
     /// </summary>
     private static IReadOnlyList<Tender> Check(decimal total) =>
-        [new(TenderKind.Check, total, ReceivedCash: "1041", Card: null)];
+        [new(TenderKind.Check, total, CheckNumber: "1041", Card: null)];
 
     private static IReadOnlyList<Tender> Split(decimal total)
     {
@@ -279,8 +277,8 @@ public static class SampleData
         var half = Money.Round(total / 2);
         return
         [
-            new(TenderKind.Cash, half, ReceivedCash: null, Card: null),
-            new(TenderKind.Card, total - half, ReceivedCash: null, new CardPayment(total - half, "Visa", "4321", AuthCode: "SAMPLE")),
+            new(TenderKind.Cash, half, CheckNumber: null, Card: null),
+            new(TenderKind.Card, total - half, CheckNumber: null, new CardPayment(total - half, "Visa", "4321", processorReference: "SAMPLE")),
         ];
     }
 }

@@ -67,7 +67,7 @@ public sealed class SiteIssueChannel : IIssueChannel
 		var json = JsonSerializer.SerializeToUtf8Bytes(Outgoing(report), IssueJson.Options);
 
 		var response = await _client.PostJsonAsync(
-			Path, json, _signer, includeRegister: true, cancellationToken, TimeoutFor(json.Length)).ConfigureAwait(false);
+			Path, json, _signer, idempotent: true, cancellationToken, TimeoutFor(json.Length)).ConfigureAwait(false);
 
 		// Not reaching the site is not a refusal: the report stays and is tried again later.
 		if (!response.Reached)
@@ -147,12 +147,9 @@ public sealed class SiteIssueChannel : IIssueChannel
 			Text = Cut(report.Text, MaxText),
 			Pictures = report.Pictures is { Count: > 0 } pictures
 				? pictures.Where(p => p.Data.Length <= 5 * 1024 * 1024 && p.Type is not null).Take(3).ToList()
-				: null
-		};
-
-		// Set after the with-expression because Diagnostics is assigned on the copy; the original
-		// report's diagnostics are read from the local taken before.
-		fitted.Diagnostics = diagnostics with
+				: null,
+			// The original report's diagnostics are read from the local taken before.
+			Diagnostics = diagnostics with
 		{
 			StationName = Cut(diagnostics.StationName, 80),
 			WindowsUser = Cut(diagnostics.WindowsUser, 120),
@@ -165,6 +162,7 @@ public sealed class SiteIssueChannel : IIssueChannel
 			CashDrawer = Fit(diagnostics.CashDrawer),
 			CardTerminal = Fit(diagnostics.CardTerminal),
 			LogTail = diagnostics.LogTail.TakeLast(MaxLogLines).Select(l => Cut(l, MaxLogLine)).ToList()
+		}
 		};
 
 		return fitted;
@@ -180,9 +178,9 @@ public sealed class SiteIssueChannel : IIssueChannel
 
 	private static string Refused(SiteResponse r) => r.Refusal switch
 	{
-		SiteRefusal.NotYetActivated => SiteRefusals.Explain(SiteRefusal.NotYetActivated) + " Kept here; it goes once the register is activated.",
-		SiteRefusal.Revoked => SiteRefusals.Explain(SiteRefusal.Revoked) + " Kept here.",
-		SiteRefusal.ClockOutOfWindow => SiteRefusals.Explain(SiteRefusal.ClockOutOfWindow) + " Kept here; set the date and time.",
+		SiteRefusal.UnknownKey => SiteRefusals.Explain(SiteRefusal.UnknownKey) + " Kept here; it goes once the register is activated.",
+		SiteRefusal.RevokedKey => SiteRefusals.Explain(SiteRefusal.RevokedKey) + " Kept here.",
+		SiteRefusal.ClockSkew => SiteRefusals.Explain(SiteRefusal.ClockSkew) + " Kept here; set the date and time.",
 
 		// A success that came back without the id of the stored item is not a store: the report stays here, and
 		// it is sent again.

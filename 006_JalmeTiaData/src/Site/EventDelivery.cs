@@ -23,7 +23,7 @@ public sealed record EventDelivery(
         => new(EventDeliveryOutcome.Delivered, siteOutcome, message, duplicate);
 
     /// <summary>An event the site will never accept.</summary>
-    public static EventDelivery RefusedForGood(string why) => new(EventDeliveryOutcome.Refused, null, why, Refusal: SiteRefusal.UnsignableToken);
+    public static EventDelivery RefusedForGood(string why) => new(EventDeliveryOutcome.Refused, null, why, Refusal: SiteRefusal.Request);
 
     public static EventDelivery NotYet(string why) => new(EventDeliveryOutcome.NotYet, null, why);
 

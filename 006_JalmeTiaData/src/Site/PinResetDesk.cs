@@ -54,10 +54,10 @@ public sealed class PinResetDesk : IPinResetDesk
         SiteResponse response;
         // The body holds the password and codes; it is cleared whether the post succeeds, fails or
         // is cancelled, so the caller must not reuse it.
-        try { response = await _client.PostJsonAsync(path, body, _signer, cancellationToken: cancellationToken).ConfigureAwait(false); }
+        try { response = await _client.PostJsonAsync(path, body, _signer, idempotent: false, cancellationToken).ConfigureAwait(false); }
         finally { Array.Clear(body); }
         // A blocked register is refused before any failure or success is looked at.
-        if (response.Outcome == SiteOutcome.Blocked)
+        if (response.Outcome == SiteOutcome.Held)
         {
             return PinResetAsk.Refused("This register cannot sell now, so it does not ask GT's site for anything but its licence.");
         }
@@ -102,7 +102,7 @@ public sealed class PinResetDesk : IPinResetDesk
         // Freshness is checked only after the signature, so a grant that is not genuine never
         // reaches the clock comparison; a wrong local clock shows up here.
         var problem = check.Grant!.CheckFresh(nonce, _now());
-        if (problem != PinResetProblem.Good)
+        if (problem != PinResetProblem.None)
         {
             return PinResetAsk.Refused("GT's site answered with " + PinResetGrant.Explain(problem) + ". Check this computer's date and time, then try again.");
         }

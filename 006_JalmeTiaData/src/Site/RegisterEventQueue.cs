@@ -21,7 +21,7 @@ public sealed record QueuedRegisterEvent(
     DateTimeOffset? SentAt = null,
     string? Outcome = null,
     bool Duplicate = false,
-    SiteRefusal Refusal = SiteRefusal.Unreachable)
+    SiteRefusal Refusal = SiteRefusal.None)
 {
     /// <summary>Whether GT's site said this delivery was a repeat.</summary>
     public bool Duplicate { get; init; } = Duplicate;
@@ -133,7 +133,7 @@ public sealed class RegisterEventQueue
     public QueuedRegisterEvent MarkSent(QueuedRegisterEvent queued, string outcome, DateTimeOffset at, bool duplicate = false)
     {
         ArgumentNullException.ThrowIfNull(queued);
-        var sent = queued with { Attempts = queued.Attempts + 1, SentAt = at, Outcome = outcome, LastProblem = null, Duplicate = duplicate, Refusal = SiteRefusal.Unreachable };
+        var sent = queued with { Attempts = queued.Attempts + 1, SentAt = at, Outcome = outcome, LastProblem = null, Duplicate = duplicate, Refusal = SiteRefusal.None };
         using (_gate.EnterScope())
         {
             // The new file is written before the waiting one is deleted; a crash between leaves
@@ -156,7 +156,7 @@ public sealed class RegisterEventQueue
     {
         ArgumentNullException.ThrowIfNull(queued);
         // NextAttemptAt is reused to hold the refusal time, which is what Refused sorts by.
-        var refused = queued with { Attempts = queued.Attempts + 1, SentAt = null, Outcome = RefusedFolder, LastProblem = why, NextAttemptAt = at, Refusal = SiteRefusal.NotAccepted };
+        var refused = queued with { Attempts = queued.Attempts + 1, SentAt = null, Outcome = RefusedFolder, LastProblem = why, NextAttemptAt = at, Refusal = SiteRefusal.Request };
         using (_gate.EnterScope())
         {
             Write(Path(RefusedFolder, queued.Event.Id), refused);

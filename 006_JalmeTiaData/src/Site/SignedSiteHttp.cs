@@ -69,7 +69,7 @@ public sealed class SignedSiteHttp : ISignedSiteHttp, IDisposable
     public Uri BaseAddress => _http.BaseAddress!;
 
     /// <summary>Set by the app: called when a signed call comes back with a
-    /// <see cref="SiteRefusal.Revoked"/> answer.</summary>
+    /// <see cref="SiteRefusal.RevokedKey"/> answer.</summary>
     public Action<SiteRevocation>? Revoked { get; set; }
 
     /// <summary>Set by the app: why calls to a path are on hold, or null when they may go.</summary>
@@ -111,12 +111,12 @@ public sealed class SignedSiteHttp : ISignedSiteHttp, IDisposable
                 // A firewall challenge counts as not reaching the site, so it never comes to the
                 // revocation check.
                 var verdict = SiteClient.IsChallenge(response, body401)
-                    ? new SiteResponse(SiteOutcome.Unreachable, response.StatusCode, string.Empty,
+                    ? new SiteResponse(SiteOutcome.Challenged, response.StatusCode, string.Empty,
                         "The Contoso site's firewall stopped this register. Ask Contoso to check the site's Cloudflare rule.")
                     : new SiteResponse(SiteOutcome.Answered, response.StatusCode, body401, string.Empty);
                 // Revoked is raised only for a revocation refusal; the response still goes back to
                 // the caller unchanged.
-                if (verdict.Refusal == SiteRefusal.Revoked)
+                if (verdict.Refusal == SiteRefusal.RevokedKey)
                     Revoked?.Invoke(verdict.Revocation(_now()));
             }
             return response;

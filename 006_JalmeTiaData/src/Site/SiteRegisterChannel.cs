@@ -27,7 +27,7 @@ public sealed class SiteRegisterChannel(SiteClient client, IRegisterSigner signe
     {
         ArgumentNullException.ThrowIfNull(e);
         var r = await _client
-            .PostJsonAsync(EventPath, SiteClient.JsonBytes(e), _signer, cancellationToken: cancellationToken)
+            .PostJsonAsync(EventPath, SiteClient.JsonBytes(e), _signer, idempotent: true, cancellationToken)
             .ConfigureAwait(false);
         // Not reaching the site is never a refusal: the event stays queued and goes again, so a
         // network failure cannot lose a change.
@@ -58,7 +58,7 @@ public sealed class SiteRegisterChannel(SiteClient client, IRegisterSigner signe
     {
         ArgumentNullException.ThrowIfNull(snapshot);
         var r = await _client
-            .PostJsonAsync(ReconcilePath, SiteClient.JsonBytes(snapshot), _signer, cancellationToken: cancellationToken)
+            .PostJsonAsync(ReconcilePath, SiteClient.JsonBytes(snapshot), _signer, idempotent: true, cancellationToken)
             .ConfigureAwait(false);
         if (!r.Reached)
         {
@@ -96,7 +96,7 @@ public sealed class SiteRegisterChannel(SiteClient client, IRegisterSigner signe
             (RegisterEventKind.Retire, "already") => "Told Lakeshore's site: it had already taken that register out of use there.",
             (RegisterEventKind.Retire, "self") => "Told Lakeshore's site; it does not take a register out of use on that register's own word.",
             (RegisterEventKind.Rename, "applied") => "Told Lakeshore's site: renamed" + again + ".",
-            (RegisterEventKind.Add, "applied") => "Told Lakeshore's site: added" + again + ".",
+            (RegisterEventKind.Admit, "applied") => "Told Lakeshore's site: added" + again + ".",
             (_, "unknown-register") => "Told Lakeshore's site; it doesn't have that register (it was never set up there).",
             (_, "ignored") => "Told Lakeshore's site; nothing to change there.",
             _ => "Told Lakeshore's site (" + outcome + ")."
@@ -112,14 +112,14 @@ public sealed class SiteRegisterChannel(SiteClient client, IRegisterSigner signe
         // here to be sent again.
         return r.Refusal switch
         {
-            SiteRefusal.Unnamed => EventDelivery.Held(SiteRefusal.Unnamed, SiteRefusals.Explain(SiteRefusal.Unnamed) + " Kept here; it goes once the register is activated."),
-            SiteRefusal.ClockAhead => EventDelivery.Held(SiteRefusal.ClockAhead, SiteRefusals.Explain(SiteRefusal.ClockAhead) + " Kept here; set the date and time."),
-            SiteRefusal.Unregistered => EventDelivery.Held(SiteRefusal.Unregistered, SiteRefusals.Explain(SiteRefusal.Unregistered) + " Kept here."),
-            SiteRefusal.Moved => EventDelivery.Held(SiteRefusal.Moved, r.Message),
-            SiteRefusal.MovedOn => EventDelivery.Held(SiteRefusal.MovedOn, SiteRefusals.Explain(SiteRefusal.MovedOn) + " Kept here; it is sent again in a while."),
-            SiteRefusal.Refused => r.RefusedForGood
+            SiteRefusal.UnknownKey => EventDelivery.Held(SiteRefusal.UnknownKey, SiteRefusals.Explain(SiteRefusal.UnknownKey) + " Kept here; it goes once the register is activated."),
+            SiteRefusal.ClockSkew => EventDelivery.Held(SiteRefusal.ClockSkew, SiteRefusals.Explain(SiteRefusal.ClockSkew) + " Kept here; set the date and time."),
+            SiteRefusal.RevokedKey => EventDelivery.Held(SiteRefusal.RevokedKey, SiteRefusals.Explain(SiteRefusal.RevokedKey) + " Kept here."),
+            SiteRefusal.Unsigned => EventDelivery.Held(SiteRefusal.Unsigned, r.Message),
+            SiteRefusal.Throttled => EventDelivery.Held(SiteRefusal.Throttled, SiteRefusals.Explain(SiteRefusal.Throttled) + " Kept here; it is sent again in a while."),
+            SiteRefusal.Request => r.RefusedForGood
                 ? EventDelivery.RefusedForGood("Lakeshore's site refused it and will not take it again: " + (detail.Length > 0 ? detail : r.Message))
-                : EventDelivery.Held(SiteRefusal.Refused, detail.Length > 0
+                : EventDelivery.Held(SiteRefusal.Request, detail.Length > 0
                     ? $"Lakeshore's site did not take it ({status}: {detail}) and did not say it never will. Kept here; it is sent again in a while."
                     : $"Something between this register and Lakeshore's site refused it ({status}, not the site's own answer - a firewall or a filter?). Kept here; it is sent again in a while."),
             _ => EventDelivery.NotYet(r.Message)

@@ -12,7 +12,7 @@ public interface IPaymentTerminalBatch
 
     /// <summary>What the card terminal says it took over the day, and why when it
     /// cannot say.</summary>
-    Task<(CardBatchTotals Totals, string Reason)> BatchTotalsAsync(
+    Task<(CardBatchTotals? Totals, string Reason)> BatchTotalsAsync(
         DateOnly day, bool askAgain = true, CancellationToken cancellationToken = default);
 
     /// <summary>Does this rail answer report requests at all?</summary>

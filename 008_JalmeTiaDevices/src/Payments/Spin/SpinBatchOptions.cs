@@ -33,6 +33,11 @@ public static class SpinBatchOptions
         Help: "The secret key generated with the API key. Kept sealed "
             + "on this register; never shown again.");
 
+    /// <summary>Why a terminal has no processor's batch report, from the error <see cref="Reports"/> gave.</summary>
+    internal static string NoReports(string? error) => error is null
+        ? "the processor's batch report needs the iPOSpays API key and secret key (Settings, F12)"
+        : "the processor's reports are not set up: " + error;
+
     /// <summary>
     /// Builds the processor's report client, or says why not. A null client with a null error means
     /// the feature is simply off; a null client with a message is something the shop must fix in

@@ -63,6 +63,21 @@ internal static class SpinShared
             $"the customer paid {Money.Format(t)}, and the fee is booked on the sale.");
     }
 
+    /// <summary>
+    /// The approval a station reports: for the whole amount, the payment with any fee the station
+    /// added (<see cref="WithTerminalFee"/>); for less than asked, the part approved, with a note of
+    /// what is still owed.
+    /// </summary>
+    public static PaymentOutcome.Approved Approval(bool sale, decimal asked, decimal approved, decimal? total,
+        CardPayment payment, string? paymentType, Action<string> log)
+    {
+        var (booked, note) = approved < asked
+            ? (payment, $"The card terminal approved {Money.Format(approved)} of the {Money.Format(asked)}; "
+                + $"{Money.Format(asked - approved)} is still owed.")
+            : WithTerminalFee(sale, total, payment, approved, log);
+        return new PaymentOutcome.Approved(booked) { Note = note, ReportedType = Reported(paymentType) };
+    }
+
     /// <summary>The amount formatted as money when it is whole cents, otherwise with all its digits.</summary>
     public static string Shown(decimal amount) =>
         amount == Money.Round(amount) ? Money.Format(amount) : amount.ToString(CultureInfo.InvariantCulture);
