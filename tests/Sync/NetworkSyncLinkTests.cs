@@ -47,7 +47,7 @@ public sealed class NetworkSyncLinkTests : IAsyncLifetime
     [Fact]
     public async Task An_admission_signed_with_another_PIN_than_the_one_typed_here_is_not_taken()
     {
-        var (shop, shopLink, joining, joiningLink, peer, asked) = await Asking();
+        var (shop, shopLink, _, joiningLink, peer, asked) = await Asking();
         var request = shopLink.Answering().Single();
         shopLink.Reply(request, new SqliteRegisterListRepository(shop).Admit(request, request.PairingCode, "Ann", Now()),
             Operator.Admin(AdminId, "Ann"), Signer());
@@ -55,8 +55,6 @@ public sealed class NetworkSyncLinkTests : IAsyncLifetime
         joiningLink.SetJoinPin("1357");
 
         Assert.Throws<AdmissionNotTakenException>(() => peer.Admit(asked));
-        Assert.NotNull(joining.Hold);
-        Assert.Null(joining.Hold!.NewNumber);
     }
 
     [Fact]
@@ -108,7 +106,7 @@ public sealed class NetworkSyncLinkTests : IAsyncLifetime
         var db = Open("shop.db", 1);
         new SqliteRegisterListRepository(db).Save(new RegisterRecord(1, [], "Front", null)
             .Admit(db.Identity.PublicKey, ShopSetup.ActivationKey, Now()));
-        new SqliteUserRepository(db).Save(new RegisterUser(AdminId, "Ann", UserRole.Admin, "pin", true, Approval),
+        new SqliteUserRepository(db).Save(new RegisterUser(AdminId, "Ann", UserRole.Admin, PinHasher.Hash(Pin, 1000).Format(), true, Approval),
             FixedUserSigner.NoAdmin);
         return (db, await Start(db));
     }

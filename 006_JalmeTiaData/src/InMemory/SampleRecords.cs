@@ -37,7 +37,7 @@ public static class SampleRecords
             Func<decimal, IReadOnlyList<Tender>> pay,
             (string Code, decimal Amount)? giftCard = null)
         {
-            var invoice = new Invoice(tax, withholdTaxOnTaxFree: true);
+            var invoice = new Invoice(tax);
             invoice.SetCustomer(customer);
             foreach (var line in lines)
             {
@@ -171,7 +171,7 @@ public static class SampleRecords
         // cancellation, so its payments must add up to the layaway total. The completion date of
         // 21 days back has to match the day of its final payment.
         log.Add(new Layaway(done, [.. layaways.Payments.Where(p => p.LayawayId == done.Id)], null, [])
-            .Complete(new InvoiceNumber(register, 1), at(today.AddDays(-21), 15), station));
+            .Complete(new InvoiceNumber(register, 1), at(today.AddDays(-21), 15), station, cashier: null));
 
         // Numbering runs up to the invoice the register still shows as next, so the counter's
         // value in the demo file is the next number.
@@ -195,7 +195,7 @@ public static class SampleRecords
     {
         PostedBy By(DateOnly day, int hour) =>
             new(new DateTimeOffset(day.ToDateTime(new TimeOnly(hour, 0)), offset),
-                $"Register {register}", Admin, PastYear: true);
+                $"Register {register}", Admin, AdminPinEntered: true);
         Customer Of(string id) => SampleData.Customers.Single(c => c.Id == id);
 
         // Goodwill credit on two customer accounts.
@@ -224,7 +224,7 @@ public static class SampleRecords
 
         // Posted by the station that seeded the file.
         PostedBy by(DateOnly day, int hour) =>
-            new(at(day, hour), station, Operator.Station(station), PastYear: false);
+            new(at(day, hour), station, Operator.Station(station), AdminPinEntered: false);
 
         LayawayOpened open(
             int n,
@@ -235,7 +235,7 @@ public static class SampleRecords
         {
             var day = today.AddDays(daysBack);
             var on = at(day, 11);
-            var invoice = new Invoice(tax, withholdTaxOnTaxFree: true);
+            var invoice = new Invoice(tax);
             invoice.SetCustomer(SampleData.Customers.Single(c => c.Id == customer));
             foreach (var line in lines)
             {
@@ -248,8 +248,8 @@ public static class SampleRecords
             }
 
             var o = LayawayOpened.From(
-                invoice, SampleData.SampleId(26, n), on, station, @operator: null,
-                expiresOn: day.AddDays(settings.Days), depositDue: deposit.Amount, settings);
+                invoice, SampleData.SampleId(26, n), on, station, cashier: null,
+                pickupBy: day.AddDays(settings.Days), deposit: deposit.Amount, settings);
             opened.Add(o);
             // Each layaway's deposit becomes its first payment, and all payment ids come from one
             // running counter. Reordering the calls changes which ids the payments get.
@@ -287,7 +287,7 @@ public static class SampleRecords
         // total less that amount, tax included, so the layaway ends with nothing owing.
         pay(done, daysBack: -15, new Tender(
             TenderKind.Card, 100.00m,
-            Card: new CardPayment(100.00m, "Visa", "4321", Reference: "SAMPLE")));
+            Card: new CardPayment(100.00m, "Visa", "4321", processorReference: "SAMPLE")));
         // The last payment is whatever remains.
         pay(done, daysBack: -2, new Tender(TenderKind.Cash, done.Totals.Total - 160.00m));
 
@@ -314,7 +314,7 @@ public static class SampleRecords
         // Both cancellation amounts are zero, so the whole deposit is returned.
         cancellations.Add(new LayawayCancelled(
             SampleData.SampleId(28, 1), returned.Id,
-            LayawayCancelPolicy.ReturnMerchandise, 0m, 0m,
+            LayawayCancelPolicy.Refund, 0m, 0m,
             "The customer changed their mind", by(today.AddDays(-12), 14)));
         // The refund is recorded as a negative cash payment against the cancelled layaway, so its
         // payments net to zero. It carries the cancellation's time.
@@ -352,7 +352,7 @@ public static class SampleRecords
             Customer? customer,
             params (string ItemCode, string DepartmentCode, string Description, decimal Price)[] lines)
         {
-            var invoice = new Invoice(tax, withholdTaxOnTaxFree: true);
+            var invoice = new Invoice(tax);
             invoice.SetCustomer(customer);
             foreach (var line in lines)
             {
@@ -400,14 +400,14 @@ public static class SampleRecords
             var when = new DateTimeOffset(day.ToDateTime(new TimeOnly(hour, minute)), now.Offset);
             // Stamps are capped at now, so a posting planned for a later hour today lands at now
             // instead of in the future.
-            return new(when < now ? when : now, stationName, Operator.Station(stationName), PastYear: false);
+            return new(when < now ? when : now, stationName, Operator.Station(stationName), AdminPinEntered: false);
         }
         PostedBy admin(DateOnly day, int hour, int minute = 0)
         {
             var when = new DateTimeOffset(day.ToDateTime(new TimeOnly(hour, minute)), now.Offset);
             // Settlement and printed checks carry the admin operator, and other postings carry the
             // station operator.
-            return new(when < now ? when : now, stationName, Admin, PastYear: true);
+            return new(when < now ? when : now, stationName, Admin, AdminPinEntered: true);
         }
 
         book.ChargeRent(lastMonth, at(lastMonth.First, 8));
@@ -423,7 +423,7 @@ public static class SampleRecords
         var preview = book.PreviewSettlement(lastMonth, stamped);
         // The check number passed here has to be the first check number used in PrintChecks below.
         book.PostSettlement(preview.WithCheckNumbers("1001"), "1001", stamped);
-        book.PrintChecks(lastMonth, firstCheckNumber: 1001, admin(billedMonth.First, 9, 10));
+        book.PrintChecks(lastMonth, first: 1001, admin(billedMonth.First, 9, 10));
 
         // A cash payment dated the day before today, or today on the month's first day.
         book.TakePayment(
@@ -436,7 +436,7 @@ public static class SampleRecords
 
     private static IReadOnlyList<Tender> Card(decimal total) =>
         [
-            new(TenderKind.Card, total, Card: new CardPayment(total, "Visa", "4321", Reference: "SAMPLE")),
+            new(TenderKind.Card, total, Card: new CardPayment(total, "Visa", "4321", processorReference: "SAMPLE")),
         ];
 
     private static IReadOnlyList<Tender> Check(decimal total) =>

@@ -1,0 +1,69 @@
+using JalmeTia.Core.Security;
+using JalmeTia.Core.Site;
+
+namespace JalmeTia.Tests.Core;
+
+public sealed class SiteWordTests : IDisposable
+{
+    private const string Shop = "SHOP-AB12-CD34";
+    private static readonly DateTimeOffset Issued = new(2026, 5, 4, 9, 0, 0, TimeSpan.Zero);
+
+    private readonly EphemeralRegisterSigner _site = new(1);
+    private readonly EphemeralRegisterSigner _till = new(2);
+
+    public void Dispose()
+    {
+        _site.Dispose();
+        _till.Dispose();
+    }
+
+    private LicenceKeySet Keys => LicenceKeySet.Built([_site.Identity.PublicKey], [], 0);
+    private string KeyId => LicenceKeyId.Of(_site.Identity.PublicKey);
+    private string Till => _till.Identity.Fingerprint;
+
+    [Fact]
+    public void A_licence_sells_until_its_sixtieth_day_and_warns_in_its_last_week()
+    {
+        var licence = LicenceDocuments.Sign(_site, LicenceDocuments.Licence(KeyId, Shop, Till, 1, 2, Issued, new string('a', 32)));
+
+        var early = LicenceRule.Own(Keys, Shop, Till, licence, null, Issued.AddDays(1));
+        Assert.True(early.MaySell);
+        Assert.False(early.Warned);
+        Assert.True(LicenceRule.Own(Keys, Shop, Till, licence, null, Issued.AddDays(55)).Warned);
+        Assert.Equal(LicenceStanding.RanOut, LicenceRule.Own(Keys, Shop, Till, licence, null, Issued.AddDays(60)).Standing);
+        var elsewhere = LicenceRule.Own(Keys, "SHOP-ZZ99-ZZ99", Till, licence, null, Issued.AddDays(1));
+        Assert.Equal((LicenceStanding.NoLicence, LicenceProblem.OtherCustomer), (elsewhere.Standing, elsewhere.Problem));
+    }
+
+    [Fact]
+    public void A_seat_statement_issued_since_the_licence_and_leaving_the_register_out_stops_its_selling()
+    {
+        var licence = LicenceDocuments.Sign(_site, LicenceDocuments.Licence(KeyId, Shop, Till, 1, 2, Issued, new string('a', 32)));
+        var someoneElse = new SeatHolder(new string('b', 64), 1);
+        var later = LicenceDocuments.Sign(_site, LicenceDocuments.Seats(KeyId, Shop, Issued.AddHours(1), 1, [someoneElse]));
+        var earlier = LicenceDocuments.Sign(_site, LicenceDocuments.Seats(KeyId, Shop, Issued.AddHours(-1), 1, [someoneElse]));
+
+        Assert.Equal(LicenceStanding.NoSeat, LicenceRule.Own(Keys, Shop, Till, licence, later, Issued.AddDays(1)).Standing);
+        Assert.Equal(LicenceStanding.Selling, LicenceRule.Own(Keys, Shop, Till, licence, earlier, Issued.AddDays(1)).Standing);
+    }
+
+    [Fact]
+    public void A_site_instruction_is_read_only_as_signed_for_this_shop()
+    {
+        var told = new SiteInstruction(KeyId, Shop, 7, "retire-register", Till, "none", LicenceDocuments.Time(Issued), "reported stolen");
+        var signed = LicenceDocuments.Sign(_site, "site-instruction", told.Canonical());
+
+        var check = SiteInstruction.Verify(signed, Keys, Shop);
+        Assert.True(check.Good);
+        Assert.Equal(told, check.Instruction);
+        Assert.Equal(LicenceProblem.OtherCustomer, SiteInstruction.Verify(signed, Keys, "SHOP-ZZ99-ZZ99").Problem);
+        Assert.Equal(LicenceProblem.BadSignature,
+            SiteInstruction.Verify(signed with { Text = signed.Text.Replace("reported stolen", "reported lost") }, Keys, Shop).Problem);
+        Assert.Equal(LicenceProblem.Malformed, SiteInstruction.Verify(signed with { Text = signed.Text + "\n" }, Keys, Shop).Problem);
+
+        // Signed before the site bound its instructions to what a register held: no predecessor.
+        var unbound = told with { Predecessor = null, Register = null };
+        Assert.Equal(unbound, SiteInstruction.Parse(unbound.Canonical()));
+        Assert.False(unbound.NamesRegister);
+    }
+}
