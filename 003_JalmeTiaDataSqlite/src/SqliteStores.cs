@@ -224,7 +224,7 @@ public sealed class SqliteStores : IDisposable
 public sealed record DataSelection(DataBackend Backend, string? Path = null, bool IsDefaultLocation = false)
 {
     /// <summary>The environment variable that may name the data folder.</summary>
-    public const string EnvironmentVariable = "ZALBEDEX_DATA";
+    public const string EnvironmentVariable = Core.EnvironmentVariables.Data;
 
     /// <summary>
     /// The value is matched against whole arguments only, with no prefix or value form.

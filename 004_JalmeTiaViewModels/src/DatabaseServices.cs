@@ -88,7 +88,7 @@ public static class DatabaseServices
         // A test's terms win; otherwise the recorded activation and the public-key switch decide
         // them at each open.
         LicenceTerms terms = licence ?? LicenceTerms.For(ShopSetup.ActivationOf(stores.Database),
-            BuildFlavour.DeveloperSwitches, ProgramSwitches.Variable("ZALBEDEX_LICENCE_PUBLIC_KEY",
+            BuildFlavour.DeveloperSwitches, ProgramSwitches.Variable(EnvironmentVariables.LicencePublicKey,
                 Environment.GetEnvironmentVariable, BuildFlavour.DeveloperSwitches));
         LicenceDesk licenceDesk = new(stores.Database, terms, () => stores.Database.Identity.Fingerprint,
             () => services.Clock.Now, monotonic, what => services.Log.Write("Licence", what));
@@ -315,7 +315,7 @@ public static class DatabaseServices
     /// <summary>The transfer site's address from the program switches, or null when none is set or it is not absolute.</summary>
     public static Uri? SiteAddress(bool developerBuild, Func<string, string>? read = null)
     {
-        string? configured = ProgramSwitches.Variable("ZALBEDEX_TRANSFER_SITE_URL",
+        string? configured = ProgramSwitches.Variable(EnvironmentVariables.TransferSiteUrl,
             read ?? Environment.GetEnvironmentVariable, developerBuild);
         // A relative or malformed address counts the same as an unset one.
         return !string.IsNullOrEmpty(configured) && Uri.TryCreate(configured, UriKind.Absolute, out Uri? address)

@@ -36,7 +36,7 @@ public static class NotRecordedMoney
         ArgumentNullException.ThrowIfNull(slip);
         // No printer means no slip, so the cashier is told to copy the screen and the result needs
         // attention.
-        if (services.Devices.ReceiptPrinter.Status.State == JalmeTia.Devices.DeviceState.Absent)
+        if (services.Devices.ReceiptPrinter.Status.State == JalmeTia.Devices.DeviceState.NotConfigured)
         {
             return ("No receipt printer is set up on this register, so no slip printed: write down what"
                 + " is shown before you close this screen.", true);

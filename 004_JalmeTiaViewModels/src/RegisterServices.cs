@@ -137,7 +137,9 @@ public sealed record RegisterServices
         () => Settings.Station.RegisterNumber, Log, VendorPortal is { } portal ? portal.Kick : null);
     public AutomaticJobs AutomaticJobs => new(JobClaims, () => Health.Role, () => Clock.Now,
         () => Settings.Station.StationName, Log);
-    public RegisterDesk RegisterDesk => new(this);
+    /// <summary>The registers page's desk; what it changes goes to the site with the register's events.</summary>
+    public RegisterDesk RegisterDesk => new(Registers, Pairing, () => Settings.Station.RegisterNumber, () => Clock.Now,
+        SiteEvents is { } events ? events.Enqueue : null);
 
     // The other registers.
     public required ISyncProgress SyncProgress { get; init; }
@@ -375,7 +377,7 @@ public sealed record RegisterServices
         InMemorySaleRepository? sales = null;
         var storedValue = new InMemoryStoredValueRepository(() => sales!.Completed);
         sales = new InMemorySaleRepository(new InvoiceNumberSequence(registerNumber, SampleData.LastIssuedSequence, demo: true),
-            sampleData && salesHistory ? SampleData.RecentSales(today, registerNumber, tax) : null, storedValue.Adjustments)
+            sampleData && salesHistory ? SampleData.RecentSales(today, registerNumber, tax, demo: true) : null, storedValue.Adjustments)
         {
             GiftCardLimits = () => settings.Store.GiftCards,
             Locks = endOfDays.Locks,

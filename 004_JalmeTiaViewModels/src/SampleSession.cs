@@ -147,11 +147,11 @@ public static class SampleSession
             {
                 // A store that already holds data is handed back as is, so a reopened folder is
                 // never seeded twice and the security events below are skipped too.
-                if (!opened.SeedSampleDataIfEmpty(today))
+                if (!opened.SeedSampleDataIfEmpty(today, withDealerSales: true, withSalesHistory: false))
                     return opened;
                 var owner = Operator.Cashier("u-ada", "Ada");
                 var tax = TaxSetup.Resolve(SampleData.Store.Tax);
-                var made = SampleData.RecentSales(today, services.Settings.Station.RegisterNumber, tax, full: true)
+                var made = SampleData.RecentSales(today, services.Settings.Station.RegisterNumber, tax, demo: true)
                     .OrderBy(s => s.CompletedAt)
                     .ToList();
                 foreach (var sale in made)
@@ -183,7 +183,7 @@ public static class SampleSession
                     var targetVendor = SampleData.Dealers.First(d => d.Code != line.DealerCode).Code;
                     tick = recent.CompletedAt.AddMinutes(40);
                     opened.Corrections.Record(
-                        new SaleCorrection(Guid.NewGuid(), CorrectionKind.Recoding, recent.Number,
+                        new SaleCorrection(Guid.NewGuid(), CorrectionKind.ReassignDealer, recent.Number,
                             line.Id, line.DealerCode, targetVendor,
                             BusinessDate.Of(recent.CompletedAt), tick, station,
                             owner,
@@ -215,7 +215,7 @@ public static class SampleSession
     {
         Accounts = new[]
         {
-            new MailAccount(Guid.CreateVersion7(), MailServerKind.ImapSmtp,
+            new MailAccount(Guid.CreateVersion7(), MailServerKind.Smtp,
                 SampleMailAddress, s.Settings.Store.StoreName)
             {
                 Host = "mail.example.com",

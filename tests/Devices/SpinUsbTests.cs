@@ -1,3 +1,4 @@
+using System.Net;
 using JalmeTia.Core.Plugins;
 using JalmeTia.Core.Security;
 using JalmeTia.Devices;
@@ -25,6 +26,13 @@ public sealed class SpinUsbTests
         var plugin = PaymentProviders.AllForTests(secrets, new SocketsHttpHandler(), simulator).OfType<SpinUsbPlugin>().Single();
         var options = PluginOptions.Empty.With("usb-port", "COM9").With("tpn", "TPN000123456").With("auth-key", secrets.Protect("AUTH123456"));
         return Assert.IsType<SpinUsbTerminal>(plugin.Create(new PaymentTerminalSettings(SpinUsbPlugin.PluginId, options)));
+    }
+
+    /// <summary>Dejavoo's cloud, answering every request with the same body.</summary>
+    private sealed class Cloud(string json) : HttpMessageHandler
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) =>
+            Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(json) });
     }
 
     private SpinUsbSimulator Simulator(SpinUsbScenario scenario) => new() { Scenario = scenario, Now = () => _now };
@@ -121,6 +129,23 @@ public sealed class SpinUsbTests
         Assert.Contains(summary!.Lines, l => l.Count == 2 && l.Sales == 12.50m);
         Assert.True(close.Closed, close.Message);
         Assert.Equal(("298", 2, 12.50m), (close.BatchNumber, close.Count, close.Total));
+    }
+
+    [Fact]
+    public async Task A_card_the_cloud_cannot_put_on_the_terminal_goes_over_the_usb_fallback()
+    {
+        var simulator = Simulator(SpinUsbScenario.Approve);
+        var secrets = new Sealer();
+        var cloud = PaymentProviders.AllForTests(secrets,
+            new Cloud("""{"GeneralResponse":{"StatusCode":"2001","Message":"Terminal not connected"}}"""), simulator).OfType<SpinPlugin>().Single();
+        var options = PluginOptions.Empty.With("tpn", "TPN000123456").With("auth-key", secrets.Protect("AUTH123456"))
+            .With("usb-fallback-port", "COM9");
+        var terminal = Assert.IsType<SpinFallbackTerminal>(cloud.Create(new PaymentTerminalSettings(SpinPlugin.PluginId, options)));
+
+        var outcome = await terminal.RequestPaymentAsync(new PaymentRequest(15.00m, "1-1053"));
+
+        Assert.Equal(15.00m, Assert.IsType<PaymentOutcome.Approved>(outcome).Payment.Amount);
+        Assert.Equal("Sale", Assert.Single(simulator.Requests).TransType);
     }
 
     [Fact]

@@ -15,7 +15,7 @@ namespace JalmeTia.ViewModels.Dialogs;
 /// <c>while (await dialogs.ShowAsync(vm)) if (handled(vm.SelectedRow)) continue; break;</c>: Esc ends the host's call,
 /// the rest are offered back one at a time.
 /// </summary>
-public sealed class LookupViewModel : DialogViewModel
+public sealed partial class LookupViewModel : DialogViewModel
 {
     /// <summary>
     /// Called on every Query change and on Refresh, so it runs once per keystroke; it should be

@@ -15,7 +15,7 @@ namespace JalmeTia.ViewModels.Dialogs;
 /// enter money and quantities), so the password goes in as words and digits; the box shows bullets, and the
 /// password itself never goes where something reads the screen.
 /// </summary>
-public sealed class OwnerPasswordViewModel : DialogViewModel
+public sealed partial class OwnerPasswordViewModel : DialogViewModel
 {
     public OwnerPasswordViewModel(string title, string explanation, bool confirming, string acceptLabel = "OK",
         string cancelLabel = "Cancel", bool askCode = true, DialogBranding? branding = null, string? heading = null)

@@ -18,9 +18,9 @@ public sealed partial class StoreDiscountPromptViewModel : DialogViewModel
     {
         Mode = mode;
         Label = label;
-        // In Amount mode a value not already in dollars is discarded and the field starts as a
+        // In DollarsOnly mode a value not already in dollars is discarded and the field starts as a
         // lone "$", so the cashier types straight into a dollar amount.
-        Text = mode == StoreDiscountMode.Amount && !DiscountKind.InDollars(text) ? "$" : text;
+        Text = mode == StoreDiscountMode.DollarsOnly && !DiscountKind.InDollars(text) ? "$" : text;
         _validate = validate;
         // The toggle can only run when the mode allows both kinds; with one kind there is nothing
         // to switch to.

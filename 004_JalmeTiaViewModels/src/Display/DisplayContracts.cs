@@ -33,7 +33,7 @@ public interface IDisplayPreferencesStore
 
 public interface IPersonalDisplayStore
 {
-    (DisplayPreferences, Guid?) Load(string userId, DisplayPreferences baseline);
+    (DisplayPreferences? Prefs, Guid? Loaded) Load(string userId, DisplayPreferences baseline);
     /// <summary>
     /// Takes the Guid from Load as loaded and returns the Guid of what was saved.
     /// </summary>

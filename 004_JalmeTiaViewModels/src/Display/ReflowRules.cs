@@ -40,7 +40,7 @@ public static class ReflowRules
 
         switch (order)
         {
-            case StackOrder.Off:
+            case StackOrder.None:
                 return new StackPlan(cells.ToList(), Array.Empty<int>(), columns);
             case StackOrder.Pairs:
                 return Pairs(cells, columns);

@@ -14,8 +14,8 @@ public static class HelpTopics
     private static List<string> WithDiscountStep(IReadOnlyList<string> steps, LineDiscountMode discount) =>
         steps.Select((step, i) => i != 2 ? step : discount switch
         {
-            LineDiscountMode.Percent => "3. Quantity is already 1. Type the price, and a discount if there is one: 10 is 10% off. This company gives percent discounts only.",
-            LineDiscountMode.Dollars => "3. Quantity is already 1. Type the price, and a discount if there is one: $5 is five dollars off the line, which asks the admin PIN. This company gives dollars only.",
+            LineDiscountMode.PercentOnly => "3. Quantity is already 1. Type the price, and a discount if there is one: 10 is 10% off. This company gives percent discounts only.",
+            LineDiscountMode.DollarsOnly => "3. Quantity is already 1. Type the price, and a discount if there is one: $5 is five dollars off the line, which asks the admin PIN. This company gives dollars only.",
             _ => "3. Quantity is already 1. Type the price. Discounts are turned off for this company; only a vendor's own sale is filled in.",
         }).ToList();
 
@@ -37,7 +37,7 @@ public static class HelpTopics
         var discount = store.LineFields.Discount;
         var topics = new List<HelpTopic>();
         topics.AddRange(All
-            .Where(t => t != DollarDiscount || discount is LineDiscountMode.Dollars or LineDiscountMode.Both)
+            .Where(t => t != DollarDiscount || discount is LineDiscountMode.DollarsOnly or LineDiscountMode.Both)
             .Where(t => t != CashDiscount || store.CashDiscount.On)
             .Select(t => t == GiftCardsAndLayaways ? t with { Steps = keptSteps }
                 : t == RingUpASale && discount != LineDiscountMode.Both
