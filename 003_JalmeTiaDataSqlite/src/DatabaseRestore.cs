@@ -1,6 +1,7 @@
 using System.Globalization;
 using JalmeTia.Core;
 using JalmeTia.Core.Reporting;
+using JalmeTia.Core.Sales;
 using JalmeTia.Core.Security;
 using JalmeTia.Core.Site;
 using JalmeTia.Core.Store;

@@ -175,7 +175,7 @@ public sealed partial class NetworkSyncLink : ISyncLink, IPairingLink, IAsyncDis
                 case MessageTypes.Licence:
                     HeardLicence(peer.PublicKey, request.Body is null ? null : request.BodyAs<LicenceBody>(), PeerLabel(peer),
                         peer.Standing == PeerStanding.Candidate);
-                    return Answer(OwnLicence() ?? LicenceBody.None, ref incoming);
+                    return Answer(OwnLicence(), ref incoming);
                 case MessageTypes.Heartbeat:
                     return Wire.Empty(request.Id, request.Type, incoming.own);
                 case MessageTypes.Nudge:
@@ -215,7 +215,7 @@ public sealed partial class NetworkSyncLink : ISyncLink, IPairingLink, IAsyncDis
         catch (PeerRefusalException refusal)
         {
             return Wire.Refusal(request.Id, request.Type, incoming.own, refusal.Message, refusal.Reason, refusal.Proof)
-                with { Licence = refusal.Licence! };
+                with { Licence = refusal.Licence ?? LicenceBody.None };
         }
         catch (Exception ex) when (ex is InvalidOperationException or DbException or ArgumentException)
         {
@@ -244,7 +244,7 @@ public sealed partial class NetworkSyncLink : ISyncLink, IPairingLink, IAsyncDis
             if (HasReplyFor(peer.PublicKey)) Collected(peer.PublicKey);
         }
 
-        return new HelloBody(OwnAdvert()) { Licence = OwnLicence()!, Generation = CurrentGeneration() };
+        return new HelloBody(OwnAdvert()) { Licence = OwnLicence(), Generation = CurrentGeneration() };
     }
 
     /// <summary>A register says it has something new: the sessions dialled to it pull now; a computer

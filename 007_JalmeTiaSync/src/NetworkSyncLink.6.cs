@@ -313,8 +313,8 @@ public sealed partial class NetworkSyncLink : ISyncLink, IPairingLink, IAsyncDis
     /// <summary>Whether this computer asks to be let in on the licence site's word: it holds a licence of its own.</summary>
     private bool AsksBySite() => _licence is { Held: true };
 
-    /// <summary>This register's licence as shown to others; null where it holds none.</summary>
-    private LicenceBody? OwnLicence() => _licence is { Held: true } desk ? LicenceBody.Of((desk.Shown.Shown, desk.Migrating)) : null;
+    /// <summary>This register's licence as shown to others; <see cref="LicenceBody.None"/> where it holds none.</summary>
+    private LicenceBody OwnLicence() => _licence is { Held: true } desk ? LicenceBody.Of((desk.Shown.Shown, desk.Migrating)) : LicenceBody.None;
 
     /// <summary>Judges the licence a peer showed, saying so when the verdict on it changes.</summary>
     private void HeardLicence(string publicKey, LicenceBody? shown, string from, bool candidate)

@@ -38,7 +38,7 @@ public sealed class NetworkSyncLinkTests : IAsyncLifetime
         joiningLink.Puller(peer, null);
 
         var sale = new Invoice(6m);
-        sale.AddLine(InvoiceLine.Create("D1", null, "Oak chair", 1, 100m), Now());
+        sale.AddLine(InvoiceLine.Create("D1", "FURN", "Oak chair", 1, 100m), Now());
         var completed = new SqliteSaleRepository(shop).Complete(sale, new Settlement(106m, 106m, 0m, null, []), Now(), "Front");
 
         await Until(() => new SqliteSaleRepository(joining).Completed.Any(s => s.Number == completed.Number) ? true : (bool?)null);

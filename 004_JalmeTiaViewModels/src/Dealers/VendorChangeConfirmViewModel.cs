@@ -116,7 +116,7 @@ public sealed class VendorChangeConfirmViewModel : DialogViewModel
         {
             Help = "Goes back to the list; nothing is saved and the change still waits.",
         },
-        new("Esc", "No", new RelayCommand(Cancel), visible: false)
+        new("Esc", "No", new RelayCommand(Cancel), ShowOnRail: false)
         {
             Help = "Goes back to the list; nothing is saved.",
         },

@@ -141,29 +141,29 @@ public sealed partial class IssuesViewModel : DialogViewModel
         });
 
         // Not shown on the rail: moving the highlight through the list.
-        actions.Add(new RailAction("Up", "Previous", new RelayCommand(() => Move(-1)), RailTone.Normal, Show: false)
+        actions.Add(new RailAction("Up", "Previous", new RelayCommand(() => Move(-1)), RailTone.Normal, ShowOnRail: false)
         {
             Help = "Highlights the item above; its details show on the right.",
         });
-        actions.Add(new RailAction("Down", "Next", new RelayCommand(() => Move(1)), RailTone.Normal, Show: false)
+        actions.Add(new RailAction("Down", "Next", new RelayCommand(() => Move(1)), RailTone.Normal, ShowOnRail: false)
         {
             Help = "Highlights the item below; its details show on the right.",
         });
-        actions.Add(new RailAction("PageUp", "Page up", new RelayCommand(() => Move(-10)), RailTone.Normal, Show: false)
+        actions.Add(new RailAction("PageUp", "Page up", new RelayCommand(() => Move(-10)), RailTone.Normal, ShowOnRail: false)
         {
             Help = "Moves ten items up.",
         });
-        actions.Add(new RailAction("PageDown", "Page down", new RelayCommand(() => Move(10)), RailTone.Normal, Show: false)
+        actions.Add(new RailAction("PageDown", "Page down", new RelayCommand(() => Move(10)), RailTone.Normal, ShowOnRail: false)
         {
             Help = "Moves ten items down.",
         });
         // Moving by the whole count always clamps to the first row, whatever is highlighted; End
         // works the same way toward the last.
-        actions.Add(new RailAction("Home", "First", new RelayCommand(() => Move(-Rows.Count)), RailTone.Normal, Show: false)
+        actions.Add(new RailAction("Home", "First", new RelayCommand(() => Move(-Rows.Count)), RailTone.Normal, ShowOnRail: false)
         {
             Help = "Highlights the first item.",
         });
-        actions.Add(new RailAction("End", "Last", new RelayCommand(() => Move(Rows.Count)), RailTone.Normal, Show: false)
+        actions.Add(new RailAction("End", "Last", new RelayCommand(() => Move(Rows.Count)), RailTone.Normal, ShowOnRail: false)
         {
             Help = "Highlights the last item.",
         });

@@ -165,15 +165,15 @@ public sealed partial class ReportIssueViewModel : DialogViewModel
 
     protected override IReadOnlyList<RailAction> BuildActions() =>
     [
-        new("Ctrl+Enter", "Send", new RelayCommand(Accept), RailTone.Primary, KeyboardAid: true)
+        new("Ctrl+Enter", "Send", new RelayCommand(Accept), RailTone.Primary, ShowOnRail: true)
         {
             Help = "Saves the report on this register and closes; it is sent in the background.",
         },
-        new("Esc", "Back to the list", new RelayCommand(Cancel), RailTone.Normal, KeyboardAid: true)
+        new("Esc", "Back to the list", new RelayCommand(Cancel), RailTone.Normal, ShowOnRail: true)
         {
             Help = "Drops what was typed and goes back to the company's list of issues.",
         },
-        new("Ctrl+O", "Add a picture", new RelayCommand(PickPicture), RailTone.Normal, KeyboardAid: true)
+        new("Ctrl+O", "Add a picture", new RelayCommand(PickPicture), RailTone.Normal, ShowOnRail: true)
         {
             Help = "Adds a picture from a file - PNG or JPEG, up to 3, at most 5 MB each. It is sent to Tillhouse as it is: check it shows no card number or customer details.",
         },
@@ -202,12 +202,12 @@ public sealed partial class ReportIssueViewModel : DialogViewModel
             Help = "Says it is stopping a sale.",
         },
         .. Enumerable.Range(1, 3).SelectMany(n => new[] { $"Alt+D{n}", $"Alt+NumPad{n}" }.Select(gesture =>
-            new RailAction(gesture, $"Me too on similar item {n}", new RelayCommand(() => MeToo(n), () => Similar.Count >= n), ShortcutKey: $"Alt-{n}")
+            new RailAction(gesture, $"Me too on similar item {n}", new RelayCommand(() => MeToo(n), () => Similar.Count >= n), KeyLabel: $"Alt-{n}")
             {
                 Help = "Adds your \"me too\" to that similar open item instead of sending a new report.",
             })),
         .. Enumerable.Range(1, 3).SelectMany(n => new[] { $"Ctrl+D{n}", $"Ctrl+NumPad{n}" }.Select(gesture =>
-            new RailAction(gesture, $"Remove picture {n}", new RelayCommand(() => RemovePicture(n), () => Pictures.Count >= n), ShortcutKey: $"Ctrl-{n}")
+            new RailAction(gesture, $"Remove picture {n}", new RelayCommand(() => RemovePicture(n), () => Pictures.Count >= n), KeyLabel: $"Ctrl-{n}")
             {
                 Help = "Takes that picture off the report.",
             })),

@@ -145,7 +145,7 @@ public sealed partial class ReportsViewModel : DialogViewModel
             new RailAction("Up",        "Previous report", new RelayCommand(() => Move(-1)))       { Help = "Highlights the report above." },
             new RailAction("Down",      "Next report",     new RelayCommand(() => Move(1)))        { Help = "Highlights the report below." },
             new RailAction("Tab",       "Next report",     new RelayCommand(() => Move(1, wrap: true))) { Help = "Highlights the next report; after the last, the first." },
-            new RailAction("Shift+Tab", "Previous report", new RelayCommand(() => Move(-1, wrap: true)), keys: "Shift-Tab") { Help = "Highlights the previous report; before the first, the last." },
+            new RailAction("Shift+Tab", "Previous report", new RelayCommand(() => Move(-1, wrap: true)), KeyLabel: "Shift-Tab") { Help = "Highlights the previous report; before the first, the last." },
             new RailAction("Enter",     "Open",        new RelayCommand(() => Choose(SelectedReport)), RailTone.Primary) { Help = "Opens the highlighted report." },
             new RailAction("Esc",       "Close",       new RelayCommand(Cancel))  { Help = "Back to the sale screen." },
         });

@@ -135,8 +135,8 @@ public sealed partial class VendorAuditViewModel : DialogViewModel
         {
             Help = "Emails the report on show as a PDF laid out like the printed page - to the address(es) you type or pick, starting with the last ones it went to - from your own mail account or the shop's (Settings > Email). The main register sends it.",
         });
-        actions.Add(new RailAction("PageUp", "Previous page", Preview.PreviousCommand, RailTone.Normal, display: "PgUp"));
-        actions.Add(new RailAction("PageDown", "Next page", Preview.NextCommand, RailTone.Normal, display: "PgDn"));
+        actions.Add(new RailAction("PageUp", "Previous page", Preview.PreviousCommand, RailTone.Normal, KeyLabel: "PgUp"));
+        actions.Add(new RailAction("PageDown", "Next page", Preview.NextCommand, RailTone.Normal, KeyLabel: "PgDn"));
         actions.Add(new RailAction("Esc", "Close", new RelayCommand(Cancel)));
         return actions;
     }

@@ -143,7 +143,7 @@ namespace JalmeTia.ViewModels.Returns
         [
             new RailAction("Enter", AcceptLabel, new RelayCommand(Accept), RailTone.Primary),
             new RailAction("Alt+B", "Sale's day / today", new RelayCommand(() => Backdate = !Backdate)),
-            new RailAction("Esc", "Cancel", new RelayCommand(Cancel), enabled: true),
+            new RailAction("Esc", "Cancel", new RelayCommand(Cancel), ShowOnRail: true),
         ];
 
         protected override bool OnAccepting()

@@ -55,7 +55,7 @@ public sealed class CardTypeChoiceViewModel : DialogViewModel
     {
         new RailAction("C", "Credit", new RelayCommand(() => Take(CardType.Credit)), RailTone.Positive) { Help = "The customer pays by credit card: the shop's credit card fee is added and the total sent to the card terminal." },
         new RailAction("D", "Debit", new RelayCommand(() => Take(CardType.Debit)), RailTone.Positive) { Help = "The customer pays by debit card: the shop's debit card fee (if any) is added and the total sent to the card terminal." },
-        new RailAction("Enter", "Credit", new RelayCommand(() => Take(CardType.Credit)), RailTone.Normal, IsDefaultBinding: false) { Help = "The same as C: credit." },
+        new RailAction("Enter", "Credit", new RelayCommand(() => Take(CardType.Credit)), RailTone.Normal, ShowOnRail: false) { Help = "The same as C: credit." },
         new RailAction("Esc", "Cancel", new RelayCommand(Cancel)) { Help = "Sends nothing to the card terminal: back to the payment." },
     };
 

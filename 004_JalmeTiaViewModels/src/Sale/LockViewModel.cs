@@ -169,18 +169,18 @@ public sealed class LockViewModel : PinDialogViewModel
         LockStep.Locked =>
         [
             new RailAction("U", "Unlock", new RelayCommand(() => Unlock()), RailTone.Primary) { Help = "The PIN of the cashier who locked it - or, with cashier logins off, opens it." },
-            new RailAction("Alt+U", "Unlock", new RelayCommand(() => Unlock()), RailTone.Normal, IsDefaultBinding: false),
+            new RailAction("Alt+U", "Unlock", new RelayCommand(() => Unlock()), RailTone.Normal, ShowOnRail: false),
             .. _lockedBy is null ? Array.Empty<RailAction>() : new[]
             {
                 new RailAction("A", "Admin unlock", new RelayCommand(() => GoTo(LockStep.AdminPin)) ) { Help = "The admin PIN instead." },
-                new RailAction("Alt+A", "Admin unlock", new RelayCommand(() => GoTo(LockStep.AdminPin)), RailTone.Normal, IsDefaultBinding: false),
+                new RailAction("Alt+A", "Admin unlock", new RelayCommand(() => GoTo(LockStep.AdminPin)), RailTone.Normal, ShowOnRail: false),
             },
         ],
         LockStep.CarryOn => new[]
         {
             new RailAction("Y", "Carry on as " + OpenedByAdmin?.Name, new RelayCommand(() => CarryOn(true)), RailTone.Primary),
             new RailAction("N", "Carry on as the cashier", new RelayCommand(() => CarryOn(false))),
-            new RailAction("Esc", "Carry on as the cashier", new RelayCommand(() => CarryOn(false)), RailTone.Normal, IsDefaultBinding: false),
+            new RailAction("Esc", "Carry on as the cashier", new RelayCommand(() => CarryOn(false)), RailTone.Normal, ShowOnRail: false),
         },
         _ => [
             .. base.BuildActions().Where(a => a.Gesture != "Esc"), // the base's own Esc gives way to Back below

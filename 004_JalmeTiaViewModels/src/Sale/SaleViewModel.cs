@@ -95,7 +95,7 @@ public sealed partial class SaleViewModel : ObservableObject
 
     /// <summary>Closes the program, as the window's X - carried on every surface, off the rail.</summary>
     public RailAction CloseProgramKey => new("Alt+F4", "Close the program", QuitCommand,
-        RailTone.Normal, showOnRail: false) { Help = "Closes the program, as the window's X does. With a sale on screen it asks first." };
+        RailTone.Normal, ShowOnRail: false) { Help = "Closes the program, as the window's X does. With a sale on screen it asks first." };
 
     // The Alt-F row.
     public IReadOnlyList<RailAction> AltKeys { get; private set; } = [];
@@ -447,7 +447,7 @@ public sealed partial class SaleViewModel : ObservableObject
     public IReadOnlyList<RailAction> SignInKeys =>
         [
             new RailAction("Enter", "Continue", LandingContinueCommand, RailTone.Primary,
-                showOnRail: true, shortcutLabel: "Any key")
+                ShowOnRail: true, KeyLabel: "Any key")
             {
                 // Any key works here, not only Enter. shortcutLabel only changes what the button
                 // shows, while the bound key stays Enter.

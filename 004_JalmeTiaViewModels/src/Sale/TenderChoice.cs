@@ -124,13 +124,13 @@ public sealed partial class TenderChoiceViewModel : DialogViewModel
             // Each command holds its own option rather than sharing one loop variable.
             var choice = option;
             var pick = new RelayCommand(() => Choose(choice));
-            actions.Add(new RailAction($"D{option.Number}", option.Label, pick, key: $"{option.Number}") { Help = option.Description });
-            actions.Add(new RailAction($"NumPad{option.Number}", option.Label, pick, key: $"{option.Number}") { Help = option.Description });
+            actions.Add(new RailAction($"D{option.Number}", option.Label, pick, KeyLabel: $"{option.Number}") { Help = option.Description });
+            actions.Add(new RailAction($"NumPad{option.Number}", option.Label, pick, KeyLabel: $"{option.Number}") { Help = option.Description });
         }
         actions.Add(new RailAction("Up", "Previous", new RelayCommand(() => Move(-1))) { Help = "Highlights the way to pay above." });
         actions.Add(new RailAction("Down", "Next", new RelayCommand(() => Move(+1))) { Help = "Highlights the way to pay below." });
         actions.Add(new RailAction("Tab", "Next", new RelayCommand(() => Move(+1, wrap: true))) { Help = "Highlights the next way to pay; after the last, the first." });
-        actions.Add(new RailAction("Shift+Tab", "Previous", new RelayCommand(() => Move(-1, wrap: true)), key: "Shift-Tab") { Help = "Highlights the previous way to pay; before the first, the last." });
+        actions.Add(new RailAction("Shift+Tab", "Previous", new RelayCommand(() => Move(-1, wrap: true)), KeyLabel: "Shift-Tab") { Help = "Highlights the previous way to pay; before the first, the last." });
         actions.Add(new RailAction("Enter", "Choose", new RelayCommand(() => Choose(Selected)), RailTone.Primary) { Help = "Takes the highlighted way to pay." });
         actions.Add(new RailAction("Esc", "Back to the sale", new RelayCommand(Cancel)) { Help = "Goes back to the sale without paying." });
         return actions;

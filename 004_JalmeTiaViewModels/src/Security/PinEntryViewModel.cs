@@ -103,7 +103,7 @@ public abstract partial class PinDialogViewModel : DialogViewModel
         var actions = new List<RailAction>
         {
             new("Enter", AcceptLabel, new RelayCommand(Accept, CanAccept), RailTone.Primary),
-            new("Back", "Delete a digit", new RelayCommand(Backspace), shortcut: "Backspace"),
+            new("Back", "Delete a digit", new RelayCommand(Backspace), KeyLabel: "Backspace"),
             // Under a shop's own brand the way out reads "Back".
             new("Esc", Branding is null ? "Cancel" : "Back", new RelayCommand(Cancel))
         };

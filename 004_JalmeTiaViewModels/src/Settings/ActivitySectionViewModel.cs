@@ -74,40 +74,40 @@ public sealed partial class ActivitySectionViewModel : SettingsSectionViewModel,
                 "booths, users and security, settings and registers - then every kind again (the Kind " +
                 "drop-down picks one outright)." },
             new RailAction("Alt+P", "Person", new AsyncRelayCommand(AskPersonAsync, () => !Locked),
-                RailTone.Normal, useAltLabel: true) { Help =
+                RailTone.Normal, ShowOnRail: true) { Help =
                 "Settings > Activity: type a person's name (or part of it) to show only what they " +
                 "did. Empty shows everyone." },
             new RailAction("Alt+V", "Vendor", new AsyncRelayCommand(AskVendorAsync, () => !Locked),
-                RailTone.Normal, useAltLabel: true) { Help =
+                RailTone.Normal, ShowOnRail: true) { Help =
                 "Settings > Activity: type a vendor's code to show only the lines about them - " +
                 "their sales, returns, record, booths, account and checks. Empty shows every " +
                 "vendor." },
             new RailAction("Alt+R", "Register", new AsyncRelayCommand(AskRegisterAsync, () => !Locked),
-                RailTone.Normal, useAltLabel: true) { Help =
+                RailTone.Normal, ShowOnRail: true) { Help =
                 "Settings > Activity: type a register's number to show only what that register did. " +
                 "Empty shows every register." },
             new RailAction("Alt+F", "Find words", new AsyncRelayCommand(AskSearchAsync, () => !Locked),
-                RailTone.Normal, useAltLabel: true) { Help =
+                RailTone.Normal, ShowOnRail: true) { Help =
                 "Settings > Activity: type words to show only the lines that hold them all (an " +
                 "invoice number, an amount, a name). Empty shows every line." },
             new RailAction("Alt+C", "Clear filters", new RelayCommand(ClearFilters, () => !Locked),
-                RailTone.Normal, useAltLabel: true) { Help =
+                RailTone.Normal, ShowOnRail: true) { Help =
                 "Settings > Activity: takes off every filter - all dates, every kind, everyone, every " +
                 "vendor and register, no words." },
             new RailAction("Enter", "Show in full", ShowCommand,
-                RailTone.Normal, useAltLabel: true) { Help =
+                RailTone.Normal, ShowOnRail: true) { Help =
                 "Settings > Activity: shows the highlighted line in full - everything its record says, " +
                 "in words." },
             new RailAction("Alt+O", "Older lines", OlderCommand,
-                RailTone.Normal, useAltLabel: true) { Help =
+                RailTone.Normal, ShowOnRail: true) { Help =
                 "Settings > Activity: reads the next page of older lines onto the end of the list. " +
                 "Moving down to the last line (PgDn, End or the arrow) does the same." },
             new RailAction("F9", "Print", PrintCommand,
-                RailTone.Primary, useAltLabel: true) { Help =
+                RailTone.Primary, ShowOnRail: true) { Help =
                 "Settings > Activity: prints the list on show on the report printer chosen in " +
                 "Settings." },
             new RailAction("Alt+E", "Email", EmailCommand,
-                RailTone.Normal, useAltLabel: true) { Help =
+                RailTone.Normal, ShowOnRail: true) { Help =
                 "Emails the report on show as a PDF laid out like the printed page - to the address(es) " +
                 "you type or pick, starting with the last ones it went to - from your own mail account " +
                 "or the shop's (Settings > Email). The main register sends it." },

@@ -180,21 +180,21 @@ public sealed partial class LetRegisterInViewModel : DialogViewModel
 	protected override IReadOnlyList<RailAction> BuildActions() =>
 	[
 		new("Enter", "Add it on GT's site (admin PIN)", new AsyncRelayCommand(AddOnSiteAsync, () => OnSite && !Asking),
-			RailTone.Positive, visible: OnSite) { Help = "Adds the new computer on GT's site by the code on its screen, after the admin PIN: a new register takes one the shop pays for, or it replaces the register chosen, which is taken out of use - asked about again first when it was in touch today. The new computer then joins by itself. Recorded." },
+			RailTone.Positive, ShowOnRail: OnSite) { Help = "Adds the new computer on GT's site by the code on its screen, after the admin PIN: a new register takes one the shop pays for, or it replaces the register chosen, which is taken out of use - asked about again first when it was in touch today. The new computer then joins by itself. Recorded." },
 
 		new("Alt+N", "Look on the network instead", new RelayCommand(LookOnNetwork, () => OnSite && !Asking),
-			visible: OnSite) { Help = "Looks on the network for a computer GT's site has already added, or one restored from a backup, by the code its Join screen shows - instead of adding one on GT's site." },
+			ShowOnRail: OnSite) { Help = "Looks on the network for a computer GT's site has already added, or one restored from a backup, by the code its Join screen shows - instead of adding one on GT's site." },
 
 		new("Enter", "Look for this code", new RelayCommand(Find, () => !OnSite && Found is null),
-			RailTone.Primary, visible: !OnSite) { Help = "Looks on the network for the new register showing the pairing code typed. A code no new register shows is a wrong try; three close the window." },
+			RailTone.Primary, ShowOnRail: !OnSite) { Help = "Looks on the network for the new register showing the pairing code typed. A code no new register shows is a wrong try; three close the window." },
 
 		new("Enter", "Add it (admin PIN)", new RelayCommand(Accept, () => !OnSite && Found is not null),
-			RailTone.Positive, visible: !OnSite) { Help = "Adds the new register after the admin PIN: it gets the next register number, and the register it replaces, if any, is taken out of use - asked about again first when it was in touch today. Recorded." },
+			RailTone.Positive, ShowOnRail: !OnSite) { Help = "Adds the new register after the admin PIN: it gets the next register number, and the register it replaces, if any, is taken out of use - asked about again first when it was in touch today. Recorded." },
 
-		new("Up", "Previous choice", new RelayCommand(() => Move(-1), () => ChoosesReplacement && !Asking), visible: false) { Help = "Chooses the line above: a new register, or which register it replaces." },
-		new("Down", "Next choice", new RelayCommand(() => Move(1), () => ChoosesReplacement && !Asking), visible: false) { Help = "Chooses the line below: a new register, or which register it replaces." },
+		new("Up", "Previous choice", new RelayCommand(() => Move(-1), () => ChoosesReplacement && !Asking), ShowOnRail: false) { Help = "Chooses the line above: a new register, or which register it replaces." },
+		new("Down", "Next choice", new RelayCommand(() => Move(1), () => ChoosesReplacement && !Asking), ShowOnRail: false) { Help = "Chooses the line below: a new register, or which register it replaces." },
 
-		new("Esc", "Close", new RelayCommand(Cancel, () => !Asking), visible: true) { Help = "Closes without adding anything; the window closes with it." },
+		new("Esc", "Close", new RelayCommand(Cancel, () => !Asking), ShowOnRail: true) { Help = "Closes without adding anything; the window closes with it." },
 	];
 
 	public static readonly string AddedOnSiteSaid = "Added on GT's site. It joins by itself, usually within a minute - "

@@ -181,14 +181,14 @@ public sealed partial class SetupChoiceViewModel : DialogViewModel
         return
         [
             // The numeral rows, the same four doorways.
-            new("D1", "Start a new shop", first, ShortcutDisplay: "1") { Help = NewShopMeans },
-            new("NumPad1", "Start a new shop", first, ShortcutDisplay: "1") { Help = NewShopMeans },
-            new("D2", "Join this shop's other register", join, ShortcutDisplay: "2") { Help = JoinMeans },
-            new("NumPad2", "Join this shop's other register", join, ShortcutDisplay: "2") { Help = JoinMeans },
-            new("D3", "Restore from a backup", restore, ShortcutDisplay: "3") { Help = RestoreMeans },
-            new("NumPad3", "Restore from a backup", restore, ShortcutDisplay: "3") { Help = RestoreMeans },
-            new("D4", SampleLabel, sample, ShortcutDisplay: "4") { Help = SampleMeans },
-            new("NumPad4", SampleLabel, sample, ShortcutDisplay: "4") { Help = SampleMeans },
+            new("D1", "Start a new shop", first, KeyLabel: "1") { Help = NewShopMeans },
+            new("NumPad1", "Start a new shop", first, KeyLabel: "1") { Help = NewShopMeans },
+            new("D2", "Join this shop's other register", join, KeyLabel: "2") { Help = JoinMeans },
+            new("NumPad2", "Join this shop's other register", join, KeyLabel: "2") { Help = JoinMeans },
+            new("D3", "Restore from a backup", restore, KeyLabel: "3") { Help = RestoreMeans },
+            new("NumPad3", "Restore from a backup", restore, KeyLabel: "3") { Help = RestoreMeans },
+            new("D4", SampleLabel, sample, KeyLabel: "4") { Help = SampleMeans },
+            new("NumPad4", SampleLabel, sample, KeyLabel: "4") { Help = SampleMeans },
             // Moving the highlight.
             new("Up", "Previous choice", new RelayCommand(() => Move(-1)))
                 { Help = "Highlights the choice above." },
@@ -197,7 +197,7 @@ public sealed partial class SetupChoiceViewModel : DialogViewModel
             new("Tab", "Next choice", new RelayCommand(() => Move(1, wrap: true)))
                 { Help = "Highlights the next choice; after the last, the first." },
             new("Shift+Tab", "Previous choice", new RelayCommand(() => Move(-1, wrap: true)),
-                ShortcutDisplay: "Shift-Tab")
+                KeyLabel: "Shift-Tab")
                 { Help = "Highlights the previous choice; before the first, the last." },
             new("Enter", "Take the highlighted choice", new RelayCommand(() => Take(Highlighted)))
                 { Help = "Takes the highlighted choice - the same as its digit, or a click on it." },

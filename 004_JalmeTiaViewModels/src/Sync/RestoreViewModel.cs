@@ -136,7 +136,7 @@ public sealed partial class RestoreViewModel : DialogViewModel
                 Help = ReplaceWhen,
             },
             new("NumPad1", "Replace this computer", ReplaceCommand, RailTone.Normal,
-                ShowAction: false, KeyLabel: "1")
+                ShowOnRail: false, KeyLabel: "1")
             {
                 Help = ReplaceWhen,
             },
@@ -145,7 +145,7 @@ public sealed partial class RestoreViewModel : DialogViewModel
                 Help = RollBackWhen,
             },
             new("NumPad2", "Roll the shop back to this backup", RollBackCommand, RailTone.Normal,
-                ShowAction: false, KeyLabel: "2")
+                ShowOnRail: false, KeyLabel: "2")
             {
                 Help = RollBackWhen,
             },
@@ -182,11 +182,11 @@ public sealed partial class RestoreViewModel : DialogViewModel
                 },
             });
 
-        actions.Add(new("Up", "Newer backup", new RelayCommand(() => Move(-1)), ShowAction: false)
+        actions.Add(new("Up", "Newer backup", new RelayCommand(() => Move(-1)), ShowOnRail: false)
         {
             Help = "Highlights the newer backup above.",
         });
-        actions.Add(new("Down", "Older backup", new RelayCommand(() => Move(1)), ShowAction: false)
+        actions.Add(new("Down", "Older backup", new RelayCommand(() => Move(1)), ShowOnRail: false)
         {
             Help = "Highlights the older backup below.",
         });

@@ -62,7 +62,7 @@ public sealed class RollbackWarningViewModel : DialogViewModel
         {
             Help = "Leaves everything as it is.",
         },
-        new RailAction("Esc", "No", new RelayCommand(Cancel), ShowAction: false)
+        new RailAction("Esc", "No", new RelayCommand(Cancel), ShowOnRail: false)
         {
             Help = "Leaves everything as it is.",
         },

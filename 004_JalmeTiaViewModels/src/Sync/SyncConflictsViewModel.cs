@@ -166,23 +166,23 @@ public sealed partial class SyncConflictsViewModel : DialogViewModel
             ConflictChoiceRow picked = row;
             IAsyncRelayCommand choose = new AsyncRelayCommand(() => DecideAsync(picked.Choice));
             actions.Add(new RailAction("D" + picked.Key, picked.Choice.Label, choose,
-                picked.Key == "1" ? RailTone.Primary : RailTone.Normal, keyboard: true, keyLabel: picked.Key)
+                picked.Key == "1" ? RailTone.Primary : RailTone.Normal, ShowOnRail: true, KeyLabel: picked.Key)
             {
                 // The same word by the physical key and the numpad's.
                 Help = picked.Choice.Does,
             });
             // The numpad entry shares the command and key label with the physical-key entry, so
             // either key makes the same choice.
-            actions.Add(new RailAction("NumPad" + picked.Key, picked.Choice.Label, choose, keyboard: false,
-                keyLabel: picked.Key)
+            actions.Add(new RailAction("NumPad" + picked.Key, picked.Choice.Label, choose, ShowOnRail: false,
+                KeyLabel: picked.Key)
             {
                 Help = picked.Choice.Does,
             });
         }
 
-        actions.Add(new RailAction("Up", "Previous", new RelayCommand(() => Move(-1)), keyboard: false) { Help = "Highlights the conflict above." });
-        actions.Add(new RailAction("Down", "Next", new RelayCommand(() => Move(1)), keyboard: false) { Help = "Highlights the conflict below." });
-        actions.Add(new RailAction("Esc", Rows.Count == 0 ? "Close" : "Later", new RelayCommand(Cancel), keyboard: true)
+        actions.Add(new RailAction("Up", "Previous", new RelayCommand(() => Move(-1)), ShowOnRail: false) { Help = "Highlights the conflict above." });
+        actions.Add(new RailAction("Down", "Next", new RelayCommand(() => Move(1)), ShowOnRail: false) { Help = "Highlights the conflict below." });
+        actions.Add(new RailAction("Esc", Rows.Count == 0 ? "Close" : "Later", new RelayCommand(Cancel), ShowOnRail: true)
         {
             Help = "Closes the list. What is not decided stays held, and the register asks again later; " +
                 "Settings > Registers, Alt-C, opens it at any time.",

@@ -110,7 +110,8 @@ public sealed class PeerConnection : IAsyncDisposable
 
     private async Task SendAsync(Envelope envelope)
     {
-        var encoded = Wire.Encode(envelope);
+        // A message that shows no licence of its own says so, rather than leaving the field out.
+        var encoded = Wire.Encode(envelope.Licence is null ? envelope with { Licence = LicenceBody.None } : envelope);
         var line = new byte[encoded.Length + 1];
         encoded.CopyTo(line, 0);
         line[^1] = (byte)'\n';
