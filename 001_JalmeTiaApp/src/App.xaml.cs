@@ -233,7 +233,7 @@ public partial class App : Application
             return;
         }
 
-        if (selection.Backend == DataBackend.Sample)
+        if (selection.Backend == DataBackend.InMemory)
         {
             StartSample(platform, args.Contains("--training"));
             return;
@@ -257,7 +257,7 @@ public partial class App : Application
                     return;
                 }
                 ShutdownMode = ShutdownMode.OnMainWindowClose;
-                if (setup.Chosen == SetupChoice.Sample)
+                if (setup.Chosen == SetupChoice.SampleData)
                 {
                     StartSample(null, false);
                     return;

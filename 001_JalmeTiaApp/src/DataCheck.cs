@@ -29,7 +29,7 @@ internal static class DataCheck
             // Only the exception types in the filter below become a written "Error:" line with
             // exit 2. Anything else escapes, and no results file is written.
             DataSelection selection = DataSwitch.Selection(args);
-            if (selection.Backend != DataBackend.File)
+            if (selection.Backend != DataBackend.Sqlite)
             {
                 lines.Add("Data: the in-memory demonstration (--demo): nothing is kept.");
             }

@@ -81,9 +81,9 @@ internal static class FirstRunSetup
                     Updates = update,
                     Printer = printer
                 };
-                // A clean start-over opens setup directly on the start-over choice. Any other
+                // A start-over that joins the shop again opens setup directly on Join. Any other
                 // state lets the flow pick its own starting point.
-                context.StartWith = ShopSetup.StartOverWayOf(databasePath) == StartOverWay.Clean ? SetupChoice.StartOver : null;
+                context.StartWith = ShopSetup.StartOverWayOf(databasePath) == StartOverWay.Join ? SetupChoice.Join : null;
                 return await SetupFlow.RunAsync(context);
             }
             finally

@@ -11,11 +11,11 @@ sealed record AccountLinePayload(
     AccountLineKind Kind,
     decimal Amount,
     string Description,
-    string BoothCode,
-    string Month,
+    string? BoothCode,
+    string? Month,
     decimal? MonthlyRent,
-    TenderPayload Tender,
-    string CheckNumber)
+    TenderPayload? Tender,
+    string? CheckNumber)
 {
     /// <summary>
     /// Lines without a booth id leave the property out of the JSON entirely, so payloads written
@@ -43,8 +43,8 @@ sealed record AccountLinePayload(
 
 sealed record AccountPostingPayload(
     Guid Id, string DealerCode, DateOnly On, DateTimeOffset At, string StationName,
-    Operator Operator, bool AdminPinEntered, string Note,
-    IReadOnlyList<AccountLinePayload> Lines, string Key, Guid? Reverses,
+    Operator Operator, bool AdminPinEntered, string? Note,
+    IReadOnlyList<AccountLinePayload> Lines, string? Key, Guid? Reverses,
     SettlementFacts? Settlement)
 {
     // 4 when any line is a match negation, 3 when a tender ran on a separate

@@ -88,9 +88,16 @@ public sealed class DatabaseRestore : IRegisterRestore
     public IReadOnlyList<int> OtherRegisters =>
         [.. _db.Registers().InUse.Select(r => r.Station).Where(s => s != _db.Station)];
 
-    /// <summary>The code another register is given to add this computer; empty when it is not held.</summary>
-    public string PairingCode =>
-        _db.NameHoldKey(_ownKey(), replace: false) is { Length: > 0 } key ? new RegisterIdentity(1, key).PairingCode : string.Empty;
+    /// <summary>
+    /// The code another register is given to add this computer; empty when it is not held. A hold
+    /// that names no key yet is given this computer's own.
+    /// </summary>
+    public string PairingCode => Hold switch
+    {
+        null => string.Empty,
+        { PublicKey.Length: > 0 } hold => hold.PairingCode,
+        _ => _db.NameHoldKey(_ownKey(), replace: false) is { Length: > 0 } key ? new RegisterIdentity(1, key).PairingCode : string.Empty,
+    };
 
     public string Label(int register) => _db.Registers().Label(register);
 

@@ -81,7 +81,7 @@ public static partial class EntryWords
 				return new ActivityItem(at, who, register, group,
 					$"Vendor {posting.DealerCode}: " + string.Join(", ", posting.Lines.Select(l => AccountWords(l.Kind) + " " + Dollars(l.Amount))),
 					[posting.DealerCode],
-					[.. posting.Lines.Select(l => l.Description + " " + Dollars(l.Amount)), .. posting.Note.Length == 0 ? Array.Empty<string>() : ["Note: " + posting.Note]]);
+					[.. posting.Lines.Select(l => l.Description + " " + Dollars(l.Amount)), .. string.IsNullOrEmpty(posting.Note) ? Array.Empty<string>() : ["Note: " + posting.Note]]);
 			}
 			case "check.issued" or "check.reprinted" or "check.voided":
 			{

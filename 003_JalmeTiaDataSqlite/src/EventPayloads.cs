@@ -31,7 +31,7 @@ internal sealed record VoidPayload(
     string StationName,
     IReadOnlyList<LinePayload> Lines,
     InvoiceTotals Totals,
-    Operator Cashier,
+    Operator? Cashier,
     bool AdminPinEntered)
 {
     public VoidedSale ToVoided() => new(VoidedAt, StationName, [.. Lines.Select(l => l.ToLine())], Totals, Cashier, AdminPinEntered);

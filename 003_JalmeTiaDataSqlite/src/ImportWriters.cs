@@ -13,13 +13,13 @@ namespace JalmeTia.Data.Sqlite;
 internal sealed record LinePayload(
     Guid Id,
     string DealerCode,
-    string TypeCode,
+    string? TypeCode,
     string Description,
     int Quantity,
     decimal UnitPrice,
     decimal DiscountPercent,
     bool Taxable,
-    string TaxCategoryId,
+    string? TaxCategoryId,
     decimal? DealerSalePercent,
     decimal Amount,
     Guid? ReturnsLineId)
@@ -29,16 +29,16 @@ internal sealed record LinePayload(
     /// the same defaults.
     /// </summary>
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
-    public string DealerField { get; init; }
+    public string? DealerField { get; init; }
 
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
-    public string InventoryNumber { get; init; }
+    public string? InventoryNumber { get; init; }
 
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
     public decimal DiscountOff { get; init; }
 
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
-    public DiscountApproval DiscountApproval { get; init; }
+    public DiscountApproval? DiscountApproval { get; init; }
 
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
     public decimal CashDiscount { get; init; }
@@ -92,7 +92,7 @@ internal sealed record CardPayload(decimal Amount, string Brand, string Last4, s
     public decimal FeePercent { get; init; }
 
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
-    public string FeeName { get; init; }
+    public string? FeeName { get; init; }
 
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
     public decimal TerminalFee { get; init; }

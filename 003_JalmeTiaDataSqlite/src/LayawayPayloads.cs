@@ -11,7 +11,7 @@ internal sealed record LayawayOpenedPayload(
     Guid Id,
     DateTimeOffset At,
     string StationName,
-    Operator Cashier,
+    Operator? Cashier,
     Customer? Customer,
     IReadOnlyList<LinePayload> Lines,
     decimal StoreDiscountPercent,

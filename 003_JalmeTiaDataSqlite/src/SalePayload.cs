@@ -18,7 +18,7 @@ internal sealed record SalePayload(
     InvoiceTotals Totals,
     IReadOnlyList<TenderPayload> Tenders,
     decimal ChangeDue,
-    JalmeTia.Core.Security.Operator Cashier,
+    JalmeTia.Core.Security.Operator? Cashier,
     InvoiceNumber? ReturnOf)
 {
     /// <summary>

@@ -10,7 +10,7 @@ namespace JalmeTia.Data.Sqlite;
 internal sealed record ItemTypePayload(Guid Id, string Code, string Name, bool Active, string TaxCategory) : IAuthoredPayload
 {
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
-    public Operator By { get; init; }
+    public Operator? By { get; init; }
 
     /// <summary>
     /// Left out of the JSON when false, so only PIN-confirmed changes carry the flag.
@@ -19,7 +19,7 @@ internal sealed record ItemTypePayload(Guid Id, string Code, string Name, bool A
     public bool AdminPinEntered { get; init; }
 
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
-    public IReadOnlyList<string> Aliases { get; init; }
+    public IReadOnlyList<string>? Aliases { get; init; }
 
     /// <summary>
     /// The name is trimmed before scrubbing, and aliases are stored as their scrubbed names only,
@@ -40,11 +40,11 @@ internal sealed record ItemTypePayload(Guid Id, string Code, string Name, bool A
     };
 }
 
-internal sealed record DealerSalePayload(Guid Id, string DealerCode, decimal Percent, DateOnly Start, DateOnly? End, string Note)
+internal sealed record DealerSalePayload(Guid Id, string DealerCode, decimal Percent, DateOnly Start, DateOnly? End, string? Note)
     : IAuthoredPayload
 {
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
-    public Operator By { get; init; }
+    public Operator? By { get; init; }
 
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
     public bool AdminPinEntered { get; init; }

@@ -107,7 +107,7 @@ public static class DatabaseServices
             d => d.Kind switch
             {
                 BackupDestinationKind.Folder => new FolderBackupDestination(d.Path, d.Keep),
-                BackupDestinationKind.JalmeTiaServer => new GtServerBackupDestination(SignedSite(), null),
+                BackupDestinationKind.GtServer => new GtServerBackupDestination(SignedSite(), null),
                 _ =>
                 clouds.For(d, renewed => SaveRenewedSignIn(stores.Settings, d.Kind, d.SealedToken, renewed)),
             }, services.Log,
@@ -182,7 +182,7 @@ public static class DatabaseServices
             Backup = backup,
             Clouds = clouds,
             Mail = sender,
-            Restore = new(stores.Database, backups ?? backup.Catalog, link ?? new NoSyncLink(),
+            Restore = new DatabaseRestore(stores.Database, backups ?? backup.Catalog, link ?? new NoSyncLink(),
                 () => services.Clock.Now, () => stores.Database.Signer.Renew(
                     "this computer was restored from a backup to replace a register").PublicKey,
                 flagTrust, flagTrust,

@@ -1,5 +1,4 @@
 using JalmeTia.Core;
-using JalmeTia.Core.Corrections;
 using JalmeTia.Core.DealerAccounts;
 using JalmeTia.Core.Diagnostics;
 using JalmeTia.Core.Receipts;
@@ -247,12 +246,9 @@ public sealed record RegisterServices
     public PostedBy PostedBy(AuthorizationResult? by = null) => new(Clock.Now, Settings.Station.StationName,
         by?.Operator ?? Authorization.CurrentOperator, by?.AdminPinEntered ?? false);
 
-    /// <summary>Writes a line to this computer's security file and the log's security lines.</summary>
-    public void RecordSecurity(string what)
-    {
+    /// <summary>Writes a line to this computer's security file, stamped with the time and this register's name.</summary>
+    public void RecordSecurity(string what) =>
         SecurityLog.Record(new SecurityEvent(Clock.Now, Settings.Station.StationName, what));
-        Log.Write(ActivityLog.Sources.Security, what);
-    }
 
     /// <summary>A client of the vendor's site that keeps to this register's standing.</summary>
     public SiteClient SiteClient(SiteOptions options) => new(options, () => Clock.Now)
@@ -274,9 +270,13 @@ public sealed record RegisterServices
             : new SiteTrust(licence.Keys, customerKey) { Seats = licence.Seats };
     }
 
-    /// <summary>The card terminal and the cash drawer ask the unresolved card attempts before they work.</summary>
+    /// <summary>
+    /// The devices answer to this register: the card terminal and the cash drawer ask the unresolved
+    /// card attempts before they work, and the developer options are read from its settings.
+    /// </summary>
     public RegisterServices WithGuardsConnected()
     {
+        Devices.DeveloperOptions = () => DeveloperOptionsOn;
         Devices.PaymentGuard = new PaymentGuard(
             () => UnresolvedCards.Open().Count > 0 ? UnresolvedCardAttempts.StillUnresolved : null,
             RecordSecurity);
@@ -363,10 +363,7 @@ public sealed record RegisterServices
 
         plugins.AddRange(PaymentProviders.All(secrets, deviceLog));
         var catalog = new DeviceCatalog(plugins);
-        hub = new DeviceHub(catalog, settings.Devices, deviceLog)
-        {
-            DeveloperOptions = () => developerOptionsAvailable && (developerOptions || settings.Station.DeveloperOptions),
-        };
+        hub = new DeviceHub(catalog, settings.Devices, deviceLog);
 
         // The records: the sample shop's, or an empty shop.
         var today = BusinessDate.Of(now.Now);

@@ -37,6 +37,22 @@ public interface IDealerRepository
     /// <summary>As <see cref="Change(Dealer, Guid?)"/>, saying who made the change; a store that keeps no author drops it.</summary>
     DealerSaved Change(Dealer dealer, Guid? loaded, ChangedBy? by) => Change(dealer, loaded);
 
+    /// <summary>
+    /// Keeps the dealer, new or changed, and records under <paramref name="rate"/> the change of
+    /// its commission rate when the rate moved.
+    /// </summary>
+    DealerSaved SaveWithRate(Dealer dealer, bool adding, Guid? loaded, ChangedBy by, RateHistory rate,
+        ICommissionHistoryRepository plans)
+    {
+        ArgumentNullException.ThrowIfNull(rate);
+        ArgumentNullException.ThrowIfNull(plans);
+        var before = ById(dealer.Id)?.CommissionPercent;
+        var saved = adding ? new DealerSaved(Add(dealer), null) : Change(dealer, loaded, by);
+        if (saved.Kept.CommissionPercent != before)
+            plans.Record(rate.Of(saved.Kept.Code, before, saved.Kept.CommissionPercent));
+        return saved;
+    }
+
     /// <summary>Codes added on more than one register while they were apart.</summary>
     IReadOnlyList<DealerCollision> Collisions();
 }

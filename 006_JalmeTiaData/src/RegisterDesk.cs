@@ -69,6 +69,28 @@ public sealed class RegisterDesk(
         return was + " is now " + renamed.Label + ".";
     }
 
+    /// <summary>Lets in the computer that asked, by the code typed, answers it, and says what was done.</summary>
+    public string LetIn(AdmissionRequest request, string typedCode, Operator by)
+    {
+        ArgumentNullException.ThrowIfNull(request);
+        ArgumentNullException.ThrowIfNull(by);
+        var admission = registers.Admit(request, typedCode, by.Name, now(), proof);
+        LastEvent = RegisterEvent.Admitted(admission.Admitted, admission.Retired, thisRegister(), by.Name, now());
+        report?.Invoke(LastEvent);
+        pairing.Reply(request, admission, by);
+        return admission.Describe(admission.Number);
+    }
+
+    /// <summary>Takes a register out of use for good, with the reason given, and says what was done.</summary>
+    public string Retire(int station, string reason, Operator by)
+    {
+        ArgumentNullException.ThrowIfNull(by);
+        var retired = registers.Retire(station, reason, by.Name, now(), proof);
+        LastEvent = RegisterEvent.Retired(retired, thisRegister(), by.Name, now());
+        report?.Invoke(LastEvent);
+        return retired.Label + " is out of use: its number is never given out again.";
+    }
+
     /// <summary>How a computer gets in as <paramref name="replaced"/>'s replacement, when that register
     /// cannot let it in itself.</summary>
     /// <param name="site">Whether adding it on GALBERIX's site is a way in too.</param>

@@ -22,7 +22,7 @@ namespace JalmeTia.Sync;
 public sealed partial class NetworkSyncLink : ISyncLink, IPairingLink, IAsyncDisposable
 {
     /// <summary>Opens the connections; the plain network unless another is handed in.</summary>
-    internal Networking? transports;
+    internal Networking? transports { get; set; }
 
     /// <summary>The holds this register keeps for the others while they write.</summary>
     private readonly HoldBook _holds = new();

@@ -114,13 +114,17 @@ public sealed partial class NetworkSyncLink : ISyncLink, IPairingLink, IAsyncDis
         if (_appended) session.RequestNudge();
         while (!session.Closed)
         {
-            // A key let in since the session began is synced as the register it now is.
+            // A key let in since the session began is synced as the register it now is, at once.
             if (peer.Standing != PeerStanding.Known && Trust(peer.PublicKey) is { Standing: PeerStanding.Known } listed)
+            {
                 UpgradeSessions(peer.PublicKey, listed.Station);
+                session.RequestPull();
+            }
             var spoke = false;
             if (peer.Collecting)
             {
                 await Task.Run(peer.Hello, ct).ConfigureAwait(false);
+                if (!peer.Collecting) session.RequestPull();
                 spoke = true;
             }
             if (session.TakeNudge())
@@ -244,7 +248,7 @@ public sealed partial class NetworkSyncLink : ISyncLink, IPairingLink, IAsyncDis
         if (refusal?.Proof is { } proof)
         {
             try { Applier(proof.Station, [proof]); }
-            catch (Exception ex) when (ex is SyncConflictException or InvalidOperationException or System.Data.Common.DbException)
+            catch (Exception ex) when (ex is not OutOfMemoryException)
             {
                 _log($"sync: what {address} showed with its refusal could not be taken in: {ex.Message}");
             }
@@ -324,6 +328,28 @@ public sealed partial class NetworkSyncLink : ISyncLink, IPairingLink, IAsyncDis
         if (fingerprint.Length == 0) return;
         var verdict = desk.JudgePeer(fingerprint, shown.Shown, shown.Migrating, from, candidate);
         SayLicence(publicKey, from, verdict.Accepted ? null : verdict.Why);
+        // A register licensed to another account is on this network: it is kept to be warned of.
+        if (verdict is { Problem: JalmeTia.Core.Site.LicenceProblem.OtherCustomer, Licence: { } theirs })
+        {
+            bool seen;
+            using (_gate.EnterScope())
+            {
+                seen = _otherShops.ContainsKey(theirs.Customer);
+                if (!seen && _otherShops.Count >= MaxStandings) _otherShops.Clear();
+                _otherShops[theirs.Customer] = new OtherShopSighting(theirs.Customer,
+                    new RegisterIdentity(1, publicKey).PairingCode, theirs.Station, _now());
+            }
+            if (!seen) Changed?.Invoke(this, EventArgs.Empty);
+        }
+    }
+
+    /// <summary>The registers of other accounts heard on this network, latest first; none while
+    /// warnings about other shops are turned off here.</summary>
+    public IReadOnlyList<OtherShopSighting> OtherShops()
+    {
+        if (_db.LocalSetting(MutedOtherShopsSetting) is not null) return [];
+        using (_gate.EnterScope())
+            return [.. _otherShops.Values.OrderByDescending(s => s.At)];
     }
 
     /// <summary>Why a peer's licence is not taken here, or null when it is (or this register holds none to judge by).</summary>

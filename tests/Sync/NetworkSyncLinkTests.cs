@@ -24,24 +24,23 @@ public sealed class NetworkSyncLinkTests : IAsyncLifetime
     [Fact]
     public async Task A_computer_let_in_by_its_pairing_code_receives_the_sale_completed_on_the_shop_s_register()
     {
-        var (shop, shopLink, joining, joiningLink, peer, asked) = await Asking();
-        // On the shop's register the admin types the code the new computer shows.
-        var request = shopLink.Answering().Single(r => r.PairingCode == joining.Identity.PairingCode);
-        var admission = new SqliteRegisterListRepository(shop).Admit(request, joining.Identity.PairingCode, "Ann", Now());
-        shopLink.Reply(request, admission, Operator.Admin(AdminId, "Ann"), Signer());
-
-        // The new computer takes its admission, checked with the admin PIN typed there, and catches up.
-        joiningLink.SetJoinPin(Pin);
-        var taken = peer.Admit(asked);
-        Assert.Equal(2, taken.Number);
-        new SqliteRegisterListRepository(joining).TakeAdmittedNumber(joining.Identity.PublicKey, taken);
-        joiningLink.Puller(peer, null);
+        var (shop, _, joining, _) = await LetIn();
 
         var sale = new Invoice(6m);
-        sale.AddLine(InvoiceLine.Create("D1", "FURN", "Oak chair", 1, 100m), Now());
+        sale.AddLine(InvoiceLine.Create("D1", null, "Oak chair", 1, 100m), Now());
         var completed = new SqliteSaleRepository(shop).Complete(sale, new Settlement(106m, 106m, 0m, null, []), Now(), "Front");
 
-        await Until(() => new SqliteSaleRepository(joining).Completed.Any(s => s.Number == completed.Number) ? true : (bool?)null);
+        await Until(() => new SqliteSaleRepository(joining).Completed.Any(s => s.Number == completed.Number));
+    }
+
+    [Fact]
+    public async Task A_computer_let_in_is_held_with_once_it_has_taken_its_number_and_been_pulled_from()
+    {
+        var (_, shopLink, _, _) = await LetIn();
+
+        var held = await Until(() => shopLink.HoldSet().SingleOrDefault());
+
+        Assert.Equal(2, held.Register);
     }
 
     [Fact]
@@ -81,6 +80,23 @@ public sealed class NetworkSyncLinkTests : IAsyncLifetime
         var refusal = await Until(() => goneLink.LastRefusal);
         Assert.Equal(PeerRefusalReason.Retired, refusal.Reason);
         Assert.Empty(goneLink.Reachable());
+    }
+
+    /// <summary>The new computer let in on the shop's register by its pairing code, taking its number there and catching up,
+    /// as its restore does.</summary>
+    private async Task<(PosDatabase Shop, NetworkSyncLink ShopLink, PosDatabase Joining, NetworkSyncLink JoiningLink)> LetIn()
+    {
+        var (shop, shopLink, joining, joiningLink, peer, asked) = await Asking();
+        var request = shopLink.Answering().Single(r => r.PairingCode == joining.Identity.PairingCode);
+        var admission = new SqliteRegisterListRepository(shop).Admit(request, joining.Identity.PairingCode, "Ann", Now());
+        shopLink.Reply(request, admission, Operator.Admin(AdminId, "Ann"), Signer());
+
+        joiningLink.SetJoinPin(Pin);
+        var taken = peer.Admit(asked);
+        Assert.Equal(2, taken.Number);
+        new SqliteRegisterListRepository(joining).TakeAdmittedNumber(joining.Identity.PublicKey, taken);
+        joiningLink.Puller(peer, null);
+        return (shop, shopLink, joining, joiningLink);
     }
 
     /// <summary>A shop's register and a new computer dialling each other; the new computer has asked once to be let in.</summary>
@@ -127,6 +143,7 @@ public sealed class NetworkSyncLinkTests : IAsyncLifetime
             Port = 0,
             DiscoveryPort = null,
             HeartbeatEvery = TimeSpan.FromMilliseconds(200),
+            PullAtLeastEvery = TimeSpan.FromSeconds(1),
             JoinPinIterationsAtLeast = 1000,
         }, Now);
         _links.Add(link);
@@ -151,11 +168,11 @@ public sealed class NetworkSyncLinkTests : IAsyncLifetime
         throw new TimeoutException("It did not happen within twenty seconds.");
     }
 
-    private static async Task<bool> Until(Func<bool?> look)
+    private static async Task Until(Func<bool> look)
     {
         for (var tries = 0; tries < 200; tries++)
         {
-            if (look() == true) return true;
+            if (look()) return;
             await Task.Delay(100);
         }
         throw new TimeoutException("It did not happen within twenty seconds.");

@@ -22,7 +22,7 @@ public sealed partial class AccountEntryViewModel : DialogViewModel
         Owed = Math.Max(0m, owed);
         // A dealer with money already held starts on Return; with nothing held, only Hold makes
         // sense, because Return and Apply are disabled.
-        DepositKind = depositHeld > 0m ? AccountLineKind.DepositReturn : AccountLineKind.DepositReceipt;
+        DepositKind = depositHeld > 0m ? AccountLineKind.DepositReturned : AccountLineKind.DepositHeld;
     }
 
     public AccountEntryKind Kind { get; }
@@ -54,8 +54,8 @@ public sealed partial class AccountEntryViewModel : DialogViewModel
 
     public string DepositText => DepositKind switch
     {
-        AccountLineKind.DepositReturn => "Return the deposit to the vendor by check (" + Money.Format(DepositHeld) + " held)",
-        AccountLineKind.DepositApply => "Apply the deposit to what the vendor owes (" + Money.Format(DepositHeld)
+        AccountLineKind.DepositReturned => "Return the deposit to the vendor by check (" + Money.Format(DepositHeld) + " held)",
+        AccountLineKind.DepositApplied => "Apply the deposit to what the vendor owes (" + Money.Format(DepositHeld)
                                         + " held, " + Money.Format(Owed) + " owed)",
         _ => "Hold a deposit (the vendor owes it, like a charge)",
     };
@@ -63,7 +63,7 @@ public sealed partial class AccountEntryViewModel : DialogViewModel
     /// <summary>
     /// A check number is asked for only when money goes back to the vendor by check.
     /// </summary>
-    public bool ShowsCheckNumber => IsDeposit && DepositKind == AccountLineKind.DepositReturn;
+    public bool ShowsCheckNumber => IsDeposit && DepositKind == AccountLineKind.DepositReturned;
 
     [ObservableProperty]
     private string amountText = string.Empty;
@@ -87,16 +87,16 @@ public sealed partial class AccountEntryViewModel : DialogViewModel
         RailAction[] depositActions = IsDeposit
             ?
             [
-                new("F2", "Hold", new RelayCommand(() => DepositKind = AccountLineKind.DepositReceipt))
+                new("F2", "Hold", new RelayCommand(() => DepositKind = AccountLineKind.DepositHeld))
                 {
                     Help = "A deposit asked for on move-in: owed like a charge, and held.",
                 },
-                new("F3", "Return", new RelayCommand(() => DepositKind = AccountLineKind.DepositReturn,
+                new("F3", "Return", new RelayCommand(() => DepositKind = AccountLineKind.DepositReturned,
                     canExecute: () => DepositHeld > 0m))
                 {
                     Help = "Gives the held deposit back by check; the balance does not change.",
                 },
-                new("F4", "Apply", new RelayCommand(() => DepositKind = AccountLineKind.DepositApply,
+                new("F4", "Apply", new RelayCommand(() => DepositKind = AccountLineKind.DepositApplied,
                     canExecute: () => DepositHeld > 0m))
                 {
                     Help = "Uses the held deposit to pay what the vendor owes - never more than they owe; the rest is returned by check (F3).",
@@ -128,14 +128,14 @@ public sealed partial class AccountEntryViewModel : DialogViewModel
             return false;
         }
         // a return and an apply draw on the held amount; a hold adds to it
-        if (IsDeposit && DepositKind != AccountLineKind.DepositReceipt && amount > DepositHeld)
+        if (IsDeposit && DepositKind != AccountLineKind.DepositHeld && amount > DepositHeld)
         {
             Problem = "Only " + Money.Format(DepositHeld) + " is held.";
             return false;
         }
         // apply credits the dealer against what they owe - it can never be a refund; say so and point
         // at the return path instead
-        if (IsDeposit && DepositKind == AccountLineKind.DepositApply && amount > Owed)
+        if (IsDeposit && DepositKind == AccountLineKind.DepositApplied && amount > Owed)
         {
             Problem = Owed == 0m
                 ? "The vendor owes nothing: return the deposit by check instead (F3)."

@@ -135,7 +135,7 @@ public sealed class CheckRegisterViewModel : PrintedReportViewModel
             new ReportFigure("Numbers", rows.Count == 0 ? "none" : string.Create(CultureInfo.InvariantCulture, $"{rows[0].Number} to {rows[^1].Number}")),
             new ReportFigure("Checks", issued.Count.ToString(CultureInfo.InvariantCulture)),
             new ReportFigure("Checks, together", Money.Format(issued.Sum(l => l.Issue!.Amount)), true),
-            new ReportFigure("Void", rows.Count(l => l.State == CheckState.Void).ToString(CultureInfo.InvariantCulture)),
+            new ReportFigure("Void", rows.Count(l => l.State == CheckState.Voided).ToString(CultureInfo.InvariantCulture)),
             new ReportFigure("Printed again, same number", rows.Sum(l => l.Reprints).ToString(CultureInfo.InvariantCulture)),
             new ReportFigure("Problems from the two registers", collisions.Count.ToString(CultureInfo.InvariantCulture), collisions.Count > 0),
         });

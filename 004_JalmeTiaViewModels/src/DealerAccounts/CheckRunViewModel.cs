@@ -5,6 +5,7 @@ using JalmeTia.Core;
 using JalmeTia.Core.Checks;
 using JalmeTia.Core.DealerAccounts;
 using JalmeTia.Core.Diagnostics;
+using JalmeTia.Core.Sales;
 using JalmeTia.Core.Security;
 using JalmeTia.Core.Sync;
 using JalmeTia.Data;
@@ -276,7 +277,7 @@ public sealed partial class CheckRunViewModel : DialogViewModel
         // planned check, or one whose issue is not found, shows today.
         DateOnly issued = (row.Due.Number is { } printedNumber ? register.IssueOf(printedNumber)?.CheckDate : null) ?? Today;
         Dealer? dealer = _services.Dealers.Find(row.DealerCode);
-        CheckInstruction instruction = CheckRuns.Check(row.Due.Row, number.Value, issued, _services.Settings.Store.StoreName)
+        PrintedCheck instruction = CheckRuns.Check(row.Due.Row, number.Value, issued, _services.Settings.Store.StoreName)
             with { Address = dealer?.MailingLines ?? Array.Empty<string>() };
         return CheckLayout.Page(instruction, Stock);
     }
@@ -365,7 +366,7 @@ public sealed partial class CheckRunViewModel : DialogViewModel
     }
 
     /// <summary>Whether no check printer is set up on this register.</summary>
-    private bool NoCheckPrinter => _services.Devices.CheckPrinter.Status.State == DeviceState.NotSet;
+    private bool NoCheckPrinter => _services.Devices.CheckPrinter.Status.State == DeviceState.NotConfigured;
 
     /// <summary>
     /// Asks whether to record checks as issued although no check printer is set up; once one is,
@@ -486,7 +487,7 @@ public sealed partial class CheckRunViewModel : DialogViewModel
         // still decides the outcome.
         string what = state == CheckState.Issued && register.IssueOf(n) is { } issue
             ? $"check {n} {CheckRegister.Describe(issue)} - that settlement is then unpaid until its check is printed again"
-            : state == CheckState.Void ? $"check {n}, which is already void" : $"check {n}, a blank sheet";
+            : state == CheckState.Voided ? $"check {n}, which is already void" : $"check {n}, a blank sheet";
 
         PromptViewModel why = new(
             "Why is it void?", "Voiding " + what + ". Say why (spoiled, torn up, lost...).", string.Empty,
@@ -540,15 +541,15 @@ public sealed partial class CheckRunViewModel : DialogViewModel
             _ => new[]
             {
                 new LookupRow(ReprintNumbers.Same, "1", "The same numbers", "Stock not used", false, ""),
-                new LookupRow(ReprintNumbers.New, "2", string.Create(CultureInfo.InvariantCulture, $"Void them, print from {next}"), "Stock spoiled", false, ""),
+                new LookupRow(ReprintNumbers.VoidAndRenumber, "2", string.Create(CultureInfo.InvariantCulture, $"Void them, print from {next}"), "Stock spoiled", false, ""),
             });
         if (!await _services.Dialogs.ShowAsync(choice) || choice.SelectedValue is not ReprintNumbers mode) return null;
 
         // Voiding and printing on new numbers asks for the first new check's number - the one on the first
         // sheet of the check stock loaded now, so the register's next is its natural suggestion.
         long? firstNew = null;
-        // Only the New mode needs a first new number. The Same mode passes null.
-        if (mode == ReprintNumbers.New)
+        // Only the VoidAndRenumber mode needs a first new number. The Same mode passes null.
+        if (mode == ReprintNumbers.VoidAndRenumber)
         {
             PromptViewModel first = NumberPrompt("First new number", "The number on the first sheet of check stock loaded now.",
                                                  next.ToString(CultureInfo.InvariantCulture));
@@ -628,8 +629,8 @@ public sealed partial class CheckRunViewModel : DialogViewModel
             foreach (CheckEntry entry in plan.Entries)
                 _services.Log.Write("Vendor accounts", entry.Action switch
                 {
-                    CheckAction.Void => $"check {entry.Number} voided: {entry.Note}",
-                    CheckAction.Reprint => $"check {entry.Number} reprinted ({entry.DealerCode} {Money.Format(entry.Amount)}): {entry.Note}",
+                    CheckAction.Voided => $"check {entry.Number} voided: {entry.Note}",
+                    CheckAction.Reprinted => $"check {entry.Number} reprinted ({entry.DealerCode} {Money.Format(entry.Amount)}): {entry.Note}",
                     _ => $"check {entry.Number} issued to {entry.DealerCode} for {Money.Format(entry.Amount)}",
                 });
 

@@ -291,8 +291,8 @@ public sealed partial class DealerAccountViewModel : PrintedReportViewModel
             foreach (OutboxItem item in mailed)
             {
                 figures.Add(new($"Emailed {item.Message.QueuedAt.ToString("d MMM", CultureInfo.InvariantCulture)} to {item.Message.To}",
-                    item.State switch { OutboxState.Sent => "sent", OutboxState.NotSent => "not sent", OutboxState.Unknown => "may not have been sent", _ => "waiting" },
-                    false, item.Said, item.State is OutboxState.NotSent or OutboxState.Unknown ? FigureTone.Bad : FigureTone.Plain));
+                    item.State switch { OutboxState.Sent => "sent", OutboxState.Failed => "not sent", OutboxState.Unknown => "may not have been sent", _ => "waiting" },
+                    false, item.Said, item.State is OutboxState.Failed or OutboxState.Unknown ? FigureTone.Danger : FigureTone.Plain));
             }
         }
         Show(DealerAccountReports.Statement(Statement, Services.Settings.Store.StoreName, Services.Clock.Now,
@@ -354,7 +354,7 @@ public sealed partial class DealerAccountViewModel : PrintedReportViewModel
         };
         // Returning or applying a deposit: this vendor being held on another station is said first.
         if (kind == AccountEntryKind.Deposit && entry.DepositKind != AccountLineKind.DepositHeld
-            && Services.HeldByConflict(HoldKind.Customer, Dealer.NormaliseCode(Dealer.Code)) is { } owed)
+            && Services.HeldByConflict(HoldKind.VendorDeposit, Dealer.NormaliseCode(Dealer.Code)) is { } owed)
         {
             ActionMessage = owed;
             Refresh();

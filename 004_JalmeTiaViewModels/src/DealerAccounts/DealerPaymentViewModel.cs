@@ -442,7 +442,7 @@ public sealed partial class DealerPaymentViewModel : DialogViewModel
             UnresolvedCardAttempts.Gate gate;
             try
             {
-                gate = await _s.UnresolvedCards.BeforeNewAttemptAsync(_s, CardKey, allowOverride: false);
+                gate = await _s.UnresolvedCards.BeforeNewAttemptAsync(_s, CardKey, keepUntilBooked: false);
             }
             finally
             {
@@ -540,7 +540,7 @@ public sealed partial class DealerPaymentViewModel : DialogViewModel
         // Only outcomes that are neither unknown nor refused say that nothing was charged.
         Say(outcome is PaymentOutcome.Unknown ? outcome.Message : outcome.Message + " Nothing was charged. Try again, or take cash or a check.",
             PaymentMessageKind.Problem);
-        _sounds.Play(outcome is PaymentOutcome.Unknown ? SoundCue.NeedsCheck : SoundCue.Warning);
+        _sounds.Play(outcome is PaymentOutcome.Unknown ? SoundCue.Error : SoundCue.CardDeclined);
         return null;
     }
 

@@ -210,7 +210,7 @@ public sealed class Form1099ViewModel : PrintedReportViewModel
     protected override ReportDocument? EmailDocument =>
         Vendor is { } v && (Standing is { } standing)
             ? Form1099Copies.Copy(standing.Current(Current, v), Payer,
-                Form1099Copy.CopyB, null, null, true)
+                Form1099Copy.B, null, null, true)
             : null;
 
     private void Turn(int by)
@@ -255,7 +255,7 @@ public sealed class Form1099ViewModel : PrintedReportViewModel
             // A vendor below the threshold may still have an earlier issue on record. That one is
             // named so a correction can be considered, since nothing here prints a zero form for
             // them.
-            var last = Standing.For(Services.Form1099Issues.All(), Current, vendor).Last;
+            var last = Form1099Standing.For(Services.Form1099Issues.All(), Current, vendor).Last;
             return last is null
                 ? "No 1099 is due for them: nothing to issue."
                 : $"No 1099 is due for them now, but one was issued ({last.Said}): ask your "
@@ -294,7 +294,7 @@ public sealed class Form1099ViewModel : PrintedReportViewModel
                 ..Form1099Reports.Record(year, vendor),
                 standing.History + ".",
             ];
-            if (copy == Form1099Copy.PayerFile)
+            if (copy == Form1099Copy.Payer)
             {
                 note.Add(_fullTin is not null
                     ? "The recipient's TIN is shown in full (admin PIN): keep this copy safe, and "
@@ -307,14 +307,14 @@ public sealed class Form1099ViewModel : PrintedReportViewModel
             }
 
             document = Form1099Copies.Copy(standing.Current(year, vendor), Payer, copy,
-                copy == Form1099Copy.PayerFile ? _fullTin : null, note);
-            figures.Add(new ReportFigure("Status", year.Status(vendor), prominent: true));
+                copy == Form1099Copy.Payer ? _fullTin : null, note);
+            figures.Add(new ReportFigure("Status", year.Status(vendor), Emphasis: true));
             figures.Add(new ReportFigure("Amount", Money.Format(vendor.Paid)));
             // A new or changed form is shown as a warning, because paper already issued no longer
             // matches the figures.
             figures.Add(new ReportFigure("Issued", standing.History, false, standing.Said,
-                standing.Change is Form1099Change.New or Form1099Change.Both
-                    ? FigureTone.Warning
+                standing.Change is Form1099Change.Amount or Form1099Change.NameTinOrForm
+                    ? FigureTone.Caution
                     : FigureTone.Plain));
             scope = $"{vendor.DealerCode}'s {CopyName(copy)} ({_vendor + 1} of {year.Vendors.Count})";
             string? issuable = Issuable(vendor);
@@ -339,19 +339,19 @@ public sealed class Form1099ViewModel : PrintedReportViewModel
                 + (Settings.Form1099.Threshold is null ? " (the IRS's)" : string.Empty)));
             figures.Add(new ReportFigure("Vendors paid", year.Vendors.Count.ToString(CultureInfo.InvariantCulture)));
             figures.Add(new ReportFigure("1099s to file", year.ToFile.Count.ToString(CultureInfo.InvariantCulture),
-                prominent: true));
+                Emphasis: true));
             figures.Add(new ReportFigure("They come to", Money.Format(year.TotalToFile)));
             figures.Add(new ReportFigure("No tax ID on file", year.MissingTin.Count.ToString(CultureInfo.InvariantCulture),
-                prominent: year.MissingTin.Count > 0));
+                Emphasis: year.MissingTin.Count > 0));
             var issued = Services.Form1099Issues.All();
             figures.Add(new ReportFigure("Copies issued",
                 year.ToFile.Count(v => Form1099Standing.For(issued, year, v).Change
-                    != Form1099Change.Unissued).ToString(CultureInfo.InvariantCulture)));
+                    != Form1099Change.NotIssued).ToString(CultureInfo.InvariantCulture)));
             figures.Add(new ReportFigure("Filing",
                 year.ToFile.Count >= 10
                     ? "electronically (10 or more)"
                     : "electronically, or on the IRS's forms",
-                help: "Copy A and Form 1096 are red-ink forms that cannot be printed on plain "
+                Note: "Copy A and Form 1096 are red-ink forms that cannot be printed on plain "
                     + "paper: order them from the IRS, or file electronically (IRIS, or your "
                     + "filing software with the CSV)."));
             scope = ShowingWorksheet ? "the Form 1096 worksheet (not for filing)" : "the list";
@@ -361,7 +361,7 @@ public sealed class Form1099ViewModel : PrintedReportViewModel
         figures.Add(new ReportFigure("Store's tax ID", payer ?? "not set (Settings, Vendor accounts)",
             payer is null));
         figures.Add(new ReportFigure("Phone for 1099 questions", phone ?? "not set (Settings, Vendor accounts)",
-            phone is null, string.Empty, phone is null ? FigureTone.Problem : FigureTone.Plain));
+            phone is null, string.Empty, phone is null ? FigureTone.Danger : FigureTone.Plain));
 
         // One status line however it is worked out, each on its own sentence.
         string result = string.Join(" ", new[] { ExportStatus, IssueStatus }.Where(s => s.Length > 0));
@@ -376,8 +376,8 @@ public sealed class Form1099ViewModel : PrintedReportViewModel
 
     private static string CopyName(Form1099Copy copy) => copy switch
     {
-        Form1099Copy.CopyB => "Copy B",
-        Form1099Copy.CopyTwo => "Copy 2",
+        Form1099Copy.B => "Copy B",
+        Form1099Copy.Two => "Copy 2",
         _ => "payer's file copy",
     };
 
@@ -413,7 +413,7 @@ public sealed class Form1099ViewModel : PrintedReportViewModel
         // A null from Open with a tax ID on file means it was sealed on another register. This
         // flag lets the file copy say so instead of offering Shift+F4 again.
         _fullTinUnopened = _fullTin is null;
-        string line = FormattableString.Invariant(
+        string line = string.Create(CultureInfo.InvariantCulture,
             $"showed vendor {vendor.DealerCode}'s full tax ID on the {Year} 1099 payer's file copy - "
             + $"by {auth.Operator.Name}, admin PIN");
         Services.Log.Write("Vendors", line);
@@ -450,7 +450,7 @@ public sealed class Form1099ViewModel : PrintedReportViewModel
         try
         {
             (_, string summary) = await IssueOneAsync(vendor,
-                [Form1099Copy.CopyB, Form1099Copy.CopyTwo], auth);
+                [Form1099Copy.B, Form1099Copy.Two], auth);
             IssueStatus = summary;
         }
         finally
@@ -495,14 +495,14 @@ public sealed class Form1099ViewModel : PrintedReportViewModel
                 // Those already issued as they stand are not printed again: a reprint is one
                 // vendor's, on that vendor's page.
                 if (Form1099Standing.For(issued, Current, vendor).Change
-                    == Form1099Change.Reissue)
+                    == Form1099Change.Same)
                 {
                     already++;
                     continue;
                 }
 
                 (bool printed, string summary) = await IssueOneAsync(vendor,
-                    [Form1099Copy.CopyB], auth);
+                    [Form1099Copy.B], auth);
                 // Stopping here keeps the printer queue and the record in step: no later vendor is
                 // printed after one that failed.
                 if (!printed)
@@ -562,7 +562,7 @@ public sealed class Form1099ViewModel : PrintedReportViewModel
 
         // "reprinted" is fixed from the standing taken before printing. The record and the log say
         // which one this was.
-        string how = (standing.Change == Form1099Change.Reissue ? "reprinted " : "printed ")
+        string how = (standing.Change == Form1099Change.Same ? "reprinted " : "printed ")
             + string.Join(" and ", copies.Select(CopyName));
         var records = statements.Select(s =>
             Form1099Issued.Of(s, vendor.VendorId, how, auth.Operator.Name,
@@ -584,23 +584,23 @@ public sealed class Form1099ViewModel : PrintedReportViewModel
 
         foreach (Form1099Issued issuedAs in records)
         {
-            Services.Log.Write("Vendor accounts", FormattableString.Invariant(
+            Services.Log.Write("Vendor accounts",
                 $"1099 issued: {issuedAs.VendorCode} {Current.FormName} {Year} "
                 + $"{Money.Format(issuedAs.Amount)}"
                 + (issuedAs.Corrected ? " CORRECTED" : string.Empty)
                 + $" - {how} - by {auth.Operator.Name}"
-                + (auth.AdminPinEntered ? ", admin PIN" : string.Empty)));
+                + (auth.AdminPinEntered ? ", admin PIN" : string.Empty));
         }
 
         string notice = standing.Change switch
         {
-            Form1099Change.Both =>
+            Form1099Change.NameTinOrForm =>
                 $"Printed and recorded {vendor.DealerCode}'s two forms: the CORRECTED one with 0.00 "
                 + "and the new original. File both with the IRS.",
-            Form1099Change.New =>
+            Form1099Change.Amount =>
                 $"Printed and recorded {vendor.DealerCode}'s CORRECTED copy. File the correction "
                 + "with the IRS too.",
-            Form1099Change.Reissue =>
+            Form1099Change.Same =>
                 $"Printed {vendor.DealerCode}'s copies again and recorded the reprint.",
             _ => $"Printed and recorded {vendor.DealerCode}'s copies as issued.",
         };

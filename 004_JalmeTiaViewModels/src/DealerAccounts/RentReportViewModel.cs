@@ -147,7 +147,7 @@ public sealed class RentReportViewModel : PrintedReportViewModel
                 new("Still owed for the month", Money.Format(report.TotalStillOwed), Emphasis: true),
                 new("Paid up since the month-end", report.PaidUp.Count.ToString(System.Globalization.CultureInfo.InvariantCulture))
             ],
-            privacy: $"Rent report for {_month.Name}, as of today - nothing is posted, so print it as often as you like. " +
+            summary: $"Rent report for {_month.Name}, as of today - nothing is posted, so print it as often as you like. " +
                      $"Showing {(Vendor is { } on ? $"{on.DealerCode}'s page ({_vendor + 1} of {report.Rows.Count})" : _paidUpOnly ? "only the vendors paid up since" : "the whole store")}; " +
                      $"F4 store / paid up, F6 each vendor, F9 prints.");
     }

@@ -316,7 +316,7 @@ public sealed class SettlementViewModel : PrintedReportViewModel
             string.Create(System.Globalization.CultureInfo.InvariantCulture,
                 $"Post the {Month.Name} settlement for {snapshot.Dealers.Count} vendors: {snapshot.CheckCount} checks, " +
                 $"{Money.Format(snapshot.TotalChecks)} together. It cannot be edited afterwards " +
-                "(a mistake is reversed on the vendor's account)."),
+                $"(a mistake is reversed on the vendor's account)."),
             "Post", false, "No");
         if (!await Services.Dialogs.ShowAsync(prompt))
         {

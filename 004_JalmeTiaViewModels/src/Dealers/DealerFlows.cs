@@ -1,8 +1,10 @@
+using JalmeTia.Core;
 using JalmeTia.Core.DealerAccounts;
 using JalmeTia.Core.Sales;
 using JalmeTia.Core.Security;
 using JalmeTia.Data;
 using JalmeTia.ViewModels.Dialogs;
+using JalmeTia.ViewModels.Infrastructure;
 
 namespace JalmeTia.ViewModels.Dealers;
 
@@ -140,7 +142,7 @@ public static class DealerFlows
             return null;
 
         // The grant is passed to the form.
-        var form = new DealerFormViewModel(services, grant, editing: null, suggestedCode, suggestedName);
+        var form = new DealerFormViewModel(services, grant, existing: null, suggestedCode, suggestedName);
         // Saved is used only when the dialog returns true. A false result gives null, the same as
         // a denial.
         return await services.Dialogs.ShowAsync(form) ? form.Saved : null;

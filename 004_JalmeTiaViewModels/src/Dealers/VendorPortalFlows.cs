@@ -59,7 +59,7 @@ public static class VendorPortalFlows
         {
             var ask = new ConfirmViewModel("Remove portal access",
                 $"Remove {dealer.Code} {dealer.Name}'s access to the vendor portal? Brightfield's site deletes their sales, statements and inventory there for this shop. You can invite them again.",
-                confirmCaption: "Remove access", destructive: true);
+                yesLabel: "Remove access", destructive: true);
             if (!await services.Dialogs.ShowAsync(ask))
             {
                 return null;
@@ -71,7 +71,7 @@ public static class VendorPortalFlows
         {
             var ask = new ConfirmViewModel("Reset portal sign-in",
                 $"Reset {dealer.Code} {dealer.Name}'s vendor portal sign-in? Their two-step sign-in is turned off, they are signed out everywhere, and a fresh invitation goes to {access!.Email}. Their password is unchanged.",
-                confirmCaption: "Reset sign-in");
+                yesLabel: "Reset sign-in");
             if (!await services.Dialogs.ShowAsync(ask))
             {
                 return null;
@@ -425,12 +425,12 @@ public static class VendorPortalFlows
                 var vendor = services.Dealers.ById(request.VendorId);
                 await services.Dialogs.ShowAsync(new MessageViewModel("Change asked for by " + (vendor?.Code ?? "a vendor"), InFull(request, vendor)));
             }
-        }, focusList: true);
+        }, NeedsRow: true);
 
         var list = new LookupViewModel("Changes from vendors", ("Code", "Vendor", "What they want changed"), Rows, string.Empty,
             [
-                new LookupAction("F2", "Accept", "Shows the highlighted change - each part on file now beside what it would be - and asks Y or N; yes saves only the parts the vendor changed (mailing address, phone, email - nothing else) and tells them. A W-9 then needs the admin PIN, and fills their Tax section.", list => Answer(list, true), focusList: true, tone: JalmeTia.ViewModels.Infrastructure.RailTone.Positive),
-                new LookupAction("F3", "Turn down", "Turns the highlighted change or W-9 down, with a note the vendor sees; nothing on the vendor changes.", list => Answer(list, false), focusList: true),
+                new LookupAction("F2", "Accept", "Shows the highlighted change - each part on file now beside what it would be - and asks Y or N; yes saves only the parts the vendor changed (mailing address, phone, email - nothing else) and tells them. A W-9 then needs the admin PIN, and fills their Tax section.", list => Answer(list, true), NeedsRow: true, Tone: JalmeTia.ViewModels.Infrastructure.RailTone.Positive),
+                new LookupAction("F3", "Turn down", "Turns the highlighted change or W-9 down, with a note the vendor sees; nothing on the vendor changes.", list => Answer(list, false), NeedsRow: true),
             ],
             showInFull);
         // A W-9 key warning, or ones stuck on an old register: say so where a cashier must notice.

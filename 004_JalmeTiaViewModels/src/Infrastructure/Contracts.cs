@@ -57,6 +57,6 @@ public interface IReceiptLookSource
 /// <summary>
 /// Tones used to colour the buttons on the rail.
 /// </summary>
-public enum RailTone { Normal, Primary, Danger, Positive, Search, Caution }
+public enum RailTone { Normal, Primary, Danger, Positive, Search, Caution, Muted }
 
 public enum StatusTone { Good, Caution, Problem, Neutral }

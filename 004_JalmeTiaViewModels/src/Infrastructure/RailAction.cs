@@ -1,4 +1,5 @@
 using CommunityToolkit.Mvvm.Input;
+using JalmeTia.Core;
 
 namespace JalmeTia.ViewModels.Infrastructure;
 
@@ -11,13 +12,13 @@ namespace JalmeTia.ViewModels.Infrastructure;
 /// <param name="Command">What the key runs; whether it may run now is what the rail greys.</param>
 /// <param name="Tone">The colour the rail gives the button.</param>
 /// <param name="ShowOnRail">False for a key that works from the keyboard but has no button.</param>
-/// <param name="KeyLabel">How the key is written for a person ("Ctrl-+"); by default the gesture
-/// with its plus signs written as dashes.</param>
+/// <param name="KeyLabel">How the key is written for a person ("Ctrl-+"); by default the gesture as
+/// <see cref="HotKey.OnScreen"/> shows it.</param>
 public sealed record RailAction(string Gesture, string Label, IRelayCommand Command,
     RailTone Tone = RailTone.Normal, bool ShowOnRail = true, string? KeyLabel = null)
 {
-    /// <summary>How the key is written for a person: "Alt-S" for Alt+S.</summary>
-    public string KeyLabel { get; init; } = KeyLabel ?? Gesture.Replace('+', '-');
+    /// <summary>How the key is written for a person: "Alt-S" for Alt+S, "1" for D1.</summary>
+    public string KeyLabel { get; init; } = KeyLabel ?? HotKey.Parse(Gesture)?.OnScreen ?? Gesture.Replace('+', '-');
 
     /// <summary>What the key does, for the help screen.</summary>
     public string Help { get; init; } = string.Empty;

@@ -2,6 +2,7 @@ using JalmeTia.Core.Site;
 using JalmeTia.Core.Sync;
 using JalmeTia.Data;
 using JalmeTia.ViewModels.Infrastructure;
+using JalmeTia.ViewModels.Settings;
 using JalmeTia.ViewModels.Sync;
 
 namespace JalmeTia.ViewModels.Licensing;
@@ -33,12 +34,12 @@ public static class LicenceWords
     /// Red only inside <see cref="RedWithin"/>.
     /// </summary>
     public static (string Text, StatusTone Tone)? StatusBar(
-        (TimeSpan Off, DateTimeOffset Shuts)? warning, DateTimeOffset now, TimeZoneInfo? zone = null,
+        (TimeSpan Left, DateTimeOffset At)? warning, DateTimeOffset now, TimeZoneInfo? zone = null,
         bool trial = false)
     {
         if (warning is not { } w) return null;
         zone ??= TimeZoneInfo.Local;
-        var when = TimeZoneInfo.ConvertTime(w.Shuts, zone);
+        var when = TimeZoneInfo.ConvertTime(w.At, zone);
         // Counts calendar days in the shop's zone rather than elapsed hours. A shutdown at 01:00
         // the next day therefore reads "tomorrow", even when it is only a few hours away.
         var days = (when.Date - TimeZoneInfo.ConvertTime(now, zone).Date).Days;
@@ -47,7 +48,7 @@ public static class LicenceWords
         var span = days > 1 ? $"in {days} days" : days == 1 ? "tomorrow" : "today at " + ShopCoverage.Time(when);
         return (
             (trial ? "Free trial ends" : "Must check in with Tallyco") + ": stops selling " + span,
-            w.Off <= RedWithin ? StatusTone.Error : StatusTone.Warn);
+            w.Left <= RedWithin ? StatusTone.Problem : StatusTone.Caution);
     }
 
     /// <summary>The daily warning's text: when the register stops selling and what to do about it.</summary>
@@ -61,7 +62,7 @@ public static class LicenceWords
 
         if (desk.Licence is { Trial: true })
         {
-            return $"This shop's free trial of Tallyco Register ends on {When(w.Shuts, zone)}. After that this register "
+            return $"This shop's free trial of Tallyco Register ends on {When(w.At, zone)}. After that this register "
                 + "stops selling and only shows what it already has, until the shop pays for it. The owner "
                 + "pays for registers at tallyco.example (Registers); the register picks that "
                 + "up by itself at its next check-in. A register already paid for carries on by itself: "
@@ -79,16 +80,16 @@ public static class LicenceWords
         string? reason = null;
         // Only the first matching reason is given, in this order: site doesn't recognise the
         // register, clock is out, then blocked by the firewall.
-        if (checkIn?.LastKind == LicenceCheckInKind.Unknown)
+        if (checkIn?.LastKind == LicenceCheckInKind.UnknownKey)
             reason = "Tallyco's site doesn't recognise this register: call Tallyco.";
-        else if (checkIn?.LastKind == LicenceCheckInKind.ClockOff)
+        else if (checkIn?.LastKind == LicenceCheckInKind.ClockSkew)
             reason = checkIn.ClockOff is { } off
                 ? "Tallyco's site says this computer's clock is " + Span(off) + " out: set the date and time."
                 : "Tallyco's site says this computer's clock is out: set the date and time.";
-        else if (checkIn?.Failure == SiteFailureKind.Blocked)
+        else if (checkIn?.Failure == SiteFailureKind.Firewall)
             reason = "Tallyco's site's firewall is blocking this computer: call Tallyco.";
         return $"{lastVerified} It does this by itself over the internet. "
-            + $"If it can't by {When(w.Shuts, zone)}, it will stop selling and only show what it already has - "
+            + $"If it can't by {When(w.At, zone)}, it will stop selling and only show what it already has - "
             + $"until it checks in again. {contactSite}{(reason is null ? string.Empty : " " + reason)}";
     }
 
@@ -110,6 +111,15 @@ public static class LicenceWords
         => new(text, warning, StatusKind.Licence, text.StartsWith("Licence: ", StringComparison.Ordinal)
             ? text["Licence: ".Length..].TrimEnd('.')
             : text);
+
+    /// <summary>The Station section's licence line: the About line, marked while the register is held or warned.</summary>
+    public static StatusLine SettingsLine(StandingDesk standing)
+    {
+        ArgumentNullException.ThrowIfNull(standing);
+        return standing.Licence.Held
+            ? Line("Licence: " + AboutWords.Licence(standing, false), standing.Current is not null || standing.Licence.Warning is not null)
+            : Line("Licence: not needed on this register.");
+    }
 
     /// <summary>The register can sell, and the day by which it must reach the site.</summary>
     public static string CanSellUntil(string day)

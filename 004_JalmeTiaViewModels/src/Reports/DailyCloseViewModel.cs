@@ -487,7 +487,7 @@ public sealed partial class DailyCloseViewModel : PrintedReportViewModel
 	}
 
 	/// <summary>The instant the day's card batch last closed after a Z report; null while the batch is still open.</summary>
-	private DateTimeOffset? LastCloseToday() => Services.Log.Tail(limit: 500)
+	private DateTimeOffset? LastCloseToday() => Services.Log.Tail(count: 500)
 		.Where(e => e.Source == "Card terminal" && e.Succeeded == true && e.Message.StartsWith(ClosedAtZ, StringComparison.Ordinal)
 			&& e.At.ToLocalTime().Date == Day.ToDateTime(TimeOnly.MinValue).Date)
 		.Select(e => (DateTimeOffset?)e.At)
@@ -514,7 +514,7 @@ public sealed partial class DailyCloseViewModel : PrintedReportViewModel
 			Services.Sales.Completed,
 			Services.Sales.Voided.Select(v => v.Entry),
 			Day,
-			dealerPayments: Services.DealerBook.PaymentsTaken(), layawayPayments: Services.LayawayBook.PaymentsTaken(), storeValue: Services.StoredValueBook.Adjustments()).CashMoves;
+			null, dealerPayments: Services.DealerBook.PaymentsTaken(), layawayPayments: Services.LayawayBook.PaymentsTaken(), storeCreditIssued: Services.StoredValueBook.Adjustments()).CashMoves;
 
 	/// <summary>The register's name from its number.</summary>
 	private string NameOf(int register) => RegisterNow.NameOf(Services, register);
@@ -574,7 +574,7 @@ public sealed partial class DailyCloseViewModel : PrintedReportViewModel
 		string? station = EveryRegister ? null : Services.Settings.Station.StationName;
 		var voids = Services.Sales.Voided.Select(v => v.Entry);
 		// Register number 0 stands for the whole-store close, in step with the null station.
-		var totals = DailyClose.For(Services.Sales.Completed, voids, Day, station, Services.DealerBook.PaymentsTaken(), Services.LayawayBook.PaymentsTaken(), Services.StoredValueBook.Adjustments(), registerNumber: EveryRegister ? 0 : Services.Settings.Station.RegisterNumber, drawerOf: DrawerOf);
+		var totals = DailyClose.For(Services.Sales.Completed, voids, Day, station, Services.DealerBook.PaymentsTaken(), Services.LayawayBook.PaymentsTaken(), Services.StoredValueBook.Adjustments(), register: EveryRegister ? 0 : Services.Settings.Station.RegisterNumber, drawerOf: DrawerOf);
 		Totals = totals;
 		var rows = new List<ReportFigure>
 		{
@@ -648,7 +648,7 @@ public sealed partial class DailyCloseViewModel : PrintedReportViewModel
 			false, TakenZ is not null ? string.Empty : Removed ? "this is an X report" : "this is an X report - F10 takes it")];
 
 		string day = Day == Today ? "Today" : Day == Today.AddDays(-1) ? "Yesterday" : Day.ToString("dddd", CultureInfo.InvariantCulture);
-		var voidedInvoices = Services.Corrections.All().Where(c => c.Kind == CorrectionKind.TransactionVoid)
+		var editedInvoices = Services.Corrections.All().Where(c => c.Kind == CorrectionKind.EditDetails)
 			.Select(c => c.Invoice).ToHashSet();
 		// The Z reports taken on THIS register for the day.
 		var zReports = EveryRegister ? null
@@ -659,10 +659,10 @@ public sealed partial class DailyCloseViewModel : PrintedReportViewModel
 				: " The opening float is missing: F8 types it (Ctrl-O on the sale screen).")
 			: $" Opening float {Money.Format(drawerTotals.Float.GetValueOrDefault())}.";
 		var report = DailyCloseReport.Render(totals, Services.Settings.Store.StoreName, Services.Clock.Now,
-			Services.Settings.Station.StationName, listSales: ListSales,
-			ownZReport: EveryRegister ? null : TakenZ,
-			voidedInvoices: voidedInvoices,
-			drawers: drawers, zReports: zReports);
+			Services.Settings.Station.StationName, withSales: ListSales,
+			z: EveryRegister ? null : TakenZ,
+			edited: editedInvoices,
+			drawers: drawers, dayZs: zReports);
 		// The card batch figures taken at the Z report are this report's last lines.
 		if (!EveryRegister && _cardBatchPrinted is { } comparison && comparison.Day == Day && comparison.Lines.Count > 0)
 			report = report with { Lines = [.. report.Lines, "", "CARD BATCH", .. comparison.Lines] };

@@ -195,7 +195,7 @@ public sealed partial class OneVendorAuditViewModel : PrintedReportViewModel
                 : audit.Lines.Count + " lines, " + Money.Format(audit.NetDue) + " net due") + ", " + audit.Account.Rows.Count
                 + " account entries; " + Standing(audit).ToLowerInvariant() + " " + Money.Format(Math.Abs(audit.Standing))
                 + ". Esc goes back to every vendor.",
-            nextLabels: string.Empty);
+            drawerHeading: string.Empty);
     }
 
     /// <summary>

@@ -5,110 +5,87 @@ using JalmeTia.ViewModels.Dialogs;
 
 namespace JalmeTia.ViewModels.Reports;
 
-/// <summary>The day's opening-float count: once recorded, the day's opening float never changes. It rejects a second count
-/// rather than silently altering the recorded amount.</summary>
+/// <summary>The day's opening float: the cash a drawer starts the day with, typed once a day. Changing one already typed,
+/// or typing one for a day gone by, needs the right to (<see cref="Permission.OpeningFloat"/>); the new count then stands
+/// and the earlier one stays in the counts as history. A day whose Z report is taken takes no float at all.</summary>
 public static class OpeningFloat
 {
     /// <summary>The window's title, also the title the prompts raise it over.</summary>
     public const string Title = "Opening float";
 
-    /// <summary>Counts and records the day's opening float, in the shift's own currency, when none is recorded yet; when no
-    /// day is open, offers once to open it first.</summary>
-    /// <param name="services">The till's services.</param>
-    /// <param name="day">The business day the float is counted for.</param>
-    /// <param name="asked">True once the operator has been asked to open the day, so the question is not asked again.</param>
-    public static async Task<DrawerCount> TypeAsync(RegisterServices services, DateOnly day, bool asked = false)
+    /// <summary>Types and records this register's opening float for a day; null when nothing was recorded.</summary>
+    /// <param name="services">The register's services.</param>
+    /// <param name="day">The business day the float is typed for.</param>
+    /// <param name="ordered">True when the register asks for it by itself: a float already typed is then left as it
+    /// is, and nothing is asked.</param>
+    public static async Task<DrawerCount?> TypeAsync(RegisterServices services, DateOnly day, bool ordered = false)
     {
-        // A float already recorded for this station refuses any further count, so the recorded
-        // amount is never overwritten.
-        if (services.OpeningFloats.Recorded(services.Settings.Station.Station) is not null)
+        var station = services.Settings.Station;
+        var today = BusinessDate.Today(services.Clock);
+        // A day still to come, or one closed up by its Z report at this drawer, refuses any float,
+        // so the closed day's figures are never changed.
+        if (DrawerCount.FloatProblem(station.RegisterNumber, day, today, services.ZReports.All()) is { } closed)
         {
-            return DrawerCount.Failed("The opening float was already counted; it never changes once the day's first number is out.");
+            await services.Dialogs.ShowAsync(new MessageViewModel(Title, closed));
+            return null;
         }
 
-        // Opening the day here is never followed by counting in the same call: this count always
-        // fails, and the operator comes back once the day is open.
-        if (!services.Cash.Start(day))
+        var already = DrawerCount.LatestOf(services.DrawerCounts.All(), station.RegisterNumber, station.StationName,
+            day, DrawerCountKind.OpeningFloat, RegisterNow.DrawerOf(services, day));
+        if (already is not null && ordered)
         {
-            // The offer to open the day is made at most once, when the caller has not asked
-            // already; declining or accepting both end this attempt.
-            if (!asked && await services.Dialogs.ConfirmAsync("No day is open", "Opening the day's cash comes first: open the day's numbering now?", "Open the day", false))
+            return null;
+        }
+
+        // The first float of today is anyone's to type; a change, or a day gone by, is asked for
+        // before the count, so nobody counts for a float that will be refused.
+        if (already is not null || day < today)
+        {
+            AuthorizationResult sign = await services.Authorization.RequireAsync(Permission.OpeningFloat, already is null
+                ? $"Type the opening float for {day:ddd d MMM}"
+                : $"Change the opening float of {Money.Format(already.Amount)}, {already.Describe()}");
+            if (!sign.Granted)
             {
-                await services.OpenBusinessDayAsync(day);
+                await services.Dialogs.ShowAsync(new MessageViewModel(Title, sign.Refusal ?? "Not allowed."));
+                return null;
+            }
+        }
+
+        var amount = new PromptViewModel(Title, already is null
+                ? $"Count the cash in the drawer of {station.StationName}, and type it."
+                : $"Count the cash in the drawer of {station.StationName}, and type it - it was {Money.Format(already.Amount)}, {already.Describe()}.",
+            string.Empty, DrawerCount.AmountProblem);
+        if (!await services.Dialogs.ShowAsync(amount))
+        {
+            return null;
+        }
+
+        // Who counted: the signed-in name, or asked for when nobody is signed in.
+        var person = services.Authorization.CurrentOperator.AsCashier();
+        string? name = person?.Name;
+        if (person is null)
+        {
+            var who = new PromptViewModel(Title, "Who counted the drawer?", string.Empty, WhoProblem);
+            if (!await services.Dialogs.ShowAsync(who))
+            {
+                return null;
             }
 
-            return DrawerCount.Failed("Open the day's cash first: after that, its opening float may be counted once.");
+            name = who.Text.Trim();
         }
 
-        var prompt = new PromptViewModel(Title,
-            $"Count the drawer: {DrawerTally.Glance(create: false)}. A lower reading is recorded too, when a bill is away: only a numbered sale's opening forgoes it.",
-            PromptKind.Numbers)
-        {
-            Modal = true,
-            UnitLabels = DrawerTally.UnitLabels(services.Cash.CurrentCurrency.Code),
-            COD = services.Settings.Station.CashOnDelivery,
-        };
-        DrawerCount? count = null;
-        // A cancelled prompt, or a result that is not text, counts the same as a reading that
-        // fails to parse.
-        if (await services.Dialogs.ShowAsync(prompt) && prompt.Result is string submitted)
-        {
-            count = DrawerTally.Parse(submitted, services.Cash.CurrentCurrency);
-        }
-
-        if (count is null)
-        {
-            return DrawerCount.Failed("The opening float was not counted.");
-        }
-
-        // The counter's name is checked before anyone is asked to sign, so a supervisor is not
-        // called for a count that will be refused.
-        string? problem = WhoProblem(count.Operator);
-        if (problem is not null)
-        {
-            await services.Dialogs.MessageAsync(Title, problem);
-
-            return DrawerCount.Failed(problem);
-        }
-
-        AuthorizationResult sign = await services.Authorization.RequireAsync(Permission.OpeningFloat, "Sign the opening float");
-        if (!sign.Allowed)
-        {
-            return DrawerCount.Failed("No one with the right to sign the opening float stood up.");
-        }
-
-        var store = services.Settings.Store;
-        var station = services.Settings.Station;
-        // Allowed is taken to come with an operator, whose code and name stand as the witness.
-        var supervisor = new WitnessRecord(sign.Operator!.UserCode, sign.Operator.Name, null);
-        // The float is recorded only after the count is parsed, the name passes and a supervisor
-        // has signed; every earlier exit records nothing.
-        services.OpeningFloats.Record(
-            count,
-            $"{count.Operator} counted {DrawerTally.Glance(count.Count, create: false)} in {count.Currency}, witnessed by {supervisor.Name}.",
-            new JalmeTia.Core.Reporting.OpeningFloat(
-                store.StoreName,
-                store.BranchName,
-                store.Route,
-                station.Station,
-                day,
-                new DrawerWitness(count.Operator, services.Clock.Now),
-                supervisor,
-                count.Currency,
-                count.Total,
-                new OpeningFloatDenominations(count.Count),
-                services.Clock.Now,
-                "First count of the day"),
-            supervisor.UserCode);
-
-        // The returned count is what was recorded; the failure paths return a failed count holding
-        // the reason instead.
+        var count = new DrawerCount(Guid.CreateVersion7(), station.RegisterNumber, station.StationName, day,
+            DrawerCountKind.OpeningFloat, DrawerCount.ParseAmount(amount.Text)!.Value, person?.Id, name, services.Clock.Now);
+        services.DrawerCounts.Record(count);
+        services.Log.Write("Sale", already is null
+            ? $"opening float for {day:d MMM} {Money.Format(count.Amount)}, {count.Describe()}"
+            : $"opening float for {day:d MMM} changed from {Money.Format(already.Amount)} to {Money.Format(count.Amount)}, {count.Describe()}");
         return count;
     }
 
     /// <summary>A short note on the name of who counted the drawer, or null when it is usable.</summary>
     public static string? WhoProblem(string text) =>
         string.IsNullOrWhiteSpace(text) ? "Type who counted the drawer."
-            : text.Trim().Length > 40 ? $"A name holds at most {40} characters."
+            : text.Trim().Length > DrawerCount.MaxNameLength ? $"A name holds at most {DrawerCount.MaxNameLength} characters."
             : null;
 }

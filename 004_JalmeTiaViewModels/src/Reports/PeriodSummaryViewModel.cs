@@ -7,7 +7,6 @@ using CommunityToolkit.Mvvm.Input;
 using System.Diagnostics.CodeAnalysis;
 using JalmeTia.Core;
 using JalmeTia.Core.DealerAccounts;
-using JalmeTia.Core.Printing;
 using JalmeTia.Core.Reporting;
 using JalmeTia.Data;
 using JalmeTia.ViewModels.Dialogs;
@@ -289,8 +288,8 @@ public sealed record ReportFigure(
             Note: row.Note,
             Tone: row.Tone switch
             {
-                DrawerTone.Caution => FigureTone.Caution,
-                DrawerTone.Danger => FigureTone.Danger,
+                DrawerTone.Over => FigureTone.Caution,
+                DrawerTone.Short => FigureTone.Danger,
                 _ => FigureTone.Plain,
             });
     }

@@ -1,6 +1,5 @@
 using System.Threading.Tasks;
 using JalmeTia.Core;
-using JalmeTia.Core.Text;
 using JalmeTia.ViewModels.Infrastructure;
 
 namespace JalmeTia.ViewModels.Reports;

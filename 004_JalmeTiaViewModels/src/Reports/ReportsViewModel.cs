@@ -5,8 +5,6 @@ using System.Collections.ObjectModel;
 using JalmeTia.Core;
 using JalmeTia.Core.Layaways;
 using JalmeTia.Core.Reporting;
-using JalmeTia.Core.Storage;
-using JalmeTia.Core.Text;
 using JalmeTia.ViewModels.Infrastructure;
 using JalmeTia.ViewModels.DealerAccounts;
 using JalmeTia.ViewModels.Dealers;
@@ -228,7 +226,7 @@ public sealed partial class TaxSummaryViewModel : PrintedReportViewModel
             a.AuthorityName + " " + a.Percent.ToString("0.####", CultureInfo.InvariantCulture) + "%", Money.Format(a.Tax))));
         // The total comes after the per-authority lines and is marked IsTotal so it reads as their
         // sum.
-        figures.Add(new ReportFigure("Tax collected", Money.Format(sum.Tax), IsTotal: true));
+        figures.Add(new ReportFigure("Tax collected", Money.Format(sum.Tax), Emphasis: true));
         Show(TaxSummaryReport.Render(sum, Services.Settings.Store.StoreName, Services.Clock.Now, Services.Settings.Station.StationName), figures,
             sum.SaleCount == 0
                 ? value.Label + " (" + value.Dates + "): no sales."

@@ -259,7 +259,7 @@ public sealed partial class SaleViewModel : ObservableObject
         // Both a backup to go back to and a current removal are needed; without either this
         // returns silently, matching JoinAgainKey being live only when a backup exists.
         if (_s.Restore is not { } restore || _s.Removal.Current is not { } removalAtHand) return;
-        bool join = way == StartOverWay.JoinAsNewRegister;
+        bool join = way == StartOverWay.Join;
         string title = join ? "Be let back in (Ctrl-J)" : "Start over (Esc)";
         string keep = "A backup is taken first, into the backups folder beside its data, and its data is set aside, not deleted.";
         ConfirmViewModel ask = new(title, removalAtHand.Describe() + " " +
@@ -367,7 +367,7 @@ public sealed partial class SaleViewModel : ObservableObject
     public string EntryTaxText => EntryTreatment().Text;
 
     /// <summary>Whether the line being entered is taxed.</summary>
-    public bool EntryTaxed => EntryTreatment().Reason is TaxReason.Taxed or TaxReason.TaxedByType;
+    public bool EntryTaxed => EntryTreatment().Reason is TaxReason.Taxable or TaxReason.OwnRate;
 
     /// <summary>How the line being entered is taxed: a line of one at no price when nothing parses yet.</summary>
     private (TaxReason Reason, string Text, IReadOnlyList<AppliedRate> Rates) EntryTreatment()

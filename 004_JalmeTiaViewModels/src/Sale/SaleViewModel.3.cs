@@ -109,7 +109,7 @@ public sealed partial class SaleViewModel : ObservableObject
             var note = EntryDealerSaleText.Length > 0 ? EntryDealerSaleText + ". " : string.Empty;
             var text = DiscountMode switch
             {
-                LineDiscountMode.Off => "Discounts are turned off; only a vendor's sale applies. Enter posts the line.",
+                LineDiscountMode.Disabled => "Discounts are turned off; only a vendor's sale applies. Enter posts the line.",
                 LineDiscountMode.PercentOnly => "In percent; this company gives percent discounts only. Enter posts the line.",
                 LineDiscountMode.DollarsOnly => "In dollars off the line, the admin PIN as it posts; this company gives dollars only. Enter posts the line.",
                 _ => (DiscountInDollars ? "In dollars off the line - the admin PIN as it posts. " : "In percent. ")
@@ -266,8 +266,7 @@ public sealed partial class SaleViewModel : ObservableObject
         var setup = _invoice.TaxSetup;
         var parts = setup.LocationRates
             .Where(r => r.Percent != 0 && r.AuthorityId != "SALES")
-            .Select(r => setup.Profile.Authorities.FirstOrDefault(a => a.Id == r.AuthorityId)?.Level == TaxAuthorityLevel.Nationwide ? r.AuthorityId
-                : r.AuthorityName.EndsWith(" County", StringComparison.Ordinal) ? r.AuthorityName[..^" County".Length]
+            .Select(r => r.AuthorityName.EndsWith(" County", StringComparison.Ordinal) ? r.AuthorityName[..^" County".Length]
                 : r.AuthorityName)
             .ToList();
         return parts.Count == 0 ? string.Empty : " (" + string.Join("+", parts) + ")";
@@ -336,7 +335,9 @@ public sealed partial class SaleViewModel : ObservableObject
 
     public string OtherRegisterSymbol => StatusSymbol(OtherRegisterConnected);
 
-    public static string StatusSymbol(bool ok) => ok ? "✓" : "!";
+    /// <summary>The status bar's mark: a tick while all is well, ! while it wants a look, a plain dot
+    /// for a line with nothing to judge.</summary>
+    public static string StatusSymbol(bool ok = false, bool neutral = false) => neutral ? "·" : ok ? "✓" : "!";
 
     public bool OtherRegisterConnected
     {
@@ -360,7 +361,7 @@ public sealed partial class SaleViewModel : ObservableObject
             && _s.Dialogs.Open == 0);
 
     /// <summary>The counter stages where the conflicts question cannot cut into a sale.</summary>
-    bool PastPayment => Counter is >= CounterStage.Away and <= CounterStage.Email or CounterStage.Complete;
+    bool PastPayment => Counter is CounterStage.Clear or CounterStage.Complete;
 
     /// <summary>Wraps work to run once the sale is done: a sale still at payment is moved on to
     /// the next sale first, and the work is skipped if it does not get there.</summary>

@@ -141,8 +141,8 @@ public sealed partial class SaleViewModel
             // any standing added later.
             return BackupStatus.Standing(_s.Clock.Now) switch
             {
-                BackupStanding.Current => StatusTone.Good,
-                BackupStanding.MissedPreviousBackup => StatusTone.Caution,
+                BackupStanding.BackedUp => StatusTone.Good,
+                BackupStanding.Overdue => StatusTone.Caution,
                 _ => StatusTone.Problem,
             };
         }
@@ -238,7 +238,7 @@ public sealed partial class SaleViewModel
 
     /// <summary>The settings page behind the taken-key line.</summary>
     public IAsyncRelayCommand TakenKeysDetailsCommand => _takenKeysDetails ??= new AsyncRelayCommand(
-        () => ShowSettingsAsync(new SettingsRequest(OpenBackup: true)),
+        () => ShowSettingsAsync(new SettingsRequest(Backup: true)),
         // Only while nothing else has the screen, so the page cannot open
         // behind a payment.
         () => Payment is null && !SettingsWaits);
@@ -313,7 +313,7 @@ public sealed partial class SaleViewModel
         var today = DateOnly.FromDateTime(_s.Licence.EffectiveNow.LocalDateTime);
         // The same idle test as IdleForUpdate without the entry fields, plus the lock screen; the
         // date check keeps it to once per licence day.
-        if (Counter == CounterState.Idle && Uncovered && _workOpen <= 0 && !IsLockOpen && _s.Dialogs.Open <= 0
+        if (Counter == CounterStage.Clear && Uncovered && _workOpen <= 0 && !IsLockOpen && _s.Dialogs.Open <= 0
             && _warnedOn != today
             && _s.Standing.Current is null
             && LicenceWords.DailyMessage(_s.Licence) is { } message)
@@ -345,7 +345,7 @@ public sealed partial class SaleViewModel
     /// </summary>
     public bool IdleForUpdate => IsPaused
         ? _s.Dialogs.Open == 0 && _workOpen == 0 && Hold.IdleForUpdate
-        : Counter == CounterState.Idle && Uncovered && _workOpen == 0 && _s.Dialogs.Open == 0
+        : Counter == CounterStage.Clear && Uncovered && _workOpen == 0 && _s.Dialogs.Open == 0
           && DealerCode.Length == 0 && TypeUntouched && DealerFieldText.Length == 0
           && Description.Length == 0 && PriceText.Length == 0;
 
@@ -415,7 +415,7 @@ public sealed partial class SaleViewModel
         }
 
         // A sale on the counter, or a terminal still holding money, finishes first.
-        if (Counter != CounterState.Idle || LockWaitsForTerminal)
+        if (Counter != CounterStage.Clear || LockWaitsForTerminal)
         {
             SetUpdateClose(UpdateClose.Waiting);
             return;
@@ -435,7 +435,7 @@ public sealed partial class SaleViewModel
 
         // The wait is dropped when the update desk has left its restart step, so the bar stops
         // saying a restart is waiting.
-        if (_s.Updates?.Step == UpdateDeskStep.Restart)
+        if (_s.Updates?.Step == UpdateDeskStep.HandedOver)
         {
             RestartForUpdate();
         }
@@ -463,10 +463,10 @@ public sealed partial class SaleViewModel
             : _s.Restore?.Forked ?? string.Empty;
 
     /// <summary>Nothing on the counter and the register is not locked.</summary>
-    public bool CounterIdle => Counter == CounterState.Idle && !IsLocked;
+    public bool CounterIdle => Counter == CounterStage.Clear && !IsLocked;
 
     /// <summary>Nothing on the counter and no work open.</summary>
-    private bool LicenceIdle => Counter == CounterState.Idle && _workOpen == 0;
+    private bool LicenceIdle => Counter == CounterStage.Clear && _workOpen == 0;
 
     /// <summary>
     /// Why new work is refused, if it is. Latches the licence first while the
@@ -541,7 +541,7 @@ public sealed partial class SaleViewModel
         CounterIdle && _workOpen == 0 && _s.Dialogs.Open - _followMessages <= 0;
 
     /// <summary>What is in the way of following right now, in the cashier's words.</summary>
-    private string FollowWaitsFor => Counter == CounterState.Idle
+    private string FollowWaitsFor => Counter == CounterStage.Clear
         ? !IsLocked
             ? _workOpen > 0
                 ? "close the screen that is open on this register, and it follows."
@@ -588,7 +588,7 @@ public sealed partial class SaleViewModel
         }
 
         _invoice.StoreDiscountsAllowed = _s.Settings.Store.StoreDiscount
-            != StoreDiscountMode.DoesNotExist;
+            != StoreDiscountMode.Off;
 
         // Records which store versions the rails were built for, so later checks can tell when
         // they need building again.
@@ -663,7 +663,7 @@ public sealed partial class SaleViewModel
         _following = true;
         try
         {
-            outcome = desk.TryFollow(adoptReceipts: true);
+            outcome = desk.TryFollow(counterIdle: true);
         }
         catch (Exception ex) when (ex is IOException or InvalidOperationException)
         {
@@ -705,7 +705,7 @@ public sealed partial class SaleViewModel
 
     /// <summary>A fresh invoice carrying the tax this register is charging today,
     /// with store discounts allowed unless store settings say otherwise.</summary>
-    private Invoice NewInvoice() => new(TaxSetup.Resolve(_s.Settings.Store.Tax), _s.Settings.Store.StoreDiscount != StoreDiscountMode.DoesNotExist);
+    private Invoice NewInvoice() => new(TaxSetup.Resolve(_s.Settings.Store.Tax), _s.Settings.Store.StoreDiscount != StoreDiscountMode.Off);
 
     private (InvoiceLine? Line, string? Problem) ParseEntry()
     {

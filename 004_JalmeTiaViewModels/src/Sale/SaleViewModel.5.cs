@@ -253,7 +253,7 @@ public sealed partial class SaleViewModel : ObservableObject
     private bool TabStopRequired(EntryField field) => field switch
     {
         EntryField.InventoryNumber => _s.Settings.Store.LineFields.IsRequired(Core.Store.LineField.InventoryNumber),
-        EntryField.DealerField => _s.Settings.Store.LineFields.IsRequired(Core.Store.LineField.VendorNumber),
+        EntryField.DealerField => _s.Settings.Store.LineFields.IsRequired(Core.Store.LineField.Dealer),
         EntryField.Discount => false,
         EntryField.Type => TypeRequired,
         _ => true
@@ -418,7 +418,7 @@ public sealed partial class SaleViewModel : ObservableObject
             "Vendor lookup (F3)",
             ("Code", "Vendor", "Booth / sale"),
             q => VendorSearch.Find(_s, q).Select(d => new LookupRow(d, d.Code, d.Name,
-                d.Active ? BoothAndSale(d, today) : "inactive", NotPickable: !d.Active)),
+                d.Active ? BoothAndSale(d, today) : "inactive", Dimmed: !d.Active)),
             (query ?? DealerCode).Trim(),
             IsReadOnly ? Array.Empty<LookupAction>() : DealerFlows.FormKeys(_s));
     }
@@ -543,7 +543,7 @@ public sealed partial class SaleViewModel : ObservableObject
                 // The dialog's own filter repeats the same three searches so editing the query
                 // keeps all kinds mixed; an empty query lists nothing.
                 return (trimmed.Length == 0 ? [] : VendorSearch.Find(_s, trimmed)).Select(d => new LookupRow(d, "Vendor  " + d.Code, d.Name
-                        , d.Active ? BoothAndSale(d, today) : "inactive", NotPickable: !d.Active))
+                        , d.Active ? BoothAndSale(d, today) : "inactive", Dimmed: !d.Active))
                     .Concat((trimmed.Length == 0 || !TypeShown ? [] : TypesMatching(trimmed)).Select(t => new LookupRow(t, "Type  " + t.Code, t.Name,
                         _invoice.TaxSetup.Category(t.TaxCategory).Name)))
                     .Concat((trimmed.Length == 0 ? [] : _s.Customers.Search(trimmed)).Select(c => new LookupRow(c, "Customer  " + c.Id, c.Name,

@@ -69,15 +69,15 @@ private string StoreDiscountHelp => StoreDiscountHelp_(_s.Settings.Store.StoreDi
 
 private static string StoreDiscountHelp_(StoreDiscountMode mode) => mode switch
 {
-    StoreDiscountMode.Percent => "A percent off the whole invoice, paid by the store, not by the vendors.",
-    StoreDiscountMode.Dollars => "Dollars off the whole invoice (the admin PIN), paid by the store, not by the vendors.",
+    StoreDiscountMode.PercentOnly => "A percent off the whole invoice, paid by the store, not by the vendors.",
+    StoreDiscountMode.DollarsOnly => "Dollars off the whole invoice (the admin PIN), paid by the store, not by the vendors.",
     _ => "A percent off the whole invoice, or dollars off it with a $ first ($25 - the admin PIN), paid by the store, not by the vendors.",
 };
 
 private static string StoreDiscountLabel_ForMode(StoreDiscountMode mode) => mode switch
 {
-    StoreDiscountMode.Percent => "Discount on the whole invoice: a percent (10). The store pays it, not the vendors.",
-    StoreDiscountMode.Dollars => "Discount on the whole invoice: dollars off ($25 - asks the admin PIN). The store pays it, not the vendors.",
+    StoreDiscountMode.PercentOnly => "Discount on the whole invoice: a percent (10). The store pays it, not the vendors.",
+    StoreDiscountMode.DollarsOnly => "Discount on the whole invoice: dollars off ($25 - asks the admin PIN). The store pays it, not the vendors.",
     _ => "Discount on the whole invoice: a percent (10), or dollars off with a $ first ($25 - asks the admin PIN). Shift+5 sets a percent, Shift+4 dollars. The store pays it, not the vendors.",
 };
 
@@ -194,7 +194,7 @@ private void ToggleExempt()
 }
 
 /// <summary>F8</summary>
-private bool CanVoid() => !_invoice.IsEmpty && Counter is CounterStage.OnScreen or CounterStage.Declined or CounterStage.NotRecorded;
+private bool CanVoid() => !_invoice.IsEmpty && Counter is CounterStage.Cart or CounterStage.Paying or CounterStage.NotRecorded;
 
 private async Task VoidAsync()
 {

@@ -58,7 +58,7 @@ public sealed partial class SaleViewModel : ObservableObject
         });
         // F6 is left out entirely when store discounts are off, rather than shown as a blank like
         // F2, so the array is one key shorter in that case.
-        keys.AddRange(_s.Settings.Store.StoreDiscount == StoreDiscountMode.None
+        keys.AddRange(_s.Settings.Store.StoreDiscount == StoreDiscountMode.Off
             ? Array.Empty<RailAction>()
             : [new RailAction("F6", "Store discount", StoreDiscountCommand, RailTone.Positive)
                 {
@@ -203,14 +203,13 @@ public sealed partial class SaleViewModel : ObservableObject
                     if (Payment is { } pay)
                     {
                         // Payment's actions come first, so a key that both payment and the
-                        // register define is found on payment's action first. The print and cash
-                        // drawer keys are kept out while paying.
+                        // register define is found on payment's action first.
                         return
                         [
                             ..pay.Actions,
                             ..FunctionKeys,
                             ..AltKeys,
-                            ..ExtraKeys.Where(k => k != PrintDrawKey && k != CashDrawKey),
+                            ..ExtraKeys,
                         ];
                     }
 
@@ -254,7 +253,7 @@ public sealed partial class SaleViewModel : ObservableObject
 
             // The viewer covers the register only while the counter is idle. A read-only register
             // with a cart or a payment still shows the sale or payment surface.
-            if (IsReadOnly && Counter == CounterStage.Idle)
+            if (IsReadOnly && Counter == CounterStage.Clear)
             {
                 return RegisterMode.Viewer;
             }
@@ -266,7 +265,7 @@ public sealed partial class SaleViewModel : ObservableObject
     /// <summary>Where the counter stands, whoever drew it.</summary>
     public CounterStage Counter => Payment switch
     {
-        null => _invoice.IsEmpty ? CounterStage.Idle : CounterStage.Cart,
+        null => _invoice.IsEmpty ? CounterStage.Clear : CounterStage.Cart,
         { Phase: PaymentPhase.Asking } => CounterStage.Asking,
         { Phase: PaymentPhase.Complete } => CounterStage.Complete,
         { HasApprovedCards: true } => CounterStage.CardsTaken,
@@ -314,16 +313,16 @@ public sealed partial class SaleViewModel : ObservableObject
     public static IReadOnlyList<HelpKey> TypingKeysFor(LineDiscountMode discount) =>
     [
         new("Enter", "Next field / post the line",
-            discount == LineDiscountMode.None
+            discount == LineDiscountMode.Disabled
                 ? "In the entry row, moves Vendor, Inv #, Type, Description, Price; in Price it posts the line."
                 : "In the entry row, moves Vendor, Inv #, Type, Description, Price; in Price (or Disc) it posts the line."),
         new("Tab", "Post the line, or next field",
-            discount == LineDiscountMode.None
+            discount == LineDiscountMode.Disabled
                 ? "Posts the line once every required field is filled, whichever field is in. Otherwise moves to the next field the line requires - Inv # and the Dealer field only when the company requires them; Disc is greyed (discounts are turned off). In a list of matches, takes the highlighted one; a vendor or type typed that names two asks which, as Enter does. Shift+Tab goes back."
                 : "Posts the line once every required field is filled, whichever field is in. Otherwise moves to the next field the line requires, skipping Disc - and Inv # and the Dealer field unless the company requires them. In a list of matches, takes the highlighted one; a vendor or type typed that names two asks which, as Enter does. Shift+Tab goes back."),
         .. discount switch
         {
-            LineDiscountMode.Either =>
+            LineDiscountMode.Both =>
             [
                 new("Shift+4 ($)", "Discount in dollars",
                     "In any box of the entry row but Description, sets Discount's % / $ switch to dollars (only Description types a $): the number becomes dollars off the whole line ($5) instead of a percent. It asks the admin PIN as the line posts."),
@@ -332,12 +331,12 @@ public sealed partial class SaleViewModel : ObservableObject
             ],
             // The two single-kind companies keep no % / $ switch at all - there is only the one
             // way to give a discount - so there's no keypress to document here.
-            LineDiscountMode.Percent =>
+            LineDiscountMode.PercentOnly =>
             [
                 new("Discount", "Percent only",
                     "This company gives percent discounts only: the % / $ switch is fixed on %, and dollars are refused when the line posts."),
             ],
-            LineDiscountMode.Dollars =>
+            LineDiscountMode.DollarsOnly =>
             [
                 new("Discount", "Dollars only",
                     "This company gives discounts in dollars only: the % / $ switch is fixed on $, and a percent is refused when the line posts. A vendor's own sale still fills in."),
@@ -402,7 +401,7 @@ public sealed partial class SaleViewModel : ObservableObject
     public bool OpeningFloatDue
         => !IsReadOnly && DrawerCount.LatestOf( _s.DrawerCounts.All(),
             _s.Settings.Station.RegisterNumber, _s.Settings.Station.StationName,
-            BusinessDate.Today(_s.Clock), DrawerCountKind.Float,
+            BusinessDate.Today(_s.Clock), DrawerCountKind.OpeningFloat,
             RegisterNow.DrawerOf(_s, BusinessDate.Today(_s.Clock))) is null;
 
     /// <summary>
@@ -449,7 +448,7 @@ public sealed partial class SaleViewModel : ObservableObject
             new RailAction("Enter", "Continue", LandingContinueCommand, RailTone.Primary,
                 ShowOnRail: true, KeyLabel: "Any key")
             {
-                // Any key works here, not only Enter. shortcutLabel only changes what the button
+                // Any key works here, not only Enter. KeyLabel only changes what the button
                 // shows, while the bound key stays Enter.
                 Help = "Any key goes on: with cashier logins on, to your PIN - type it and Enter, and whoever's PIN it is signs in; otherwise the register opens."
             },

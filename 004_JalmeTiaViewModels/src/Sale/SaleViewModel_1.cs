@@ -8,33 +8,20 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
 using JalmeTia.Core;
-using JalmeTia.Core.Hardware;
-using JalmeTia.Core.Imports;
 using JalmeTia.Core.Sales;
 using JalmeTia.Core.Sync;
 using JalmeTia.Core.Tax;
-using JalmeTia.Core.Stores;
+using JalmeTia.ViewModels.Dealers;
 using JalmeTia.ViewModels.Dialogs;
 using JalmeTia.ViewModels.Display;
-using JalmeTia.ViewModels.Manager;
-using JalmeTia.ViewModels.Parts;
-using JalmeTia.ViewModels.Receipt;
 using JalmeTia.ViewModels.Reports;
 using JalmeTia.ViewModels.Returns;
-using JalmeTia.ViewModels.Lookup;
 using JalmeTia.ViewModels.Security;
-using JalmeTia.ViewModels.Sessions;
 using JalmeTia.ViewModels.Settings;
-using JalmeTia.ViewModels.TimeCards;
-using JalmeTia.ViewModels.Texts;
 using JalmeTia.ViewModels.Updates;
 using JalmeTia.ViewModels.Viewer;
-using JalmeTia.ViewModels.Work;
 using JalmeTia.ViewModels.Infrastructure;
 using JalmeTia.ViewModels.Appearance;
-using JalmeTia.ViewModels.History;
-using JalmeTia.ViewModels.Layaway;
-using JalmeTia.ViewModels.Vendors;
 namespace JalmeTia.ViewModels.Sale
 {
     /// <summary>The sale register - one window, one entry panel, its own line list. Built from RegisterServices; none of this knows about
@@ -98,14 +85,6 @@ namespace JalmeTia.ViewModels.Sale
         public const string SignInHelpTitle = "Sign in";
         public const string ViewerHelpTitle = "Viewing only";
         private string? _railsBuiltFor;
-        private bool isLocked;
-        private bool isBusy;
-        private EntryField? activeField;
-        private bool discountIsPercent;
-        private DealerSale? dealerSale;
-        private LineRowViewModel? selectedLine;
-        private PaymentViewModel? selectedPayment;
-        private JalmeTia.ViewModels.Security.SignInViewModel? signin;
 
         /// <summary>The screen's dispatch loop, captured where it is set up (which is the screen). Events that arrive from what the library raises on
         /// its own worker - the file watcher, a backup to the server - are taken to it before anything in this view model moves (see
@@ -116,17 +95,6 @@ namespace JalmeTia.ViewModels.Sale
         /// <summary>The card numbers the open sale holds: in memory while it is open (the shown list does not carry them), from what was typed at
         /// sale for a sale recalled later, and from the card file for a sale read back out of the store.</summary>
         private readonly Dictionary<string, string> _giftCardCodes = new(StringComparer.Ordinal);
-        private string customerNumber = string.Empty;
-        private string dealerCode = string.Empty;
-        private string typeCode = string.Empty;
-        private string descriptionText = string.Empty;
-        private string amountText = string.Empty;
-        private string quantityText = "1";
-        private string taxText = string.Empty;
-        private string discountAmountText = string.Empty;
-        private string discountText = "0.00";
-        private string typingText = string.Empty;
-        private string lastFile = string.Empty;
 
         /// <summary>The lines, in the order entered - shown on the line list (EntryPanel and Invoice windows) and posted as one sale.</summary>
         public ObservableCollection<LineRowViewModel> Lines { get; } = new();
@@ -137,7 +105,6 @@ namespace JalmeTia.ViewModels.Sale
         /// MinValue stands for no activity recorded yet.
         /// </summary>
         private DateTimeOffset _lastActivity = DateTimeOffset.MinValue;
-        private string noticeText = string.Empty;
 
         public SaleViewModel(RegisterServices services)
         {
@@ -149,24 +116,23 @@ namespace JalmeTia.ViewModels.Sale
                 services.DisplayPreferences,
                 new JalmeTia.ViewModels.Display.UserDisplayStore(
                     services.UserDisplays,
-                    OperatorName => StatusArea.Show($"The signed-in cashier is {OperatorName}, whose own display setting travels with them - the register's own setting can only be changed with cashier logins off, which belongs to the admin.",
-                        kind: MessageKind.Done, restsAfter: MessageRest)));
+                    OperatorName => SetEntryMessage($"The signed-in cashier is {OperatorName}, whose own display setting travels with them - the register's own setting can only be changed with cashier logins off, which belongs to the admin.",
+                        false)));
             Display.ChangeRefused += (_, text) =>
-                StatusArea.Show(text, kind: MessageKind.Warning, restsAfter: MessageRest);
-            DealerTyping = new DealerAutoFill(services.Dealers, DescriptionOf);
+                SetEntryMessage(text, true);
+            DealerTyping = new DealerAutoFill(services.Dealers, text => VendorSearch.BoothRenter(services, text));
             TypeTyping = new TypeAutoFill(services.ItemTypes);
             Sounds = new JalmeTia.ViewModels.Feedback.FeedbackSounds(services.SoundPlayer,
-                () => ((JalmeTia.Core.Manager.IManagerSettings)services.Settings).Register.Sound);
+                () => Display.Preferences.Sounds);
             HelpCommand = new AsyncRelayCommand(ShowHelpAsync);
-            CustomerLookupCommand = new AsyncRelayCommand(() => LookupAsync(EntryField.Customer), InEntry);
-            DealerLookupCommand = new AsyncRelayCommand(() => LookupAsync(EntryField.Dealer), InEntry);
-            // Type lookup also stays open when IsForceReady is set, outside normal entry.
-            TypeLookupCommand = new AsyncRelayCommand(() => LookupAsync(EntryField.Type), () => InEntry() || IsForceReady);
+            CustomerLookupCommand = new AsyncRelayCommand(() => LookupCustomerAsync(), InEntry);
+            DealerLookupCommand = new AsyncRelayCommand(() => LookupDealerAsync(), InEntry);
+            TypeLookupCommand = new AsyncRelayCommand(() => LookupTypeAsync(), InEntry);
             LookupCommand = new AsyncRelayCommand(LookupAsync, InEntry);
             EditLineCommand = new AsyncRelayCommand(EditLineAsync, () => SelectedLine is not null);
             // A store discount needs a taxable amount above zero, for example 0.00 taxable leaves
             // F-key discount off. The discount-kind toggle below uses the same test.
-            StoreDiscountCommand = new AsyncRelayCommand(StoreDiscountAsync, () => InEntry() && _taxable > 0m);
+            StoreDiscountCommand = new AsyncRelayCommand(StoreDiscountAsync, () => InEntry() && _invoice.Totals.TaxableAmount > 0m);
             TaxRateCommand = new AsyncRelayCommand(TaxRateAsync, InEntry);
             VoidCommand = new AsyncRelayCommand(VoidAsync, () => Unlocked && SelectedLine is not null);
             // The tender choice is not used in the can-execute test; only being in entry matters.
@@ -177,15 +143,15 @@ namespace JalmeTia.ViewModels.Sale
             SaveInvoiceCommand = new AsyncRelayCommand(SaveInvoiceAsync, () => InEntry() && (TypingText.Length > 0 || Lines.Count > 0));
             RecallInvoiceCommand = new AsyncRelayCommand(RecallInvoiceAsync, () => Unlocked);
             StoreSearchCommand = new AsyncRelayCommand(AfterSale(StoreSearchAsync), () => InEntry());
-            TimeClockCommand = new AsyncRelayCommand(AfterSale(TimeClockAsync), () => InEntry() && _s.Settings.Store.TimeCards.On);
-            GiftCardSaleCommand = new AsyncRelayCommand(GiftCardSaleAsync, () => InEntry() && _s.Settings.Store.GiftCards.On);
+            TimeClockCommand = new AsyncRelayCommand(AfterSale(TimeClockAsync), () => InEntry());
+            GiftCardSaleCommand = new AsyncRelayCommand(ApplyGiftCardAsync, () => InEntry() && _s.Settings.Store.GiftCards.On);
             GiftCardBalanceCommand = new AsyncRelayCommand(GiftCardBalanceAsync, () => InEntry() && _s.Settings.Store.GiftCards.On);
             LayawaysCommand = new AsyncRelayCommand(AfterSale(LayawaysAsync), () => InEntry() && _s.Settings.Store.Layaways.On);
-            DealerPaymentCommand = new AsyncRelayCommand(DealerPaymentAsync, () => Unlocked && _s.Settings.Store.Dealers.On);
+            DealerPaymentCommand = new AsyncRelayCommand(DealerPaymentAsync, () => Unlocked);
             OpeningFloatCommand = new AsyncRelayCommand(OpeningFloatAsync, () => InEntry());
             JoinAgainCommand = new AsyncRelayCommand(() => JoinAgainAsync(), () => CanJoinAgain);
             StartOverRemovedCommand = new AsyncRelayCommand(() => StartOverRemovedAsync(), () => CanStartOverRemoved);
-            ToggleDiscountKindCommand = new RelayCommand(ToggleDiscountKind, () => InEntry() && _taxable > 0m);
+            ToggleDiscountKindCommand = new RelayCommand(ToggleDiscountKind, () => InEntry() && _invoice.Totals.TaxableAmount > 0m);
             ExemptInvoiceCommand = new RelayCommand(ToggleExempt, () => InEntry() && Lines.Count > 0);
             // Enter/Tab do different things in different fields, so the code-behind asks the field mapping and hands the key here.
             EnterCommand = new AsyncRelayCommand<EntryField>(EnterAsync, _ => InEntry());
@@ -197,22 +163,22 @@ namespace JalmeTia.ViewModels.Sale
             ReturnsCommand = new AsyncRelayCommand(AfterSale(ReturnsAsync), () => Unlocked);
             ReportsCommand = new AsyncRelayCommand(AfterSale(ShowReportsAsync), () => Unlocked);
             ReportIssueCommand = new AsyncRelayCommand(ReportIssueAsync, () => Unlocked);
-            ViewerLookupCommand = new AsyncRelayCommand(ViewerLookupAsync, () => Unlocked && _s.VendorLookup is not null);
+            ViewerLookupCommand = new AsyncRelayCommand(ViewerLookupAsync, () => Unlocked);
             // AfterSale is wrapped afresh on every run rather than once at build, as the other
             // commands do.
             FindSaleCommand = new AsyncRelayCommand(() => AfterSale(() => FindSaleAsync())(), () => EntryOpen);
             SampleModeCommand = new AsyncRelayCommand(SampleModeAsync, () => EntryOpen && !_s.SampleMode);
-            PreviousLineCommand = new RelayCommand(() => SelectionStep(-1), () => EntryOpen && Lines.Count > 0);
-            NextLineCommand = new RelayCommand(() => SelectionStep(1), () => EntryOpen && Lines.Count > 0);
+            PreviousLineCommand = new RelayCommand(() => MoveSelection(-1), () => EntryOpen && Lines.Count > 0);
+            NextLineCommand = new RelayCommand(() => MoveSelection(1), () => EntryOpen && Lines.Count > 0);
             SignInCommand = new AsyncRelayCommand(SignInAsync, CanSignIn);
             UnlockCommand = new AsyncRelayCommand(UnlockAsync, CanUnlock);
             LockKeys = new[] { new RailAction("Enter", "Unlock with the admin PIN", UnlockCommand,
                 RailTone.Primary, true, null) };
-            LockCommand = new AsyncRelayCommand(LockAsync, () => Unlocked && Lock is not null);
+            LockCommand = new AsyncRelayCommand(LockAsync, () => Unlocked);
             CloseRegisterCommand = new AsyncRelayCommand(AfterSale(CloseRegisterAsync), () => EntryOpen);
             SignOutCommand = new AsyncRelayCommand(SignOutAsync, CanSignOut);
             ConflictsCommand = new AsyncRelayCommand(AnswerConflictsAsync, CanAnswerConflicts);
-            Update = new JalmeTia.ViewModels.Updates.UpdateAtHand(services.Updates, services.Dialogs, () => _policy.UpdatePageOpen)
+            Update = new JalmeTia.ViewModels.Updates.UpdateAtHand(services.Updates, services.Dialogs, UpdateWhy)
             {
                 CounterIdle = () => InEntry() && _workOpen == 0
             };
@@ -238,9 +204,8 @@ namespace JalmeTia.ViewModels.Sale
                 // before this view model changes.
                 restore.Changed += OnRestoreChanged;
                 // Dialogs.Closed is not taken to be raised on the screen, so the refresh is posted
-                // to the captured loop. The last file is refreshed before RefreshAll so the
-                // rebuilt state reads the new value.
-                _s.Dialogs.Closed += (_, _) => _screen!.Post(_ => { RefreshLastFileNow(); RefreshAll(); }, null);
+                // to the captured loop.
+                _s.Dialogs.Closed += (_, _) => OnScreenLater(RefreshAll);
             }
 
             FunctionKeys = BuildFunctionKeys();
@@ -257,7 +222,7 @@ namespace JalmeTia.ViewModels.Sale
             _s.Suspended.Changed += OnSuspensionChanged;
             _s.Devices.Changed += OnDevicesChanged;
             _s.OtherRegister.StatusChanged += OnOtherRegisterStatus;
-            _s.Authorization.OperatorChanged += (_, _) => { Signin.Reset(); RefreshAll(); };
+            _s.Authorization.OperatorChanged += (_, _) => RefreshAll();
             _s.Issues.Changed += (_, _) => RefreshAll();
             _s.Health.Changed += (_, _) => RefreshAll();
             _s.TakenKeys.Changed += (_, _) => RefreshAll();
@@ -265,13 +230,13 @@ namespace JalmeTia.ViewModels.Sale
             if (_s.VendorPortal is { } vendorPortal) vendorPortal.Changed += (_, _) => RefreshAll();
             if (_s.Mail is { } mail) mail.Changed += (_, _) => RefreshAll();
             _s.Licence.AttachScreen();
-            _s.Standing.Changed += (_, _) => RefreshAll();
+            _s.Standing.Changed += (_, _) => StandingChanged();
             if (_s.Updates is { } updates)
             {
                 // Update changes are posted to the screen loop before RefreshAll, the same way as
                 // Dialogs.Closed above. HandedOver and the Ready change below call OfferToClose
                 // directly.
-                updates.Changed += (_, _) => _screen!.Post(_ => RefreshAll(), null);
+                updates.Changed += (_, _) => OnScreenLater(RefreshAll);
                 updates.HandedOver += (_, _) => OfferToClose();
             }
 
@@ -284,16 +249,8 @@ namespace JalmeTia.ViewModels.Sale
             if (_s.Health.Clock is null) _ = _s.Health.CheckClockAsync();
             // Taken keys are checked only while there is no last result.
             if (_s.TakenKeys.Last is null) _ = _s.TakenKeys.CheckAsync();
-            // Exactly one of these runs: with no restore service the backup queues its first file
-            // check, and with one the live data is loaded. The update check runs either way.
-            _s.Background.Invoke(() =>
-            {
-                if (_s.Restore is null) _s.Backup.QueueFirstFileCheck();
-
-                if (_s.Restore is not null) _ = LoadLiveAsync();
-
-                _ = ShowAnyReadyUpdateAsync();
-            });
+            // An update already downloaded and waiting is read from the desk at once.
+            _ = Update.RefreshAsync();
 
             // Runs after every handler is attached, so anything it raises reaches this screen.
             _s.AutomaticJobs.ReportDuplicates();

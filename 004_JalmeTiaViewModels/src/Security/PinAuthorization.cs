@@ -111,10 +111,10 @@ public sealed class PinAuthorization : IAuthorization, ICashierSignIn
 
         switch (decision.Kind)
         {
-            case AccessKind.Allowed:
+            case AccessKind.Allow:
                 return AuthorizationResult.Allowed(who);
 
-            case AccessKind.NeedsAdmin:
+            case AccessKind.AdminPin:
                 Operator? admin = null;
                 var approved = await AskAdminPinAsync(() => new PinEntryViewModel(
                     "Admin PIN",

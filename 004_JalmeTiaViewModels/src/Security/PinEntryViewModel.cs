@@ -93,7 +93,7 @@ public abstract partial class PinDialogViewModel : DialogViewModel
     /// <summary>
     /// OK stays disabled until at least the minimum length is typed.
     /// </summary>
-    protected override bool CanAccept() => Pin.Count >= PinRules.MinimumLength;
+    protected override bool CanAccept() => Pin.Count >= PinRules.MinLength;
 
     protected virtual IEnumerable<RailAction> ExtraActions() => [];
 
@@ -221,7 +221,7 @@ public sealed class NewPinViewModel : PinDialogViewModel
         ArgumentNullException.ThrowIfNull(save);
         Title = title;
         _noun = noun;
-        _firstPrompt = $"{prompt} Type the new {noun} ({PinRules.MinimumLength} to {PinRules.MaximumLength} digits), then Enter.";
+        _firstPrompt = $"{prompt} Type the new {noun} ({PinRules.MinLength} to {PinRules.MaxLength} digits), then Enter.";
         Prompt = _firstPrompt;
         _save = save;
         Branding = branding;
@@ -250,7 +250,7 @@ public sealed class NewPinViewModel : PinDialogViewModel
 
     public static IReadOnlyList<string> Rules { get; } =
     [
-        $"{PinRules.MinimumLength} to {PinRules.MaximumLength} digits.",
+        $"{PinRules.MinLength} to {PinRules.MaxLength} digits.",
         "Not all the same digit, and not a run like 1234.",
         "Nobody else's: cashiers get PINs of their own in Settings."
     ];

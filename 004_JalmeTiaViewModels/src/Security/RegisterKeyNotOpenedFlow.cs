@@ -65,8 +65,8 @@ public static partial class RegisterKeyNotOpenedFlow
         PinVault station,
         IUserRepository users,
         Func<bool> oneSharedAdminPin,
-        Func<int> lockAfterWrongPins,
-        Func<string> stationName)
+        Func<int> lockThreshold,
+        Func<string> loginName)
     {
         // The name, shared-PIN and lock-count delegates are passed on unchecked.
         ArgumentNullException.ThrowIfNull(station);
@@ -75,9 +75,9 @@ public static partial class RegisterKeyNotOpenedFlow
         // changing them.
         return station.WithCompanyData(
             new LookOnlyUsers(users),
-            stationName,
+            loginName,
             oneSharedAdminPin,
-            lockAfterWrongPins);
+            lockThreshold);
     }
 
     /// <summary>Asks what to do about this computer's key to its database.</summary>
@@ -91,7 +91,7 @@ public static partial class RegisterKeyNotOpenedFlow
         string words,
         Func<string> setAside,
         Action<string> record,
-        bool held = false)
+        bool hasStoreData = false)
     {
         // Words is not checked and may be null.
         ArgumentNullException.ThrowIfNull(keyring);
@@ -104,7 +104,7 @@ public static partial class RegisterKeyNotOpenedFlow
         {
             // Awaited inside the try so the approvals are discarded only after the whole decision
             // is made, including when it throws.
-            return await AskAsync(keyring, pins, dialogs, words, setAside, record, held);
+            return await AskAsync(keyring, pins, dialogs, words, setAside, record, hasStoreData);
         }
         finally
         {

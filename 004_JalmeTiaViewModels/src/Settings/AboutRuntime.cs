@@ -1,24 +1,15 @@
 using System.Runtime.InteropServices;
 using CommunityToolkit.Mvvm.DependencyInjection;
 using JalmeTia.Core;
-using JalmeTia.Core.Admin;
-using JalmeTia.Core.Accounts;
 using JalmeTia.Core.Backup;
-using JalmeTia.Core.Cloud;
-using JalmeTia.Core.Devices;
 using JalmeTia.Core.Diagnostics;
-using JalmeTia.Core.Licensing;
-using JalmeTia.Core.Networking;
 using JalmeTia.Core.Sales;
 using JalmeTia.Core.Sync;
 using JalmeTia.Data.Backup;
-using JalmeTia.Data.Repositories;
 using JalmeTia.Data.Sqlite;
 using JalmeTia.ViewModels.Dialogs;
 using JalmeTia.ViewModels.Infrastructure;
-using JalmeTia.ViewModels.Layout;
 using JalmeTia.ViewModels.Setup;
-using JalmeTia.ViewModels.Shared;
 using JalmeTia.ViewModels.Sync;
 
 namespace JalmeTia.ViewModels.Settings;

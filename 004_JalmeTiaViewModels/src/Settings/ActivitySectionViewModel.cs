@@ -5,7 +5,6 @@ using CommunityToolkit.Mvvm.Input;
 using JalmeTia.Core;
 using JalmeTia.Core.Email;
 using JalmeTia.Core.Reporting;
-using JalmeTia.Core.Roles;
 using JalmeTia.Data.Activity;
 using JalmeTia.ViewModels.Dialogs;
 using JalmeTia.ViewModels.Infrastructure;
@@ -210,11 +209,11 @@ public sealed partial class ActivitySectionViewModel : SettingsSectionViewModel,
     public IReadOnlyList<Choice<ActivityKind?>> Kinds { get; } = new Choice<ActivityKind?>[]
     {
         new(null, "Every kind"),
-        new(ActivityKind.Sale, "Sales"),
-        new(ActivityKind.Return, "Returns and voids"),
-        new(ActivityKind.Vendor, "Vendors and booths"),
-        new(ActivityKind.User, "Users and security"),
-        new(ActivityKind.Settings, "Settings and registers"),
+        new(ActivityKind.Sales, "Sales"),
+        new(ActivityKind.ReturnsAndVoids, "Returns and voids"),
+        new(ActivityKind.VendorsAndBooths, "Vendors and booths"),
+        new(ActivityKind.UsersAndSecurity, "Users and security"),
+        new(ActivityKind.SettingsAndSync, "Settings and registers"),
     };
 
     /// <summary>
@@ -333,11 +332,11 @@ public sealed partial class ActivitySectionViewModel : SettingsSectionViewModel,
     /// <summary>The name a kind shows in, lower-cased.</summary>
     public static string KindName(ActivityKind? kind) => kind switch
     {
-        ActivityKind.Sale => "sales",
-        ActivityKind.Return => "returns and voids",
-        ActivityKind.Vendor => "vendors and booths",
-        ActivityKind.User => "users and security",
-        ActivityKind.Settings => "settings and registers",
+        ActivityKind.Sales => "sales",
+        ActivityKind.ReturnsAndVoids => "returns and voids",
+        ActivityKind.VendorsAndBooths => "vendors and booths",
+        ActivityKind.UsersAndSecurity => "users and security",
+        ActivityKind.SettingsAndSync => "settings and registers",
         _ => "every kind",
     };
 
@@ -558,11 +557,11 @@ public sealed partial class ActivitySectionViewModel : SettingsSectionViewModel,
     {
         Kind = Kind switch
         {
-            null => ActivityKind.Sale,
-            ActivityKind.Sale => ActivityKind.Return,
-            ActivityKind.Return => ActivityKind.Vendor,
-            ActivityKind.Vendor => ActivityKind.User,
-            ActivityKind.User => ActivityKind.Settings,
+            null => ActivityKind.Sales,
+            ActivityKind.Sales => ActivityKind.ReturnsAndVoids,
+            ActivityKind.ReturnsAndVoids => ActivityKind.VendorsAndBooths,
+            ActivityKind.VendorsAndBooths => ActivityKind.UsersAndSecurity,
+            ActivityKind.UsersAndSecurity => ActivityKind.SettingsAndSync,
             _ => null,
         };
         Reload();

@@ -95,7 +95,7 @@ public sealed partial class BackupSectionViewModel : SettingsSectionViewModel, I
         // The shop's own cloud drives: one sign-in screen at a time (Busy).
         ConnectGoogleCommand = new AsyncRelayCommand(() => ConnectAsync(CloudProvider.Google),
             () => !Busy && CanEdit);
-        ConnectOneDriveCommand = new AsyncRelayCommand(() => ConnectAsync(CloudProvider.OneDrive),
+        ConnectOneDriveCommand = new AsyncRelayCommand(() => ConnectAsync(CloudProvider.Microsoft),
             () => !Busy && CanEdit);
         // Export records: only where records can be read.
         ExportRecordsCommand = new AsyncRelayCommand(ExportRecordsAsync, () => Records != null && !Busy);
@@ -694,7 +694,7 @@ public sealed partial class BackupSectionViewModel : SettingsSectionViewModel, I
             FolderPath = folder.Text.Trim();
         }
         // The shop's own cloud: offer each drive this register can connect and that is not connected yet.
-        foreach (var provider in new[] { CloudProvider.Google, CloudProvider.OneDrive })
+        foreach (var provider in new[] { CloudProvider.Google, CloudProvider.Microsoft })
         {
             var fields = provider == CloudProvider.Google ? Google : OneDrive;
             // Short-circuit: a drive that cannot be connected here, or is already connected, is
@@ -1032,7 +1032,7 @@ public sealed partial class BackupSectionViewModel : SettingsSectionViewModel, I
 
     /// <summary>The drives' connect lines: how to connect, or why the drive is switched off.</summary>
     public string GoogleConnectText => ConnectText(CloudProvider.Google);
-    public string OneDriveConnectText => ConnectText(CloudProvider.OneDrive);
+    public string OneDriveConnectText => ConnectText(CloudProvider.Microsoft);
 
     private string ConnectText(CloudProvider provider)
     {

@@ -126,12 +126,12 @@ public sealed partial class BoothRow : ObservableObject
 	public string VendorGroup => this.DealerText.Length > 0 ? this.DealerText : "Nobody";
 
 	/// <summary>
-	/// Any state other than Free or Occupied falls into "Closed".
+	/// Any state other than Free or Rented falls into "Closed".
 	/// </summary>
 	public string StateGroup => this.Status.State switch
 	{
 		BoothState.Free => "Free",
-		BoothState.Occupied => "Rented",
+		BoothState.Rented => "Rented",
 		_ => "Closed",
 	};
 

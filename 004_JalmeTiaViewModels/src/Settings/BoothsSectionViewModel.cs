@@ -39,9 +39,9 @@ public sealed partial class BoothsSectionViewModel : SettingsSectionViewModel, I
     /// </summary>
     public IReadOnlyList<Choice<BoothSort>> Sorts { get; } =
     [
-        new(BoothSort.ByBooth, "By booth"),
-        new(BoothSort.ByVendor, "By vendor"),
-        new(BoothSort.ByStatus, "By status"),
+        new(BoothSort.Booth, "By booth"),
+        new(BoothSort.Dealer, "By vendor"),
+        new(BoothSort.Status, "By status"),
     ];
 
     public BoothsSectionViewModel(IBoothRepository booths, IDealerRepository dealers, IClock clock,
@@ -81,16 +81,16 @@ public sealed partial class BoothsSectionViewModel : SettingsSectionViewModel, I
         SortByCommand = new RelayCommand<string>(SortByColumn);
         _sortKeys =
         [
-            new(new RailAction("F5", "Sort by booth", new RelayCommand(() => Sort = BoothSort.ByBooth))
+            new(new RailAction("F5", "Sort by booth", new RelayCommand(() => Sort = BoothSort.Booth))
             {
                 Help = "Settings > Booths/Stands: lists the booths in booth order.",
             }),
-            new(new RailAction("F6", "Sort by vendor", new RelayCommand(() => Sort = BoothSort.ByVendor))
+            new(new RailAction("F6", "Sort by vendor", new RelayCommand(() => Sort = BoothSort.Dealer))
             {
                 Help = "Settings > Booths/Stands: lists the booths by vendor, so a vendor's booths sit"
                     + " together, with how many they have and their rent a month. Booths nobody has come last.",
             }),
-            new(new RailAction("F7", "Sort by status", new RelayCommand(() => Sort = BoothSort.ByStatus))
+            new(new RailAction("F7", "Sort by status", new RelayCommand(() => Sort = BoothSort.Status))
             {
                 Help = "Settings > Booths/Stands: lists the free booths first, then the rented ones, then"
                     + " the closed ones.",
@@ -200,7 +200,7 @@ public sealed partial class BoothsSectionViewModel : SettingsSectionViewModel, I
     [NotifyPropertyChangedFor(nameof(SelectedSort))]
     [NotifyPropertyChangedFor(nameof(ShowingParts))]
     [NotifyPropertyChangedFor(nameof(GroupBy))]
-    private BoothSort _sort = BoothSort.ByBooth;
+    private BoothSort _sort = BoothSort.Booth;
 
     partial void OnSortChanged(BoothSort value) => Refresh();
 
@@ -247,8 +247,8 @@ public sealed partial class BoothsSectionViewModel : SettingsSectionViewModel, I
     /// <summary>The row property the listing is grouped by - none when sorted by booth.</summary>
     public string GroupBy => Sort switch
     {
-        BoothSort.ByVendor => nameof(BoothRow.VendorGroup),
-        BoothSort.ByStatus => nameof(BoothRow.StateGroup),
+        BoothSort.Dealer => nameof(BoothRow.VendorGroup),
+        BoothSort.Status => nameof(BoothRow.StateGroup),
         _ => "",
     };
 
@@ -291,8 +291,8 @@ public sealed partial class BoothsSectionViewModel : SettingsSectionViewModel, I
     /// <summary>Names the sort in effect.</summary>
     public string SortText => Sort switch
     {
-        BoothSort.ByVendor => "Sorted by vendor - each vendor's booths together",
-        BoothSort.ByStatus => "Sorted by status - free first",
+        BoothSort.Dealer => "Sorted by vendor - each vendor's booths together",
+        BoothSort.Status => "Sorted by status - free first",
         _ => "Sorted by booth",
     };
 
@@ -329,7 +329,7 @@ public sealed partial class BoothsSectionViewModel : SettingsSectionViewModel, I
     {
         Filter = BoothFilter.ForDealer(dealerCode);
         // Set after the filter so the final Refresh lists the vendor's booths together.
-        Sort = BoothSort.ByVendor;  // the vendor's booths sitting together is what the listing is for
+        Sort = BoothSort.Dealer;  // the vendor's booths sitting together is what the listing is for
         // Refresh has already picked a row, but this makes the first shown row the selection.
         Selected = Shown.FirstOrDefault();
     }
@@ -372,7 +372,7 @@ public sealed partial class BoothsSectionViewModel : SettingsSectionViewModel, I
         var byDealer = BoothBoard.ByDealer(Rows.Select(r => r.Status));
         // A listing by vendor, or of one vendor, notes the totals on the first row shown of each
         // vendor with more than one booth.
-        var grouped = Sort == BoothSort.ByVendor || Filter.Kind == BoothFilterKind.Dealer;
+        var grouped = Sort == BoothSort.Dealer || Filter.Kind == BoothFilterKind.Dealer;
         // Uses the dealer code comparer, so a vendor whose code is written two ways still gets
         // only one note.
         var named = new HashSet<string>(Dealer.CodeComparer);
@@ -394,14 +394,14 @@ public sealed partial class BoothsSectionViewModel : SettingsSectionViewModel, I
             // ..." labels given to the F5 to F7 actions.
             key.IsCurrent = key.Action.Label == "Sort by " + Sort switch
             {
-                BoothSort.ByVendor => "vendor",
-                BoothSort.ByStatus => "status",
+                BoothSort.Dealer => "vendor",
+                BoothSort.Status => "status",
                 _ => "booth",
             };
         }
         // These indices follow the order _filterKeys is built in (F8, F9, F3); reordering that
         // array means changing them too.
-        _filterKeys[0].IsCurrent = Filter.Kind == BoothFilterKind.Everything;
+        _filterKeys[0].IsCurrent = Filter.Kind == BoothFilterKind.All;
         _filterKeys[1].IsCurrent = Filter.Kind == BoothFilterKind.Free;
         _filterKeys[2].IsCurrent = Filter.Kind == BoothFilterKind.Dealer;
         // Keeps the selection while its row is still shown; otherwise the first shown row, or null
@@ -479,7 +479,7 @@ public sealed partial class BoothsSectionViewModel : SettingsSectionViewModel, I
         }
         row.WantsFocus = true;
         Rows.Add(row);
-        if (Filter.Kind != BoothFilterKind.Everything)
+        if (Filter.Kind != BoothFilterKind.All)
         {
             Filter = BoothFilter.All;  // a narrowed listing could hide the booth just asked for
         }

@@ -62,7 +62,7 @@ public sealed partial class DealerAccountsSectionViewModel : SettingsSectionView
 
     public IReadOnlyList<Choice<RentProration>> Prorations { get; } =
     [
-        new(RentProration.Days, "By days - the days they had it, of the month's days"),
+        new(RentProration.ByDays, "By days - the days they had it, of the month's days"),
         new(RentProration.FullMonth, "The full month's rent"),
         new(RentProration.None, "Nothing for a part month"),
     ];

@@ -65,16 +65,16 @@ public sealed partial class DeviceEditorViewModel : ObservableObject
 
     public IReadOnlyList<Choice<ReceiptPrintPath>> PrintPaths { get; } =
         [
-            new(ReceiptPrintPath.Windows, "Rendered through the Windows driver (any printer)"),
+            new(ReceiptPrintPath.WindowsDriver, "Rendered through the Windows driver (any printer)"),
             new(ReceiptPrintPath.RawEscPos, "Raw ESC/POS (printers that speak it)"),
         ];
 
     /// <summary>The same word <see cref="JalmeTia.Devices.Settings.CashDrawerSettings.OpenMethod"/> speaks.</summary>
     public IReadOnlyList<Choice<DrawerOpenMethod>> OpenMethods { get; } =
         [
-            new(DrawerOpenMethod.ThroughPrinter, "Kick through the receipt printer"),
-            new(DrawerOpenMethod.OwnPort, "Its own port"),
-            new(DrawerOpenMethod.FromTerminal, "No drawer at this register"),
+            new(DrawerOpenMethod.ReceiptPrinterKick, "Kick through the receipt printer"),
+            new(DrawerOpenMethod.DirectPort, "Its own port"),
+            new(DrawerOpenMethod.None, "No drawer at this register"),
         ];
 
     public IReadOnlyList<string> Printers { get; }

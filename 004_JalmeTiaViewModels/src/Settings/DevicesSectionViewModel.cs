@@ -56,7 +56,7 @@ public sealed class DevicesSectionViewModel : SettingsSectionViewModel
     {
         // Without a Check, or with any decision other than Allowed, the drawer's Test waits for
         // the unlock; the printers stay testable either way.
-        CashDrawer.TestableWhileLocked = Check?.Invoke(Permission.DrawerTest).Kind == AccessKind.Allowed;
+        CashDrawer.TestableWhileLocked = Check?.Invoke(Permission.DrawerTest).Kind == AccessKind.Allow;
         // The devices section never shows a lock itself, so its editors carry the lock state.
         foreach (var device in Devices) device.Locked = Locked;
     }

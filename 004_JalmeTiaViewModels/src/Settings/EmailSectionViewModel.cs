@@ -351,9 +351,9 @@ public sealed partial class EmailSectionViewModel : SettingsSectionViewModel, IS
             return;
         }
 
-        // Only Failed and Lost can be sent again; Sent, Sending and waiting messages are refused,
+        // Only Failed and Unknown can be sent again; Sent, Sending and waiting messages are refused,
         // so a message is not doubled while it may still go out.
-        if (row.Item.State is not (OutboxState.Failed or OutboxState.Lost))
+        if (row.Item.State is not (OutboxState.Failed or OutboxState.Unknown))
         {
             Message = row.Item.State == OutboxState.Sent
                 ? "That message was sent."
@@ -362,10 +362,10 @@ public sealed partial class EmailSectionViewModel : SettingsSectionViewModel, IS
         }
 
         var was = row.Item.Message;
-        var doubt = row.Item.State is OutboxState.Lost
+        var doubt = row.Item.State is OutboxState.Unknown
             ? " It may have arrived already: check with them first, or they may get it twice."
             : string.Empty;
-        // The confirmation defaults to No, and Lost messages add a warning that the recipient may
+        // The confirmation defaults to No, and Unknown messages add a warning that the recipient may
         // already have it.
         if (!await _dialogs.ShowAsync(new ConfirmViewModel(
                 "Send again", $"Send \"{was.Subject}\" to {was.To} again?{doubt}", "Send again", false, "No")))
@@ -398,14 +398,14 @@ public sealed record OutboxRow(OutboxItem Item)
     {
         OutboxState.Sent => "Sent",
         OutboxState.Failed => "Not sent",
-        OutboxState.Lost => "May not have been sent",
+        OutboxState.Unknown => "May not have been sent",
         OutboxState.Sending => "Sending",
         _ => Item.Why is { } why ? "Waiting: " + why : "Waiting",
     };
 
     /// <summary>A message that was not sent, or may not have been, and needs
     /// a decision.</summary>
-    public bool Problem => Item.State is OutboxState.Failed or OutboxState.Lost;
+    public bool Problem => Item.State is OutboxState.Failed or OutboxState.Unknown;
 
     public string AccessibleName => $"{When}, to {Item.Message.To}, {Item.Message.Subject}: {Item.Said}";
 }

@@ -126,7 +126,7 @@ public sealed partial class FeaturesSectionViewModel : SettingsSectionViewModel
 
     public IReadOnlyList<Choice<StoreDiscountMode>> StoreDiscountChoices { get; } =
     [
-        new(StoreDiscountMode.PercentOrDollars, "Percent or dollars"),
+        new(StoreDiscountMode.Both, "Percent or dollars"),
         new(StoreDiscountMode.PercentOnly, "Percent only"),
         new(StoreDiscountMode.DollarsOnly, "Dollars only"),
         new(StoreDiscountMode.Off, "Off (no F6)")
@@ -143,17 +143,17 @@ public sealed partial class FeaturesSectionViewModel : SettingsSectionViewModel
 
     public IReadOnlyList<Choice<LineDiscountMode>> DiscountChoices { get; } =
     [
-        new(LineDiscountMode.PercentOrDollars, "Percent or dollars"),
+        new(LineDiscountMode.Both, "Percent or dollars"),
         new(LineDiscountMode.PercentOnly, "Percent only"),
         new(LineDiscountMode.DollarsOnly, "Dollars only"),
-        new(LineDiscountMode.Off, "Off (shown only while a vendor has a sale)")
+        new(LineDiscountMode.Disabled, "Off (shown only while a vendor has a sale)")
     ];
 
     public IReadOnlyList<Choice<LayawayCancelPolicy>> CancelPolicies { get; } =
     [
         new(LayawayCancelPolicy.Refund, "Give every payment back"),
         new(LayawayCancelPolicy.StoreCredit, "Put the payments on the customer's store credit"),
-        new(LayawayCancelPolicy.KeepFee, "Keep a fee, give the rest back")
+        new(LayawayCancelPolicy.ForfeitFee, "Keep a fee, give the rest back")
     ];
 
     [ObservableProperty] private Choice<LineDiscountMode> _discountChoice;

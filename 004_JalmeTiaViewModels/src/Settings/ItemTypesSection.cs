@@ -15,8 +15,8 @@ public sealed partial class LineFieldChoice : ObservableObject
 		ArgumentNullException.ThrowIfNull(rule);
 		Field = field;
 		Required = rule.Required;
-		// Even a rule that hides the description loads as shown.
-		Shown = rule.IsShown || field == LineField.Description; // the description is the one field that cannot go away
+		// Even a rule that hides the type loads as shown.
+		Shown = rule.IsShown || field == LineField.Type; // the type is the one field that cannot go away
 		NameText = name ?? string.Empty;
 	}
 
@@ -36,9 +36,9 @@ public sealed partial class LineFieldChoice : ObservableObject
 		new Choice<int>(1, "Shown, may be left blank"),
 		new Choice<int>(2, "Shown, must be filled"),
 	};
-	/// <summary>The "Not shown" choice is left out for the description, which is never hidden, so the box
+	/// <summary>The "Not shown" choice is left out for the type, which is never hidden, so the box
 	/// offers only what the field can be.</summary>
-	public IReadOnlyList<Choice<int>> FieldModes => Field == LineField.Description
+	public IReadOnlyList<Choice<int>> FieldModes => Field == LineField.Type
 		? Modes.Skip(1).ToList() : Modes;
 
 	public Choice<int> Mode
@@ -50,24 +50,24 @@ public sealed partial class LineFieldChoice : ObservableObject
 		{
 			ArgumentNullException.ThrowIfNull(value);
 			Required = value.Value == 2;
-			// Picking "Not shown" for the description still leaves it shown, matching the
+			// Picking "Not shown" for the type still leaves it shown, matching the
 			// constructor and OnShownChanged.
-			Shown = value.Value >= 1 || Field == LineField.Description;
+			Shown = value.Value >= 1 || Field == LineField.Type;
 			// Raised by hand because this setter has no backing field of its own; Required and
 			// Shown raise Mode too, so it may be raised more than once.
 			OnPropertyChanged();
 		}
 	}
 
-	/// <summary>Shown and not Required means it may be left blank; a required field or the description
+	/// <summary>Shown and not Required means it may be left blank; a required field or the type
 	/// cannot be hidden.</summary>
 	[ObservableProperty, NotifyPropertyChangedFor(nameof(Mode))]
 	public partial bool Shown { get; set; }
 	/// <summary>
 	/// Setting Shown back to true inside its own change handler undoes any attempt to hide a
-	/// required field or the description.
+	/// required field or the type.
 	/// </summary>
-	partial void OnShownChanged(bool value) { if (!value && (Required || Field == LineField.Description)) Shown = true; }
+	partial void OnShownChanged(bool value) { if (!value && (Required || Field == LineField.Type)) Shown = true; }
 
 	/// <summary>Required is always shown too.</summary>
 	[ObservableProperty, NotifyPropertyChangedFor(nameof(ShownCanChange), nameof(Mode))]
@@ -76,7 +76,7 @@ public sealed partial class LineFieldChoice : ObservableObject
 	/// Turning Required off leaves Shown as it is, so the field stays shown, may be left blank.
 	/// </summary>
 	partial void OnRequiredChanged(bool value) { if (value) Shown = true; }
-	public bool ShownCanChange => !Required && Field != LineField.Description;
+	public bool ShownCanChange => !Required && Field != LineField.Type;
 }
 
 /// <summary>One item type as a row of the section: its code, name, other names, tax code, and whether it

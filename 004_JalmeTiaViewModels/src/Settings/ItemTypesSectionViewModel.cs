@@ -67,7 +67,7 @@ public sealed partial class ItemTypesSectionViewModel : SettingsSectionViewModel
 
         var rows = new System.Collections.ObjectModel.ObservableCollection<ItemTypeRow>();
         // Every loaded row is a saved type, so its code is fixed and Remove refuses it.
-        foreach (var t in _before.Select(t => new ItemTypeRow(t, codeFixed: true, _taxCodes)))
+        foreach (var t in _before.Select(t => new ItemTypeRow(t, saved: true, _taxCodes)))
         { rows.Add(t); }
         Rows = rows;
         // The default comes from the store's saved value, not from any row.
@@ -282,7 +282,7 @@ public sealed partial class ItemTypesSectionViewModel : SettingsSectionViewModel
         // code is NEW2.
         while (Rows.Any(r => string.Equals(r.Code, $"NEW{n}", StringComparison.OrdinalIgnoreCase)))
         { n++; }
-        var row = new ItemTypeRow(new ItemType($"NEW{n}", "New type", active: true) { Id = Guid.CreateVersion7() },
+        var row = new ItemTypeRow(new ItemType($"NEW{n}", "New type", Active: true) { Id = Guid.CreateVersion7() },
             false, _taxCodes);
         Watch(row);
         // A new card shows its treatment at once only after ShowTreatments has supplied the

@@ -207,8 +207,8 @@ public sealed partial class LetRegisterInViewModel : DialogViewModel
 		// A successful match shows the window's closing time. "None found" is reworded to point to
 		// GT's site when a site or licence exists. Every other outcome shows the desk's own
 		// message and counts as a problem.
-		Message = attempt.Outcome == PairingOutcome.Paired ? "Open until " + ShopCoverage.Time(Window.Closes) + "." : attempt.Outcome == PairingOutcome.NoneFound && _site is not null ? SiteNoneAnswered : attempt.Outcome == PairingOutcome.NoneFound && Licensed ? LicensedNoneAnswered : attempt.Message;
-		MessageIsProblem = attempt.Outcome != PairingOutcome.Paired;
+		Message = attempt.Outcome == PairingOutcome.Found ? "Open until " + ShopCoverage.Time(Window.Closes) + "." : attempt.Outcome == PairingOutcome.NoneAnswered && _site is not null ? SiteNoneAnswered : attempt.Outcome == PairingOutcome.NoneAnswered && Licensed ? LicensedNoneAnswered : attempt.Message;
+		MessageIsProblem = attempt.Outcome != PairingOutcome.Found;
 		if (attempt.Candidate is { } found)
 		{
 			TypedCode = Code;

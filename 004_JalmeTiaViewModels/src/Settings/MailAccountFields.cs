@@ -82,10 +82,10 @@ public sealed partial class MailAccountFields : ObservableObject
 
         if (string.IsNullOrEmpty(sealed_)) return SecretState.NotSet;
 
-        // A seal this register cannot open reads as Sealed rather than NotSet, so the page asks
+        // A seal this register cannot open reads as Unreadable rather than NotSet, so the page asks
         // for the password again instead of claiming none was saved; the opened text itself is
         // dropped at once.
-        return secrets.Unprotect(sealed_) is null ? SecretState.Sealed : SecretState.Set;
+        return secrets.Unprotect(sealed_) is null ? SecretState.Unreadable : SecretState.Set;
     }
 
     /// <summary>Whose account this is: no id, the shop's own; an id, that person's.</summary>
@@ -153,7 +153,7 @@ public sealed partial class MailAccountFields : ObservableObject
             : _savedPassword switch
             {
                 SecretState.Set    => "Set",
-                SecretState.Sealed => "Saved, but this register cannot open it - type it again",
+                SecretState.Unreadable => "Saved, but this register cannot open it - type it again",
                 _                  => IsGmail ? "Not set - type the app password Google made for this program" : "Not set",
             };
 

@@ -70,7 +70,7 @@ public sealed partial class OptionEditorViewModel : ObservableObject
             : _loadedState switch
             {
                 SecretState.Set => "Set",
-                SecretState.StoreLocked => Descriptor.EnterAgainMessage,
+                SecretState.Unreadable => Descriptor.EnterAgainMessage,
                 _ => "Not set",
             }
         : string.Empty;
@@ -79,7 +79,7 @@ public sealed partial class OptionEditorViewModel : ObservableObject
     /// The sealed secret is there, the key will not open it, and nothing has been typed to replace it: careful,
     /// because saving as it stands takes the secret away.
     /// </summary>
-    public bool SecretNeedsEntering => IsSecret && _replacement is null && !_cleared && _loadedState == SecretState.StoreLocked;
+    public bool SecretNeedsEntering => IsSecret && _replacement is null && !_cleared && _loadedState == SecretState.Unreadable;
 
     public bool HasNewSecret => _replacement is not null;
 

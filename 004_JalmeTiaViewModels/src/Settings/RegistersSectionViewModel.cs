@@ -11,6 +11,7 @@ using JalmeTia.Data.Site;
 using JalmeTia.Data.Sqlite;
 using JalmeTia.ViewModels.Dialogs;
 using JalmeTia.ViewModels.Infrastructure;
+using JalmeTia.ViewModels.Setup;
 using JalmeTia.ViewModels.Sync;
 
 namespace JalmeTia.ViewModels.Settings;
@@ -274,7 +275,7 @@ public sealed partial class RegistersSectionViewModel : SettingsSectionViewModel
             lines.Add("GT's site has not taken a change yet: " + wants);
         // The date is written with the invariant culture, so the month name is the same on every
         // machine, for example "3 Mar 2025".
-        lines.Add(site.SiteSays is { } said
+        lines.Add(site.State is { } said
             ? $"GT's site: {said.Site.SeatsText}; the register list was last checked against it on {said.ReconciledAt.ToString("d MMM yyyy", CultureInfo.InvariantCulture)} at {ShopCoverage.Time(said.ReconciledAt)}."
             : "GT's site: the register list has not been checked against it yet.");
         return string.Join("\n", lines);
@@ -496,7 +497,7 @@ public sealed partial class RegistersSectionViewModel : SettingsSectionViewModel
     {
         try
         {
-            KeyRollOutcome o = rolls.Roll(why, admin: admin);
+            KeyRollOutcome o = rolls.Roll(why, stolenRegister: null, admin: admin);
             string number = o.Roll.KeyNumber.ToString(CultureInfo.InvariantCulture);
             _s.RecordSecurity($"The lock on the shop's private data was changed: the company data key is now number {number} (id {o.Roll.NewKeyId}), {why}.");
             string holds = o.NotTaken.Count == 0 ? string.Empty : " Not yet on " + string.Join(", ", o.NotTaken.Select(_s.Registers.Current().Label)) + ": each gets it as it connects.";

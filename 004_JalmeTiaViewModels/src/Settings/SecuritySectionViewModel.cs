@@ -259,7 +259,7 @@ public sealed partial class SecuritySectionViewModel : SettingsSectionViewModel
             // is never left in own-PIN mode with no admin.
             bool admin = _vault.Admins.Count > 0
                          || await AdminSetup.CreateFirstAdminAsync(_vault, _dialogs,
-                             "Each admin will have their own PIN - there is no named admin yet.", defaultShared: false);
+                             "Each admin will have their own PIN - there is no named admin yet.", shared: false);
             if (admin)
             {
                 OneSharedAdminPin = false;

@@ -76,7 +76,7 @@ public static class SettingsFlow
                     ..s.TakenKeys.Lines(),
                     /* A copy on this computer that cannot open its private data says so right after the handed-off
                      * numbers, because it is the line a shopkeeper acts on. */
-                    ..(s.Secrets.State is CompanyKeyState.SealedElsewhere
+                    ..(s.Secrets.State is CompanyKeyState.Unreadable
                         ? [new StatusLine("The key to the shop's private data could not be opened on this " +
                                "computer. This register can sell. Until the key opens it cannot read or save " +
                                "tax IDs and saved passwords, send email, or take a backup, and a card terminal " +
@@ -172,7 +172,7 @@ public static class SettingsFlow
                 Background = s.Background
             },
             security,
-            new JalmeTia.ViewModels.TimeClock.TimeClockSectionViewModel(s) { Log = s.Log, By = by },
+            new JalmeTia.ViewModels.TimeClock.TimeClockSectionViewModel(s, s.Settings.Store, s.Settings.StoreVersions()) { Log = s.Log, By = by },
             new ActivitySectionViewModel(s) { Log = s.Log, By = by },
             new EmailSectionViewModel(s.Settings, s.Pins.UserStore.All(), s.Secrets, s.Mail, s.Dialogs, s.Clock)
             {

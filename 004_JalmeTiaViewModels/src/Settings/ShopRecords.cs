@@ -275,7 +275,7 @@ public static partial class ShopRecords
          "Counts on", "Recorded at", "Register", "By", "Reason");
       foreach (var c in corrections.OrderBy(c => c.RecordedAt))
          sheet.Add(Text(c.Invoice.ToString()),
-            Text(c.Kind == CorrectionKind.Dealer ? "Vendor changed" : "Detail changed"),
+            Text(c.Kind == CorrectionKind.ReassignDealer ? "Vendor changed" : "Detail changed"),
             Text(c.FromDealer), Text(c.ToDealer), Text(c.FromText), Text(c.ToText),
             Day(c.LandsOn), At(c.RecordedAt), Text(c.StationName),
             Text(c.Operator.Name), Text(c.Reason));
@@ -333,6 +333,22 @@ public static partial class ShopRecords
             Day(t.MoveIn), Day(t.MoveOut));
 
       return [booths.File(), moves.File()];
+   }
+
+   private static ShopRecordsFile Ledger(IReadOnlyList<AccountPosting> postings)
+   {
+      var sheet = new Sheet("vendor-accounts.csv",
+         "Vendor", "Posted on", "Kind", "Description", "Booth", "Month", "Amount",
+         "Owed change", "Deposit change", "Note", "Recorded at", "Register", "By");
+      // One row per line of a posting, each vendor's postings together in the order booked.
+      foreach (var p in postings.OrderBy(p => p.DealerCode, StringComparer.OrdinalIgnoreCase)
+         .ThenBy(p => p.On).ThenBy(p => p.By.At))
+         foreach (var l in p.Lines)
+            sheet.Add(Text(p.DealerCode), Day(p.On), Text(l.Kind.ToString()),
+               Text(l.Description), Text(l.BoothCode), Text(l.Month), Money(l.Amount),
+               Money(l.BalanceEffect), Money(l.DepositEffect), Text(p.Note), At(p.By.At),
+               Text(p.By.StationName), Text(p.By.Operator.Name));
+      return sheet.File();
    }
 
    private static ShopRecordsFile Checks(IReadOnlyList<CheckEntry> checks)

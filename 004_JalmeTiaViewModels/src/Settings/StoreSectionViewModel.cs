@@ -3,7 +3,6 @@ using System.ComponentModel;
 using System.Globalization;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using JalmeTia.Core.Common;
 using JalmeTia.Core.Payments;
 using JalmeTia.Core.Receipts;
 using JalmeTia.Core.Sales;

@@ -261,8 +261,8 @@ public sealed partial class TaxSectionViewModel : SettingsSectionViewModel, ISec
     public string ProblemText => Preview.Problem ?? string.Empty;
     public string RoundingText => Preview.Profile.Rounding switch
     {
-        CoreTax.TaxRounding.Line => "Tax is rounded on each line.",
-        CoreTax.TaxRounding.StatementTable => "Tax comes from the state's published tax table, per authority, on the sale's taxable total.",
+        CoreTax.TaxRounding.PerLine => "Tax is rounded on each line.",
+        CoreTax.TaxRounding.BracketTable => "Tax comes from the state's published tax table, per authority, on the sale's taxable total.",
         _ => "Tax is worked out on the sale's taxable total and rounded once.",
     };
 
@@ -305,10 +305,10 @@ public sealed partial class TaxSectionViewModel : SettingsSectionViewModel, ISec
         CoreTax.TaxProfile? profile = _catalog.Find(id);
         // A profile the catalog lacks cannot be stamped, so the settings are left unstamped.
         if (profile is null) return null;
-        CoreTax.TaxStampReason reason = !sameState ? CoreTax.TaxStampReason.ChosenInSettings
-            : UsingUpdate ? CoreTax.TaxStampReason.AppliedUpdate
-            : _loaded.Tax.Stamp is null ? CoreTax.TaxStampReason.Restamped
-            : CoreTax.TaxStampReason.ChosenInSettings;
+        CoreTax.TaxStampReason reason = !sameState ? CoreTax.TaxStampReason.Chosen
+            : UsingUpdate ? CoreTax.TaxStampReason.FromUpdate
+            : _loaded.Tax.Stamp is null ? CoreTax.TaxStampReason.FirstStamp
+            : CoreTax.TaxStampReason.Chosen;
         return CoreTax.TaxProfileStamp.Of(profile, _stampAt, By, reason);
     }
 
@@ -340,7 +340,7 @@ public sealed partial class TaxSectionViewModel : SettingsSectionViewModel, ISec
     /// <summary>What a sale in this state charges for each category, after the
     /// profile's rules.</summary>
     public string Treat(string category) =>
-        Preview.Treat(category, new CoreTax.TaxLineFacts(1, 0m, 0m)).Note;
+        Preview.Treat(category, new CoreTax.TaxLineFacts(1, 0m, 0m)).Text;
 
     private void Refresh()
     {
@@ -351,9 +351,9 @@ public sealed partial class TaxSectionViewModel : SettingsSectionViewModel, ISec
         foreach (CoreTax.TaxCategory category in Preview.Categories)
         {
             CoreTax.TaxCategoryRule? rule = Preview.Profile.Rule(category.Id);
-            string note = Preview.Treat(category.Id, new CoreTax.TaxLineFacts(1, 0m, 0m)).Note;
+            string note = Preview.Treat(category.Id, new CoreTax.TaxLineFacts(1, 0m, 0m)).Text;
             Categories.Add(new TaxCategoryRow(category.Name, note,
-                !Preview.Profile.NoSalesTax && (rule is null || rule.Status == CoreTax.TaxDataStatus.Placeholder)));
+                !Preview.Profile.NoSalesTax && (rule is null || rule.Status == CoreTax.TaxDataStatus.Verify)));
         }
         Warnings.Clear();
         foreach (string warning in Preview.Warnings) Warnings.Add(warning);

@@ -94,13 +94,13 @@ public sealed partial class ActivationViewModel : DialogViewModel
             var workflow = _kind switch
             {
                 ActivationKind.NewShop => "Start a new shop",
-                ActivationKind.AdditionalRegister => "Add a register",
+                ActivationKind.AddRegister => "Add a register",
                 _ => "Replace a register",
             };
             var rail = _kind switch
             {
                 ActivationKind.NewShop => SetupFlow.NewShopSteps(1),
-                ActivationKind.AdditionalRegister => SetupFlow.JoinSteps(1),
+                ActivationKind.AddRegister => SetupFlow.JoinSteps(1),
                 _ => SetupFlow.RestoreSteps(1),
             };
             return new DialogBranding(
@@ -144,7 +144,7 @@ public sealed partial class ActivationViewModel : DialogViewModel
     public string Purpose => _kind switch
     {
         ActivationKind.NewShop => "Starting a new shop: the owner adds this register on Keystone's site, which makes it the shop's first, and the key that locks the shop's data is made on this computer.",
-        ActivationKind.AdditionalRegister => "Adding a register: the owner adds this computer on Keystone's site, as one more register the shop pays for.",
+        ActivationKind.AddRegister => "Adding a register: the owner adds this computer on Keystone's site, as one more register the shop pays for.",
         _ => "Replacing a register: the owner adds this computer on Keystone's site in the old register's place, so the shop pays for no more registers than before.",
     };
 
@@ -390,10 +390,10 @@ public sealed partial class ActivationViewModel : DialogViewModel
             await _delay(wait, cancel);
             poll = await _activation.PollAsync(ticket, _signer, _now(), cancel);
             cancel.ThrowIfCancellationRequested();
-            if (poll.State != ActivationState.Unreachable)
+            if (poll.State != ActivationState.NoAnswer)
                 GoodUntil = Until(ticket);
 
-            if (poll.State == ActivationState.Pending)
+            if (poll.State == ActivationState.Waiting)
             {
                 wait = Every(ticket);
                 Status = poll.SiteApproved ? poll.Message : "Waiting for you to approve it on the site.";
@@ -425,11 +425,11 @@ public sealed partial class ActivationViewModel : DialogViewModel
                 continue;
             }
 
-            if (poll.State == ActivationState.Unreachable)
+            if (poll.State == ActivationState.NoAnswer)
             {
                 wait = wait * 2 > LongestPoll ? LongestPoll : wait * 2;
                 var why = poll.Failure is { } failure
-                    ? "Can't reach Keystone's server just now: " + failure.Cause + "."
+                    ? "Can't reach Keystone's server just now: " + failure.Heading + "."
                     : poll.Message;
                 if (ticket.ExpiresAt != DateTimeOffset.MaxValue && _now() >= ticket.ExpiresAt)
                 {
@@ -449,7 +449,7 @@ public sealed partial class ActivationViewModel : DialogViewModel
                 return;
             }
 
-            if (poll.State == ActivationState.Denied)
+            if (poll.State == ActivationState.Refused)
             {
                 Stop("The owner refused this register on Keystone's site. Enter asks for a new code.");
                 return;
@@ -471,7 +471,7 @@ public sealed partial class ActivationViewModel : DialogViewModel
                 Stage = was;
                 RefreshActions();
                 Status = e.Failure is { } failure
-                    ? "The code ran out, and Keystone's server can't be reached for a new one just now: " + failure.Cause + ". Still trying."
+                    ? "The code ran out, and Keystone's server can't be reached for a new one just now: " + failure.Heading + ". Still trying."
                     : "The code ran out, and Keystone's site gave no new one: " + e.Message + " Still trying.";
                 continue;
             }
@@ -553,7 +553,7 @@ public sealed partial class ActivationViewModel : DialogViewModel
                         TakeApproval(done);
                         return null;
                     }
-                    if (poll.State is not (ActivationState.Denied or ActivationState.Expired or ActivationState.NotFound))
+                    if (poll.State is not (ActivationState.Refused or ActivationState.Expired or ActivationState.Failed))
                     {
                         SayLicenceNotTaken(poll);
                         return shown;
@@ -591,7 +591,7 @@ public sealed partial class ActivationViewModel : DialogViewModel
         catch (Exception e)
         {
             _errors?.Write("Activation on Keystone's site", "The site could not be told that this computer is letting its key go.", e);
-            released = PairingRelease.NotTold;
+            released = PairingRelease.NoAnswer;
         }
 
         var renewed = key.LetGo("Keystone's site holds the key as a register already, and no setup on this computer finished with it");
@@ -609,8 +609,8 @@ public sealed partial class ActivationViewModel : DialogViewModel
                 var outcome = released switch
                 {
                     PairingRelease.Released => "the site freed its pairing",
-                    PairingRelease.Kept => "the site kept its record of it (the owner can take it out of use there)",
-                    PairingRelease.AlreadyOutOfUse => "the site had it out of use already",
+                    PairingRelease.Refused => "the site kept its record of it (the owner can take it out of use there)",
+                    PairingRelease.OutOfUse => "the site had it out of use already",
                     _ => "the site could not be told",
                 };
                 record($"Activation on Keystone's site: the site had already taken this computer's key (pairing code {old}), so it was let go of - {outcome} - and this computer is now {renewed.PairingCode}.");

@@ -81,7 +81,7 @@ public sealed partial class NewShopViewModel : DialogViewModel
             ? TaxProfileStamp.Of(profile, DateTimeOffset.Now,
                 (string.IsNullOrWhiteSpace(AdminName) ? "the shop's set-up" : AdminName.Trim()
                     + ", at the shop's set-up"),
-                TaxStampReason.Installed)
+                TaxStampReason.SetUp)
             : null);
 
     /// <summary>

@@ -1,6 +1,7 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using JalmeTia.ViewModels.Infrastructure;
+using JalmeTia.ViewModels.Settings;
 
 namespace JalmeTia.ViewModels.Setup;
 

@@ -242,10 +242,10 @@ public static class SetupFlow
             "The first admin's PIN", "Your recovery key", "Lock your backups",
         };
         var steps = new List<BrandStep>();
-        // Steps before the current index are Done, the one at it Current, the rest Upcoming;
+        // Steps before the current index are Done, the one at it Current, the rest Later;
         // NewShopSteps(3) marks the first three Done and the PIN page Current.
         steps.AddRange(labels.Select((label, i) => new BrandStep(label,
-            i < current ? BrandStepState.Done : i == current ? BrandStepState.Current : BrandStepState.Upcoming)));
+            i < current ? BrandStepState.Done : i == current ? BrandStepState.Current : BrandStepState.Later)));
         return steps;
     }
 
@@ -298,9 +298,9 @@ public static class SetupFlow
             if (back && screen.Kept is { } kept)
             {
                 var who = string.IsNullOrWhiteSpace(admin) ? "The first admin" : admin.Trim();
-                // Only a printed sheet names a printer; the PrintedWithCover outcome is taken to
+                // Only a printed sheet names a printer; the Printed outcome is taken to
                 // come with a printer.
-                var confirmation = kept == RecoveryKeyKept.PrintedWithCover
+                var confirmation = kept == RecoveryKeyKept.Printed
                     ? $"The recovery key sheet was printed during the setup on {printer!.Name}, for {who}."
                     : who + " said the recovery key shown during the setup was written down and put somewhere safe.";
                 return (kept, confirmation);
@@ -328,7 +328,7 @@ public static class SetupFlow
             "Choose the backup", "Catch up with the shop" };
         var steps = new List<BrandStep>();
         steps.AddRange(labels.Select((label, i) => new BrandStep(label,
-            i < current ? BrandStepState.Done : i == current ? BrandStepState.Current : BrandStepState.Upcoming)));
+            i < current ? BrandStepState.Done : i == current ? BrandStepState.Current : BrandStepState.Later)));
         return steps;
     }
 
@@ -338,7 +338,7 @@ public static class SetupFlow
             JoinNameTitle, "Let in by the other register", "Copy the shop's records" };
         var steps = new List<BrandStep>();
         steps.AddRange(labels.Select((label, i) => new BrandStep(label,
-            i < current ? BrandStepState.Done : i == current ? BrandStepState.Current : BrandStepState.Upcoming)));
+            i < current ? BrandStepState.Done : i == current ? BrandStepState.Current : BrandStepState.Later)));
         return steps;
     }
 
@@ -370,7 +370,7 @@ public static class SetupFlow
     {
         var claimed = c.Claimed;
         // A place claimed by an earlier try that fell over is reused instead of activating again.
-        var activated = claimed ?? await ActivateAsync(c, ActivationKind.New);
+        var activated = claimed ?? await ActivateAsync(c, ActivationKind.NewShop);
         if (activated == null)
         {
             return null;
@@ -482,7 +482,7 @@ public static class SetupFlow
                 }
 
                 return null;
-            }, branding: AdminPinBranding(admin), subject: admin);
+            }, branding: AdminPinBranding(admin), whose: admin);
         if (!await dialogs.ShowAsync(pin))
         {
             return null;
@@ -603,7 +603,7 @@ public static class SetupFlow
     /// </summary>
     private static async Task<SetupResult?> JoinAsync(SetupContext c)
     {
-        var activated = await ActivateAsync(c, ActivationKind.Join);
+        var activated = await ActivateAsync(c, ActivationKind.AddRegister);
         if (activated == null)
         {
             return null;
@@ -662,8 +662,8 @@ public static class SetupFlow
 
                     // Set on each try, so only the last try decides whether the PIN was given.
                     given = problem == null;
-                    return problem == null ? new PinCheck(PinCheckOutcome.Accepted, string.Empty, null)
-                        : new PinCheck(PinCheckOutcome.Refused, problem, null);
+                    return problem == null ? new PinCheck(PinCheckOutcome.Correct, string.Empty, null)
+                        : new PinCheck(PinCheckOutcome.Wrong, problem, null);
                 }, false);
             var accepted = await c.Dialogs.ShowAsync(screen);
             if (giveFailed != null)
@@ -696,7 +696,7 @@ public static class SetupFlow
     /// and the backup itself, which this computer takes to replace its register.</summary>
     private static async Task<SetupResult?> RestoreAsync(SetupContext c)
     {
-        var claimed = await ActivateAsync(c, ActivationKind.Restore);
+        var claimed = await ActivateAsync(c, ActivationKind.ReplaceRegister);
         if (claimed == null)
         {
             return null;
@@ -737,7 +737,7 @@ public static class SetupFlow
     {
         return "GALBERIX's site kept the place this computer took among the registers the shop pays for"
             + Named(name) + ": "
-            + (kind == ActivationKind.Restore
+            + (kind == ActivationKind.ReplaceRegister
                 ? "this computer may have had the shop's key in its hands (it opened GALBERIX's backup, or the owner's copy of the key). "
                 : "as far as GALBERIX's site can tell, this computer is one of the shop's registers already. ")
             + "Nothing sells on it. The owner can free it on the Registers page at jalnovio.com: take it out "
@@ -749,7 +749,7 @@ public static class SetupFlow
     public static string TellingSiteMessage(ActivationKind kind)
     {
         return $"Telling GALBERIX's site that this computer is not "
-            + $"{kind switch { ActivationKind.New => "starting the shop", ActivationKind.Join => "joining the shop", _ => "replacing a register" }} "
+            + $"{kind switch { ActivationKind.NewShop => "starting the shop", ActivationKind.AddRegister => "joining the shop", _ => "replacing a register" }} "
             + "after all, so the place it took among the registers the shop pays for is free again. "
             + "This takes a few seconds at most.";
     }
@@ -774,7 +774,7 @@ public static class SetupFlow
             return;
         }
 
-        var release = PairingRelease.NotReached;
+        var release = PairingRelease.NoAnswer;
         // Shown in the log as the pairing code when the signer could not be made.
         var pairing = "?";
         Exception? failed = null;
@@ -803,7 +803,7 @@ public static class SetupFlow
         catch (Exception not_reached)
         {
             failed = not_reached;
-            release = PairingRelease.NotReached;
+            release = PairingRelease.NoAnswer;
         }
 
         if (failed != null)
@@ -819,9 +819,9 @@ public static class SetupFlow
             var log = c.Record;
             var answer = release switch
             {
-                PairingRelease.Freed => "the site took its key out of use and freed the place it held.",
-                PairingRelease.GoneAlready => "the site had its key out of use already, so it holds no place.",
-                PairingRelease.Kept => "the site kept its place (the owner can take it out of use on the Registers page).",
+                PairingRelease.Released => "the site took its key out of use and freed the place it held.",
+                PairingRelease.OutOfUse => "the site had its key out of use already, so it holds no place.",
+                PairingRelease.Refused => "the site kept its place (the owner can take it out of use on the Registers page).",
                 _ => "the site could not be told (the owner can take it out of use on the Registers page).",
             };
             log("Activation on GALBERIX's site: the setup was backed out of after the owner approved this computer "
@@ -834,12 +834,12 @@ public static class SetupFlow
 
         // Only a kept place or a site not reached needs the owner's attention, and never on a
         // quiet release.
-        if (quiet || release == PairingRelease.Freed || release == PairingRelease.GoneAlready)
+        if (quiet || release == PairingRelease.Released || release == PairingRelease.OutOfUse)
         {
             return;
         }
 
-        string message = release == PairingRelease.Kept
+        string message = release == PairingRelease.Refused
             ? BackedOutRefused(activation.Kind, activation.RegisterName)
             : BackedOutNotReached(activation.RegisterName);
         await c.Dialogs.ShowAsync(new MessageViewModel(BackedOutTitle, message));

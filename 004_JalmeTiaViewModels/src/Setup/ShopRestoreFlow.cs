@@ -4,7 +4,6 @@ using JalmeTia.Data.Backup;
 using JalmeTia.Data.Sqlite;
 using JalmeTia.ViewModels.Dialogs;
 using JalmeTia.ViewModels.Infrastructure;
-using JalmeTia.ViewModels.Shared;
 using JalmeTia.ViewModels.Sync;
 
 namespace JalmeTia.ViewModels.Setup;
@@ -270,7 +269,7 @@ public static class ShopRestoreFlow
                               "ownerportal.example as it was when restore by sign-in was set up" +
                               " (Esc for the recovery key).";
                 }
-                catch (CompanyKeyRefusedException refused) when (refused.Refusal == CompanyKeyRefusal.Forgotten)
+                catch (CompanyKeyRefusedException refused) when (refused.Refusal == CompanyKeyRefusal.WrongCode)
                 {
                     problem = refused.Message;
                 }

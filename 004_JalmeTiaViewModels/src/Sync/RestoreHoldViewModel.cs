@@ -109,9 +109,9 @@ public sealed partial class RestoreHoldViewModel : ObservableObject
             "With no other register of the shop online: restores the shop onto this computer from a backup - GALBERIX's backup server (the owner's password for owner-portal.example and authenticator code open it), a folder or USB drive (the recovery key) - then this computer takes its register number and sells. Another register that comes back later catches up with it." };
         _startFresh = new RailAction("Alt+N", StartFreshTitle, StartFreshCommand, RailTone.Danger, true) { Help =
             "Only when GALBERIX holds no backup and every old register is gone for good: starts the shop again, empty, on this computer under the same company. Every other register of the company is taken out of use on GALBERIX's site. Asks first, then the owner's authenticator code, then waits for the owner to follow the link GALBERIX's site emails them." };
-        LetBackInCommand = new AsyncRelayCommand(() => LeaveAsync(StartOverWay.BackIn),
+        LetBackInCommand = new AsyncRelayCommand(() => LeaveAsync(StartOverWay.Join),
             () => IsOutOfUse && !_trying);
-        OutOfUseStartOverCommand = new AsyncRelayCommand(() => LeaveAsync(StartOverWay.Clean),
+        OutOfUseStartOverCommand = new AsyncRelayCommand(() => LeaveAsync(StartOverWay.Choices),
             () => IsOutOfUse && !_trying);
         _letBackIn = new RailAction("Ctrl+J", LetBackInLabel, LetBackInCommand, RailTone.Primary, true) { Help =
             "For a computer taken out of use: asks to join the shop again as a new computer, after a warning - a new key and a new pairing code, approved on GALBERIX's site or by an admin on another register. The program closes and opens again on joining. Nothing is deleted; recorded." };
@@ -277,7 +277,7 @@ public sealed partial class RestoreHoldViewModel : ObservableObject
     public IAsyncRelayCommand ActivateCommand { get; }
 
     /// <summary>True while this register was restored and has not been set up on GALBERIX's site yet.</summary>
-    public bool NeedsLicence => IsPaused && _s.Licence is { Held: true, Own.Standing: LicenceStanding.Expired };
+    public bool NeedsLicence => IsPaused && _s.Licence is { Held: true, Own.Standing: LicenceStanding.NoLicence };
 
     /// <summary>What the holding message says, with or without a place to act at.</summary>
     public string ActivateFirst => _s.SiteActivation is not null
@@ -548,7 +548,7 @@ public sealed partial class RestoreHoldViewModel : ObservableObject
         // ask once; 10:10 asks again.
         if (_askedSiteAt is { } last && now - last < AskSiteEvery && now >= last) return;
         _askedSiteAt = now;
-        watcher.CheckInNow();
+        _ = watcher.CheckInNowAsync();
     }
 
     private DateTimeOffset? _askedSiteAt;
@@ -562,7 +562,7 @@ public sealed partial class RestoreHoldViewModel : ObservableObject
         if (_s.Restore is not { } restore || restore.Hold is not { } didHold
             || OutOfUse is not { } removal) return;
 
-        bool join = way is StartOverWay.BackIn;
+        bool join = way is StartOverWay.Join;
         string what = join ? "Be let back in (Ctrl-J)" : "Start over (Esc)";
         string nothingToLose = didHold.Joining
             ? "Nothing of the shop's is on this computer yet."
@@ -635,7 +635,7 @@ public sealed partial class RestoreHoldViewModel : ObservableObject
 
         try
         {
-            Status = restore.AbandonJoin(StartOverWay.Clean);
+            Status = restore.AbandonJoin(StartOverWay.Choices);
         }
         catch (InvalidOperationException refused)
         {
@@ -1723,7 +1723,7 @@ public sealed partial class RestoreHoldViewModel : ObservableObject
         if (_s.SiteActivation is not { } site || !NeedsLicence)
             return;
 
-        var screen = new ActivationViewModel(site, ActivationKind.Restored, _s.RegisterKey,
+        var screen = new ActivationViewModel(site, ActivationKind.ReplaceRegister, _s.RegisterKey,
             () => _s.Clock.Now, errors: _s.Errors);
         screen.Begin();
         // A screen that failed in Begin is not shown; Running is awaited either way so its work

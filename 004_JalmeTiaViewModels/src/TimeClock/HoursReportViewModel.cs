@@ -189,7 +189,7 @@ public sealed partial class HoursReportViewModel : PrintedReportViewModel
         var figures = new List<ReportFigure>
         {
             new("Days", $"{value.Label}: {value.Dates}"),
-            new("Hours, everyone", $"{ClockMinutes.Text(worked)} ({ClockMinutes.Hours(worked).ToString("0.00", CultureInfo.InvariantCulture)} h)", Leading: true)
+            new("Hours, everyone", $"{ClockMinutes.Text(worked)} ({ClockMinutes.Hours(worked).ToString("0.00", CultureInfo.InvariantCulture)} h)", Emphasis: true)
         };
         figures.AddRange(period.Select(row =>
         {
@@ -198,16 +198,16 @@ public sealed partial class HoursReportViewModel : PrintedReportViewModel
             return new ReportFigure(
                 $"  {row.Person.Name}",
                 ClockMinutes.Text(minutes),
-                Tone: flagged == 0 ? FigureTone.Plain : FigureTone.Attention,
+                Tone: flagged == 0 ? FigureTone.Plain : FigureTone.Caution,
                 Note: flagged == 0 ? "" : $"{flagged} to look at");
         }));
         // Who is still clocked in, and since when.
-        figures.Add(new ReportFigure("Clocked in now", clockedIn.Count.ToString(CultureInfo.InvariantCulture), Leading: true,
+        figures.Add(new ReportFigure("Clocked in now", clockedIn.Count.ToString(CultureInfo.InvariantCulture), Emphasis: true,
             Note: string.Join(", ", clockedIn.Select(x => $"{x.Person.Name} since {ClockMinutes.Time(x.Shift.In.At)}"))));
         // Counted across all shifts, so it equals the sum of each person's "to look at" notes.
         var flaggedCount = shifts.Count(shift => shift.Flagged);
         figures.Add(new ReportFigure("Shifts to look at", flaggedCount.ToString(CultureInfo.InvariantCulture),
-            Tone: flaggedCount == 0 ? FigureTone.Plain : FigureTone.Attention,
+            Tone: flaggedCount == 0 ? FigureTone.Plain : FigureTone.Caution,
             Note: flaggedCount == 0 ? "" : "an admin puts them right in Settings > Time clock"));
 
         // The sheet that is printed, for the same period.

@@ -313,7 +313,7 @@ public sealed partial class TimeClockSectionViewModel : SettingsSectionViewModel
         var sure = new ConfirmViewModel("Take off the time clock",
             "Take " + person.Name + " off the time clock? Their clock code stops working; "
             + "their punches stay, and still count on the hours report.",
-            confirmLabel: "Take off", input: "No");
+            yesLabel: "Take off", noLabel: "No");
         if (await _s.Dialogs.ShowAsync(sure))
         {
             Message = Try(() => _s.TimeClock.TakeOff(person.Id, Who, shown))

@@ -38,10 +38,10 @@ public static class CrashUpdate
         try
         {
             using var cancel = new CancellationTokenSource(limit);
-            UpdateCheck check = await desk.CheckAsync(cancel.Token).ConfigureAwait(false);
-            // Only a check that marks its offer ready to install yields one; a found but unready
+            await desk.CheckAsync(cancel.Token).ConfigureAwait(false);
+            // Only a release downloaded and ready to install yields one; a found but unready
             // release gives null.
-            return check.ForInstall ? check.Offer : null;
+            return desk.Ready();
         }
         catch (Exception) { return null; }
     }

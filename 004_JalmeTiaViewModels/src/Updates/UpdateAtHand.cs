@@ -146,7 +146,7 @@ public sealed partial class UpdateAtHand : ObservableObject, IDisposable
         await _reading.WaitAsync();
         try
         {
-            Ready = await desk.StandingOfferAsync();
+            Ready = desk.Ready();
         }
         finally
         {
@@ -180,7 +180,8 @@ public sealed partial class UpdateAtHand : ObservableObject, IDisposable
                 return;
             }
 
-            var offer = await desk.OfferWorthTakingAsync();
+            await desk.CheckAsync();
+            var offer = desk.Ready();
             // Idle is tested again after the await: the desk call can take a while and a sale may
             // have opened meanwhile, in which case the offer is dropped rather than shown.
             if (offer is null || !idle())

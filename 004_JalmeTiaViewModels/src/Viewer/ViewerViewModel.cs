@@ -292,20 +292,20 @@ public sealed partial class ViewerViewModel : ObservableObject
         LicenceCheckInAnswer answer = result.Answer;
         // Reports selling again only when the licence was both taken and validated; every other
         // kind says why not.
-        return result.Taken && answer.Kind is LicenceCheckInKind.Validated
+        return result.Taken && answer.Kind is LicenceCheckInKind.Licensed
             ? result.Said + " This register sells again."
             : answer.Kind switch
             {
-                LicenceCheckInKind.OverLimit =>
+                LicenceCheckInKind.OverSeats =>
                     "This shop's account pays for fewer registers than it is using. The owner can add one at brightline.example (Registers), then press F5 here.",
-                LicenceCheckInKind.Retired =>
+                LicenceCheckInKind.Revoked =>
                     "This register was taken out of use on Brightline's site. To sell on it again, the owner adds it again at brightline.example (Add a register).",
-                LicenceCheckInKind.Unknown => "Brightline's site doesn't recognise this register. Call Brightline.",
-                LicenceCheckInKind.ClockDrift =>
+                LicenceCheckInKind.UnknownKey => "Brightline's site doesn't recognise this register. Call Brightline.",
+                LicenceCheckInKind.ClockSkew =>
                     "Brightline's site says this computer's date or time is more than five minutes out. Set the date and time (Windows Settings > Time & language), then F5 again.",
                 LicenceCheckInKind.Refused =>
                     "Brightline's site can't give out licences just now. Try again later; if it keeps happening, call Brightline.",
-                LicenceCheckInKind.Unreachable =>
+                LicenceCheckInKind.NotReached =>
                     answer.Failure is { } failure ? "Couldn't reach Brightline's site: " + failure.Explanation
                         : "Couldn't reach Brightline's site: " + answer.Message,
                 _ => "Brightline's site answered, but no licence was taken: " + result.Said,
@@ -320,7 +320,7 @@ public sealed partial class ViewerViewModel : ObservableObject
         Refresh();
         try
         {
-            var screen = new ActivationViewModel(activation, ActivationKind.Activate, _s.RegisterKey,
+            var screen = new ActivationViewModel(activation, ActivationKind.ReplaceRegister, _s.RegisterKey,
                 () => _s.Clock.Now, errors: _s.Errors);
             screen.Begin();
             // The dialog is shown only when Begin did not fail at once; otherwise that failure is

@@ -16,7 +16,7 @@ public enum CloudProvider
 public interface ICloudSignIn
 {
     /// The OAuth app to sign the person in to.
-    CloudApp App(CloudProvider provider);
+    CloudApp? App(CloudProvider provider);
 
     /// <summary>
     /// Starts a device flow; the returned code is then polled with PollAsync until connected.
