@@ -289,7 +289,7 @@ public partial class App : Application
         var preferences = new FileDisplayPreferencesStore();
         var services = SampleSession.Compose(dialogs, _sampleFolder, clock, preferences,
             new WavSoundPlayer(), new WpfDocumentRenderer(), new ExplorerFolderOpener(),
-            input: input);
+            training: input);
         services = services with
         {
             ClockSync = new WindowsClockSyncCheck(() => clock.Now),
@@ -412,15 +412,15 @@ public partial class App : Application
         // process acted on.
         foreach (var name in ProgramSwitches.Ignored(
                      Environment.GetEnvironmentVariable, BuildFlavour.DeveloperSwitches))
-            log.Write("Licence", ProgramSwitches.IgnoredLine(name), witnessed: false);
+            log.Write("Licence", ProgramSwitches.IgnoredLine(name));
         // One sentence per switch that was renamed, so a switch that seemed to
         // stop working is not a mystery.
         foreach (var line in ProgramSwitches.RenamedLines(Environment.GetEnvironmentVariable,
                      BuildFlavour.DeveloperSwitches))
-            log.Write("Licence", line, witnessed: false);
+            log.Write("Licence", line);
         // What the folder-name settling said, into the same log.
         foreach (var saidAboutFolder in _userFoldersSaid)
-            log.Write("Settings", "Renamed folders: " + saidAboutFolder, witnessed: false);
+            log.Write("Settings", "Renamed folders: " + saidAboutFolder);
         SqliteStores? database = null;
         NetworkSyncLink? link = null;
         try

@@ -46,21 +46,21 @@ internal static class DataCheck
                 else
                 {
                     string databasePath = path;
-                    using SqliteStores stores = SqliteStores.Open(databasePath, PosDatabase.StationOf(path) ?? 1, store: SampleData.Store, configuration: FakePlugins.Configuration());
+                    using SqliteStores stores = SqliteStores.Open(databasePath, PosDatabase.StationOf(path) ?? 1, 0, SampleData.Store, FakePlugins.Configuration());
                     // MarksHome is off because this check only looks at the key and is not meant
                     // to change it.
                     using var keyring = new RegisterKeyring(KeyWrappers.ForThisMachine(), stores.RegisterKey, () => stores.Database.Station) { MarksHome = false };
                     lines.Add(string.Create(CultureInfo.InvariantCulture, $"State: register {stores.Database.Station}, {stores.Database.EntryCount} entries, schema {stores.Database.Version}"));
                     // Identity is read with ! only on the Open branch, where the keyring is
                     // expected to have one.
-                    lines.Add($"Register key: {keyring.State}" + (keyring.State == RegisterKeyState.Open
+                    lines.Add($"Register key: {keyring.State}" + (keyring.State == RegisterKeyState.Ready
                         ? (keyring.PlatformKeyName is { } name
                             ? $", in the TPM ({name}); identity {keyring.Identity!.PublicKey}, pairing code {keyring.Identity.PairingCode}"
                             : ", in software" + (keyring.NotInPlatformReason is { } because ? " - not in the TPM: " + because : string.Empty) + "; identity " + keyring.Identity!.PublicKey)
                         : string.Empty));
                     // A key that is not on the register's own list is still reported with RESULT:
                     // OK. The register opens for look-up only, so this does not count as an error.
-                    if (keyring.State == RegisterKeyState.Open && OwnKeyStanding.NotListed(stores, keyring.Identity!.PublicKey))
+                    if (keyring.State == RegisterKeyState.Ready && OwnKeyStanding.NotListed(stores, keyring.Identity!.PublicKey))
                     {
                         lines.Add("Register key standing: not the key this register's own list names for its number - the register opens to look things up only, and has to join the shop again as a new register to sell.");
                     }
@@ -73,7 +73,7 @@ internal static class DataCheck
                         lines.Add("Error: " + sealedByAnEarlierBuild.ReplaceLineEndings(" "));
                         exit = 2;
                     }
-                    else if (keyring.State == RegisterKeyState.NotOpened)
+                    else if (keyring.State == RegisterKeyState.CouldNotOpen)
                     {
                         lines.Add("Error: " + KeysAtStart.RegisterKeyNotOpened(path).ReplaceLineEndings(" "));
                         exit = 2;

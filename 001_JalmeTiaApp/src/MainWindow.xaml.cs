@@ -588,9 +588,9 @@ public partial class MainWindow : Window
     {
         var box = field switch
         {
-            EntryField.Inventory => InventoryBox,
+            EntryField.InventoryNumber => InventoryBox,
             EntryField.Type => TypeBox,
-            EntryField.Vendor => DealerFieldBox,
+            EntryField.DealerField => DealerFieldBox,
             EntryField.Description => DescriptionBox,
             EntryField.Quantity => QuantityBox,
             EntryField.Price => PriceBox,

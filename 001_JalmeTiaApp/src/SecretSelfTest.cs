@@ -67,14 +67,14 @@ internal static class SecretSelfTest
 
             var raw = RandomNumberGenerator.GetBytes(32);
             var sealed_ = wrapper.Wrap(KeyPurpose.CompanyDataKey, raw);
-            Check("a DPAPI-wrapped key is tagged dpapi-m:v1:", sealed_.StartsWith(DpapiKeyWrapper.MachineTag, StringComparison.Ordinal));
+            Check("a DPAPI-wrapped key is tagged dpapi-m:v1:", sealed_.StartsWith(DpapiKeyWrapper.Tag, StringComparison.Ordinal));
             Check("DPAPI unwraps it again, byte for byte", wrapper.Unwrap(KeyPurpose.CompanyDataKey, sealed_) is { } back && back.AsSpan().SequenceEqual(raw));
             // This only shows the raw key does not appear as plain base64 inside the wrapped
             // string.
             Check("the wrapped form does not hold the raw key", !sealed_.Contains(Convert.ToBase64String(raw), StringComparison.Ordinal));
 
             // It was made only as a comparison — it sits in no place the register reads a key from.
-            var machineBlob = Convert.FromBase64String(sealed_[DpapiKeyWrapper.MachineTag.Length..]);
+            var machineBlob = Convert.FromBase64String(sealed_[DpapiKeyWrapper.Tag.Length..]);
             // The comparison blob is sealed per-user on purpose, so its flag must read clear; it
             // is never stored, so no key home can pick it up.
             var perUserBlob = ProtectedData.Protect(raw, Encoding.UTF8.GetBytes("GarreFen self-test comparison"), DataProtectionScope.CurrentUser);
@@ -86,13 +86,13 @@ internal static class SecretSelfTest
 
             // PURPOSE BINDING, through both halves of it: the right wrapping opens the right spot, and wearing one
             // purpose's wrapping in the other raw's spot opens nothing.
-            var asRegisterKey = wrapper.Wrap(KeyPurpose.RegisterKey, raw);
-            Check("DPAPI refuses the company data key's wrapping as a register key", wrapper.Unwrap(KeyPurpose.RegisterKey, sealed_) is null);
+            var asRegisterKey = wrapper.Wrap(KeyPurpose.RegisterSigningKey, raw);
+            Check("DPAPI refuses the company data key's wrapping as a register key", wrapper.Unwrap(KeyPurpose.RegisterSigningKey, sealed_) is null);
             Check("DPAPI refuses the register key's wrapping as the company data key", wrapper.Unwrap(KeyPurpose.CompanyDataKey, asRegisterKey) is null);
-            Check("the register key's wrapping opens as the register key", wrapper.Unwrap(KeyPurpose.RegisterKey, asRegisterKey) is { } asKey && asKey.AsSpan().SequenceEqual(raw));
+            Check("the register key's wrapping opens as the register key", wrapper.Unwrap(KeyPurpose.RegisterSigningKey, asRegisterKey) is { } asKey && asKey.AsSpan().SequenceEqual(raw));
 
             // Another application's: sealed for a different purpose's entropy, so it opens for nothing of ours.
-            var elsewhere = DpapiKeyWrapper.MachineTag + Convert.ToBase64String(
+            var elsewhere = DpapiKeyWrapper.Tag + Convert.ToBase64String(
                 ProtectedData.Protect(raw, "not this app"u8.ToArray(), DataProtectionScope.LocalMachine));
             Check("DPAPI refuses a key wrapped for something else", wrapper.Unwrap(KeyPurpose.CompanyDataKey, elsewhere) is null);
             // A development-tagged string must be refused on sight, whatever it holds after the
@@ -132,7 +132,7 @@ internal static class SecretSelfTest
                 // THE COMPANY DATA KEY NOW IN THE DATABASE IS WRAPPED TO THE COMPUTER — with the universal key, and no
                 // per-user wrapping, and the copy the wrapping was sealed on is named.
                 companyKey = stores.CompanyDataKey.Load() ?? string.Empty;
-                Check("the stored company data key is DPAPI-wrapped to the computer (dpapi-m:v1:)", companyKey.StartsWith(DpapiKeyWrapper.MachineTag, StringComparison.Ordinal));
+                Check("the stored company data key is DPAPI-wrapped to the computer (dpapi-m:v1:)", companyKey.StartsWith(DpapiKeyWrapper.Tag, StringComparison.Ordinal));
                 // The mark must be 16 bytes long and the same from a second ForThisMachine call,
                 // or keys sealed today would not be recognised after a restart.
                 Check("this computer has a mark for the keys it seals (its Windows installation's identifier, hashed)", wrapper.Computer is { Length: 16 } && wrapper.Computer == KeyWrappers.ForThisMachine().Computer);
@@ -148,7 +148,7 @@ internal static class SecretSelfTest
                     // and store a new one, which line 131 then inspects.
                     _ = keyring.Identity; // opened or made
                 }
-                Check("the stored register key is DPAPI-wrapped to the computer (rk:v1:dpapi-m:v1:)", (stores.RegisterKey.Load() ?? string.Empty).StartsWith("rk:v1:" + DpapiKeyWrapper.MachineTag, StringComparison.Ordinal));
+                Check("the stored register key is DPAPI-wrapped to the computer (rk:v1:dpapi-m:v1:)", (stores.RegisterKey.Load() ?? string.Empty).StartsWith("rk:v1:" + DpapiKeyWrapper.Tag, StringComparison.Ordinal));
 
                 // ... and the key exports for a backup of the company's private data.
                 exportedKey = services.Secrets.ExportCompanyDataKeyForBackup() ?? Array.Empty<byte>();
@@ -183,7 +183,7 @@ internal static class SecretSelfTest
                 var services = Services(fromOtherUser);
                 Check("a key another computer sealed is known for one (Unreadable)", services.Secrets.State == CompanyKeyState.Unreadable);
                 var terminal = Terminal(services);
-                Check("without the key the terminal treats the pairing code as not set", terminal.Pairing == SecretState.Unset && !terminal.IsPairedWith(jobCode) && !terminal.Status.IsReady);
+                Check("without the key the terminal treats the pairing code as not set", terminal.Pairing == SecretState.NotSet && !terminal.IsPairedWith(jobCode) && !terminal.Status.IsReady);
                 Check("without the key Settings says \"Pairing code needs to be entered again on this register\"", Editor(services).SecretStatus == "Pairing code needs to be entered again on this register");
 
                 // THE RESTORE UNLOCKS THIS COMPUTER: the backup's key, DPAPI-wrapped here afresh.
@@ -194,7 +194,7 @@ internal static class SecretSelfTest
                 Check("after importing the backup's key the terminal reads the pairing code", Terminal(services).IsPairedWith(jobCode));
                 var rewrapped = fromOtherUser.CompanyDataKey.Load() ?? string.Empty;
                 Check("the imported key is stored DPAPI-wrapped afresh, not the copied wrapping",
-                    rewrapped.StartsWith(DpapiKeyWrapper.MachineTag, StringComparison.Ordinal) && rewrapped != companyKey && rewrapped != elsewhere);
+                    rewrapped.StartsWith(DpapiKeyWrapper.Tag, StringComparison.Ordinal) && rewrapped != companyKey && rewrapped != elsewhere);
             }
             using (var restoredSource = Open(storeB))
             {

@@ -146,7 +146,7 @@ static class TpmSelfTest
 
                 // 6 - a complete mutual TLS handshake between the TPM key and a software register,
                 //     the TPM key both serving and dialling.
-                var software = new EphemeralRegisterSigner(version: 2);
+                var software = new EphemeralRegisterSigner(station: 2);
                 try
                 {
                     // There are four runs: TLS 1.2 or 1.3 together, then 1.2 alone, with the TPM

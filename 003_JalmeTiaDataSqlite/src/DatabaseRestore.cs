@@ -480,10 +480,17 @@ public sealed class DatabaseRestore : IRegisterRestore
     /// <summary>Keeps a roll-back flag that arrived, and has the counter follow it when it is free.</summary>
     private void Received(LogEntry flag)
     {
-        if (PendingFlag()?.Entry.Id == flag.Id) return;
-        _db.SaveLocalSetting(PendingSetting, PayloadJson.Write(new Waiting(flag, _now())));
+        if (!KeepPending(_db, flag, _now())) return;
         Changed?.Invoke(this, EventArgs.Empty);
         if (CounterIdle?.Invoke() == true) FollowAtCounter?.Invoke();
+    }
+
+    /// <summary>Keeps a roll-back flag a pull brought, for the register to follow; false when it is kept already.</summary>
+    internal static bool KeepPending(PosDatabase db, LogEntry flag, DateTimeOffset at)
+    {
+        if (db.LocalSetting(PendingSetting) is { } json && PayloadJson.Read<Waiting>(json).Entry.Id == flag.Id) return false;
+        db.SaveLocalSetting(PendingSetting, PayloadJson.Write(new Waiting(flag, at)));
+        return true;
     }
 
     private Waiting? PendingFlag() =>

@@ -46,10 +46,12 @@ public sealed class RegisterSync(PosDatabase db, Func<DateTimeOffset> now)
             jumps.AddRange(result.LamportJumps);
             kinds.AddRange(page.Select(e => e.Kind).Distinct(StringComparer.Ordinal).Where(k => !kinds.Contains(k, StringComparer.Ordinal)).ToList());
             progress?.Invoke(new SyncProgress(peer.Register, received, waiting) { Kinds = [.. kinds] });
-            // A roll-back to follow ends the pull: nothing more is taken until it is followed.
+            // A roll-back to follow ends the pull: it is kept for this register to follow, and nothing more is
+            // taken until it is.
             if (result.RestoreFlag is not null)
             {
                 flag = result.RestoreFlag;
+                DatabaseRestore.KeepPending(db, flag, began);
                 break;
             }
             var next = db.AskFrom();

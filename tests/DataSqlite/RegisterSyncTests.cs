@@ -61,7 +61,7 @@ public sealed class RegisterSyncTests : IDisposable
 
         Assert.False(pulled.CaughtUp);
         Assert.Equal(3, other.EntryCount);
-        Assert.Empty(other.Progress().Where(p => p.CaughtUpAt is not null));
+        Assert.DoesNotContain(other.Progress(), p => p.CaughtUpAt is not null);
     }
 
     [Fact]

@@ -87,7 +87,7 @@ public sealed class WindowsPrintSystem : IPrintSystem, IInstalledPrinters
         }
         catch (PrintSystemException ex)
         {
-            return new DeviceStatus(DeviceState.Fault, "cannot be asked how it is: " + ex.Message);
+            return new DeviceStatus(DeviceState.Error, "cannot be asked how it is: " + ex.Message);
         }
     }
 
@@ -405,13 +405,13 @@ public sealed class WindowsPrintSystem : IPrintSystem, IInstalledPrinters
         return queue switch
         {
             { IsOffline: true } or { IsNotAvailable: true } => new DeviceStatus(DeviceState.Offline, "is offline"),
-            { IsOutOfPaper: true } => new DeviceStatus(DeviceState.Fault, "is out of paper"),
-            { IsPaperJammed: true } => new DeviceStatus(DeviceState.Fault, "has a paper jam"),
-            { IsDoorOpened: true } => new DeviceStatus(DeviceState.Fault, "has its cover open"),
-            { IsPaused: true } => new DeviceStatus(DeviceState.Fault, "is paused in Windows"),
-            { IsInError: true } => new DeviceStatus(DeviceState.Fault, "reports an error"),
-            { NeedUserIntervention: true } => new DeviceStatus(DeviceState.Fault, "needs attention"),
-            { IsOutOfMemory: true } => new DeviceStatus(DeviceState.Fault, "is out of memory"),
+            { IsOutOfPaper: true } => new DeviceStatus(DeviceState.Error, "is out of paper"),
+            { IsPaperJammed: true } => new DeviceStatus(DeviceState.Error, "has a paper jam"),
+            { IsDoorOpened: true } => new DeviceStatus(DeviceState.Error, "has its cover open"),
+            { IsPaused: true } => new DeviceStatus(DeviceState.Error, "is paused in Windows"),
+            { IsInError: true } => new DeviceStatus(DeviceState.Error, "reports an error"),
+            { NeedUserIntervention: true } => new DeviceStatus(DeviceState.Error, "needs attention"),
+            { IsOutOfMemory: true } => new DeviceStatus(DeviceState.Error, "is out of memory"),
             _ => new DeviceStatus(DeviceState.Ready, "ready"),
         };
     }

@@ -89,11 +89,11 @@ public sealed class WpfDocumentRenderer : IDocumentRenderer
                 y += advance;
                 continue;
             }
-            Typeface face = line.Style == ReceiptLineStyle.Emphasized ? bold : body;
+            Typeface face = line.Style == ReceiptLineStyle.Heading ? bold : body;
             FormattedText text = new(line.Text, System.Globalization.CultureInfo.InvariantCulture,
                 FlowDirection.LeftToRight, face, size, Brushes.Black, 1);
             // Emphasised and centred lines shorter than the receipt's width are centred; all else starts at the margin.
-            double center = (line.Style is ReceiptLineStyle.Emphasized or ReceiptLineStyle.Centered)
+            double center = (line.Style is ReceiptLineStyle.Heading or ReceiptLineStyle.Centred)
                 && line.Text.Length < receipt.Width - 1
                 ? (dots - text.WidthIncludingTrailingWhitespace) / 2
                 : margin;

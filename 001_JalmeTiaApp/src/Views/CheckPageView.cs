@@ -69,7 +69,7 @@ public sealed class CheckPageView : FrameworkElement
         CheckPagePainter.Draw(drawingContext, page, Paper, Ink,
             VisualTreeHelper.GetDpi(this).PixelsPerDip,
             // Nothing on the page yet: the stock is drawn instead.
-            placeholders: page.Lines.Count == 0 ? Stock : null);
+            stock: page.Lines.Count == 0 ? Stock : null);
     }
 
     private static void OnPageChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)

@@ -95,7 +95,7 @@ public partial class DialogWindow
                 }
                 // The field states a format (Section 2.7): input that does not keep it is refused.
                 if (!e.Handled && Keyboard.FocusedElement is TextBox amount
-                    && EntryCharacters.Filter(e.Text, amount.Text.Remove(amount.SelectionStart, amount.SelectionLength), allowDecimal: true, allowSign: false) != e.Text)
+                    && EntryCharacters.Filter(e.Text, amount.Text.Remove(amount.SelectionStart, amount.SelectionLength), point: true, minusAtStart: false) != e.Text)
                     e.Handled = true;
             };
             DataObject.AddPastingHandler(this, (_, e) =>
@@ -110,7 +110,7 @@ public partial class DialogWindow
                 // input.
                 if (text.Contains('$', StringComparison.Ordinal) || text.Contains('%', StringComparison.Ordinal))
                     discount.SetKind(text.Contains('$', StringComparison.Ordinal));
-                box.SelectedText = EntryCharacters.Filter(text, box.Text.Remove(box.SelectionStart, box.SelectionLength), allowDecimal: true, allowSign: false);
+                box.SelectedText = EntryCharacters.Filter(text, box.Text.Remove(box.SelectionStart, box.SelectionLength), point: true, minusAtStart: false);
                 // SelectedText replaces the selection and leaves the inserted text selected.
                 // Moving the caret to its end and clearing the selection leaves the caret after
                 // the paste, as typing would.

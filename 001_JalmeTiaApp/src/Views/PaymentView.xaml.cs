@@ -80,8 +80,8 @@ public partial class PaymentView : UserControl
         var box = (DataContext as PaymentViewModel)?.FocusField switch
         {
             PaymentField.Card => CardBox,
-            PaymentField.Check => CheckNumberBox,
-            PaymentField.Gift => GiftCardBox,
+            PaymentField.CheckNumber => CheckNumberBox,
+            PaymentField.GiftCard => GiftCardBox,
             _ => CashBox
         };
         box.Focus();

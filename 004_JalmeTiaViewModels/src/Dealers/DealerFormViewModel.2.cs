@@ -585,7 +585,7 @@ public sealed partial class DealerFormViewModel : DialogViewModel
             "Moving in on (month/day/year) - today unless you change it. A part month's rent follows Settings > Vendor accounts.",
             DealerSaleRow.DateText(Today),
             text => DealerSaleRow.ParseDate(text, Today) is var d && d is not null
-                ? _s.Booths.Current().MoveIn(boothId, code, d.Value, Guid.Empty).Explanation : "Type a date like 9/30/2026.");
+                ? _s.Booths.Current().MoveIn(boothId, code, d.Value, Guid.Empty).Fault : "Type a date like 9/30/2026.");
         // The date is parsed again from the prompt's final text, because the check above does not
         // hand back the date it parsed.
         if (!await _s.Dialogs.ShowAsync(prompt) || DealerSaleRow.ParseDate(prompt.Text, Today) is not { } from)
@@ -605,7 +605,7 @@ public sealed partial class DealerFormViewModel : DialogViewModel
             "Their last day in the booth (month/day/year), charged as the rent run counts it - today unless you change it. The booth shows as free the day after.",
             DealerSaleRow.DateText(Today),
             text => DealerSaleRow.ParseDate(text, Today) is var d && d is not null
-                ? _s.Booths.Current().MoveOut(row.RentalId, d.Value).Explanation : "Type a date like 9/30/2026.");
+                ? _s.Booths.Current().MoveOut(row.RentalId, d.Value).Fault : "Type a date like 9/30/2026.");
         if (!await _s.Dialogs.ShowAsync(prompt) || DealerSaleRow.ParseDate(prompt.Text, Today) is not { } last)
             return;   // esc - nothing changed
         await ChangeBoothsAsync("Moving " + code + " out of booth " + row.Code + ", last day " + BoothTenancy.Day(last) + " (booth rent)",
@@ -1024,10 +1024,10 @@ public sealed partial class DealerFormViewModel : DialogViewModel
         new(TaxClassification.CCorporation, "C corporation"),
         new(TaxClassification.SCorporation, "S corporation"),
         new(TaxClassification.Partnership, "Partnership"),
-        new(TaxClassification.TrustOrEstate, "Trust / estate"),
+        new(TaxClassification.TrustEstate, "Trust / estate"),
         new(TaxClassification.LlcC, "LLC taxed as a C corporation"),
         new(TaxClassification.LlcS, "LLC taxed as an S corporation"),
-        new(TaxClassification.LlcPartnership, "LLC taxed as a partnership"),
+        new(TaxClassification.LlcP, "LLC taxed as a partnership"),
         new(TaxClassification.Other, "Other (say what)"),
     ];
 

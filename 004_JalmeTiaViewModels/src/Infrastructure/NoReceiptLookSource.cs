@@ -2,21 +2,15 @@ using JalmeTia.Core.Receipts;
 
 namespace JalmeTia.ViewModels.Infrastructure;
 
-/// <summary>For hosts with no file dialog, picture decoder or font list: nothing to pick, decode or list.</summary>
+/// <summary>The headless receipt look: no picture to pick or read, no fonts. The hosts wire their own.</summary>
 public sealed class NoReceiptLookSource : IReceiptLookSource
 {
-    /// <summary>
-    /// Null, as a dialog closed without a choice, so the logo is left as it is.
-    /// </summary>
+    /// <summary>Nothing is picked, so the logo stays as it is.</summary>
     public PictureFile? Pick() => null;
 
-    /// <summary>
-    /// Null, as a picture that does not decode.
-    /// </summary>
+    /// <summary>Nothing can be read here, so no logo is made.</summary>
     public GrayImage? Decode(byte[] bytes, int maxWidth, int maxHeight) => null;
 
-    /// <summary>
-    /// An empty list, so the font box offers only what the settings already hold.
-    /// </summary>
+    /// <summary>An empty list, never null, so the font choice offers only the usual font.</summary>
     public IReadOnlyList<string> Fonts() => [];
 }

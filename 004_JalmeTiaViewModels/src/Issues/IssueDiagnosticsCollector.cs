@@ -37,19 +37,19 @@ public static class IssueDiagnosticsCollector
 
         // The operator is the signed-in OS user, not a cashier record.
         return new IssueDiagnostics(
-            RegisterNumber: services.Settings.Station.RegisterNumber,
+            Station: services.Settings.Station.RegisterNumber,
             StationName: services.Settings.Station.StationName,
-            OperatorName: Environment.UserName,
+            WindowsUser: Environment.UserName,
             AppVersion: number,
-            AppBuild: build,
+            Build: build,
             Screen: context.Screen,
             OpenInvoice: context.OpenInvoice,
             Online: services.Issues.Sender.Online,
-            Printer: Snapshot(hub.ReceiptPrinter, $"{config.ReceiptPrinter.PrintPath}; printer {config.ReceiptPrinter.PrinterName ?? "not chosen"}"),
-            LastPrintError: services.Log.Last("Receipt printer")?.Line,
-            Drawer: Snapshot(hub.CashDrawer, string.IsNullOrEmpty(config.CashDrawer.Port) ? $"{config.CashDrawer.OpenMethod}" : $"{config.CashDrawer.OpenMethod}; port {config.CashDrawer.Port}"),
-            Card: Snapshot(hub.PaymentTerminal, "plug-in " + ((DeviceSettings)config.PaymentTerminal).PluginId),
-            RecentLog: LogTail(services.Log));
+            ReceiptPrinter: Snapshot(hub.ReceiptPrinter, $"{config.ReceiptPrinter.PrintPath}; printer {config.ReceiptPrinter.PrinterName ?? "not chosen"}"),
+            LastReceiptPrint: services.Log.Last("Receipt printer")?.Line,
+            CashDrawer: Snapshot(hub.CashDrawer, string.IsNullOrEmpty(config.CashDrawer.Port) ? $"{config.CashDrawer.OpenMethod}" : $"{config.CashDrawer.OpenMethod}; port {config.CashDrawer.Port}"),
+            CardTerminal: Snapshot(hub.PaymentTerminal, "plug-in " + ((DeviceSettings)config.PaymentTerminal).PluginId),
+            LogTail: LogTail(services.Log));
     }
 
     /// <summary>The bounded log slice sent with a report.</summary>

@@ -42,7 +42,7 @@ public static class IssueFlow
                         IssueKind kind = item?.Kind ?? pick.Kind;
                         // A me-too is sent as an Annoying report with no text, pointing at the
                         // backed item.
-                        QueuedIssue them = services.Issues.Submit(ReportIssueViewModel.Build(services, context, kind, IssueSeverity.Annoying, string.Empty, target, targetDevice: null));
+                        QueuedIssue them = services.Issues.Submit(ReportIssueViewModel.Build(services, context, kind, IssueSeverity.Annoying, string.Empty, target, pictures: null));
                         return (IssueFlowOutcome.MeToo, them);
                     }
                     return (IssueFlowOutcome.Nothing, null);
@@ -56,7 +56,7 @@ public static class IssueFlow
 
                     if (form.Submitted is { } issue)
                     {
-                        return (form.MeTooItem is null ? IssueFlowOutcome.Reported : IssueFlowOutcome.JoinedAndReported, issue);
+                        return (form.MeTooItem is null ? IssueFlowOutcome.NewReport : IssueFlowOutcome.MeToo, issue);
                     }
 
                     // Form closed without a submitted issue: back to the list, as with cancel.

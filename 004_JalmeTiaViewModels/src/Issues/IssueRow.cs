@@ -8,7 +8,7 @@ namespace JalmeTia.ViewModels.Issues;
 /// What a cashier sees in the issue tray - plain English, never a raw status.
 /// </summary>
 public sealed record IssueRow(string? ItemId, IssueKind Kind, string Title, string Description,
-    string StatusText, bool IsOpen, DateTimeOffset When, string Register, string? Reply, string StatusNote, int MeTooCount)
+    string StatusText, bool IsOpen, DateTimeOffset When, string Register, string? Reply = null, string? StatusNote = null, int MeTooCount = 0)
 {
     /// <summary>
     /// Also used as the match key for IsWaiting, so changing this text changes which rows count as
@@ -16,7 +16,7 @@ public sealed record IssueRow(string? ItemId, IssueKind Kind, string Title, stri
     /// </summary>
     public const string WaitingToSend = "Saved - Vandel gets it automatically";
 
-    public string KindText => Kind == IssueKind.BugReport ? "Problem" : "Idea";
+    public string KindText => Kind == IssueKind.Problem ? "Problem" : "Idea";
 
     public string WhenText => When.ToString("ddd d MMM", System.Globalization.CultureInfo.InvariantCulture);
 
@@ -40,7 +40,7 @@ public sealed record IssueRow(string? ItemId, IssueKind Kind, string Title, stri
         IssueStatus.Open => "Open",
         IssueStatus.Acknowledged => "Acknowledged",
         IssueStatus.Resolved => string.IsNullOrEmpty(fixedIn) ? "Resolved" : "Resolved in " + fixedIn,
-        IssueStatus.WillNotDo => "Won't fix",
+        IssueStatus.WontFix => "Won't fix",
         _ => status.ToString(),
     };
 }

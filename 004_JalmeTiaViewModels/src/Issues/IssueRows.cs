@@ -39,7 +39,7 @@ public static class IssueRows
         // its item isn't listed), and sent new reports whose item hasn't been published.
         rows.AddRange(waiting
             .Where(q => q.Report.MeTooOf is null || !known.Contains(q.Report.MeTooOf))
-            .Select(q => Row(q, "Saved - GALBERIX gets it automatically")));
+            .Select(q => Row(q, IssueRow.WaitingToSend)));
         // A sent row takes the id it got on delivery, so it is found again by id after a rebuild
         // and drops out once the published list carries that id.
         rows.AddRange((sent ?? Array.Empty<QueuedIssue>())

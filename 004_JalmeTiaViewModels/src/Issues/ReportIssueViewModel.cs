@@ -92,10 +92,10 @@ public sealed partial class ReportIssueViewModel : DialogViewModel
 
     public bool SeverityNotSaid
     {
-        get => Severity == IssueSeverity.Unspecified;
+        get => Severity == IssueSeverity.NotSaid;
         set
         {
-            if (value) Severity = IssueSeverity.Unspecified;
+            if (value) Severity = IssueSeverity.NotSaid;
         }
     }
 
@@ -110,10 +110,10 @@ public sealed partial class ReportIssueViewModel : DialogViewModel
 
     public bool IsBlocking
     {
-        get => Severity == IssueSeverity.Blocking;
+        get => Severity == IssueSeverity.BlockingASale;
         set
         {
-            if (value) Severity = IssueSeverity.Blocking;
+            if (value) Severity = IssueSeverity.BlockingASale;
         }
     }
 
@@ -189,7 +189,7 @@ public sealed partial class ReportIssueViewModel : DialogViewModel
         {
             Help = "Marks it as an idea - a suggestion to make something easier.",
         },
-        new("Alt+N", "Severity not said", new RelayCommand(() => Severity = IssueSeverity.Unspecified))
+        new("Alt+N", "Severity not said", new RelayCommand(() => Severity = IssueSeverity.NotSaid))
         {
             Help = "Does not say how bad it is (the default).",
         },
@@ -197,7 +197,7 @@ public sealed partial class ReportIssueViewModel : DialogViewModel
         {
             Help = "Says it is annoying, but the sale goes on.",
         },
-        new("Alt+B", "Blocking a sale", new RelayCommand(() => Severity = IssueSeverity.Blocking))
+        new("Alt+B", "Blocking a sale", new RelayCommand(() => Severity = IssueSeverity.BlockingASale))
         {
             Help = "Says it is stopping a sale.",
         },

@@ -102,7 +102,7 @@ public sealed partial class LayawayMoneyViewModel : DialogViewModel
 
     public string MethodText => Method switch
     {
-        TenderKind.CreditCard => SeparateCardMachine ? "Card (type it into the card machine)" : "Card (through the terminal)",
+        TenderKind.Card => SeparateCardMachine ? "Card (type it into the card machine)" : "Card (through the terminal)",
         TenderKind.Check => "Check",
         _ => "Cash",
     };
@@ -176,7 +176,7 @@ public sealed partial class LayawayMoneyViewModel : DialogViewModel
             { Help = "Paid in cash." },
         new RailAction("F3", "Check", new RelayCommand(() => Method = TenderKind.Check, Editable))
             { Help = "Paid by check; type its number." },
-        new RailAction("F4", "Card", new RelayCommand(() => Method = TenderKind.CreditCard, Editable))
+        new RailAction("F4", "Card", new RelayCommand(() => Method = TenderKind.Card, Editable))
             { Help = SeparateCardMachine
                 ? "Paid by card on the separate card machine: Alt-S shows the amount to type into it; Enter when it approves, Esc if declined."
                 : "Paid by card: Alt-S sends it to the card terminal." },
@@ -347,7 +347,7 @@ public sealed partial class LayawayMoneyViewModel : DialogViewModel
         // On a register with its own card machine the card is not sent to the terminal: the
         // amount is shown to be typed into that machine, and the recording is made once it says
         // the card approved. A decline records nothing.
-        if (Method == TenderKind.CreditCard && SeparateCardMachine)
+        if (Method == TenderKind.Card && SeparateCardMachine)
         {
             IsSending = true;
             Say($"Type {Money.Format(amount)} into the card machine. Enter when it approves, Esc if it is declined.", PaymentMessageKind.Busy);
@@ -375,7 +375,7 @@ public sealed partial class LayawayMoneyViewModel : DialogViewModel
         }
 
         // Cash and check are recorded as they are.
-        if (Method != TenderKind.CreditCard)
+        if (Method != TenderKind.Card)
         {
             await RecordAsync(
                 new Tender(Method, amount, Method == TenderKind.Check && !string.IsNullOrWhiteSpace(CheckNumber) ? CheckNumber.Trim() : null),
@@ -390,7 +390,7 @@ public sealed partial class LayawayMoneyViewModel : DialogViewModel
         CardFeeCharge? sentCharge = null;
         // An earlier unanswered attempt for the same sale or layaway is asked about first; sending
         // a new charge on top of it could charge the customer twice.
-        if (Method == TenderKind.CreditCard && _s.UnresolvedCards.For(CardKey) is not null)
+        if (Method == TenderKind.Card && _s.UnresolvedCards.For(CardKey) is not null)
         {
             IsSending = true;
             Say("Asking the card terminal what became of the last card attempt...", PaymentMessageKind.Busy);
@@ -494,7 +494,7 @@ public sealed partial class LayawayMoneyViewModel : DialogViewModel
         {
             Say(outcome is PaymentOutcome.Unknown uncertain ? uncertain.Message : outcome.Message + " Nothing was charged.",
                 PaymentMessageKind.Problem);
-            _sounds.Play(outcome is PaymentOutcome.Unknown ? SoundCue.Info : SoundCue.Error);
+            _sounds.Play(SoundCue.Error);
             return;
         }
 
@@ -523,7 +523,7 @@ public sealed partial class LayawayMoneyViewModel : DialogViewModel
                 string problem = TerminalCharge.CannotCredit(amount, card, cannot);
                 var (were, who, _) = Described(goods);
                 await NotRecordedAsync(
-                    tender: new Tender(TenderKind.CreditCard, goods, null, card),
+                    tender: new Tender(TenderKind.Card, goods, null, card),
                     footer: problem,
                     said: $"NOT RECORDED. {problem}",
                     line: $"{were} NOT RECORDED: the terminal approved an amount the layaway cannot take - {problem}",
@@ -538,7 +538,7 @@ public sealed partial class LayawayMoneyViewModel : DialogViewModel
             partly += mismatch + " ";
         }
 
-        Tender tendered = new Tender(TenderKind.CreditCard, amount, null, card);
+        Tender tendered = new Tender(TenderKind.Card, amount, null, card);
         await RecordAsync(tendered, amount, partly, pickupBy);
     }
 
@@ -587,7 +587,7 @@ public sealed partial class LayawayMoneyViewModel : DialogViewModel
             OnPropertyChanged("CardWaiting");
             // A card cannot be entered again without charging it twice, so it goes on the slip;
             // cash or check is still in hand and can be retyped or given back.
-            if (tender.Kind == TenderKind.CreditCard)
+            if (tender.Kind == TenderKind.Card)
             {
                 var (were, who, location) = Described(tender.Amount);
                 await NotRecordedAsync(
@@ -615,18 +615,18 @@ public sealed partial class LayawayMoneyViewModel : DialogViewModel
         {
             // Only a card is kept: cash and check are simply entered again, and nothing is charged
             // twice by doing so.
-            if (tender.Kind == TenderKind.CreditCard)
+            if (tender.Kind == TenderKind.Card)
             {
                 _approved = (tender, amount, partly, pickup);
                 OnPropertyChanged("CardWaiting");
                 RefreshActions();
             }
-            Say(tender.Kind == TenderKind.CreditCard
+            Say(tender.Kind == TenderKind.Card
                     ? unsure.Message + " The card was approved: Enter records it again (the card is not sent again)."
                     : unsure.Message + " Enter records it again.",
                 PaymentMessageKind.Problem);
             _sounds.Play(SoundCue.Error);
-            _s.Log.Write("Sale", $"layaway: {Money.Format(tender.Amount)} not recorded" + (tender.Kind == TenderKind.CreditCard ? " yet, the card approved and kept" : string.Empty) + $" - {unsure.Message}", false);
+            _s.Log.Write("Sale", $"layaway: {Money.Format(tender.Amount)} not recorded" + (tender.Kind == TenderKind.Card ? " yet, the card approved and kept" : string.Empty) + $" - {unsure.Message}", false);
             return;
         }
 
@@ -671,7 +671,7 @@ public sealed partial class LayawayMoneyViewModel : DialogViewModel
         string taken = NotRecordedSlip.Taken(tender, "the layaway");
         // A card is already charged, so the advice is never to run it again; cash and check stayed
         // in hand because the drawer never opened.
-        string further = tender.Kind == TenderKind.CreditCard
+        string further = tender.Kind == TenderKind.Card
             ? "Do not charge the card again. Where another register takes cards on the separate card machine, take it there by card and press Enter at the amount without running the card; otherwise give the slip to the office."
             : "The drawer did not open: take the money on another register, with the cash or check.";
         var (were, who, location) = Described(tender.Amount);

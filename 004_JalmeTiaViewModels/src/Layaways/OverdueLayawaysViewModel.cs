@@ -84,9 +84,9 @@ public sealed partial class OverdueLayawaysViewModel : PrintedReportViewModel
                 new ReportFigure("Paid in full, not collected", PastDue.Count(l => l.Due <= 0).ToString(System.Globalization.CultureInfo.InvariantCulture), false, string.Empty, FigureTone.Plain),
                 new ReportFigure("The longest", PastDue.Count == 0 ? "-" : LayawayViewModel.Days(PastDue.Max(l => l.DaysOverdue(today))), false, string.Empty, FigureTone.Plain),
             ];
-            Show(text: LayawayOverdueReport.Render(PastDue, today, Services.Settings.Store.StoreName, Services.Clock.Now, Services.Settings.Station.StationName),
+            Show(document: LayawayOverdueReport.Render(PastDue, today, Services.Settings.Store.StoreName, Services.Clock.Now, Services.Settings.Station.StationName),
                 figures: figures,
-                message: PastDue.Count == 0 ? "No layaway is past its pick-up-by day."
+                summary: PastDue.Count == 0 ? "No layaway is past its pick-up-by day."
                     : "Open layaways past their own pick-up-by day, the longest first. "
                         + "Enter opens the highlighted one to take a payment, complete or cancel it; F9 prints the list.");
         }

@@ -10,7 +10,7 @@ using JalmeTia.Data;
 using JalmeTia.ViewModels.Dialogs;
 using JalmeTia.ViewModels.Infrastructure;
 using JalmeTia.ViewModels.Setup;
-using Security = JalmeTia.Core.Security;
+using JalmeTia.Core.Security;
 
 namespace JalmeTia.ViewModels.Reports;
 
@@ -102,6 +102,76 @@ public sealed partial class EndOfDayViewModel : PrintedReportViewModel
         },
     ];
 
+    /// <summary>
+    /// Takes End of Day for the day shown in the name of whoever is signed in - asked for when nobody is - once
+    /// every register's Z report is in (<see cref="TakeProblem"/>), then prints it. With the company's lock on
+    /// (Settings > Features) it locks the day; after a reopen it replaces the close taken before.
+    /// </summary>
+    public async Task TakeAsync()
+    {
+        if (Services.Standing.ForNewWork is { } cause)
+        {
+            await Services.Dialogs.ShowAsync(new MessageViewModel(TakeTitle, cause.Describe(null) + " End of Day is not taken here."));
+            RefreshActions();
+            return;
+        }
+
+        // Judged on what is stored now: another register may have sent a Z report or taken the day meanwhile.
+        Refresh();
+        var person = Services.Authorization.CurrentOperator.AsCashier();
+        var name = person?.Name;
+        if (person is null)
+        {
+            var who = new PromptViewModel(TakeTitle, "Who is closing the store?", string.Empty, TakeProblem);
+            if (!await Services.Dialogs.ShowAsync(who))
+                return;
+            name = who.Text.Trim();
+        }
+
+        // Checked again with the final name, because a signed-in person skips the prompt.
+        if (TakeProblem(name ?? string.Empty) is { } problem)
+        {
+            await Services.Dialogs.ShowAsync(new MessageViewModel(TakeTitle, problem));
+            return;
+        }
+
+        var locks = Services.Settings.Store.DayClose.LockClosedDays;
+        var confirm = new ConfirmViewModel(
+            TakeTitle,
+            string.Create(CultureInfo.InvariantCulture, $"Take End of Day for the whole store, {Day:ddd d MMM yyyy}, in {name}'s name?")
+                + (locks ? " It locks the day: anything dated it afterwards counts on the next open day. Only an admin can reopen it (F8)." : string.Empty),
+            "Take End of Day", false, "No", null, null);
+        if (!await Services.Dialogs.ShowAsync(confirm))
+            return;
+
+        var taken = new EndOfDayTaken(Guid.CreateVersion7(), Day, person?.Id, name!,
+            Services.Settings.Station.RegisterNumber, Services.Settings.Station.StationName, Services.Clock.Now)
+        {
+            Locks = locks,
+            Replaces = Locks.ClosesOf(Day).LastOrDefault()?.Id,
+        };
+        try
+        {
+            Services.EndOfDays.Record(taken);
+        }
+        catch (RegisterRetiredException retired)
+        {
+            await Services.Dialogs.ShowAsync(new MessageViewModel(TakeTitle, retired.Cause.Describe(null) + " End of Day is not taken here."));
+            RefreshActions();
+            return;
+        }
+        catch (ArgumentException)
+        {
+            // Another register took the day first: the page shows its close.
+            Refresh();
+            return;
+        }
+
+        Services.Log.Write("Sale", "took " + taken.Describe() + (locks ? "; the day is locked" : string.Empty), null);
+        Refresh();
+        await PrintCommand.ExecuteAsync(null);
+    }
+
     /// <summary>Reopens a day End of Day has locked: a reason, the admin's authorization and a confirmation, then logged.</summary>
     public async Task ReopenAsync()
     {
@@ -138,7 +208,7 @@ public sealed partial class EndOfDayViewModel : PrintedReportViewModel
         var reason = prompt.Text.Trim();
 
         var authorization = await Services.Authorization.RequireAsync(
-            Security.Permission.ReopenDay,
+            Permission.ReopenDay,
             string.Create(CultureInfo.InvariantCulture, $"Reopen {Day:ddd d MMM yyyy}, closed by End of Day"));
         if (!authorization.Granted)
             return;
@@ -193,7 +263,7 @@ public sealed partial class EndOfDayViewModel : PrintedReportViewModel
         }
 
         Services.Log.Write("Sale", "reopened the day: " + reopened.Describe(), null);
-        Services.SecurityLog.Record(new Security.SecurityEvent(
+        Services.SecurityLog.Record(new SecurityEvent(
             Services.Clock.Now,
             Services.Settings.Station.StationName,
             "Day reopened after End of Day: " + reopened.Describe() + (authorization.AdminPinEntered ? " (admin PIN)" : string.Empty)));

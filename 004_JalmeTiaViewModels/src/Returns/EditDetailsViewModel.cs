@@ -2,6 +2,7 @@ using System.Globalization;
 using System.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using JalmeTia.Core;
 using JalmeTia.Core.Corrections;
 using JalmeTia.Core.Payments;
 using JalmeTia.Core.Returns;

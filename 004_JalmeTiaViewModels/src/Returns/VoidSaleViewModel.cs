@@ -147,7 +147,7 @@ public sealed partial class VoidSaleViewModel : DialogViewModel
 
     /// <summary>Offered after a failed attempt, while no attempt on the card is left unresolved.</summary>
     private bool InCashOffered(VoidCardViewModel c) =>
-        c.AttemptFailed && c.Status == UnresolvedCardAttempts.CardBackStatus.Pending &&
+        c.AttemptFailed && c.Status == VoidCardStatus.Open &&
         _s.UnresolvedCards.For(Key(c)) is null;
 
     /// <summary>
@@ -240,7 +240,7 @@ public sealed partial class VoidSaleViewModel : DialogViewModel
                 refusal = SaleVoid.GiftCardProblem(Sale, Plan.GiftCards.Count == 0
                     ? Array.Empty<JalmeTia.Core.StoredValue.StoredValueMove>()
                     : _s.StoredValueBook.Moves());
-            refusal ??= _s.HeldByConflict(HoldKind.GiftCardSale, Sale.Number.ToString()) ?? UnresolvedCardAttempts.ElsewhereRefusal(_s, Sale.Number);
+            refusal ??= _s.HeldByConflict(HoldKind.Invoice, Sale.Number.ToString()) ?? UnresolvedCardAttempts.ElsewhereRefusal(_s, Sale.Number);
             if (refusal is not null) { Refused(refusal); return; }
         }
         else
@@ -592,7 +592,7 @@ public sealed partial class VoidSaleViewModel : DialogViewModel
                 charged.FeeName ?? _s.Settings.Store.CardFees.Label);
             outcome = sent.Book(CardPayment.WithoutReference(sent.Total, charged));
         }
-        _s.UnresolvedCards.MarkBack(_s, Key(card), outcome, CardAttemptOutcome.CheckedOnTerminal);
+        _s.UnresolvedCards.MarkBack(_s, Key(card), outcome, CardAttemptOutcome.ShownBack);
         card.WentBack(outcome, unknown is { TerminalVoid: true });
         _s.Log.Write("Card terminal", $"void of {Sale.Number}: {card.Card.Label} recorded as given back by {auth.Operator.Name}{(auth.AdminPinEntered ? " (admin PIN)" : string.Empty)} - " +
             "checked on the card terminal", false);
@@ -653,7 +653,7 @@ public sealed partial class VoidSaleViewModel : DialogViewModel
                 var outcome = back.Booked ? back.Payment
                     : open.TerminalVoid ? card.Card.Card
                     : (back.Sent ?? open.Sent ?? CardFeeCharge.None(back.Payment.Amount, "Card fee")).Book(back.Payment);
-                _s.UnresolvedCards.MarkBack(_s, Key(card), outcome, CardAttemptOutcome.Approved);
+                _s.UnresolvedCards.MarkBack(_s, Key(card), outcome, CardAttemptOutcome.WentThrough);
                 card.WentBack(outcome, open.TerminalVoid);
                 _sounds.Play(SoundCue.CardApproved);
                 OnPropertyChanged(nameof(HasCardsBack));

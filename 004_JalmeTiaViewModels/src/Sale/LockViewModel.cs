@@ -128,7 +128,7 @@ public sealed class LockViewModel : PinDialogViewModel
         Wipe();
         // Busy closes the dialog as not accepted instead of leaving it open as a wrong PIN would,
         // so the checker's own message is what shows.
-        if (check.Outcome == PinCheckOutcome.Busy)
+        if (check.Outcome == PinCheckOutcome.Waiting)
         {
             Message = check.Message;
             Close(false); // the blackout notice, not a wrong PIN

@@ -914,7 +914,7 @@ public sealed partial class PaymentViewModel : ObservableObject
     public IRelayCommand ExitCommand { get; }
 
     /// <summary>Enter starts the next sale once this one is complete.</summary>
-    public IRelayCommand NextSaleCommand { get; }
+    public IAsyncRelayCommand NextSaleCommand { get; }
 
     public IRelayCommand LayawayCommand { get; }
 

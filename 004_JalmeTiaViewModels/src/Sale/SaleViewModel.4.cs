@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.IO;
 using JalmeTia.Core;
-using JalmeTia.Core.Company;
 using JalmeTia.Core.Email;
 using JalmeTia.Core.Payments;
 using JalmeTia.Core.Reporting;

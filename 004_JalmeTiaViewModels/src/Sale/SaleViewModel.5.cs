@@ -7,7 +7,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using System.Linq;
 using JalmeTia.Core;
-using JalmeTia.Core.Commissions;
 using JalmeTia.Core.Payments;
 using JalmeTia.Core.Receipts;
 using JalmeTia.Core.Sales;
@@ -19,7 +18,6 @@ using JalmeTia.ViewModels.Dealers;
 using JalmeTia.ViewModels.Dialogs;
 using JalmeTia.ViewModels.Feedback;
 using JalmeTia.ViewModels.Infrastructure;
-using JalmeTia.ViewModels.Payments;
 
 namespace JalmeTia.ViewModels.Sale;
 
@@ -75,7 +73,7 @@ public sealed partial class SaleViewModel : ObservableObject
             SetEntryMessage("Line ready - Enter posts it." + (EntryLargeQuantity ? " Check the quantity." : string.Empty), false);
     }
 
-    private void SetEntryMessage(string message, bool problem, EntryField? flag = null)
+    private void SetEntryMessage(string message, bool problem = false, EntryField? flag = null)
     {
         // A problem sounds only when it differs from what is already shown, so repeated refreshes
         // or the same failed Enter do not beep again and again.
@@ -420,7 +418,7 @@ public sealed partial class SaleViewModel : ObservableObject
             q => VendorSearch.Find(_s, q).Select(d => new LookupRow(d, d.Code, d.Name,
                 d.Active ? BoothAndSale(d, today) : "inactive", Dimmed: !d.Active)),
             (query ?? DealerCode).Trim(),
-            IsReadOnly ? Array.Empty<LookupAction>() : DealerFlows.FormKeys(_s));
+            IsReadOnly ? Array.Empty<LookupAction>() : DealerFlows.FormKeys(_s, chooseNew: true));
     }
 
     private async Task LookupDealerAsync(string query = null)
@@ -480,7 +478,7 @@ public sealed partial class SaleViewModel : ObservableObject
                 return rows;
             },
             (query ?? string.Empty).Trim(),
-            IsReadOnly ? Array.Empty<LookupAction>() : CustomerFlows.FormKeys(_s));
+            IsReadOnly ? Array.Empty<LookupAction>() : CustomerFlows.FormKeys(_s, chooseNew: true));
     }
 
     /// <summary>What a customer lookup row shows beneath the name - the masked Tax ID, else a phone.</summary>

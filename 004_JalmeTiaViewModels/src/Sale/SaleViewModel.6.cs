@@ -2,14 +2,12 @@ using System.ComponentModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using JalmeTia.Core;
-using JalmeTia.Core.Docs;
 using JalmeTia.Core.Payments;
 using JalmeTia.Core.Sales;
 using JalmeTia.Core.Security;
 using JalmeTia.Core.Site;
 using JalmeTia.Core.Store;
 using JalmeTia.Core.StoredValue;
-using JalmeTia.Data.Reports;
 using JalmeTia.Devices;
 using JalmeTia.ViewModels.Dialogs;
 using JalmeTia.ViewModels.Feedback;
@@ -101,7 +99,7 @@ private async Task StoreDiscountAsync()
     if (dollars != 0m || prompt.Text.Trim().StartsWith('$'))
     {
         // A bare $ reads as zero dollars: it clears the dollar discount and asks for no PIN.
-        if (dollars == 0m) _invoice.SetStoreDiscountAmount(0m);
+        if (dollars == 0m) _invoice.SetStoreDiscountAmount(0m, null);
         else
         {
             var granted = await _s.Authorization.RequireAsync(Permission.DollarDiscount,
@@ -561,7 +559,7 @@ private async Task LockAsync()
     var window = new LockViewModel(_s.Settings.Store.StoreName, StationLine, lockedBy, sale,
         pin => CheckLockingCashier(lockedBy, pin),
         // the admin PIN opens any lock
-        pin => _s.Pins.CheckAdmin(pin, autoCtrlL: false, "the admin PIN on the lock screen (Ctrl+L), the admin override"),
+        pin => _s.Pins.CheckAdmin(pin, approvesUserChanges: false, "the admin PIN on the lock screen (Ctrl+L), the admin override"),
         // whether an admin's unlock may carry on as that admin: not the locking cashier, not the shared
         // admin, and only with cashier logins on
         (admin, cashier) => admin.Id != cashier.Id && admin.Id != "admin-shared"
@@ -614,7 +612,7 @@ private PinCheck CheckLockingCashier(Operator lockedBy, ReadOnlySpan<char> pin)
     var check = _s.Pins.CheckUser(lockedBy.Id, pin, where);
     // A cashier whose PIN must be reset cannot open their own lock; the message sends them to the
     // admin, and the refusal is logged.
-    if (check.Outcome == PinCheckOutcome.ResetRequired)
+    if (check.Outcome == PinCheckOutcome.NotSet)
     {
         _s.RecordSecurity($"PIN refused at {where}: {WhoText(lockedBy)} can no longer sign in");
         return check with { Message = "That cashier can no longer sign in here. The admin opens the lock (Alt+A)." };

@@ -83,7 +83,7 @@ public sealed partial class SaleViewModel : ObservableObject
             }
             catch (InvalidOperationException e)
             {
-                SetEntryMessage(e.Message, isError: true);
+                SetEntryMessage(e.Message, problem: true);
             }
         }
         // Focus goes back to the dealer field whether the dialog was taken, cancelled or refused.

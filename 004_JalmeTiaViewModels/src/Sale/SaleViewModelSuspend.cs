@@ -127,14 +127,14 @@ public sealed partial class SaleViewModel
                     // "Voided" before "Returned". A sale with none of these gets an empty tag, and
                     // only a non-empty tag sets the flag on the row.
                     string tag = s.IsReturn ? "Return" : s.IsVoid ? "Return of void"
-                        : corrections.Any(c => c.Sale == s.Number) ? "Corrected"
+                        : corrections.Any(c => c.Invoice == s.Number) ? "Corrected"
                         : voided.Contains(s.Number) ? "Voided"
                         : returned.Contains(s.Number) ? "Returned" : "";
                     return new LookupRow(
                         s,
                         $"{s.Number}  {tag}",
                         s.CompletedAt.ToString("dd-MM HH:mm", System.Globalization.CultureInfo.InvariantCulture),
-                        Money.Format(s.Total),
+                        Money.Format(s.Totals.Total),
                         tag.Length > 0,
                         $"{s.Number} {tag} " + string.Join(' ', s.Lines.Select(l => l.Description)));
                 }),
@@ -226,7 +226,7 @@ public sealed partial class SaleViewModel
     {
         // A card held by another conflict reads as zero, with that hold as the reason, before the
         // book is consulted at all.
-        if (_s.HeldByConflict(HoldKind.GiftCard, card.AccountId) is { } heldCard)
+        if (_s.HeldByConflict(HoldKind.StoredValue, card.AccountId) is { } heldCard)
             return new ReloadReading(0m, 0, heldCard);
 
         var balance = _s.StoredValueBook.ReloadReading(card);

@@ -1,15 +1,9 @@
 using JalmeTia.Core;
-using JalmeTia.Core.Accounting;
 using JalmeTia.Core.Diagnostics;
-using JalmeTia.Core.Inventory;
-using JalmeTia.Core.Login;
-using JalmeTia.Core.Money;
 using JalmeTia.Core.Payments;
-using JalmeTia.Core.Shifts;
 
 using JalmeTia.Devices;
 
-using JalmeTia.ViewModels.Login;
 
 namespace JalmeTia.ViewModels.Sale;
 
@@ -49,8 +43,8 @@ public static class TerminalCharge
 
         var machine = await services.Dialogs.ShowAsync(new CardMachineViewModel(
                         amount: amount,
-                        sale: false,
-                        timeNow: () => services.Clock.Now));
+                        refund: false,
+                        now: () => services.Clock.Now));
         // The entry is written for both Enter and Esc, and its flag is the cashier's answer, so a
         // declined machine charge still leaves a record.
         services.Log.Write("Card terminal",
@@ -210,9 +204,9 @@ public static class TerminalCharge
 
         var reported = outcome is PaymentOutcome.Approved approved ? approved.ReportedType : null;
         // A type is only called out when the terminal reported one, the cashier picked one (not
-        // Unset), and the two differ; a decline never carries a reported type, so it never shows
+        // Unknown), and the two differ; a decline never carries a reported type, so it never shows
         // this text.
-        var disagreement = reported is { } said && sent.Type != CardType.Unset && said != sent.Type
+        var disagreement = reported is { } said && sent.Type != CardType.Unknown && said != sent.Type
             ? $" - the terminal says {said.ToString().ToLowerInvariant()}, the cashier said {sent.Type.ToString().ToLowerInvariant()} (booked as the cashier said)"
             : string.Empty;
 

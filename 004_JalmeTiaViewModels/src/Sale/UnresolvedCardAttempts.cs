@@ -176,7 +176,7 @@ public sealed class UnresolvedCardAttempts
             _open.Remove(instead);
         // Attempt is null, so BeforeNewAttemptAsync cannot ask the terminal again and reports it
         // as still unknown. Only the override clears it.
-        _open[key] = new Unresolved(null, taken.Amount, reference) { At = at, Taken = Recovery.Of(taken, CardAttemptOutcome.GoodsReturned) };
+        _open[key] = new Unresolved(null, taken.Amount, reference) { At = at, Taken = Recovery.Of(taken, CardAttemptOutcome.WentThrough) };
         Save();
         return key;
     }
@@ -371,7 +371,7 @@ public sealed class UnresolvedCardAttempts
             {
                 // Already booked on a completed sale: settle it in the log if it is still open there, and drop the entry.
                 if (open.Any(a => a.Id == shared.Id))
-                    Share(services, Settling(services, shared, entry.Back?.How ?? CardAttemptOutcome.GoodsReturned));
+                    Share(services, Settling(services, shared, entry.Back?.How ?? CardAttemptOutcome.WentThrough));
                 Forget(key);
             }
             else if (all.All(a => a.Id != shared.Id))
@@ -392,20 +392,20 @@ public sealed class UnresolvedCardAttempts
             return;
         // With such a conflict open, a missing attempt under this register's number may belong to a second
         // computer set up with the same number: each one is logged, none is taken back in.
-        var heldElsewhere = services.Conflicts is { } desk && desk.Open().Any(c => c.Kind == ConflictKind.PartnerConclusion);
+        var heldElsewhere = services.Conflicts is { } desk && desk.Open().Any(c => c.Kind == ConflictKind.RegisterNumber);
         var surfaced = new List<CardAttempt>();
         foreach (var attempt in mine)
         {
             if (CardAttempts.AlreadyRecorded(attempt, completed))
             {
-                Share(services, Settling(services, attempt, CardAttemptOutcome.GoodsReturned));
+                Share(services, Settling(services, attempt, CardAttemptOutcome.WentThrough));
                 continue; // already booked on a completed sale - nothing is lost
             }
             if (heldElsewhere)
             {
                 services.Log.Write("Card terminal",
                     $"card attempt {attempt.Said} open in the shop's log under this register's number, not taken back in: two computers are let in as this number (Settings > Registers, Alt-C)",
-                    error: false);
+                    succeeded: false);
                 continue;
             }
             // Under the key a given-back attempt would have had; an entry already there is not replaced.
@@ -430,7 +430,7 @@ public sealed class UnresolvedCardAttempts
         foreach (var attempt in surfaced)
             services.Log.Write("Card terminal",
                 $"card attempt {attempt.Said} found open in the shop's log and not kept on this register: taken back in - check the card terminal",
-                error: false);
+                succeeded: false);
     }
 
     /// <summary>
@@ -447,7 +447,7 @@ public sealed class UnresolvedCardAttempts
         catch (Exception error) when (error is not OutOfMemoryException)
         {
             services.Log.Write("Card terminal",
-                $"card attempt {record.Said} {(record.Settled is null ? "with no answer" : "settled")} not written for the other register: {error.Message}", error: false);
+                $"card attempt {record.Said} {(record.Settled is null ? "with no answer" : "settled")} not written for the other register: {error.Message}", succeeded: false);
             return error.Message;
         }
     }
@@ -503,7 +503,7 @@ public sealed class UnresolvedCardAttempts
                 ForVoid = forVoid,
                 TerminalVoid = terminalVoid,
                 Shared = logged,
-                Back = Recovery.Of(back, CardAttemptOutcome.GoodsReturned),
+                Back = Recovery.Of(back, CardAttemptOutcome.WentThrough),
                 NotInLog = true,
             };
             Save();
@@ -546,10 +546,10 @@ public sealed class UnresolvedCardAttempts
         // fails and nothing changes.
         services.Log.Write("Card terminal",
             $"{on}'s unresolved card attempt {open.Said} overridden here by {permission.Operator!.Name}{(permission.AdminPinEntered ? " (admin PIN)" : string.Empty)}: " +
-            $"checked on {on}'s card terminal, it did not go through", error: false);
+            $"checked on {on}'s card terminal, it did not go through", succeeded: false);
         if (Share(services, open with
         {
-            Settled = new CardAttemptSettlement(CardAttemptOutcome.VoidedAfterApproval,
+            Settled = new CardAttemptSettlement(CardAttemptOutcome.Overridden,
                 services.Settings.Station.RegisterNumber,
                 services.Settings.Station.StationName,
                 services.Clock.Now),
@@ -601,7 +601,7 @@ public sealed class UnresolvedCardAttempts
             : string.Empty;
 
         services.Log.Write("Card terminal",
-            $"asked again about {open.Said}: {result.Message}{note}", error: result is PaymentOutcome.Approved);
+            $"asked again about {open.Said}: {result.Message}{note}", succeeded: result is PaymentOutcome.Approved);
 
         switch (result)
         {
@@ -690,10 +690,10 @@ public sealed class UnresolvedCardAttempts
                     "checked on the card terminal, voided there"
                 : $"unresolved card attempt {open.Said} overridden by {permission.Operator!.Name}{(permission.AdminPinEntered ? " (admin PIN)" : string.Empty)}: " +
                     "checked on the card terminal, it did not go through",
-            error: false);
+            succeeded: false);
 
         // Written to the shared log first; the entry is dropped only once that succeeds.
-        return Settle(services, key, CardAttemptOutcome.VoidedAfterApproval) is { } sharedError
+        return Settle(services, key, CardAttemptOutcome.Overridden) is { } sharedError
             ? $"Not written for the other register ({sharedError}) - the attempt is still unresolved here. Try again."
             : null;
     }

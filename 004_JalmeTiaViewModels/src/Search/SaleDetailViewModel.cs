@@ -231,14 +231,14 @@ public sealed partial class SaleDetailViewModel : DialogViewModel
             // An edited reprint is built from the corrected sale and flagged as a reproduction, so
             // the slip carries the EDITED mark and the E on its number.
             var receipt = ReceiptBuilder.Build(edited ? SaleCorrection.AsEdited(Sale, Corrections) : Sale,
-                _s.Settings.Store, _s.ReceiptWidth, isReproduction: edited);
+                _s.Settings.Store, _s.ReceiptWidth, edited: edited);
             var result = await _s.Devices.ReceiptPrinter.PrintAsync(receipt);
             // A failed print is reported rather than thrown, and the message names F7 as the way
             // to try again.
             Message = result.Succeeded
                 ? "Printed the receipt of " + NumberText + " again."
                 : "The receipt did not print: " + result.Message + " F7 tries again.";
-            MessageKind = result.Succeeded ? PaymentMessageKind.Hint : PaymentMessageKind.Problem;
+            MessageKind = result.Succeeded ? PaymentMessageKind.Info : PaymentMessageKind.Problem;
         }
         finally { IsPrinting = false; }
     }

@@ -76,7 +76,7 @@ public static class SaleText
         {
             TenderKind.Check => tender.CheckNumber is { } number ? $"check #{number} {amount}" : $"check {amount}",
             TenderKind.Card => $"{tender.Label} {amount}",
-            TenderKind.GiftCard or TenderKind.NoCardGift => $"{tender.StoredValue?.Label ?? tender.Kind.ToString()} {amount}",
+            TenderKind.GiftCard or TenderKind.StoreCredit => $"{tender.StoredValue?.Label ?? tender.Kind.ToString()} {amount}",
             TenderKind.Layaway => $"layaway payments {amount}", // a payment on a ticket with a hold
             _ => $"cash {amount}",
         };

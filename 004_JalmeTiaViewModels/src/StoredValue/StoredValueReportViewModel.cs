@@ -1,6 +1,7 @@
 namespace JalmeTia.ViewModels.StoredValue;
 
 using System.Linq;
+using CommunityToolkit.Mvvm.Input;
 using JalmeTia.ViewModels.Dialogs;
 using JalmeTia.ViewModels.Infrastructure;
 using JalmeTia.ViewModels.Reports;
@@ -86,9 +87,9 @@ public sealed class StoredValueReportViewModel : PrintedReportViewModel
         var figures = new System.Collections.Generic.List<ReportFigure>
         {
             new("Gift cards outstanding", JalmeTia.Core.Money.Format(
-                JalmeTia.Core.StoredValue.StoredValueLedger.Outstanding(moves, JalmeTia.Core.StoredValue.StoredValueKind.GiftCard)), topLine: true),
+                JalmeTia.Core.StoredValue.StoredValueLedger.Outstanding(moves, JalmeTia.Core.StoredValue.StoredValueKind.GiftCard)), Emphasis: true),
             new("Store credit outstanding", JalmeTia.Core.Money.Format(
-                JalmeTia.Core.StoredValue.StoredValueLedger.Outstanding(moves, JalmeTia.Core.StoredValue.StoredValueKind.StoreCredit)), topLine: false),
+                JalmeTia.Core.StoredValue.StoredValueLedger.Outstanding(moves, JalmeTia.Core.StoredValue.StoredValueKind.StoreCredit)), Emphasis: false),
             new("Spent below zero (look into it)", overdrawn.Count.ToString(System.Globalization.CultureInfo.InvariantCulture)),
             new("Activated more than once (look into it)",
                 JalmeTia.Core.StoredValue.StoredValueLedger.ActivatedAgain(moves).Count.ToString(
@@ -195,7 +196,7 @@ public sealed class StoredValueReportViewModel : PrintedReportViewModel
         // Another register may hold this account; do not post a new credit
         // move while it does.
         var balanceHeld = Services.HeldByConflict(
-            JalmeTia.Core.Sync.HoldKind.BalanceSummary,
+            JalmeTia.Core.Sync.HoldKind.StoredValue,
             JalmeTia.Core.StoredValue.StoredValueRef.ForCustomer(customer).AccountId);
         // The conflict is checked before the amount and the PIN are asked for, so no manager
         // approves a move that could not be posted.
@@ -251,7 +252,7 @@ public sealed class StoredValueReportViewModel : PrintedReportViewModel
         }
         // Another register may hold this card; do not post a change while it does.
         var balanceHeld = Services.HeldByConflict(
-            JalmeTia.Core.Sync.HoldKind.BalanceSummary, card.AccountId);
+            JalmeTia.Core.Sync.HoldKind.StoredValue, card.AccountId);
         if (balanceHeld is not null)
         {
             Say(balanceHeld);

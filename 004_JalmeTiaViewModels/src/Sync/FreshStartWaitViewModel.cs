@@ -177,7 +177,7 @@ public sealed partial class FreshStartWaitViewModel : DialogViewModel
 
         switch (state.Standing)
         {
-            case FreshStartStanding.Pending:
+            case FreshStartStanding.Waiting:
                 Status = "Waiting for the owner to follow the link.";
                 break;
 
@@ -208,7 +208,7 @@ public sealed partial class FreshStartWaitViewModel : DialogViewModel
         if (Done is { } done)
         {
             // Rebuilt from Done, since only the retired part of the site's answer was kept.
-            return new FreshStartState(FreshStartStatus.Confirmed, null, done);
+            return new FreshStartState(FreshStartStatus.Done, null, done);
         }
 
         // Already settled the other way.

@@ -806,7 +806,7 @@ public sealed partial class RestoreHoldViewModel : ObservableObject
             IRegisterRestore? restore = _s.Restore;
             RegisterList list = _s.Registers.Current();
             // Taken out of use on GALBERIX's site, as this register or the restore heard it.
-            HashSet<int> gone = _s.GoneOnSite().Union(restore?.GoneOnSite ?? []).ToHashSet();
+            HashSet<int> gone = _s.GoneOnSite().Union(restore?.GoneOnSite ?? new HashSet<int>()).ToHashSet();
             var others = (restore?.OtherRegisters ?? [])
                 .Union(_s.Coverage().Others.Select(o => o.Register))
                 .Union(list.InUse.Select(r => r.Station))
@@ -918,7 +918,7 @@ public sealed partial class RestoreHoldViewModel : ObservableObject
                     // Give returns null for a taken PIN and the refusal text otherwise; the dialog
                     // shows the text and asks again.
                     string? refused = seam.Give(pin);
-                    return refused is null ? new PinCheck(PinCheckOutcome.Match) : new PinCheck(PinCheckOutcome.Wrong, refused);
+                    return refused is null ? new PinCheck(PinCheckOutcome.Correct, string.Empty) : new PinCheck(PinCheckOutcome.Wrong, refused);
                 });
             bool typed = await _s.Dialogs.ShowAsync(entry);
             // A join that needs the PIN stops when the dialog was cancelled or no PIN was taken; a
@@ -1144,23 +1144,23 @@ public sealed partial class RestoreHoldViewModel : ObservableObject
     /// <summary>What a fresh start that did not happen says, from GALBERIX's site's answer.</summary>
     public static string NotStartedWords(FreshStartState? outcome, DateTimeOffset expiresAt) => outcome?.Status switch
     {
-        null or FreshStartStatus.Waiting =>
+        null or FreshStartStatus.Pending =>
             "Stopped waiting, but GALBERIX's site could not be told: the link in the owner's email still works until " + Clock(expiresAt)
             + ". This computer keeps the request and keeps trying to cancel it. If the owner follows the link first, the other registers are taken out of use, and Alt-N then finishes starting the shop here - it does not ask for the owner's code again.",
-        FreshStartStatus.Unknown =>
+        FreshStartStatus.Gone =>
             "GALBERIX's site no longer holds that request (it keeps one about a week), and lists no other register of the company: it is not known whether the owner followed the link. If the owner did, every other register is out of use already. Alt-N asks GALBERIX's site again and goes on from what it says.",
-        FreshStartStatus.Unrecognized =>
+        FreshStartStatus.Unknown =>
             "GALBERIX's site answered in words this version of the program does not know (\"" + outcome!.Reason
             + "\"), so this computer cannot tell whether the shop was started fresh. Nothing was changed here, and the request is kept: update the program (Alt-U), then Alt-N looks again.",
         FreshStartStatus.Refused =>
             "Nothing was changed. " + (outcome!.Reason ?? "GALBERIX's site would not start the shop fresh."),
         FreshStartStatus.Expired =>
             "The link in the owner's email ran out before it was followed, so nothing was changed. Alt-N asks again.",
-        FreshStartStatus.Replaced =>
+        FreshStartStatus.Superseded =>
             "A newer request to start this shop fresh replaced this one (one waits at a time), so nothing was changed here.",
         FreshStartStatus.Cancelled =>
             "Cancelled: nothing was changed, and the link in the owner's email no longer works.",
-        FreshStartStatus.EmailFailed =>
+        FreshStartStatus.Failed =>
             "GALBERIX's site could not email the owner, so nothing was changed. Try again later.",
         _ => "Nothing was changed.",
     };
@@ -1204,7 +1204,7 @@ public sealed partial class RestoreHoldViewModel : ObservableObject
         DatabaseRestore restore, IShopSite site, FreshStartKept kept, bool cancel)
     {
         // A request with a lost answer has no id the site could answer for: only after its link
-        // could no longer be followed, and only if the site's list shows a manager register still
+        // could no longer be followed, and only if the site's list shows a numbered register still
         // in use, is it treated as expired.
         if (kept.AnswerLost)
             return kept.PastFollowing(_s.Clock.Now) && (await NotFollowedByTheFactsAsync(restore, site, kept)).Decided is true
@@ -1216,13 +1216,13 @@ public sealed partial class RestoreHoldViewModel : ObservableObject
                 ? await site.CancelFreshStartAsync(kept.Asked.RequestId)
                 : await site.FreshStartStateAsync(kept.Asked.RequestId);
             // A superseded request is forgotten here, so it is not asked about again.
-            if (state.Standing == FreshStartStanding.Superseded)
+            if (state.Status == FreshStartStatus.Superseded)
                 restore.ForgetFreshStart(kept.Asked.RequestId);
-            else if (state.Status is FreshStartStatus.Unknown)
+            else if (state.Status is FreshStartStatus.Gone)
             {
                 // GALBERIX's site no longer holds the request: its list of registers decides.
                 (bool? decided, string? said) = await NotFollowedByTheFactsAsync(restore, site, kept);
-                // false means the list shows no manager register, so the outcome is still open and
+                // false means the list shows no numbered register, so the outcome is still open and
                 // the site's Unknown answer is returned as it is; true counts as expired, null
                 // means the list could not be read.
                 if (decided is not false)
@@ -1245,9 +1245,9 @@ public sealed partial class RestoreHoldViewModel : ObservableObject
             ShopFacts facts = await site.ShopFactsAsync();
             Facts = facts;
             FactsLines = facts.Lines(_s.Clock.Now);
-            // With a manager register still listed, the owner cannot have followed the link, since
+            // With a numbered register still listed, the owner cannot have followed the link, since
             // following it takes every other register out of use; without one, nothing is decided.
-            if (!facts.Registers.Any(r => r.IsManager))
+            if (!facts.Registers.Any(r => r.Number is not null))
                 return (false, null);
             restore.ForgetFreshStart(kept.Asked.RequestId);
             return (true, null);
@@ -1314,15 +1314,15 @@ public sealed partial class RestoreHoldViewModel : ObservableObject
 
         return state?.Standing switch
         {
-            FreshStartStanding.Taken =>
+            FreshStartStanding.Confirmed =>
                 "The owner followed the link in the email: GALBERIX's site took every other register of the company out of use. "
                 + "Alt-N finishes starting the shop on this computer - it does not ask for the owner's code again.",
             FreshStartStanding.Waiting =>
                 $"A fresh start asked for at {Dated(kept.AskedAt)} is still waiting for the owner to follow the emailed link, which "
                 + $"works until {Dated(kept.Asked.ExpiresAt)}. Alt-N goes on waiting for it; Esc there cancels it.",
-            FreshStartStanding.Superseded =>
+            FreshStartStanding.OverUnchanged when state!.Status is FreshStartStatus.Superseded =>
                 "The fresh start asked for earlier is over. " + NotStartedWords(state!, kept.Asked.ExpiresAt),
-            FreshStartStanding.NotStarted =>
+            FreshStartStanding.OverUnchanged or FreshStartStanding.NotKnown =>
                 NotStartedWords(state!, kept.Asked.ExpiresAt),
             _ => kept.Stopped
                 ? $"The fresh start stopped earlier could not be cancelled on GALBERIX's site yet ({notAsked}): the link in the owner's email works until {Dated(kept.Asked.ExpiresAt)}. This computer keeps trying. If the owner follows it first, Alt-N finishes starting the shop here."
@@ -1346,7 +1346,7 @@ public sealed partial class RestoreHoldViewModel : ObservableObject
         (FreshStartState? state, string? notAsked) = await AskKeptAsync(restore, site, kept, cancel: true);
         // A superseded request needs nothing settled: the newer request is what counts, so the
         // caller goes on.
-        if (state?.Standing == FreshStartStanding.Superseded)
+        if (state?.Status == FreshStartStatus.Superseded)
             return (true, null);
 
         string askedAt = Dated(kept.AskedAt);
@@ -1355,19 +1355,19 @@ public sealed partial class RestoreHoldViewModel : ObservableObject
         string why;
         switch (state?.Standing)
         {
-            case FreshStartStanding.Taken:
+            case FreshStartStanding.Confirmed:
                 why = "The owner has followed the link to start this shop fresh: GALBERIX's site took every other register of the company out of use. "
                     + "Alt-N finishes starting the shop on this computer, and is the way on.";
                 ask = why + " Only if Alt-N cannot finish it (it says why): " + doing
                     + " leaves the company with no register in use until one is set up again. Go on without finishing the fresh start?";
                 break;
-            case FreshStartStanding.NotStarted when state!.Status is FreshStartStatus.Unknown:
+            case FreshStartStanding.NotKnown when state!.Status is FreshStartStatus.Gone:
                 why = "GALBERIX's site no longer holds the fresh start asked for at " + askedAt
                     + " (it keeps one about a week), and lists no other register of the company: it is not known whether the owner followed the link. If the owner did, every other register is out of use already.";
                 ask = why + " Ask the owner. " + Capital(doing)
                     + " leaves nothing on this computer that knows of that fresh start. Go on only if the owner did not follow the link. Go on?";
                 break;
-            case FreshStartStanding.NotStarted:
+            case FreshStartStanding.OverUnchanged or FreshStartStanding.NotKnown:
                 why = NotStartedWords(state, kept.Asked.ExpiresAt);
                 break;
             default:
@@ -1425,12 +1425,12 @@ public sealed partial class RestoreHoldViewModel : ObservableObject
             (stands, string? notAsked) = await AskKeptAsync(restore, site, kept, cancel: false);
             // Unknown means the site no longer holds the request and its list did not settle it,
             // so this run starts over as a new request.
-            if (stands is { Status: FreshStartStatus.Unknown })
+            if (stands is { Status: FreshStartStatus.Gone })
             {
                 kept = null;
                 stands = null;
             }
-            else if (stands is null || stands.Standing == FreshStartStanding.NotStarted)
+            else if (stands is null || stands.Status is not (FreshStartStatus.Pending or FreshStartStatus.Done or FreshStartStatus.Superseded))
             {
                 Status = stands is null
                     ? $"GALBERIX's site could not be asked how the fresh start asked for at {Dated(kept.AskedAt)} stands ({notAsked}). Nothing was changed. Alt-N tries again."
@@ -1438,7 +1438,7 @@ public sealed partial class RestoreHoldViewModel : ObservableObject
                 await _s.Dialogs.ShowAsync(new MessageViewModel(StartFreshTitle, Status));
                 return;
             }
-            else if (stands.Standing == FreshStartStanding.Superseded)
+            else if (stands.Status == FreshStartStatus.Superseded)
             {
                 kept = null;
                 stands = null;
@@ -1502,7 +1502,7 @@ public sealed partial class RestoreHoldViewModel : ObservableObject
                 $"A fresh start asked for at {askedAt} is still waiting for the owner to follow the link GALBERIX's site emailed them (it works "
                 + $"until {ends}). This goes on with it: the shop starts again on this computer, empty, under the same company on GALBERIX's site. {others} "
                 + "You set up the store and its first admin next, then this computer waits for the owner; the code is not asked for again. Go on?",
-            FreshStartStanding.Taken =>
+            FreshStartStanding.Confirmed =>
                 "The owner has already followed the link for the fresh start asked for at " + askedAt
                 + ": GALBERIX's site took every other register of the company out of use. This finishes it: the shop starts again on this computer, empty - no vendors, no sales, no settings - under the same company on GALBERIX's site. "
                 + "You set up the store and its first admin next; the owner's code and email are not asked for again. Go on?",
@@ -1615,7 +1615,7 @@ public sealed partial class RestoreHoldViewModel : ObservableObject
 
         // An earlier Taken answer means the other registers are already out of use, so there is no
         // waiting for the owner again.
-        FreshStartState? outcome = stands is { Standing: FreshStartStanding.Taken } ? stands : null;
+        FreshStartState? outcome = stands is { Standing: FreshStartStanding.Confirmed } ? stands : null;
         if (outcome is null)
         {
             var wait = new FreshStartWaitViewModel(site, asked, FreshStartDelay);
@@ -1625,7 +1625,7 @@ public sealed partial class RestoreHoldViewModel : ObservableObject
         }
 
         string? gone = null;
-        if (outcome is { Status: FreshStartStatus.Unknown } && restore.FreshStartKept is { } keptNow)
+        if (outcome is { Status: FreshStartStatus.Gone } && restore.FreshStartKept is { } keptNow)
         {
             (bool? decided, string? notAsked) = await NotFollowedByTheFactsAsync(restore, site, keptNow);
             if (decided is true)
@@ -1644,7 +1644,7 @@ public sealed partial class RestoreHoldViewModel : ObservableObject
                 case null or FreshStartStanding.Waiting:
                     restore.StopFreshStart();
                     break;
-                case FreshStartStanding.Superseded:
+                case FreshStartStanding.OverUnchanged when outcome!.Status is FreshStartStatus.Superseded:
                     restore.ForgetFreshStart(null);
                     break;
             }

@@ -120,7 +120,7 @@ public sealed partial class SyncConflictsViewModel : DialogViewModel
         {
             admin = await services.Authorization.RequireAsync(Permission.SyncConflicts,
                 $"{Things(open.Count)} crossed between the registers - apart, or at the same moment - and " +
-                $"{(open.Count == 1 ? "needs" : "need")} deciding", onShow: close => closePrompt = close);
+                $"{(open.Count == 1 ? "needs" : "need")} deciding", whilePrompting: close => closePrompt = close);
         }
         finally
         {
@@ -262,73 +262,39 @@ public sealed partial class SyncConflictsViewModel : DialogViewModel
             return;
         }
 
-        // Seeing the admin list, and making a user inactive: approvable by that user's own authorised
-        // member (`IsAdmin`, `MayTakeSale`), by the admin PIN (`AdminCanTakeSale`), or by any member
-        // of Administrators (`AdminGrantsAccess` - and the admin evicts what the admin can't be
-        // evicted by any other means, so that list has to be able to hold them a moment longer). The
-        // same bar as editing such a user (`SecuritySectionViewModel`) and as signing out on site
-        // (`SaleViewModel.SignOutDialogsAsync`): seeing the admin list, and taking another operator's
-        // registration out of use, are the same Administrators member's call there as anywhere.
-        if (choice.Kind is ConflictAction.SaveAdminList
-            && !(_admin.MayTakeSale || _s.Pins.AdminCanTakeSale || _s.Pins.AdminGrantsAccess))
-        {
-            Message = $"Not saved: {_admin.Operator.Name} can't see the admin list.";
-            return;
-        }
-        if (choice.Kind is ConflictAction.SaveAdminList && !await UserChangeApprovedAsync(UserChanges.AdminList))
-        {
-            return;
-        }
-        // Only the first operator other than the acting admin who would be made inactive is
-        // checked. If that operator was created by a transfer, the whole choice waits.
-        if (choice.Kind is ConflictAction.SaveAdminList or ConflictAction.KeepAdminList
-            && choice.WillDeactivate.FirstOrDefault(v => v != _admin.Operator.Id) is long held
-            && _s.People.CreatedByTransferAt(held) is { } given)
-        {
-            Message = $"Not done: " +
-                $"{RosterSectionViewModel.Named(held, _s.People.Operators().FirstOrDefault(o => o.Id == held))?.Name ?? "That user"} " +
-                $"was created {OperatorsViewModel.MomentKept(given.CreatedAt, false)} on " +
-                $"{given.CreatedAtRegister?.ToString(CultureInfo.InvariantCulture) ?? "another register"}; a " +
-                "change they make locally replaces that record when the register work goes out, so the admin list " +
-                "touching them - taking them as their manager, or taking their registration out of use - waits until " +
-                "it has been agreed.";
-            return;
-        }
-
-        if (choice.Kind is ConflictAction.KeepPrice && !await UserChangeApprovedAsync(UserChanges.Price))
+        // An answer that changes a user is itself a change to a user, so it needs the admin PIN
+        // that every change to a user needs.
+        if (choice.Effect.ChangesUser && !await UserChangeApprovedAsync(row.Title + ": " + choice.Label))
         {
             return;
         }
 
-        if (choice.Kind is ConflictAction.TakePrice
-            && choice.Item is { EffectivePrice: { } price, ItemId: { } item }
-            && !await UserChangeApprovedAsync($"{_s.Catalog.Name(item)} this time at {price.ToAmountString()}"))
+        // The desk applies its own word: this screen owns no store, so what an answer changes is
+        // changed wherever the desk was built.
+        ConflictDecision decided;
+        try
         {
-            return;
+            decided = _desk.Decide(row.Conflict, choice, null, _s.PostedBy(_admin), _approval);
         }
-
-        // The desk applies its own word: this screen owns no store, so the admin list, the prices
-        // and the items happen wherever the desk was built.
-        IReadOnlyList<ConflictDecision>? decided = _desk.Decide(_admin.Operator, [row.Conflict], choice, _approval);
-        // When the desk decides nothing, the list is reloaded around the same conflict, so the
-        // admin sees its current state and can try again.
-        if (decided is not { Count: > 0 })
+        catch (Exception refused) when (refused is InvalidOperationException or ArgumentException)
         {
-            Message = _desk.Flag ?? "Nothing could be decided; try again.";
+            // When the desk decides nothing, the list is reloaded around the same conflict, so the
+            // admin sees its current state and can try again.
+            Message = refused.Message;
             Load(row.Conflict.Key);
             return;
         }
 
         // Decided builds up across the whole screen and is what AskAsync returns, so each call
         // only adds to it.
-        Decided.AddRange(decided);
+        Decided.Add(decided);
 
         // Rows still holds the list from before this decision, so this test is true only if the
         // list was already empty. Load below refreshes Rows.
         if (Rows.Count == 0)
         {
             Message = "Decided: everything is decided.";
-            Close();
+            Close(true);
             return;
         }
 

@@ -8,8 +8,8 @@ using JalmeTia.Core.Site;
 using JalmeTia.ViewModels.Sale;
 
 /// <summary>Keeps the register's network link to the other registers on exactly when the register
-/// sells - or is a viewer only because its site is gone - and off otherwise; a register taken out
-/// of use keeps it off for good.</summary>
+/// sells - or is a viewer only because another register runs a newer version, which the link tells
+/// it and lifts - and off otherwise; a register taken out of use keeps it off for good.</summary>
 public sealed class ViewerLink
 {
     private readonly SaleViewModel _sale;
@@ -69,8 +69,8 @@ public sealed class ViewerLink
         await _one.WaitAsync().ConfigureAwait(false);
         try
         {
-            // A register that is a viewer only because its site is gone keeps the link.
-            bool viewing = _wanted && (!_sale.IsViewer || _sale.Services.Standing.Current?.Reason == ViewerReason.Gone)
+            // A register that is a viewer only because another register runs a newer version keeps the link.
+            bool viewing = _wanted && (!_sale.IsViewer || _sale.Services.Standing.Current?.Reason == ViewerReason.VersionBehind)
                 && !_removed;
             if (viewing && !Running)
             {

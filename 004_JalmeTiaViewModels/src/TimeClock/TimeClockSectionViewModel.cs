@@ -51,8 +51,8 @@ public sealed partial class TimeClockSectionViewModel : SettingsSectionViewModel
 
     public IReadOnlyList<Choice<PayPeriodLength>> Lengths { get; } =
     [
-        new(PayPeriodLength.Week, "Every week"),
-        new(PayPeriodLength.TwoWeeks, "Every two weeks"),
+        new(PayPeriodLength.Weekly, "Every week"),
+        new(PayPeriodLength.EveryTwoWeeks, "Every two weeks"),
     ];
 
     public IReadOnlyList<Choice<DayOfWeek>> WeekStarts { get; } =
@@ -60,7 +60,7 @@ public sealed partial class TimeClockSectionViewModel : SettingsSectionViewModel
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsWeekly), nameof(IsTwoWeeks), nameof(PeriodText))]
-    private Choice<PayPeriodLength> selectedLength = new(PayPeriodLength.TwoWeeks, "Every two weeks");
+    private Choice<PayPeriodLength> selectedLength = new(PayPeriodLength.EveryTwoWeeks, "Every two weeks");
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(PeriodText))]
@@ -70,8 +70,8 @@ public sealed partial class TimeClockSectionViewModel : SettingsSectionViewModel
     [NotifyPropertyChangedFor(nameof(PeriodText))]
     private string firstDayText = "";
 
-    public bool IsWeekly => SelectedLength.Value == PayPeriodLength.Week;
-    public bool IsTwoWeeks => SelectedLength.Value == PayPeriodLength.TwoWeeks;
+    public bool IsWeekly => SelectedLength.Value == PayPeriodLength.Weekly;
+    public bool IsTwoWeeks => SelectedLength.Value == PayPeriodLength.EveryTwoWeeks;
 
     /// <summary>The rule as the owner would say it: for a weekly period this
     /// week's bounds, for a two-week period the current one. A hint while the
@@ -155,10 +155,9 @@ public sealed partial class TimeClockSectionViewModel : SettingsSectionViewModel
                 new("F8", "Punches", PunchesCommand), new("F5", "Show codes", ShowCodesCommand)];
 
         Refresh();
-        // The start values come from the settings that apply to this register and the current
-        // shift's register. Lengths.First and WeekStarts.First throw if the stored value is not in
-        // these lists.
-        var settings = s.Settings.Store.Evaluate(StoreSetting.TimeClock, s.Registers.This(), s.Shifts.CurrentOrNull()?.Shift.RegisterNumber);
+        // The start values come from the shop's time clock settings as loaded. Lengths.First and
+        // WeekStarts.First throw if the stored value is not in these lists.
+        var settings = loaded.TimeClock;
         SelectedLength = Lengths.First(l => l.Value == settings.Length);
         SelectedWeekStart = WeekStarts.First(d => d.Value == settings.WeekStarts);
         // The invariant short date matches the example format in the hint.
@@ -180,7 +179,7 @@ public sealed partial class TimeClockSectionViewModel : SettingsSectionViewModel
     /// Only time-clock-only employees can be renamed here. Users and vendors take their names from
     /// elsewhere.
     /// </summary>
-    private bool CanRename() => CanEdit && SelectedPerson?.Person.Kind == ClockPersonKind.EmployeeOnly;
+    private bool CanRename() => CanEdit && SelectedPerson?.Person.Kind == ClockPersonKind.Employee;
     private bool CanShowPunches() => CanEdit && SelectedPerson is not null;
     private bool CanShowCodes() => CanEdit;
 
@@ -201,9 +200,9 @@ public sealed partial class TimeClockSectionViewModel : SettingsSectionViewModel
     {
         return SelectedLength.Value switch
         {
-            PayPeriodLength.Week => new TimeClockSettings(PayPeriodLength.Week, SelectedWeekStart.Value, _loaded.TimeClock.FirstDay),
-            PayPeriodLength.TwoWeeks => DailyCloseViewModel.ParseDay(FirstDayText, BusinessDate.Today(_s.Clock)) is { } day
-                ? new TimeClockSettings(PayPeriodLength.TwoWeeks, _loaded.TimeClock.WeekStarts, day)
+            PayPeriodLength.Weekly => new TimeClockSettings(PayPeriodLength.Weekly, SelectedWeekStart.Value, _loaded.TimeClock.FirstDay),
+            PayPeriodLength.EveryTwoWeeks => DailyCloseViewModel.ParseDay(FirstDayText, BusinessDate.Today(_s.Clock)) is { } day
+                ? new TimeClockSettings(PayPeriodLength.EveryTwoWeeks, _loaded.TimeClock.WeekStarts, day)
                 : null,
             var other => new TimeClockSettings(other, _loaded.TimeClock.WeekStarts, _loaded.TimeClock.FirstDay),
         };
@@ -324,7 +323,7 @@ public sealed partial class TimeClockSectionViewModel : SettingsSectionViewModel
 
     private async Task RenameAsync()
     {
-        if (SelectedPerson is not { Person: { Kind: ClockPersonKind.EmployeeOnly } person } row)
+        if (SelectedPerson is not { Person: { Kind: ClockPersonKind.Employee } person } row)
             return;
         // The version is captured before the prompt opens; a rename that races another seat's
         // change is refused rather than applied over it.
@@ -383,7 +382,7 @@ public sealed partial class TimeClockSectionViewModel : SettingsSectionViewModel
             var today = BusinessDate.Today(_s.Clock);
             // The pay period is read from the stored settings, not from the unsaved choices on
             // this screen.
-            var seam = _s.Settings.Store.TimeClock.PeriodBefore(today).Start;
+            var seam = _s.Settings.Store.TimeClock.PeriodBefore(today).First;
             // The earlier of the two dates wins. If today is 3/20 and the previous period began
             // 2/24, the list starts 2/24, which is more than 31 days back.
             return seam < today.AddDays(-31) ? seam : today.AddDays(-31);
@@ -460,8 +459,8 @@ public sealed partial class TimeClockSectionViewModel : SettingsSectionViewModel
         var what = new LookupViewModel($"{person.Name}: {punch.Describe()} on {ClockMinutes.Day(punch.At)}",
             ("", "What to do", ""),
             _ => new LookupRow[] {
-                new("change", "1", "Correct it - its time, or in for out"),
-                new("strike", "2", "Strike it - typed by mistake; it no longer counts") });
+                new("change", "1", "Correct it - its time, or in for out", ""),
+                new("strike", "2", "Strike it - typed by mistake; it no longer counts", "") });
         if (!await _s.Dialogs.ShowAsync(what))
             return;
         // Anything other than strike means change. The change path asks direction, time and reason
@@ -486,8 +485,8 @@ public sealed partial class TimeClockSectionViewModel : SettingsSectionViewModel
     {
         var pick = new LookupViewModel(title, ("", "In or out", ""),
             _ => now == PunchDirection.Out
-                ? new LookupRow[] { new(PunchDirection.Out, "O", "Clock out"), new(PunchDirection.In, "I", "Clock in") }
-                : new LookupRow[] { new(PunchDirection.In, "I", "Clock in"), new(PunchDirection.Out, "O", "Clock out") });
+                ? new LookupRow[] { new(PunchDirection.Out, "O", "Clock out", ""), new(PunchDirection.In, "I", "Clock in", "") }
+                : new LookupRow[] { new(PunchDirection.In, "I", "Clock in", ""), new(PunchDirection.Out, "O", "Clock out", "") });
         return await _s.Dialogs.ShowAsync(pick) && pick.SelectedValue is PunchDirection d ? d : null;
     }
 

@@ -83,7 +83,7 @@ public sealed partial class ViewerViewModel : ObservableObject
     /// this register.
     /// </summary>
     public bool OffersSetAside =>
-        Cause is { Reason: ViewerReason.NeverSold } cause && cause.Lapse is { } lapse
+        Cause is { Reason: ViewerReason.NoLicence } cause && cause.Lapse is { } lapse
         && !lapse.Activated && _s.Restore is not null;
 
     /// <summary>F5: check in now (only where a check-in can fix it).</summary>
@@ -95,7 +95,7 @@ public sealed partial class ViewerViewModel : ObservableObject
     /// keeps it from selling.
     /// </summary>
     public bool OffersActivation =>
-        Cause is { Reason: ViewerReason.NeverSold } cause && cause.Lapse is { Activated: true, CheckInMayFix: false }
+        Cause is { Reason: ViewerReason.NoLicence } cause && cause.Lapse is { Activated: true, CheckInMayFix: false }
         && _s.SiteActivation is not null;
 
     /// <summary>Where this register was removed from the shop: the keys to join again or start over.</summary>
@@ -252,8 +252,8 @@ public sealed partial class ViewerViewModel : ObservableObject
 
     private string WayBack(ViewerCause cause) => cause.Reason switch
     {
-        ViewerReason.UnpaidUse => _sale.WayBackText,
-        ViewerReason.NeedsUpdate => UpdateWay(cause.Behind!),
+        ViewerReason.Removed => _sale.WayBackText,
+        ViewerReason.VersionBehind => UpdateWay(cause.Behind!),
         _ when OffersCheckIn => "F5 checks in now.",
         _ when OffersActivation => "Alt-A starts that here.",
         _ when OffersSetAside =>
