@@ -83,7 +83,7 @@ internal static class FirstRunSetup
                 };
                 // A start-over that joins the shop again opens setup directly on Join. Any other
                 // state lets the flow pick its own starting point.
-                context.StartWith = ShopSetup.StartOverWayOf(databasePath) == StartOverWay.Join ? SetupChoice.Join : null;
+                context = context with { StartWith = ShopSetup.StartOverWayOf(databasePath) == StartOverWay.Join ? SetupChoice.Join : null };
                 return await SetupFlow.RunAsync(context);
             }
             finally

@@ -1,3 +1,4 @@
+using System.Globalization;
 using JalmeTia.Core;
 using JalmeTia.Core.Reporting;
 using JalmeTia.Core.Security;
@@ -42,11 +43,10 @@ public static class OpeningFloat
         if (already is not null || day < today)
         {
             AuthorizationResult sign = await services.Authorization.RequireAsync(Permission.OpeningFloat, already is null
-                ? $"Type the opening float for {day:ddd d MMM}"
+                ? "Type the opening float for " + day.ToString("ddd d MMM", CultureInfo.InvariantCulture)
                 : $"Change the opening float of {Money.Format(already.Amount)}, {already.Describe()}");
             if (!sign.Granted)
             {
-                await services.Dialogs.ShowAsync(new MessageViewModel(Title, sign.Refusal ?? "Not allowed."));
                 return null;
             }
         }
@@ -77,9 +77,9 @@ public static class OpeningFloat
         var count = new DrawerCount(Guid.CreateVersion7(), station.RegisterNumber, station.StationName, day,
             DrawerCountKind.OpeningFloat, DrawerCount.ParseAmount(amount.Text)!.Value, person?.Id, name, services.Clock.Now);
         services.DrawerCounts.Record(count);
-        services.Log.Write("Sale", already is null
-            ? $"opening float for {day:d MMM} {Money.Format(count.Amount)}, {count.Describe()}"
-            : $"opening float for {day:d MMM} changed from {Money.Format(already.Amount)} to {Money.Format(count.Amount)}, {count.Describe()}");
+        services.Log.Write("Sale", "opening float for " + day.ToString("d MMM", CultureInfo.InvariantCulture) + (already is null
+            ? $" {Money.Format(count.Amount)}, {count.Describe()}"
+            : $" changed from {Money.Format(already.Amount)} to {Money.Format(count.Amount)}, {count.Describe()}"));
         return count;
     }
 

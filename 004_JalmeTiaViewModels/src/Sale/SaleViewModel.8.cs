@@ -1,6 +1,7 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using JalmeTia.Core.Sync;
+using JalmeTia.Data.Update;
 using JalmeTia.ViewModels.Dialogs;
 using JalmeTia.ViewModels.Settings;
 using JalmeTia.ViewModels.Updates;
@@ -130,7 +131,7 @@ public sealed partial class SaleViewModel
 
     /// <summary>The register's own screen is up - the sale, payment or the viewer - with nothing
     /// standing over it.</summary>
-    private bool EntryOpen => Unlocked && Mode is not (RegisterMode.Locked or RegisterMode.Paused or RegisterMode.SignIn);
+    private bool EntryOpen => Unlocked && Uncovered;
 
     private bool CanSignIn() => Unlocked && Payment is null && !IsPaused && SignIn is { CashierLogins: true };
 
@@ -180,7 +181,7 @@ public sealed partial class SaleViewModel
     /// once when the counter is clear, after this sale otherwise; the bar says what is ready.</summary>
     private void OfferToClose()
     {
-        if (Update.HandedOver || _s.Updates?.Step == JalmeTia.Data.Update.UpdateDeskStep.HandedOver) RestartForUpdate();
+        if (Update.HandedOver || _s.Updates?.Step == UpdateDeskStep.HandedOver) RestartForUpdate();
         OnPropertyChanged(nameof(UpdateNeededText));
         OnPropertyChanged(nameof(ActiveShortcuts));
     }

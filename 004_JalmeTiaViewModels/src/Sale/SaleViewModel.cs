@@ -273,10 +273,10 @@ public sealed partial class SaleViewModel : ObservableObject
         _ => CounterStage.Paying
     };
 
-    /// <summary>The surfaces that wait in their own place instead of the sale: locked, paused
-    /// and the sign-in landing.</summary>
+    /// <summary>None of the surfaces that wait in their own place instead of the sale - locked,
+    /// paused, the sign-in landing - covers it.</summary>
     private bool Uncovered =>
-        Mode is RegisterMode.Locked or RegisterMode.Paused or RegisterMode.SignIn;
+        Mode is not (RegisterMode.Locked or RegisterMode.Paused or RegisterMode.SignIn);
 
     /// <summary>Quitting is refused while the lock waits for the terminal, or while cards are
     /// taken or a payment is not yet recorded.</summary>

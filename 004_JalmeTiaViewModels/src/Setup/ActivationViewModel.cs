@@ -224,7 +224,7 @@ public sealed partial class ActivationViewModel : DialogViewModel
     /// <summary>Starts asking the site, when the dialog is at a stage that can start over.</summary>
     public void Begin()
     {
-        if (IsSite && Stage is ActivationStage.Asking or ActivationStage.Stopped
+        if (IsSite && Stage is ActivationStage.Ready or ActivationStage.Stopped
                            or ActivationStage.NoSeat or ActivationStage.EmailUnconfirmed)
             Running = RunAsync();
     }
