@@ -37,7 +37,7 @@ public sealed record ShopCardFees(
     /// </summary>
     public bool On => CreditPercent > 0 || DebitPercent > 0;
 
-    /// <summary>Whether the shop keeps its fee on a card refund.</summary>
+    /// <summary>Whether a card refund gives the shop's fee back too.</summary>
     public bool RefundFee { get; init; }
 
     /// <summary>
