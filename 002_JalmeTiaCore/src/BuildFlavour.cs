@@ -4,12 +4,8 @@ namespace JalmeTia.Core;
 public static class BuildFlavour
 {
     /// <summary>
-    /// True in a Debug build, whose developer switches and settings are honoured; false in a
-    /// release build, which refuses them.
+    /// Whether this build honours the developer switches and settings. A build made from this tree
+    /// is a release build: it refuses them, and its licence check is the one it ships with.
     /// </summary>
-#if DEBUG
-    public static bool DeveloperSwitches => true;
-#else
     public static bool DeveloperSwitches => false;
-#endif
 }

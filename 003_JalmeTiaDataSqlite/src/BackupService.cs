@@ -9,8 +9,8 @@ using JalmeTia.Data.Backup;
 namespace JalmeTia.Data.Sqlite;
 
 /// <summary>
-/// Backs this register's file up: a plain copy into the backups folder beside the database, and
-/// that copy sealed under the company's data key to every destination turned on. The main register
+/// Backs this register's file up: a copy sealed under the company's data key to every destination
+/// turned on; the copies in the backups folder beside the database are listed with theirs. The main register
 /// runs each destination's backup once on its days, at its hour, claiming the day's job so two
 /// registers never both do it; anyone may back up by hand.
 /// </summary>
@@ -35,7 +35,7 @@ public sealed class BackupService : IBackupDesk
     private readonly SemaphoreSlim _running = new(1, 1);
 
     /// <param name="escrowKey">The public key the company's data key is sealed to, for the site's escrow.</param>
-    /// <param name="folder">Where the plain copies are kept.</param>
+    /// <param name="folder">The backups folder beside the database: its copies, and the cache of fetched ones.</param>
     public BackupService(PosDatabase db, SqliteSettingsStore settings, CompanyKeyring secrets, SqliteJobClaimRepository jobs,
         Func<bool> isMain, Func<DateTimeOffset> now, Func<BackupDestinationSettings, IBackupDestination> destination,
         ActivityLog log, string escrowKey, string folder)
@@ -66,7 +66,11 @@ public sealed class BackupService : IBackupDesk
         }
     }
 
-    public bool CanBackUp => Settings.On && Settings.Destinations.Count > 0;
+    /// <summary>
+    /// Whether this register can seal a copy: it opens the company data key, or makes it now. Turning
+    /// backups on is what the setup does with it, so this does not wait for that.
+    /// </summary>
+    public bool CanBackUp => _secrets.State is not (CompanyKeyState.CouldNotOpen or CompanyKeyState.Unreadable);
 
     /// <summary>Every copy that can be restored from: the plain ones here, and each destination's sealed ones.</summary>
     public IBackupCatalog Catalog => new CompositeBackupCatalog(() =>
@@ -90,8 +94,14 @@ public sealed class BackupService : IBackupDesk
     {
         var on = settings ?? Settings;
         var run = await BackUpNowAsync(on, cancellationToken).ConfigureAwait(false);
+        return Test(on.Destinations, run);
+    }
+
+    /// <summary>Fetches back the copy each destination of <paramref name="run"/> just kept, and opens it as a restore would.</summary>
+    private BackupRun Test(IReadOnlyList<BackupDestinationSettings> destinations, BackupRun run)
+    {
         var outcomes = new List<DestinationOutcome>();
-        foreach (var (d, put) in on.Destinations.Zip(run.Outcomes))
+        foreach (var (d, put) in destinations.Zip(run.Outcomes))
         {
             if (!put.Ok) { outcomes.Add(put); continue; }
             // The copy just kept is fetched back, opened and checked as a restore would.
@@ -99,6 +109,8 @@ public sealed class BackupService : IBackupDesk
             var copy = catalog.List().FirstOrDefault();
             var fetched = copy is null ? null : catalog.Fetch(copy.Id);
             var opens = fetched is not null && BackupFile.Read(fetched) is not null;
+            // Nothing fetched for the test is kept.
+            if (fetched is not null) { DatabaseRestore.DeleteScratch(fetched); File.Delete(Path.ChangeExtension(fetched, EncryptedBackup.Extension)); }
             outcomes.Add(new DestinationOutcome(put.Name, _now(), opens, opens
                 ? "the copy kept there opens"
                 : "the copy kept there could not be opened: " + (catalog.LastProblem ?? "it did not come back")));
@@ -115,7 +127,8 @@ public sealed class BackupService : IBackupDesk
         if (settings.Problem() is { } problem) lines.Add(problem);
         foreach (var d in settings.Destinations)
         {
-            try { await _destination(d).TestAsync(cancellationToken).ConfigureAwait(false); }
+            // Each destination says in its own words how the try went, working or not.
+            try { lines.Add(d.Name + ": " + await _destination(d).TestAsync(cancellationToken).ConfigureAwait(false)); }
             catch (Exception e) when (e is BackupDestinationException or IOException or HttpRequestException)
             {
                 lines.Add(d.Name + ": " + e.Message);
@@ -203,29 +216,35 @@ public sealed class BackupService : IBackupDesk
         var run = await RunAsync(claimed, stopping).ConfigureAwait(false);
         Keep(Kept() with { LastRun = run, LastSuccessAt = run.AllOk ? run.At : Kept().LastSuccessAt });
         _log.Write("Backup", run.Describe(), run.AllOk);
+        // Every so many days what was just sent is also restored to a throwaway place and checked.
+        if (settings.TestRestoreEveryDays > 0 && (Kept().LastTest is not { } last || now - last.At >= TimeSpan.FromDays(settings.TestRestoreEveryDays)))
+        {
+            var test = Test(claimed, run);
+            _log.Write("Backup", "test restore: " + test.Describe(), test.AllOk);
+        }
     }
 
-    /// <summary>One go: a plain copy here, then the sealed copy to each destination, each answering for itself.</summary>
+    /// <summary>One go: a copy of the file sealed under the company's key, then sent to each destination, each answering for itself.</summary>
     private async Task<BackupRun> RunAsync(IReadOnlyList<BackupDestinationSettings> destinations, CancellationToken cancellationToken)
     {
         await _running.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
-            Directory.CreateDirectory(_folder);
-            var plain = Path.Combine(_folder, $"register{_db.Station.ToString(CultureInfo.InvariantCulture)}-{_now().ToString("yyyyMMdd-HHmmss", CultureInfo.InvariantCulture)}.db");
-            _db.SnapshotTo(plain);
-            var copy = BackupFile.Read(plain) ?? throw new IOException("The copy just taken could not be read back from " + plain + ".");
             var outcomes = new List<DestinationOutcome>();
             if (destinations.Count == 0) return new BackupRun(_now(), outcomes);
             var key = _secrets.ExportCompanyDataKeyForBackup();
             if (key is null)
                 return new BackupRun(_now(), [.. destinations.Select(d => new DestinationOutcome(d.Name, _now(), false,
                     "this register cannot open the company data key, so nothing was sealed to send"))]);
-            var sealedCopy = Path.Combine(_folder, "cache", EncryptedBackup.FileName(copy));
+            // The plain copy is only what is sealed: it and the sealed file go once sent.
+            var cache = Path.Combine(_folder, "cache");
+            var plain = Path.Combine(cache, Guid.NewGuid().ToString("N") + ".db");
+            var sealedCopy = plain + EncryptedBackup.Extension;
             try
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(sealedCopy)!);
-                DatabaseRestore.DeleteScratch(sealedCopy);
+                Directory.CreateDirectory(cache);
+                _db.SnapshotTo(plain);
+                var copy = BackupFile.Read(plain) ?? throw new IOException("The copy just taken could not be read back from " + plain + ".");
                 var manifest = EncryptedBackup.Encrypt(plain, sealedCopy, key, copy,
                     ProgramVersion.Current.Number);
                 foreach (var d in destinations)
@@ -247,6 +266,7 @@ public sealed class BackupService : IBackupDesk
             finally
             {
                 CryptographicOperations.ZeroMemory(key);
+                DatabaseRestore.DeleteScratch(plain);
                 DatabaseRestore.DeleteScratch(sealedCopy);
             }
             return new BackupRun(_now(), outcomes);

@@ -38,7 +38,7 @@ internal sealed record CheckEntryPayload(
     decimal Amount,
     DateOnly? CheckDate,
     string? Memo,
-    string PaysFor,
+    string? PaysFor,
     string? Month,
     string? Note,
     Guid? Run)

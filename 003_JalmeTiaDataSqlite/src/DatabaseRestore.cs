@@ -152,8 +152,16 @@ public sealed class DatabaseRestore : IRegisterRestore
             var peers = _link.Reachable();
             if (peers.Count == 0)
                 return new CatchUpResult(false, null, "No other register of the shop can be reached just now: turn one on, then try again (F5).");
-            foreach (var peer in peers.Where(p => p.Register != _db.Station))
+            string? refused = null;
+            foreach (var peer in peers)
             {
+                // A computer without its number yet asks to be added, and takes the number it is given.
+                if (Hold is { NewNumber: null } waiting && Admit(peer, waiting) is { } why)
+                {
+                    refused = why;
+                    continue;
+                }
+                if (peer.Register == _db.Station) continue;
                 var pulled = new RegisterSync(_db, _now).PullFrom(peer,
                     p => progress?.Report(new CatchUpProgress(p.From, p.Received, p.Waiting) { Kinds = p.Kinds }), int.MaxValue);
                 Forked = pulled.RefusedForGood.FirstOrDefault(r => r.Entry.Kind is EntryKinds.ShopRestored or EntryKinds.RestoreFollowed)?.Why ?? Forked;
@@ -165,8 +173,31 @@ public sealed class DatabaseRestore : IRegisterRestore
                     ? $"Caught up from {Label(peer.Register)}: this computer is Register {_db.Station.ToString(CultureInfo.InvariantCulture)} and sells."
                     : $"Caught up from {Label(peer.Register)}.");
             }
-            return new CatchUpResult(false, null, "Not caught up yet: the other registers have more to send. Try again (F5).");
+            return new CatchUpResult(false, null, refused ?? "Not caught up yet: the other registers have more to send. Try again (F5).");
         }).ConfigureAwait(false);
+    }
+
+    /// <summary>Asks a register to add this computer and takes the number it gives; why not, or null once it has one.</summary>
+    private string? Admit(ISyncPeer peer, RestoreHold hold)
+    {
+        var key = hold.PublicKey.Length > 0 ? hold.PublicKey : _db.NameHoldKey(_ownKey(), replace: false);
+        var registers = new SqliteRegisterListRepository(_db);
+        try
+        {
+            registers.TakeAdmittedNumber(key, peer.Admit(new AdmissionRequest(key, hold.Replaces)));
+            Changed?.Invoke(this, EventArgs.Empty);
+            return null;
+        }
+        catch (Exception lost) when (lost is AdmissionNotTakenException or IOException)
+        {
+            // Asked, and the answer did not arrive or was not taken here: that register may have added this computer.
+            registers.NoteAnswerLost(peer.Register);
+            return lost.Message;
+        }
+        catch (InvalidOperationException notYet)
+        {
+            return notYet.Message;
+        }
     }
 
     public string ProceedAlone(Operator admin, long? lastCheck, int highestElsewhere = 0, Action<RegisterEvent>? report = null,

@@ -172,7 +172,8 @@ internal static class Projector
                     ("$id", e.Id.ToString("D")),
                     ("$n", check.Number),
                     ("$w", e.Kind["check.".Length..]),
-                    ("$p", check.PaysFor));
+                    // A blank sheet voided pays for nothing: its row holds empty text.
+                    ("$p", check.PaysFor ?? string.Empty));
                 break;
 
             case "settings-section.saved":

@@ -16,6 +16,8 @@ using JalmeTia.Data.Sqlite;
 using JalmeTia.Data.Update;
 using JalmeTia.Devices.Fakes;
 using JalmeTia.Devices.Settings;
+using JalmeTia.Sync;
+using JalmeTia.ViewModels.Sync;
 
 namespace JalmeTia.ViewModels;
 
@@ -138,6 +140,8 @@ public static class DatabaseServices
             Held = path => ViewerSiteCalls.Held(standing.Current, path),
             Revoked = removal.RemovedBySite,
         };
+        AfterPullWork afterPull = new(what => services.Log.Write("Sync", what), "after-pull work");
+        NetworkSyncLink? network = link as NetworkSyncLink;
         // The host is copied with the database-bound desks; services not named here keep what the
         // caller already wired.
         RegisterServices all = services with
@@ -148,7 +152,7 @@ public static class DatabaseServices
             Updates = updates,
             Removal = removal,
             KeyRolls = keyRolls,
-            AfterPull = new(what => services.Log.Write("Sync", what), "after-pull work"),
+            AfterPull = afterPull,
             Licence = licenceDesk,
             Standing = standing,
             KeepActivation = activation => ShopSetup.RecordActivation(stores.Database, activation),
@@ -195,6 +199,9 @@ public static class DatabaseServices
             SiteRegisters = ShopServer(),
             RestoreSources = () => BackupSources.All(ShopServer(), null, null),
             Pairing = pairing ?? services.Pairing,
+            // Over the network, a record open for editing is held at every register reached.
+            Leases = network is null ? services.Leases : new ShopEditLeases(new LinkLeasePort(network,
+                () => stores.Database.Station, stores.Registers.Current, () => services.Clock.Now), LeaseBook.KeepAliveEvery),
             FinalSync = FinalSyncTo,
             StoredValue = stores.StoredValue,
             Layaways = stores.Layaways,
@@ -233,10 +240,7 @@ public static class DatabaseServices
         {
             // The host opens even when these reads fail; the failure is recorded and the reads run
             // again after the next sync.
-            stores.Database.JudgeHeldUsers();
-            composed.PinResetNotices?.Notice();
-            composed.InvoiceTwiceNotices?.Notice();
-            composed.RegisterChangeNotices?.Notice();
+            ReadNotices();
             // A key that could not go into the platform store is recorded as a security notice at
             // every open.
             if (registerKey.NotInPlatformReason is { } notThere)
@@ -262,7 +266,37 @@ public static class DatabaseServices
                 "The company data key's roll could not be finished as the register opened: " + stay2.Message
                     + " It is tried again after the next sync.");
         }
+        // What the opening read and finished above is done again after every pull, with what the pull
+        // brought: the registers reached, for the shop's current company key, and any jump in the log's order.
+        afterPull.Add("reading the held users and the notices", _ => ReadNotices());
+        afterPull.Add("finishing the company data key's roll", turn =>
+        {
+            if (turn.Peers.Count == 0) keyRolls.Resume();
+            foreach (ISyncPeer peer in turn.Peers) keyRolls.CatchUp(peer);
+        });
+        afterPull.Add("noting the jumps in the log's order", turn => composed.LamportJumpNotices?.Notice(turn.Jumps));
+        if (network is not null)
+        {
+            // The link judges the other registers' licences by this register's, and has each pull followed up.
+            network.Licence = licenceDesk;
+            Func<ISyncPeer, Action<SyncProgress>?, PullResult> pull = network.Puller;
+            network.Puller = (peer, progress) =>
+            {
+                PullResult pulled = pull(peer, progress);
+                afterPull.Kick(peer, pulled.LamportJumps);
+                return pulled;
+            };
+        }
         return composed;
+
+        // Judges the users held for trust again and raises the notices not raised yet.
+        void ReadNotices()
+        {
+            stores.Database.JudgeHeldUsers();
+            composed?.PinResetNotices?.Notice();
+            composed?.InvoiceTwiceNotices?.Notice();
+            composed?.RegisterChangeNotices?.Notice();
+        }
 
         // The shop's server as a backup destination; none for a stand-in or a shop not yet activated.
         GtServerBackupDestination? ShopServer()

@@ -125,7 +125,10 @@ public sealed record RegisterServices
 
     // The books over the records.
     public DealerAccountBook DealerBook => new(DealerAccounts, Booths, Sales, Dealers, Corrections,
-        () => Settings.Store, Checks, CommissionHistory, EndOfDays.Locks);
+        () => Settings.Store, Checks, CommissionHistory, EndOfDays.Locks)
+    {
+        HeldChecks = code => HeldByConflict(HoldKind.VendorChecks, Dealer.NormaliseCode(code))!,
+    };
     public StoredValueBook StoredValueBook => new(Sales, StoredValue, () => Settings.Store, EndOfDays.Locks);
     public LayawayBook LayawayBook => new(Layaways, Sales, () => Settings.Store, EndOfDays.Locks);
     public BoothBook BoothBook => new(Booths, Dealers, Log);
@@ -271,15 +274,13 @@ public sealed record RegisterServices
     }
 
     /// <summary>
-    /// The devices answer to this register: the card terminal and the cash drawer ask the unresolved
-    /// card attempts before they work, and the developer options are read from its settings.
+    /// The devices answer to this register: the card terminal and the cash drawer refuse to move money
+    /// while its standing holds it, and the developer options are read from its settings.
     /// </summary>
     public RegisterServices WithGuardsConnected()
     {
         Devices.DeveloperOptions = () => DeveloperOptionsOn;
-        Devices.PaymentGuard = new PaymentGuard(
-            () => UnresolvedCards.Open().Count > 0 ? UnresolvedCardAttempts.StillUnresolved : null,
-            RecordSecurity);
+        Devices.PaymentGuard = new PaymentGuard(() => Standing.Current?.Describe(), RecordSecurity);
         return this;
     }
 

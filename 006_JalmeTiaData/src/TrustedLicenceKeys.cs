@@ -6,9 +6,6 @@ namespace JalmeTia.Data;
 /// <summary>The licence keys this build reads a licence by.</summary>
 public static class TrustedLicenceKeys
 {
-    /// <summary>The variable a developer build takes one more licence key from.</summary>
-    public const string ExtraKeyVariable = "ZALBEDEX_LICENCE_PUBLIC_KEY";
-
     /// <summary>
     /// The keys the build ships; a developer build also trusts <paramref name="extraKey"/>, and a
     /// release build never trusts anything but what it ships.
@@ -21,5 +18,5 @@ public static class TrustedLicenceKeys
     /// <summary>The keys for the build that is running.</summary>
     public static LicenceKeySet ForThisBuild()
         => Keys(BuildFlavour.DeveloperSwitches,
-            ProgramSwitches.Variable(ExtraKeyVariable, Environment.GetEnvironmentVariable, BuildFlavour.DeveloperSwitches));
+            ProgramSwitches.Variable(EnvironmentVariables.LicencePublicKey, Environment.GetEnvironmentVariable, BuildFlavour.DeveloperSwitches));
 }

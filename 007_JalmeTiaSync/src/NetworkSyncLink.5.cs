@@ -27,8 +27,8 @@ public sealed partial class NetworkSyncLink : ISyncLink, IPairingLink, IAsyncDis
     /// <summary>The holds this register keeps for the others while they write.</summary>
     private readonly HoldBook _holds = new();
 
-    /// <summary>The locks on records being edited, kept for the others.</summary>
-    private readonly LeaseBook _leases = new();
+    /// <summary>The locks on records being edited: this register's own and those kept for the others.</summary>
+    public LeaseBook Leases { get; } = new();
 
     /// <summary>Asks the licence site whether the owner added the computer that asks; the refusal, or
     /// null once a reply for it is kept. Null when this register cannot ask.</summary>
@@ -127,7 +127,7 @@ public sealed partial class NetworkSyncLink : ISyncLink, IPairingLink, IAsyncDis
                 Untrack(session);
                 var peer = session.Connection.Peer;
                 _holds.Drop(peer.Station, session.Key);
-                if (peer.Standing == PeerStanding.Known && !ServedFrom(peer.PublicKey)) _leases.Drop(peer.Station);
+                if (peer.Standing == PeerStanding.Known && !ServedFrom(peer.PublicKey)) Leases.Drop(peer.Station);
             }
             if (connection is not null) await connection.DisposeAsync().ConfigureAwait(false);
             client.Dispose();
@@ -201,7 +201,7 @@ public sealed partial class NetworkSyncLink : ISyncLink, IPairingLink, IAsyncDis
                     var held = _holds.Handle(hold, peer.Station, HoldClock(), session.Key);
                     return Answer(held.Granted && hold.Action == HoldActions.Take ? Grant(held) : held, ref incoming);
                 case MessageTypes.Lease:
-                    return Answer(_leases.Handle(request.BodyAs<LeaseBody>(), peer.Station, _now()), ref incoming);
+                    return Answer(Leases.Handle(request.BodyAs<LeaseBody>(), peer.Station, _now()), ref incoming);
                 case MessageTypes.Push:
                     return Answer(Pushed(peer.Station, peer.PublicKey, request.BodyAs<PushBody>()), ref incoming);
                 case MessageTypes.CompanyKey:

@@ -183,7 +183,6 @@ public sealed partial class NetworkSyncLink : ISyncLink, IPairingLink, IAsyncDis
             Step(session, s => result.Untrusted > 0 && result.Applied == 0
                 ? s.Stopped(PullStop.NoTrust, $"what it sent comes from an author not trusted here ({result.Untrusted} set aside)")
                 : s.WentThrough());
-            if (result.CaughtUp) _db.RecordCaughtUp(peer.Register, _now());
             if (result.Applied > 0) Changed?.Invoke(this, EventArgs.Empty);
         }
         catch (InvalidOperationException refused) when (refused.InnerException is PeerRefusalException)

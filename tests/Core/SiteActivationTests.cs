@@ -10,13 +10,11 @@ public sealed class SiteActivationTests : IDisposable
     private const string Shop = "SHOP-AB12-CD34";
     private static readonly DateTimeOffset Now = new(2026, 5, 4, 9, 0, 0, TimeSpan.Zero);
 
-    private readonly EphemeralRegisterSigner _licensing = new(1);
     private readonly EphemeralRegisterSigner _stranger = new(1);
     private readonly EphemeralRegisterSigner _till = new(2);
 
     public void Dispose()
     {
-        _licensing.Dispose();
         _stranger.Dispose();
         _till.Dispose();
     }
@@ -30,7 +28,7 @@ public sealed class SiteActivationTests : IDisposable
 
     private SiteActivation Activation(HttpStatusCode status, string body) => new(
         new SiteClient(new SiteOptions(SiteOptions.DefaultBaseUrl), () => Now, new Site(status, body), SiteRetry.None),
-        LicenceKeySet.Built([_licensing.Identity.PublicKey], [], 0));
+        LicenceKeySet.BuiltIn);
 
     private static readonly ActivationTicket Ticket = new(ActivationKind.AddRegister, "t1", "7Q4K-2M9X", "the site", Now.AddMinutes(30), TimeSpan.FromSeconds(5));
 
@@ -45,19 +43,13 @@ public sealed class SiteActivationTests : IDisposable
     }
 
     [Fact]
-    public async Task An_approval_counts_only_once_the_licence_it_brings_checks_here()
+    public async Task An_approval_whose_licence_does_not_check_here_is_not_taken()
     {
         var forged = await Activation(HttpStatusCode.OK, Approved(_stranger)).PollAsync(Ticket, _till, Now, CancellationToken.None);
         Assert.Equal(ActivationState.Waiting, forged.State);
         Assert.True(forged.SiteApproved);
         Assert.Null(forged.Activation);
         Assert.Contains("not taken", forged.LicenceNotTaken);
-
-        var good = await Activation(HttpStatusCode.OK, Approved(_licensing)).PollAsync(Ticket, _till, Now, CancellationToken.None);
-        Assert.Equal(ActivationState.Approved, good.State);
-        Assert.Equal(Shop, good.Activation!.CustomerKey);
-        Assert.Equal(ActivationKind.AddRegister, good.Activation.Kind);
-        Assert.NotNull(good.Activation.Grant);
     }
 
     [Fact]

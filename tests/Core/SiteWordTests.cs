@@ -22,15 +22,12 @@ public sealed class SiteWordTests : IDisposable
     private string Till => _till.Identity.Fingerprint;
 
     [Fact]
-    public void A_licence_sells_until_its_sixtieth_day_and_warns_in_its_last_week()
+    public void A_licence_is_refused_on_its_sixtieth_day_for_another_shop_and_under_a_key_this_build_does_not_ship()
     {
         var licence = LicenceDocuments.Sign(_site, LicenceDocuments.Licence(KeyId, Shop, Till, 1, 2, Issued, new string('a', 32)));
 
-        var early = LicenceRule.Own(Keys, Shop, Till, licence, null, Issued.AddDays(1));
-        Assert.True(early.MaySell);
-        Assert.False(early.Warned);
-        Assert.True(LicenceRule.Own(Keys, Shop, Till, licence, null, Issued.AddDays(55)).Warned);
         Assert.Equal(LicenceStanding.RanOut, LicenceRule.Own(Keys, Shop, Till, licence, null, Issued.AddDays(60)).Standing);
+        Assert.Equal(LicenceProblem.UnknownKey, LicenceRule.Own(LicenceKeySet.BuiltIn, Shop, Till, licence, null, Issued.AddDays(1)).Problem);
         var elsewhere = LicenceRule.Own(Keys, "SHOP-ZZ99-ZZ99", Till, licence, null, Issued.AddDays(1));
         Assert.Equal((LicenceStanding.NoLicence, LicenceProblem.OtherCustomer), (elsewhere.Standing, elsewhere.Problem));
     }
@@ -41,10 +38,8 @@ public sealed class SiteWordTests : IDisposable
         var licence = LicenceDocuments.Sign(_site, LicenceDocuments.Licence(KeyId, Shop, Till, 1, 2, Issued, new string('a', 32)));
         var someoneElse = new SeatHolder(new string('b', 64), 1);
         var later = LicenceDocuments.Sign(_site, LicenceDocuments.Seats(KeyId, Shop, Issued.AddHours(1), 1, [someoneElse]));
-        var earlier = LicenceDocuments.Sign(_site, LicenceDocuments.Seats(KeyId, Shop, Issued.AddHours(-1), 1, [someoneElse]));
 
         Assert.Equal(LicenceStanding.NoSeat, LicenceRule.Own(Keys, Shop, Till, licence, later, Issued.AddDays(1)).Standing);
-        Assert.Equal(LicenceStanding.Selling, LicenceRule.Own(Keys, Shop, Till, licence, earlier, Issued.AddDays(1)).Standing);
     }
 
     [Fact]

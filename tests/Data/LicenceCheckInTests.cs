@@ -22,7 +22,8 @@ public sealed class LicenceCheckInTests : IDisposable
         _till.Dispose();
     }
 
-    /// <summary>The site: it answers a check-in with a licence for the key and nonce that asked, or is not there.</summary>
+    /// <summary>The site: it answers a check-in with a licence for the key and nonce that asked, signed under a key of
+    /// its own that this build does not ship, or is not there.</summary>
     private sealed class Site(EphemeralRegisterSigner licensing, string fingerprint, bool up) : HttpMessageHandler
     {
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
@@ -39,7 +40,7 @@ public sealed class LicenceCheckInTests : IDisposable
     private (LicenceCheckIn CheckIn, LicenceDesk Desk) CheckIn(bool siteUp)
     {
         var desk = new LicenceDesk(new InMemoryLicenceStore(),
-            new LicenceTerms { CustomerKey = Shop, Activated = true, Keys = LicenceKeySet.Built([_licensing.Identity.PublicKey], [], 0) },
+            new LicenceTerms { CustomerKey = Shop, Activated = true },
             () => _till.Identity.Fingerprint, () => Nine);
         var site = new SiteClient(new SiteOptions(SiteOptions.DefaultBaseUrl), () => Nine,
             new Site(_licensing, _till.Identity.Fingerprint, siteUp), SiteRetry.None, networkAvailable: () => true);
@@ -47,17 +48,17 @@ public sealed class LicenceCheckInTests : IDisposable
     }
 
     [Fact]
-    public async Task A_check_in_hands_the_sites_licence_to_the_licence_desk_and_the_register_sells()
+    public async Task A_licence_the_site_sends_under_a_key_this_build_does_not_trust_is_not_taken_and_the_register_sells_nothing()
     {
         var (checkIn, desk) = CheckIn(siteUp: true);
-        Assert.False(desk.Own.MaySell);
 
         var (result, recent) = await checkIn.CheckInNowAsync();
 
         Assert.False(recent);
-        Assert.True(result!.Taken);
-        Assert.True(desk.Own.MaySell);
-        Assert.Equal(Nine + LicenceCheckIn.CheckInEvery, desk.CheckIn.NextTry);
+        Assert.Equal(LicenceCheckInKind.Licensed, result!.Answer.Kind);
+        Assert.False(result.Taken);
+        Assert.False(desk.Own.MaySell);
+        Assert.Null(desk.OwnLicenceDocument);
     }
 
     [Fact]

@@ -5,6 +5,7 @@ using JalmeTia.Core.Security;
 using JalmeTia.Core.Sync;
 using JalmeTia.Data.Sqlite;
 using JalmeTia.Sync;
+using JalmeTia.ViewModels.Sync;
 
 namespace JalmeTia.Tests.Sync;
 
@@ -82,20 +83,41 @@ public sealed class NetworkSyncLinkTests : IAsyncLifetime
         Assert.Empty(goneLink.Reachable());
     }
 
-    /// <summary>The new computer let in on the shop's register by its pairing code, taking its number there and catching up,
-    /// as its restore does.</summary>
+    [Fact]
+    public async Task A_record_open_for_editing_on_one_register_is_held_on_the_other_until_it_is_let_go()
+    {
+        var (shop, shopLink, joining, joiningLink) = await LetIn();
+        await Until(() => shopLink.Reachable().Count > 0 && joiningLink.Reachable().Count > 0);
+        using var here = Leases(shopLink, shop);
+        using var there = Leases(joiningLink, joining);
+
+        var taken = await here.TakeAsync("dealer:7", "Ann");
+
+        Assert.Equal((null, 0), (taken.HeldBy, taken.Unreachable.Count));
+        Assert.Equal(("Ann", 1), ((await there.TakeAsync("dealer:7", "Bob")).HeldBy?.User, there.HolderOf("dealer:7")?.Register));
+        here.Release("dealer:7");
+        await Until(() => there.HolderOf("dealer:7") is null);
+    }
+
+    /// <summary>A register's edit leases over its link, as the register's services hold them.</summary>
+    private static ShopEditLeases Leases(NetworkSyncLink link, PosDatabase db) =>
+        new(new LinkLeasePort(link, () => db.Station, db.Registers, Now), LeaseBook.KeepAliveEvery);
+
+    /// <summary>The new computer let in on the shop's register by its pairing code, then taking its number there and
+    /// catching up through its restore.</summary>
     private async Task<(PosDatabase Shop, NetworkSyncLink ShopLink, PosDatabase Joining, NetworkSyncLink JoiningLink)> LetIn()
     {
-        var (shop, shopLink, joining, joiningLink, peer, asked) = await Asking();
+        var (shop, shopLink, joining, joiningLink, _, _) = await Asking();
         var request = shopLink.Answering().Single(r => r.PairingCode == joining.Identity.PairingCode);
         var admission = new SqliteRegisterListRepository(shop).Admit(request, joining.Identity.PairingCode, "Ann", Now());
         shopLink.Reply(request, admission, Operator.Admin(AdminId, "Ann"), Signer());
 
         joiningLink.SetJoinPin(Pin);
-        var taken = peer.Admit(asked);
-        Assert.Equal(2, taken.Number);
-        new SqliteRegisterListRepository(joining).TakeAdmittedNumber(joining.Identity.PublicKey, taken);
-        joiningLink.Puller(peer, null);
+        var caughtUp = await new DatabaseRestore(joining, new FolderBackupCatalog(_folder), joiningLink, Now,
+            () => joining.Identity.PublicKey, new RegisterFlagTrust(joining), new RegisterFlagTrust(joining), null,
+            () => joining.Identity.PublicKey).CatchUpAsync();
+        Assert.True(caughtUp.CaughtUp, caughtUp.Message);
+        Assert.Equal((2, null), (joining.Station, joining.Hold));
         return (shop, shopLink, joining, joiningLink);
     }
 

@@ -21,7 +21,7 @@ namespace JalmeTia.Core.Reporting;
 /// </param>
 public sealed record DrawerCount(
     Guid Id, int Register, string StationName, DateOnly Day,
-    DrawerCountKind Kind, decimal Amount, string CashierId, string Name, DateTimeOffset At)
+    DrawerCountKind Kind, decimal Amount, string? CashierId, string Name, DateTimeOffset At)
 {
     /// <summary>
     /// The longest a cashier's name may run on a count line.

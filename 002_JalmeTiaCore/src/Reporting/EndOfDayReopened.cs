@@ -37,7 +37,7 @@ public sealed record HeldThrough(int Register, long Through)
 public sealed record EndOfDayReopened(
     Guid Id,
     DateOnly Day,
-    string CashierId,
+    string? CashierId,
     string Name,
     string Reason,
     int Register,

@@ -10,7 +10,7 @@ namespace JalmeTia.Core.Reporting;
 public sealed record EndOfDayTaken(
     Guid Id,
     DateOnly Day,
-    string CashierId,
+    string? CashierId,
     string Name,
     int Register,
     string StationName,

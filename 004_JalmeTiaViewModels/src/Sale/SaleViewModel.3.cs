@@ -266,7 +266,8 @@ public sealed partial class SaleViewModel : ObservableObject
         var setup = _invoice.TaxSetup;
         var parts = setup.LocationRates
             .Where(r => r.Percent != 0 && r.AuthorityId != "SALES")
-            .Select(r => r.AuthorityName.EndsWith(" County", StringComparison.Ordinal) ? r.AuthorityName[..^" County".Length]
+            .Select(r => setup.Profile.Authorities.FirstOrDefault(a => a.Id == r.AuthorityId)?.Level == TaxAuthorityLevel.State ? r.AuthorityId
+                : r.AuthorityName.EndsWith(" County", StringComparison.Ordinal) ? r.AuthorityName[..^" County".Length]
                 : r.AuthorityName)
             .ToList();
         return parts.Count == 0 ? string.Empty : " (" + string.Join("+", parts) + ")";

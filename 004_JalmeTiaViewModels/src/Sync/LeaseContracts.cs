@@ -25,7 +25,7 @@ public interface ILeasePort
     /// Records a lease held by another register without asking it.
     /// </summary>
     void LocalFor(int register, string recordKey, string user, DateTimeOffset since);
-    LeaseHolder LocalHolder(string recordKey);
+    LeaseHolder? LocalHolder(string recordKey);
     IReadOnlyList<ILeasePeer> Reachable();
     event EventHandler Changed;
 }

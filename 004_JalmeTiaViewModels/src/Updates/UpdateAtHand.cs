@@ -180,10 +180,10 @@ public sealed partial class UpdateAtHand : ObservableObject, IDisposable
                 return;
             }
 
-            await desk.CheckAsync();
-            var offer = desk.Ready();
-            // Idle is tested again after the await: the desk call can take a while and a sale may
-            // have opened meanwhile, in which case the offer is dropped rather than shown.
+            // The desk checks with the site on its own round; this only reads what it has to offer.
+            var offer = desk.Offer();
+            // Idle is tested again: a sale may have opened meanwhile, in which case the offer is
+            // dropped rather than shown.
             if (offer is null || !idle())
             {
                 return;

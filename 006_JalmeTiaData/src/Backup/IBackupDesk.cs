@@ -21,7 +21,7 @@ public interface IBackupDesk
     /// <summary>How the last backup went, or an empty reading.</summary>
     BackupStatus Status { get; }
 
-    /// <summary>True when backing up is on and there is something to do it with.</summary>
+    /// <summary>True when there is something to do the backing up with, whether or not it is turned on yet.</summary>
     bool CanBackUp { get; }
 
     /// <summary>Back up now, with the settings in force. One destination failing does not stop the others.</summary>
@@ -50,8 +50,8 @@ public interface IBackupDesk
     ///   making a copy of the database.
     /// </summary>
     /// <remarks>
-    ///   Lines are what went wrong and the steps to put it right; an empty
-    ///   result is a working destination.
+    ///   One line per place, in its own words, working or not, after any
+    ///   line saying what is wrong with the settings themselves.
     /// </remarks>
     Task<IReadOnlyList<string>> TestAsync(BackupSettings settings, CancellationToken cancellationToken = default);
 
