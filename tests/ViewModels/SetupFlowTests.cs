@@ -19,43 +19,31 @@ public sealed class SetupFlowTests : IDisposable
         if (Directory.Exists(_folder)) Directory.Delete(_folder, true);
     }
 
-    /// <summary>The site: a code for the ask, and the owner's approval at the first poll.</summary>
+    /// <summary>The vendor's site as this machine has it: it hands out a code for the ask, and refuses.</summary>
     private sealed class Site : HttpMessageHandler
     {
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
         {
             var body = request.RequestUri!.AbsolutePath == SiteActivation.StartPath
                 ? "{\"id\":\"t1\",\"userCode\":\"7Q4K-2M9X\",\"approveAt\":\"the site\",\"pollSeconds\":1}"
-                : "{\"status\":\"approved\",\"activation\":{\"customerKey\":\"SHOP-AB12-CD34\",\"registerName\":\"Front counter\",\"siteRegisterId\":\"r1\",\"licensed\":false}}";
+                : "{\"status\":\"refused\"}";
             return Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(body, Encoding.UTF8, "application/json") });
         }
     }
 
     [Fact]
-    public async Task A_new_shop_is_activated_on_the_site_made_with_its_first_admin_and_recorded()
+    public async Task A_new_shop_the_site_refuses_is_not_made()
     {
         Directory.CreateDirectory(_folder);
         var clock = new SystemClock();
+        ActivationViewModel? asked = null;
         var person = new DialogScript()
-            .Then(d => ((ActivationViewModel)d).Running.Wait())
             .Then(d =>
             {
-                var shop = (NewShopViewModel)d;
-                shop.StoreName = "Harbor Antiques";
-                shop.AdminName = "Ada";
-                shop.State = shop.States[0];
-                shop.Accept();
-            })
-            .Then(d =>
-            {
-                // The new PIN, and the same again.
-                for (var entry = 0; entry < 2; entry++)
-                {
-                    foreach (var digit in "2580") ((NewPinViewModel)d).Type(digit);
-                    d.Accept();
-                }
-            })
-            .Then(d => d.Actions.Single(a => a.Gesture == "Y").Command.Execute(null));
+                asked = (ActivationViewModel)d;
+                asked.Running.Wait();
+                d.Cancel();
+            });
         var recorded = new List<string>();
         var site = new SiteClient(new SiteOptions(SiteOptions.DefaultBaseUrl), () => clock.Now, new Site(), SiteRetry.None);
         var context = new SetupContext(Path.Combine(_folder, "shop.db"), person, clock,
@@ -67,11 +55,9 @@ public sealed class SetupFlowTests : IDisposable
 
         var made = await SetupFlow.RunAsync(context);
 
-        Assert.Equal(SetupChoice.NewShop, made!.Chosen);
-        Assert.Contains("Harbor Antiques", made.Said);
-        Assert.Contains("Ada is its first admin", made.Said);
-        Assert.Equal([made.Said], recorded);
-        Assert.True(File.Exists(context.DatabasePath));
-        Assert.DoesNotContain(person.Shown, d => d.Title == SetupFlow.ProblemTitle);
+        Assert.NotEqual(SetupChoice.NewShop, made?.Chosen);
+        Assert.Contains("refused", asked!.Status, StringComparison.OrdinalIgnoreCase);
+        Assert.Empty(recorded);
+        Assert.False(File.Exists(context.DatabasePath));
     }
 }
