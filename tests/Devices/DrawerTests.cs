@@ -41,11 +41,11 @@ public sealed class DrawerTests
     public async Task A_network_drawer_is_sent_its_command_and_its_switch_read_by_dle_eot()
     {
         var ports = new Ports { Reply = [0x16] };
-        var drawer = Drawer(ports, DrawerPlugins.NetworkId, "", ("address", "192.168.1.50:9100"),
+        var drawer = Drawer(ports, DrawerPlugins.NetworkId, "", ("address", "127.0.0.1:9100"),
             ("drawer-sensor", "Read with DLE EOT 1 (real-time)"));
 
         Assert.True((await drawer.OpenAsync()).Succeeded);
-        Assert.Equal(["net 192.168.1.50:9100 1B 70 00 19 FA"], ports.Calls);
+        Assert.Equal(["net 127.0.0.1:9100 1B 70 00 19 FA"], ports.Calls);
         Assert.Equal(DrawerPosition.Open, (await drawer.ReadAsync()).Position);
     }
 
