@@ -105,7 +105,7 @@ public sealed class SiteActivation : IActivation
             };
         return new ActivationPoll(ActivationState.Approved, message)
         {
-            Activation = new Activation(ticket.Kind, added.CustomerKey, added.RegisterName ?? string.Empty, _client.Options.Host, added.SiteRegisterId)
+            Activation = new Activation(ticket.Kind, added.CustomerKey, added.RegisterName ?? string.Empty, _client.Options.BaseUrl.AbsoluteUri, added.SiteRegisterId)
             {
                 Licensed = added.Licensed,
                 Grant = added.Licensed ? grant : null,
