@@ -295,6 +295,30 @@ public sealed class SaleTests
     }
 
     [Fact]
+    public async Task A_layaway_paid_off_completes_as_a_sale_with_a_no_receipt_return_in_the_sales_book()
+    {
+        var dialogs = new DialogScript();
+        var (s, sale) = await OpenSampleAsync(dialogs);
+        s.Settings.Store = s.Settings.Store with { Layaways = s.Settings.Store.Layaways with { On = true } };
+        DialogScript.AdminPin(s, "2468");
+        var back = new NoReceiptReturnViewModel(s, "words \"blue bunny\"", "Blue bunny", 9.95m)
+        {
+            DealerCode = "ALJE0", TypeCode = "ART", Reason = "a gift, no receipt",
+        };
+        dialogs.Pin("2468").Then(d => d.Actions.Single(a => a.Gesture == "C").Command.Execute(null));
+        await back.RecordCommand.ExecuteAsync(null);
+        Assert.NotNull(back.ReturnSale);
+        var opened = await LayAwayAsync(s, sale, dialogs, "100.00");
+
+        var page = new LayawayViewModel(s, opened);
+        dialogs.Then(TakeCash);
+        await PressAsync(page, "F2");
+        await PressAsync(page, "F5");
+
+        Assert.Equal(LayawayStatus.Completed, s.LayawayBook.Find(opened.Opened.Id).Status);
+    }
+
+    [Fact]
     public async Task A_cancelled_layaway_gives_its_deposit_back_in_cash()
     {
         var dialogs = new DialogScript();

@@ -201,7 +201,7 @@ public sealed class InMemorySaleRepository(InvoiceNumberSequence sequence, IEnum
         lock (_gate)
         {
             // A layaway already paid off by a sale that has not been returned is not paid off twice
-            var voided = _completed.Where(s => s.IsReturn).Select(s => s.ReturnOf!.Value).ToHashSet();
+            var voided = _completed.Where(s => s.ReturnOf is not null).Select(s => s.ReturnOf!.Value).ToHashSet();
             if (_completed.Any(s => s.LayawayOf == layaway.Opened.Id && !s.IsReturn && !voided.Contains(s.Number)))
                 throw new LayawayOverpaidException(layaway.Opened.Code, decimal.Zero, decimal.Zero, "completed");
             var sale = layaway.Complete(sequence.Peek(), at, stationName, cashier);
