@@ -64,8 +64,8 @@ public sealed class RegisterDesk(
     {
         var was = List.Label(station);
         var renamed = registers.Rename(station, name, proof);
-        LastEvent = RegisterEvent.Renamed(renamed, thisRegister(), by?.Name ?? "an admin", now());
-        report?.Invoke(LastEvent);
+        if (renamed.Keys.Count > 0)
+            report?.Invoke(LastEvent = RegisterEvent.Renamed(renamed, thisRegister(), by?.Name ?? "an admin", now()));
         return was + " is now " + renamed.Label + ".";
     }
 

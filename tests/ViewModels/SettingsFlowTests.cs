@@ -30,4 +30,22 @@ public sealed class SettingsFlowTests : IDisposable
         Assert.Equal(!before, s.Settings.Store.AllowReturns);
         Assert.Equal(!before, SettingsFlow.Build(s, display, admin).Sections.OfType<FeaturesSectionViewModel>().Single().AllowReturns);
     }
+
+    [Fact]
+    public void Renaming_the_sample_register_in_settings_renames_it_in_the_list_and_saves_the_sections_after_it()
+    {
+        var s = SampleSession.Compose(new DialogScript(), _folder);
+        var admin = AuthorizationResult.AllowedByAdmin(new Operator("u1", "Ada", OperatorKind.Admin));
+        var before = s.Settings.Store.AllowReturns;
+
+        var settings = SettingsFlow.Build(s, new DisplayViewModel(new InMemoryDisplayPreferencesStore()), admin);
+        settings.Sections.OfType<StationSectionViewModel>().Single().StationName = "By the door";
+        settings.Sections.OfType<FeaturesSectionViewModel>().Single().AllowReturns = !before;
+        settings.Accept();
+
+        Assert.True(settings.Result, settings.Problem);
+        Assert.Equal("By the door", s.Settings.Station.StationName);
+        Assert.Equal("By the door", s.Registers.Current().Find(1)!.Name);
+        Assert.Equal(!before, s.Settings.Store.AllowReturns);
+    }
 }
