@@ -9,6 +9,7 @@ using JalmeTia.Core.StoredValue;
 using JalmeTia.Data;
 using JalmeTia.Data.InMemory;
 using JalmeTia.Data.Sqlite;
+using JalmeTia.Data.Update;
 using JalmeTia.Devices;
 using JalmeTia.Devices.Fakes;
 using JalmeTia.ViewModels;
@@ -18,15 +19,17 @@ using JalmeTia.ViewModels.Returns;
 using JalmeTia.ViewModels.Sale;
 using JalmeTia.ViewModels.Search;
 using JalmeTia.ViewModels.StoredValue;
+using JalmeTia.ViewModels.Updates;
 
 namespace JalmeTia.Tests.ViewModels;
 
 public sealed class SaleTests
 {
     /// <summary>The sample register as the program's sample start builds it, open at the entry line.</summary>
-    private static async Task<(RegisterServices Services, SaleViewModel Sale)> OpenSampleAsync(DialogScript dialogs, string? folder = null)
+    private static async Task<(RegisterServices Services, SaleViewModel Sale)> OpenSampleAsync(DialogScript dialogs, string? folder = null,
+        IUpdateDesk? updates = null)
     {
-        var services = SampleSession.Compose(dialogs, folder ?? SampleSession.NewFolder());
+        var services = SampleSession.Compose(dialogs, folder ?? SampleSession.NewFolder()) with { Updates = updates };
         var sale = new SaleViewModel(services);
         await sale.BootAsync();
         Assert.True(sale.IsSignInWaiting);
@@ -335,6 +338,43 @@ public sealed class SaleTests
         Assert.Equal(LayawayStatus.Cancelled, cancelled.Status);
         Assert.Equal(-opened.Paid, cancelled.Payments[^1].Tender.Amount);
         Assert.Equal(TenderKind.Cash, cancelled.Payments[^1].Tender.Kind);
+    }
+
+    /// <summary>An update desk with one version downloaded and checked, counting the installs asked of it.</summary>
+    private sealed class ReadyUpdate : IUpdateDesk
+    {
+        private readonly UpdateOffer _offer = new("9.0.0", "1.0.0", "Faster end of day.", false);
+        public int Installs { get; private set; }
+        public UpdateState State { get; } = new();
+        public UpdateCheck? LastCheck => null;
+        public event EventHandler? Changed { add { } remove { } }
+        public event EventHandler? HandedOver { add { } remove { } }
+        public Task<UpdateCheck> CheckAsync(CancellationToken cancellationToken = default) => throw new NotSupportedException();
+        private bool _announced;
+        public UpdateOffer? Offer() => _announced ? null : _offer;
+        public UpdateOffer? Ready() => _offer;
+        public void Dismiss(string version) => _announced = true;
+        public string? TakeOutcome() => null;
+
+        public Task<UpdateStart> StartUpdateAsync(CancellationToken cancellationToken = default)
+        {
+            Installs++;
+            return Task.FromResult(new UpdateStart(true, null));
+        }
+    }
+
+    [Fact]
+    public async Task A_ready_update_is_offered_on_the_idle_sale_screen_and_Alt_U_starts_its_install()
+    {
+        var dialogs = new DialogScript();
+        var desk = new ReadyUpdate();
+        var (_, sale) = await OpenSampleAsync(dialogs.Then(d => d.Actions.First(a => a.Gesture == "N").Command.Execute(null)), updates: desk);
+        await sale.OfferUpdateIfIdleAsync();
+
+        Assert.Equal("9.0.0", Assert.Single(dialogs.Shown.OfType<UpdateOfferViewModel>()).Offer.Version);
+        Assert.Equal(0, desk.Installs);
+        await ((IAsyncRelayCommand)sale.ActiveShortcuts.Single(a => a.Gesture == UpdateAtHand.Gesture).Command).ExecuteAsync(null);
+        Assert.Equal(1, desk.Installs);
     }
 
     [Fact]

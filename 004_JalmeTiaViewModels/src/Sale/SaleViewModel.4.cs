@@ -386,6 +386,12 @@ public sealed partial class SaleViewModel
         {
             // The guard is re-checked after the server reads the check costs.
             await Update.OfferIfIdleAsync(() => IdleForUpdate && QuietForPopUp);
+            // A version not announced yet is put on the screen once; Alt-U there starts its install.
+            if (Update.Ready is not null && _s.Updates?.Offer() is { } offer)
+            {
+                _s.Updates.Dismiss(offer.Version);
+                if (await _s.Dialogs.ShowAsync(new UpdateOfferViewModel(offer, Update.Why))) await Update.UpdateNowCommand.ExecuteAsync(null);
+            }
         }
         finally
         {

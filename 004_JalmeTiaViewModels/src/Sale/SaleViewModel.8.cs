@@ -182,7 +182,11 @@ public sealed partial class SaleViewModel
     private void OfferToClose()
     {
         if (Update.HandedOver || _s.Updates?.Step == UpdateDeskStep.HandedOver) RestartForUpdate();
+        ExtraKeys = ExtraKeysNow();
         OnPropertyChanged(nameof(UpdateNeededText));
+        OnPropertyChanged(nameof(ExtraKeys));
+        OnPropertyChanged(nameof(ExtraButtons));
+        OnPropertyChanged(nameof(RailButtons));
         OnPropertyChanged(nameof(ActiveShortcuts));
     }
 

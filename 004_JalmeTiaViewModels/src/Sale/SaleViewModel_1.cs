@@ -276,6 +276,7 @@ namespace JalmeTia.ViewModels.Sale
         private RailAction[] ExtraKeysNow()
         {
             var keys = new List<RailAction>();
+            if (Update.Key is { } update) keys.Add(update);
             keys.Add(new RailAction("F11", "Reports", ReportsCommand, RailTone.Normal, true, null)
             {
                 Help = "Every report on one list: vendor audit, sales tax summary, daily close (Z report), vendor accounts, the settlement and the vendor list."
