@@ -82,7 +82,7 @@ public static class SampleSession
             true, new SimulatedDeviceContext(Path.Combine(folder, "devices"), renderer, () => now.Now),
             folders, true, null, 600000,
             issues, log, null, null, securityLog, null,
-            false, false, false,
+            true, false, false,
             // The training start's people: the shop's own roster.
             training?.Users, true, null);
         // The settings are taken before the with-expression, so the mail sender works from the

@@ -13,8 +13,10 @@ using JalmeTia.Data.Update;
 using JalmeTia.Devices;
 using JalmeTia.Devices.Fakes;
 using JalmeTia.ViewModels;
+using JalmeTia.ViewModels.Dialogs;
 using JalmeTia.ViewModels.Infrastructure;
 using JalmeTia.ViewModels.Layaways;
+using JalmeTia.ViewModels.Reports;
 using JalmeTia.ViewModels.Returns;
 using JalmeTia.ViewModels.Sale;
 using JalmeTia.ViewModels.Search;
@@ -87,6 +89,19 @@ public sealed class SaleTests
         await payment.NextSaleCommand.ExecuteAsync(null);
         Assert.Null(sale.Payment);
         Assert.True(sale.Invoice.IsEmpty);
+    }
+
+    [Fact]
+    public async Task The_sample_opens_with_past_sales_that_Ctrl_E_lists_and_the_vendor_audit_counts()
+    {
+        var dialogs = new DialogScript();
+        var (s, sale) = await OpenSampleAsync(dialogs);
+
+        await sale.ReturnsCommand.ExecuteAsync(null);
+        Assert.NotEmpty(Assert.IsType<LookupViewModel>(dialogs.Shown[^1]).Rows);
+        var audit = new VendorAuditViewModel(s);
+        audit.SelectedPeriod = audit.Periods.Single(p => p.Label == "Last 7 days");
+        Assert.False(audit.Audit.IsEmpty);
     }
 
     [Fact]
