@@ -9,24 +9,29 @@ using JalmeTia.Core.StoredValue;
 using JalmeTia.Data;
 using JalmeTia.Data.InMemory;
 using JalmeTia.Data.Sqlite;
+using JalmeTia.Data.Update;
 using JalmeTia.Devices;
 using JalmeTia.Devices.Fakes;
 using JalmeTia.ViewModels;
+using JalmeTia.ViewModels.Dialogs;
 using JalmeTia.ViewModels.Infrastructure;
 using JalmeTia.ViewModels.Layaways;
+using JalmeTia.ViewModels.Reports;
 using JalmeTia.ViewModels.Returns;
 using JalmeTia.ViewModels.Sale;
 using JalmeTia.ViewModels.Search;
 using JalmeTia.ViewModels.StoredValue;
+using JalmeTia.ViewModels.Updates;
 
 namespace JalmeTia.Tests.ViewModels;
 
 public sealed class SaleTests
 {
     /// <summary>The sample register as the program's sample start builds it, open at the entry line.</summary>
-    private static async Task<(RegisterServices Services, SaleViewModel Sale)> OpenSampleAsync(DialogScript dialogs, string? folder = null)
+    private static async Task<(RegisterServices Services, SaleViewModel Sale)> OpenSampleAsync(DialogScript dialogs, string? folder = null,
+        IUpdateDesk? updates = null)
     {
-        var services = SampleSession.Compose(dialogs, folder ?? SampleSession.NewFolder());
+        var services = SampleSession.Compose(dialogs, folder ?? SampleSession.NewFolder()) with { Updates = updates };
         var sale = new SaleViewModel(services);
         await sale.BootAsync();
         Assert.True(sale.IsSignInWaiting);
@@ -84,6 +89,19 @@ public sealed class SaleTests
         await payment.NextSaleCommand.ExecuteAsync(null);
         Assert.Null(sale.Payment);
         Assert.True(sale.Invoice.IsEmpty);
+    }
+
+    [Fact]
+    public async Task The_sample_opens_with_past_sales_that_Ctrl_E_lists_and_the_vendor_audit_counts()
+    {
+        var dialogs = new DialogScript();
+        var (s, sale) = await OpenSampleAsync(dialogs);
+
+        await sale.ReturnsCommand.ExecuteAsync(null);
+        Assert.NotEmpty(Assert.IsType<LookupViewModel>(dialogs.Shown[^1]).Rows);
+        var audit = new VendorAuditViewModel(s);
+        audit.SelectedPeriod = audit.Periods.Single(p => p.Label == "Last 7 days");
+        Assert.False(audit.Audit.IsEmpty);
     }
 
     [Fact]
@@ -295,6 +313,30 @@ public sealed class SaleTests
     }
 
     [Fact]
+    public async Task A_layaway_paid_off_completes_as_a_sale_with_a_no_receipt_return_in_the_sales_book()
+    {
+        var dialogs = new DialogScript();
+        var (s, sale) = await OpenSampleAsync(dialogs);
+        s.Settings.Store = s.Settings.Store with { Layaways = s.Settings.Store.Layaways with { On = true } };
+        DialogScript.AdminPin(s, "2468");
+        var back = new NoReceiptReturnViewModel(s, "words \"blue bunny\"", "Blue bunny", 9.95m)
+        {
+            DealerCode = "ALJE0", TypeCode = "ART", Reason = "a gift, no receipt",
+        };
+        dialogs.Pin("2468").Then(d => d.Actions.Single(a => a.Gesture == "C").Command.Execute(null));
+        await back.RecordCommand.ExecuteAsync(null);
+        Assert.NotNull(back.ReturnSale);
+        var opened = await LayAwayAsync(s, sale, dialogs, "100.00");
+
+        var page = new LayawayViewModel(s, opened);
+        dialogs.Then(TakeCash);
+        await PressAsync(page, "F2");
+        await PressAsync(page, "F5");
+
+        Assert.Equal(LayawayStatus.Completed, s.LayawayBook.Find(opened.Opened.Id).Status);
+    }
+
+    [Fact]
     public async Task A_cancelled_layaway_gives_its_deposit_back_in_cash()
     {
         var dialogs = new DialogScript();
@@ -311,6 +353,43 @@ public sealed class SaleTests
         Assert.Equal(LayawayStatus.Cancelled, cancelled.Status);
         Assert.Equal(-opened.Paid, cancelled.Payments[^1].Tender.Amount);
         Assert.Equal(TenderKind.Cash, cancelled.Payments[^1].Tender.Kind);
+    }
+
+    /// <summary>An update desk with one version downloaded and checked, counting the installs asked of it.</summary>
+    private sealed class ReadyUpdate : IUpdateDesk
+    {
+        private readonly UpdateOffer _offer = new("9.0.0", "1.0.0", "Faster end of day.", false);
+        public int Installs { get; private set; }
+        public UpdateState State { get; } = new();
+        public UpdateCheck? LastCheck => null;
+        public event EventHandler? Changed { add { } remove { } }
+        public event EventHandler? HandedOver { add { } remove { } }
+        public Task<UpdateCheck> CheckAsync(CancellationToken cancellationToken = default) => throw new NotSupportedException();
+        private bool _announced;
+        public UpdateOffer? Offer() => _announced ? null : _offer;
+        public UpdateOffer? Ready() => _offer;
+        public void Dismiss(string version) => _announced = true;
+        public string? TakeOutcome() => null;
+
+        public Task<UpdateStart> StartUpdateAsync(CancellationToken cancellationToken = default)
+        {
+            Installs++;
+            return Task.FromResult(new UpdateStart(true, null));
+        }
+    }
+
+    [Fact]
+    public async Task A_ready_update_is_offered_on_the_idle_sale_screen_and_Alt_U_starts_its_install()
+    {
+        var dialogs = new DialogScript();
+        var desk = new ReadyUpdate();
+        var (_, sale) = await OpenSampleAsync(dialogs.Then(d => d.Actions.First(a => a.Gesture == "N").Command.Execute(null)), updates: desk);
+        await sale.OfferUpdateIfIdleAsync();
+
+        Assert.Equal("9.0.0", Assert.Single(dialogs.Shown.OfType<UpdateOfferViewModel>()).Offer.Version);
+        Assert.Equal(0, desk.Installs);
+        await ((IAsyncRelayCommand)sale.ActiveShortcuts.Single(a => a.Gesture == UpdateAtHand.Gesture).Command).ExecuteAsync(null);
+        Assert.Equal(1, desk.Installs);
     }
 
     [Fact]
