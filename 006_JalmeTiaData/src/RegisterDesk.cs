@@ -64,8 +64,12 @@ public sealed class RegisterDesk(
     {
         var was = List.Label(station);
         var renamed = registers.Rename(station, name, proof);
+        // A register with no key has no event to name it by.
         if (renamed.Keys.Count > 0)
-            report?.Invoke(LastEvent = RegisterEvent.Renamed(renamed, thisRegister(), by?.Name ?? "an admin", now()));
+        {
+            LastEvent = RegisterEvent.Renamed(renamed, thisRegister(), by?.Name ?? "an admin", now());
+            report?.Invoke(LastEvent);
+        }
         return was + " is now " + renamed.Label + ".";
     }
 

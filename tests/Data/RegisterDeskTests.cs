@@ -50,4 +50,23 @@ public sealed class RegisterDeskTests : IDisposable
         Assert.Same(told[^1], desk.LastEvent);
         Assert.Contains("out of use", said);
     }
+
+    [Fact]
+    public void Renaming_a_register_with_a_key_tells_the_site_and_one_without_a_key_renames_it_quietly()
+    {
+        var registers = new InMemoryRegisterListRepository(() => 1,
+        [
+            new RegisterRecord(1, [], "Front", null).Admit(_front.Identity.PublicKey, "Ada", Nine),
+            new RegisterRecord(2, [], "Back", null),
+        ]);
+        var told = new List<RegisterEvent>();
+        var desk = new RegisterDesk(registers, new InProcessPairing(), () => 1, () => Nine, told.Add);
+
+        desk.Rename(1, "By the door", Ada);
+        Assert.Equal(RegisterEventKind.Rename, Assert.Single(told).Kind);
+
+        desk.Rename(2, "Office", Ada);
+        Assert.Equal("Office", registers.Current().Find(2)!.Name);
+        Assert.Single(told);
+    }
 }
