@@ -8,8 +8,8 @@ namespace JalmeTia.App.Infrastructure;
 public static class Shortcuts
 {
     /// <summary>Runs the command of the first key in <paramref name="keys"/> whose gesture is the key
-    /// pressed with exactly the modifiers held. True when a command ran, so the caller marks the
-    /// press handled; a key whose command may not run now leaves the press to others.</summary>
+    /// pressed with exactly the modifiers held and whose command may run now. True when a command ran,
+    /// so the caller marks the press handled; when no such key may run, the press is left to others.</summary>
     public static bool Dispatch(KeyEventArgs e, IEnumerable<RailAction> keys)
     {
         ArgumentNullException.ThrowIfNull(e);
@@ -20,8 +20,8 @@ public static class Shortcuts
         // WPF's modifier flags carry the same values as HotKey's (Alt 1, Control 2, Shift 4, Windows 8).
         var modifiers = (int)Keyboard.Modifiers;
         var pressed = keys.FirstOrDefault(k => HotKey.Parse(k.Gesture) is { } hot
-            && hot.VirtualKey == virtualKey && hot.Modifiers == modifiers);
-        if (pressed is null || !pressed.Command.CanExecute(null)) return false;
+            && hot.VirtualKey == virtualKey && hot.Modifiers == modifiers && k.Command.CanExecute(null));
+        if (pressed is null) return false;
         pressed.Command.Execute(null);
         return true;
     }
