@@ -286,9 +286,19 @@ public static class Behaviours
         if (!(bool)list.GetValue(GroupRowsByWatchedProperty))
         {
             list.SetValue(GroupRowsByWatchedProperty, true);
-            DependencyPropertyDescriptor
-                .FromProperty(ItemsControl.ItemsSourceProperty, typeof(ItemsControl))
-                .AddValueChanged(list, (_, _) => RefreshGrouping(list));
+            var watch = DependencyPropertyDescriptor
+                .FromProperty(ItemsControl.ItemsSourceProperty, typeof(ItemsControl));
+            EventHandler changed = (_, _) => RefreshGrouping(list);
+            watch.AddValueChanged(list, changed);
+            // The watcher is removed on Unloaded and attached again on Loaded, where the grouping is
+            // also refreshed for any ItemsSource set in between.
+            list.Loaded += (_, _) =>
+            {
+                watch.RemoveValueChanged(list, changed);
+                watch.AddValueChanged(list, changed);
+                RefreshGrouping(list);
+            };
+            list.Unloaded += (_, _) => watch.RemoveValueChanged(list, changed);
         }
         RefreshGrouping(list);
     }
