@@ -196,10 +196,10 @@ public static class Reflow
         var state = new StackedGrid
         {
             Children = items.Select(c => (c,
-                    (object?)c.ReadLocalValue(Grid.RowProperty),
-                    (object?)c.ReadLocalValue(Grid.ColumnProperty),
-                    (object?)c.ReadLocalValue(Grid.RowSpanProperty),
-                    (object?)c.ReadLocalValue(Grid.ColumnSpanProperty)))
+                    (object?)Local(c, Grid.RowProperty),
+                    (object?)Local(c, Grid.ColumnProperty),
+                    (object?)Local(c, Grid.RowSpanProperty),
+                    (object?)Local(c, Grid.ColumnSpanProperty)))
                 .ToList(),
             Rows = grid.RowDefinitions.ToList(),
             Columns = grid.ColumnDefinitions
