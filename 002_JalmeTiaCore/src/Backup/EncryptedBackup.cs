@@ -95,6 +95,7 @@ public static class EncryptedBackup
             // under a single key, and the chunk index makes them so.
             var fileKey = BackupKeys.NewFileKey();
             var noncePrefix = RandomNumberGenerator.GetBytes(NoncePrefixBytes);
+            var created = false;
             try
             {
                 var header = new Header(
@@ -115,6 +116,7 @@ public static class EncryptedBackup
                 // than something to overwrite.
                 using var target = new FileStream(output, FileMode.CreateNew,
                     FileAccess.Write);
+                created = true;
                 var lengthField = new byte[4];
                 // headerBytes.Length is not checked against MaxHeaderBytes here. A header larger
                 // than 1 MiB would be written but refused by every reader.
@@ -153,6 +155,14 @@ public static class EncryptedBackup
                 // Only the plaintext buffer is cleared. The ciphertext buffer holds nothing
                 // secret.
                 CryptographicOperations.ZeroMemory(plain);
+            }
+            catch
+            {
+                // A partly written backup that this call created is removed, so it never
+                // stands at the output path.
+                if (created)
+                    File.Delete(output);
+                throw;
             }
             finally
             {
