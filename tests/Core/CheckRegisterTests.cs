@@ -52,6 +52,17 @@ public sealed class CheckRegisterTests
     }
 
     [Fact]
+    public void One_payment_live_on_the_same_number_in_two_books_is_paid_twice()
+    {
+        var register = new CheckRegister([
+            Entry(CheckAction.Issued, 600, "f") with { Book = Guid.NewGuid() },
+            Entry(CheckAction.Issued, 600, "f") with { Book = Guid.NewGuid() },
+        ]);
+
+        Assert.Contains(register.Collisions(), c => c.Kind == CheckCollisionKind.PaidTwice && c.Number == 600);
+    }
+
+    [Fact]
     public void A_used_or_voided_number_is_refused()
     {
         var register = new CheckRegister([Entry(CheckAction.Issued, 10, "a"), Entry(CheckAction.Voided, 11, note: "spoiled")]);

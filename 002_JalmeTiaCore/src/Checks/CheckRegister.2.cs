@@ -263,7 +263,7 @@ public sealed class CheckRegister
 
         foreach (var group in _everyBook.Values.SelectMany(Live).Where(e => e.PaysFor is not null)
                                 .GroupBy(e => e.PaysFor!, StringComparer.Ordinal)
-                                .Where(g => g.Select(e => e.Number).Distinct().Count() > 1))
+                                .Where(g => g.Select(e => (e.BookId, e.Number)).Distinct().Count() > 1))
         {
             List<CheckEntry> printed = group.OrderBy(e => e.Number).ToList();
             found.Add(new(
