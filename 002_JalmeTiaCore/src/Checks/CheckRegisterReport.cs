@@ -157,7 +157,8 @@ public static class CheckRegisterReport
             rows.Add(Reporting.Csv.Row(
                 Reporting.Csv.Text(bookName),
                 Reporting.Csv.Number(line.Number),
-                Reporting.Csv.Text(line.State == CheckState.Voided ? "Void" : "Issued"),
+                Reporting.Csv.Text(line.State == CheckState.Voided ? "Void"
+                    : line.State == CheckState.Issued ? "Issued" : null),
                 Reporting.Csv.Day(shown?.CheckDate ?? shown?.By.Day),
                 Reporting.Csv.Text(shown?.DealerCode),
                 Reporting.Csv.Text(shown?.Payee ?? (isso is not null ? "(blank sheet)" : null)),
