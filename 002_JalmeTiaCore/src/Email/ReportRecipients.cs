@@ -72,10 +72,10 @@ public static class ReportRecipients
         // contribute their To text.
         DateTimeOffset newest = sameKind.Max(m => m.QueuedAt);
         List<string> addresses = new();
-        // Each To is the whole joined list, not split into single addresses, so one letter gives
-        // one entry holding every address it went to.
+        // Each To is split into single addresses, so one letter gives one entry per address it
+        // went to.
         addresses.AddRange(sameKind.Where(m => m.QueuedAt == newest)
-            .Select(m => m.To.Trim()).Distinct(StringComparer.OrdinalIgnoreCase));
+            .SelectMany(m => Pieces(m.To)).Distinct(StringComparer.OrdinalIgnoreCase));
         return addresses;
     }
 }
