@@ -111,7 +111,7 @@ public sealed record VoidPlan(SaleHistory History,
         // Cash standing for a card is stripped of that card's unrefunded fee before comparing, so
         // it counts as the card's paid amount. Example: paid 100.00, fee 2.50 gives cash of
         // 102.50, which counts as 100.00 against the card.
-        Dictionary<string, decimal> produced = Key(tenders.Select(t => (GivenBackKey(t), -t.Amount - CardFeeInCash(t))));
+        Dictionary<string, decimal> produced = Key(tenders.Select(t => (GivenBackKey(t), -t.Amount - UnrefundedFeeInCash(t))));
         foreach ((string key, decimal owedThere) in expected)
         {
             decimal money = produced.GetValueOrDefault(key);
@@ -155,6 +155,12 @@ public sealed record VoidPlan(SaleHistory History,
 
         static string TenderKey(Tender t)
             => t.StoredValue is { } account ? $"{t.Kind}:{account.AccountId}" : t.Kind.ToString();
+
+        // The fee that cash standing for a card carries: the part of that card's fee not yet refunded.
+        decimal UnrefundedFeeInCash(Tender t)
+            => CardFeeInCash(t) is 0m ? 0m
+                : Cards.FirstOrDefault(c => c.Key == t.RefundOf) is { } card
+                    ? Math.Max(0m, card.Fee - card.FeeRefunded) : CardFeeInCash(t);
     }
 
     /// <summary>This plan as the void's own sale: <see cref="CompletedSale.ReturnOf"/>
