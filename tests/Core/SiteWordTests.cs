@@ -61,4 +61,17 @@ public sealed class SiteWordTests : IDisposable
         Assert.Equal(unbound, SiteInstruction.Parse(unbound.Canonical()));
         Assert.False(unbound.NamesRegister);
     }
+
+    [Fact]
+    public void The_shared_admin_pin_is_set_afresh_on_the_sites_word()
+    {
+        var vault = new PinVault(new InMemoryCredentialStore(), new JalmeTia.Tests.ViewModels.DialogScript.Clock(Issued),
+            iterations: 1000, sharedAdminPin: () => true);
+        vault.SetSharedAdminPin("4821");
+
+        var shared = Assert.Single(vault.ResettableUsers);
+        vault.ResetPinOnGtWord(shared.Id, "5937", LicenceDocuments.Sign(_site, "pin-reset", "reset"), "support");
+
+        Assert.True(vault.CheckAdmin("5937").IsCorrect);
+    }
 }

@@ -521,7 +521,8 @@ public sealed class PinVault
             // in between refuses this fix too rather than being written over.
             var versions = _users.Versions();
             var all = _users.All();
-            var user = Find(all, userId);
+            var user = all.FirstOrDefault(u => u.Id == userId && (!u.IsShared || SharedAdminPinMode))
+                ?? throw new ArgumentException("There is no such user.", nameof(userId));
             if (!user.Active)
                 throw new ArgumentException($"{user.Name} is turned off: turn them back on in Settings > Security first.",
                     nameof(userId));
