@@ -44,7 +44,9 @@ public static class WindowsPlatformKeyProvisioning
         // The parsed descriptor is protected (the P flag), so entries inherited from the parent
         // key do not widen access to the list.
         var access = new RegistrySecurity(); access.SetSecurityDescriptorSddlForm(ListAccess);
-        using var list = hive.CreateSubKey(WindowsPlatformKeyStore.SpareListKey, RegistryKeyPermissionCheck.ReadWriteSubTree)
+        hive.CreateSubKey(WindowsPlatformKeyStore.SpareListKey, RegistryKeyPermissionCheck.ReadWriteSubTree)?.Dispose();
+        using var list = hive.OpenSubKey(WindowsPlatformKeyStore.SpareListKey, RegistryKeyPermissionCheck.ReadWriteSubTree,
+                RegistryRights.ReadKey | RegistryRights.WriteKey | RegistryRights.ChangePermissions)
             ?? throw new UnauthorizedAccessException("The list of register keys could not be made.");
         list.SetAccessControl(access); // CreateSubKey leaves an already-existing one's permissions as they are
 
