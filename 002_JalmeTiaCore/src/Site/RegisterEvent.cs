@@ -114,7 +114,7 @@ public sealed record RegisterEvent(
 
         // The same bound the identity itself holds, so the event and the thing it names cannot
         // come apart.
-        var subject = new RegisterIdentity(Math.Max(1, Subject.Station), Subject.PublicKey).Problem();
+        var subject = new RegisterIdentity(Subject.Station, Subject.PublicKey).Problem();
         if (subject is not null)
         {
             return subject;
@@ -135,7 +135,7 @@ public sealed record RegisterEvent(
             // The replaced register is checked the same way as the subject, but only when one is
             // given.
             case RegisterEventKind.Admit when Replaces is { } replaces
-                && new RegisterIdentity(Math.Max(1, replaces.Station), replaces.PublicKey).Problem() is { } problem:
+                && new RegisterIdentity(replaces.Station, replaces.PublicKey).Problem() is { } problem:
                 return problem;
             default:
                 return null;
