@@ -1,4 +1,5 @@
 using JalmeTia.Core.Security;
+using JalmeTia.Core.Site;
 
 namespace JalmeTia.Tests.Core;
 
@@ -57,5 +58,17 @@ public sealed class RegisterListTests
         Assert.NotNull(list.NameTaken("Register 2"));
         Assert.Null(list.NameTaken("Front", 1));
         Assert.True(RegisterRecord.IsDefaultName(" Register 7 "));
+    }
+
+    [Fact]
+    public void A_till_the_site_lists_as_taken_out_of_use_twice_is_noted_once()
+    {
+        var (list, first) = Founded();
+        using var _ = first;
+        var revoked = new SiteRegister(first.Identity.Fingerprint, first.Identity.PublicKey, null, null, 1, Monday, Monday.AddDays(1), "stolen");
+        var site = new SiteRegisterList(Monday, null, [revoked, revoked with { RevokedAt = Monday.AddDays(2) }], 2, 1);
+
+        var retired = Assert.Single(SiteRegisterNews.RetiredOnSite(list, site, 1));
+        Assert.True(retired.IsThisRegister);
     }
 }

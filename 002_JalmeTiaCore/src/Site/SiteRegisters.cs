@@ -68,9 +68,9 @@ public static class SiteRegisterNews
         ArgumentNullException.ThrowIfNull(list);
         ArgumentNullException.ThrowIfNull(site);
 
-        // Only revoked entries are keyed. Duplicate fingerprints make ToDictionary throw, and a
-        // null fingerprint fails as a key.
-        var retired = site.Registers!.Where(r => !r.Active).ToDictionary(r => r.Fingerprint!, StringComparer.Ordinal);
+        // Only revoked entries with a fingerprint are keyed. For a repeated fingerprint the first
+        // entry is kept.
+        var retired = (site.Registers ?? Array.Empty<SiteRegister>()).Where(r => !r.Active && r.Fingerprint != null).GroupBy(r => r.Fingerprint!, StringComparer.Ordinal).ToDictionary(g => g.Key, g => g.First(), StringComparer.Ordinal);
         var out_ = new List<SiteRetirement>();
         foreach (var record in list.InUse)
         {
