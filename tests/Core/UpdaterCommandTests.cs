@@ -38,4 +38,14 @@ public sealed class UpdaterCommandTests
         Assert.Equal(UpdaterVerb.Unknown, command.Verb);
         Assert.StartsWith("--release-key is for development builds", command.Problem);
     }
+
+    [Fact]
+    public void A_developer_build_takes_the_release_key_from_the_command_line()
+    {
+        var command = UpdaterCommand.Parse(["--apply", "--release-key", "p256:v1:other"], developerBuild: true);
+
+        Assert.Equal(UpdaterVerb.Apply, command.Verb);
+        Assert.Null(command.Problem);
+        Assert.Equal("p256:v1:other", command.ReleaseKey);
+    }
 }

@@ -36,6 +36,8 @@ public sealed record UpdaterCommand(UpdaterVerb Verb, string ReleaseKey, string?
             ["--install-task"] => new UpdaterCommand(UpdaterVerb.InstallTask, key, null),
             [SettleDataSwitch] => new UpdaterCommand(UpdaterVerb.SettleData, key, null),
             [RegisterKeysSwitch] => new UpdaterCommand(UpdaterVerb.RegisterKeys, key, null),
+            ["--apply", "--release-key", var testKey] when developerBuild =>
+                new UpdaterCommand(UpdaterVerb.Apply, testKey, null),
             // A release build never takes the verification key from the command line.
             ["--apply", "--release-key", _] when !developerBuild =>
                 new UpdaterCommand(UpdaterVerb.Unknown, key,
