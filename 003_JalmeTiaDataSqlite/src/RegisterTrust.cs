@@ -144,7 +144,7 @@ public static class RegisterTrust
 		{
 			record = PayloadJson.Read<RegisterRecord>(entry.Payload);
 		}
-		catch (System.Text.Json.JsonException)
+		catch (Exception ex) when (ex is System.Text.Json.JsonException or InvalidDataException)
 		{
 			return null;
 		}

@@ -101,6 +101,18 @@ public sealed class RegisterSyncTests : IDisposable
         Assert.False(other.HighWater().ContainsKey(7));
     }
 
+    [Fact]
+    public void A_register_record_that_reads_as_nothing_is_set_aside_by_a_register_with_no_list_yet()
+    {
+        var other = Empty(2);
+        var nothing = LogEntry.Create(Guid.NewGuid(), 7, 1, 1, Now, "register.saved", 1, "null")
+            .SignedBy(new EphemeralRegisterSigner(() => 7));
+
+        var applied = other.Apply([nothing]);
+
+        Assert.Equal(nothing.Id, Assert.Single(applied.Untrusted).Id);
+    }
+
     public void Dispose()
     {
         foreach (var open in _open) open.Dispose();
