@@ -313,8 +313,9 @@ public sealed class SiteInstructionDesk
         if (themselves)
         {
           // The order names this very register: nothing is done here, said once.
-          SayOnce($"{told.Sequence}:self", $"{told.Describe()} names this very register; nothing is done here. GT's site no longer answers it.");
-          return null;
+          var selfSaid = $"{told.Describe()} names this very register; nothing is done here. GT's site no longer answers it.";
+          SayOnce($"{told.Sequence}:self", selfSaid);
+          return selfSaid;
         }
         var retired = _registers.Retire(target.Station, told.Reason, by: "GT's site", when: _now(),
           new SiteChangeSigner(RegisterChangeProof.SiteInstruction(signed)));
