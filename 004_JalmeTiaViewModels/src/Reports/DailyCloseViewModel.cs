@@ -52,6 +52,9 @@ public sealed partial class DailyCloseViewModel : PrintedReportViewModel
 	/// </summary>
 	private (DateOnly Day, IReadOnlyList<string> Lines)? _cardBatchPrinted;
 
+	/// <summary>The Z report being taken while its card summary is asked for; null otherwise.</summary>
+	private ZReportTaken? _takingZ;
+
 	/// <summary>The amount negated for printing; zero stays plain zero.</summary>
 	private static string Minus(decimal amount) => Money.Format(amount == 0 ? 0 : -amount);
 
@@ -235,10 +238,12 @@ public sealed partial class DailyCloseViewModel : PrintedReportViewModel
 		// Cleared before the summary step, so a failure there cannot leave the last take's card
 		// lines on this print.
 		_cardBatchPrinted = null;
+		_takingZ = report;
 		// The terminal summary runs before the print, so its lines can be the report's last lines.
 		// The batch close runs only after printing, because closing first would empty the batch
 		// being compared.
 		string? cardStep = await GuardedAsync(() => SummaryStepAsync(station));
+		_takingZ = null;
 		if (cardStep is { Length: > 0 })
 			cardLines.Add(cardStep);
 		// The report names the Z report just taken, and goes to the printer again.
@@ -467,10 +472,11 @@ public sealed partial class DailyCloseViewModel : PrintedReportViewModel
 		// to take into account.
 		var lastClose = LastCloseToday();
 		// Counts as an earlier close only when none is found in the log tail, the store closes the
-		// batch at Z, and a Z report already exists for this register and day. Then the terminal's
-		// batch may hold only the cards since.
+		// batch at Z, and a Z report other than the one being taken exists for this register and
+		// day. Then the terminal's batch may hold only the cards since.
 		bool closedEarlierToday = lastClose is null && Services.Settings.Store.CardFees.CloseCardBatchAtZ
-			&& Services.ZReports.All().Any(z => z.Register == Services.Settings.Station.RegisterNumber && z.Day == Day);
+			&& Services.ZReports.All().Any(z => z.Register == Services.Settings.Station.RegisterNumber && z.Day == Day
+				&& z.Id != _takingZ?.Id);
 		// With a close found, only the register's cards since that moment are set beside the
 		// terminal's summary, since the terminal's batch started again then.
 		var said = CardBatchReconciliation.CompareTerminal(RegisterFigures(station, lastClose), summary,
