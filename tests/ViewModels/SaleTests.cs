@@ -406,6 +406,18 @@ public sealed class SaleTests
     }
 
     [Fact]
+    public void A_kept_card_attempt_list_with_a_null_entry_loads_its_other_entries()
+    {
+        string? kept = null;
+        new UnresolvedCardAttempts(() => null, text => kept = text)
+            .Remember("sale 1", new PaymentOutcome.Unknown("no answer"), 40m, "R1");
+
+        var loaded = new UnresolvedCardAttempts(() => "[null," + kept![1..], _ => { });
+
+        Assert.Equal(40m, Assert.Single(loaded.Open()).Amount);
+    }
+
+    [Fact]
     public void A_sale_with_a_gift_card_and_a_layaway_kept_in_the_database_read_back_when_it_is_opened_again()
     {
         var path = Path.Combine(Directory.CreateTempSubdirectory("till-").FullName, "register.db");

@@ -67,7 +67,7 @@ public sealed class UnresolvedCardAttempts
                 // truncated list does not put a null into _open.
                 var saved = System.Text.Json.JsonSerializer.Deserialize<List<Kept>>(text);
                 if (saved is not null)
-                    foreach (var k in saved.Where(static k => k.Key.Length > 0 && k.Entry is not null))
+                    foreach (var k in saved.Where(static k => k is not null && k.Key is { Length: > 0 } && k.Entry is not null))
                         _open[k.Key] = k.Entry!;
             }
         }

@@ -26,7 +26,7 @@ public sealed class OtherShopWarnings
         try
         {
             if (load() is { Length: > 0 } text)
-                _ignored.AddRange(System.Text.Json.JsonSerializer.Deserialize<List<string>>(text)?.Where(c => c.Length > 0) ?? []);
+                _ignored.AddRange(System.Text.Json.JsonSerializer.Deserialize<List<string>>(text)?.Where(c => c is { Length: > 0 }) ?? []);
         }
         catch (System.Text.Json.JsonException)
         {
