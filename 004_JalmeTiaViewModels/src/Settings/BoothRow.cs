@@ -159,7 +159,7 @@ public sealed partial class BoothRow : ObservableObject
 
 	// Every computed property, raised together whenever an input changes.
 	private static readonly string[] Computed =
-		["Status", "CodeText", "RentShown", "DealerText", "LastText", "StatusText", "IsFree", "IsClosed", "SinceText", "Banner", "Summary", "AsTyped"];
+		["Status", "CodeText", "RentShown", "DealerText", "VendorGroup", "StateGroup", "LastText", "StatusText", "IsFree", "IsClosed", "SinceText", "Banner", "Summary", "AsTyped"];
 
 	/// <summary>
 	/// Public so a caller can force a refresh after changing something the row cannot observe.
