@@ -48,4 +48,20 @@ public sealed class SettingsFlowTests : IDisposable
         Assert.Equal("By the door", s.Registers.Current().Find(1)!.Name);
         Assert.Equal(!before, s.Settings.Store.AllowReturns);
     }
+
+    [Fact]
+    public void A_booth_added_and_applied_is_no_longer_taken_back_as_not_saved()
+    {
+        var s = DialogScript.Register(new DialogScript());
+        var booths = new BoothsSectionViewModel(s.Booths, s.Dealers, s.Clock);
+        booths.AddCommand.Execute(null);
+        var added = booths.Selected!;
+        added.Code = "Z-01";
+        added.RentText = "100";
+        booths.Apply();
+
+        booths.RemoveCommand.Execute(null);
+
+        Assert.Contains(added, booths.Rows);
+    }
 }

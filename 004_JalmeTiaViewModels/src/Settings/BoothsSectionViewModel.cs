@@ -77,7 +77,8 @@ public sealed partial class BoothsSectionViewModel : SettingsSectionViewModel, I
         MoveInCommand = new RelayCommand(MoveIn, () => Selected is not null && LeaseEditable);
         MoveOutCommand = new RelayCommand(MoveOut,
             () => Selected?.SelectedTenancy is { MoveOutText: "" } && LeaseEditable);
-        RemoveCommand = new RelayCommand(Remove, () => Selected is { IsNew: true });
+        RemoveCommand = new RelayCommand(Remove,
+            () => Selected is { IsNew: true } row && !_before.Booths.Any(b => b.Id == row.Id));
         SortByCommand = new RelayCommand<string>(SortByColumn);
         _sortKeys =
         [
@@ -342,7 +343,7 @@ public sealed partial class BoothsSectionViewModel : SettingsSectionViewModel, I
     private void Remove()
     {
         var row = Selected;
-        if (row is null || !row.IsNew)
+        if (row is null || !row.IsNew || _before.Booths.Any(b => b.Id == row.Id))
         {
             return;
         }
@@ -647,5 +648,6 @@ public sealed partial class BoothsSectionViewModel : SettingsSectionViewModel, I
         // Resets the baseline to what is now saved, so later change and conflict checks compare
         // against this save and not the first load.
         _before = _book.Current();
+        RemoveCommand.NotifyCanExecuteChanged();
     }
 }

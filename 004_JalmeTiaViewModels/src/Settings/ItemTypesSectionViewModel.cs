@@ -83,7 +83,8 @@ public sealed partial class ItemTypesSectionViewModel : SettingsSectionViewModel
                 .Select(c => c.Describe())));
 
         AddCommand = new RelayCommand(Add, () => CanEdit);
-        RemoveCommand = new RelayCommand(Remove, () => CanEdit && Selected is { CodeFixed: false });
+        RemoveCommand = new RelayCommand(Remove,
+            () => CanEdit && Selected is { CodeFixed: false } row && !_before.Any(b => b.Id == row.Id));
         // Making a type that is off the default is refused here, and it is refused again by
         // Validate.
         MakeDefaultCommand = new RelayCommand(MakeDefault, () => OffersDefault && DefaultEditable && Selected is { Active: true } && Selected.Id != DefaultTypeId);
@@ -262,7 +263,7 @@ public sealed partial class ItemTypesSectionViewModel : SettingsSectionViewModel
     /// switched off with "In use" instead.</summary>
     private void Remove()
     {
-        if (Selected is not { CodeFixed: false } row) { return; }
+        if (Selected is not { CodeFixed: false } row || _before.Any(b => b.Id == row.Id)) { return; }
         var at = Rows.IndexOf(row);
         Rows.Remove(row);
         // The next row down is selected, or the last if the removed one was at the end: removing
@@ -367,6 +368,7 @@ public sealed partial class ItemTypesSectionViewModel : SettingsSectionViewModel
         // is checked against - otherwise this would refuse its own work as "changed elsewhere".
         _before = _types.All();
         _versions = _types.Versions();
+        RemoveCommand.NotifyCanExecuteChanged();
         // The default belongs to the store record, which has its own version -
         // this screen's save writes it separately, under that record's lease.
         if (_settings is not null && _loadedStore is not null
