@@ -50,6 +50,35 @@ public sealed class SettingsFlowTests : IDisposable
     }
 
     [Fact]
+    public void A_running_vendor_sale_with_its_percent_cleared_is_not_deleted()
+    {
+        var s = DialogScript.Register(new DialogScript());
+        var sales = new DealerSalesSectionViewModel(s.DealerSales, s.Dealers, s.Clock);
+        var running = sales.Rows.Single(r => r.DealerCode == "WIWA0");
+        sales.Selected = running;
+        running.PercentText = "";
+
+        sales.DeleteCommand.Execute(null);
+
+        Assert.Contains(running, sales.Rows);
+    }
+
+    [Fact]
+    public void A_vendor_sale_added_and_applied_is_no_longer_deleted_as_never_saved()
+    {
+        var s = DialogScript.Register(new DialogScript());
+        var sales = new DealerSalesSectionViewModel(s.DealerSales, s.Dealers, s.Clock);
+        sales.AddCommand.Execute(null);
+        var added = sales.Selected!;
+        added.DealerCode = "DUPE0";
+        sales.Apply();
+
+        sales.DeleteCommand.Execute(null);
+
+        Assert.Contains(added, sales.Rows);
+    }
+
+    [Fact]
     public void A_booth_added_and_applied_is_no_longer_taken_back_as_not_saved()
     {
         var s = DialogScript.Register(new DialogScript());

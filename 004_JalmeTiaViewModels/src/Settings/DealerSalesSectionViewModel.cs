@@ -299,15 +299,16 @@ public sealed partial class DealerSalesSectionViewModel : SettingsSectionViewMod
         }
         // An applied sale that has started is history and is refused; one not yet in force can
         // be removed. A row added in this session never saved and is simply dropped.
-        DealerSale? sale = Selected.ToSale(out _);
-        if (!Selected.IsNew && sale is not null && sale.Start <= _today)
+        bool stored = _before.Any(b => b.Id == Selected.Id);
+        DealerSale? sale = Selected.ToSale(out _) ?? _before.FirstOrDefault(b => b.Id == Selected.Id);
+        if (stored && sale is not null && sale.Start <= _today)
         {
             Message = "Only a sale that has not started can be deleted. "
                 + "End a running one instead (Alt-E).";
             return;
         }
         // Captured before Selected is cleared, which is needed for the message.
-        bool wasNew = Selected.IsNew;
+        bool wasNew = !stored;
         Rows.Remove(Selected);
         Selected = null;
         Message = wasNew ? "The new sale was removed; it was never saved." : "Sale deleted.";
