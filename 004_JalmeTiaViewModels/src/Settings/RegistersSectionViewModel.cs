@@ -39,8 +39,7 @@ public sealed partial class RegistersSectionViewModel : SettingsSectionViewModel
         ArgumentNullException.ThrowIfNull(services);
         _s = services;
         // Every command's can-execute reads Locked. OnLockedChanged re-raises the checks for these
-        // four commands and the ignore command, but never for RollKeyCommand or ConflictsCommand.
-        // Those two stay as last evaluated until something else asks again.
+        // four commands, the ignore command and ConflictsCommand.
         LetInCommand = new AsyncRelayCommand(LetInAsync, () => !Locked);
         // Retire and rename also depend on the highlighted row, so OnSelectedRowChanged re-raises
         // their checks whenever the selection moves.
@@ -333,6 +332,8 @@ public sealed partial class RegistersSectionViewModel : SettingsSectionViewModel
         LetInCommand.NotifyCanExecuteChanged();
         RetireCommand.NotifyCanExecuteChanged();
         RenameCommand.NotifyCanExecuteChanged();
+        RollKeyCommand?.NotifyCanExecuteChanged();
+        ConflictsCommand?.NotifyCanExecuteChanged();
     }
 
     public void Refresh()
