@@ -45,7 +45,12 @@ public sealed class ViewerLink
             {
                 // Not awaited: an IsViewer change that arrives while a start or stop is running
                 // queues on the semaphore instead of blocking the property setter.
-                _ = FollowAsync();
+                _ = FollowAsync().ContinueWith(
+                    t => _log("sync: the network link could not follow the register's status: " +
+                        t.Exception?.GetBaseException().Message),
+                    CancellationToken.None,
+                    TaskContinuationOptions.OnlyOnFaulted,
+                    TaskScheduler.Default);
             }
         };
     }
