@@ -11,9 +11,9 @@ public static class ActivityReport
 {
     public const int Width = 92;
     /// <summary>
-    /// 22 + 18 + 4 + 3 separating spaces leave 45 characters of the 92 for What.
+    /// 25 + 18 + 4 + 3 separating spaces leave 42 characters of the 92 for What.
     /// </summary>
-    private const int WhenWidth = 22;
+    private const int WhenWidth = 25;
     private const int WhoWidth = 18;
     private const int RegisterWidth = 4;
 
