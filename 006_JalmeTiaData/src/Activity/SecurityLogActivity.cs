@@ -122,7 +122,7 @@ public sealed partial class SecurityLogActivity : IActivitySource
                     // Bytes before the first break may belong to a line that starts earlier, so
                     // they are left for the next read; at the file's start there is no such part.
                     var cut = Array.IndexOf(buffer, (byte)'\n');
-                    if (cut < 0)
+                    if (cut < 0 || cut == length - 1)
                     {
                         block *= 2;
                         // Retries the same scan point with twice the bytes, for example 64 KiB
