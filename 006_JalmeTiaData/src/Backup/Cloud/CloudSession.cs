@@ -85,10 +85,10 @@ public sealed class CloudSession
             catch (CloudSignInException e)
             {
                 // A sign-in failure is retryable only when it came from the network and the server
-                // was actually reached; a refusal from the desk with no inner HttpRequestException
+                // was never reached; a refusal from the desk with no inner HttpRequestException
                 // is final.
                 var unreachable = e.InnerException is HttpRequestException r && GtServerBackupDestination.NeverReached(r);
-                throw new BackupDestinationException(e.Message, e) { Unreachable = unreachable, Retryable = e.InnerException is HttpRequestException && !unreachable };
+                throw new BackupDestinationException(e.Message, e) { Unreachable = unreachable, Retryable = unreachable };
             }
 
             // The drive may have turned its refresh token over.
