@@ -1,5 +1,7 @@
 using JalmeTia.Core.Backup;
 using JalmeTia.Core.Security;
+using JalmeTia.Core.Sync;
+using JalmeTia.Data.Backup;
 using JalmeTia.Data.InMemory;
 using JalmeTia.Data.Sqlite;
 using JalmeTia.Devices.Settings;
@@ -64,5 +66,27 @@ public sealed class BackupTests : IDisposable
         Assert.Null(found.RecoveryKeyProblem(copy, key));
         found.UseRecoveryKey(RecoveryKey.Parse(key));
         Assert.Equal(entries, BackupFile.Read(found.Catalog.Fetch(copy.Id)!)!.Entries);
+    }
+
+    [Fact]
+    public async Task A_folder_keeping_one_backup_keeps_the_one_just_put_though_the_older_file_is_dated_later()
+    {
+        var folder = new FolderBackupDestination(Path.Combine(_folder, "kept"), keep: 1);
+        var key = BackupKeys.NewFileKey();
+        var snapshot = Path.Combine(_folder, "snapshot");
+        File.WriteAllText(snapshot, "records");
+        async Task<BackupPut> Put(int day)
+        {
+            var file = Path.Combine(_folder, day + EncryptedBackup.Extension);
+            var info = new BackupInfo(new string((char)('0' + day), 64), new DateTimeOffset(2026, 5, day, 21, 0, 0, TimeSpan.Zero), 1, 0, new Dictionary<int, long>());
+            return await folder.PutAsync(file, EncryptedBackup.Encrypt(snapshot, file, key, info, "1.0"));
+        }
+
+        var first = await Put(1);
+        // The older copy was synced in and carries a later file time than the next put.
+        File.SetLastWriteTimeUtc(Path.Combine(folder.Folder, first.Stored!.RemoteId), DateTime.UtcNow.AddDays(1));
+        var second = await Put(2);
+
+        Assert.Equal(second.Stored!.RemoteId, (await folder.ListAsync()).Single().RemoteId);
     }
 }

@@ -102,7 +102,7 @@ public sealed class FolderBackupDestination : IBackupDestination
         var removed = 0;
         // Everything past the newest Keep files is deleted. For example, with Keep 30 and 32
         // files, 2 are removed.
-        var stale = List().OrderByDescending(b => b.StoredAt).ThenByDescending(b => b.Manifest.TakenAt).Skip(Keep);
+        var stale = List().OrderByDescending(b => b.Manifest.TakenAt).ThenByDescending(b => b.StoredAt).Skip(Keep);
 
         foreach (var backup in stale)
         {
