@@ -114,8 +114,8 @@ public static class GiftCardWriteCheck
                 }
 
                 // A card listed twice in one sale is written twice, so the second line's amount
-                // replaces the first line's rather than adding to it.
-                loaded[id] = StoredValueLedger.Balance(moves, id) + card.Amount;
+                // adds to the first line's.
+                loaded[id] = (loaded.TryGetValue(id, out var sofar) ? sofar : current) + card.Amount;
             }
         }
 
