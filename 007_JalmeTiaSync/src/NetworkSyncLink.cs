@@ -573,21 +573,13 @@ public sealed partial class NetworkSyncLink : ISyncLink, IPairingLink, IAsyncDis
     {
         var stop = _stop;
         if (stop == null) return; // never started, or already stopped
+        var listener = _listener;
+        var beacons = _beacons;
+        var accepting = _accepting;
+        var certificate = _certificate;
         // The flag is cleared first, so a StartAsync that comes in during shutdown builds a new
         // link state instead of returning early.
         _stop = null;
-        await stop.CancelAsync().ConfigureAwait(false);
-        // Stopping the listener is what ends a pending accept; cancelling the token alone does
-        // not.
-        _listener?.Stop(); // unblocks AcceptTcpClientAsync
-
-        var beacons = _beacons;
-        if (beacons != null)
-        {
-            await beacons.DisposeAsync().ConfigureAwait(false);
-            _beacons = null;
-        }
-
         List<Session> sessions;
         List<Dialer> dialers;
         using (_gate.EnterScope())
@@ -599,9 +591,19 @@ public sealed partial class NetworkSyncLink : ISyncLink, IPairingLink, IAsyncDis
             sessions = [.. _sessions.Values];
         }
 
+        await stop.CancelAsync().ConfigureAwait(false);
+        // Stopping the listener is what ends a pending accept; cancelling the token alone does
+        // not.
+        listener?.Stop(); // unblocks AcceptTcpClientAsync
+
+        if (beacons != null)
+        {
+            await beacons.DisposeAsync().ConfigureAwait(false);
+            if (ReferenceEquals(_beacons, beacons)) _beacons = null;
+        }
+
         foreach (var dialer in dialers) await dialer.StopAsync().ConfigureAwait(false);
         foreach (var session in sessions) await session.CloseAsync().ConfigureAwait(false);
-        var accepting = _accepting;
         if (accepting != null)
         {
             // The accept loop ending through cancellation, disposal or socket errors is the
@@ -610,8 +612,8 @@ public sealed partial class NetworkSyncLink : ISyncLink, IPairingLink, IAsyncDis
             catch (Exception ex) when (ex is OperationCanceledException or ObjectDisposedException or SocketException) { }
         }
 
-        _certificate?.Dispose();
-        _certificate = null;
+        certificate?.Dispose();
+        if (ReferenceEquals(_certificate, certificate)) _certificate = null;
         stop.Dispose();
         Changed?.Invoke(this, EventArgs.Empty);
     }
