@@ -92,4 +92,20 @@ public sealed class DrawerTests
         Assert.Equal(["hid 04B8:0202 00 01 Interrupt", "hid 04B8:0202 00 00 Interrupt"], ports.Calls);
         Assert.Equal(DrawerPosition.Open, (await drawer.ReadAsync()).Position);
     }
+
+    [Fact]
+    public async Task A_drawer_a_check_finds_open_is_watched_until_it_shuts_and_then_holds_no_sale()
+    {
+        var ports = new Ports { Lines = new(false, Dsr: false, false) };
+        var drawer = Drawer(ports, DrawerPlugins.SerialId, "COM3", ("sensor-line", "DSR"), ("sensor-open-when", DrawerPlugins.LineDropped));
+        using var watch = new DrawerWatch(drawer, PluginOptions.Empty.With(DrawerWatch.WaitForCloseOption.Key, "true"),
+            pollEvery: TimeSpan.FromMilliseconds(10));
+
+        await watch.CheckAsync();
+        Assert.True(watch.HoldsNextSale);
+        ports.Lines = new(false, Dsr: true, false);
+
+        await watch.Watching.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.False(watch.HoldsNextSale);
+    }
 }

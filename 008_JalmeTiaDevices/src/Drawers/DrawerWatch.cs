@@ -250,8 +250,8 @@ public sealed class DrawerWatch : IDisposable
                 // The wait comes before the read, so the first read is one poll after the opening.
                 await Task.Delay(NextPoll(), _time, stop).ConfigureAwait(false);
                 var began = Volatile.Read(ref _openings);
-                // Only started by Opened, which returns early when Reports is false, so a drawer
-                // is present here.
+                // Only started by Opened or CheckAsync, which return early when Reports is false,
+                // so a drawer is present here.
                 var reading = await _drawer!.ReadAsync(stop).ConfigureAwait(false);
                 var (stop1, logged, changed) = Take(reading, began, byTheLoop: true);
                 // Take returns false once the position is no longer Open, and then has already
@@ -392,7 +392,14 @@ public sealed class DrawerWatch : IDisposable
                     break;
             }
 
-            // Only the loop continues or stops here; CheckAsync never touches _watching.
+            // CheckAsync only starts a loop for an open drawer that none watches.
+            if (!byTheLoop && Position is DrawerPosition.Open && !_watching && !_disposed)
+            {
+                _watching = true;
+                _loop = Task.Run(() => WatchAsync(_stop.Token));
+            }
+
+            // Only the loop continues or stops here.
             continues = byTheLoop && Position is DrawerPosition.Open;
             if (byTheLoop && !continues)
             {
