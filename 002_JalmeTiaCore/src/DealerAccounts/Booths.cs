@@ -298,8 +298,8 @@ public sealed record BoothList(IReadOnlyList<Booth> Booths, IReadOnlyList<BoothT
         };
         // Checking against this list lets duplicate codes that already existed stand, so they do
         // not block an unrelated move-in.
-        var fault2 = next.Problem(this);
-        return fault2 is null ? (next, null) : (null, fault2);
+        var problem = next.Problem(this);
+        return problem is null ? (next, null) : (null, problem);
     }
 
     /// <summary>The move-in, found by the booth's visible code.</summary>

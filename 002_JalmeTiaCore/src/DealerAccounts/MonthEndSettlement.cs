@@ -129,7 +129,7 @@ public sealed record MonthEndSettlement(
             }
         }
 
-        List<DealerSettlement> dealers_ = new();
+        List<DealerSettlement> settlements = new();
         foreach (string code in codes)
         {
             DealerLedger ledger = DealerLedger.For(code, posted);
@@ -229,7 +229,7 @@ public sealed record MonthEndSettlement(
                 };
             }
 
-            dealers_.Add(new DealerSettlement(
+            settlements.Add(new DealerSettlement(
                 DealerCode: code,
                 DealerName: name,
                 Sales: sales,
@@ -245,7 +245,7 @@ public sealed record MonthEndSettlement(
                 AlreadySettled: settledAlready));
         }
 
-        return new MonthEndSettlement(month, stamp, dealers_);
+        return new MonthEndSettlement(month, stamp, settlements);
     }
 
     /// <summary>

@@ -65,7 +65,7 @@ public static class RentRun
                 ?? already.SelectMany(p => p.Lines).Select(l => l.BoothCode).LastOrDefault(c => c is not null) ?? "?";
             // With no earlier charge and no booth on the list the rate is zero, so only a
             // correction of what was owed can be posted.
-            decimal rate2 = rate ?? (list.ById(boothId)?.MonthlyRent ?? 0m);
+            decimal monthlyRent = rate ?? (list.ById(boothId)?.MonthlyRent ?? 0m);
 
             var tenancies = list.Tenancies.Where(t => t.BoothId == boothId && t.DealerCode == dealer).ToList();
             // Terms are read only when a lookup is given; without one no month is free.
@@ -75,7 +75,7 @@ public static class RentRun
 
             // Normally the month's proration is the amount. A first month skipped by the
             // dealer's terms is zero; it is not an error.
-            decimal amount = free ? 0 : tenancies.Sum(t => RentFor.Month(rate2, t, month, settings.Proration));
+            decimal amount = free ? 0 : tenancies.Sum(t => RentFor.Month(monthlyRent, t, month, settings.Proration));
             int days = tenancies.Sum(t => t.DaysIn(month));
             decimal difference = amount - owed;
             // An unchanged total posts nothing, which keeps reruns idempotent.
@@ -93,7 +93,7 @@ public static class RentRun
 
             planned.Add(new AccountPosting(newId(), dealer, by.Day, by, null, [
                 new AccountLine(AccountLineKind.RentCharge, difference, note) {
-                    BoothId = boothId, BoothCode = code, Month = monthText, MonthlyRent = rate2 }])
+                    BoothId = boothId, BoothCode = code, Month = monthText, MonthlyRent = monthlyRent }])
             { Key = PostingKeys.Rent(boothId, dealer, month, generation + 1) });
         }
         return planned;

@@ -88,13 +88,13 @@ public sealed partial record RegisterRemoval(RemovalSource Source, DateTimeOffse
                 "shop's register list still names the old one (found on " + when + "). Nothing it " +
                 $"recorded now could be signed as that register's. {CannotSell}";
 
-        var biy = By;
+        var by = By;
         // By and Why are each optional; all four pairings give a bracket that reads naturally, or
         // nothing at all.
-        var closing = (string.IsNullOrEmpty(biy), string.IsNullOrEmpty(Why)) switch
+        var closing = (string.IsNullOrEmpty(by), string.IsNullOrEmpty(Why)) switch
         {
-            (false, false) => $" ({Why}, by {biy})",
-            (false, true) => $" (by {biy})",
+            (false, false) => $" ({Why}, by {by})",
+            (false, true) => $" (by {by})",
             (true, false) => $" ({Why})",
             _ => "",
         };

@@ -208,7 +208,7 @@ public static class UsersApart
         public UserApartSide Side(int i)
         {
             var save = Saves[i];
-            var found = FoundSignIn[i] is { } found2 && _foundName[i] is { } name ? Saves[found2].Record with { Name = Saves[name].Record.Name, Proof = null } : null;
+            var found = FoundSignIn[i] is { } signIn && _foundName[i] is { } name ? Saves[signIn].Record with { Name = Saves[name].Record.Name, Proof = null } : null;
             return new UserApartSide(save, found) { StandsOnRefused = _unknown[i] };
         }
 

@@ -64,11 +64,11 @@ public sealed record ShopCoverage(
             var quiet = reg + (other.LastHeard is { } heard
                 ? " not heard from since " + When(heard)
                 : " not heard from since this register started");
-            var quiet0 = Quiet(other);
+            var isQuiet = Quiet(other);
             lines.Add(other.Through is { } through
-                ? (quiet0 ? $"{quiet}; includes it up to {When(through)}{mode}."
+                ? (isQuiet ? $"{quiet}; includes it up to {When(through)}{mode}."
                     : $"Includes {reg} up to {When(through)}{mode}.")
-                : (quiet0 ? $"{quiet}; nothing received from it yet{mode}."
+                : (isQuiet ? $"{quiet}; nothing received from it yet{mode}."
                     : $"Nothing received from {reg} yet{mode}."));
         }
 

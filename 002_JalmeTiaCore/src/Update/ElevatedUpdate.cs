@@ -79,10 +79,10 @@ public sealed class ElevatedUpdate
         }
 
         var request = ReadPlain("update-request.json",
-            65536, out var npRequest);
+            65536, out var requestProblem);
         if (request is null)
         {
-            return Refuse(string.Empty, string.Empty, "the update request " + npRequest);
+            return Refuse(string.Empty, string.Empty, "the update request " + requestProblem);
         }
 
         var parsed = UpdateRequest.Parse(request);
@@ -123,9 +123,9 @@ public sealed class ElevatedUpdate
             // The staged name comes from the signed manifest, never from the request, so the copy
             // and the later name check agree.
             staged = Path.Combine(_options.StagingFolder, manifest.File);
-            if (!CopyPlain(manifest.File, manifest.Size, staged, out var npStaged))
+            if (!CopyPlain(manifest.File, manifest.Size, staged, out var stagedProblem))
             {
-                return Refuse(parsed.Id, manifest.Version, "the installer " + npStaged, staged);
+                return Refuse(parsed.Id, manifest.Version, "the installer " + stagedProblem, staged);
             }
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)

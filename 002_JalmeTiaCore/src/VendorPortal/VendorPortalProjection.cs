@@ -119,14 +119,14 @@ public static class VendorPortalProjection
                 // A returned line looks up the original line it returns, because the corrections
                 // name the original line's id. If the original sale is not among the sales given,
                 // the return line stands for itself.
-                var (sold, sur) = line.ReturnsLineId is { } id && original.TryGetValue(id, out var back)
+                var (sold, soldLine) = line.ReturnsLineId is { } id && original.TryGetValue(id, out var back)
                     ? back
                     : (sale, line);
-                var dealer = SaleCorrection.DealerOf(sur, fixes);
+                var dealer = SaleCorrection.DealerOf(soldLine, fixes);
 
                 // Every correction recorded against this line, oldest first — carried with the line, so
                 // the portal's block is self-explanatory and the hash pins it.
-                var notes = fixes.Where(c => c.LineId == sur.Id).OrderBy(c => c.RecordedAt).ToList();
+                var notes = fixes.Where(c => c.LineId == soldLine.Id).OrderBy(c => c.RecordedAt).ToList();
 
                 // Every vendor this line's amounts appear under, once: the dealer the corrections leave it
                 // with, and each dealer a correction moved it away from. A dealer that is not one of the
@@ -145,21 +145,21 @@ public static class VendorPortalProjection
 
                 // The vendor's share is the line total less the provision, so every copy of the
                 // line carries the same two amounts.
-                var sold_ = line.UnitPrice * line.Quantity;
+                var lineTotal = line.UnitPrice * line.Quantity;
                 var provision = sale.VendorAmount(line);
                 var row = new PortalSaleLine(
                     PortalWire.Day(sale.Day),
                     Clean(sale.IsReturn ? sale.Number.ToString() : SaleCorrection.NumberText(sale.Number, corrections)),
                     sale.Number.Register,
                     sale.IsReturn ? "return" : "sale",
-                    Clean(SaleCorrection.DescriptionOf(sur, fixes)),
-                    CleanOrNull(SaleCorrection.InventoryNumberOf(sur, fixes) ?? line.InventoryNumber),
-                    CleanOrNull(SaleCorrection.TypeOf(sur, fixes) ?? line.TypeCode),
-                    line.Taxable ? CleanOrNull(SaleCorrection.TaxCodeOf(sold, sur, defaultTaxCategory)) : "not taxed",
+                    Clean(SaleCorrection.DescriptionOf(soldLine, fixes)),
+                    CleanOrNull(SaleCorrection.InventoryNumberOf(soldLine, fixes) ?? line.InventoryNumber),
+                    CleanOrNull(SaleCorrection.TypeOf(soldLine, fixes) ?? line.TypeCode),
+                    line.Taxable ? CleanOrNull(SaleCorrection.TaxCodeOf(sold, soldLine, defaultTaxCategory)) : "not taxed",
                     line.Quantity,
                     PortalWire.Money(Math.Abs(line.UnitPrice)),
                     Clean(line.DiscountText),
-                    PortalWire.Money(sold_ - provision),
+                    PortalWire.Money(lineTotal - provision),
                     PortalWire.Money(provision))
                 { Notes = notes.Count == 0 ? null : Notes(notes) };
 
