@@ -97,7 +97,7 @@ public sealed record CheckPlan(
         _ => $"checks {ToPrint[0].Number} to {ToPrint[^1].Number}",
     };
 
-    /// <summary>What the written out checks are worth, by the spec.05 reading.</summary>
+    /// <summary>What the written out checks are worth.</summary>
     public decimal Total => ToPrint.Sum(c => c.Amount);
 
     /// <summary>The numbers this run discarded: a draft a reprint redid, voided, still

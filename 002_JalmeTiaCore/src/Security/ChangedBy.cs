@@ -4,8 +4,7 @@ namespace JalmeTia.Core.Security;
 
 /// <summary>
 /// 変更者スタンプ。<see cref="Operator"/> と <see cref="AdminPinEntered"/> は
-/// 一種の整合した組であり、片方だけ埋めるヘルパーは存在させない
-/// （Workflow §14 Q15 規律）。
+/// 一種の整合した組であり、片方だけ埋めるヘルパーは存在させない。
 /// </summary>
 /// <remarks>
 /// 設計判断: <see cref="Of"/> は <see cref="AuthorizationResult"/> 専用。
@@ -27,7 +26,7 @@ public sealed record ChangedBy(Operator Operator, bool AdminPinEntered = false)
 
     /// <summary>
     /// nullable 版。<see cref="AuthorizationResult.IsAllowed"/> ガードの直後で使うときに
-    /// null unwrap の二段構えを避けるために用意する（task-037 派生規律）。
+    /// null unwrap の二段構えを避けるために用意する。
     /// </summary>
     public static ChangedBy? OfOrNull(AuthorizationResult? auth)
         => auth is null ? null : Of(auth);

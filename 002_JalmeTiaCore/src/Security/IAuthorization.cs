@@ -4,17 +4,17 @@ using System.Threading.Tasks;
 namespace JalmeTia.Core.Security;
 
 /// <summary>
-/// ADR-068「認可契約スキーマ」。
+/// 認可契約スキーマ。
 /// 異常・失敗は <see cref="AccessDecision"/> / <see cref="AuthorizationResult"/> に載せて
-/// 返し、例外にしない。<see cref="AllowAllAuthorization"/> は MAP-LIGHT 用の常時許可
-/// 実装で、着地タスク未配備の間だけ既存コードに配線する。
+/// 返し、例外にしない。<see cref="AllowAllAuthorization"/> は常時許可の
+/// 実装で、既存コードに配線する。
 /// </summary>
 public interface IAuthorization
 {
     /// <summary>現在の操作者。</summary>
     Operator CurrentOperator { get; }
 
-    /// <summary>サインインが現場運用の定常状態かどうか（ADR-068）。</summary>
+    /// <summary>サインインが現場運用の定常状態かどうか。</summary>
     bool SignInRequired { get; }
 
     /// <summary>操作者が切り替わったとき。</summary>
@@ -24,14 +24,14 @@ public interface IAuthorization
     AccessDecision Check(Permission permission);
 
     /// <summary>
-    /// アクション駆動の認可（B-20d）。UI 駆動 <see cref="Check"/> とは別の入口。
+    /// アクション駆動の認可。UI 駆動 <see cref="Check"/> とは別の入口。
     /// </summary>
     Task<AuthorizationResult> RequireAsync(Permission permission, string reason);
 
     /// <summary>
-    /// アクション駆動の認可（管理者 PIN 昇格ダイアログの動線、task-037）。
+    /// アクション駆動の認可（管理者 PIN 昇格ダイアログの動線）。
     /// <paramref name="whilePrompting"/> は呼び出し側 UI が昇格プロンプト表示中だけ
-    /// 使う状態フラグのラッパーを受け取る。共有経路（Core）は UI 型に依存しない（ADR-068）。
+    /// 使う状態フラグのラッパーを受け取る。共有経路（Core）は UI 型に依存しない。
     /// 既定実装は <paramref name="whilePrompting"/> を使わず、2 引数版に委ねる。
     /// </summary>
     Task<AuthorizationResult> RequireAsync(Permission permission, string reason,
@@ -40,7 +40,7 @@ public interface IAuthorization
 }
 
 /// <summary>
-/// MAP-LIGHT 用の常時許可実装。操作者は常にステーション名の操作者となり、
+/// 常時許可の実装。操作者は常にステーション名の操作者となり、
 /// どの権限も許可する。
 /// </summary>
 public sealed class AllowAllAuthorization : IAuthorization

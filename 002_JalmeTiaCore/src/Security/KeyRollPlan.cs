@@ -1,7 +1,7 @@
 namespace JalmeTia.Core.Security;
 
 /// <summary>
-/// <c>pin_wrap_key</c> のローテーション計画（ADR-068「鍵更新の流れ」）。
+/// <c>pin_wrap_key</c> のローテーション計画。
 /// Core には契約型だけ置く。
 /// </summary>
 public sealed record KeyRollPlan(

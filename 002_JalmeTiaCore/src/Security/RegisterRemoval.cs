@@ -47,7 +47,7 @@ public sealed partial record RegisterRemoval(RemovalSource Source, DateTimeOffse
         var retirement = list.Find(thisRegister)?.Retired;
         return retirement is null ? null : FromRetirement(retirement, where, learnedAt);
     }
-    /// <summary>The shop's own list retired this register ON this machine (SITE-003).</summary>
+    /// <summary>The shop's own list retired this register ON this machine.</summary>
     public static RegisterRemoval FromRetirement(RegisterRetirement retired, string where,
         DateTimeOffset learnedAt)
     {
@@ -107,7 +107,7 @@ public sealed partial record RegisterRemoval(RemovalSource Source, DateTimeOffse
         StringComparison.OrdinalIgnoreCase) ?? false);
     /// <summary>
     ///   Which register replaced it, when it was retired and taken over rather than just switched
-    ///   off (SITE-003). Derived from the reason the register list recorded ("replaced by Register
+    ///   off. Derived from the reason the register list recorded ("replaced by Register
     ///   1002"), rather than stored again and risk parting from it.
     /// </summary>
     [JsonIgnore]
@@ -122,7 +122,7 @@ public sealed partial record RegisterRemoval(RemovalSource Source, DateTimeOffse
         RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
     private static partial Regex ReplacedByPattern();
     /// <summary>
-    ///   The day this register was replaced (SITE-003), rather than simply taken out of use.
+    ///   The day this register was replaced, rather than simply taken out of use.
     ///   Null when not replaced.
     /// </summary>
     public string? ReplacedOn(TimeZoneInfo? zone = null) =>

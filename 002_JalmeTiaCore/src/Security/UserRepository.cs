@@ -84,7 +84,7 @@ public interface IUserRepository
     ///   computer's screen showed. A repository that keeps no versions simply saves it.
     /// </summary>
     /// <param name="shown">
-    ///   The version of the record this computer's screen showed the admin (BUGS.md C1-056).
+    ///   The version of the record this computer's screen showed the admin.
     /// </param>
     void Save(RegisterUser user, IUserChangeSigner? proof, Guid? shown)
         => Save(user, proof);

@@ -6,14 +6,14 @@ namespace JalmeTia.Core.VendorPortal;
 // ─── The portal access record ───
 //
 // Every portal operation carries the terminal's portal access state
-// {enabled, email?, inviteId?, version?, resetSignIn?} (Architecture.md §12 D9).
+// {enabled, email?, inviteId?, version?, resetSignIn?}.
 // `enabled` determines sign-in eligibility. `email` + `inviteId` carry the
 // invitation. `version` is the terminal's stored `portalAccess.version`
 // (null on a first contact) and `resetSignIn` is an accept-only recovery
 // intent.
 
 /// <summary>
-/// Wire DTO for the <c>portalAccess</c> object (Architecture.md §12 D9).
+/// Wire DTO for the <c>portalAccess</c> object.
 /// <para>
 /// <paramref name="Enabled"/> determines sign-in eligibility.
 /// <paramref name="InviteId"/> carries the invitation.
@@ -38,7 +38,7 @@ public sealed record PortalAccessWire(
     public bool? ResetSignIn { get; init; }
 }
 
-/// <summary>One vendor's portal record (Architecture.md §12, §4.1).</summary>
+/// <summary>One vendor's portal record.</summary>
 public sealed record PortalVendor(
     Guid Id,
     string Code,
@@ -54,7 +54,7 @@ public sealed record PortalVendor(
 /// </summary>
 public sealed record PortalRosterEntry(Guid Id, string Code, string Name);
 
-/// <summary>One central-wide register identity (Architecture.md §12, §4.1).</summary>
+/// <summary>One central-wide register identity.</summary>
 public sealed record PortalRegister(int Number, string Name);
 
 /// <summary>
@@ -69,7 +69,7 @@ public sealed record PortalDecision(
     string? Note);
 
 /// <summary>
-/// Disconnect/Reconnect switch (Architecture.md §12).
+/// Disconnect/Reconnect switch.
 /// <c>Enabled == false</c> is a deliberate Disconnect. The consumer
 /// dedupes by <c>Version</c>.
 /// </summary>

@@ -5,8 +5,8 @@ using JalmeTia.Core.DealerAccounts;
 using JalmeTia.Core.Sync;
 
 /// <summary>
-/// What the desk settles out of a pile of W-9 submissions from one vendor
-/// (spec 14.1). Decisions name the SUBMISSION, not a field or a value: a W-9
+/// What the desk settles out of a pile of W-9 submissions from one vendor.
+/// Decisions name the SUBMISSION, not a field or a value: a W-9
 /// answer either accepts a W-9 or does not, and there is no value to merge two
 /// W-9s into.
 /// </summary>

@@ -12,7 +12,7 @@ public sealed record W9Envelope(int V, string Kid, string Epk, string Iv, string
 
 /// <summary>
 /// A vendor's W-9, sealed to the desk's public key before it crosses the wire.
-/// This crypto is the portal's own; the legal-hold envelope (spec 12) is a
+/// This crypto is the portal's own; the legal-hold envelope is a
 /// different shape keyed to a different recipient, not a variant of it.
 ///
 /// Version 1: ECDH over P-256, HKDF-SHA256, AES-GCM-256. The private key never
@@ -113,7 +113,7 @@ public static class W9Crypto
     }
 
     /// <summary>
-    /// Seals a W-9 to a desk public key (spec 14.1, 15.1). The inverse of
+    /// Seals a W-9 to a desk public key. The inverse of
     /// <see cref="Open"/>: the vendor side of the portal round-trip, since no
     /// other process holds the private key. The shared secret, the derived key,
     /// and the ephemeral point are fresh per call — nothing here is reusable.
