@@ -60,7 +60,7 @@ public static class DemoMark
 
         // The title and the first line change together; the row and bold indexes below must
         // follow, or they point one line too high.
-        var document = report with
+        return report with
         {
             Title = Prefix + report.Title,
             Lines = [ReportLine, .. report.Lines],
@@ -72,7 +72,6 @@ public static class DemoMark
             // The bold lines shift by the one line the stamp put before them.
             BoldLines = report.BoldAfterInsert(0, 1),
         };
-        return document;
     }
 
     /// <summary>The check sheet: the void line, every page.</summary>

@@ -97,13 +97,12 @@ public sealed record EndOfDayStatus(
                 afterZ.Add(new SoldAfterZ(sale, zsCovering[^1]));
         }
 
-        var all = new EndOfDayStatus(day, registers, missing, afterZ)
+        return new EndOfDayStatus(day, registers, missing, afterZ)
         {
             Idle = shop?.Where(r => !names.ContainsKey(r.Register))
                        .DistinctBy(r => r.Register).OrderBy(r => r.Register).ToList()
                    ?? [],
         };
-        return all;
     }
 
     /// <summary>The day's status as its page shows it: only the drawer counts on the page, and each
@@ -126,7 +125,7 @@ public sealed record EndOfDayStatus(
 
         // Every Z of a register lands in exactly one of Zs or ZsAfterClose, decided by whether the
         // locks put it on the page.
-        var asTaken = page with
+        return page with
         {
             Registers = [.. page.Registers.Select(r => r with
             {
@@ -134,7 +133,6 @@ public sealed record EndOfDayStatus(
                 ZsAfterClose = [.. r.Zs.Where(z => !onPage.Contains(z.Id))],
             })],
         };
-        return asTaken;
     }
 
     /// <summary>This status with the money that arrived late for the day counted: the late sales, the

@@ -83,11 +83,10 @@ public sealed record PeriodSummary(ReportPeriod Period, DailyClose Totals, IRead
             byType[key] = byType[key] with { CorrectionCount = count };
         }
 
-        var summary = new PeriodSummary(period, totals, Sorted(byType), Sorted(byTaxCode), VendorAudit.For(all, dealers, commission, period, corrs, history))
+        return new PeriodSummary(period, totals, Sorted(byType), Sorted(byTaxCode), VendorAudit.For(all, dealers, commission, period, corrs, history))
         {
             TypeMoves = [.. moves.Values.OrderBy(m => m.Correction.RecordedAt)],
         };
-        return summary;
     }
 
     private static void Add(Dictionary<string, SummaryRow> rows, string key, string name, InvoiceLine line)

@@ -146,15 +146,14 @@ public static class SaleVoid
 
         // The written sale has no lines and zero change and store discount; its total is the sum
         // of the negative card refunds, so it is negative too.
-        var sale = new CompletedSale(number, at, stationName, [], original.Customer,
-                                     StoreDiscountPercent: 0, original.TaxExempt,
-                                     InvoiceTotals.Empty with { Total = cardsBack.Sum(t => t.Amount) },
-                                     [.. cardsBack], ChangeDue: 0, Cashier: cashier?.AsCashier())
+        return new CompletedSale(number, at, stationName, [], original.Customer,
+                                 StoreDiscountPercent: 0, original.TaxExempt,
+                                 InvoiceTotals.Empty with { Total = cardsBack.Sum(t => t.Amount) },
+                                 [.. cardsBack], ChangeDue: 0, Cashier: cashier?.AsCashier())
         {
             ReturnOf = original.Number,
             CardsBack = approval with { Reason = approval.Reason.Trim() },
         };
-        return sale;
     }
 
     private static InvoiceTotals Negate(InvoiceTotals t, IReadOnlyDictionary<Guid, Guid> lineIds)

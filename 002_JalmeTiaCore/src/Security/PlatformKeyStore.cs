@@ -25,8 +25,7 @@ public static class PlatformKeyStores
     // A non-Windows computer, or one set to software keys, gets the empty store, and the history
     // falls back to its own software key.
     if (!OperatingSystem.IsWindows() || SoftwareOnly) return None;
-    var store = new WindowsPlatformKeyStore();
-    return store;
+    return new WindowsPlatformKeyStore();
   }
 
   /// <summary>
