@@ -285,7 +285,7 @@ public static class DailyCloseReport
     // Without drawers given, a close for one station has that station's drawer; otherwise every drawer of the day.
     drawers ??= close.StationName is { } station
         ? new[] { CashDrawer.For(station, close.Day, close.CashMoves, System.Array.Empty<DrawerCount>()) }
-        : (IReadOnlyList<CashDrawer>)CashDrawer.Every(close.Day, close.CashMoves, System.Array.Empty<DrawerCount>());
+        : CashDrawer.Every(close.Day, close.CashMoves, System.Array.Empty<DrawerCount>());
     foreach (var drawer in drawers)
     {
       lines.AddRange(DrawerLines(drawer));
