@@ -474,7 +474,7 @@ public static class EncryptedBackup
         prefix.CopyTo(result, 0);
         // The index must stay below 2^32 to keep nonces unique. Since int is non-negative here,
         // any reachable chunk count satisfies that.
-        BinaryPrimitives.WriteUInt32BigEndian(result.AsSpan(8), (uint)index);
+        BinaryPrimitives.WriteUInt32BigEndian(result.AsSpan(NoncePrefixBytes), (uint)index);
         return result;
     }
 

@@ -41,7 +41,7 @@ public sealed class PinVault
     private const string CryptoFailed =
         "This computer could not check the PIN (its cryptography failed). Nothing protected can be done.";
 
-    public PinVault(ICredentialStore store, IClock clock, int iterations = 600000,
+    public PinVault(ICredentialStore store, IClock clock, int iterations = PinHasher.DefaultIterations,
         ISecurityLog? log = null, Func<string>? station = null, IUserRepository? users = null,
         Func<bool>? sharedAdminPin = null, Func<int>? lockAfter = null)
     {

@@ -10,7 +10,7 @@ namespace JalmeTia.Core.TimeClock;
 public static class ClockCodes
 {
     /// <summary>Argon2id of <paramref name="code"/> - rejects what the PIN rules reject.</summary>
-    public static string Store(ReadOnlySpan<char> code, int iterations = 600000)
+    public static string Store(ReadOnlySpan<char> code, int iterations = PinHasher.DefaultIterations)
     {
         // The same rules a PIN obeys, with the message naming the clock code.
         var rule = PinRules.Problem(code);
