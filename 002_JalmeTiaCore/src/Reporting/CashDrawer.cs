@@ -135,14 +135,14 @@ public sealed record CashDrawer(string StationName, DateOnly Day)
         var owners = RegisterNames.Owners([.. numbered, .. registers]);
         // A row without a register belongs to the register its name was posted under, and to
         // the register looked up for the name only if that name never appears on a register.
-        var carried_ = new HashSet<string>(numbered.Concat(registers)
+        var namesOnRegisters = new HashSet<string>(numbered.Concat(registers)
             .Select(x => x.Name.Trim()), StringComparer.OrdinalIgnoreCase);
         // A name first resolves to the register it was actually posted under. The registerOf
         // lookup is a fallback for names never seen on any register, so a lookup cannot pull a
         // name away from the register it was posted on. A name that resolves nowhere gives 0,
         // which means the drawer is reckoned by name.
         int OwnerOf(string name) => owners.TryGetValue(name.Trim(), out var r) ? r
-            : !carried_.Contains(name.Trim()) && registerOf?.Invoke(name) is > 0 and int n ? n : 0;
+            : !namesOnRegisters.Contains(name.Trim()) && registerOf?.Invoke(name) is > 0 and int n ? n : 0;
 
         var all = new List<CashDrawer>();
         var mineAt = mine.Select(m => (m, Register: m.Register > 0 ? m.Register : OwnerOf(m.StationName))).ToList();
