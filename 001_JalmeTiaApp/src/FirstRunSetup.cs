@@ -52,18 +52,18 @@ internal static class FirstRunSetup
         {
             SiteActivation activation = new(siteClient, TrustedLicenceKeys.ForThisBuild());
             var dialogs = new WindowDialogService();
-            (UpdateChecker, IDisposable)? tuple = UnsignedUpdates.For(folder);
+            (UpdateChecker, IDisposable)? checkerAndSweep = UnsignedUpdates.For(folder);
             using var cancelling = new CancellationTokenSource();
-            UpdateAtHand? update = tuple.HasValue ? new UpdateAtHand((IUpdateDesk)tuple.Value.Item1, (IDialogService)dialogs, () => "It may fix a problem setting this computer up.") : null;
+            UpdateAtHand? update = checkerAndSweep.HasValue ? new UpdateAtHand((IUpdateDesk)checkerAndSweep.Value.Item1, (IDialogService)dialogs, () => "It may fix a problem setting this computer up.") : null;
             try
             {
-                if (tuple.HasValue)
+                if (checkerAndSweep.HasValue)
                 {
                     // While setup runs, a fatal failure can offer this same update.
-                    LastResort.Updates = tuple.Value.Item1;
+                    LastResort.Updates = checkerAndSweep.Value.Item1;
                     // The check starts with no delay and is deliberately not awaited. The token is
                     // cancelled in the finally block when setup ends.
-                    tuple.Value.Item1.RunAsync(cancelling.Token, null, TimeSpan.Zero);
+                    checkerAndSweep.Value.Item1.RunAsync(cancelling.Token, null, TimeSpan.Zero);
                 }
                 var printSystem = new WindowsPrintSystem();
                 string? name = printSystem.DefaultPrinter();
@@ -90,16 +90,16 @@ internal static class FirstRunSetup
             {
                 // Cancel first so the background check stops before its checker is disposed.
                 cancelling.Cancel();
-                if (tuple.HasValue)
+                if (checkerAndSweep.HasValue)
                 {
-                    var tuple2 = tuple.Value;
+                    var running = checkerAndSweep.Value;
                     // The slot is cleared only if it still holds this checker, so a checker
                     // installed by someone else since then is left in place.
-                    if (LastResort.Updates == tuple2.Item1)
+                    if (LastResort.Updates == running.Item1)
                     {
                         LastResort.Updates = null;
                     }
-                    tuple2.Item2.Dispose();
+                    running.Item2.Dispose();
                 }
                 update?.Dispose();
             }

@@ -143,12 +143,12 @@ internal static class LastResort
         string message = Problems.Closing(what, Problems.Detail(problem), text);
         try
         {
-            string? text2;
+            string? messageFile;
             // The message goes to the file named by --message-file if there is one, otherwise to
             // stderr for the screenless tools, otherwise to a box.
-            if ((text2 = MessageFile(_args)) != null)
+            if ((messageFile = MessageFile(_args)) != null)
             {
-                File.WriteAllText(text2, message + Environment.NewLine);
+                File.WriteAllText(messageFile, message + Environment.NewLine);
             }
             else if (_args.Length != 0 && HeadlessTools.Contains(_args[0], StringComparer.Ordinal))
             {
@@ -174,7 +174,7 @@ internal static class LastResort
     private static void ShowClosing(string message)
     {
         string caption = WindowTitles.For("GALBERIX-Mall-Manager - a problem");
-        (UpdateChecker, IDisposable)? tuple = null;
+        (UpdateChecker, IDisposable)? checkerAndSweep = null;
         try
         {
             IUpdateDesk? updates = null;
@@ -185,9 +185,9 @@ internal static class LastResort
                 // just for this box, and it is disposed in the finally block.
                 if (Updates == null && DataFolder(_args) is { } folder)
                 {
-                    tuple = UnsignedUpdates.For(folder);
+                    checkerAndSweep = UnsignedUpdates.For(folder);
                 }
-                updates = Updates ?? (tuple.HasValue ? tuple.Value.Item1 : null);
+                updates = Updates ?? (checkerAndSweep.HasValue ? checkerAndSweep.Value.Item1 : null);
                 // The message is built before the search for an update, so a failure during the
                 // search still leaves the box with a message to show.
                 message = CrashUpdate.WithOutcome(message, updates);
@@ -220,9 +220,9 @@ internal static class LastResort
 				// the update did not start.
 				start = CrashUpdate.Start(updates, CrashUpdate.StartLimit);
 			}
-			catch (Exception e2)
+			catch (Exception error)
 			{
-				_log.Write("The problem box's update offer", "The update could not be started.", e2);
+				_log.Write("The problem box's update offer", "The update could not be started.", error);
 				start = new UpdateStart(false, "The update could not be started, so the program closes without it. Install it from GALBERIX's site (gtmallmanager.com, Download), or ask GALBERIX.");
 			}
 			if (!start.Started)
@@ -232,15 +232,15 @@ internal static class LastResort
         }
         finally
         {
-            if (tuple.HasValue)
+            if (checkerAndSweep.HasValue)
             {
                 try
                 {
-                    tuple.Value.Item2.Dispose();
+                    checkerAndSweep.Value.Item2.Dispose();
                 }
-                catch (Exception error2) when (!(error2 is OutOfMemoryException))
+                catch (Exception error) when (!(error is OutOfMemoryException))
                 {
-                    _log.Write("The problem box's update offer", "Its connection to GALBERIX's site could not be closed.", error2);
+                    _log.Write("The problem box's update offer", "Its connection to GALBERIX's site could not be closed.", error);
                 }
             }
         }
@@ -257,12 +257,12 @@ internal static class LastResort
         _log.Write("A write refused reached the last resort (the program stayed open)", said, problem);
         try
         {
-            string? text;
+            string? messageFile;
             // Refusal messages are appended rather than overwritten, because the program stays
             // open and more than one can arrive.
-            if ((text = MessageFile(_args)) != null)
+            if ((messageFile = MessageFile(_args)) != null)
             {
-                File.AppendAllText(text, said + Environment.NewLine);
+                File.AppendAllText(messageFile, said + Environment.NewLine);
             }
             else if (_args.Length == 0 || !HeadlessTools.Contains(_args[0], StringComparer.Ordinal))
             {

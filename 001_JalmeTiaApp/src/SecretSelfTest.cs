@@ -213,11 +213,11 @@ internal static class SecretSelfTest
                 // The stamp claims this computer while the wrapping inside cannot open for our
                 // purpose, which is what separates CouldNotOpen from the Unreadable case of
                 // another computer's stamp.
-                var sealed_Here = KeyHome.Stamp(elsewhere, wrapper.Computer);                                  // this computer's stamp — and a wrapping made for something else
+                var sealedHere = KeyHome.Stamp(elsewhere, wrapper.Computer);                                  // this computer's stamp — and a wrapping made for something else
                 // The register key gets the same treatment, with its "rk:v1:" prefix, so its
                 // keyring meets a familiar shape that still cannot open.
                 var heldHere = KeyHome.Stamp(("rk:v1:" + elsewhere), wrapper.Computer);                        // the register key, stamped and all
-                stores.CompanyDataKey.Save(sealed_Here);
+                stores.CompanyDataKey.Save(sealedHere);
                 var services = Services(stores);
                 Check("this computer's company data key that does not open is CouldNotOpen, not another computer's", services.Secrets.State == CompanyKeyState.CouldNotOpen);
                 Check("saving a secret then is refused in plain words", Refused(() => services.Secrets.Protect("not kept"),
@@ -227,7 +227,7 @@ internal static class SecretSelfTest
                 Check("no backup can carry a key made up for the moment", services.Secrets.ExportCompanyDataKeyForBackup() is null);
                 // A refused key must stay untouched; replacing it here would strand every secret
                 // sealed under the real one.
-                Check("the stored company data key was left exactly as it was", stores.CompanyDataKey.Load() == sealed_Here);
+                Check("the stored company data key was left exactly as it was", stores.CompanyDataKey.Load() == sealedHere);
                 // "is false" means the start-up check reports the failure through its callback but
                 // lets the register run on.
                 Check("the register opens all the same, and says so", KeysAtStart.CompanyKeyOpens(services.Secrets, _ => { }) is false);

@@ -260,10 +260,10 @@ public static class DatabaseServices
             // from opening.
             keyRolls.Resume();
         }
-        catch (Exception stay2) when (stay2 is InvalidOperationException or IOException or DbException)
+        catch (Exception stay) when (stay is InvalidOperationException or IOException or DbException)
         {
             composed.RecordSecurity(
-                "The company data key's roll could not be finished as the register opened: " + stay2.Message
+                "The company data key's roll could not be finished as the register opened: " + stay.Message
                     + " It is tried again after the next sync.");
         }
         // What the opening read and finished above is done again after every pull, with what the pull

@@ -35,11 +35,11 @@ public partial class DialogWindow
         ((FrameworkElement)Content).LayoutTransform = new ScaleTransform(scale, scale);
 
         // The room the dialog gets: the owner's size, else the given room, else the work area.
-        var room_ = owner is { ActualWidth: > 0, ActualHeight: > 0 }
+        var roomGiven = owner is { ActualWidth: > 0, ActualHeight: > 0 }
             ? new Size(owner.ActualWidth, owner.ActualHeight)
             : room ?? new Size(SystemParameters.WorkArea.Width, SystemParameters.WorkArea.Height);
 
-        var size = DialogLayout.For(dialog, scale, ThemeManager.TextFactor, room_.Width, room_.Height);
+        var size = DialogLayout.For(dialog, scale, ThemeManager.TextFactor, roomGiven.Width, roomGiven.Height);
         // A dimension given as NaN is left to the content; the others are set.
         var content = (FrameworkElement)Content;
         // A NaN dimension keeps the window's current value, and SizeToContent below takes over

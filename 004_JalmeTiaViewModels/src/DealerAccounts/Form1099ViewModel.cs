@@ -475,7 +475,7 @@ public sealed class Form1099ViewModel : PrintedReportViewModel
 
         int done = 0;
         int already = 0;
-        int nothin = 0;
+        int noTaxId = 0;
         string? stopped = null;
         IsPrinting = true;
         try
@@ -489,7 +489,7 @@ public sealed class Form1099ViewModel : PrintedReportViewModel
                 // the check F7 makes on a single page.
                 if (vendor.Tax?.HasTaxId != true)
                 {
-                    nothin++;
+                    noTaxId++;
                     continue;
                 }
                 // Those already issued as they stand are not printed again: a reprint is one
@@ -525,7 +525,7 @@ public sealed class Form1099ViewModel : PrintedReportViewModel
             + (done == 1 ? string.Empty : "s") + "."
             + (already > 0 ? $" {already} already issued as they stand: not printed again "
                 + "(F7 on their page reprints)." : string.Empty)
-            + (nothin > 0 ? $" {nothin} with no tax ID on file: get their W-9 first." : string.Empty)
+            + (noTaxId > 0 ? $" {noTaxId} with no tax ID on file: get their W-9 first." : string.Empty)
             + (stopped is null ? string.Empty : " Stopped: " + stopped);
         ShowPage();
     }

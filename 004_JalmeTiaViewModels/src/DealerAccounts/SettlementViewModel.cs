@@ -217,12 +217,12 @@ public sealed class SettlementViewModel : PrintedReportViewModel
         var shown = Page == 0 ? "the summary" : $"{_statements[Page - 1].Settlement.DealerCode}'s statement ({Page} of {_statements.Count})";
         var note = IsPosted
             ? $"{Month.Name} is posted. Showing {shown}; F6 moves between statements, F7 prints them all, F8 prints the checks."
-            : preview_note();
+            : PreviewNote();
         // A message from the last action is placed before the page note so the user sees it.
         // CheckNumbersAsync clears it when a new number is accepted.
         Show(document, figures, (ActionMessage.Length > 0 ? ActionMessage + " " : string.Empty) + note);
 
-        string preview_note() => Current.Problem is { } problem
+        string PreviewNote() => Current.Problem is { } problem
             ? $"{problem} Showing {shown}."
             : $"Preview of {Month.Name} - nothing is posted until F5. Showing {shown}; F6 moves between statements.";
     }

@@ -62,7 +62,7 @@ public static class DealerFlows
                 lookup.Query = string.Empty;
                 // Matched by code through the dealer comparer, since the saved vendor need not be
                 // the same instance as the row's payload.
-                lookup.Refresh(r => r.Value is Dealer added2 && Dealer.CodeComparer.Equals(added2.Code, added.Code));
+                lookup.Refresh(r => r.Value is Dealer dealer && Dealer.CodeComparer.Equals(dealer.Code, added.Code));
             }, false, RailTone.Positive),
         ChangeAction(services, ChangeKey)
     ];

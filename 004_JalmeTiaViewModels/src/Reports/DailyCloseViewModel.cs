@@ -251,9 +251,9 @@ public sealed partial class DailyCloseViewModel : PrintedReportViewModel
 		await PrintCommand.ExecuteAsync(null);
 		// Closing the batch and asking the processor come after the print and never stop the
 		// close. A failure only becomes a note.
-		string? cardStep2 = await GuardedAsync(() => CloseAndProcessorStepAsync());
-		if (cardStep2 is { Length: > 0 })
-			cardLines.Add(cardStep2);
+		string? closeStep = await GuardedAsync(() => CloseAndProcessorStepAsync());
+		if (closeStep is { Length: > 0 })
+			cardLines.Add(closeStep);
 		if (cardLines.Count > 0)
 			await Services.Dialogs.ShowAsync(new MessageViewModel(CardBatchTitle, string.Join(" ", cardLines)));
 	}

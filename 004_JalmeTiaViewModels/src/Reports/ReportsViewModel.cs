@@ -71,9 +71,9 @@ public sealed partial class ReportsViewModel : DialogViewModel
 
         // A backup that is put on or rolled back on THIS register moved sales and reports out of
         // the books - kept where the operator is told so, as its own report.
-        var set_aside = services.Restore?.ArchiveReports(services.Clock.Now, services.Settings.Station.StationName);
+        var setAside = services.Restore?.ArchiveReports(services.Clock.Now, services.Settings.Station.StationName);
         // A null Restore or an empty archive both leave the roll-back entry off the menu.
-        if (set_aside != null && set_aside.Count > 0)
+        if (setAside != null && setAside.Count > 0)
             Reports = Reports.Concat(new[]
             {
                 new ReportEntry("X", null, "Set aside by a roll-back", "What rolling the shop back to a backup set aside on this register - sales with their invoice numbers, payments, checks, edits - to re-enter what matters.", () => new RollbackArchiveViewModel(services)),

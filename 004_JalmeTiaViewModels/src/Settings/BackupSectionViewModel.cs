@@ -905,18 +905,18 @@ public sealed partial class BackupSectionViewModel : SettingsSectionViewModel, I
         }
 
         // The shop's own cloud drives, as connected on this screen.
-        var gt = Google.Build(out problem);
-        if (gt == null)
+        var google = Google.Build(out problem);
+        if (google == null)
         {
             return null;
         }
-        var ob = OneDrive.Build(out problem);
-        if (ob == null)
+        var oneDrive = OneDrive.Build(out problem);
+        if (oneDrive == null)
         {
             return null;
         }
 
-        var built = new Typed(ToGtServer, gtAt, path, keep, folderAt, folderDays, gt, ob);
+        var built = new Typed(ToGtServer, gtAt, path, keep, folderAt, folderDays, google, oneDrive);
         // Built on the loaded backup settings with "with", so any backup field this screen has no
         // box for keeps the file's own value.
         return _loaded.Backup with

@@ -153,12 +153,12 @@ public sealed partial class ItemTypesSectionViewModel : SettingsSectionViewModel
     {
         get
         {
-            var td = DefaultRow;
-            if (td is not null)
+            var defaultType = DefaultRow;
+            if (defaultType is not null)
             {
-                return !td.Active
-                    ? $"Default type: {ItemType.NormaliseCode(td.Code)} {td.Name.Trim()} is turned off, so it fills nothing in. Alt-D makes the highlighted type the default; Alt-N sets no default."
-                    : $"Default type: {ItemType.NormaliseCode(td.Code)} {td.Name.Trim()} - filled in on each new line; the cashier can change it. Alt-D makes the highlighted type the default instead; Alt-N sets no default.";
+                return !defaultType.Active
+                    ? $"Default type: {ItemType.NormaliseCode(defaultType.Code)} {defaultType.Name.Trim()} is turned off, so it fills nothing in. Alt-D makes the highlighted type the default; Alt-N sets no default."
+                    : $"Default type: {ItemType.NormaliseCode(defaultType.Code)} {defaultType.Name.Trim()} - filled in on each new line; the cashier can change it. Alt-D makes the highlighted type the default instead; Alt-N sets no default.";
             }
             return "Default type: none - the cashier types a Type on every line. Alt-D makes the highlighted type the default.";
         }

@@ -107,17 +107,17 @@ public sealed partial class StoreSectionViewModel : SettingsSectionViewModel, IS
         StoreName = _loaded.StoreName;
         Address = _loaded.Address;
         ReceiptFooter = _loaded.ReceiptFooter;
-        var look42 = _loaded.ReceiptLook;
-        TextAbove = look42.TextAbove;
-        Logo = look42.Logo;
+        var receiptLook = _loaded.ReceiptLook;
+        TextAbove = receiptLook.TextAbove;
+        Logo = receiptLook.Logo;
         // A saved logo is described as soon as the page opens, in the same wording used after a
         // logo is chosen.
         LogoText = Logo is { } saved ? Describe(saved) : NoLogoText;
-        TextSize = look42.TextSize;
+        TextSize = receiptLook.TextSize;
 
         // The font's list: everything this register has, with a saved family this register
         // lacks kept on the list.
-        var family = look42.FontFamily?.Trim() ?? string.Empty;
+        var family = receiptLook.FontFamily?.Trim() ?? string.Empty;
         var fonts = _look.Fonts();
         // A saved family this register lacks stays on the list. Opening and saving the page then
         // keeps it rather than quietly dropping it to the usual font.

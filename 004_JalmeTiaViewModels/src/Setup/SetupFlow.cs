@@ -800,9 +800,9 @@ public static class SetupFlow
                 failed = telling.Problem;
             }
         }
-        catch (Exception not_reached)
+        catch (Exception notReached)
         {
-            failed = not_reached;
+            failed = notReached;
             release = PairingRelease.NoAnswer;
         }
 
@@ -827,9 +827,9 @@ public static class SetupFlow
             log("Activation on GALBERIX's site: the setup was backed out of after the owner approved this computer "
                 + $"(pairing code {pairing}) - " + answer);
         }
-        catch (Exception log_failed)
+        catch (Exception logFailed)
         {
-            c.Errors?.Write("First run", "A setup backed out of could not be written to security.log.", log_failed);
+            c.Errors?.Write("First run", "A setup backed out of could not be written to security.log.", logFailed);
         }
 
         // Only a kept place or a site not reached needs the owner's attention, and never on a

@@ -406,10 +406,10 @@ public sealed partial class TimeClockSectionViewModel : SettingsSectionViewModel
             "a clock in or out they forgot");
         // The add row always comes first, so it is there even when the person has no punches in
         // range.
-        LookupRow[] rows2 = [add, .. rows];
+        LookupRow[] allRows = [add, .. rows];
         return new LookupViewModel("Punches - " + person.Name,
             ("Day", "Punch", "Admin's note"),
-            q => rows2.Where(r => q.Trim().Length == 0
+            q => allRows.Where(r => q.Trim().Length == 0
                 || $"{r.Code} {r.Name} {r.Detail}".Contains(q.Trim(), StringComparison.CurrentCultureIgnoreCase)))
         { Notice = rows.Count == 0
             ? "No punches since " + from.ToString("d MMM", CultureInfo.InvariantCulture) + ". "
