@@ -118,7 +118,7 @@ public partial class PaymentView : UserControl
 
     /// <summary>"E" is the exact amount: the cash box is filled and the caret
     /// put at its end.</summary>
-    private bool TakeE(TextCompositionEventArgs e)
+    private bool TakeExactAmountKey(TextCompositionEventArgs e)
     {
         // Both cases count. The key is consumed even without a view-model, so an "E" never lands
         // in a number box.
@@ -137,7 +137,7 @@ public partial class PaymentView : UserControl
     /// has gone; text the filter would change is refused. "E" is taken first.</summary>
     private void OnNumberTextInput(TextBox box, bool point, TextCompositionEventArgs e)
     {
-        if (e.Handled || TakeE(e)) return;
+        if (e.Handled || TakeExactAmountKey(e)) return;
         // Input is refused whole rather than trimmed: if the filter would change even one
         // character, none of it goes in.
         if (EntryCharacters.Filter(e.Text, Kept(box), point, false) != e.Text) e.Handled = true;

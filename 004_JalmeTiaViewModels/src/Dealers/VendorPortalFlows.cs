@@ -241,17 +241,17 @@ public static class VendorPortalFlows
         var after = w9.ApplyTo(doc, BusinessDate.Of(w9.SubmittedAt.ToLocalTime()));
         var parts = new List<VendorChangePart>
         {
-            P("Name for tax (line 1)", doc?.LegalName, after.LegalName),
-            P("Tax classification (line 3a)", doc?.Classification is null ? null : ClassificationText(doc.Classification, doc.OtherClassification), ClassificationText(after.Classification, after.OtherClassification)),
+            ComparedPart("Name for tax (line 1)", doc?.LegalName, after.LegalName),
+            ComparedPart("Tax classification (line 3a)", doc?.Classification is null ? null : ClassificationText(doc.Classification, doc.OtherClassification), ClassificationText(after.Classification, after.OtherClassification)),
             new("Tax ID (Part I)", Clear(doc?.MaskedTaxId), w9.MaskedTaxId, true) { Status = doc?.HasTaxId == true ? "Replaced" : "Changes" },
-            P("W-9 received", doc?.W9Received?.ToString("M/d/yyyy", System.Globalization.CultureInfo.InvariantCulture), after.W9Received?.ToString("M/d/yyyy", System.Globalization.CultureInfo.InvariantCulture)),
+            ComparedPart("W-9 received", doc?.W9Received?.ToString("M/d/yyyy", System.Globalization.CultureInfo.InvariantCulture), after.W9Received?.ToString("M/d/yyyy", System.Globalization.CultureInfo.InvariantCulture)),
             // Shown, but keeps what is on file: the vendor form.
-            Clear3("Business name (line 2)", dealer?.Business?.Name, w9.BusinessName),
-            Clear3("Address (lines 5 and 6)", dealer == null ? null : string.Join(", ", dealer.MailingLines.Skip(1)), w9.AddressText),
-            Clear3("Exemptions (lines 3b and 4)",
+            ShownPart("Business name (line 2)", dealer?.Business?.Name, w9.BusinessName),
+            ShownPart("Address (lines 5 and 6)", dealer == null ? null : string.Join(", ", dealer.MailingLines.Skip(1)), w9.AddressText),
+            ShownPart("Exemptions (lines 3b and 4)",
                 doc?.ExemptFrom1099 == true ? "exempt from 1099: " + doc.ExemptReason : "not exempt from 1099",
                 string.Join("; ", new[] { w9.ExemptPayeeCode is { } e ? "exempt payee code " + e : null, w9.FatcaCode is { } f ? "FATCA code " + f : null, w9.ForeignPartners ? "foreign partners, owners or beneficiaries (line 3b)" : null }.Where(s => s != null))),
-            Clear3("Signed (Part II)", null, w9.Signature + ", " + w9.SignedOn.ToString("M/d/yyyy", System.Globalization.CultureInfo.InvariantCulture) + ", certification ticked" + (w9.BackupWithholding ? " - ITEM 2 CROSSED OUT: the IRS told them they are subject to backup withholding" : string.Empty)),
+            ShownPart("Signed (Part II)", null, w9.Signature + ", " + w9.SignedOn.ToString("M/d/yyyy", System.Globalization.CultureInfo.InvariantCulture) + ", certification ticked" + (w9.BackupWithholding ? " - ITEM 2 CROSSED OUT: the IRS told them they are subject to backup withholding" : string.Empty)),
         };
         return parts;
     }
@@ -260,7 +260,7 @@ public static class VendorPortalFlows
     public static string W9InFull(VendorW9Received w9, Dealer? dealer)
     {
         ArgumentNullException.ThrowIfNull(w9);
-        // This string must match the status set in Clear3, or those rows would read as if
+        // This string must match the status set in ShownPart, or those rows would read as if
         // accepting saved them.
         var lines = W9Parts(w9, dealer).Select(p => p.Status == "Shown, not saved"
             ? $"{p.Part} - on file: {p.Now}. On the W-9: {p.After} (not saved by accepting)."
@@ -291,7 +291,7 @@ public static class VendorPortalFlows
 
     private static string Who(Dealer? dealer) => dealer == null ? "A vendor not on this register" : dealer.Code + " " + dealer.Name;
 
-    private static VendorChangePart Clear3(string part, string? now, string? onW9) => new(part, Clear(now), Clear(onW9), false) { Status = "Shown, not saved" };
+    private static VendorChangePart ShownPart(string part, string? now, string? onW9) => new(part, Clear(now), Clear(onW9), false) { Status = "Shown, not saved" };
 
     /// <summary>A blank value reads as "(none)"; anything else is trimmed.</summary>
     private static string Clear(string? s) => string.IsNullOrWhiteSpace(s) ? "(none)" : s.Trim();
@@ -300,7 +300,7 @@ public static class VendorPortalFlows
     /// The comparison is made on the cleaned values, so null, blank and extra spaces all count as
     /// no change.
     /// </summary>
-    private static VendorChangePart P(string part, string? now, string? then) => new(part, Clear(now), Clear(then), !string.Equals(Clear(now), Clear(then), StringComparison.Ordinal));
+    private static VendorChangePart ComparedPart(string part, string? now, string? then) => new(part, Clear(now), Clear(then), !string.Equals(Clear(now), Clear(then), StringComparison.Ordinal));
 
     /// <summary>Each part they asked to change, and whether it really would change on this shop's record.</summary>
     public static IReadOnlyList<VendorChangePart> Parts(VendorChangeRequest request, Dealer? dealer)

@@ -63,16 +63,16 @@ private async Task EditLineAsync()
     FocusRequested?.Invoke(this, EntryField.Dealer);
 }
 
-private string StoreDiscountHelp => StoreDiscountHelp_(_s.Settings.Store.StoreDiscount);
+private string StoreDiscountHelp => StoreDiscountHelpFor(_s.Settings.Store.StoreDiscount);
 
-private static string StoreDiscountHelp_(StoreDiscountMode mode) => mode switch
+private static string StoreDiscountHelpFor(StoreDiscountMode mode) => mode switch
 {
     StoreDiscountMode.PercentOnly => "A percent off the whole invoice, paid by the store, not by the vendors.",
     StoreDiscountMode.DollarsOnly => "Dollars off the whole invoice (the admin PIN), paid by the store, not by the vendors.",
     _ => "A percent off the whole invoice, or dollars off it with a $ first ($25 - the admin PIN), paid by the store, not by the vendors.",
 };
 
-private static string StoreDiscountLabel_ForMode(StoreDiscountMode mode) => mode switch
+private static string StoreDiscountLabelFor(StoreDiscountMode mode) => mode switch
 {
     StoreDiscountMode.PercentOnly => "Discount on the whole invoice: a percent (10). The store pays it, not the vendors.",
     StoreDiscountMode.DollarsOnly => "Discount on the whole invoice: dollars off ($25 - asks the admin PIN). The store pays it, not the vendors.",
@@ -88,7 +88,7 @@ private async Task StoreDiscountAsync()
     // sees them allowed.
     _invoice.StoreDiscountsAllowed = true;
     var prompt = new StoreDiscountPromptViewModel(_s.Settings.Store.StoreDiscount,
-        StoreDiscountLabel_ForMode(_s.Settings.Store.StoreDiscount),
+        StoreDiscountLabelFor(_s.Settings.Store.StoreDiscount),
         _invoice.StoreDiscountAmount != 0m ? NumberText.Dollars(_invoice.StoreDiscountAmount) : NumberText.Percent(_invoice.StoreDiscountPercent),
         StoreDiscountProblem);
     if (!await _s.Dialogs.ShowAsync(prompt) || !NumberText.TryDiscount(prompt.Text, out var pct, out var dollars))

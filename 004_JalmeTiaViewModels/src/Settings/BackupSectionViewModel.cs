@@ -822,7 +822,7 @@ public sealed partial class BackupSectionViewModel : SettingsSectionViewModel, I
         // The comparison drops the sealed tokens on both sides: when the backup section differs
         // only by them, the file holds a renewed sign-in, so it is taken as the loaded copy and
         // its versions, and the save that follows writes over no one's edit.
-        if (!StoreSections.Changed(LegacyPlanComparable(current), LegacyPlanComparable(_loaded)).Contains("backup") &&
+        if (!StoreSections.Changed(WithoutSealedTokens(current), WithoutSealedTokens(_loaded)).Contains("backup") &&
             StoreSections.Changed(current, _loaded).Contains("backup"))
         {
             var versions = _store.StoreVersions();
@@ -1021,7 +1021,7 @@ public sealed partial class BackupSectionViewModel : SettingsSectionViewModel, I
 
     /// <summary>The store settings with the cloud drives' sealed tokens removed, so two copies can be
     /// compared without them.</summary>
-    internal static StoreSettings LegacyPlanComparable(StoreSettings s) =>
+    internal static StoreSettings WithoutSealedTokens(StoreSettings s) =>
         s with
         {
             Backup = s.Backup with
