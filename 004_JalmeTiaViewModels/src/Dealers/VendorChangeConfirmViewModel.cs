@@ -5,10 +5,10 @@ namespace JalmeTia.ViewModels.Dealers;
 
 /// <summary>
 /// One line the confirm panel shows for one header: a label, what is on file now,
-/// what it would be after (Spec.md §C R11's per-part detail). Changes is what the
+/// what it would be after. Changes is what the
 /// question checks to decide whether there is anything to save - the panel
 /// also shows the lines that would NOT change, so the operator sees the whole
-/// submission before they accept it, not just the bits that move (Dealers.md §4).
+/// submission before they accept it, not just the bits that move.
 /// </summary>
 public sealed record VendorChangePart(
     string Part,
@@ -47,9 +47,9 @@ public sealed record VendorChangePart(
 }
 
 /// <summary>
-/// The vendor self-edit list's R11 confirm (Spec.md §C), shown as a dialog.
+/// The vendor self-edit list's confirm, shown as a dialog.
 /// Y on the Accept rail is the one action that saves anything; N on the No rail
-/// or Esc leaves the change waiting (Bootstrap.md §4.1 - rejecting is always the
+/// or Esc leaves the change waiting (rejecting is always the
 /// equal other door, never a trap). This VM carries the parts to preview and the
 /// question asked about them.
 /// </summary>
@@ -76,7 +76,7 @@ public sealed class VendorChangeConfirmViewModel : DialogViewModel
 
     /// <summary>
     /// What is asked before the detail: the radio's own phrasing ("Matches the W-9
-    /// on file?"), not a notice of what is about to happen (Dealers.md §1.8's
+    /// on file?"), not a notice of what is about to happen (the
     /// "Matches the W-9 on file" verb, reversed from the radio's side).
     /// </summary>
     public string Intro { get; }
@@ -86,7 +86,7 @@ public sealed class VendorChangeConfirmViewModel : DialogViewModel
     /// <summary>
     /// A question another panel's policy needs asked differently - DBA's wants to
     /// know whether the name on disk or the name on the W-9 wins, which is not the
-    /// accept/reject question the radio's own intro poses (Dealers.md §4.2). Null
+    /// accept/reject question the radio's own intro poses. Null
     /// keeps this panel's word ("Accept it? ...").
     /// </summary>
     public string? CustomQuestion { get; init; }

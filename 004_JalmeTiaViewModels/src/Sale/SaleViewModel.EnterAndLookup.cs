@@ -494,7 +494,7 @@ public sealed partial class SaleViewModel : ObservableObject
     }
 
     /// <summary>
-    /// The entry-row box F5/F3 last acted on (U6) - what the lookup filters by.
+    /// The entry-row box F5/F3 last acted on - what the lookup filters by.
     /// </summary>
     public EntryField? FocusedField { get; set; }
 
@@ -502,7 +502,7 @@ public sealed partial class SaleViewModel : ObservableObject
 
     /// <summary>
     /// What F3 filters the lookup by: the box that has it - the type in the Type box,
-    /// the dealer anywhere else - trimmed (U6: in every box, not only the Dealer one).
+    /// the dealer anywhere else - trimmed (in every box, not only the Dealer one).
     /// </summary>
     private string LookupTerm => (FocusedField switch
     {

@@ -13,7 +13,7 @@ using JalmeTia.ViewModels.Sync;
 
 namespace JalmeTia.ViewModels.Settings
 {
-    // A section's view model (#421). One lives whichever section is on screen, never built once per section.
+    // A section's view model. One lives whichever section is on screen, never built once per section.
     // It gathers the edits made to its section since the store last saved (a shop saves several sections
     // at once), applies them to a copy of the loaded StoreSettings, and lets the save write through it. The
     // store keeps the versions the other sections may have changed meanwhile, so this save cannot undo theirs.
@@ -23,13 +23,13 @@ namespace JalmeTia.ViewModels.Settings
         private bool _locked;
         private bool _startsGroup;
 
-        // The record lock on this section's settings record (JalmeTia.ViewModels.Sync.RecordLease) (#296): a
+        // The record lock on this section's settings record (JalmeTia.ViewModels.Sync.RecordLease): a
         // manager editing a cashier's drawer float sees who has them open. Null where no file-evidence
         // exchange exists (a cloud desk) or where the section edits no store record of its own.
         private RecordLease? _sectionLease;
 
         // The store settings as last written, and the version behind each section written from them, kept
-        // here because the next save is a different object (#431). Empty until the first save of the store.
+        // here because the next save is a different object. Empty until the first save of the store.
         private StoreSettings? _savedStore;
         /// <summary>
         /// Ordinal comparison, so section names match only when they are exactly the same, case
@@ -37,7 +37,7 @@ namespace JalmeTia.ViewModels.Settings
         /// </summary>
         private readonly Dictionary<string, Guid> _savedVersions = new(StringComparer.Ordinal);
 
-        // True while MovedByApply runs the section's Apply (#445): the save then reports what moved instead
+        // True while MovedByApply runs the section's Apply: the save then reports what moved instead
         // of writing it.
         private bool _looking;
 
@@ -52,10 +52,10 @@ namespace JalmeTia.ViewModels.Settings
         public abstract void Apply();
 
         // What the Settings search matches on, beyond the section's own title: the words on its controls that
-        // the title does not already say (#20). Empty where the title says it all.
+        // the title does not already say. Empty where the title says it all.
         public virtual string SearchTerms => string.Empty;
 
-        // True while the search has this section up from the rail as its match (#20). Set by the shell alone.
+        // True while the search has this section up from the rail as its match. Set by the shell alone.
         public bool IsSearchHighlighted
         {
             get => _isSearchHighlighted;
@@ -75,7 +75,7 @@ namespace JalmeTia.ViewModels.Settings
         // who was at the open. Null where no sign-in is in scope.
         public AuthorizationResult? Author { get; set; }
 
-        // Whether opening this section asks for a fresh admin PIN (#276). True of every section unless it
+        // Whether opening this section asks for a fresh admin PIN. True of every section unless it
         // overrides it.
         public virtual bool NeedsAdminPin => true;
 
@@ -103,11 +103,11 @@ namespace JalmeTia.ViewModels.Settings
         // control is visibly inert, the while-editing rule of feature-specs/UI.md carried to a read-only view.
         public virtual bool CanEdit => ContentEditable && !Locked;
 
-        // Whether the section opens on its cards rather than the keypad pane (#585). Defaults to the keypad
+        // Whether the section opens on its cards rather than the keypad pane. Defaults to the keypad
         // pane.
         public virtual bool OnCards => false;
 
-        // Where a run of related sections begins in the settings rail, set where the section is built (#362).
+        // Where a run of related sections begins in the settings rail, set where the section is built.
         public bool StartsGroup
         {
             get => _startsGroup;
@@ -122,7 +122,7 @@ namespace JalmeTia.ViewModels.Settings
         public virtual bool ShowsLock => Locked;
 
         // Records who unlocked the section, by name, and whether the admin PIN was entered, and keeps the
-        // sign-in as the section's author (#284).
+        // sign-in as the section's author.
         public virtual void UnlockedBy(AuthorizationResult auth)
         {
             ArgumentNullException.ThrowIfNull(auth);
@@ -139,7 +139,7 @@ namespace JalmeTia.ViewModels.Settings
         }
 
         // Raised when the section wants the open settings window closed: the web server's hand-off, which
-        // closes Settings as the station finishes opening (WebServerSection step 3, #254).
+        // closes Settings as the station finishes opening.
         public event EventHandler? CloseSettingsRequested;
         protected void RequestCloseSettings() => CloseSettingsRequested?.Invoke(this, EventArgs.Empty);
 
@@ -154,12 +154,12 @@ namespace JalmeTia.ViewModels.Settings
         // The section's settings-record lease taken for the current visit, or null where none was.
         public virtual RecordLease? ShownLease => _sectionLease;
 
-        // False while another desk holds the section's settings record (#296): the Settings window opens
+        // False while another desk holds the section's settings record: the Settings window opens
         // read-only against a visible owner.
         public bool LeaseEditable => ShownLease?.IsEditable ?? true;
 
         // The single gate the page reads: whether this section's controls, and its selectors and apply
-        // keys, let anything be done right now (#561). Sections may refine it. CanEdit rides the same gate;
+        // keys, let anything be done right now. Sections may refine it. CanEdit rides the same gate;
         // the bindings read one or the other.
         public virtual bool ContentEditable => LeaseEditable;
 
@@ -203,10 +203,10 @@ namespace JalmeTia.ViewModels.Settings
         }
 
         // The name the record has been found under by a rename made elsewhere while this section was on
-        // screen, null where nothing the section shows has been renamed since it opened (#463).
+        // screen, null where nothing the section shows has been renamed since it opened.
         public virtual string? Moved() => null;
 
-        // Runs the section's Apply and reports a rename its write ran into (#445). A save reached during
+        // Runs the section's Apply and reports a rename its write ran into. A save reached during
         // this Apply throws what the store reports instead of writing, and this catches that uniformly
         // rather than per section. Any other throw goes on as an ordinary error.
         protected string? MovedByApply()
@@ -233,7 +233,7 @@ namespace JalmeTia.ViewModels.Settings
         }
 
         // A section's save against the record under it: whether that record moved over an edit of it while
-        // this section was open (#451).
+        // this section was open.
         protected string? MovedIn(ISettingsStore store, StoreSettings loaded, StoreSettings edited,
             IReadOnlyDictionary<string, Guid> versions)
         {
@@ -263,7 +263,7 @@ namespace JalmeTia.ViewModels.Settings
         // kept for it.
         protected void Reloaded(string section) => _savedVersions.Remove(section);
 
-        // Saves the section's edited store through the full-store write and remembers what was written (#431).
+        // Saves the section's edited store through the full-store write and remembers what was written.
         // `loaded` is what the store last returned, and `versions` its versions by section name. `edited` is
         // the same store with this section's apply run onto it. The sections changed and the versions written
         // for them are kept for the next save, so the sections saved one after another in a session each

@@ -1,7 +1,7 @@
 namespace JalmeTia.ViewModels.Settings;
 
 /// <summary>
-/// Tax category master display row (SCR-021)
+/// Tax category master display row
 /// </summary>
 public sealed record TaxCategoryRow(
     string Name,

@@ -10,7 +10,7 @@ using JalmeTia.ViewModels.Infrastructure;
 
 namespace JalmeTia.ViewModels.StoredValue;
 
-/// <summary>Reads what a card or a store credit holds. F7 prints that on a balance slip (#45) for the
+/// <summary>Reads what a card or a store credit holds. F7 prints that on a balance slip for the
 /// customer to take away; it prints from a closed store too, because a card holder can ask after the
 /// blind has come down. The balance is read again when this opens: nothing here takes the money.</summary>
 public sealed partial class BalanceViewModel : DialogViewModel
@@ -72,9 +72,9 @@ public sealed partial class BalanceViewModel : DialogViewModel
     /// </summary>
     partial void OnIsPrintingChanged(bool value) => RefreshActions();
 
-    /// <summary>Put the slip on paper (#45). Rings nothing in: a balance check takes no tender, so there is
+    /// <summary>Put the slip on paper. Rings nothing in: a balance check takes no tender, so there is
     /// no drawer to open over it. And the slip prints from a closed store, where every other F7 is
-    /// refused (#4): the store may be closed, but the card holder can still ask what the card holds.</summary>
+    /// refused: the store may be closed, but the card holder can still ask what the card holds.</summary>
     private async Task PrintAsync()
     {
         var printer = _s.Devices.ReceiptPrinter;

@@ -6,15 +6,15 @@ using JalmeTia.ViewModels.Infrastructure;
 
 namespace JalmeTia.ViewModels.StoredValue;
 
-/// <summary>A the result of reading a card before it is loaded (#62): what it holds, and how far back
+/// <summary>A the result of reading a card before it is loaded: what it holds, and how far back
 /// the store had seen it - the record has moved on by the time Enter is pressed, and the load is taken
-/// only if the card still reads the same (#55). A problem, set in place of a balance, is a card that
+/// only if the card still reads the same. A problem, set in place of a balance, is a card that
 /// may not be loaded at all.</summary>
 public sealed record ReloadReading(decimal Balance, int Seen, string? Problem = null);
 
-/// <summary>Sells a gift card along with everything else (#32). A gift card is cash the customer pays
+/// <summary>Sells a gift card along with everything else. A gift card is cash the customer pays
 /// up-front and spends later: the cash and card take for it as for anything else, and only taking the
-/// sale commits the card. Tax does not apply across it - a gift card is not goods revenue (#34).
+/// sale commits the card. Tax does not apply across it - a gift card is not goods revenue.
 ///
 /// Two kinds of card, from Settings (Gift cards): the register makes a digital card's code, and its
 /// whole code prints on a slip of its own with the sale's receipt, so the card is given out right away
@@ -37,18 +37,18 @@ public sealed partial class GiftCardSaleViewModel : DialogViewModel
     [ObservableProperty, NotifyPropertyChangedFor(nameof(IsDigital))] private bool _preprinted;
     [ObservableProperty] public partial bool Reloading { get; private set; }
     /// <summary>What the second press on Enter confirms - a load onto a card the store has sold, shown as a
-    /// dialog rather than a status note in the corner of the screen (#62). Null until the card has read.</summary>
+    /// dialog rather than a status note in the corner of the screen. Null until the card has read.</summary>
     [ObservableProperty] public partial string? Offer { get; private set; }
     [ObservableProperty] private string _preprintedCode = string.Empty;
     [ObservableProperty] private string _amountText = string.Empty;
     /// <summary>What stops the sale, shown where the asking stands; null where there is none.</summary>
     [ObservableProperty] public partial string? Problem { get; private set; }
 
-    /// <param name="digitalPrints">Whether a receipt printer is set up to print a digital card's code
-    /// (#56). Sell a physical card instead while none is set up.</param>
+    /// <param name="digitalPrints">Whether a receipt printer is set up to print a digital card's code.
+    /// Sell a physical card instead while none is set up.</param>
     /// <param name="reload">Reads the card being loaded, before the load is offered: what it holds, how
-    /// far the store had seen it, or why it may not be loaded (#62). It is read again when the load is
-    /// put on the sale, and the load is taken only if it still reads the same (#55).</param>
+    /// far the store had seen it, or why it may not be loaded. It is read again when the load is
+    /// put on the sale, and the load is taken only if it still reads the same.</param>
     public GiftCardSaleViewModel(GiftCardSettings settings, GiftCardSale? lastOnSale = null,
         Func<StoredValueRef, string?>? activationProblem = null, bool digitalPrints = true,
         Func<StoredValueRef, ReloadReading>? reload = null)
@@ -61,7 +61,7 @@ public sealed partial class GiftCardSaleViewModel : DialogViewModel
         DigitalPrints = digitalPrints;
         NewCode = GiftCardCode.Generate();
         // With no printer for a digital card's code, it starts on a physical card where the settings
-        // allow one (#56).
+        // allow one.
         Preprinted = !digitalPrints && settings.PreprintedCodes;
     }
 
@@ -95,7 +95,7 @@ public sealed partial class GiftCardSaleViewModel : DialogViewModel
     public GiftCardSale? Sale { get; private set; }
     public GiftCardSale? LastOnSale { get; }
     public bool RemoveLast { get; private set; }
-    /// <summary>A digital card's code, to print on its own slip with the receipt (#56); null for
+    /// <summary>A digital card's code, to print on its own slip with the receipt; null for
     /// physical cards and reloads, which carry their code on the card.</summary>
     public string? Code { get; private set; }
 
@@ -141,8 +141,8 @@ public sealed partial class GiftCardSaleViewModel : DialogViewModel
     }
 
     /// <summary>Enter puts a new card on the sale at once. A load takes two presses: the first reads the
-    /// card and offers the load (#62); the second, on the same card and amount while the card still
-    /// reads the same, puts it on the sale (#55).</summary>
+    /// card and offers the load; the second, on the same card and amount while the card still
+    /// reads the same, puts it on the sale.</summary>
     protected override bool OnAccepting()
     {
         // This check comes first: a digital card with no printer is refused before the amount is
@@ -214,7 +214,7 @@ public sealed partial class GiftCardSaleViewModel : DialogViewModel
             Problem = null;
             return false;
         }
-        // The load carries how far the store had seen the card (#55), so one put on from another
+        // The load carries how far the store had seen the card, so one put on from another
         // register since is refused.
         Code = null;
         Sale = new GiftCardSale(custom, amount) { Reload = true, Seen = offered.Seen };

@@ -16,7 +16,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace JalmeTia.ViewModels.TimeClock;
 
-/// <summary>Settings &gt; Time clock (IMPL-930). The first section that is not
+/// <summary>Settings &gt; Time clock. The first section that is not
 /// about money but about people and when they worked. Most of it is the
 /// clock's roster, and that changes on its own - people are caught by F4 - so
 /// the section's job in Edit mode is the parts a cashier cannot sensibly
@@ -114,7 +114,7 @@ public sealed partial class TimeClockSectionViewModel : SettingsSectionViewModel
     }
 
     /// <summary>A lease refresh repeats this click onto whoever holds the
-    /// section now - which may not be subject to it (IMPL-9001). The book
+    /// section now - which may not be subject to it. The book
     /// only mutates behind a subject check, so once the subject is gone the
     /// code list must go back to hidden: a refresh is not something anyone
     /// chose to look at a code (Invariant 49).</summary>
@@ -353,7 +353,7 @@ public sealed partial class TimeClockSectionViewModel : SettingsSectionViewModel
         var again = await _s.Dialogs.ShowAsync(tries);
         // Another seat changed the book while the code was being chosen: the
         // code is NOT shown (it may have just become invalid), and the subject
-        // may be gone from the fresh roster (IMPL-9001).
+        // may be gone from the fresh roster.
         if (stale is not null)
         {
             Refresh();
@@ -367,7 +367,7 @@ public sealed partial class TimeClockSectionViewModel : SettingsSectionViewModel
         }
     }
 
-    // ===== Punches (IMPL-935) ====================================================
+    // ===== Punches ====================================================
     // F8 on a roster row: the person's punches since the previous pay period
     // began (and at least the last 31 days), newest first, in one pickable list
     // that filters as you type.
@@ -401,7 +401,7 @@ public sealed partial class TimeClockSectionViewModel : SettingsSectionViewModel
             .ToList();
         // One-off: what is missing is a new clock in or out, not a correction
         // to an existing line - and it must be visible even with nothing since
-        // the seam, or the fix for a missed punch is unfindable (END T5:4073).
+        // the seam, or the fix for a missed punch is unfindable.
         var add = new LookupRow("add", "+", "Add a missing punch",
             "a clock in or out they forgot");
         // The add row always comes first, so it is there even when the person has no punches in
@@ -435,7 +435,7 @@ public sealed partial class TimeClockSectionViewModel : SettingsSectionViewModel
         Refresh(person.Id);       // a changed punch changes the totals on the roster
     }
 
-    /// <summary>A punch that was never made (END T5:4073): leaving at lunch
+    /// <summary>A punch that was never made: leaving at lunch
     /// without clocking out, so the shift ran for hours and the system blocks
     /// the clock-in the person now needs. The owner says what happened; the
     /// admin note keeps why the punch is here, exactly as a correction does.</summary>
@@ -520,7 +520,7 @@ public sealed partial class TimeClockSectionViewModel : SettingsSectionViewModel
     }
 
     /// <summary>Takes what the owner typed: 5:00 PM, 5pm, 5:00pm, 5 pm, 1700
-    /// all mean the same time (IMPL-935). Null for anything else, which the
+    /// all mean the same time. Null for anything else, which the
     /// prompt then refuses.</summary>
     public static TimeOnly? ParseTime(string? text)
     {
@@ -538,7 +538,7 @@ public sealed partial class TimeClockSectionViewModel : SettingsSectionViewModel
     public void Refresh(Guid? select = null)
     {
         // The roster is the sign-in book's persisted heads JOINED with the
-        // versions in the view (IMPL-9001). Another seat's F4 or rename lands
+        // versions in the view. Another seat's F4 or rename lands
         // in the view before this seat's next paint, so the users added here
         // and the rows selected below both come from what is actually there.
         var keep = select ?? SelectedPerson?.Person.Id;
@@ -560,9 +560,9 @@ public sealed partial class TimeClockSectionViewModel : SettingsSectionViewModel
                 state += " - marked on both registers: one code kept, the newer";
             if (p.Active && book.Active.Any(o => o.Id != p.Id && string.Equals(o.Name, p.Name, StringComparison.CurrentCultureIgnoreCase)))
                 state += " - the same name as another on the clock";   // rows are told apart by their kind
-            // The code numbers live in the local cache (IMPL-934), so they can be
+            // The code numbers live in the local cache, so they can be
             // shown again on this machine. The owner asks first: a back-room
-            // screen should not be readable to whoever is watching (IMPL-935).
+            // screen should not be readable to whoever is watching.
             var code = CodesShown ? _s.TimeClock.CodeOf(p) : null;
             // Hidden codes are masked the same way for everyone, so the mask does not show whether
             // a code is kept.
