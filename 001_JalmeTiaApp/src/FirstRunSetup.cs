@@ -39,7 +39,7 @@ internal static class FirstRunSetup
     {
         // The theme is set and the focus ring enabled before any setup window opens, so the first
         // screen already shows them.
-        ThemeManager themes = new(Application.Current.Resources, new DisplayViewModel((IDisplayPreferencesStore)new FileDisplayPreferencesStore()));
+        ThemeManager themes = new(Application.Current.Resources, new DisplayViewModel(new FileDisplayPreferencesStore()));
         themes.FollowWindows();
         FocusRing.Enable();
         var clock = new SystemClock();
@@ -54,7 +54,7 @@ internal static class FirstRunSetup
             var dialogs = new WindowDialogService();
             (UpdateChecker, IDisposable)? checkerAndSweep = UnsignedUpdates.For(folder);
             using var cancelling = new CancellationTokenSource();
-            UpdateAtHand? update = checkerAndSweep.HasValue ? new UpdateAtHand((IUpdateDesk)checkerAndSweep.Value.Item1, (IDialogService)dialogs, () => "It may fix a problem setting this computer up.") : null;
+            UpdateAtHand? update = checkerAndSweep.HasValue ? new UpdateAtHand(checkerAndSweep.Value.Item1, dialogs, () => "It may fix a problem setting this computer up.") : null;
             try
             {
                 if (checkerAndSweep.HasValue)
@@ -68,15 +68,15 @@ internal static class FirstRunSetup
                 var printSystem = new WindowsPrintSystem();
                 string? name = printSystem.DefaultPrinter();
                 // With no default printer there is no test print to offer.
-                SetupPrinter? printer = name != null ? new SetupPrinter(name, "this computer's default printer", document => new WindowsReportPrinter(new ReportPrinterSettings("windows-printer", PluginOptions.Empty, name), (IPrintSystem)printSystem).PrintAsync(document)) : null;
-                SetupContext context = new(databasePath, (IDialogService)dialogs, (IClock)clock, activation, KeyWrappers.ForThisMachine(), FakePlugins.Configuration(), delegate (string what)
+                SetupPrinter? printer = name != null ? new SetupPrinter(name, "this computer's default printer", document => new WindowsReportPrinter(new ReportPrinterSettings("windows-printer", PluginOptions.Empty, name), printSystem).PrintAsync(document)) : null;
+                SetupContext context = new(databasePath, dialogs, clock, activation, KeyWrappers.ForThisMachine(), FakePlugins.Configuration(), delegate (string what)
 				{
 					securityLog.Record(new SecurityEvent(clock.Now, "First run", what));
 				})
                 {
                     JoinPin = RegisterNetwork.KeepSetupPin,
-                    Errors = (IErrorLog)FileErrorLog.ForRegister(folder),
-                    Desktop = (IDesktop)new WindowsDesktop(),
+                    Errors = FileErrorLog.ForRegister(folder),
+                    Desktop = new WindowsDesktop(),
                     GtBackups = siteClient == null ? null : signer => new GtServerBackupDestination(new SignedSiteHttp(signer, () => clock.Now, site.BaseUrl)),
                     Updates = update,
                     Printer = printer

@@ -124,7 +124,7 @@ public partial class MainWindow : Window
             });
         }
         // The wide layout's rail panel and each column's designed widths, restored when the layout widens again.
-        _wideRailPanel = (ItemsPanelTemplate)Rail.ItemsPanel;
+        _wideRailPanel = Rail.ItemsPanel;
         foreach (var column in LinesGrid.Columns)
             _columnWidths[column] = (column.Width.IsStar ? 0 : column.Width.Value, column.MinWidth);
 

@@ -160,7 +160,7 @@ public static class Reflow
         {
             // The handler captures the element rather than reading the event sender, so it always
             // acts on the element it was created for.
-            handler = (_, _) => action((T)element);
+            handler = (_, _) => action(element);
             handlers[action] = handler;
         }
         return handler;

@@ -21,7 +21,7 @@ public partial class AutoFillList : UserControl
     {
         // OriginalSource is whatever element inside the row was hit. Its inherited DataContext is
         // the suggestion, and clicks on anything else are ignored.
-        if (((RoutedEventArgs)e).OriginalSource is FrameworkElement { DataContext: AutoFillSuggestion name })
+        if (e.OriginalSource is FrameworkElement { DataContext: AutoFillSuggestion name })
             Picked?.Invoke(this, name);
     }
 }

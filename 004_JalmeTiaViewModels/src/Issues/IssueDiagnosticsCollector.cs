@@ -48,7 +48,7 @@ public static class IssueDiagnosticsCollector
             ReceiptPrinter: Snapshot(hub.ReceiptPrinter, $"{config.ReceiptPrinter.PrintPath}; printer {config.ReceiptPrinter.PrinterName ?? "not chosen"}"),
             LastReceiptPrint: services.Log.Last("Receipt printer")?.Line,
             CashDrawer: Snapshot(hub.CashDrawer, string.IsNullOrEmpty(config.CashDrawer.Port) ? $"{config.CashDrawer.OpenMethod}" : $"{config.CashDrawer.OpenMethod}; port {config.CashDrawer.Port}"),
-            CardTerminal: Snapshot(hub.PaymentTerminal, "plug-in " + ((DeviceSettings)config.PaymentTerminal).PluginId),
+            CardTerminal: Snapshot(hub.PaymentTerminal, "plug-in " + config.PaymentTerminal.PluginId),
             LogTail: LogTail(services.Log));
     }
 

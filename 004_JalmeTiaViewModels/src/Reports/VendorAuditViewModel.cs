@@ -102,7 +102,7 @@ public sealed partial class VendorAuditViewModel : DialogViewModel
     public partial CoverageNote Includes { get; private set; } = CoverageNote.None;
 
     /// <summary>The report printer's state, for the status line.</summary>
-    public string PrinterText => "Report printer " + ((IDevice)_s.Devices.ReportPrinter).Status.Message;
+    public string PrinterText => "Report printer " + _s.Devices.ReportPrinter.Status.Message;
 
     /// <summary>
     /// The audit's rail. F2 onwards pick the stretch, F7 picks one vendor, Enter opens the selected one;
@@ -216,7 +216,7 @@ public sealed partial class VendorAuditViewModel : DialogViewModel
             var result = await _s.Devices.ReportPrinter.PrintAsync(Document);
             PrintFailed = !result.Succeeded;
             PrintStatus = result.Succeeded
-                ? $"Printed on {((IDevice)_s.Devices.ReportPrinter).DisplayName}. F9 prints another copy."
+                ? $"Printed on {_s.Devices.ReportPrinter.DisplayName}. F9 prints another copy."
                 : $"The report did not print: {result.Message} F9 tries again.";
         }
         finally

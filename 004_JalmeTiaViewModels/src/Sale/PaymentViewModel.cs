@@ -974,7 +974,7 @@ public sealed partial class PaymentViewModel : ObservableObject
     }
 
     public bool CardTerminalSetUp
-        => ((IDevice)_services.Devices.PaymentTerminal).Status.State != DeviceState.NotConfigured;
+        => _services.Devices.PaymentTerminal.Status.State != DeviceState.NotConfigured;
 
     public bool SeparateCardMachine => _services.Devices.PaymentTerminal.IsSeparateMachine;
 
@@ -1344,7 +1344,7 @@ public sealed partial class PaymentViewModel : ObservableObject
         {
             Say("Type " + Money.Format(amount) + " into the card machine. Enter when it approves, Esc if it is declined.", PaymentMessageKind.Busy);
             approved = await _services.Dialogs.ShowAsync(new CardMachineViewModel(amount, false, () => _services.Clock.Now,
-                amount == Total ? null : (decimal?)Total));
+                amount == Total ? null : Total));
         }
         if (approved)
         {
@@ -1509,7 +1509,7 @@ public sealed partial class PaymentViewModel : ObservableObject
             _services.Log.Write("Cash drawer", $"cash sale {Sale.Number}: {drawer.Message}", drawer.Succeeded);
             // A drawer that is not set up is told to the cashier only the first time, through the
             // notices. A configured drawer that failed is told every time.
-            if (((IDevice)_services.Devices.CashDrawer).Status.State == DeviceState.NotConfigured)
+            if (_services.Devices.CashDrawer.Status.State == DeviceState.NotConfigured)
             {
                 if (_services.Notices.FirstTime(_services.Devices.CashDrawer))
                 {
@@ -1616,7 +1616,7 @@ public sealed partial class PaymentViewModel : ObservableObject
         }
         // With no printer, the cashier is told to write the tenders down, because the slip is the
         // only record besides the parked sale.
-        if (((IDevice)_services.Devices.ReceiptPrinter).Status.State == DeviceState.NotConfigured)
+        if (_services.Devices.ReceiptPrinter.Status.State == DeviceState.NotConfigured)
         {
             PrintStatus = "No receipt printer is set up on this register, so no slip printed: write down what was taken before you leave this sale.";
             PrintFailed = true;
@@ -1660,7 +1660,7 @@ public sealed partial class PaymentViewModel : ObservableObject
         }
         // With no printer set up, the receipt is not added to the unprinted list. Alt-O builds it
         // afresh.
-        if (((IDevice)_services.Devices.ReceiptPrinter).Status.State == DeviceState.NotConfigured)
+        if (_services.Devices.ReceiptPrinter.Status.State == DeviceState.NotConfigured)
         {
             _services.Log.Write("Receipt printer", $"receipt {Sale.Number}: not printed - no receipt printer is set up", false);
             PrintStatus = NoReceiptPrinter +
@@ -1765,8 +1765,8 @@ public sealed partial class PaymentViewModel : ObservableObject
     public IAsyncRelayCommand PrintOnOfficeCommand { get; }
 
     public bool OfficeOffered
-        => ((DeviceSettings)_services.Settings.Devices.ReceiptPrinter).Options.GetBool(OfficeReceipt.OfferOption) &&
-           ((IDevice)_services.Devices.ReportPrinter).Status.State != DeviceState.NotConfigured;
+        => _services.Settings.Devices.ReceiptPrinter.Options.GetBool(OfficeReceipt.OfferOption) &&
+           _services.Devices.ReportPrinter.Status.State != DeviceState.NotConfigured;
 
     /// <summary>
     /// Offered only after a completed sale's print failed and while nothing is printing.
@@ -1812,7 +1812,7 @@ public sealed partial class PaymentViewModel : ObservableObject
                 _services.Devices.Unprinted.Remove(receipt.Number);
                 // Printing on the office printer clears the failure, which takes Alt-O away again.
                 PrintFailed = false;
-                PrintStatus = "Receipt printed on the office printer (" + ((IDevice)_services.Devices.ReportPrinter).DisplayName +
+                PrintStatus = "Receipt printed on the office printer (" + _services.Devices.ReportPrinter.DisplayName +
                               ") - cut it out and hand it over. Enter or Esc starts the next sale.";
                 return;
             }

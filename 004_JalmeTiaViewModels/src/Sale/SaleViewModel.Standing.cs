@@ -320,7 +320,7 @@ public sealed partial class SaleViewModel : ObservableObject
     public IAsyncRelayCommand SignOutCommand { get; }
 
     /// <summary>Sign-in's service, or none when the authorization in place does not sign cashiers in.</summary>
-    private ICashierSignIn? SignIn => _s.Authorization as ICashierSignIn;
+    private ICashierSignIn? SignIn => _s.Authorization;
 
     public IRelayCommand NextLineCommand { get; }
 

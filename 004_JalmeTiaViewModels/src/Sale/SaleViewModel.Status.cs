@@ -291,14 +291,14 @@ public sealed partial class SaleViewModel : ObservableObject
             : DeviceStatusLine.Text("Receipt printer", _s.Devices.ReceiptPrinter);
 
     public bool ReceiptPrinterReady =>
-        ((IDevice)_s.Devices.ReceiptPrinter).Status.IsReady && _s.Devices.Unprinted.Count == 0;
+        _s.Devices.ReceiptPrinter.Status.IsReady && _s.Devices.Unprinted.Count == 0;
 
     public StatusTone ReceiptPrinterTone =>
         _s.Devices.Unprinted.Count > 0 ? StatusTone.Problem : DeviceStatusLine.Tone(_s.Devices.ReceiptPrinter);
 
     public string TerminalText => DeviceStatusLine.Text("Card terminal", _s.Devices.PaymentTerminal);
 
-    public bool TerminalReady => ((IDevice)_s.Devices.PaymentTerminal).Status.IsReady;
+    public bool TerminalReady => _s.Devices.PaymentTerminal.Status.IsReady;
 
     public StatusTone TerminalTone => DeviceStatusLine.Tone(_s.Devices.PaymentTerminal);
 

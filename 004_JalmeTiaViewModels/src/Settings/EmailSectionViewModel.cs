@@ -288,7 +288,7 @@ public sealed partial class EmailSectionViewModel : SettingsSectionViewModel, IS
         // The day it was turned on survives a save while it stays on; turning it on sets today's
         // business date, and turning it off clears the day, so turning it off and on again starts
         // a new day.
-        var since = on ? saved.On ? saved.Since : BusinessDate.Today(_clock) : (DateOnly?)null;
+        var since = on ? saved.On ? saved.Since : BusinessDate.Today(_clock) : null;
         // Returning the saved instance when nothing differs keeps an untouched report equal to
         // what was loaded, so no change is seen where none was made.
         return saved.On == on && saved.Since == since && saved.To.SequenceEqual(to, StringComparer.Ordinal)

@@ -225,7 +225,7 @@ public static class SettingsFlow
             {
                 // This matches the exact runtime type, so a subclass of a listed section is not
                 // found here and falls through to the unknown case.
-                int position = Array.IndexOf(groups[group].Kinds, ((object)section).GetType());
+                int position = Array.IndexOf(groups[group].Kinds, section.GetType());
                 if (position >= 0) return (group, position);
             }
             // A section whose type is in no group lands in the last group at position

@@ -78,7 +78,7 @@ public static class SyncStatus
         ArgumentNullException.ThrowIfNull(goneOnSite);
         // An empty set returns the same coverage instance, with no copy made.
         return coverage is not null && goneOnSite.Count > 0
-            ? coverage with { Others = (IReadOnlyList<RegisterProgress>)[.. coverage.Others.Where(o => !goneOnSite.Contains(o.Register))] }
+            ? coverage with { Others = [.. coverage.Others.Where(o => !goneOnSite.Contains(o.Register))] }
             : coverage;
     }
 
