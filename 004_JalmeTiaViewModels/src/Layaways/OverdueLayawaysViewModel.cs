@@ -72,9 +72,7 @@ public sealed partial class OverdueLayawaysViewModel : PrintedReportViewModel
             // The id is kept before Rows is replaced, because the new rows are new objects and a
             // reference match would fail.
             var selected = SelectedRow?.Layaway.Opened.Id;
-            var servings = new List<OverdueLayawayRow>();
-            servings.AddRange(PastDue.Select(l => new OverdueLayawayRow(l, today)));
-            Rows = servings.ToImmutableArray();
+            Rows = PastDue.Select(l => new OverdueLayawayRow(l, today)).ToImmutableArray();
             // The highlight returns to the same layaway when it is still past due, otherwise falls
             // to the first row, or null when the list is empty.
             SelectedRow = Rows.FirstOrDefault(r => r.Layaway.Opened.Id == selected) ?? Rows.FirstOrDefault();

@@ -56,10 +56,7 @@ public abstract partial class AutoFill : ObservableObject
         if (query.Length == 0)
             return Array.Empty<AutoFillSuggestion>();
         // Rank is lazy, so Take stops it after MaxSuggestions rows.
-        var matches = Rank(query).Take(MaxSuggestions).ToList();
-        var result = new List<AutoFillSuggestion>();
-        result.AddRange(matches);
-        return result;
+        return Rank(query).Take(MaxSuggestions).ToList();
     }
 
     protected abstract IEnumerable<AutoFillSuggestion> Rank(string query);
