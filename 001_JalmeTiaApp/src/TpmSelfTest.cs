@@ -73,7 +73,7 @@ static class TpmSelfTest
                     name != null);
                 var mark = JalmeTia.Data.Security.KeyWrappers.ForThisMachine().Computer;
                 Check("this computer has a mark for the keys it seals (its Windows installation's identifier, hashed)",
-                    mark != null && mark.Length == 16);
+                    mark != null && mark.Length == KeyHome.MarkLength);
                 // The stored record must equal exactly the stamped string of name, public key and
                 // mark. Any extra field, such as something secret, makes the comparison fail.
                 Check("what the register keeps names the key, its public half, this computer's mark and nothing secret (rkp:v1:<name>|p256:v1:...|on:<mark>)",

@@ -147,7 +147,7 @@ public sealed partial class ReportIssueViewModel : DialogViewModel
     {
         0 => "Pictures: Ctrl-V pastes one, Ctrl-O adds one from a file - PNG or JPEG, up to 3, at most 5 MB each. Never a picture of a card: it is sent as it is.",
         1 => "1 picture. Ctrl-1 removes it; Ctrl-V or Ctrl-O adds another.",
-        var n when n == 3 => $"{n} pictures, the most a report takes. Ctrl-1 to Ctrl-{n} removes one.",
+        var n when n == IssuePictures.MaxCount => $"{n} pictures, the most a report takes. Ctrl-1 to Ctrl-{n} removes one.",
         var n => $"{n} pictures. Ctrl-1 to Ctrl-{n} removes one; Ctrl-V or Ctrl-O adds another.",
     };
 
@@ -201,12 +201,12 @@ public sealed partial class ReportIssueViewModel : DialogViewModel
         {
             Help = "Says it is stopping a sale.",
         },
-        .. Enumerable.Range(1, 3).SelectMany(n => new[] { $"Alt+D{n}", $"Alt+NumPad{n}" }.Select(gesture =>
+        .. Enumerable.Range(1, IssueSimilarity.DefaultMax).SelectMany(n => new[] { $"Alt+D{n}", $"Alt+NumPad{n}" }.Select(gesture =>
             new RailAction(gesture, $"Me too on similar item {n}", new RelayCommand(() => MeToo(n), () => Similar.Count >= n), KeyLabel: $"Alt-{n}")
             {
                 Help = "Adds your \"me too\" to that similar open item instead of sending a new report.",
             })),
-        .. Enumerable.Range(1, 3).SelectMany(n => new[] { $"Ctrl+D{n}", $"Ctrl+NumPad{n}" }.Select(gesture =>
+        .. Enumerable.Range(1, IssuePictures.MaxCount).SelectMany(n => new[] { $"Ctrl+D{n}", $"Ctrl+NumPad{n}" }.Select(gesture =>
             new RailAction(gesture, $"Remove picture {n}", new RelayCommand(() => RemovePicture(n), () => Pictures.Count >= n), KeyLabel: $"Ctrl-{n}")
             {
                 Help = "Takes that picture off the report.",
@@ -363,7 +363,7 @@ public sealed partial class ReportIssueViewModel : DialogViewModel
         // up with Alt-1 to Alt-3.
         Similar.Clear();
         int number = 0;
-        foreach (IssueMatch match in IssueSimilarity.Rank(Text, _s.Issues.Items, 3))
+        foreach (IssueMatch match in IssueSimilarity.Rank(Text, _s.Issues.Items, IssueSimilarity.DefaultMax))
             Similar.Add(new SimilarIssueRow(++number, match.Item));
         OnPropertyChanged(nameof(SimilarHeading));
         // The Alt-n and Ctrl-n actions can run only while there is a row n, so they are rechecked

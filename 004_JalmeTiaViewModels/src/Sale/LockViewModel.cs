@@ -117,7 +117,7 @@ public sealed class LockViewModel : PinDialogViewModel
     /// <summary>
     /// Enter only works on a PIN step and only once at least four digits are typed.
     /// </summary>
-    protected override bool CanAccept() => TakesPin && DigitCount >= 4;
+    protected override bool CanAccept() => TakesPin && DigitCount >= PinRules.MinLength;
 
     protected override bool OnAccepting()
     {

@@ -792,7 +792,7 @@ public sealed partial class SaleViewModel
     private string? DealerFieldProblem()
     {
         // Lengths are counted after trimming, so spaces at either end do not count toward the 40.
-        if (!DealerFieldShown || DealerFieldText.Trim().Length <= 40)
+        if (!DealerFieldShown || DealerFieldText.Trim().Length <= InvoiceLine.DealerFieldMaxLength)
         {
             return null;
         }
@@ -805,7 +805,7 @@ public sealed partial class SaleViewModel
     private string? InventoryNumberProblem()
     {
         // Lengths are counted after trimming, so spaces at either end do not count toward the 20.
-        if (!InventoryNumberShown || InventoryNumberText.Trim().Length <= 20)
+        if (!InventoryNumberShown || InventoryNumberText.Trim().Length <= InvoiceLine.InventoryNumberMaxLength)
         {
             return null;
         }

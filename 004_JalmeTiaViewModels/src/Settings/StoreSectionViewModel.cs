@@ -98,7 +98,7 @@ public sealed partial class StoreSectionViewModel : SettingsSectionViewModel, IS
         _store = store;
         _look = look ?? new NoReceiptLookSource();
         // By default a line is 42 characters at normal size.
-        _width = width ?? (size => ReceiptFont.Characters(42, size, true));
+        _width = width ?? (size => ReceiptFont.Characters(ReceiptBuilder.DefaultWidth, size, true));
         // By default the logo is assumed to print.
         _printsLogo = printsLogo ?? (() => true);
 

@@ -32,7 +32,7 @@ public sealed partial class RestoreHoldViewModel
                 Status = NoFactsNoNumber(failure.Message);
                 return;
             }
-            if (Facts.HighestNumber is < 0 or >= 999_999)
+            if (Facts.HighestNumber is < 0 or >= RegisterNumbering.HighestNumber)
             {
                 Status = SiteNumbersNotRight(Facts.HighestNumber);
                 return;

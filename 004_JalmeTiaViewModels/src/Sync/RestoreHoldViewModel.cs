@@ -1481,7 +1481,7 @@ public sealed partial class RestoreHoldViewModel : ObservableObject
 
         // The next number is HighestNumber + 1, so 999,999 or above, and negatives, would give a
         // number that cannot be right; nothing is changed then.
-        if (facts.HighestNumber is < 0 or >= 999_999)
+        if (facts.HighestNumber is < 0 or >= RegisterNumbering.HighestNumber)
         {
             Status = SiteNumbersNotRight(facts.HighestNumber);
             await _s.Dialogs.ShowAsync(new MessageViewModel(StartFreshTitle, Status));
@@ -1664,7 +1664,7 @@ public sealed partial class RestoreHoldViewModel : ObservableObject
             done.Retired.Select(r => r.Number ?? 0).DefaultIfEmpty(0).Max()) + 1;
         // Past 999,999 the numbers cannot be right; the shown highest is register - 1, the value
         // that was too high.
-        if (register > 999_999)
+        if (register > RegisterNumbering.HighestNumber)
         {
             Status = SiteNumbersNotRight(register - 1);
             await _s.Dialogs.ShowAsync(new MessageViewModel(StartFreshTitle, Status));
