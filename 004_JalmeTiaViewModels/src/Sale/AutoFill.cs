@@ -81,14 +81,14 @@ public abstract partial class AutoFill : ObservableObject
         Typed = Visible(typed).ToUpperInvariant();
         Show(Match(Typed));
         var top = Highlighted;
-        // BF18/BF17/BF3: complete only to the top suggestion's code, selected past what was typed.
+        // Complete only to the top suggestion's code, selected past what was typed.
         if (top is { ByCode: true } && top.Code.Length > Typed.Length && !IsOtherNameExactly(Typed)
             && top.Code.StartsWith(Typed, StringComparison.OrdinalIgnoreCase))
             return new AutoFillCompletion(top.Code, Typed.Length, top.Code.Length - Typed.Length);
         return new AutoFillCompletion(Typed, Typed.Length, 0);
     }
 
-    /// <summary>A field's first committed key: BF18 names its session then, not on focus.</summary>
+    /// <summary>A field's first committed key: its session begins then, not on focus.</summary>
     public void Refresh(string text)
     {
         if (!IsOpen)
@@ -97,13 +97,13 @@ public abstract partial class AutoFill : ObservableObject
         Show(Match(Typed));
     }
 
-    /// <summary>UF13: control input never reaches a draft, so tracked input replays as the field's text.</summary>
+    /// <summary>Control input never reaches a draft, so tracked input replays as the field's text.</summary>
     public static string Visible(string? text) =>
         text is null || !text.Any(char.IsControl)
             ? text ?? string.Empty
             : new string(text.Where(c => !char.IsControl(c)).ToArray());
 
-    /// <summary>BF7: returns the code to complete to, which may be back to what was typed.</summary>
+    /// <summary>Returns the code to complete to, which may be back to what was typed.</summary>
     public string? Move(int by)
     {
         if (!IsOpen || Suggestions.Count == 0)
@@ -115,7 +115,7 @@ public abstract partial class AutoFill : ObservableObject
         return Highlighted.Code;
     }
 
-    /// <summary>UF10: hovering highlights only, and announces it too.</summary>
+    /// <summary>Hovering highlights only, and announces it too.</summary>
     public void Highlight(AutoFillSuggestion row)
     {
         // A row that is not in the current list, such as a stale one from an earlier match, is
@@ -133,7 +133,7 @@ public abstract partial class AutoFill : ObservableObject
         return chosen;
     }
 
-    /// <summary>UF11: closes with the text unchanged; the caller restores it.</summary>
+    /// <summary>Closes with the text unchanged; the caller restores it.</summary>
     public string Escape()
     {
         Close();
@@ -162,7 +162,7 @@ public abstract partial class AutoFill : ObservableObject
     }
 }
 
-/// <summary>A vendor code field: BF18 names its suggestions by booth.</summary>
+/// <summary>A vendor code field: its suggestions are named by booth as well.</summary>
 public sealed class DealerAutoFill : AutoFill
 {
     IDealerRepository dealers;
@@ -175,7 +175,7 @@ public sealed class DealerAutoFill : AutoFill
     {
         // All active dealers, searched with an empty query.
         var candidates = dealers.Search(string.Empty).Where(d => d.Active).ToList();
-        // A booth number also names the dealer renting it; both are named (BF18).
+        // A booth number also names the dealer renting it; both are named.
         var renter = boothRenter?.Invoke(query);
         var exact = Dealer.NamedExactly(candidates, query, renter);
         // Except keeps the three tiers disjoint, so no dealer is listed twice. Each tier sorts on

@@ -94,7 +94,7 @@ public sealed partial class RestoreViewModel : DialogViewModel
     /// </summary>
     public bool RollBackOffered { get; }
 
-    // The words the two actions read aloud (1.1.2): what each makes the shop be.
+    // The words the two actions read aloud: what each makes the shop be.
     /// <summary>What taking the backup again does - the dialog speaks it shut.</summary>
     public static string ReplaceWhen =>
         "Use this when this register's computer died or was replaced: it takes the backup, "
@@ -244,7 +244,7 @@ public sealed partial class RestoreViewModel : DialogViewModel
         }
         catch (Exception ex) when (ex is IOException or InvalidOperationException or UnauthorizedAccessException)
         {
-            // Failed reporting beside the cause (1.1.4): the list stays, with the reason said.
+            // Failed reporting beside the cause: the list stays, with the reason said.
             Message = "The backup was not taken: " + ex.Message;
         }
     }

@@ -75,7 +75,7 @@ public sealed class RollbackArchiveViewModel : PrintedReportViewModel
             return;
         }
 
-        // The card prints each thing that was set aside, once (2.6.1): the sale lines, which carry the
+        // The card prints each thing that was set aside, once: the sale lines, which carry the
         // thing's number and its kind in brackets. The header, item count and closing advice are prose.
         var current = _archives[_shown];
         // A set-aside line ends in ")", holds " (" and does not start with a space; a line such as

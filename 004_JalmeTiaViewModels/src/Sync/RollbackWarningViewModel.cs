@@ -6,7 +6,7 @@ namespace JalmeTia.ViewModels.Sync;
 
 /// <summary>
 /// Asked before the whole shop is rolled back to a backup, saying what goes (everything after it, set
-/// aside in an archive) and has to be said before the admin PIN is asked (1.1.4) - the other register
+/// aside in an archive) and has to be said before the admin PIN is asked - the other register
 /// has to come back too. The answer is yes or no; the PIN and the rest is the flow's.
 /// </summary>
 public sealed class RollbackWarningViewModel : DialogViewModel
