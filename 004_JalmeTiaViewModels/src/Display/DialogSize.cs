@@ -15,9 +15,9 @@ public sealed record DialogSize(double Width, double Height,
 	public bool FitsContent => double.IsNaN(Width) || double.IsNaN(Height);
 
 	/// <summary>
-	/// 56 is taken off the width before the width is divided by scale. The scale is floored at 0.01
+	/// <see cref="DialogLayout.Chrome"/> is taken off the width before the width is divided by scale. The scale is floored at 0.01
 	/// so a zero or negative value cannot divide by zero.
 	/// </summary>
 	public bool IsNarrow(double scale, double textFactor) =>
-		DisplayScale.NarrowRoom(((double.IsNaN(Width) ? MaxWidth : Width) - 56) / Math.Max(0.01, scale), textFactor, NarrowBelow);
+		DisplayScale.NarrowRoom(((double.IsNaN(Width) ? MaxWidth : Width) - DialogLayout.Chrome) / Math.Max(0.01, scale), textFactor, NarrowBelow);
 }
