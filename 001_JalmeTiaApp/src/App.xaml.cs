@@ -79,7 +79,7 @@ public partial class App : Application
             // held, because the installer has to replace this folder.
             ShutdownMode = ShutdownMode.OnExplicitShutdown;
             UpdateInstalling.Tell(e.Args);
-            Shutdown(5);
+            Shutdown(UpdateInstalling.ExitCode);
             return;
         }
         var (args, platform) = ProgramSwitches.Split(e.Args);
@@ -714,8 +714,7 @@ public partial class App : Application
                 "Corvel-Mall-Manager is already running on this computer. "
                 + "Switch to the copy that is open - it may be under another Windows login - rather than starting a second one.",
                 WindowTitles.For("Corvel-Mall-Manager"), MessageBoxButton.OK, MessageBoxImage.Information);
-        // This is the same value as AlreadyRunningExitCode.
-        Shutdown(3);
+        Shutdown(AlreadyRunningExitCode);
         return false;
     }
 
