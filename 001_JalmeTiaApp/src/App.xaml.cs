@@ -394,18 +394,18 @@ public partial class App : Application
             clock, log: log);
         issues.Sender.Errors = LastResort.Log;
         var printSystem = new WindowsPrintSystem();
-        var (enableKeyFile, enableAlarm) = RegisterFiles(args);
+        var (credentialStore, securityLog) = RegisterFiles(args);
         var services = RegisterServices.Simulated(
             dialogs, clock, settingsStore: new FileDisplayPreferencesStore(), soundPlayer: new WavSoundPlayer(),
             spaceCheck: true,
             device: new SimulatedDeviceContext(SimulatedDeviceContext.DocumentsFolder,
                 new WpfDocumentRenderer(), () => DateTimeOffset.Now),
             folderOpener: new ExplorerFolderOpener(), developerOptionsAvailable: true,
-            credentialStore: enableKeyFile,
+            credentialStore: credentialStore,
             issues: issues, log: log,
             install: PrintTest.RealPrinters(printSystem),
             installedPrinters: printSystem,
-            securityLog: enableAlarm,
+            securityLog: securityLog,
             developerOptions: ProgramSwitches.DeveloperOptionsForced(args, BuildFlavour.DeveloperSwitches),
             registerLog: PrintTest.RegisterLog);
         // One line per switch this build ignored, so the log says what this
@@ -490,8 +490,8 @@ public partial class App : Application
                 new SiteVendorPortalChannel(_site, services.RegisterKey), clock, services.RegisterKey.Identity.Fingerprint, log);
             services = services with { VendorPortal = _vendorPortal };
             // the admin PIN's own reset route
-            if (services.Authorization is PinAuthorization lockAndGoOn)
-                lockAndGoOn.PinReset = new PinResetDesk(_site, services.RegisterKey, services.Licence,
+            if (services.Authorization is PinAuthorization pinAuthorization)
+                pinAuthorization.PinReset = new PinResetDesk(_site, services.RegisterKey, services.Licence,
                     () => clock.Now);
         }
 
