@@ -8,12 +8,11 @@ using JalmeTia.Core.Security;
 /// <summary>
 /// One check register entry on the wire — the JSON inside an
 /// <c>evidence</c> line whose <c>kind</c> is <c>check.issued</c>,
-/// <c>check.reprinted</c> or <c>check.voided</c>
-/// (DATA_MODEL.md §3.3; CHEQUE_AND_VOUCHER.md §13).
+/// <c>check.reprinted</c> or <c>check.voided</c>.
 /// </summary>
 /// <remarks>
 /// <para>
-/// <b>No <c>Order</c>.</b> The column duplicates the seal's <c>q</c> (§3.0).
+/// <b>No <c>Order</c>.</b> The column duplicates the seal's <c>q</c>.
 /// Reconstructing one rebuilds it from there, the same way
 /// <see cref="HoldPayload"/> and <see cref="RefundPayload"/> do.
 /// </para>
@@ -48,7 +47,7 @@ internal sealed record CheckEntryPayload(
     public Guid? Book { get; init; }
 
     /// <summary>
-    /// A void's witness list (CHEQUE_AND_VOUCHER.md §13.3):
+    /// A void's witness list:
     /// <see cref="SeenPrints.Ids"/> verbatim. <c>null</c> on the other kinds.
     /// </summary>
     [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
@@ -65,7 +64,7 @@ internal sealed record CheckEntryPayload(
         };
 
     /// <summary>
-    /// Only the void carries a witness list (§13.3) — <c>Reprinted</c> is a
+    /// Only the void carries a witness list — <c>Reprinted</c> is a
     /// different kind now and a reprint is not a custody transition.
     /// </summary>
     public static CheckEntryPayload From(CheckEntry e) =>

@@ -9,12 +9,11 @@ using JalmeTia.Core.Security;
 /// <summary>
 /// One commission rate change on the wire — the JSON inside an
 /// <c>evidence</c> line whose <c>kind</c> is
-/// <c>dealer.commission.changed</c> (REPORT_PLAN.md, decision A18,
-/// DATA_MODEL.md §3.3).
+/// <c>dealer.commission.changed</c>.
 /// </summary>
 /// <remarks>
 /// <para>
-/// <b>No <c>Order</c>.</b> The column duplicates the seal's <c>q</c> (§3.0).
+/// <b>No <c>Order</c>.</b> The column duplicates the seal's <c>q</c>.
 /// </para>
 /// <para>
 /// <c>Starts</c> travels as <c>yyyy-MM</c>, the way every other month on
@@ -54,8 +53,7 @@ internal sealed record CommissionChangePayload(
     public static CommissionChangePayload From(CommissionChange c) =>
         new(
             c.Id,
-            // Already upper-cased at the boundary (DEALER_ACCOUNTING.md line
-            // 424); normalised again here defensively, to NormaliseCode's own
+            // Already upper-cased at the boundary; normalised again here defensively, to NormaliseCode's own
             // rule — trim and upper-case — never to Parse's ("DLR" + digits).
             c.DealerCode is { } d ? Dealer.NormaliseCode(d) : null,
             c.FromPercent,

@@ -10,7 +10,7 @@ namespace JalmeTia.Data.Sqlite;
 /// <summary>
 /// What this program, or a program reading its log, can make of the entries: which kinds,
 /// up to what schema, under which program version, and the fingerprint two registers
-/// exchange on reconnecting (Protocol.md 9.6).
+/// exchange on reconnecting.
 /// </summary>
 public sealed class EntryReader
 {

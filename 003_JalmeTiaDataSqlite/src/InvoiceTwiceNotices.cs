@@ -5,7 +5,7 @@ namespace JalmeTia.Data.Sqlite;
 
 /// <summary>
 /// A sale keeps the invoice number it wrote when a second register imports a sale that
-/// wrote the same number (Protocol.md 9.9): the first sale received keeps it, and the
+/// wrote the same number: the first sale received keeps it, and the
 /// later one sets aside with the conflicts. That later sale is counted in no total, and
 /// whoever carries out the sale that remains never knows there was a second. This raises
 /// that knowledge as a notice.

@@ -94,7 +94,7 @@ public sealed class SqliteDealerRepository : IDealerRepository
     public DealerSaved Change(Dealer dealer, Guid? loaded, ChangedBy by) =>
         Keep(dealer, adding: false, loaded, by);
 
-    // The §7.9 commit: the ops page lands the dealer edit and the rate change as
+    // The commit: the ops page lands the dealer edit and the rate change as
     // ONE serialized operation when the rate moved — the dealer.saved record,
     // and a commission.changed record prepared against the store's rate as of
     // its own head — or exactly as before (no second record) when it stayed.
@@ -108,7 +108,7 @@ public sealed class SqliteDealerRepository : IDealerRepository
         return Keep(dealer, adding, loaded, by, rate);
     }
 
-    /// <summary>Code collisions kept visible (the ops page §9.6's hook).</summary>
+    /// <summary>Code collisions kept visible (the ops page's hook).</summary>
     public IReadOnlyList<DealerCollision> Collisions() => _db.DealerCollisions();
 
     private DealerSaved Keep(Dealer dealer, bool adding, Guid? loaded, ChangedBy? by = null,
@@ -121,7 +121,7 @@ public sealed class SqliteDealerRepository : IDealerRepository
         // permanently, not once (LoadedDealers cache). Refuse it at the door.
         if (dealer.Problem() is { } problem)
             throw new ArgumentException(problem, nameof(dealer));
-        var stored = PayloadJson.Scrub(dealer.Normalised()); // §8.8 round trip fixpoint
+        var stored = PayloadJson.Scrub(dealer.Normalised()); // round trip fixpoint
         // The fresh id is made once, outside the write; it is used only when the dealer has no id
         // and no stored record shares its code.
         var fresh = Guid.CreateVersion7(); // 4-8: v7 sorts in creation order (the 4-2 rule, realised)
@@ -147,7 +147,7 @@ public sealed class SqliteDealerRepository : IDealerRepository
                     throw new ArgumentException(
                         $"A vendor's code is fixed once saved: this is {stored0.Dealer.Code} ({stored0.Dealer.Name}), not {dealerValue.Code}.",
                         nameof(dealer));
-                // The discipline, shaped like the history kinds (their §7.7
+                // The discipline, shaped like the history kinds (their
                 // whole-record rule): a write carrying the RECORD id the caller
                 // opened (Loaded) must still stand on that record, or it is
                 // refused whole — not landed for last append. NULL (Add / Save)
@@ -168,7 +168,7 @@ public sealed class SqliteDealerRepository : IDealerRepository
                 By = AuthorPayload.By(by),
                 AdminPinEntered = AuthorPayload.Pin(by),
             };
-            // The record is committed as ONE serialized operation (§7.7.11):
+            // The record is committed as ONE serialized operation:
             // the dealer's recorded rate is read AT the store's head, and the
             // history record prepared against exactly that read — another
             // branch's change between the read and the append would otherwise

@@ -5,8 +5,8 @@ using JalmeTia.Core.Security;
 namespace JalmeTia.Data.Sqlite;
 
 /// <summary>
-/// The company-key rolls every register has been handed, and the keys it has taken
-/// (Security.md 3.8): read from the log, in order, and identical lines once - the second
+/// The company-key rolls every register has been handed, and the keys it has taken:
+/// read from the log, in order, and identical lines once - the second
 /// register to receive a copy of a file files the line it already holds.
 /// </summary>
 public sealed class SqliteKeyRollRepository
@@ -39,7 +39,7 @@ public sealed class SqliteKeyRollRepository
                 if (payload is not null && payload.Roll.Problem() is null) raw.Add(payload with { Order = order });
             }
             // A line filed twice is one line: two registers may each file the copy they
-            // had (Security.md 9.2). The first in order is kept.
+            // had. The first in order is kept.
             return [.. raw.DistinctBy(r => (r.Roll, r.AdminApproval))];
         });
     }

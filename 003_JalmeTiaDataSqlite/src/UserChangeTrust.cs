@@ -10,8 +10,7 @@ namespace JalmeTia.Data.Sqlite;
 /// not two: whether the register's user list shows the change
 /// (<see cref="SqliteStore.PutUserChange"/>) and whether the books report it
 /// (<see cref="Reports.SalesReport"/>, through <see cref="LocalData.UsersAsOf"/>) come from
-/// here, so a register's BOOKS never count an admin's change its USER LIST leaves out
-/// (<c>schema.md</c> §8.7).
+/// here, so a register's BOOKS never count an admin's change its USER LIST leaves out.
 ///
 /// Kept apart from the stores because it decides from ORDERS and from things only the sites
 /// can say — the user a change supersedes, the admins with keys on this register, GALBERIX's

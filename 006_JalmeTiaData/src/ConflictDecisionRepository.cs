@@ -4,7 +4,7 @@ using JalmeTia.Core.Sync;
 
 namespace JalmeTia.Data;
 
-/// <summary>A conflict's own answer (#374). Append-only; each recorded answer gets its
+/// <summary>A conflict's own answer. Append-only; each recorded answer gets its
 /// place in the order where it is kept.</summary>
 public interface IConflictDecisionRepository
 {

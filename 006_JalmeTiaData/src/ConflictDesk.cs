@@ -9,7 +9,7 @@ namespace JalmeTia.Data;
 /// or two timelines that asked for the same one number — shown where the day is worked.
 ///
 /// The decision is the admin's: nothing here picks a winner or rewrites a line on its
-/// own (#374). Whatever is recorded is recorded with whose name it is under.
+/// own. Whatever is recorded is recorded with whose name it is under.
 /// </summary>
 public sealed class ConflictDesk
 {

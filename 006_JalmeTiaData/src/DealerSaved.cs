@@ -84,7 +84,7 @@ public sealed record DealerCollision(string Code, IReadOnlyList<DealerAddition> 
         + $". The list shows {Kept.Name}. Check which is right: sales under {Code} on either register go to {Kept.Name} until corrected.";
 }
 
-/// <summary>The dealers persistence contract (plan §3.1.1).</summary>
+/// <summary>The dealers persistence contract.</summary>
 public interface IDealerSaleRepository
 {
     /// <summary>
@@ -119,11 +119,11 @@ public interface IDealerSaleRepository
     IReadOnlyList<OverwrittenVersion> Save(IReadOnlyList<DealerSale> before, IReadOnlyList<DealerSale> after, DateOnly today, IReadOnlyDictionary<Guid, Guid>? loaded, ChangedBy by)
         => Save(before, after, today, loaded);
 
-    /// <summary>For callers holding no list of their own; public checkout resolves by dealer number alone (plan §2.2).</summary>
+    /// <summary>For callers holding no list of their own; public checkout resolves by dealer number alone.</summary>
     IReadOnlyList<OverwrittenVersion> Save(IEnumerable<DealerSale> sales, DateOnly today) => Save(All(), [.. sales], today);
 }
 
-/// <summary>The item types persistence contract (plan AD63). Shared, so one store per shop, not one per register.</summary>
+/// <summary>The item types persistence contract. Shared, so one store per shop, not one per register.</summary>
 public interface IItemTypeRepository
 {
     /// <summary>Case insensitive; null when absent.</summary>
@@ -149,7 +149,7 @@ public interface IItemTypeRepository
     IReadOnlyList<OverwrittenVersion> Save(IEnumerable<ItemType> types) => Save(All(), types);
 }
 
-/// <summary>The customers persistence contract (plan AD63). One shared store per shop.</summary>
+/// <summary>The customers persistence contract. One shared store per shop.</summary>
 public interface ICustomerRepository
 {
     /// <summary>Matches any part of the name or number, case insensitive; id order without text (2.0.27).</summary>
@@ -200,7 +200,7 @@ public interface ICustomerRepository
 }
 
 /// <summary>
-/// A buyer's number is already on another record (plan AD60). The number is a key the
+/// A buyer's number is already on another record. The number is a key the
 /// shop holds on paper and sells by, so two records under it is a conflict to resolve,
 /// not a second save to stamp a version onto.
 /// </summary>
@@ -233,7 +233,7 @@ public sealed class CustomerChangedMeanwhileException(string number) : InvalidOp
 /// </summary>
 public sealed record VoidedSale(DateTimeOffset VoidedAt, string StationName, IReadOnlyList<InvoiceLine> Lines, InvoiceTotals Totals, Operator? Cashier = null, bool AdminPinEntered = false)
 {
-    /// <summary>What becomes of the reports: this void's worth, kept with the void and never cancelled by it (plan §7.7).</summary>
+    /// <summary>What becomes of the reports: this void's worth, kept with the void and never cancelled by it.</summary>
     public VoidEntry Entry => new(VoidedAt, StationName, Totals.Total) { CountsOn = CountsOn };
 
     /// <summary>

@@ -3,7 +3,7 @@ using JalmeTia.Core.Security;
 namespace JalmeTia.Data;
 
 /// The removal's own plain-file home, outside the encrypted database
-/// (removal.md D-1: if it went into the database, copying the
+/// (if it went into the database, copying the
 /// database around would move the removal with it).
 public interface IRemovalStore
 {

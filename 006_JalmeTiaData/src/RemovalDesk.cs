@@ -5,7 +5,7 @@ using JalmeTia.Core.Site;
 namespace JalmeTia.Data;
 
 /// <summary>
-/// Whether this register has been taken out of use (ADR 0225), read from the removal's own
+/// Whether this register has been taken out of use, read from the removal's own
 /// store and told again when it changes. A removal is kept for good: nothing here undoes one.
 /// </summary>
 public sealed class RemovalDesk

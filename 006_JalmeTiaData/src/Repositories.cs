@@ -62,7 +62,7 @@ public interface ISaleRepository
             .ToList();
 
     /// <summary>
-    /// Settles a part-paid layaway (ADR 0048).
+    /// Settles a part-paid layaway.
     /// </summary>
     CompletedSale CompleteLayaway(JalmeTia.Core.Layaways.Layaway layaway, DateTimeOffset at,
         string stationName, JalmeTia.Core.Security.Operator? cashier = null);
@@ -113,13 +113,13 @@ public interface IEndOfDayRepository
     /// </summary>
     void Record(EndOfDayTaken taken);
 
-    /// <summary>The reopened days (ADR 0162). The base has none, so a store that does not open days says so instead of implementing a member it cannot keep.</summary>
+    /// <summary>The reopened days. The base has none, so a store that does not open days says so instead of implementing a member it cannot keep.</summary>
     IReadOnlyList<EndOfDayReopened> Reopened() => [];
 
     /// <summary>Reopens a taken day. A store that does not reopen days refuses a reopen rather than invent a way to take one.</summary>
     void Reopen(EndOfDayReopened reopened) => throw new NotSupportedException("This store does not reopen days.");
 
-    /// <summary>The days this store has taken and not reopened (ADR 0162), from the two lists this repository keeps.</summary>
+    /// <summary>The days this store has taken and not reopened, from the two lists this repository keeps.</summary>
     DayLocks Locks() => DayLocks.From(All(), Reopened());
 }
 
@@ -131,7 +131,7 @@ public interface IBoothRepository
     BoothList Current();
 
     /// <summary>
-    /// Saves a new plan for the whole mall, under one storage-wide check (ADR 0083).
+    /// Saves a new plan for the whole mall, under one storage-wide check.
     /// </summary>
     /// <returns>Every version overwritten by an earlier rename on this register.</returns>
     IReadOnlyList<OverwrittenVersion> Save(BoothList before, BoothList after);
@@ -139,13 +139,13 @@ public interface IBoothRepository
     /// <summary>Saves a plan on its own, taking its version from what it holds.</summary>
     IReadOnlyList<OverwrittenVersion> Save(BoothList booths);
 
-    /// <summary>Saves a plan for the whole mall, under a name, under one storage-wide check (ADR 0124).</summary>
+    /// <summary>Saves a plan for the whole mall, under a name, under one storage-wide check.</summary>
     IReadOnlyList<OverwrittenVersion> Save(BoothList before, BoothList after, JalmeTia.Core.Security.ChangedBy by)
         => Save(before, after);
 }
 
 /// <summary>
-/// One file, one lock held across the read and the write, one version on the list (ADR 0078).
+/// One file, one lock held across the read and the write, one version on the list.
 /// </summary>
 public interface IDealerAccountRepository
 {
@@ -154,7 +154,7 @@ public interface IDealerAccountRepository
     /// </summary>
     IReadOnlyList<AccountPosting> All();
 
-    /// <summary>Writes postings, read and written in <em>the same</em> synchronised critical section (ADR 0078, ADR 0128).</summary>
+    /// <summary>Writes postings, read and written in <em>the same</em> synchronised critical section.</summary>
     IReadOnlyList<AccountPosting> Post(IReadOnlyList<AccountPosting> postings);
 
     /// <summary>The movements posted against one dealer, in the order they were posted.</summary>
@@ -172,7 +172,7 @@ public interface IDealerAccountRepository
 
 /// <summary>
 /// One register: a tax payment, refund or account payment goes against it once, and the record is
-/// stamped with both numbers (ADR 0015, ADR 0177).
+/// stamped with both numbers.
 /// </summary>
 public interface ICheckRegisterRepository
 {
@@ -186,19 +186,19 @@ public interface ICheckRegisterRepository
     /// </summary>
     IReadOnlyList<CheckEntry> Record(IReadOnlyList<CheckEntry> entries);
 
-    /// <summary>A cheque and the money it pays on every account settled by it, written in the same critical section over the dealer feed passed in (ADR 0180). Returns both lists as written (ADR 0009).</summary>
+    /// <summary>A cheque and the money it pays on every account settled by it, written in the same critical section over the dealer feed passed in. Returns both lists as written.</summary>
     (IReadOnlyList<AccountPosting> Postings, IReadOnlyList<CheckEntry> Entries) RecordWithPostings(IDealerAccountRepository accounts, IReadOnlyList<AccountPosting> postings, IReadOnlyList<CheckEntry> entries);
 
     /// <summary>
-    /// The first number the register ever gave, from every record that survives (ADR 0177). Zero names no floor, and every number it holds clears it.
+    /// The first number the register ever gave, from every record that survives. Zero names no floor, and every number it holds clears it.
     /// </summary>
     long Floor => 0;
 }
 
 /// <summary>
-/// An invoice the cashier has set down and will take back (ADR 0021): a party ordering,
+/// An invoice the cashier has set down and will take back: a party ordering,
 /// a customer whose payment hit the limit, a reader integration that broke mid-sale. It is not a sale — no figure counts it,
-/// nothing is given away, no goods move — so it is held apart from the register and a closed day (ADR 0011).
+/// nothing is given away, no goods move — so it is held apart from the register and a closed day.
 /// </summary>
 public sealed record SuspendedInvoice(Guid Id, string Description, DateTimeOffset SuspendedAt, Invoice Invoice)
 {
@@ -227,14 +227,14 @@ public interface ISettingsStore
     /// </summary>
     JalmeTia.Devices.Settings.DeviceConfiguration Devices { get; set; }
 
-    /// <summary>Every shared settings file's version this register has in hand, written at load (ADR 0112),
+    /// <summary>Every shared settings file's version this register has in hand, written at load,
     /// so a save made anywhere between asks the store what that file says now.</summary>
     IReadOnlyDictionary<string, Guid> StoreVersions() => new Dictionary<string, Guid>();
 
     /// <summary>
-    /// Writes "Shop settings", taking over only the sections that changed (ADR 0082, ADR 0112).
+    /// Writes "Shop settings", taking over only the sections that changed.
     /// </summary>
-    /// <returns>Every version whose earlier write this one overwrote (ADR 0109).</returns>
+    /// <returns>Every version whose earlier write this one overwrote.</returns>
     IReadOnlyList<OverwrittenVersion> SaveStore(StoreSettings before, StoreSettings after, IReadOnlyDictionary<string, Guid>? loaded = null)
     {
         // Only the changed sections of after are taken over the current Store, so a section
@@ -245,7 +245,7 @@ public interface ISettingsStore
         return [];
     }
 
-    /// <summary>The first section of "Shop settings" that has moved since it was loaded, or null (ADR 0112).</summary>
+    /// <summary>The first section of "Shop settings" that has moved since it was loaded, or null.</summary>
     string? Moved(StoreSettings before, StoreSettings after, IReadOnlyDictionary<string, Guid> loaded)
     {
         ArgumentNullException.ThrowIfNull(loaded);
@@ -259,13 +259,13 @@ public interface ISettingsStore
         return section is null ? null : ChangedMeanwhileException.Capital(StoreSections.Name(section));
     }
 
-    /// <summary>Writes "Shop settings" as through <see cref="SaveStore(StoreSettings, StoreSettings, IReadOnlyDictionary{string, Guid}?)" />, also recording who changed them (ADR 0124).</summary>
+    /// <summary>Writes "Shop settings" as through <see cref="SaveStore(StoreSettings, StoreSettings, IReadOnlyDictionary{string, Guid}?)" />, also recording who changed them.</summary>
     IReadOnlyList<OverwrittenVersion> SaveStore(StoreSettings before, StoreSettings after,
         IReadOnlyDictionary<string, Guid>? loaded, JalmeTia.Core.Security.ChangedBy by)
         => SaveStore(before, after, loaded);
 
     /// <summary>
-    /// Every tax save this store still holds, newest last (ADR 0099). A base that keeps no history has none.
+    /// Every tax save this store still holds, newest last. A base that keeps no history has none.
     /// </summary>
     IReadOnlyList<JalmeTia.Core.Tax.TaxSettingsSaved> TaxSaves() => [];
 }
@@ -276,7 +276,7 @@ public interface ISettingsStore
 public sealed record PeerStatus(bool Connected, string Message);
 
 /// <summary>
-/// The mall's public list of which registers exist (ADR 0026): the numbers themselves, never any register's
+/// The mall's public list of which registers exist: the numbers themselves, never any register's
 /// own settings. A register's lives in that register's own file, because each makes its own change.
 /// </summary>
 public interface IRegisterListRepository
@@ -293,27 +293,27 @@ public interface IRegisterListRepository
         int atLeast = 0);
 
     /// <summary>Seasonal registers are short-lived and come back, so they are marked rather than retired
-    /// (<see cref="JalmeTia.Core.Security.RegisterKind" />, ADR 0091). Nothing is deleted, so a register's history stays with its name (ADR 0101).</summary>
+    /// (<see cref="JalmeTia.Core.Security.RegisterKind" />). Nothing is deleted, so a register's history stays with its name.</summary>
     void Save(JalmeTia.Core.Security.RegisterRecord record);
 
-    /// <summary>Puts a register out of service (ADR 0106): it goes from the answer in the same critical
+    /// <summary>Puts a register out of service: it goes from the answer in the same critical
     /// section and stops being minted a station, so the number is never given to a second lane. The
-    /// ending is written down with who ended it and why. Retiring one that is already out is allowed (ADR 0130).</summary>
+    /// ending is written down with who ended it and why. Retiring one that is already out is allowed.</summary>
     JalmeTia.Core.Security.RegisterRecord Retire(int station, string reason, string by, DateTimeOffset when,
         JalmeTia.Core.Security.IRegisterChangeSigner? proof = null);
 
     /// <summary>Changes what a register is called, keeping its number, type and kind, because the name is
-    /// what is printed, not the key (ADR 0030). The proof is the subject's own (ADR 0116).</summary>
+    /// what is printed, not the key. The proof is the subject's own.</summary>
     JalmeTia.Core.Security.RegisterRecord Rename(int station, string name,
         JalmeTia.Core.Security.IRegisterChangeSigner? proof = null);
 
-    /// <summary>Whether a change has to carry the subject's own proof (ADR 0116): a store that never
+    /// <summary>Whether a change has to carry the subject's own proof: a store that never
     /// meets an unproven changer has no way to prove one, so it is allowed to stand on the admin pin.</summary>
     bool RequiresProof => false;
 }
 
 /// <summary>
-/// The boot of a register that was restored from a backup (ADR 0117): what it copied stops being its
+/// The boot of a register that was restored from a backup: what it copied stops being its
 /// number or its place, so until it has caught up from the other register it records nothing at all.
 /// </summary>
 /// <remarks>

@@ -1,6 +1,6 @@
 namespace JalmeTia.Data.Activity;
 
-/// Several sources merged into one newest-first list (F62 §2):
+/// Several sources merged into one newest-first list:
 /// the business log, each vendor's movements and each register's
 /// security log. Each source is read one page at a time and a source
 /// is asked again only when its own next entry could still be the

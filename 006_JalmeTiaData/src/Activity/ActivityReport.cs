@@ -3,8 +3,8 @@ using JalmeTia.Core.Reporting;
 
 namespace JalmeTia.Data.Activity;
 
-/// The activity page as a printable report (§4 "the same rows on
-/// the page and on paper", F62). Plain text because one report
+/// The activity page as a printable report ("the same rows on
+/// the page and on paper"). Plain text because one report
 /// renders three ways - on-screen preview, fixed-pitch, and
 /// WYSIWYG - and columns only stay columns at one pitch.
 public static class ActivityReport

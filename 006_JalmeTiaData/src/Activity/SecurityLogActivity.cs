@@ -4,8 +4,7 @@ using System.Text.RegularExpressions;
 
 namespace JalmeTia.Data.Activity;
 
-/// The activity feed's source over a security log (F62, map entries 5
-/// and 6): the per-register file `security.log` carrying sign-ins,
+/// The activity feed's source over a security log: the per-register file `security.log` carrying sign-ins,
 /// wrong PINs, locks and removals.
 ///
 /// It owns the FORMAT and the READ - parsing one timestamped line into
@@ -20,7 +19,7 @@ namespace JalmeTia.Data.Activity;
 /// - sentences from the site itself, which name a person not at all:
 ///   those read `GALBERIX's site`
 ///
-/// A line that does not parse is skipped, not an error (F62 §4) - a
+/// A line that does not parse is skipped, not an error - a
 /// log a register cut mid-write, or one from a later build, must not
 /// blank the whole page.
 public sealed partial class SecurityLogActivity : IActivitySource
@@ -64,7 +63,7 @@ public sealed partial class SecurityLogActivity : IActivitySource
         ArgumentNullException.ThrowIfNull(query);
 
         // A source asked for a different register reads nothing: the
-        // per-register log is scoped at the source (§6 R4), not
+        // per-register log is scoped at the source, not
         // filtered after the read.
         if (query.Register is { } wanted && wanted != _register)
         {
@@ -100,10 +99,10 @@ public sealed partial class SecurityLogActivity : IActivitySource
 
             // Each read takes the bytes just before the scan point and
             // hands them to the LINES inside them in reverse, so page
-            // assembly never has to sort what it gets (§6 R4). A line
+            // assembly never has to sort what it gets. A line
             // fits one block only when the block is bigger than the
             // line, so a block with no break before it is read again
-            // from further back, bigger (F64, judgement 1). When no
+            // from further back, bigger. When no
             // break precedes the scan point, the file's beginning does.
             while (at > 0 && taken < scan)
             {

@@ -4,12 +4,12 @@ namespace JalmeTia.Data.InMemory;
 
 /// <summary>
 /// An <see cref="ISyncProgress"/> whose per-register holds are set by hand —
-/// the SDEV-SYNC-A5 fixture for asserting the <i>computed</i> sync log
+/// a fixture for asserting the <i>computed</i> sync log
 /// (<see cref="SyncStatus.Compute(ShopCoverage, Func{string, System.DateTimeOffset}?)"/>)
 /// without faking a heartbeat clock: demo progress knobs (pin a peer's hold
 /// behind the drain so a send STAYS HELD), and the test's known shape. Only
 /// the registers you <see cref="Holds"/> on are knowledgeable; the rest stay
-/// unknown (the Task-1 neutrality). The peer heard-list is taken from the
+/// unknown. The peer heard-list is taken from the
 /// SOURCE (the control-channel facts), exactly like the simulation — this
 /// progress overlays the applied HOLDS only; the ledger footer mirrors the
 /// source's own accounting (<see cref="UnreadEntries"/>).

@@ -13,7 +13,7 @@ public sealed class InMemoryCorrectionRepository : ICorrectionRepository
     private readonly Lock _gate = new();
     private readonly List<SaleCorrection> _corrections = [];
 
-    /// <summary>Which days are closed (§15, phase 62), read afresh on every All() so a day closed while the app is running moves every correction still being taken on it — absent, every correction counts on its own day.</summary>
+    /// <summary>Which days are closed, read afresh on every All() so a day closed while the app is running moves every correction still being taken on it — absent, every correction counts on its own day.</summary>
     public Func<DayLocks>? Locks { get; init; }
 
     /// <summary>Today's sales, read afresh on every All() — only asked for when a correction of kind ApplyReturn is among them, to find the days its pieces count on.</summary>

@@ -24,13 +24,13 @@ public sealed class InMemorySaleRepository(InvoiceNumberSequence sequence, IEnum
     /// <inheritdoc/>
     public InvoiceNumber NextNumber => sequence.Peek();
 
-    /// <summary>The gift card limits to enforce at completion (§43), when any are set.</summary>
+    /// <summary>The gift card limits to enforce at completion, when any are set.</summary>
     public Func<GiftCardSettings>? GiftCardLimits { get; init; }
 
-    /// <summary>Closed days (§15, phase 62), when any are enforced — a sale or void dated to a closed day counts on the day it is moved to.</summary>
+    /// <summary>Closed days, when any are enforced — a sale or void dated to a closed day counts on the day it is moved to.</summary>
     public Func<DayLocks>? Locks { get; init; }
 
-    /// <summary>Every card authorization ever written, when the screens know them (phase 80) — CompleteReturn and CompleteVoid hand them to the card check before a card goes back.</summary>
+    /// <summary>Every card authorization ever written, when the screens know them — CompleteReturn and CompleteVoid hand them to the card check before a card goes back.</summary>
     public Func<IReadOnlyList<CardAttempt>>? CardAttempts { get; init; }
 
     /// <inheritdoc/>
@@ -125,7 +125,7 @@ public sealed class InMemorySaleRepository(InvoiceNumberSequence sequence, IEnum
     }
 
     /// <summary>
-    /// Records a void (§16, phase 29) as a return to stock under the next invoice number. <paramref name="tenders"/> is
+    /// Records a void as a return to stock under the next invoice number. <paramref name="tenders"/> is
     /// how the refund was made; unless <paramref name="moneyBack"/>, the void is checked against the original's earlier
     /// returns as of <paramref name="startedAt"/> (or <paramref name="at"/>), the card attempts when they are known, and
     /// the gift card ledger.
@@ -159,7 +159,7 @@ public sealed class InMemorySaleRepository(InvoiceNumberSequence sequence, IEnum
     }
 
     /// <summary>
-    /// Records a return with no receipt behind it (§16, phase 29) as another completed sale under the next invoice
+    /// Records a return with no receipt behind it as another completed sale under the next invoice
     /// number; <paramref name="customer"/> is the buyer when the cashier named one.
     /// </summary>
     /// <exception cref="ArgumentNullException"><paramref name="plan"/> or <paramref name="approval"/> is <see langword="null"/>.</exception>
@@ -178,7 +178,7 @@ public sealed class InMemorySaleRepository(InvoiceNumberSequence sequence, IEnum
         }
     }
 
-    /// <summary>Records a cards-back (§16, phase 73) — the card amount goes back and the stock does not — as a completed sale under the next invoice number carrying <paramref name="cardsBack"/>.</summary>
+    /// <summary>Records a cards-back — the card amount goes back and the stock does not — as a completed sale under the next invoice number carrying <paramref name="cardsBack"/>.</summary>
     /// <exception cref="ArgumentNullException"><paramref name="original"/> is <see langword="null"/>.</exception>
     public CompletedSale CompleteCardsBack(CompletedSale original, IReadOnlyList<Tender> cardsBack, DateTimeOffset at, string stationName, VoidApproval approval,
         Operator? cashier = null)

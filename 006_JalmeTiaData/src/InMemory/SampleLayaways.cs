@@ -3,11 +3,11 @@ using JalmeTia.Core.Layaways;
 namespace JalmeTia.Data.InMemory;
 
 /// <summary>
-/// The shared end-of-day <b>layaway table</b> (§5.8) — shaped like
+/// The shared end-of-day <b>layaway table</b> — shaped like
 /// <see cref="SampleEvents"/>. The layaway rows are EVENTS (opened / payment /
 /// cancelled), exactly as they will be on the wire, so you send this lane
 /// verbatim with the same filter + promotion, and each register sums it with
-/// <c>LaywayFold.On(…).SummaryOf(op)</c> (Restated, LAYAWAY-DECC-001).
+/// <c>LaywayFold.On(…).SummaryOf(op)</c>.
 /// </summary>
 public sealed record SampleLayaways(
     IReadOnlyList<LayawayOpened> Opened,

@@ -3,13 +3,13 @@ using JalmeTia.Core.Sync;
 namespace JalmeTia.Data.InMemory;
 
 /// <summary>
-/// The SIMULATED <see cref="ISyncProgress"/> (SDEV-SYNC-PROG-001/002) — it
+/// The SIMULATED <see cref="ISyncProgress"/> — it
 /// turns the heartbeat window into a <b>Simulated</b> coverage view: who is in
 /// the mesh, each register's latest heard state-time, <b>but no hold</b>
 /// (<c>AppliedThrough</c> null everywhere; the view is banner-marked by the
 /// coverage's own <c>Simulated</c> flag), the local ledger's own accounting,
-/// and — replay never compares ACROSS the control channel — <b>no el2 pair</b>
-/// (DISPLAY-0001 §J refinement): the panel names the parties instead.
+/// and — replay never compares ACROSS the control channel — <b>no el2 pair</b>:
+/// the panel names the parties instead.
 /// </summary>
 public sealed class SimulatedSyncProgress : ISyncProgress
 {

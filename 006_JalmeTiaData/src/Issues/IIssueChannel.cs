@@ -13,6 +13,6 @@ public interface IIssueChannel
     /// </summary>
     Task<IssueDelivery> SendAsync(IssueReport report, CancellationToken cancellationToken = default);
 
-    /// Incoming replies (F57, D11): the register asks for them.
+    /// Incoming replies: the register asks for them.
     Task<IssueListResult> ListAsync(CancellationToken cancellationToken = default);
 }

@@ -8,7 +8,7 @@ using JalmeTia.Devices.Fakes;
 namespace JalmeTia.Data.Issues;
 
 /// <summary>
-/// A folder standing in for the office issue service (DEC-037), for offline
+/// A folder standing in for the office issue service, for offline
 /// development and the support folder's demo mode. It is asynchronous (each
 /// method does file I/O) but finishes before the task returns, so the in-memory
 /// simulations a JalmeTia.Simulation can build stay deterministic. Set
@@ -16,7 +16,7 @@ namespace JalmeTia.Data.Issues;
 /// the report will be tried again and listing reports it unreachable.
 ///
 /// The folder is one <see cref="StateFile"/> plus one log
-/// (<see cref="SimulatedOutput"/>, DEC-038): the issues the service holds and
+/// (<see cref="SimulatedOutput"/>): the issues the service holds and
 /// the report ids it has received, ordered, kept as the whole story of the
 /// simulated site - restarting the program with the same folder picks up where
 /// it left off.

@@ -2,16 +2,16 @@ using JalmeTia.Core.Site;
 
 namespace JalmeTia.Data.Site;
 
-/// Two doors into GALBERIX's desk for a PIN reset (F68, D1).
+/// Two doors into GALBERIX's desk for a PIN reset.
 public interface IPinResetDesk
 {
-    /// Badge 0011. The company email and password are used for
+    /// The company email and password are used for
     /// THIS ask only.
     Task<PinResetAsk> AskAsOwnerAsync(
         string email, string password, string ownerCode,
         CancellationToken cancellationToken = default);
 
-    /// Badge 0015. The code arrives folded (OrderCodes.Fold).
+    /// The code arrives folded (OrderCodes.Fold).
     Task<PinResetAsk> AskWithSupportCodeAsync(
         string code, CancellationToken cancellationToken = default);
 }

@@ -2,7 +2,6 @@ using JalmeTia.Core.Site;
 
 namespace JalmeTia.Data.Site;
 
-/// Badge 0013 (F69 judgement 4).
 public interface ISiteRegisterAdding
 {
     /// <summary>

@@ -8,16 +8,16 @@ using JalmeTia.Core.VendorPortal;
 namespace JalmeTia.Data.Site;
 
 /// <summary>
-/// The request half of the vendor portal, over the site — PLAN.md § 15.18. Two GETs and four POSTs under
+/// The request half of the vendor portal, over the site. Two GETs and four POSTs under
 /// <c>/api/v1/vendor-portal/</c>; every GET is signed and pointed at the store's own id by
 /// <see cref="SiteClient"/>, so the site serves this store's portal and nobody else's. The send is a plain
 /// body too: the signature on the request is the store's proof, so there is no second code to keep.
 ///
 /// One answer, three shapes: the site spoke and said yes, the site spoke and said no (carried on
-/// <see cref="VendorPortalCall{T}.Said"/> so a § 15.17 pairing refusal reads cleanly), or the site never
+/// <see cref="VendorPortalCall{T}.Said"/> so a pairing refusal reads cleanly), or the site never
 /// spoke. A call that parked nothing always carries a sentence.
 ///
-/// <para>§ 15.17.4 — the 1099 download is deliberately NOT here: it returns <c>RotFileList</c> vocabulary
+/// <para>The 1099 download is deliberately NOT here: it returns <c>RotFileList</c> vocabulary
 /// this console cannot read. It stays on <c>LiveExportSource.Form1099Connect</c>, the proven reader, until a
 /// neutral 1099 route exists.</para>
 /// </summary>

@@ -18,7 +18,7 @@ namespace JalmeTia.Data.Site;
 /// own), nothing of SQL's comes with the snapshot.
 ///
 /// <para><see cref="W9Keys"/> is a per-vendor collection rather than one key, because the keys are PER
-/// VENDOR (§ 15.17.1 — one leaked code opens one W-9, nothing else). A single key here would put the same
+/// VENDOR (one leaked code opens one W-9, nothing else). A single key here would put the same
 /// IRS registration number in every tax form in the mall, which is precisely what the envelope design
 /// and the per-vendor archive exist to prevent.</para>
 /// </summary>
@@ -33,10 +33,10 @@ public sealed record VendorPortalSource(
     Func<(int Sequence, string Name)> Register,
     IForm1099IssueStore? Issued1099 = null)
 {
-    /// <summary>The site's trust — polled, not pushed (§ 9.3).</summary>
+    /// <summary>The site's trust — polled, not pushed.</summary>
     public Func<SiteTrust>? Trust { get; init; }
 
-    /// <summary>The per-vendor W-9 keys this register has issued; see the type note (§ 15.17.1).</summary>
+    /// <summary>The per-vendor W-9 keys this register has issued; see the type note.</summary>
     public VendorW9Keys? W9Keys { get; init; }
 
     /// <summary>
@@ -49,7 +49,7 @@ public sealed record VendorPortalSource(
     /// <summary>Where a refusal sentence is recorded; off the UI thread, unbounded, never throws.</summary>
     public Action<string>? RecordSecurity { get; init; }
 
-    /// <summary>The evening's yes/no answers (§ 16.6 / PLAN.md § 19.6); empty until the owner has decided.</summary>
+    /// <summary>The evening's yes/no answers; empty until the owner has decided.</summary>
     public Func<IReadOnlyList<ConflictDecision>>? ConflictAnswers { get; init; }
 }
 

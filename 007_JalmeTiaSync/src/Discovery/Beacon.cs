@@ -1,10 +1,10 @@
 namespace JalmeTia.Sync.Discovery;
 
-/// <summary>A beacon's payload (§7.2): the format, the station, the port behind it and its code.</summary>
+/// <summary>A beacon's payload: the format, the station, the port behind it and its code.</summary>
 /// <param name="Format"><see cref="Version"/>. A beacon of another format is ignored, as one carrying this station's own code is.</param>
-/// <param name="Station">The station's number (§7.2.2).</param>
-/// <param name="Port">The port to connect to (§7.2.3).</param>
-/// <param name="Code">The code that identifies the sending station (§7.2.1).</param>
+/// <param name="Station">The station's number.</param>
+/// <param name="Port">The port to connect to.</param>
+/// <param name="Code">The code that identifies the sending station.</param>
 public sealed record Beacon(
     [property: System.Text.Json.Serialization.JsonPropertyName("ofp")] int Format,
     int Station,

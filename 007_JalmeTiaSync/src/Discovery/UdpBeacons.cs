@@ -9,7 +9,7 @@ using JalmeTia.Sync.Protocol;
 
 namespace JalmeTia.Sync.Discovery;
 
-/// <summary>Listens on a well-known UDP port and greets, and is greeted by, anyone else doing the same on the same network (§7.2).</summary>
+/// <summary>Listens on a well-known UDP port and greets, and is greeted by, anyone else doing the same on the same network.</summary>
 public sealed class UdpBeacons : IAsyncDisposable
 {
     private readonly int _port;

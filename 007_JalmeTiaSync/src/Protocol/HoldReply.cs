@@ -1,14 +1,14 @@
 namespace JalmeTia.Sync.Protocol;
 
-/// <summary>What the owner of a sale's write permission says when a device asks (§11.1.3, §11.1.4).</summary>
+/// <summary>What the owner of a sale's write permission says when a device asks.</summary>
 /// <remarks>
 /// <see cref="Granted"/> and <see cref="HeldOn"/> are the single-sale hold, which every version speaks.
 /// Only an owner that carries the takeover rule also keeps a high water and answers with
 /// <see cref="Generation"/> and, on a take, the high waters of the devices it heard from within the
-/// hold out (§11.2.2): those are the <see cref="HighWaters"/> the taker needs to publish its declaration.
+/// hold out: those are the <see cref="HighWaters"/> the taker needs to publish its declaration.
 /// <para/>
 /// The older fields are not weakened to carry the new ones: the existing fields keep their
-/// meaning, and an older peer that reads a reply only ever reads those (§11.3.4).
+/// meaning, and an older peer that reads a reply only ever reads those.
 /// </remarks>
 /// <param name="Granted">Whether the sale was given to the asker.</param>
 /// <param name="HeldOn">The station that holds it instead, when it was not.</param>
@@ -24,7 +24,7 @@ public sealed record HoldReply(bool Granted, int? HeldOn = null)
     /// <summary>Each device the answering owner has heard from since the hold began, by its number, with the count it said.</summary>
     /// <remarks>
     /// Sent only on a take, and only by a device that keeps a high water and speaks this version.
-    /// The taker forwards these to every device it still remotely reaches (§11.2.2): an older peer never
+    /// The taker forwards these to every device it still remotely reaches: an older peer never
     /// sees them, and never asks for one.
     /// </remarks>
     public Dictionary<int, long>? HighWaters { get; init; }

@@ -22,11 +22,11 @@ public sealed record CountBody(Dictionary<int, long> HighWater, int Generation);
 public sealed record CountReply(long Count);
 
 /// <summary>An admission asking for a master permit. The site licence rides along when the requester has
-/// one and holds no permits at all (issue #272): the repo's is what starts a deployment's permit history,
+/// one and holds no permits at all: the repo's is what starts a deployment's permit history,
 /// so a site that admitted without it would leave the other end's history empty and the peers colliding.
 /// Omitted by a client still on the old wire, which a peer that has the licence then lets admit without it.
-/// <see cref="BySite"/> says the signature came from the site's private key rather than an admin's (#473 —
-/// a shop's first admin admits itself proving that it holds the repo); the requester's name rides with the
+/// <see cref="BySite"/> says the signature came from the site's private key rather than an admin's
+/// (a shop's first admin admits itself proving that it holds the repo); the requester's name rides with the
 /// request and goes through the normal checks.</summary>
 public sealed record AdmitBody(AdmissionRequest Request)
 {
@@ -43,7 +43,7 @@ public sealed record AdmitBody(AdmissionRequest Request)
 
 /// <summary>A third party's answer about a request: the admission it signed (or null to refuse), the admins a
 /// permit needs co-signed by — null on a single-server or single-admin site — and, when that third party is
-/// the repo, what it takes to start once the co-signature is in (issue #392): its proof of the site's
+/// the repo, what it takes to start once the co-signature is in: its proof of the site's
 /// fingerprint, and the site's fingerprint and head when it has no licence of its own.</summary>
 public sealed record AdmitReply(
     Admission? Admission,
@@ -62,7 +62,7 @@ public sealed record AdmitReply(
     public string? UserApprovalsFrom { get; init; }
 }
 
-/// <summary>An admin's co-signature of an admission (#472): who signs, the key they signed it with — for a
+/// <summary>An admin's co-signature of an admission: who signs, the key they signed it with — for a
 /// GUI-made admin that is a key the wire didn't start with — and their signature over <see cref="Content"/>.</summary>
 public sealed record AdmissionApproval(string AdminId, string AdminName, string StoredKey, string Signature)
 {
@@ -86,5 +86,5 @@ public sealed record LeaseBody(string Action, string RecordKey, string User, Dat
 
 /// <summary>A hold or release announcement: <see cref="Action"/> is <see cref="Protocol.Action.Hold"/> or
 /// <see cref="Protocol.Action.Release"/>; the keys are the units it binds, and the token what the
-/// mutating peer holds (issue #502).</summary>
+/// mutating peer holds.</summary>
 public sealed record HoldBody(string Action, List<string> Keys, string Token);

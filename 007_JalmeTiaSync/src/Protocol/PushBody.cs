@@ -1,11 +1,11 @@
 // The body of `push`: the entries being copied in. The peer answers `ok` with a `PushReply`
-// (§3.2), or says why it will not take them.
+// or says why it will not take them.
 
 using JalmeTia.Data.Sqlite;
 
 namespace JalmeTia.Sync.Protocol;
 
-/// <summary>The outbox entries that are being copied to the peer (§3.2).</summary>
+/// <summary>The outbox entries that are being copied to the peer.</summary>
 /// <remarks>
 /// The same shape as the file interchange: each entry's receiving table, its columns in order, and
 /// the rows themselves, with dates and times as text and blobs as base64 strings. Entries arrive

@@ -1,11 +1,11 @@
-// The wire format — how a message is written down on a line (§5), in JSON with the same
+// The wire format — how a message is written down on a line, in JSON with the same
 // JsonSerializerDefaults.Web settings the file interchange uses: camelCase names, so the envelope
-// reads `{ "version": ..., "type": ..., "body": { "outboxId": ... } }` exactly as §5 has it, and
+// reads `{ "version": ..., "type": ..., "body": { "outboxId": ... } }` exactly, and
 // a body of a type this peer does not know travels and is kept, because its element is not read
 // any further than the envelope is.
 //
 // One message per line. A body is never written pretty-printed, so the bytes between two line
-// feeds are the message and the framing (§5.1) has nothing to escape.
+// feeds are the message and the framing has nothing to escape.
 
 using System.Security.Cryptography;
 using System.Text;
@@ -27,17 +27,17 @@ public static class Wire
         WriteIndented = false,
     };
 
-    /// <summary>An envelope carrying a typed body (§5).</summary>
+    /// <summary>An envelope carrying a typed body.</summary>
     public static Envelope Message<T>(long id, string type, HeartbeatInfo? heartbeat, T body)
         => new(id, type, heartbeat, JsonSerializer.SerializeToElement(body, Options), null);
 
     /// <summary>An envelope with no body (<c>drainRequest</c>): its body is absent on the wire.</summary>
     public static Envelope Empty(long id, string type, HeartbeatInfo? heartbeat) => new(id, type, heartbeat, null, null);
 
-    /// <summary>An envelope refusing another message, for a reason that is not a name we know how to ask about (§11.2.2).</summary>
+    /// <summary>An envelope refusing another message, for a reason that is not a name we know how to ask about.</summary>
     public static Envelope Refusal(long id, string type, HeartbeatInfo? heartbeat, string why) => new(id, type, heartbeat, null, why);
 
-    /// <summary>An envelope refusing another message, with the reason a device is prepared to act on (§5, §11.2.2).</summary>
+    /// <summary>An envelope refusing another message, with the reason a device is prepared to act on.</summary>
     public static Envelope Refusal(long id, string type, HeartbeatInfo? heartbeat, string why, PeerRefusalReason? reason, LogEntry? proof)
         => new(id, type, heartbeat, null, why) { Reason = reason, Proof = proof };
 
@@ -75,9 +75,9 @@ public static class Wire
         return missing is null ? envelope : throw new ProtocolException("A message is not whole: " + missing + ".");
     }
 
-    /// <summary>A fresh nonce: sixteen random bytes, printed as lower-case hex (§5, §8.1).</summary>
+    /// <summary>A fresh nonce: sixteen random bytes, printed as lower-case hex.</summary>
     public static string Nonce() => Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(16));
 
-    /// <summary>The octets of a text field, as the HMAC covers them (§8.2).</summary>
+    /// <summary>The octets of a text field, as the HMAC covers them.</summary>
     public static byte[] Utf8(string text) => Encoding.UTF8.GetBytes(text);
 }

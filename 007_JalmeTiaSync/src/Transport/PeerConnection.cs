@@ -8,7 +8,7 @@ namespace JalmeTia.Sync.Transport;
 
 /// <summary>
 /// One secured connection to another register: requests going out and their answers coming back,
-/// and the other end's requests coming in, one message a line (§5.1). Every message carries the
+/// and the other end's requests coming in, one message a line. Every message carries the
 /// sender's heartbeat, so each one heard is a beat of the other register.
 /// </summary>
 public sealed class PeerConnection : IAsyncDisposable

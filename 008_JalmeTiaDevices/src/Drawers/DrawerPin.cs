@@ -1,6 +1,6 @@
 namespace JalmeTia.Devices.Drawers;
 
-/// <summary>Which open signal the receipt printer sends out (DUT-128).</summary>
+/// <summary>Which open signal the receipt printer sends out.</summary>
 public enum DrawerPin
 {
     /// <summary>

@@ -2,7 +2,7 @@ namespace JalmeTia.Devices.Drawers;
 
 /// <summary>
 /// What a drawer plugin needs from the machine, and only that: the device name stays
-/// with the caller (WP-06).
+/// with the caller.
 /// </summary>
 public interface IDrawerPorts
 {

@@ -5,7 +5,7 @@ using JalmeTia.Devices.Settings;
 namespace JalmeTia.Devices.Drawers;
 
 /// <summary>
-/// A drawer with a network interface of its own (DES-041): one connection per opening, the
+/// A drawer with a network interface of its own: one connection per opening, the
 /// open command written and the connection closed; its switch, where it has one, asked with
 /// the same ESC/POS status queries a printer answers.
 /// </summary>

@@ -6,7 +6,7 @@ namespace JalmeTia.Devices.Fakes;
 /// <summary>
 /// The folder a simulated device or service writes into instead of the real thing: one
 /// folder per day, each file named by the time it was written, and a log of one line per
-/// thing done (DEC-038). Nothing in it is read back as a real document.
+/// thing done. Nothing in it is read back as a real document.
 /// </summary>
 public sealed class SimulatedOutput
 {

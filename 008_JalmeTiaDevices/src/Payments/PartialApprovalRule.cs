@@ -1,6 +1,6 @@
 namespace JalmeTia.Devices.Payments;
 
-/// <summary>What is done with a partial approval (DES-040 §13).</summary>
+/// <summary>What is done with a partial approval.</summary>
 public enum PartialApprovalRule
 {
     /// <summary>A partial approval is not taken.</summary>

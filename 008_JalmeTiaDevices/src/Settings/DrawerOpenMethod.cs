@@ -1,7 +1,7 @@
 namespace JalmeTia.Devices.Settings;
 
 /// <summary>
-/// How a cash drawer is opened (TR-33).
+/// How a cash drawer is opened.
 /// </summary>
 public enum DrawerOpenMethod
 {
@@ -18,14 +18,14 @@ public enum DrawerOpenMethod
     None,
 
     /// <summary>
-    /// Its own controller on the till network, called directly (DES-041). One call;
+    /// Its own controller on the till network, called directly. One call;
     /// no connection kept open.
     /// </summary>
     Network,
 
     /// <summary>
     /// Nothing opens it. Pressing the till open button shows a screen
-    /// and asks the operator to open the till by hand (TR-33.10).
+    /// and asks the operator to open the till by hand.
     /// </summary>
     ByHand,
 }

@@ -1,15 +1,14 @@
 namespace JalmeTia.Data.Backup.Cloud;
 
 /// Which cloud an agreement or a sign-in is for. Google sends email
-/// only; Microsoft adds the Mail.Send request of
-/// jalmetia/decisions/mail-sending.md D21.
+/// only; Microsoft adds the Mail.Send request.
 public enum CloudProvider
 {
     Google,
     Microsoft,
 }
 
-/// The device-flow half of cloud sign-in (D17): one request asks for a
+/// The device-flow half of cloud sign-in: one request asks for a
 /// code the person types where they are known signed in, then polls
 /// until that signing in completes. The register never holds the
 /// person's password - RFC 8628, the same flow a TV uses.
