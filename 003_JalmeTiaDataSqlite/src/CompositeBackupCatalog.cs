@@ -29,9 +29,9 @@ public sealed class CompositeBackupCatalog : IBackupCatalog
                         _sources[info.Id] = catalog.Source(info.Id) ?? (catalog is FolderBackupCatalog f ? f.Folder : "here");
             }
         }
-        var catalog2 = new List<BackupInfo>();
-        catalog2.AddRange(byId.Values.OrderByDescending(b => b.TakenAt));
-        return catalog2;
+        var listed = new List<BackupInfo>();
+        listed.AddRange(byId.Values.OrderByDescending(b => b.TakenAt));
+        return listed;
     }
 
     public string? Source(string id)

@@ -1104,8 +1104,8 @@ public sealed partial class PosDatabase : IDisposable, IRemovalStore, ILicenceSt
             {
                 // A mark with an unreadable time, or older than `RefusedRetryFor`, is stale and
                 // removed.
-                var stale = !DateTimeOffset.TryParse(at, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var asked_on)
-                    || asked - asked_on > RefusedRetryFor;
+                var stale = !DateTimeOffset.TryParse(at, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var askedOn)
+                    || asked - askedOn > RefusedRetryFor;
                 // A mark is removed when its refused entry is gone, when it belongs to the named
                 // register, or when it is stale.
                 if (ctx.Scalar("SELECT station FROM entry_refused WHERE id = $id;", ("$id", id)) is not long station

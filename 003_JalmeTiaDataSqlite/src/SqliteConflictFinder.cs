@@ -121,10 +121,10 @@ public sealed class SqliteConflictFinder
             if (ledger.DepositHeld < 0)
             {
                 var answered = SyncConflicts.DepositAnswerPrefix(code);
-                var refundedmore = ledger.Postings.Where(p => p.DepositEffect < 0);
+                var depositReturns = ledger.Postings.Where(p => p.DepositEffect < 0);
                 // Sums the balance effect of postings whose key starts with this dealer's
                 // deposit-answer prefix, leaving out reversed ones. A null key never matches.
-                list.Add(SyncConflicts.DepositPaidTwice(code, ledger.DepositHeld, new List<AccountPosting>(refundedmore), ledger.Postings.Where(p => (p.Key?.StartsWith(answered, StringComparison.Ordinal) ?? false) && !ledger.IsReversed(p.Id)).Sum(p => p.BalanceEffect)));
+                list.Add(SyncConflicts.DepositPaidTwice(code, ledger.DepositHeld, new List<AccountPosting>(depositReturns), ledger.Postings.Where(p => (p.Key?.StartsWith(answered, StringComparison.Ordinal) ?? false) && !ledger.IsReversed(p.Id)).Sum(p => p.BalanceEffect)));
             }
         }
 

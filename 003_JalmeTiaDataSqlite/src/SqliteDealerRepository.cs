@@ -141,18 +141,18 @@ public sealed class SqliteDealerRepository : IDealerRepository
             var dealerValue = stored with { Id = stored.Id != Guid.Empty ? stored.Id : existing?.Id ?? fresh };
             // When the id is already stored, this is an update: the code must match and any loaded
             // version must match the current record id.
-            if (records.TryGetValue(dealerValue.Id, out var stored0))
+            if (records.TryGetValue(dealerValue.Id, out var onRecord))
             {
-                if (stored0.Dealer.Code != dealerValue.Code)
+                if (onRecord.Dealer.Code != dealerValue.Code)
                     throw new ArgumentException(
-                        $"A vendor's code is fixed once saved: this is {stored0.Dealer.Code} ({stored0.Dealer.Name}), not {dealerValue.Code}.",
+                        $"A vendor's code is fixed once saved: this is {onRecord.Dealer.Code} ({onRecord.Dealer.Name}), not {dealerValue.Code}.",
                         nameof(dealer));
                 // The discipline, shaped like the history kinds (their
                 // whole-record rule): a write carrying the RECORD id the caller
                 // opened (Loaded) must still stand on that record, or it is
                 // refused whole — not landed for last append. NULL (Add / Save)
                 // keeps the blind single-writer behaviour and the old verdicts:
-                if (loaded is { } opened && opened != stored0.Version)
+                if (loaded is { } opened && opened != onRecord.Version)
                     throw new DealerChangedMeanwhileException(dealerValue.Code);
             }
             else if (existing is not null)

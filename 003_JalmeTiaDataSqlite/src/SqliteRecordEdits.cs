@@ -106,8 +106,8 @@ public sealed class SqliteRecordEdits(SqliteStores stores,
                     if (TakeOther() is { } mine)
                     {
                         var record = PayloadJson.Read<BoothPayload>(mine.Text).ToRecord();
-                        Same(current.Versions.TryGetValue(record.Booth.Id, out var held0)
-                            ? held0 : null, mine.Held);
+                        Same(current.Versions.TryGetValue(record.Booth.Id, out var version)
+                            ? version : null, mine.Held);
                         var proposed = current.With([record]);
                         // A booth change that would clash with the booths already on file is
                         // refused with the store's own reason rather than saved.
@@ -125,7 +125,7 @@ public sealed class SqliteRecordEdits(SqliteStores stores,
                     if (TakeOther() is { } mine)
                     {
                         var to = PayloadJson.Read<ItemTypePayload>(mine.Text).ToType();
-                        Same(versions.TryGetValue(to.Id, out var held0) ? held0 : null,
+                        Same(versions.TryGetValue(to.Id, out var version) ? version : null,
                             mine.Held);
                         _stores.ItemTypes.Save(was,
                             [.. was.Select(t => t.Id == to.Id ? to : t)],
@@ -141,7 +141,7 @@ public sealed class SqliteRecordEdits(SqliteStores stores,
                     if (TakeOther() is { } mine)
                     {
                         var to = PayloadJson.Read<DealerSalePayload>(mine.Text);
-                        Same(versions.TryGetValue(to.Id, out var held0) ? held0 : null,
+                        Same(versions.TryGetValue(to.Id, out var version) ? version : null,
                             mine.Held);
                         var others = was.Where(x => x.Id != to.Id);
                         _stores.DealerSales.Save(was,
@@ -179,8 +179,8 @@ public sealed class SqliteRecordEdits(SqliteStores stores,
                             Resealed = false,
                         };
                         var (was, versions) = _stores.TimeClock.Loaded();
-                        Guid? held = versions.TryGetValue(to.Id, out var held0)
-                            ? held0 : null;
+                        Guid? held = versions.TryGetValue(to.Id, out var version)
+                            ? version : null;
                         Same(held, mine.Held);
                         // The time clock is only told after the save succeeds, so a refused save
                         // never produces a clock line.
@@ -204,8 +204,8 @@ public sealed class SqliteRecordEdits(SqliteStores stores,
                     if (TakeOther() is { } mine)
                     {
                         var section = PayloadJson.Read<SettingsSectionPayload>(mine.Text);
-                        Same(versions.TryGetValue(section.Section, out var held0)
-                            ? held0 : null, mine.Held);
+                        Same(versions.TryGetValue(section.Section, out var version)
+                            ? version : null, mine.Held);
                         _stores.Settings.SaveStore(was, section.Over(was), versions, who);
                     }
                     break;

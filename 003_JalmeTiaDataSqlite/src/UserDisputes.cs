@@ -211,9 +211,9 @@ internal static class UserDisputes
             if (s is null) continue;
             // A dispute already answered is answered again only once its listed
             // change is newer than that answer.
-            if (decided.TryGetValue(s.Key, out var yetAgain)
+            if (decided.TryGetValue(s.Key, out var decidedAt)
                 && !(orders.TryGetValue(s.Listed, out var listedAt)
-                    && listedAt.CompareTo(yetAgain) > 0))
+                    && listedAt.CompareTo(decidedAt) > 0))
                 continue;
             // Judged with the changes earlier accepted answers set aside, so answers build on one
             // another in order.
@@ -587,7 +587,7 @@ internal static class UserDisputes
                     && !heldApart.Contains(r.Id)));
                 // The picture with this change taken: the counterpart and the other side's counted
                 // changes that took the approver off are dropped.
-                var na = counterpart is null
+                var taken = counterpart is null
                     ? Users(all.Where(Live))
                     : Users(all.Where(r => Live(r)
                         && !string.Equals(r.Id, counterpart.Id, StringComparison.Ordinal)
@@ -597,7 +597,7 @@ internal static class UserDisputes
                             || !Removes(r))));
                 var bothSides = now.Where(Admin)
                     .Select(u => u.Id)
-                    .Intersect(na.Where(Admin).Select(u => u.Id), StringComparer.Ordinal)
+                    .Intersect(taken.Where(Admin).Select(u => u.Id), StringComparer.Ordinal)
                     .ToList();
                 var change = users.FirstOrDefault(u => u.Id == why.Id);
                 answers.Add(new UserRefusedChange(
@@ -624,7 +624,7 @@ internal static class UserDisputes
                     counterpart is null ? null
                         : PayloadJson.Scrub(counterpart.Save.By ?? why.Name),
                     AdminNames(now),
-                    na.Any(Admin) ? AdminNames(na) : null,
+                    taken.Any(Admin) ? AdminNames(taken) : null,
                     AdminNames(now.Where(u => bothSides.Contains(u.Id)))));
             }
         }

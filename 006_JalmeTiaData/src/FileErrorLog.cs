@@ -41,9 +41,9 @@ public sealed class FileErrorLog(string? dataFolder, IReadOnlyList<string> fallb
             // The data folder is never created here, only used if it already exists. Fallback
             // folders are created on demand.
             if (_dataFolder is not null && Directory.Exists(_dataFolder))
-            { var where2 = TryAppend(_dataFolder, entry, make: false); if (where2 is not null) return where2; }
+            { var written = TryAppend(_dataFolder, entry, make: false); if (written is not null) return written; }
 
-            foreach (var folder in _fallbacks) { var where2 = TryAppend(folder, entry, make: true); if (where2 is not null) return where2; }
+            foreach (var folder in _fallbacks) { var written = TryAppend(folder, entry, make: true); if (written is not null) return written; }
         }
         return null;
     }

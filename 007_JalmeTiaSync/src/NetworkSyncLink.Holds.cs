@@ -306,7 +306,7 @@ public sealed partial class NetworkSyncLink : ISyncLink, IPairingLink, IAsyncDis
         for (var i = 1; i < entries.Count; i++)
             if (entries[i].Seq != entries[i - 1].Seq + 1)
                 throw new PeerRefusalException("A push carries one run of a register's entries, in sequence.");
-        var from1 = entries[0].Seq;
+        var first = entries[0].Seq;
         var mark = _db.HighWater().GetValueOrDefault(from);
         ApplyResult result;
         // A push that joins straight on to what this register holds of the sender lifts a stop on
@@ -316,7 +316,7 @@ public sealed partial class NetworkSyncLink : ISyncLink, IPairingLink, IAsyncDis
             // A push that starts past mark + 1 leaves a gap, and one ending at or below the mark
             // brings nothing new; neither moves the standing. Example: with mark 40, entries
             // 41..45 lift the stop, entries 43..45 or 30..40 do not.
-            var (was, now) = from1 > mark + 1 || entries[^1].Seq <= mark
+            var (was, now) = first > mark + 1 || entries[^1].Seq <= mark
                 ? (s.Value, s.Value)
                 : s.Move(w => w.WordsPassed());
             if (now.StopsPushes)
@@ -326,8 +326,8 @@ public sealed partial class NetworkSyncLink : ISyncLink, IPairingLink, IAsyncDis
         }
         // A gap is refused even when no stop applies, so entries are never applied out of
         // sequence; the refusal tells the sender this register will pull the missing ones instead.
-        if (from1 > mark + 1)
-            throw new PeerRefusalException($"Register {_db.Station} holds Register {from}'s entries up to #{mark}, not #{from1 - 1}: it will pull.");
+        if (first > mark + 1)
+            throw new PeerRefusalException($"Register {_db.Station} holds Register {from}'s entries up to #{mark}, not #{first - 1}: it will pull.");
         try
         {
             result = Applier(from, entries);

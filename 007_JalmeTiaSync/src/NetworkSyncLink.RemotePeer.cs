@@ -255,10 +255,10 @@ public sealed class RemotePeer : ISyncPeer, ICompanyKeySource
         ArgumentNullException.ThrowIfNull(theirHighWater);
         // The high-water marks are copied, so later changes by the caller do not alter the request
         // body.
-        var robbed = Body<EntriesReply>(Request("entries",
+        var reply = Body<EntriesReply>(Request("entries",
             new EntriesBody(new Dictionary<int, long>(theirHighWater), limit, theirGeneration), out _));
 
-        return robbed.Entries;
+        return reply.Entries;
     }
 
     // How many entries the other end holds past the given high-water marks, without the entries themselves.

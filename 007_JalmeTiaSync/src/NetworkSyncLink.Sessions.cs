@@ -25,10 +25,10 @@ public sealed partial class NetworkSyncLink : ISyncLink, IPairingLink, IAsyncDis
 			// ask to be let in as another.
 			if (!string.Equals(req.PublicKey, peer.PublicKey, StringComparison.Ordinal))
 				throw new PeerRefusalException("A computer is let in with the key it connected with, not another.");
-			var kinship = session.Connection.LastHeard?.Heartbeat.Version;
-			// The version comes from the peer's last heartbeat; with none heard, kinship is null
+			var theirVersion = session.Connection.LastHeard?.Heartbeat.Version;
+			// The version comes from the peer's last heartbeat; with none heard, theirVersion is null
 			// and JoinMismatch decides.
-			var join = JoinMismatch(kinship, OwnVersion);
+			var join = JoinMismatch(theirVersion, OwnVersion);
 			if (join != null) throw new PeerRefusalException(join);
 			HeardLicence(peer.PublicKey, body.Licence, PeerLabel(peer), peer.Standing == PeerStanding.Candidate);
 			JalmeTia.Sync.Protocol.AdmitReply? reply;
@@ -198,7 +198,7 @@ public sealed partial class NetworkSyncLink : ISyncLink, IPairingLink, IAsyncDis
 			var stop = _stop;
 			if (stop == null) return;
 			var now = _now();
-			var begun = new List<Dialer>();
+			var dropped = new List<Dialer>();
 			lock (_gate) {
 				// Addresses not heard from within ForgetDiscoveredAfter are forgotten, so their
 				// dialers stop below.
@@ -212,21 +212,21 @@ public sealed partial class NetworkSyncLink : ISyncLink, IPairingLink, IAsyncDis
 				// An address already dialled keeps its dialer; only new keys start one.
 				foreach (var (key, text) in wanted)
 					if (!_dialers.ContainsKey(key)) { var dialler = new Dialer(this, key, text, stop.Token); _dialers[key] = dialler; dialler.Start(); }
-				foreach (var key in _dialers.Keys.Except(wanted.Select(w => w.Key)).ToList()) { begun.Add(_dialers[key]); _dialers.Remove(key); }
+				foreach (var key in _dialers.Keys.Except(wanted.Select(w => w.Key)).ToList()) { dropped.Add(_dialers[key]); _dialers.Remove(key); }
 			}
 			// Dialers are stopped outside the gate, and their address loses any refusal kept for
 			// it.
-			foreach (var dialler in begun) { Unrefused(dialler.Address); dialler.StopAsync(); }
+			foreach (var dialler in dropped) { Unrefused(dialler.Address); dialler.StopAsync(); }
 		}
     private bool IsOwnKey(string publicKey) => string.Equals(publicKey, _db.Identity.PublicKey, StringComparison.Ordinal);
     /// <summary>An address turned out to be this register's own: it is logged once and no longer
     /// dialled.</summary>
     private void OwnAddress(string key, string address) {
-			bool like;
+			bool added;
 			// HashSet.Add is false for an address already known, so the log line and the review
 			// happen once.
-			lock (_gate) like = _ownAddresses.Add(key);
-			if (like) {
+			lock (_gate) added = _ownAddresses.Add(key);
+			if (added) {
 				_log($"sync: this register's own address is in its list of addresses ({address}) - ignored.");
 				ReviewDialers();    // drops the dialer at that address
 			}
@@ -263,9 +263,9 @@ public sealed partial class NetworkSyncLink : ISyncLink, IPairingLink, IAsyncDis
 					_dialled = _sessions.Values.Where(s => s.Dialled).ToArray();
 					_servedKnown = _sessions.Values.Where(s => !s.Dialled && s.Connection.Peer.Standing == PeerStanding.Known).ToArray();
 				}
-				if (session.Dialled && session.Peer?.Register is { } count && count > 0) {
-					_lastConnected[count] = _now();    // when this register last had a link to that register
-					_lastAddress[count] = session.Address;    // and where it reached it
+				if (session.Dialled && session.Peer?.Register is { } register && register > 0) {
+					_lastConnected[register] = _now();    // when this register last had a link to that register
+					_lastAddress[register] = session.Address;    // and where it reached it
 				}
 				// The shared standing is forgotten only when no other dialled session still uses
 				// it.

@@ -356,9 +356,9 @@ public sealed partial class NetworkSyncLink : ISyncLink, IPairingLink, IAsyncDis
                 var why = approval == null
                     ? "their record has no approval key"
                     : "their PIN was not typed just now";
-                var text2 = $"{admission.Admitted.Label} was added, but {admin.Name}'s approval could not be signed ({why}), so the new computer would not accept the admission.";
-                _log($"sync: {text2}");
-                throw new InvalidOperationException(text2);
+                var text = $"{admission.Admitted.Label} was added, but {admin.Name}'s approval could not be signed ({why}), so the new computer would not accept the admission.";
+                _log($"sync: {text}");
+                throw new InvalidOperationException(text);
             }
 
             reply = new AdmitReply(admission,

@@ -163,12 +163,12 @@ public sealed class FakeRegisterRestore(IEnumerable<BackupInfo> backups) : IRegi
         }
         WentAlone.Add(lastCheck);
         // With no hold, the message says Register 1 was replaced.
-        var number2 = Hold?.Replaces ?? 1;
+        var replaced = Hold?.Replaces ?? 1;
         Hold = null;
         Changed?.Invoke(this, EventArgs.Empty);
         // The number below AloneNumber is shown as the highest number in the data. With the
         // default 3, this reads "took Register 3 … the highest number … was 2".
-        return $"This computer took Register {AloneNumber} itself, with no other register to ask - the highest number in its data was {AloneNumber - 1} - on {admin.Name}'s word, replacing Register {number2}: Register {number2} taken out of use.";
+        return $"This computer took Register {AloneNumber} itself, with no other register to ask - the highest number in its data was {AloneNumber - 1} - on {admin.Name}'s word, replacing Register {replaced}: Register {replaced} taken out of use.";
     }
     public string AbandonJoin(StartOverWay way = StartOverWay.Choices)
     {

@@ -37,12 +37,12 @@ public static class DrawerKick
     public static byte[]? ParseHex(string? text)
     {
         // Spaces, commas and dashes all separate bytes, so "1B,70-00" and "1B 70 00" parse alike.
-        var people = (text ?? string.Empty).Split(new[] { ' ', ',', '-' }, StringSplitOptions.RemoveEmptyEntries);
+        var tokens = (text ?? string.Empty).Split(new[] { ' ', ',', '-' }, StringSplitOptions.RemoveEmptyEntries);
         var result = new List<byte>();
-        foreach (var token0 in people)
+        foreach (var part in tokens)
         {
             // Each token may carry its own 0x prefix, in either case.
-            var token = token0.StartsWith("0x", StringComparison.OrdinalIgnoreCase) ? token0[2..] : token0;
+            var token = part.StartsWith("0x", StringComparison.OrdinalIgnoreCase) ? part[2..] : part;
             // Only one or two digits per token: "1B70" is rejected rather than read as two bytes.
             if (token.Length is < 1 or > 2 || !byte.TryParse(token, NumberStyles.AllowHexSpecifier,
                     CultureInfo.InvariantCulture, out var b))

@@ -253,10 +253,10 @@ public sealed class DrawerWatch : IDisposable
                 // Only started by Opened or CheckAsync, which return early when Reports is false,
                 // so a drawer is present here.
                 var reading = await _drawer!.ReadAsync(stop).ConfigureAwait(false);
-                var (stop1, logged, changed) = Take(reading, began, byTheLoop: true);
+                var (keepWatching, logged, changed) = Take(reading, began, byTheLoop: true);
                 // Take returns false once the position is no longer Open, and then has already
                 // cleared _watching under the lock.
-                over = !stop1;
+                over = !keepWatching;
                 Publish(logged, changed);
             }
         }

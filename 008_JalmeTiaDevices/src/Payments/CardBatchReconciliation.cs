@@ -246,9 +246,9 @@ public static class CardBatchReconciliation
         string text = string.Create(CultureInfo.InvariantCulture, $"{Money.Format(register)} on this register's card terminal, {Money.Format(processor.Total)} in the processor's {batches} ({processor.Count} {(processor.Count == 1 ? "card" : "cards")})");
         // Positive means the processor holds more, e.g. batch 210.00 against register 200.00 gives
         // 10.00.
-        decimal short1 = processor.Total - register;
-        return short1 != 0m
-            ? $"The card batch does NOT match: {text} - {Money.Format(Math.Abs(short1))} {(short1 > 0 ? "more in the processor's batch" : "more on the register")}. " +
+        decimal difference = processor.Total - register;
+        return difference != 0m
+            ? $"The card batch does NOT match: {text} - {Money.Format(Math.Abs(difference))} {(difference > 0 ? "more in the processor's batch" : "more on the register")}. " +
               "Look for a card taken on the terminal without the register, a tip or tax the terminal added, an unresolved card attempt, or a sale paid on another day's batch."
             : $"The card batch matches: {text}.";
     }

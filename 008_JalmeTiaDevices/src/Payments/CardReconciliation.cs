@@ -115,7 +115,7 @@ public sealed record RegisterCardFigures(int SaleCount, decimal Sales,
 
         // A zero-amount card tender lands with the sales, so SaleCount can be above the number of
         // sales that moved money.
-        var sales_ = tenders.Where(t => t.Amount >= 0).ToList();
+        var saleTenders = tenders.Where(t => t.Amount >= 0).ToList();
         // The tender's own sign decides a refund. The card amount's sign never does, because
         // terminals often report refunds as positive.
         var refunds = tenders.Where(t => t.Amount < 0).ToList();
@@ -131,8 +131,8 @@ public sealed record RegisterCardFigures(int SaleCount, decimal Sales,
         // 20 against sales of 100 gives Sales 100, Refunds 20, Net 80. An empty input gives zero
         // for every figure and an empty ByType.
         return new RegisterCardFigures(
-            sales_.Count,
-            sales_.Sum(t => Math.Abs(t.Card!.Amount)),
+            saleTenders.Count,
+            saleTenders.Sum(t => Math.Abs(t.Card!.Amount)),
             refunds.Count,
             refunds.Sum(t => Math.Abs(t.Card!.Amount)),
             byType,
