@@ -47,7 +47,7 @@ public static partial class EntryWords
 				var dealer = PayloadJson.Read<DealerPayload>(payload);
 				var who = Author(dealer);
 				return new ActivityItem(at, who, register, group, $"Vendor {dealer.Code} ({dealer.Name}) saved", [dealer.Code],
-					[SavedBy(who), "Commission: " + pt(dealer.CommissionPercent), dealer.Active ? "Active" : "Not active"]);
+					[SavedBy(who), "Commission: " + Percent(dealer.CommissionPercent), dealer.Active ? "Active" : "Not active"]);
 			}
 			case "customer.saved":
 			{

@@ -219,5 +219,5 @@ public static partial class EntryWords
 	/// A percentage as the log prints it, or "the company's" where the
 	/// entry carries none.
 	/// </summary>
-	internal static string pt(decimal? p) => p is { } v ? v.ToString("0.##", CultureInfo.InvariantCulture) + "%" : "the company's";
+	internal static string Percent(decimal? p) => p is { } v ? v.ToString("0.##", CultureInfo.InvariantCulture) + "%" : "the company's";
 }

@@ -33,7 +33,7 @@ public sealed partial class NetworkSyncLink : ISyncLink, IPairingLink, IAsyncDis
                 await client.ConnectAsync(host, port, timeout.Token).ConfigureAwait(false);
             }
 
-            var (secured, peer) = await HandshakeAsync(token => (transports ?? Networking.Default).OpenAsync(client, false, token), ct)
+            var (secured, peer) = await HandshakeAsync(token => (Transports ?? Networking.Default).OpenAsync(client, false, token), ct)
                 .ConfigureAwait(false);
 
             // The connection is built before any check below, so the outer finally disposes it on

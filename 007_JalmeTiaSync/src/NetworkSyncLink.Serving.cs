@@ -22,7 +22,7 @@ namespace JalmeTia.Sync;
 public sealed partial class NetworkSyncLink : ISyncLink, IPairingLink, IAsyncDisposable
 {
     /// <summary>Opens the connections; the plain network unless another is handed in.</summary>
-    internal Networking? transports { get; set; }
+    internal Networking? Transports { get; set; }
 
     /// <summary>The holds this register keeps for the others while they write.</summary>
     private readonly HoldBook _holds = new();
@@ -104,7 +104,7 @@ public sealed partial class NetworkSyncLink : ISyncLink, IPairingLink, IAsyncDis
         Session? session = null;
         try
         {
-            var (secured, peer) = await HandshakeAsync(token => (transports ?? Networking.Default).OpenAsync(client, true, token), ct)
+            var (secured, peer) = await HandshakeAsync(token => (Transports ?? Networking.Default).OpenAsync(client, true, token), ct)
                 .ConfigureAwait(false);
             var opened = connection = new PeerConnection(secured, peer, Own, _options.RequestTimeout);
             opened.Heard += heard => OnHeard(opened, heard);
