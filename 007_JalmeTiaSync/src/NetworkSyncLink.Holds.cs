@@ -50,7 +50,7 @@ public sealed partial class NetworkSyncLink : ISyncLink, IPairingLink, IAsyncDis
     private List<Session> HoldSessions()
         => _dialled.Where(s => s.Peer is { Standing: PeerStanding.Known, Collecting: false, SpeaksHold: true }
                 && s.Standing!.Value.Holdable && !BusyPulling(s)
-                && !(s.CatchingUp is (var f, var t) && t - f > 500)
+                && !(s.CatchingUp is (var f, var t) && t - f > CatchUpBehind)
                 && ReleaseMismatch(s.Connection.Peer) is null
                 && LicenceRefusalQuick(s.Peer.PublicKey) is null)
             .OrderBy(s => s.Peer!.Register).ToList();

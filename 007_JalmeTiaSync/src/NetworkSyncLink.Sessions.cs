@@ -49,7 +49,7 @@ public sealed partial class NetworkSyncLink : ISyncLink, IPairingLink, IAsyncDis
 					// Keeps at most 32 asking keys: with 33, the one that asked longest ago is
 					// dropped. The same cap applies to the words said for refusals by site below.
 					foreach (var key in _asking.OrderBy(kv => kv.Value.When)
-						.Take(Math.Max(0, _asking.Count - 32)).Select(kv => kv.Key).ToList()) _asking.Remove(key);
+						.Take(Math.Max(0, _asking.Count - MaxAsking)).Select(kv => kv.Key).ToList()) _asking.Remove(key);
 				}
 			}
 			if (opened) _log($"sync: the computer with code {peer.PairingCode} asks to be added, from {session.Address}: it is on Settings > Registers > Add a register until its connection ends.");
@@ -72,7 +72,7 @@ public sealed partial class NetworkSyncLink : ISyncLink, IPairingLink, IAsyncDis
 							saidNo = !_notLetInBySiteSaid.TryGetValue(peer.PublicKey, out var after) || !string.Equals(after.reason, words, StringComparison.Ordinal);
 							_notLetInBySiteSaid[peer.PublicKey] = (words, _now());
 							foreach (var key in _notLetInBySiteSaid.OrderBy(kv => kv.Value.at)
-								.Take(Math.Max(0, _notLetInBySiteSaid.Count - 32)).Select(kv => kv.Key).ToList())
+								.Take(Math.Max(0, _notLetInBySiteSaid.Count - MaxAsking)).Select(kv => kv.Key).ToList())
 								_notLetInBySiteSaid.Remove(key);
 						}
 						// A computer replacing a register is not logged here; its refusal still
@@ -181,7 +181,7 @@ public sealed partial class NetworkSyncLink : ISyncLink, IPairingLink, IAsyncDis
 				var key = @where.ToString();
 				// At most 32 addresses are kept; a beacon from a new address is ignored when full,
 				// while a known address is refreshed.
-				if (!_discovered.ContainsKey(key) && _discovered.Count >= 32) return;
+				if (!_discovered.ContainsKey(key) && _discovered.Count >= MaxDiscovered) return;
 				_discovered[key] = (@where, beacon, _now());
 			}
 			ReviewDialers();

@@ -542,7 +542,7 @@ public sealed partial class NetworkSyncLink : ISyncLink, IPairingLink, IAsyncDis
             _beacons = new UdpBeacons(
                 discoveryPort,
                 _options.DiscoveryTargets,
-                () => new Beacon(1, _db.Hold is { NewNumber: null } ? 0 : _db.Station, ListeningPort, _db.Identity.PairingCode),
+                () => new Beacon(Beacon.Version, _db.Hold is { NewNumber: null } ? 0 : _db.Station, ListeningPort, _db.Identity.PairingCode),
                 OnBeacon,
                 _options.BeaconEvery,
                 _log,
