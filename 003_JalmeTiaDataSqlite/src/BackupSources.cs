@@ -194,12 +194,11 @@ public static class BackupSources {
         var ownerLocks = gt as ICompanyKeyLocks;
         // The array order is the order the sources are offered: GT's server, then a folder, then
         // Google Drive, then OneDrive.
-        var list = new IBackupSource[] {
+        return new IBackupSource[] {
             new GtBackupSource(gt),
             new FolderBackupSource(ownerLocks),
             new CloudBackupSource(CloudProvider.Google, apps(CloudProvider.Google), cloud?.Invoke(CloudProvider.Google), ownerLocks),
             new CloudBackupSource(CloudProvider.Microsoft, apps(CloudProvider.Microsoft), cloud?.Invoke(CloudProvider.Microsoft), ownerLocks),
         };
-        return list;
     }
 }

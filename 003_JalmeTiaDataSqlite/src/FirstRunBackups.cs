@@ -142,8 +142,7 @@ public sealed class FirstRunBackups : IBackupChoice
   public static string Describe(BackupInfo backup)
   {
     ArgumentNullException.ThrowIfNull(backup);
-    var invariantCulture = System.Globalization.CultureInfo.InvariantCulture;
     // Invariant culture keeps the text the same whatever the computer's language settings.
-    return string.Create(invariantCulture, $"{backup.When}, Register {backup.Register}");
+    return string.Create(System.Globalization.CultureInfo.InvariantCulture, $"{backup.When}, Register {backup.Register}");
   }
 }

@@ -244,14 +244,13 @@ public sealed class DealerAccountBook(IDealerAccountRepository accounts, IBoothR
     {
         ArgumentNullException.ThrowIfNull(by);
         if (!by.AdminPinEntered) throw new InvalidOperationException("Vendor checks need the admin PIN.");
-        var context = new CheckContext(by, store().StoreName, () => NewId(by))
+        return new CheckContext(by, store().StoreName, () => NewId(by))
         {
             // On the cheque itself, read off the catalogue fresh at printing.
             AddressOf = code => dealers.Find(code)?.MailingLines ?? [],
             // Guid.Empty stands for "no book chosen" on the context.
             Book = book ?? Guid.Empty,
         };
-        return context;
     }
 
     /// <summary>Record what a run printed; return the plan with the entries recorded.</summary>

@@ -75,8 +75,7 @@ public sealed class MailKitTransport : IMailTransport
         }
         catch (Exception ex) when (ex is SocketException or IOException or SmtpProtocolException or SmtpCommandException or TimeoutException || ex is OperationCanceledException && !cancellationToken.IsCancellationRequested)
         {
-            result = new MailSendResult(EmailAttemptOutcome.NotSentTryAgain, $"{account.ServerHost} could not be reached ({ex.Message})", "unreachable");
-            return result;
+            return new MailSendResult(EmailAttemptOutcome.NotSentTryAgain, $"{account.ServerHost} could not be reached ({ex.Message})", "unreachable");
         }
 
         try
@@ -87,26 +86,23 @@ public sealed class MailKitTransport : IMailTransport
         {
             // A refused password is SignInRefused, since retrying the same one will not help. Gmail
             // gets its own reason because it needs an app password.
-            MailSendResult r = account.Kind == MailServerKind.Gmail
+            return account.Kind == MailServerKind.Gmail
                 ? new(EmailAttemptOutcome.SignInRefused, $"Gmail refused the sign-in for {account.SignInName}: use an app password Google made for this program, not the account's own password ({rejected.Message})", "app-password-needed")
                 : new(EmailAttemptOutcome.SignInRefused, $"{account.ServerHost} refused the sign-in for {account.SignInName}: check the user name and password ({rejected.Message})", "sign-in-refused");
-            return r;
         }
         catch (SmtpCommandException refused)
         {
             // 4xx is temporary and 5xx is final. For example, 454 becomes NotSentTryAgain and 535
             // becomes SignInRefused.
             bool said_no = (int)refused.StatusCode < 500;
-            MailSendResult r = new(
+            return new(
                 said_no ? EmailAttemptOutcome.NotSentTryAgain : EmailAttemptOutcome.SignInRefused,
                 string.Create(CultureInfo.InvariantCulture, $"{account.ServerHost} turned the sign-in away ({(int)refused.StatusCode} {refused.Message})"),
                 said_no ? "sign-in-not-now" : account.Kind == MailServerKind.Gmail ? "app-password-needed" : "sign-in-refused");
-            return r;
         }
         catch (Exception ex) when (ex is IOException or SmtpProtocolException or TimeoutException || ex is OperationCanceledException && !cancellationToken.IsCancellationRequested)
         {
-            MailSendResult r = new(EmailAttemptOutcome.NotSentTryAgain, $"the connection to {account.ServerHost} broke before the message was offered ({ex.Message})", "connection-broke");
-            return r;
+            return new(EmailAttemptOutcome.NotSentTryAgain, $"the connection to {account.ServerHost} broke before the message was offered ({ex.Message})", "connection-broke");
         }
 
         try
