@@ -15,7 +15,7 @@ public sealed record CardTerminalSummary(
     IReadOnlyList<CardTerminalSummaryLine> Lines)
 {
     /// <summary>How many records the terminal took today, whatever their type.</summary>
-    public int Count => (int)Math.Min(int.MaxValue,
+    public int Count => Math.Min(int.MaxValue,
         Lines.Sum(l => l.Count ?? 0));
 
     /// <summary>What it takes today on a card, refunds it paid out back off — the number
