@@ -94,11 +94,11 @@ public sealed class MailKitTransport : IMailTransport
         {
             // 4xx is temporary and 5xx is final. For example, 454 becomes NotSentTryAgain and 535
             // becomes SignInRefused.
-            bool said_no = (int)refused.StatusCode < 500;
+            bool temporary = (int)refused.StatusCode < 500;
             return new(
-                said_no ? EmailAttemptOutcome.NotSentTryAgain : EmailAttemptOutcome.SignInRefused,
+                temporary ? EmailAttemptOutcome.NotSentTryAgain : EmailAttemptOutcome.SignInRefused,
                 string.Create(CultureInfo.InvariantCulture, $"{account.ServerHost} turned the sign-in away ({(int)refused.StatusCode} {refused.Message})"),
-                said_no ? "sign-in-not-now" : account.Kind == MailServerKind.Gmail ? "app-password-needed" : "sign-in-refused");
+                temporary ? "sign-in-not-now" : account.Kind == MailServerKind.Gmail ? "app-password-needed" : "sign-in-refused");
         }
         catch (Exception ex) when (ex is IOException or SmtpProtocolException or TimeoutException || ex is OperationCanceledException && !cancellationToken.IsCancellationRequested)
         {
