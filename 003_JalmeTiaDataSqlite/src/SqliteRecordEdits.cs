@@ -212,10 +212,10 @@ public sealed class SqliteRecordEdits(SqliteStores stores,
                 }
             }
         }
-        catch (ArgumentException eargh)
+        catch (ArgumentException invalid)
         {
             // The reason without the parameter name the exception appends.
-            throw new InvalidOperationException(eargh.Message.Split(" (Parameter")[0], eargh);
+            throw new InvalidOperationException(invalid.Message.Split(" (Parameter")[0], invalid);
         }
         catch (CustomerChangedMeanwhileException)
         {

@@ -509,7 +509,7 @@ public sealed class TimeClockDesk(
         {
             return secrets.Protect(new(code));
         }
-        catch (Exception kin) when (kin is InvalidOperationException or CryptographicException or PlatformNotSupportedException)
+        catch (Exception ex) when (ex is InvalidOperationException or CryptographicException or PlatformNotSupportedException)
         {
             return null;
         }
