@@ -1,9 +1,12 @@
 using System.Net;
 using System.Text;
 using JalmeTia.Core;
+using JalmeTia.Core.Backup;
 using JalmeTia.Core.Security;
 using JalmeTia.Core.Site;
+using JalmeTia.Data.Backup;
 using JalmeTia.Devices.Fakes;
+using JalmeTia.ViewModels.Dialogs;
 using JalmeTia.ViewModels.Infrastructure;
 using JalmeTia.ViewModels.Security;
 using JalmeTia.ViewModels.Setup;
@@ -59,5 +62,51 @@ public sealed class SetupFlowTests : IDisposable
         Assert.Contains("refused", asked!.Status, StringComparison.OrdinalIgnoreCase);
         Assert.Empty(recorded);
         Assert.False(File.Exists(context.DatabasePath));
+    }
+
+    /// <summary>GALBERIX's site as the lock sees it: it keeps what it is sent.</summary>
+    private sealed class Locks : ICompanyKeyLocks
+    {
+        public List<string> Escrowed { get; } = [];
+        public List<LockedCompanyKey> Stored { get; } = [];
+
+        public Task<CompanyKeyLockStatus> CompanyKeyLockStatusAsync(CancellationToken cancellationToken = default) =>
+            Task.FromResult(new CompanyKeyLockStatus(new Dictionary<string, HeldCopy>(), true));
+
+        public Task<DateTimeOffset> StoreCompanyKeyLockAsync(LockedCompanyKey locked, string ownerCode, CancellationToken cancellationToken = default)
+        {
+            Stored.Add(locked);
+            return Task.FromResult(DateTimeOffset.UnixEpoch);
+        }
+
+        public Task<IReadOnlyList<LockedCompanyKey>> FetchCompanyKeyLocksAsync(string ownerCode, CancellationToken cancellationToken = default) =>
+            Task.FromResult<IReadOnlyList<LockedCompanyKey>>(Stored);
+
+        public Task<bool> EscrowAsync(string keyId, string sealedKey, CancellationToken cancellationToken = default)
+        {
+            Escrowed.Add(sealedKey);
+            return Task.FromResult(true);
+        }
+    }
+
+    [Fact]
+    public async Task Restore_by_sign_in_set_up_by_the_owner_sends_the_escrow_copy_and_keeps_the_password_lock()
+    {
+        var dataKey = Enumerable.Range(1, 32).Select(b => (byte)b).ToArray();
+        var locks = new Locks();
+        var person = new DialogScript().Then(d =>
+        {
+            var screen = (OwnerPasswordViewModel)d;
+            screen.EnterPassword("corner booth 14");
+            screen.EnterAgain("corner booth 14");
+            screen.Code = "482931";
+            d.Accept();
+        });
+
+        var said = await SetupFlow.LockForOwnerAsync(person, locks, dataKey);
+
+        Assert.StartsWith("A copy of the shop's key is kept", said);
+        Assert.StartsWith(EscrowSeal.Tag, Assert.Single(locks.Escrowed));
+        Assert.Equal(dataKey, CompanyKeyLock.Open(Assert.Single(locks.Stored), "corner booth 14"));
     }
 }

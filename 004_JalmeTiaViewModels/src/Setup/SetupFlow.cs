@@ -570,7 +570,7 @@ public static class SetupFlow
                     () => CompanyKeyLock.Lock(dataKey, password));
                 // The escrow copy is sent before the password lock is stored.
                 await locks.EscrowAsync(copy.KeyId,
-                    EscrowSeal.Seal("p256:v1:ESCROW_PUBLIC_KEY", dataKey), CancellationToken.None);
+                    EscrowSeal.Seal(GtKeys.EscrowPublicKey, dataKey), CancellationToken.None);
                 await locks.StoreCompanyKeyLockAsync(copy, screen.OwnerCode, CancellationToken.None);
                 return "A copy of the shop's key is kept on GALBERIX's site, locked with the owner's GALBERIX password.";
             }
