@@ -15,7 +15,7 @@ public static class PlatformKeyStores
 {
   /// For the machines the owner said are made without one: peers that import the software and
   /// this computer's drills wanting the known answer, choosing software keys for themselves.
-  public static bool SoftwareOnly { get; private set; }
+  public static bool SoftwareOnly { get; set; }
 
   // The answer for a computer without a key store of its own.
   public static readonly IPlatformKeyStore None = new NoPlatformKeyStore();
