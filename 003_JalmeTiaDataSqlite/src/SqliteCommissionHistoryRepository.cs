@@ -21,9 +21,9 @@ public sealed class SqliteCommissionHistoryRepository : ICommissionHistoryReposi
         {
             using var cmd = conn.CreateCommand();
             // Commission changes are the only entries of this kind; the report needs them in log
-            // order to know which rate applied when.
+            // order to know which rate applied when. Entries held in unprojected are left out.
             cmd.CommandText =
-                "SELECT payload, lamport, station, seq FROM entry WHERE kind = $kind ORDER BY lamport, station, seq;";
+                "SELECT payload, lamport, station, seq FROM entry WHERE kind = $kind AND id NOT IN (SELECT entry_id FROM unprojected) ORDER BY lamport, station, seq;";
             cmd.Parameters.AddWithValue("$kind", "commission.changed");
             var list = new List<CommissionChange>();
             using var reader = cmd.ExecuteReader();

@@ -1,4 +1,6 @@
+using JalmeTia.Core.DealerAccounts;
 using JalmeTia.Core.Payments;
+using JalmeTia.Core.Reporting;
 using JalmeTia.Core.Sales;
 using JalmeTia.Core.Security;
 using JalmeTia.Data.InMemory;
@@ -111,6 +113,21 @@ public sealed class RegisterSyncTests : IDisposable
         var applied = other.Apply([nothing]);
 
         Assert.Equal(nothing.Id, Assert.Single(applied.Untrusted).Id);
+    }
+
+    [Fact]
+    public void A_commission_change_held_unprojected_by_a_register_that_cannot_read_it_is_left_out_of_the_history()
+    {
+        var (shop, _) = Shop();
+        var by = new PostedBy(Now, "Register 1", Operator.Station("Register 1"));
+        shop.CommissionHistory.Record(new CommissionChange(Guid.NewGuid(), "ALJE0", 10m, 12m, new BillingMonth(2026, 4), by));
+        var older = PosDatabase.Open(Path.Combine(_folder, "older.db"), 2, () => Now, PosDatabase.LatestVersion,
+            EntryReader.ThisProgram.Reading("0.1", (EntryKinds.CommissionChanged, null)));
+        _open.Add(older);
+
+        older.Apply(shop.Database.AllEntries());
+
+        Assert.Empty(new SqliteCommissionHistoryRepository(older).All());
     }
 
     public void Dispose()
