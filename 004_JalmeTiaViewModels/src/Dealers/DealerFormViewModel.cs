@@ -620,9 +620,9 @@ public sealed partial class DealerFormViewModel : DialogViewModel
     private async Task ChangeBoothsAsync(string reason, Func<BoothList, (BoothList Kept, string? Explanation)> change, string done)
     {
         // A PIN already entered when the form opened covers every booth change. Otherwise each
-        // change asks again.
+        // change asks again - for the admin PIN whenever one is set, whatever vendor editing needs.
         var auth = _auth.AdminPinEntered ? _auth
-            : await _s.Authorization.RequireAsync(Permission.Dealers, reason);
+            : await _s.Authorization.RequireAsync(_s.Pins.AdminPinSet ? Permission.DealerAccounts : Permission.Dealers, reason);
         if (!auth.Granted)
         {
             SayBooth("Nothing was changed: booth changes need the admin PIN.", true);
