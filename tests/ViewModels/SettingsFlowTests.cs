@@ -1,3 +1,4 @@
+using JalmeTia.Core.Plugins;
 using JalmeTia.Core.Security;
 using JalmeTia.ViewModels;
 using JalmeTia.ViewModels.Display;
@@ -47,6 +48,17 @@ public sealed class SettingsFlowTests : IDisposable
         Assert.Equal("By the door", s.Settings.Station.StationName);
         Assert.Equal("By the door", s.Registers.Current().Find(1)!.Name);
         Assert.Equal(!before, s.Settings.Store.AllowReturns);
+    }
+
+    [Fact]
+    public void A_cleared_secret_stays_cleared_when_a_new_value_is_typed_and_then_erased_before_saving()
+    {
+        var editor = new OptionEditorViewModel(new PluginOptionDescriptor("ApiKey", "API key", PluginOptionType.Secret, ""), "sealed-old-key");
+        editor.ClearSecretCommand.Execute(null);
+        editor.EnterSecret("new-key");
+        editor.EnterSecret("");
+
+        Assert.Equal("", editor.ToStored());
     }
 
     [Fact]

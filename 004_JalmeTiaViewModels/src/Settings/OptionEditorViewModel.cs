@@ -96,8 +96,6 @@ public sealed partial class OptionEditorViewModel : ObservableObject
         // Empty text drops the replacement but leaves a clear in place: typing and then erasing
         // returns to cleared, not to the loaded secret.
         _replacement = string.IsNullOrEmpty(typed) ? null : typed;
-        // Typing a real value undoes a clear, so the new value wins on save.
-        if (_replacement is not null) _cleared = false;
         SecretChanged();
     }
 
