@@ -53,6 +53,32 @@ public sealed class SaleTaxTests
         Assert.True(totals.TaxDetail.Line(pie.Id)!.IsTaxed);
         Assert.Equal(130m, totals.TaxableAmount);
     }
+
+    [Fact]
+    public void Changing_the_tax_category_of_a_return_line_keeps_its_link_to_the_sale_and_its_cash_share()
+    {
+        var sold = InvoiceLine.Create("D1", null, "Lamp", 1, 40m) with { CashDiscount = 2m };
+        var back = sold.Voided();
+
+        var changed = back.WithTaxCategory("clothing");
+
+        Assert.Equal("clothing", changed.TaxCategoryId);
+        Assert.Equal(sold.Id, changed.ReturnsLineId);
+        Assert.Equal(-2m, changed.CashDiscount);
+    }
+
+    [Fact]
+    public void Marking_a_voided_line_with_dollars_off_untaxed_keeps_the_dollar_discount_and_amount()
+    {
+        var sold = InvoiceLine.Create("D1", null, "Chair", 1, 50m, discountOff: 10m);
+        var back = sold.Voided();
+
+        var untaxed = back.WithTaxable(false);
+
+        Assert.False(untaxed.Taxable);
+        Assert.Equal(10m, untaxed.DiscountOff);
+        Assert.Equal(-40m, untaxed.Amount);
+    }
 }
 
 public sealed class BuiltinTaxProfileTests

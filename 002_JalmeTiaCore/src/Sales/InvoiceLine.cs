@@ -73,10 +73,10 @@ public sealed record InvoiceLine
     /// <summary>Whether the discount is dollars off rather than a percent.</summary>
     public bool HasDollarDiscount => DiscountOff != 0m;
 
-    public bool Taxable { get; }
+    public bool Taxable { get; init; }
 
     /// <summary>The tax category assigned to the line; null for the default.</summary>
-    public string? TaxCategoryId { get; }
+    public string? TaxCategoryId { get; init; }
 
     /// <summary>What the line costs, in whole cents.</summary>
     public decimal Amount { get; }
@@ -398,15 +398,14 @@ public sealed record InvoiceLine
             TaxCategoryId, discountOff));
 
     /// <summary>
-    /// This goes through With, so the line is validated again and keeps its dollar discount and
-    /// approval.
+    /// A copy of the line with only the taxable flag changed, so a return line keeps its link and
+    /// amount, and every line keeps its dollar discount, approval and cash share.
     /// </summary>
-    public InvoiceLine WithTaxable(bool taxable) => With(Description, Quantity, UnitPrice, DiscountPercent, taxable);
+    public InvoiceLine WithTaxable(bool taxable) => this with { Taxable = taxable };
 
-    /// <summary>A copy of the line with the named tax category.</summary>
+    /// <summary>A copy of the line with the named tax category, all else kept.</summary>
     public InvoiceLine WithTaxCategory(string? taxCategoryId) =>
-        Keep(Create(DealerCode, TypeCode, Description, Quantity, UnitPrice, DiscountPercent, Taxable,
-            taxCategoryId, DiscountOff));
+        this with { TaxCategoryId = string.IsNullOrWhiteSpace(taxCategoryId) ? null : taxCategoryId.Trim() };
 
     /// <remarks>The approval follows the discount, not the edit: kept while the dollar discount
     /// is unchanged, dropped otherwise.</remarks>
